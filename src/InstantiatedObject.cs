@@ -1,0 +1,8 @@
+using System;
+using UnityEngine;
+
+public class InstantiatedObject : MonoBehaviour
+{
+	[NonSerialized]
+	public InstantiatedObject m_nextInstance;
+}
