@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ManagedSteam;
+using SteamTypes = ManagedSteam.SteamTypes;
 using UnityEngine;
 
 public class LobbyDialog : DialogWindow

@@ -1,0 +1,40 @@
+// Stand-in for the engine's TextAsset: the bytes of a text or binary file shipped with the game.
+using System.Text;
+
+namespace UnityEngine
+{
+	public class TextAsset : Object
+	{
+		private byte[] m_bytes;
+
+		internal TextAsset(byte[] bytes)
+		{
+			m_bytes = bytes ?? new byte[0];
+		}
+
+		/// <summary>A blank placeholder: empty.</summary>
+		internal TextAsset()
+			: this(new byte[0])
+		{
+		}
+
+		public byte[] bytes
+		{
+			get { return (byte[])m_bytes.Clone(); }
+		}
+
+		public string text
+		{
+			get
+			{
+				int skip = m_bytes.Length >= 3 && m_bytes[0] == 0xEF && m_bytes[1] == 0xBB && m_bytes[2] == 0xBF ? 3 : 0;
+				return Encoding.UTF8.GetString(m_bytes, skip, m_bytes.Length - skip);
+			}
+		}
+
+		public override string ToString()
+		{
+			return text;
+		}
+	}
+}
