@@ -154,7 +154,7 @@ public class AddObjectAction : ActionManager.PlayerAction
 
 	public static void UpdateTerrain(ObjectData o, OwnerBase owner, GameState gameState)
 	{
-		o.UpdateTerrain();
+		o.UpdateTerrain(false);
 		for (ObjectData objectData = o.m_children; objectData != null; objectData = objectData.m_nextChild)
 		{
 			UpdateTerrain(objectData, owner, gameState);
@@ -347,7 +347,7 @@ public class AddObjectAction : ActionManager.PlayerAction
 				roadData.m_originalRoad = null;
 				roadData.m_originalRoad2 = null;
 			}
-			roadData.UpdateLaneData(updateStartJunctions: true, updateEndJunctions: true);
+			roadData.UpdateLaneData(true, true);
 			if (roadData.m_placementData != null)
 			{
 				// Roads belonging to a placement are free.
@@ -377,13 +377,13 @@ public class AddObjectAction : ActionManager.PlayerAction
 					if (junctionData.m_roads[i].m_road.m_startJunction == junctionData.m_originalJunction)
 					{
 						junctionData.m_roads[i].m_road.m_startJunction = junctionData;
-						junctionData.m_roads[i].m_road.UpdateLaneData(updateStartJunctions: false, updateEndJunctions: true);
+						junctionData.m_roads[i].m_road.UpdateLaneData(false, true);
 						gameState.AddUpdatedObject(junctionData.m_roads[i].m_road, true);
 					}
 					if (junctionData.m_roads[i].m_road.m_endJunction == junctionData.m_originalJunction)
 					{
 						junctionData.m_roads[i].m_road.m_endJunction = junctionData;
-						junctionData.m_roads[i].m_road.UpdateLaneData(updateStartJunctions: true, updateEndJunctions: false);
+						junctionData.m_roads[i].m_road.UpdateLaneData(true, false);
 						gameState.AddUpdatedObject(junctionData.m_roads[i].m_road, true);
 					}
 				}

@@ -117,7 +117,7 @@ public class AllaNia : Singleton<AllaNia>
 			}
 		));
 
-		GlobalSettings.Register(this);
+		GlobalSettings.Register(this, SettingFlags.TagBased);
 	}
 
 	public static void Print(float x, float y, string str, Color col)

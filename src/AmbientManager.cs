@@ -237,7 +237,7 @@ public class AmbientManager : MonoBehaviour
 	    {
 	        int hours = m_gameState.m_simulationTime.TimeOfDay.Hours;
 	        // Day music plays from 05:00 until 20:59, and night music for the rest.
-	        AudioDataStore.AudioType type = (hours >= 5 && hours < 21) ? AudioDataStore.AudioType.MUSIC_DAY : AudioDataStore.AudioType.MUSIC_NIGHT;
+	        AudioDataStore.AudioType type = (hours >= 5 && hours < 21) ? AudioDataStore.AudioType.DayMusic : AudioDataStore.AudioType.NightMusic;
 
 	        bool changeMusic = type != m_musicType;
 

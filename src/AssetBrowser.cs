@@ -751,7 +751,7 @@ public class AssetBrowser : ToolBase
 							string text = string.Empty;
 							// Only buildings with an area type add a category. Everything else has
 							// the empty category, so it is hidden once any category is chosen.
-							if ((buildingObject = (item3.m_gameObject as BuildingObject)) != null && buildingObject.m_areaType != BuildingObject.AreaType.None)
+							if ((buildingObject = (item3.m_gameObject as BuildingObject)) != null && buildingObject.m_areaType != CityData.AreaType.None)
 							{
 								text = buildingObject.m_areaType.ToString();
 								hashSet2.Add(text);

@@ -772,7 +772,7 @@ public class CameraController : MonoBehaviour
 			if (character != null) o = character; // walking - most interesting
 			else if (citizen.m_status == CitizenData.Status.Driving && car != null) o = car; // driving
 			else if (lineCar != null) o = lineCar.m_vehicle; // taking transport
-			else if (citizen.m_status == CitizenData.Status.Idle || citizen.m_status == CitizenData.Status.None || citizen.m_status == CitizenData.Status.InitDriving || citizen.m_status == CitizenData.Status.InitWalking || citizen.m_status == CitizenData.Status.InitTransport)
+			else if (citizen.m_status == CitizenData.Status.Idle || citizen.m_status == CitizenData.Status.Init || citizen.m_status == CitizenData.Status.InitDriving || citizen.m_status == CitizenData.Status.InitWalking || citizen.m_status == CitizenData.Status.InitTransport)
 			{
 				if (building != null && citizen.m_transportIndex == 0) o = building;
 			}

@@ -2466,7 +2466,7 @@ public class CitizenData : OwnerBase, ISerializable
                         RoadData stopRoadData = stop.m_stop.GetRoad();
                         // Stops not on a normal road are reached through the road search. Stops on
                         // a road get an exact waiting-lane position.
-                        if (stopRoadData == null || stopRoadData.m_type.m_type != RoadType.Type.Normal)
+                        if (stopRoadData == null || stopRoadData.m_type.m_type != RoadType.Type.Road)
                         {
                             // Walk to stop position on another road
                             nextDestination = (PlacementData)stop.m_stop;
@@ -2733,7 +2733,7 @@ public class CitizenData : OwnerBase, ISerializable
                             }
                             LineData.Stop arrivalStop = transportSegment.m_line.m_stops[transportSegment.m_stopIndex + 1];
                             RoadData roadData = arrivalStop.m_stop.GetRoad();
-                            if (roadData == null || roadData.m_type.m_type != RoadType.Type.Normal)
+                            if (roadData == null || roadData.m_type.m_type != RoadType.Type.Road)
                             {
                                 // Cancel walk forward if we aren't arriving on a road
                                 m_character.m_errorState = CharacterData.ErrorState.NotInitialized;

@@ -597,14 +597,14 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
             // expenses 1000 and divider 300, 3 is booked and 100 is carried.
             long scaledMoney = (data.m_pendingExpenses + data.m_expenses) / simulationTimeDivider;
             data.m_pendingExpenses += (data.m_expenses - scaledMoney * simulationTimeDivider);
-            moneyHistory.AddData(data.m_type, -(int)scaledMoney);
+            moneyHistory.AddData(data.m_type, -(int)scaledMoney, 0);
 
             if (newHour)
             {
                 // Converts the vehicles running, summed over the hour, into an hourly average in
                 // 10-bit fixed point.
                 long scaledRunning = ((data.m_vehiclesRunning * frameTimeSpanAtomic << 10) + (hourTicks >> 1)) / hourTicks;
-                runningHistory.SetData(data.m_type, (int)scaledRunning);
+                runningHistory.SetData(data.m_type, (int)scaledRunning, 0);
                 data.m_vehiclesRunning = 0;
             }
         }
@@ -709,7 +709,7 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
         // Fare income minus miscellaneous costs reaches the balance through the spend multiplier.
         // The history records the unscaled value.
         m_money += diffMiscMoney * gameState.m_spendMultiplier / 100;
-        moneyHistory.AddData("misc", (int)diffMiscMoney);
+        moneyHistory.AddData("misc", (int)diffMiscMoney, 0);
 
         long scaledExpenses = (m_pendingExpenses + expenseSum) / simulationTimeDivider;
         m_pendingExpenses += (expenseSum - scaledExpenses * simulationTimeDivider);
@@ -721,10 +721,10 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
         // Company value can drop below the asset values when cash is negative or loans are open.
         m_companyValue = m_infraValue + m_vehicleValue + m_businessValue + negativeMoney;
 
-        companyValueHistory.SetData("infra-value", (int)(m_infraValue / 100));
-        companyValueHistory.SetData("vehicles-value", (int)(m_vehicleValue / 100));
-        companyValueHistory.SetData("business-value", (int)(m_businessValue / 100));
-        companyValueHistory.SetData("net-cash", (int)(negativeMoney / 100));
+        companyValueHistory.SetData("infra-value", (int)(m_infraValue / 100), 0);
+        companyValueHistory.SetData("vehicles-value", (int)(m_vehicleValue / 100), 0);
+        companyValueHistory.SetData("business-value", (int)(m_businessValue / 100), 0);
+        companyValueHistory.SetData("net-cash", (int)(negativeMoney / 100), 0);
 
         // calculate reputation
         long summedReputations = 0;

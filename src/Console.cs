@@ -81,6 +81,32 @@ public class Console : SingletonGameObject<Console>
         Application.RegisterLogCallback(null);
     }
 
+    private void OnGUI()
+    {
+        // While hidden the window is not drawn, so shift+Escape is caught here to open it; once
+        // shown, the window's own check closes it. The window fades in and out with m_show.
+        Event currentEvent = Event.current;
+        if (!m_show && currentEvent.keyCode == KeyCode.Escape && currentEvent.shift && currentEvent.type == EventType.KeyUp)
+        {
+            m_show = true;
+            m_refocus = true;
+            currentEvent.Use();
+        }
+        m_guiColor.target = m_show ? Color.white : new Color(1f, 1f, 1f, 0f);
+        if (currentEvent.type == EventType.Repaint)
+            m_guiColor.Update();
+        if (!m_show && m_guiColor.isFinished)
+            return;
+        GUI.skin = m_guiSkin;
+        GUI.color = m_guiColor;
+        m_windowRect = GUI.Window(100, m_windowRect, ConsoleWindow, "Console");
+        if (m_refocus)
+        {
+            GUI.FocusControl("CONSOLE_INPUT");
+            m_refocus = false;
+        }
+    }
+
     /// <summary>
     /// Joins list[start..end) with single spaces. A space follows every element except the last one
     /// of the whole list, so stopping early leaves a trailing space: ["a","b","c"], 0, 2 gives "a b
@@ -420,6 +446,28 @@ public class Console : SingletonGameObject<Console>
             // Consumes every remaining event so input inside the console does not reach the game.
             Event.current.Use();
         }
+    }
+
+    /// <summary>
+    /// Dragging the window's bottom-right corner (16 pixels square) resizes it, never below
+    /// minSize; resizeStart keeps the mouse position and size where the drag began.
+    /// </summary>
+    private static Rect ResizeWindow(Rect window, ref bool isResizing, ref Rect resizeStart, Vector2 minSize)
+    {
+        Event e = Event.current;
+        if (e.type == EventType.MouseDown && e.mousePosition.x >= window.width - 16f && e.mousePosition.y >= window.height - 16f)
+        {
+            isResizing = true;
+            resizeStart = new Rect(e.mousePosition.x, e.mousePosition.y, window.width, window.height);
+        }
+        else if (e.type == EventType.MouseUp)
+            isResizing = false;
+        else if (isResizing)
+        {
+            window.width = Mathf.Max(minSize.x, resizeStart.width + e.mousePosition.x - resizeStart.x);
+            window.height = Mathf.Max(minSize.y, resizeStart.height + e.mousePosition.y - resizeStart.y);
+        }
+        return window;
     }
 
     /// <summary>

@@ -438,24 +438,31 @@ public class DataSerializer
 	private static Type FindType(string name)
 	{
 		Type type;
-		if (!s_types.TryGetValue(name, out type))
+		lock (s_types)
 		{
-			type = Type.GetType(name);
-			if (type == null)
+			if (s_types.TryGetValue(name, out type))
 			{
-				foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+				return type;
+			}
+		}
+		type = Type.GetType(name);
+		if (type == null)
+		{
+			foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+			{
+				type = assembly.GetType(name);
+				if (type != null)
 				{
-					type = assembly.GetType(name);
-					if (type != null)
-					{
-						break;
-					}
+					break;
 				}
 			}
-			if (type == null)
-			{
-				throw new InvalidDataException("Unknown type " + name);
-			}
+		}
+		if (type == null)
+		{
+			throw new InvalidDataException("Unknown type " + name);
+		}
+		lock (s_types)
+		{
 			s_types[name] = type;
 		}
 		return type;

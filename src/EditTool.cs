@@ -4,6 +4,7 @@ public abstract class EditTool {
 
     public enum Type {
         Height,
+        RaiseLower = Height,
         Flatten,
         Smooth,
         Texture,

@@ -15,7 +15,7 @@ public class ErrorDialog : DialogWindow
 		string text = string.Empty;
 		string param = string.Empty;
         if (m_options != null) {
-            List<string> opts = Utilities.StringSplit(m_options, ',');
+            string[] opts = Utilities.StringSplit(m_options, ',');
             foreach (string opt in opts) {
                 if (opt.StartsWith("text=")) {
                     text = Locale.Get("GUI_dialog-" + opt.Substring(5));

@@ -1,14 +1,8 @@
-using System.IO;
-
 /// <summary>
-/// Receives the events of a FileSystemWatcher on a watched data folder (Locale watches its
-/// locale files).
+/// Marks a class that handles the events of a FileSystemWatcher on its data folder with public
+/// EventFileCreated, EventFileChanged, EventFileDeleted, EventFileRenamed and EventError handlers
+/// (Locale, for its locale files).
 /// </summary>
 public interface FileWatcherInterface
 {
-	void EventFileCreated(object sender, FileSystemEventArgs e);
-	void EventFileChanged(object sender, FileSystemEventArgs e);
-	void EventFileDeleted(object sender, FileSystemEventArgs e);
-	void EventFileRenamed(object sender, RenamedEventArgs e);
-	void EventError(object sender, ErrorEventArgs e);
 }

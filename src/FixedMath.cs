@@ -298,12 +298,12 @@ public static class FixedMath
 		return old;
 	}
 
-	private static int Lerp(int a, int b, int t)
+	private static int Lerp(int a, int b, long t)
 	{
 		return a + (int)(((long)b - a) * t + 16384 >> 15);
 	}
 
-	private static FixedVector3D Lerp(FixedVector3D a, FixedVector3D b, int t)
+	private static FixedVector3D Lerp(FixedVector3D a, FixedVector3D b, long t)
 	{
 		return new FixedVector3D(Lerp(a.x, b.x, t), Lerp(a.y, b.y, t), Lerp(a.z, b.z, t));
 	}
@@ -311,7 +311,7 @@ public static class FixedMath
 	/// <summary>
 	/// The point at t (0..32768) on the cubic Bezier curve a, b, c, d (de Casteljau's steps).
 	/// </summary>
-	public static FixedVector3D BezierPosition3D(FixedVector3D a, FixedVector3D b, FixedVector3D c, FixedVector3D d, int t)
+	public static FixedVector3D BezierPosition3D(FixedVector3D a, FixedVector3D b, FixedVector3D c, FixedVector3D d, long t)
 	{
 		FixedVector3D ab = Lerp(a, b, t);
 		FixedVector3D bc = Lerp(b, c, t);
@@ -323,7 +323,7 @@ public static class FixedMath
 	/// The direction of the curve at t: a third of the derivative, so b - a at the start and d - c
 	/// at the end.
 	/// </summary>
-	public static FixedVector3D BezierTangent3D(FixedVector3D a, FixedVector3D b, FixedVector3D c, FixedVector3D d, int t)
+	public static FixedVector3D BezierTangent3D(FixedVector3D a, FixedVector3D b, FixedVector3D c, FixedVector3D d, long t)
 	{
 		FixedVector3D ab = Lerp(a, b, t);
 		FixedVector3D bc = Lerp(b, c, t);

@@ -29,11 +29,6 @@ public struct FixedVector3D
 		return new FixedVector3D(a.x - b.x, a.y - b.y, a.z - b.z);
 	}
 
-	public static FixedVector3D operator -(FixedVector3D a)
-	{
-		return new FixedVector3D(-a.x, -a.y, -a.z);
-	}
-
 	public static implicit operator Vector3(FixedVector3D v)
 	{
 		return new Vector3(FixedMath.FixedToFloat(v.x), FixedMath.FixedToFloat(v.y), FixedMath.FixedToFloat(v.z));

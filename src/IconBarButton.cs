@@ -644,7 +644,7 @@ public class IconBarButton : MonoBehaviour
 			// "roads_small" with id "small" gives "roads".
 			string arg5 = Locale.Get("GUI_HINT_" + this.m_fullId.Substring(0, this.m_fullId.Length - this.m_id.Length - 1));
 			string text6 = "{0}";
-			if (roadTypeInfo.m_type.m_type == RoadType.Type.Normal)
+			if (roadTypeInfo.m_type.m_type == RoadType.Type.Road)
 			{
 				text6 = text6 + "\n" + Locale.Get("GUI_HINT_LANES_PATTERN");
 				text6 = text6 + "\n" + Locale.Get("GUI_HINT_SIDEWALKS_PATTERN");

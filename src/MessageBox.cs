@@ -11,6 +11,7 @@ public static class MessageBox
 	private static bool m_cancel = false;
 	private static System.Collections.IEnumerator m_callback = null;
 	public static int m_result = 0;
+	public static class ResultType { public const int None = 0; }
 
 	public static void LockGUI()
 	{

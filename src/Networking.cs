@@ -11,6 +11,7 @@ public class Networking : Singleton<Networking>
 		Listening = 1,
 		Connecting = 2,
 		Connected = 3,
+		Disconnected,
 	}
 	
 	public enum Error
@@ -21,6 +22,7 @@ public class Networking : Singleton<Networking>
 		ServerIsFull,
 	}
 	
+	public enum GoalType { CompanyValue = 1 }
 	// Which NAT punchthrough method should we use
 	public enum NatPunchthrough
 	{

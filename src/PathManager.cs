@@ -832,6 +832,11 @@ public class PathManager : MonoBehaviour
 		OnDestroy();
 	}
 
+	/// <summary>
+	/// The layers that vehicle paths are searched on; the layer count must cover them.
+	/// </summary>
+	public static class PathType { public const int VehiclePath = 0, TrainPath = 1, TrolleyPath = 4; }
+
 	public void AddAction(int layer, Action action)
 	{
 		if (m_layers == null)

@@ -445,7 +445,7 @@ public class RoadData : RoadBaseData
         {
             return false;
         }
-        if (type.m_type != RoadType.Type.Normal)
+        if (type.m_type != RoadType.Type.Road)
         {
             return false;
         }
@@ -470,7 +470,7 @@ public class RoadData : RoadBaseData
         if (m_startJunction != null && m_endJunction != null)
         {
 
-            if (m_type.m_type == RoadType.Type.Normal && !m_type.m_pedestrianStreet)
+            if (m_type.m_type == RoadType.Type.Road && !m_type.m_pedestrianStreet)
             {
                 // Links the car path segments to neighbouring roads at both junctions. Pedestrian
                 // streets, other road kinds, unregistered roads, and roads within 16384 of
@@ -500,7 +500,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_startJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Normal)
+                    if (m_startJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Road)
                     {
                         continue;
                     }
@@ -546,7 +546,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_startJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Normal)
+                    if (m_startJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Road)
                     {
                         continue;
                     }
@@ -601,7 +601,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_endJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Normal)
+                    if (m_endJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Road)
                     {
                         continue;
                     }
@@ -645,7 +645,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_endJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Normal)
+                    if (m_endJunction.m_roads[i].m_road.m_type.m_type != RoadType.Type.Road)
                     {
                         continue;
                     }
@@ -725,7 +725,7 @@ public class RoadData : RoadBaseData
             }
             // Walk segments connect to every registered normal road at both junctions, without the
             // angle filter, so pedestrians can take any turn.
-            if (m_type.m_type == RoadType.Type.Normal)
+            if (m_type.m_type == RoadType.Type.Road)
             {
                 int count = 0;
                 for (int i = 0; i < m_startJunction.m_roads.Length; i++)
@@ -734,7 +734,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_startJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Normal)
+                    if (m_startJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Road)
                     {
                         count++;
                     }
@@ -748,7 +748,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_startJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Normal)
+                    if (m_startJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Road)
                     {
                         RoadData road = m_startJunction.m_roads[i].m_road;
                         sourceA[count] = (road.m_startJunction == m_startJunction) ? road.m_walkSegmentB : road.m_walkSegmentA;
@@ -763,7 +763,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_endJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Normal)
+                    if (m_endJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Road)
                     {
                         count++;
                     }
@@ -777,7 +777,7 @@ public class RoadData : RoadBaseData
                     {
                         continue;
                     }
-                    if (m_endJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Normal)
+                    if (m_endJunction.m_roads[i].m_road.m_type.m_type == RoadType.Type.Road)
                     {
                         RoadData road = m_endJunction.m_roads[i].m_road;
                         targetA[count] = (road.m_endJunction == m_endJunction) ? road.m_walkSegmentB : road.m_walkSegmentA;
@@ -1480,9 +1480,9 @@ public class RoadData : RoadBaseData
             if (mapObject.m_mainMaterial != null)
             {
                 // An overlay colour with visible alpha overrides the data view colour.
-                mapObject.m_mainMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : m_dataviewColor);
+                mapObject.m_mainMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : (Color)m_dataviewColor);
                 mapObject.m_mainMaterial.SetColor("_LightColor", (m_lightState != 0) ? m_typeInfo.m_lightColor : new Color(0, 0, 0, 0));
-                mapObject.m_lodMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : m_dataviewColor);
+                mapObject.m_lodMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : (Color)m_dataviewColor);
                 mapObject.m_lodMaterial.SetColor("_LightColor", (m_lightState != 0) ? m_typeInfo.m_lightColor : new Color(0, 0, 0, 0));
             }
         }
@@ -2025,7 +2025,7 @@ public class RoadData : RoadBaseData
                         RoadData roadData = m_startJunction.m_roads[j].m_road;
                         if (roadData != this && roadData != m_originalRoad && roadData != m_originalRoad2)
                         {
-                            if (roadData.m_type.m_type == RoadType.Type.Normal)
+                            if (roadData.m_type.m_type == RoadType.Type.Road)
                             {
                                 if (m_startJunction.m_roads[j].m_enterLanes != 0 && !roadData.m_type.m_pedestrianStreet)
                                 {
@@ -2094,7 +2094,7 @@ public class RoadData : RoadBaseData
                         RoadData roadData = m_endJunction.m_roads[j].m_road;
                         if (roadData != this && roadData != m_originalRoad && roadData != m_originalRoad2)
                         {
-                            if (roadData.m_type.m_type == RoadType.Type.Normal)
+                            if (roadData.m_type.m_type == RoadType.Type.Road)
                             {
                                 if (m_endJunction.m_roads[j].m_enterLanes != 0 && !roadData.m_type.m_pedestrianStreet)
                                 {
@@ -2188,7 +2188,7 @@ public class RoadData : RoadBaseData
                     FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
                     PropObject propObject = null;
                     PropObject propObject2 = null;
-                    if (m_type.m_type == RoadType.Type.Normal)
+                    if (m_type.m_type == RoadType.Type.Road)
                     {
                         if (i == 0)
                         {
@@ -2694,7 +2694,7 @@ public class RoadData : RoadBaseData
 
     public override void SimulationTick(uint frame, ref ulong seed)
     {
-        GameTime simulationTime = m_gameState.m_simulationTime;
+        DateTime simulationTime = m_gameState.m_simulationTime;
         // Lights are on between hour 21 and hour 5.
         int num = ((simulationTime.Hour < 5 || simulationTime.Hour >= 21) ? 2 : 0);
         if (num != m_lightState)
@@ -2730,7 +2730,7 @@ public class RoadData : RoadBaseData
             if (dataManager != null)
             {
                 DataViewStateUpdated(dataManager.m_dataviewState, dataManager.m_dataviewGroup, dataManager.m_dataviewGroup2, dataManager.m_dataviewGroup3, dataManager.m_dataviewTime, dataManager.m_dataviewCompany);
-                DataHistory historyData = dataManager.GetHistoryData("traffic-density", true);
+                HistoryData historyData = dataManager.GetHistoryData("traffic-density", true);
                 historyData.AddData(m_typeInfo.m_type.m_type == RoadType.Type.Track ? "Track" : "Road", num5 >> 5, num4 >> 5);
             }
         }
@@ -5328,8 +5328,8 @@ public class RoadData : RoadBaseData
             }
             if (road.m_mainMaterial != null)
             {
-                road.m_mainMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : m_dataviewColor);
-                road.m_lodMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : m_dataviewColor);
+                road.m_mainMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : (Color)m_dataviewColor);
+                road.m_lodMaterial.SetColor("_EmissiveColor", m_overlayColor.a > 0.01f ? m_overlayColor : (Color)m_dataviewColor);
                 if (road.m_hudObject != null)
                 {
                     MeshRenderer meshRenderer = (MeshRenderer)road.m_hudObject.renderer;

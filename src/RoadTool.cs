@@ -848,7 +848,7 @@ public class RoadTool : ToolBaseAnchored {
 					else {
 						// The road has no lane of the needed kind. It is shown red and dropped as
 						// a target.
-						setError(m_roadCollider, null, m_type.m_type == RoadType.Type.Tram ? ToolError.TracksAreRequired : ToolError.TrolleysAreRequired, point);
+						setError(m_roadCollider, null, m_type.m_type == RoadType.Type.Tram ? ToolError.CannotBuildTramTrackHere : ToolError.CannotBuildTrolleyWiresHere, point);
 						m_roadCollider.SetVisible(true);
 						m_roadCollider = null;
 						if (m_startCollider != null) {
@@ -857,7 +857,7 @@ public class RoadTool : ToolBaseAnchored {
 					}
 				}
 				else if (m_junctionCollider != null) {
-					setError(m_junctionCollider, null, m_type.m_type == RoadType.Type.Tram ? ToolError.TracksAreRequired : ToolError.TrolleysAreRequired, point);
+					setError(m_junctionCollider, null, m_type.m_type == RoadType.Type.Tram ? ToolError.CannotBuildTramTrackHere : ToolError.CannotBuildTrolleyWiresHere, point);
 					m_junctionCollider = null;
 					if (m_startCollider != null) {
 						SetIsVisible(m_startCollider, true);
@@ -3378,15 +3378,15 @@ public class RoadTool : ToolBaseAnchored {
 							Vector3 dir3;
 							float maxAngle = Mathf.PI * 0.15f;
 							if (r.m_endJunction == j || (r.m_endJunction == j.m_originalJunction && r.m_endJunction != null)) {
-								RoadSegmentData s = r.m_segments[r.m_segments.Length - 1];
-								dir3 = new Vector3((s.m_v3.x - j.m_position.x) / 1024.0f, 0, (s.m_v3.z - j.m_position.z) / 1024.0f);
+								RoadSegmentData rs = r.m_segments[r.m_segments.Length - 1];
+								dir3 = new Vector3((rs.m_v3.x - j.m_position.x) / 1024.0f, 0, (rs.m_v3.z - j.m_position.z) / 1024.0f);
 								if (expressWays) {
 									maxAngle = Mathf.PI * 0.76f;
 								}
 							}
 							else {
-								RoadSegmentData s = r.m_segments[0];
-								dir3 = new Vector3((s.m_v2.x - j.m_position.x) / 1024.0f, 0, (s.m_v2.z - j.m_position.z) / 1024.0f);
+								RoadSegmentData rs = r.m_segments[0];
+								dir3 = new Vector3((rs.m_v2.x - j.m_position.x) / 1024.0f, 0, (rs.m_v2.z - j.m_position.z) / 1024.0f);
 							}
 							dir3.Normalize();
 							float tangle = Mathf.Atan2(dir3.x, dir3.z);
@@ -3438,15 +3438,15 @@ public class RoadTool : ToolBaseAnchored {
 							Vector3 dir3;
 							float maxAngle = Mathf.PI * 0.15f;
 							if (r.m_startJunction == j || (r.m_startJunction == j.m_originalJunction && r.m_startJunction != null)) {
-								RoadSegmentData s = r.m_segments[0];
-								dir3 = new Vector3((s.m_v2.x - j.m_position.x) / 1024.0f, 0, (s.m_v2.z - j.m_position.z) / 1024.0f);
+								RoadSegmentData rs = r.m_segments[0];
+								dir3 = new Vector3((rs.m_v2.x - j.m_position.x) / 1024.0f, 0, (rs.m_v2.z - j.m_position.z) / 1024.0f);
 								if (expressWays) {
 									maxAngle = Mathf.PI * 0.76f;
 								}
 							}
 							else {
-								RoadSegmentData s = r.m_segments[r.m_segments.Length - 1];
-								dir3 = new Vector3((s.m_v3.x - j.m_position.x) / 1024.0f, 0, (s.m_v3.z - j.m_position.z) / 1024.0f);
+								RoadSegmentData rs = r.m_segments[r.m_segments.Length - 1];
+								dir3 = new Vector3((rs.m_v3.x - j.m_position.x) / 1024.0f, 0, (rs.m_v3.z - j.m_position.z) / 1024.0f);
 							}
 							dir3.Normalize();
 							float tangle = Mathf.Atan2(dir3.x, dir3.z);

@@ -14,6 +14,7 @@ public class RoadType : IDataContainer
         Track			= 1,
         Tram			= 2,
         Trolley         = 3,
+        Air             = 4, // a stop's road with no walking lane; no road type of this game's data uses it
     }
     
     public RoadType.Type m_type;

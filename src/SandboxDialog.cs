@@ -451,7 +451,7 @@ public class SandboxDialog : DialogWindow
 		bool result = false;
 		// Returns true only when the file has minimap data that was loaded; read or parse errors
 		// are logged and give false.
-		CloudStream stream = Singleton<CloudManager>.instance.ReadFile(filename);
+		CloudStream stream = Singleton<CloudManager>.instance.ReadFile(filename, 524288);
 		if (stream != null)
 		{
 			try {

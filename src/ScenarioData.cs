@@ -16,6 +16,11 @@ public class ScenarioData : IDataContainer
     public int m_loans;
     public RulesetData m_ruleset;
 
+    // The scenario editor's names for the task, activation and objective state numbers.
+    public enum TaskType { UseService = Task.Type_BuildLines, UseTransport = Task.Type_TransportCitizens, ServicePercentage = Task.Type_Reputation, CityFunds = Task.Type_HaveMoney, CityBudget = Task.Type_PurchaseVehicles, ServiceBudget = Task.Type_Coverage, CityApproval = Task.Type_CitizenCount, CityMoralLive = Task.Type_CompanyValue }
+    public enum ActivationType { GameStart = Objective.Activation_Immediately, MissionFinished = Objective.Activation_Randomly, ObjectiveFinished = Objective.Activation_After, GameNWeeks = Objective.Activation_WeekOffset, GameNDays = Objective.Activation_DayOffset, GameWeekday = Objective.Activation_WeekDay, GameTime = Objective.Activation_Time }
+    public static class ObjectiveState { public const int Incomplete = Objective.State_Waiting; }
+
     public ScenarioData()
     {
         m_objectives = new ScenarioData.Objective[1];
@@ -365,6 +370,8 @@ public class ScenarioData : IDataContainer
         public const int Use_Any = 0;
         public const int Use_LineFromTask = 1;
         public const int Use_VehicleFromTask = 2;
+        // A task with nothing to do: its objective is accepted at once and pays its prize.
+        public static class TaskType { public const int PayBonus = Type_None; }
 
         public Task()
         {
@@ -584,7 +591,7 @@ public class ScenarioData : IDataContainer
                         {
                             if (depot.m_owner == objective.m_company && depot.m_vehicles != null)
                             {
-                                if (m_vehicleType == null || m_vehicleType == "" || depot.m_prefabObject.m_type.m_id == m_vehicleType)
+                                if (m_vehicleType == null || m_vehicleType == "" || ((DepotObject)depot.m_prefabObject).m_type.m_id == m_vehicleType)
                                 {
                                     for (int i2 = 0; i2 < depot.m_vehicles.Length; i2++)
                                     {

@@ -57,7 +57,7 @@ public class SelectionArrow : MonoBehaviour
 					{
 						obj = currentTransport.m_vehicle;
 					}
-					else if (citizenData.m_status == CitizenData.Status.Idle || citizenData.m_status == CitizenData.Status.None || citizenData.m_status == CitizenData.Status.InitDriving || citizenData.m_status == CitizenData.Status.InitWalking || citizenData.m_status == CitizenData.Status.InitTransport)
+					else if (citizenData.m_status == CitizenData.Status.Idle || citizenData.m_status == CitizenData.Status.Init || citizenData.m_status == CitizenData.Status.InitDriving || citizenData.m_status == CitizenData.Status.InitWalking || citizenData.m_status == CitizenData.Status.InitTransport)
 					{
 						if (buildingData != null && citizenData.m_transportIndex == 0)
 						{

@@ -335,12 +335,12 @@ public class TutorialBar : MonoBehaviour
 					}
 				}
 			}
-			else if (m_gameState.m_dataManager.m_dataviewGroup != DataManager.MapdataGroup.General)
+			else if (m_gameState.m_dataManager.m_dataviewGroup != CitizenData.SocialGroup.AnySocialGroup)
 			{
 				MapdataItem[] mapDataItems = m_viewBar.GetComponentsInChildren<MapdataItem>();
 				foreach (MapdataItem mapDataItem in mapDataItems)
 				{
-					if (mapDataItem.m_filterLevel == 101 && mapDataItem.m_group == DataManager.MapdataGroup.General)
+					if (mapDataItem.m_filterLevel == 101 && mapDataItem.m_group == CitizenData.SocialGroup.AnySocialGroup)
 					{
 						m_tutorialArrow.SetTarget(mapDataItem.collider);
 						break;
@@ -351,7 +351,7 @@ public class TutorialBar : MonoBehaviour
 			// Completion depends only on the data view state and group, not on how the player got
 			// there.
 			if (m_gameState.m_dataManager.m_dataviewState == DataManager.DataviewState.Buildings &&
-				m_gameState.m_dataManager.m_dataviewGroup == DataManager.MapdataGroup.General)
+				m_gameState.m_dataManager.m_dataviewGroup == CitizenData.SocialGroup.AnySocialGroup)
 			{
 				CompleteStep();
 			}
@@ -678,7 +678,7 @@ public class TutorialBar : MonoBehaviour
 			break;
 		case 8:
 			// Waiting to build a road for the existing bus line
-			if (m_toolsController.currentTool != m_roadTool || m_roadTool.m_typeInfo == null || m_roadTool.m_typeInfo.m_type.m_type != RoadType.Type.Default)
+			if (m_toolsController.currentTool != m_roadTool || m_roadTool.m_typeInfo == null || m_roadTool.m_typeInfo.m_type.m_type != RoadType.Type.Road)
 			{
 				if (!m_toolsButton.isChecked)
 				{

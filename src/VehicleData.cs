@@ -1635,7 +1635,7 @@ public class VehicleData : ISerializable, IDataContainer
 			// Space in the destination lane is only checked at real junctions (three or more
 			// roads, not expressway to expressway) or on non-general roads. Plain joins of two
 			// segments keep flowing.
-			if (road.m_type.m_type != ModelData.RoadType.General || junctionData == null || junctionData.m_roads == null || (junctionData.m_roads.Length >= 3 && (!road.m_type.m_expressWay || !dest.m_road.m_type.m_expressWay)))
+			if (road.m_type.m_type != RoadType.Type.Road || junctionData == null || junctionData.m_roads == null || (junctionData.m_roads.Length >= 3 && (!road.m_type.m_expressWay || !dest.m_road.m_type.m_expressWay)))
 			{
 				int vehicleSpace = m_totalLength;
 				
@@ -1686,7 +1686,7 @@ public class VehicleData : ISerializable, IDataContainer
 					// When the destination road flows on through a plain two-road join or is an
 					// expressway, 32768 more units of overflow are tolerated, since traffic keeps
 					// moving out of it.
-					if (dest.m_road.m_type.m_type == ModelData.RoadType.General && ((junctionData != null && junctionData.m_roads != null && junctionData.m_roads.Length == 2) || dest.m_road.m_type.m_expressWay))
+					if (dest.m_road.m_type.m_type == RoadType.Type.Road && ((junctionData != null && junctionData.m_roads != null && junctionData.m_roads.Length == 2) || dest.m_road.m_type.m_expressWay))
 					{
 						destLength += 32768;
 						if ((spaceReserved + vehicleSpace) > Mathf.Max(vehicleSpace, destLength))

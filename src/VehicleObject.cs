@@ -385,7 +385,7 @@ public class VehicleObject : InstantiatedObject
 			}
 		}
 		// The error sphere is drawn only when vehicle data exists and reports an error.
-		if (!(m_vehicleData != null) || m_vehicleData.m_errorState == VehicleData.ErrorState.None)
+		if (!(m_vehicleData != null) || m_vehicleData.m_errorState == VehicleData.ErrorState.NoError)
 		{
 			return;
 		}

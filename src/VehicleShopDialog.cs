@@ -150,7 +150,7 @@ public class VehicleShopDialog : DialogWindow
 		// the plain title label is shown instead.
 		if (vehicleShopDialog.m_type.m_id == "metro")
 		{
-			vehicleShopDialog.m_enableCustomMetro = Singleton<PigsManager>.instance.OwnItem("cim2.custom_metro", 225426u);
+			vehicleShopDialog.m_enableCustomMetro = Singleton<PigsManager>.instance.OwnItem("cim2.custom_metro", 225426);
 		}
 		else
 		{

@@ -1,11 +1,10 @@
 // Stand-in for the engine's Animation: plays named clips (nothing moves). There is no clip data:
 // every clip asked for by name is a blank one second long, held in an AnimationState.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public class Animation : Behaviour, IEnumerable
+	public class Animation : Behaviour
 	{
 		private readonly Dictionary<string, AnimationState> m_states = new Dictionary<string, AnimationState>();
 		private WrapMode m_wrapMode = WrapMode.Default;
@@ -31,19 +30,9 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isPlaying
-		{
-			get { return m_playing != null; }
-		}
-
 		public bool IsPlaying(string name)
 		{
 			return m_playing != null && m_playing.name == name;
-		}
-
-		public bool Play()
-		{
-			return m_playing != null && Play(m_playing.name);
 		}
 
 		public bool Play(string animation)
@@ -83,11 +72,6 @@ namespace UnityEngine
 			state.time = 0f;
 			if (m_playing == state)
 				m_playing = null;
-		}
-
-		public IEnumerator GetEnumerator()
-		{
-			return new List<AnimationState>(m_states.Values).GetEnumerator();
 		}
 	}
 }

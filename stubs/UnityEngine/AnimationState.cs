@@ -11,7 +11,6 @@ namespace UnityEngine
 		private float m_time;
 		private float m_speed = 1f;
 		private bool m_enabled;
-		private WrapMode m_wrapMode = WrapMode.Default;
 
 		internal AnimationState(string name)
 		{
@@ -26,7 +25,6 @@ namespace UnityEngine
 		public float time { get { return m_time; } set { m_time = value; } }
 		public float speed { get { return m_speed; } set { m_speed = value; } }
 		public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
-		public WrapMode wrapMode { get { return m_wrapMode; } set { m_wrapMode = value; } }
 
 		/// <summary>A blank clip lasts one second.</summary>
 		public float length

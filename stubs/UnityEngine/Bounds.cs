@@ -46,12 +46,6 @@ namespace UnityEngine
 			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 		}
 
-		public void Encapsulate(Bounds bounds)
-		{
-			Encapsulate(bounds.min);
-			Encapsulate(bounds.max);
-		}
-
 		public void Expand(float amount)
 		{
 			amount *= 0.5f;
@@ -82,12 +76,6 @@ namespace UnityEngine
 			float dy = Math.Max(Math.Max(lo.y - point.y, 0f), point.y - hi.y);
 			float dz = Math.Max(Math.Max(lo.z - point.z, 0f), point.z - hi.z);
 			return dx * dx + dy * dy + dz * dz;
-		}
-
-		public bool IntersectRay(Ray ray)
-		{
-			float distance;
-			return IntersectRay(ray, out distance);
 		}
 
 		/// <summary>Slab test; distance is where the ray enters the box (0 when it starts inside).</summary>

@@ -28,28 +28,13 @@ namespace UnityEngine
 			return RaycastLocal(ray, maxDistance, TestBox, out hit);
 		}
 
-		private bool TestBox(Vector3 origin, Vector3 direction, out float t, out Vector3 normal)
+		/// <summary>The slab test on a unit-length direction, scaled back to the parameter of
+		/// direction.</summary>
+		private bool TestBox(Vector3 origin, Vector3 direction, out float t)
 		{
-			normal = Vector3.zero;
-			Bounds box = new Bounds(m_center, m_size);
-			// the slab test on a unit-length direction, scaled back to the parameter of direction
-			float length = direction.magnitude;
-			if (!box.IntersectRay(new Ray(origin, direction), out t))
+			if (!new Bounds(m_center, m_size).IntersectRay(new Ray(origin, direction), out t))
 				return false;
-			t /= length;
-			Vector3 p = origin + direction * t - m_center;
-			Vector3 e = m_size * 0.5f;
-			float best = float.MaxValue;
-			for (int i = 0; i < 3; i++)
-			{
-				float d = Mathf.Abs(Mathf.Abs(p[i]) - e[i]);
-				if (d < best)
-				{
-					best = d;
-					normal = Vector3.zero;
-					normal[i] = p[i] < 0f ? -1f : 1f;
-				}
-			}
+			t /= direction.magnitude;
 			return true;
 		}
 	}

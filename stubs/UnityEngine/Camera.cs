@@ -7,6 +7,9 @@ namespace UnityEngine
 {
 	public class Camera : Behaviour
 	{
+		/// <summary>Every camera made, oldest first (destroyed ones are dropped as they are met).</summary>
+		private static readonly List<Camera> s_cameras = new List<Camera>();
+
 		private float m_fieldOfView = 60f;
 		private float m_nearClipPlane = 0.3f;
 		private float m_farClipPlane = 1000f;
@@ -18,6 +21,11 @@ namespace UnityEngine
 		private RenderingPath m_renderingPath = RenderingPath.UsePlayerSettings;
 		private RenderTexture m_targetTexture;
 		private float m_depth;
+
+		public Camera()
+		{
+			s_cameras.Add(this);
+		}
 
 		public float fieldOfView
 		{
@@ -124,14 +132,19 @@ namespace UnityEngine
 		{
 			get
 			{
-				foreach (Object o in FindObjectsOfType(typeof(Camera)))
+				s_cameras.RemoveAll(delegate(Camera c) { return c == null; });
+				foreach (Camera c in s_cameras)
 				{
-					Camera c = (Camera)o;
-					if (c.enabled && c.gameObject.tag == "MainCamera")
+					if ((object)c.gameObject != null && c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera")
 						return c;
 				}
 				return null;
 			}
+		}
+
+		public static Camera mainCamera
+		{
+			get { return main; }
 		}
 
 		/// <summary>World to camera space; camera space looks down -z, as the engine's.</summary>

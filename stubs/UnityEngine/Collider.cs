@@ -36,20 +36,18 @@ namespace UnityEngine
 			if (direction.sqrMagnitude == 0f)
 				return false;
 			float t;
-			Vector3 normal;
-			if (!test(origin, direction, out t, out normal))
+			if (!test(origin, direction, out t))
 				return false;
 			Vector3 worldPoint = toWorld.MultiplyPoint3x4(origin + direction * t);
 			float distance = Vector3.Distance(ray.origin, worldPoint);
 			if (distance > maxDistance)
 				return false;
 			hit.m_point = worldPoint;
-			hit.m_normal = toLocal.transpose.MultiplyVector(normal).normalized;
 			hit.m_distance = distance;
 			hit.m_collider = this;
 			return true;
 		}
 
-		internal delegate bool LocalShapeTest(Vector3 origin, Vector3 direction, out float t, out Vector3 normal);
+		internal delegate bool LocalShapeTest(Vector3 origin, Vector3 direction, out float t);
 	}
 }

@@ -76,18 +76,6 @@ namespace UnityEngine
 		{
 		}
 
-		public Event(Event other)
-		{
-			m_type = other.m_type;
-			m_keyCode = other.m_keyCode;
-			m_character = other.m_character;
-			m_modifiers = other.m_modifiers;
-			m_mousePosition = other.m_mousePosition;
-			m_delta = other.m_delta;
-			m_button = other.m_button;
-			m_clickCaption = other.m_clickCaption;
-		}
-
 		public static Event current
 		{
 			get { return s_current; }
@@ -111,11 +99,6 @@ namespace UnityEngine
 		public bool control
 		{
 			get { return (m_modifiers & EventModifiers.Control) != 0; }
-		}
-
-		public bool alt
-		{
-			get { return (m_modifiers & EventModifiers.Alt) != 0; }
 		}
 
 		public bool isKey

@@ -21,6 +21,7 @@ namespace UnityEngine
 		private static Color s_contentColor = Color.white;
 		private static bool s_enabled = true;
 		private static bool s_changed;
+		private static string s_tooltip = string.Empty;
 		private static readonly List<Vector2> s_offsets = new List<Vector2>();
 		// captions the script clicked since the last frame; captions drawn in the last frame
 		private static readonly List<string> s_clicks = new List<string>();
@@ -45,6 +46,9 @@ namespace UnityEngine
 		public static Color contentColor { get { return s_contentColor; } set { s_contentColor = value; } }
 		public static bool enabled { get { return s_enabled; } set { s_enabled = value; } }
 		public static bool changed { get { return s_changed; } set { s_changed = value; } }
+
+		/// <summary>The tooltip of the control under the mouse: there is no pointer hovering here.</summary>
+		public static string tooltip { get { return s_tooltip; } set { s_tooltip = value ?? string.Empty; } }
 
 		// ---- the stand-in's own plumbing ----
 
@@ -387,16 +391,6 @@ namespace UnityEngine
 				EndArea();
 			}
 			return clientRect;
-		}
-
-		public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content)
-		{
-			return Window(id, clientRect, func, content.text);
-		}
-
-		public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style)
-		{
-			return Window(id, clientRect, func, text);
 		}
 
 		/// <summary>Windows are not dragged: there is no pointer to drag them with.</summary>

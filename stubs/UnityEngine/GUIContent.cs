@@ -48,11 +48,6 @@ namespace UnityEngine
 		{
 		}
 
-		public static GUIContent none
-		{
-			get { return new GUIContent(string.Empty); }
-		}
-
 		public string text
 		{
 			get { return m_text; }

@@ -152,6 +152,11 @@ namespace UnityEngine
 			return Toggle(value, GUI.Content(text), style, options);
 		}
 
+		public static bool Toggle(bool value, Texture image, GUIStyle style, params GUILayoutOption[] options)
+		{
+			return Toggle(value, GUI.Content(image), style, options);
+		}
+
 		public static bool Toggle(bool value, GUIContent content, params GUILayoutOption[] options)
 		{
 			return Toggle(value, content, GUI.skin.toggle, options);

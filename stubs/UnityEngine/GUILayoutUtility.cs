@@ -156,11 +156,6 @@ namespace UnityEngine
 			return Place((style ?? GUI.skin.label).CalcSize(content), null);
 		}
 
-		public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-		{
-			return Place((style ?? GUI.skin.label).CalcSize(content), options);
-		}
-
 		public static Rect GetAspectRect(float aspect)
 		{
 			return GetAspectRect(aspect, null);

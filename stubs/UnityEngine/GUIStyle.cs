@@ -43,27 +43,12 @@ namespace UnityEngine
 		{
 		}
 
-		public GUIStyle(GUIStyle other)
-		{
-			m_name = other.m_name;
-			m_border = new RectOffset(other.m_border.left, other.m_border.right, other.m_border.top, other.m_border.bottom);
-			m_padding = new RectOffset(other.m_padding.left, other.m_padding.right, other.m_padding.top, other.m_padding.bottom);
-			m_margin = new RectOffset(other.m_margin.left, other.m_margin.right, other.m_margin.top, other.m_margin.bottom);
-			m_fixedWidth = other.m_fixedWidth;
-			m_fixedHeight = other.m_fixedHeight;
-		}
-
 		internal GUIStyle(string name, int border, int padding, int margin)
 		{
 			m_name = name;
 			m_border = new RectOffset(border, border, border, border);
 			m_padding = new RectOffset(padding, padding, padding, padding);
 			m_margin = new RectOffset(margin, margin, margin, margin);
-		}
-
-		public static GUIStyle none
-		{
-			get { return new GUIStyle(); }
 		}
 
 		public static implicit operator GUIStyle(string str)

@@ -53,21 +53,6 @@ namespace UnityEngine
 			return s_up.Contains(key);
 		}
 
-		public static bool GetMouseButton(int button)
-		{
-			return GetKey(KeyCode.Mouse0 + button);
-		}
-
-		public static bool GetMouseButtonDown(int button)
-		{
-			return GetKeyDown(KeyCode.Mouse0 + button);
-		}
-
-		public static bool GetMouseButtonUp(int button)
-		{
-			return GetKeyUp(KeyCode.Mouse0 + button);
-		}
-
 		/// <summary>The mouse axes move by a tenth of the pixels moved this frame; the scroll wheel
 		/// is never turned.</summary>
 		public static float GetAxis(string axisName)

@@ -42,10 +42,5 @@ namespace UnityEngine
 			}
 			return -1;
 		}
-
-		public static string LayerToName(int layer)
-		{
-			return layer >= 0 && layer < s_names.Length && s_names[layer] != null ? s_names[layer] : string.Empty;
-		}
 	}
 }

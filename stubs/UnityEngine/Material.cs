@@ -47,12 +47,6 @@ namespace UnityEngine
 			return copy;
 		}
 
-		public Shader shader
-		{
-			get { return m_shader; }
-			set { m_shader = value; }
-		}
-
 		public Color color
 		{
 			get { return GetColor("_Color"); }
@@ -81,21 +75,9 @@ namespace UnityEngine
 			m_floats[propertyName] = value;
 		}
 
-		public float GetFloat(string propertyName)
-		{
-			float f;
-			return m_floats.TryGetValue(propertyName, out f) ? f : 0f;
-		}
-
 		public void SetVector(string propertyName, Vector4 vector)
 		{
 			m_vectors[propertyName] = vector;
-		}
-
-		public Vector4 GetVector(string propertyName)
-		{
-			Vector4 v;
-			return m_vectors.TryGetValue(propertyName, out v) ? v : Vector4.zero;
 		}
 
 		public void SetMatrix(string propertyName, Matrix4x4 matrix)

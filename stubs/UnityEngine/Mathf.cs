@@ -6,8 +6,6 @@ namespace UnityEngine
 	public struct Mathf
 	{
 		public const float PI = 3.14159274f;
-		public const float Infinity = float.PositiveInfinity;
-		public const float Epsilon = float.Epsilon;
 		public const float Deg2Rad = PI / 180f;
 		public const float Rad2Deg = 180f / PI;
 
@@ -22,10 +20,41 @@ namespace UnityEngine
 		public static int Min(int a, int b) { return a < b ? a : b; }
 		public static float Max(float a, float b) { return a > b ? a : b; }
 		public static int Max(int a, int b) { return a > b ? a : b; }
+		public static int Min(params int[] values)
+		{
+			int m = values.Length > 0 ? values[0] : 0;
+			foreach (int v in values)
+				m = v < m ? v : m;
+			return m;
+		}
+
+		public static float Min(params float[] values)
+		{
+			float m = values.Length > 0 ? values[0] : 0f;
+			foreach (float v in values)
+				m = v < m ? v : m;
+			return m;
+		}
+
+		public static int Max(params int[] values)
+		{
+			int m = values.Length > 0 ? values[0] : 0;
+			foreach (int v in values)
+				m = v > m ? v : m;
+			return m;
+		}
+
+		public static float Max(params float[] values)
+		{
+			float m = values.Length > 0 ? values[0] : 0f;
+			foreach (float v in values)
+				m = v > m ? v : m;
+			return m;
+		}
+
 		public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
 		public static float Exp(float power) { return (float)Math.Exp(power); }
 		public static float Log(float f) { return (float)Math.Log(f); }
-		public static float Log(float f, float p) { return (float)Math.Log(f, p); }
 		public static float Ceil(float f) { return (float)Math.Ceiling(f); }
 		public static float Floor(float f) { return (float)Math.Floor(f); }
 		public static float Round(float f) { return (float)Math.Round(f, MidpointRounding.ToEven); }

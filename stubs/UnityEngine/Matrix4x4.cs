@@ -72,19 +72,6 @@ namespace UnityEngine
 			this[i, 3] = v.w;
 		}
 
-		public Vector4 GetColumn(int i)
-		{
-			return new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]);
-		}
-
-		public void SetColumn(int i, Vector4 v)
-		{
-			this[0, i] = v.x;
-			this[1, i] = v.y;
-			this[2, i] = v.z;
-			this[3, i] = v.w;
-		}
-
 		public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
 		{
 			Matrix4x4 r = new Matrix4x4();
@@ -165,18 +152,6 @@ namespace UnityEngine
 			return TRS(Vector3.zero, Quaternion.identity, v);
 		}
 
-		public Matrix4x4 transpose
-		{
-			get
-			{
-				Matrix4x4 r = new Matrix4x4();
-				for (int i = 0; i < 4; i++)
-					for (int j = 0; j < 4; j++)
-						r[i, j] = this[j, i];
-				return r;
-			}
-		}
-
 		/// <summary>The general inverse by Gauss-Jordan elimination; a singular matrix gives zero.</summary>
 		public Matrix4x4 inverse
 		{
@@ -236,18 +211,6 @@ namespace UnityEngine
 			m.m22 = -(zFar + zNear) / (zFar - zNear);
 			m.m23 = -2f * zFar * zNear / (zFar - zNear);
 			m.m32 = -1f;
-			return m;
-		}
-
-		public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
-		{
-			Matrix4x4 m = identity;
-			m.m00 = 2f / (right - left);
-			m.m11 = 2f / (top - bottom);
-			m.m22 = -2f / (zFar - zNear);
-			m.m03 = -(right + left) / (right - left);
-			m.m13 = -(top + bottom) / (top - bottom);
-			m.m23 = -(zFar + zNear) / (zFar - zNear);
 			return m;
 		}
 

@@ -38,7 +38,6 @@ namespace UnityEngine
 		public Vector4[] tangents { get { return Copy(m_tangents); } set { m_tangents = Copy(value); } }
 		public Vector2[] uv { get { return Copy(m_uv); } set { m_uv = Copy(value); } }
 		public Vector2[] uv1 { get { return Copy(m_uv1); } set { m_uv1 = Copy(value); } }
-		public Vector2[] uv2 { get { return Copy(m_uv1); } set { m_uv1 = Copy(value); } }
 		public Color[] colors { get { return Copy(m_colors); } set { m_colors = Copy(value); } }
 
 		public int[] triangles

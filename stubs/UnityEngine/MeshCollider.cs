@@ -31,12 +31,11 @@ namespace UnityEngine
 			return RaycastLocal(ray, maxDistance, TestMesh, out hit);
 		}
 
-		private bool TestMesh(Vector3 origin, Vector3 direction, out float t, out Vector3 normal)
+		private bool TestMesh(Vector3 origin, Vector3 direction, out float t)
 		{
 			Vector3[] v = m_sharedMesh.vertices;
 			int[] tris = m_sharedMesh.triangles;
 			t = float.MaxValue;
-			normal = Vector3.zero;
 			bool found = false;
 			for (int i = 0; i + 2 < tris.Length; i += 3)
 			{
@@ -44,7 +43,6 @@ namespace UnityEngine
 				if (RayTriangle(origin, direction, v[tris[i]], v[tris[i + 1]], v[tris[i + 2]], out ti) && ti < t)
 				{
 					t = ti;
-					normal = Vector3.Cross(v[tris[i + 1]] - v[tris[i]], v[tris[i + 2]] - v[tris[i]]).normalized;
 					found = true;
 				}
 			}

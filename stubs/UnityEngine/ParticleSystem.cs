@@ -44,11 +44,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isPlaying
-		{
-			get { return m_playing; }
-		}
-
 		/// <summary>Ages the particles by the game time since the last look.</summary>
 		private void Age()
 		{
@@ -112,12 +107,6 @@ namespace UnityEngine
 		{
 			Age();
 			m_playing = true;
-		}
-
-		public void Stop()
-		{
-			Age();
-			m_playing = false;
 		}
 
 		public void Clear()

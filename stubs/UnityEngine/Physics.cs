@@ -4,19 +4,6 @@ namespace UnityEngine
 {
 	public class Physics
 	{
-		public const int kIgnoreRaycastLayer = 1 << 2;
-		public const int kDefaultRaycastLayers = ~kIgnoreRaycastLayer;
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo)
-		{
-			return Raycast(ray, out hitInfo, float.PositiveInfinity, kDefaultRaycastLayers);
-		}
-
-		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance)
-		{
-			return Raycast(ray, out hitInfo, distance, kDefaultRaycastLayers);
-		}
-
 		/// <summary>The nearest hit along the ray within distance, on a layer in layerMask.</summary>
 		public static bool Raycast(Ray ray, out RaycastHit hitInfo, float distance, int layerMask)
 		{

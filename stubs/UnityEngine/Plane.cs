@@ -18,12 +18,6 @@ namespace UnityEngine
 			m_distance = d;
 		}
 
-		public Plane(Vector3 a, Vector3 b, Vector3 c)
-		{
-			m_normal = Vector3.Normalize(Vector3.Cross(b - a, c - a));
-			m_distance = -Vector3.Dot(m_normal, a);
-		}
-
 		public Vector3 normal { get { return m_normal; } set { m_normal = value; } }
 		public float distance { get { return m_distance; } set { m_distance = value; } }
 
@@ -35,19 +29,6 @@ namespace UnityEngine
 		public bool GetSide(Vector3 inPt)
 		{
 			return GetDistanceToPoint(inPt) > 0f;
-		}
-
-		public bool Raycast(Ray ray, out float enter)
-		{
-			float vdot = Vector3.Dot(ray.direction, m_normal);
-			float ndot = -Vector3.Dot(ray.origin, m_normal) - m_distance;
-			if (Mathf.Approximately(vdot, 0f))
-			{
-				enter = 0f;
-				return false;
-			}
-			enter = ndot / vdot;
-			return enter > 0f;
 		}
 	}
 }

@@ -11,11 +11,6 @@ namespace UnityEngine
 		private static int s_vSyncCount = 1;
 		private static AnisotropicFiltering s_anisotropicFiltering = AnisotropicFiltering.Enable;
 
-		public static string[] names
-		{
-			get { return (string[])s_names.Clone(); }
-		}
-
 		public static int GetQualityLevel()
 		{
 			return s_level;
@@ -24,11 +19,6 @@ namespace UnityEngine
 		public static void SetQualityLevel(int index)
 		{
 			s_level = Mathf.Clamp(index, 0, s_names.Length - 1);
-		}
-
-		public static void SetQualityLevel(int index, bool applyExpensiveChanges)
-		{
-			SetQualityLevel(index);
 		}
 
 		public static float shadowDistance { get { return s_shadowDistance; } set { s_shadowDistance = value; } }

@@ -121,7 +121,7 @@ namespace UnityEngine
 			a %= 360f;
 			if (a < 0f)
 				a += 360f;
-			return a;
+			return a + 0f;
 		}
 
 		/// <summary>The rotation whose columns are right, up and forward (an orthonormal basis).</summary>
@@ -214,24 +214,6 @@ namespace UnityEngine
 				from.y + (to.y * sign - from.y) * t,
 				from.z + (to.z * sign - from.z) * t,
 				from.w + (to.w * sign - from.w) * t));
-		}
-
-		public static Quaternion Slerp(Quaternion from, Quaternion to, float t)
-		{
-			t = Mathf.Clamp01(t);
-			float d = Dot(from, to);
-			if (d < 0f)
-			{
-				to = new Quaternion(-to.x, -to.y, -to.z, -to.w);
-				d = -d;
-			}
-			if (d > 0.9995f)
-				return Lerp(from, to, t);
-			double theta = Math.Acos(d);
-			float s = (float)Math.Sin(theta);
-			float wa = (float)Math.Sin((1 - t) * theta) / s;
-			float wb = (float)Math.Sin(t * theta) / s;
-			return new Quaternion(from.x * wa + to.x * wb, from.y * wa + to.y * wb, from.z * wa + to.z * wb, from.w * wa + to.w * wb);
 		}
 
 		public override bool Equals(object other)

@@ -16,11 +16,6 @@ namespace UnityEngine
 			}
 		}
 
-		public static float value
-		{
-			get { return (float)s_random.NextDouble(); }
-		}
-
 		/// <summary>Both ends included, as the engine's float Range.</summary>
 		public static float Range(float min, float max)
 		{

@@ -16,25 +16,10 @@ namespace UnityEngine
 			m_height = height;
 		}
 
-		public static Rect MinMaxRect(float left, float top, float right, float bottom)
-		{
-			return new Rect(left, top, right - left, bottom - top);
-		}
-
 		public float x { get { return m_x; } set { m_x = value; } }
 		public float y { get { return m_y; } set { m_y = value; } }
 		public float width { get { return m_width; } set { m_width = value; } }
 		public float height { get { return m_height; } set { m_height = value; } }
-
-		public Vector2 center
-		{
-			get { return new Vector2(m_x + m_width / 2f, m_y + m_height / 2f); }
-			set
-			{
-				m_x = value.x - m_width / 2f;
-				m_y = value.y - m_height / 2f;
-			}
-		}
 
 		public float xMin
 		{

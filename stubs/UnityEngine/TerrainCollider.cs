@@ -78,11 +78,7 @@ namespace UnityEngine
 			Vector3 p = ray.GetPoint(t);
 			Vector3 local = p - transform.position;
 			Vector3 scale = m_terrainData.heightmapScale;
-			float fx = local.x / scale.x, fz = local.z / scale.z;
-			float hx = m_terrainData.InterpolatedHeight(fx + 0.5f, fz) - m_terrainData.InterpolatedHeight(fx - 0.5f, fz);
-			float hz = m_terrainData.InterpolatedHeight(fx, fz + 0.5f) - m_terrainData.InterpolatedHeight(fx, fz - 0.5f);
-			hit.m_point = new Vector3(p.x, transform.position.y + m_terrainData.InterpolatedHeight(fx, fz), p.z);
-			hit.m_normal = new Vector3(-hx / scale.x, 1f, -hz / scale.z).normalized;
+			hit.m_point = new Vector3(p.x, transform.position.y + m_terrainData.InterpolatedHeight(local.x / scale.x, local.z / scale.z), p.z);
 			hit.m_distance = Vector3.Distance(ray.origin, hit.m_point);
 			hit.m_collider = this;
 			return true;

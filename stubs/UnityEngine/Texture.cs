@@ -9,13 +9,14 @@ namespace UnityEngine
 		private TextureWrapMode m_wrapMode = TextureWrapMode.Repeat;
 		private int m_anisoLevel = 1;
 
-		public virtual int width
+		/// <summary>Settable on render textures (a released one takes a new size).</summary>
+		public int width
 		{
 			get { return m_width; }
 			set { m_width = value; }
 		}
 
-		public virtual int height
+		public int height
 		{
 			get { return m_height; }
 			set { m_height = value; }

@@ -46,11 +46,6 @@ namespace UnityEngine
 			m_pixels = new Color32[m_width * m_height];
 		}
 
-		public TextureFormat format
-		{
-			get { return m_format; }
-		}
-
 		internal override Object CloneAsset()
 		{
 			Texture2D copy = (Texture2D)base.CloneAsset();
@@ -73,11 +68,6 @@ namespace UnityEngine
 			return y * m_width + x;
 		}
 
-		public Color GetPixel(int x, int y)
-		{
-			return m_pixels[Index(x, y)];
-		}
-
 		public void SetPixel(int x, int y, Color color)
 		{
 			if (x < 0 || y < 0 || x >= m_width || y >= m_height)
@@ -98,14 +88,6 @@ namespace UnityEngine
 			return (Color32[])m_pixels.Clone();
 		}
 
-		public void SetPixels(Color[] colors)
-		{
-			if (colors.Length != m_pixels.Length)
-				throw new ArgumentException("Array size must be at least width*height");
-			for (int i = 0; i < colors.Length; i++)
-				m_pixels[i] = colors[i];
-		}
-
 		public void SetPixels32(Color32[] colors)
 		{
 			if (colors.Length != m_pixels.Length)
@@ -122,22 +104,11 @@ namespace UnityEngine
 		{
 		}
 
-		public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
-		{
-		}
-
 		/// <summary>New size; the contents are undefined afterwards, as the engine's (here: cleared).</summary>
 		public bool Resize(int width, int height)
 		{
 			Allocate(width, height);
 			return true;
-		}
-
-		public bool Resize(int width, int height, TextureFormat format, bool hasMipMap)
-		{
-			m_format = format;
-			m_mipmap = hasMipMap;
-			return Resize(width, height);
 		}
 
 		/// <summary>Copies the source rectangle of the active render target (bottom-left origin) to

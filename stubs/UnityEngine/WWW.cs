@@ -39,11 +39,6 @@ namespace UnityEngine
 			}
 		}
 
-		public string url
-		{
-			get { return m_url; }
-		}
-
 		public bool isDone
 		{
 			get { return true; }
@@ -65,16 +60,6 @@ namespace UnityEngine
 			get { return m_error; }
 		}
 
-		public byte[] bytes
-		{
-			get { return (byte[])m_bytes.Clone(); }
-		}
-
-		public string text
-		{
-			get { return Encoding.UTF8.GetString(m_bytes); }
-		}
-
 		/// <summary>The bundle in the fetched bytes, or null (with an error logged) when they are
 		/// not one.</summary>
 		public AssetBundle assetBundle
@@ -89,11 +74,6 @@ namespace UnityEngine
 				}
 				return m_assetBundle;
 			}
-		}
-
-		public AudioClip GetAudioClip(bool threeD)
-		{
-			return GetAudioClip(threeD, false);
 		}
 
 		/// <summary>A silent clip named after the file, as long as a .wav file's header says.</summary>

@@ -66,7 +66,7 @@ namespace StandIn
 		public static bool HasQuit;
 		/// <summary>Also print the game's plain log messages (not only warnings and errors).</summary>
 		public static bool Verbose;
-		public static Action<string> Output = Console.Error.WriteLine;
+		public static Action<string> Output = System.Console.Error.WriteLine;
 		public static event Action BeforeFrame;
 		/// <summary>Called with a scene's roots once built and filled, before Awake: the links a
 		/// scene file holds between its objects.</summary>
