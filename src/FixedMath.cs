@@ -234,7 +234,7 @@ public static class FixedMath
 		return new Color(((color >> 16) & 0xFF) / 255f, ((color >> 8) & 0xFF) / 255f, (color & 0xFF) / 255f, ((color >> 24) & 0xFF) / 255f);
 	}
 
-	public static uint ConvertColor(Color color)
+	public static uint ConvertColor(this Color color)
 	{
 		return ColorByte(color.a) << 24 | ColorByte(color.r) << 16 | ColorByte(color.g) << 8 | ColorByte(color.b);
 	}

@@ -205,25 +205,25 @@ public class RoadObject : RoadBaseObject
         if ((UnityEngine.Object)this.m_bridgeObject != (UnityEngine.Object)null)
         {
             this.m_bridgeObject.m_bMeshFilter.sharedMesh = (Mesh)null;
-            gameState.m_instancePool.DestroyInstance((MonoBehaviour)typeInfo.m_bridgePrefab, (MonoBehaviour)this.m_bridgeObject);
+            gameState.m_instancePool.DestroyInstance(typeInfo.m_bridgePrefab, this.m_bridgeObject);
             this.m_bridgeObject = (BridgeObject)null;
         }
         if ((UnityEngine.Object)this.m_pillarObject != (UnityEngine.Object)null)
         {
             this.m_pillarObject.m_pMeshFilter.sharedMesh = (Mesh)null;
-            gameState.m_instancePool.DestroyInstance((MonoBehaviour)typeInfo.m_bridgePillar, (MonoBehaviour)this.m_pillarObject);
+            gameState.m_instancePool.DestroyInstance(typeInfo.m_bridgePillar, this.m_pillarObject);
             this.m_pillarObject = (PillarObject)null;
         }
         if ((UnityEngine.Object)this.m_trackObject != (UnityEngine.Object)null)
         {
             this.m_trackObject.m_tMeshFilter.sharedMesh = (Mesh)null;
-            gameState.m_instancePool.DestroyInstance((MonoBehaviour)typeInfo.m_trackPrefab, (MonoBehaviour)this.m_trackObject);
+            gameState.m_instancePool.DestroyInstance(typeInfo.m_trackPrefab, this.m_trackObject);
             this.m_trackObject = (TrackObject)null;
         }
         if ((UnityEngine.Object)this.m_trolleyObject != (UnityEngine.Object)null)
         {
             this.m_trolleyObject.m_oMeshFilter.sharedMesh = (Mesh)null;
-            gameState.m_instancePool.DestroyInstance((MonoBehaviour)typeInfo.m_trolleyPrefab, (MonoBehaviour)this.m_trolleyObject);
+            gameState.m_instancePool.DestroyInstance(typeInfo.m_trolleyPrefab, this.m_trolleyObject);
             this.m_trolleyObject = (TrolleyObject)null;
         }
         // The object data is cleared before the pool gets this instance, so a reused instance
@@ -231,7 +231,7 @@ public class RoadObject : RoadBaseObject
         this.m_objectData = (ObjectData)null;
         if ((UnityEngine.Object)this.m_meshFilter != (UnityEngine.Object)null)
             this.m_meshFilter.sharedMesh = (Mesh)null;
-        gameState.m_instancePool.DestroyInstance((MonoBehaviour)typeInfo.m_roadPrefab, (MonoBehaviour)this);
+        gameState.m_instancePool.DestroyInstance(typeInfo.m_roadPrefab, this);
     }
 
     /// <summary>
@@ -283,7 +283,7 @@ public class RoadObject : RoadBaseObject
                 if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
                 {
                     bool isNew;
-                    this.m_bridgeObject = objectData.m_gameState.m_instancePool.CreateInstance<BridgeObject>((MonoBehaviour)objectData.m_typeInfo.m_bridgePrefab, out isNew);
+                    this.m_bridgeObject = objectData.m_gameState.m_instancePool.CreateInstance<BridgeObject>(objectData.m_typeInfo.m_bridgePrefab, out isNew);
                     if (isNew)
                     {
                         this.m_bridgeObject.transform.parent = objectData.m_gameState.m_poolRoadObjects[objectData.m_gameState.m_nextRoadPoolIndex];
@@ -316,7 +316,7 @@ public class RoadObject : RoadBaseObject
         {
             this.m_bridgeObject.m_bMeshFilter.sharedMesh = (Mesh)null;
             if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
-                objectData.m_gameState.m_instancePool.DestroyInstance((MonoBehaviour)objectData.m_typeInfo.m_bridgePrefab, (MonoBehaviour)this.m_bridgeObject);
+                objectData.m_gameState.m_instancePool.DestroyInstance(objectData.m_typeInfo.m_bridgePrefab, this.m_bridgeObject);
             else
                 UnityEngine.Object.Destroy((UnityEngine.Object)this.m_bridgeObject);
             this.m_bridgeObject = (BridgeObject)null;
@@ -328,7 +328,7 @@ public class RoadObject : RoadBaseObject
                 bool isNew = false;
                 if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
                 {
-                    this.m_trackObject = objectData.m_gameState.m_instancePool.CreateInstance<TrackObject>((MonoBehaviour)objectData.m_typeInfo.m_trackPrefab, out isNew);
+                    this.m_trackObject = objectData.m_gameState.m_instancePool.CreateInstance<TrackObject>(objectData.m_typeInfo.m_trackPrefab, out isNew);
                     if (isNew)
                     {
                         this.m_trackObject.transform.parent = objectData.m_gameState.m_poolRoadObjects[objectData.m_gameState.m_nextRoadPoolIndex];
@@ -366,7 +366,7 @@ public class RoadObject : RoadBaseObject
         {
             this.m_trackObject.m_tMeshFilter.sharedMesh = (Mesh)null;
             if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
-                objectData.m_gameState.m_instancePool.DestroyInstance((MonoBehaviour)objectData.m_typeInfo.m_trackPrefab, (MonoBehaviour)this.m_trackObject);
+                objectData.m_gameState.m_instancePool.DestroyInstance(objectData.m_typeInfo.m_trackPrefab, this.m_trackObject);
             else
                 UnityEngine.Object.Destroy((UnityEngine.Object)this.m_trackObject);
             this.m_trackObject = (TrackObject)null;
@@ -378,7 +378,7 @@ public class RoadObject : RoadBaseObject
                 bool isNew = false;
                 if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
                 {
-                    this.m_trolleyObject = objectData.m_gameState.m_instancePool.CreateInstance<TrolleyObject>((MonoBehaviour)objectData.m_typeInfo.m_trolleyPrefab, out isNew);
+                    this.m_trolleyObject = objectData.m_gameState.m_instancePool.CreateInstance<TrolleyObject>(objectData.m_typeInfo.m_trolleyPrefab, out isNew);
                     if (isNew)
                     {
                         this.m_trolleyObject.transform.parent = objectData.m_gameState.m_poolRoadObjects[objectData.m_gameState.m_nextRoadPoolIndex];
@@ -412,7 +412,7 @@ public class RoadObject : RoadBaseObject
         {
             this.m_trolleyObject.m_oMeshFilter.sharedMesh = (Mesh)null;
             if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
-                objectData.m_gameState.m_instancePool.DestroyInstance((MonoBehaviour)objectData.m_typeInfo.m_trolleyPrefab, (MonoBehaviour)this.m_trolleyObject);
+                objectData.m_gameState.m_instancePool.DestroyInstance(objectData.m_typeInfo.m_trolleyPrefab, this.m_trolleyObject);
             else
                 UnityEngine.Object.Destroy((UnityEngine.Object)this.m_trolleyObject);
             this.m_trolleyObject = (TrolleyObject)null;
@@ -424,7 +424,7 @@ public class RoadObject : RoadBaseObject
                 if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
                 {
                     bool isNew;
-                    this.m_pillarObject = objectData.m_gameState.m_instancePool.CreateInstance<PillarObject>((MonoBehaviour)objectData.m_typeInfo.m_bridgePillar, out isNew);
+                    this.m_pillarObject = objectData.m_gameState.m_instancePool.CreateInstance<PillarObject>(objectData.m_typeInfo.m_bridgePillar, out isNew);
                     if (isNew)
                     {
                         this.m_pillarObject.transform.parent = objectData.m_gameState.m_poolRoadObjects[objectData.m_gameState.m_nextRoadPoolIndex];
@@ -449,7 +449,7 @@ public class RoadObject : RoadBaseObject
         {
             this.m_pillarObject.m_pMeshFilter.sharedMesh = (Mesh)null;
             if ((UnityEngine.Object)objectData.m_gameState != (UnityEngine.Object)null)
-                objectData.m_gameState.m_instancePool.DestroyInstance((MonoBehaviour)objectData.m_typeInfo.m_bridgePillar, (MonoBehaviour)this.m_pillarObject);
+                objectData.m_gameState.m_instancePool.DestroyInstance(objectData.m_typeInfo.m_bridgePillar, this.m_pillarObject);
             else
                 UnityEngine.Object.Destroy((UnityEngine.Object)this.m_pillarObject);
             this.m_pillarObject = (PillarObject)null;

@@ -44,14 +44,14 @@ public static class Player
 	{
 		string dataPath = args.Length > 0 ? args[0] : ".";
 		string userPath = args.Length > 1 ? args[1] : Path.Combine(dataPath, "User");
-		TextReader input = args.Length > 2 ? new StreamReader(args[2]) : Console.In;
-		Engine.Output = delegate(string s) { Console.Out.WriteLine(s); Console.Out.Flush(); };
+		TextReader input = args.Length > 2 ? new StreamReader(args[2]) : System.Console.In;
+		Engine.Output = delegate(string s) { System.Console.Out.WriteLine(s); System.Console.Out.Flush(); };
 		Engine.Verbose = Environment.GetEnvironmentVariable("PLAYER_VERBOSE") == "1";
 		Boot(dataPath, userPath);
 		string line;
 		while (!Engine.HasQuit && (line = input.ReadLine()) != null)
 			Apply(line);
-		Console.Out.WriteLine(Engine.HasQuit ? "[player] quit" : "[player] end of input");
+		System.Console.Out.WriteLine(Engine.HasQuit ? "[player] quit" : "[player] end of input");
 		return 0;
 	}
 }
