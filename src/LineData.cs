@@ -1135,7 +1135,7 @@ public class LineData : ObjectData
 	{
 		if (m_type.m_waterVehicle)
 		{
-			return FixedMath.VectorLengthSq3D(new FixedVector3D(stop.m_stop.m_position.x, vehicle.m_position.y, stop.m_stop.m_position.z) - vehicle.m_position) < (1L << 26) && vehicle.m_frameData2.m_speed < 16;
+			return FixedMath.VectorLengthSq3D(new FixedVector3D(stop.m_stop.m_position.x, vehicle.m_position.y, stop.m_stop.m_position.z) - vehicle.m_position) < (1L << 20) && vehicle.m_frameData2.m_speed < 16;
 		}
 		return vehicle.m_path != null && vehicle.m_frameData2.m_segmentIndex == vehicle.m_path.Length - 1 && vehicle.m_frameData2.m_segmentPos >= vehicle.m_endPos - 24576 && vehicle.m_frameData2.m_speed < 8;
 	}

@@ -23,6 +23,8 @@ public static class Scenes
 		};
 		Placeholders.IsPrefabField = IsPrefab;
 		Placeholders.IsInactiveField = IsInactive;
+		Placeholders.IsReferenceField = IsReference;
+		Placeholders.Filled = Filled;
 		Engine.SceneBuilt = Linked;
 	}
 
@@ -36,6 +38,70 @@ public static class Scenes
 	private static bool IsInactive(FieldInfo field)
 	{
 		return field.DeclaringType == typeof(MainMenu) && field.Name == "m_creditsScroller";
+	}
+
+	/// <summary>A button's target and a checkbox's receiver are set where the button is used.</summary>
+	private static bool IsReference(FieldInfo field)
+	{
+		return (field.DeclaringType == typeof(Button) && field.Name == "m_target") || (field.DeclaringType == typeof(Checkbox) && field.Name == "eventReceiver");
+	}
+
+	/// <summary>The standard buttons of a dialog, named after the handlers they call.</summary>
+	private static readonly string[] s_dialogButtons = { "OK", "Close", "Apply" };
+
+	/// <summary>What a prefab holds beyond its fields: a button field m_xButton calls its
+	/// owner's handler Onx; a window has buttons for its standard handlers.</summary>
+	private static void Filled(Component owner)
+	{
+		// The credits show over the main menu while its panel is off: they have a panel of their own.
+		if (owner is CreditsScroller)
+			owner.gameObject.AddComponent<UIPanel>();
+		List<string> wired = new List<string>();
+		foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+		{
+			Button button = field.GetValue(owner) as Button;
+			if (button == null || button.m_target != null || !field.Name.EndsWith("Button"))
+				continue;
+			string handler = Handler(owner, field.Name.Substring(2, field.Name.Length - 8));
+			if (handler == null)
+				continue;
+			button.m_target = owner.gameObject;
+			button.m_event = handler;
+			wired.Add(handler);
+		}
+		if (!(owner is FloatingWindow))
+			return;
+		foreach (string name in s_dialogButtons)
+		{
+			string handler = Handler(owner, name);
+			if (handler == null || wired.Contains(handler))
+				continue;
+			GameObject go = new GameObject(name);
+			go.transform.parent = owner.transform;
+			go.AddComponent<BoxCollider>();
+			Button button = go.AddComponent<Button>();
+			button.m_target = owner.gameObject;
+			button.m_event = handler;
+			go.AddComponent<UILabel>().text = name;
+		}
+	}
+
+	/// <summary>The owner's handler for a button named name: Onname, OnnamePressed or
+	/// OnnameClick, in any case.</summary>
+	private static string Handler(Component owner, string name)
+	{
+		foreach (string candidate in new string[] { "On" + name, "On" + name + "Pressed", "On" + name + "Click" })
+		{
+			for (System.Type t = owner.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+			{
+				foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				{
+					if (string.Equals(m.Name, candidate, System.StringComparison.OrdinalIgnoreCase) && m.GetParameters().Length <= 1)
+						return m.Name;
+				}
+			}
+		}
+		return null;
 	}
 
 	/// <summary>The links between a scene's own objects.</summary>

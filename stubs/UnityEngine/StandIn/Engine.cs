@@ -66,7 +66,10 @@ namespace StandIn
 		public static bool HasQuit;
 		/// <summary>Also print the game's plain log messages (not only warnings and errors).</summary>
 		public static bool Verbose;
-		public static Action<string> Output = System.Console.Error.WriteLine;
+		/// <summary>Where `screen` prints.</summary>
+		public static Action<string> Output = System.Console.Out.WriteLine;
+		/// <summary>Where the game's warnings and errors and the stand-ins' messages go.</summary>
+		public static Action<string> LogOutput = System.Console.Error.WriteLine;
 		public static event Action BeforeFrame;
 		/// <summary>Called with a scene's roots once built and filled, before Awake: the links a
 		/// scene file holds between its objects.</summary>
@@ -148,7 +151,7 @@ namespace StandIn
 
 		public static void Log(string message)
 		{
-			Output("[player] " + message);
+			LogOutput("[player] " + message);
 		}
 
 		/// <summary>A message the game logged: to the log callback, and to the console when it is
@@ -158,7 +161,7 @@ namespace StandIn
 			if (type == LogType.Error || type == LogType.Exception)
 				Errors.Add(condition);
 			if (Verbose || type != LogType.Log)
-				Output("[" + type + "] " + condition + (type == LogType.Exception ? "\n" + stackTrace : string.Empty));
+				LogOutput("[" + type + "] " + condition + (type == LogType.Exception ? "\n" + stackTrace : string.Empty));
 			Application.LogCallback handler = LogHandler;
 			if (handler != null)
 			{
@@ -168,7 +171,7 @@ namespace StandIn
 				}
 				catch (Exception e)
 				{
-					Output("[Exception] in log callback: " + e);
+					LogOutput("[Exception] in log callback: " + e);
 				}
 			}
 		}

@@ -23,6 +23,14 @@ namespace StandIn
 		/// <summary>Whether the scene object a field refers to starts inactive.</summary>
 		public static Func<FieldInfo, bool> IsInactiveField = delegate(FieldInfo f) { return false; };
 
+		/// <summary>Whether a field refers to an object elsewhere that the scene file would link
+		/// (a button's target, an event receiver): such a field is left null.</summary>
+		public static Func<FieldInfo, bool> IsReferenceField = delegate(FieldInfo f) { return false; };
+
+		/// <summary>Called with each game component once its fields are filled: what else the
+		/// prefab or scene file would hold (the Player's table knows).</summary>
+		public static Action<Component> Filled;
+
 		private static List<Component> s_links = new List<Component>();
 
 		internal static bool IsGameType(Type t)
@@ -95,6 +103,8 @@ namespace StandIn
 				if (filled != null)
 					f.SetValue(target, filled);
 			}
+			if (owner != null && Filled != null)
+				Filled(owner);
 		}
 
 		private static object Make(FieldInfo f, Component owner, int depth)
@@ -109,6 +119,8 @@ namespace StandIn
 			if (!typeof(UnityEngine.Object).IsAssignableFrom(type))
 				return null;
 			string name = f.Name.StartsWith("m_") ? f.Name.Substring(2) : f.Name;
+			if (IsReferenceField(f))
+				return null;
 			if (type == typeof(GameObject))
 			{
 				if (owner == null || depth >= MaxDepth)
