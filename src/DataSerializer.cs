@@ -445,10 +445,10 @@ public class DataSerializer
 				return type;
 			}
 		}
-		type = Type.GetType(name);
+		type = typeof(DataSerializer).Assembly.GetType(name);
 		if (type == null)
 		{
-			foreach (System.Reflection.Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+			foreach (System.Reflection.Assembly assembly in System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(DataSerializer).Assembly).Assemblies)
 			{
 				type = assembly.GetType(name);
 				if (type != null)

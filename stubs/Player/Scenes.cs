@@ -7,10 +7,33 @@ using System.Reflection;
 using StandIn;
 using UnityEngine;
 
-public static class Scenes
+public static partial class Scenes
 {
+	/// <summary>Fields ("Type.m_field") that hold prefabs though their names do not say so.</summary>
+	private static readonly List<string> s_prefabFields = new List<string>();
+	/// <summary>Fields ("Type.m_field") whose scene objects start hidden.</summary>
+	private static readonly List<string> s_inactiveFields = new List<string> { "MainMenu.m_creditsScroller" };
+	/// <summary>What a prefab of a type holds beyond its fields, set once its fields are filled.</summary>
+	private static readonly Dictionary<System.Type, System.Action<Component>> s_prefabs = new Dictionary<System.Type, System.Action<Component>>();
+	/// <summary>What a scene file sets on its objects before they wake, by scene.</summary>
+	private static readonly Dictionary<string, System.Action<List<GameObject>>> s_links = new Dictionary<string, System.Action<List<GameObject>>>();
+
+	// Each part of the table registers its entries in these lists.
+	static partial void RegisterGame();
+	static partial void RegisterEconomy();
+	static partial void RegisterTransport();
+	static partial void RegisterEditor();
+	static partial void RegisterNetwork();
+	static partial void RegisterSettings();
+
 	public static void Register()
 	{
+		s_prefabFields.Clear();
+		s_prefabs.Clear();
+		s_links.Clear();
+		s_links["Intro"] = delegate(List<GameObject> roots) { roots[1].GetComponent<IntroController>().m_sceneRoot = roots.ToArray(); };
+		// The credits show over the main menu while its panel is off: they have a panel of their own.
+		s_prefabs[typeof(CreditsScroller)] = delegate(Component c) { c.gameObject.AddComponent<UIPanel>(); };
 		Engine.Scenes["Intro"] = new RootSpec[]
 		{
 			new RootSpec("Starter", null, typeof(Starter)),
@@ -21,6 +44,12 @@ public static class Scenes
 			new RootSpec("MainMenu", "MainMenu", typeof(MainMenu), typeof(UIPanel)),
 			new RootSpec("DialogWindows", "DialogWindows"),
 		};
+		RegisterGame();
+		RegisterEconomy();
+		RegisterTransport();
+		RegisterEditor();
+		RegisterNetwork();
+		RegisterSettings();
 		Placeholders.IsPrefabField = IsPrefab;
 		Placeholders.IsInactiveField = IsInactive;
 		Placeholders.IsReferenceField = IsReference;
@@ -31,13 +60,13 @@ public static class Scenes
 	/// <summary>Windows and dialogs are made from prefabs, as are the fields named so.</summary>
 	private static bool IsPrefab(FieldInfo field)
 	{
-		return typeof(FloatingWindow).IsAssignableFrom(field.FieldType) || field.Name.ToLowerInvariant().Contains("prefab");
+		return typeof(FloatingWindow).IsAssignableFrom(field.FieldType) || field.Name.ToLowerInvariant().Contains("prefab") || s_prefabFields.Contains(field.DeclaringType.Name + "." + field.Name);
 	}
 
 	/// <summary>The scene objects that start hidden.</summary>
 	private static bool IsInactive(FieldInfo field)
 	{
-		return field.DeclaringType == typeof(MainMenu) && field.Name == "m_creditsScroller";
+		return s_inactiveFields.Contains(field.DeclaringType.Name + "." + field.Name);
 	}
 
 	/// <summary>A button's target and a checkbox's receiver are set where the button is used.</summary>
@@ -53,9 +82,12 @@ public static class Scenes
 	/// owner's handler Onx; a window has buttons for its standard handlers.</summary>
 	private static void Filled(Component owner)
 	{
-		// The credits show over the main menu while its panel is off: they have a panel of their own.
-		if (owner is CreditsScroller)
-			owner.gameObject.AddComponent<UIPanel>();
+		System.Action<Component> prefab;
+		for (System.Type t = owner.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+		{
+			if (s_prefabs.TryGetValue(t, out prefab))
+				prefab(owner);
+		}
 		List<string> wired = new List<string>();
 		foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
 		{
@@ -107,7 +139,8 @@ public static class Scenes
 	/// <summary>The links between a scene's own objects.</summary>
 	private static void Linked(string scene, List<GameObject> roots)
 	{
-		if (scene == "Intro")
-			roots[1].GetComponent<IntroController>().m_sceneRoot = roots.ToArray();
+		System.Action<List<GameObject>> link;
+		if (s_links.TryGetValue(scene, out link))
+			link(roots);
 	}
 }

@@ -119,7 +119,7 @@ namespace UnityEngine
 				RequireComponent req = (RequireComponent)a;
 				foreach (Type t in new Type[] { req.m_Type0, req.m_Type1, req.m_Type2 })
 				{
-					if (t != null && GetComponent(t) == null)
+					if (t != null && !t.IsAssignableFrom(componentType) && GetComponent(t) == null)
 						AddComponent(Placeholders.Concrete(t));
 				}
 			}

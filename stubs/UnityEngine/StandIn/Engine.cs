@@ -217,7 +217,7 @@ namespace StandIn
 			Type found;
 			if (s_types.TryGetValue(name, out found))
 				return found;
-			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies())
+			foreach (Assembly a in System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(typeof(Engine).Assembly).Assemblies)
 			{
 				if (a.IsDynamic)
 					continue;

@@ -1,0 +1,24 @@
+using StandIn;
+using Xunit;
+
+public class StartTests
+{
+	[Fact]
+	public void StartShowsTheLanguageDialogThenRefusesAndQuits()
+	{
+		Isolated.Run(typeof(StartTests), nameof(StartBody));
+	}
+
+	private static void StartBody()
+	{
+		Game.Boot();
+		Game.Until(delegate { return Game.Screen.Contains("languageDialog(Clone)/languagesArea/prefab(Clone): English"); }, 600, "the language dialog on a first run");
+		Game.Do("click okButton");
+		Game.Until(delegate { return Game.Screen.Contains("errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-steamfailed")); }, 60, "the platform error");
+		Game.Do("click errorDialog(Clone)/OK");
+		Assert.DoesNotContain("errorDialog", Game.Screen);
+		Game.Do("key Escape");
+		Game.Frames(1);
+		Assert.True(Engine.HasQuit);
+	}
+}
