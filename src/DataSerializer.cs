@@ -459,6 +459,10 @@ public class DataSerializer
 		}
 		if (type == null)
 		{
+			type = Type.GetType(name);
+		}
+		if (type == null)
+		{
 			throw new InvalidDataException("Unknown type " + name);
 		}
 		lock (s_types)
