@@ -8,6 +8,8 @@ public static partial class Scenes
 	static partial void RegisterGame()
 	{
 		s_prefabFields.AddRange(new string[] { "RoadTool.m_heightIndicator", "PlacementTool.m_heightIndicator", "InfoTool.m_inputDialog", "CompanyBar.m_errorDialog" });
+		// A menu button of a control grid (the pause menu's) is a checkbox.
+		s_prefabs[typeof(IconBarButton)] = delegate(Component c) { Link(c, "m_checkbox", c.GetComponent<Checkbox>() ?? c.gameObject.AddComponent<Checkbox>()); };
 		s_links["Loading"] = delegate(List<GameObject> roots) { roots[0].GetComponent<LoadingBar>().m_sceneRoot = roots.ToArray(); };
 		s_links["Game"] = delegate(List<GameObject> roots) { LinkedWorld("Game", roots); };
 		s_links["Editor"] = delegate(List<GameObject> roots) { LinkedWorld("Editor", roots); };
@@ -46,27 +48,48 @@ public static partial class Scenes
 				new RootSpec("Play", null, typeof(Checkbox), typeof(TimeBarButton)),
 				new RootSpec("Fast", null, typeof(Checkbox), typeof(TimeBarButton)),
 				new RootSpec("Fastest", null, typeof(Checkbox), typeof(TimeBarButton)),
-				new RootSpec("Tools", null, typeof(IconBarButton)),
-				new RootSpec("Transport", null, typeof(IconBarButton)),
-				new RootSpec("Views", null, typeof(IconBarButton)),
-				new RootSpec("Company", null, typeof(IconBarButton)),
-				new RootSpec("Menu", null, typeof(IconBarButton)),
+				BarButton("Tools"),
+				BarButton("Transport"),
+				BarButton("Views"),
+				BarButton("Company"),
+				BarButton("Menu"),
 				new RootSpec("ViewBar", null, typeof(ViewBar)),
 				new RootSpec("CompanyBar", null, typeof(CompanyBar)),
 				new RootSpec("LineBar", null, typeof(LineBar)),
-				new RootSpec("PetitionBar", null, typeof(PetitionBar)),
+				new RootSpec("PetitionBar", null, typeof(BoxCollider), typeof(ControlGrid), typeof(PetitionBar)),
 				new RootSpec("TutorialBar", null, typeof(TutorialBar)),
-				new RootSpec("MiniViewport", null, typeof(MiniViewport), typeof(MiniMapArea), typeof(SelectionArrow)),
+				new RootSpec("MiniViewport", null, typeof(MiniViewport), typeof(MiniMapArea)),
 				new RootSpec("SecondaryCamera", null, typeof(Camera), typeof(SecondaryCamera)),
-				new RootSpec("PauseMenu", null, typeof(ControlGrid), typeof(PauseMenu)),
+				new RootSpec("PauseMenu", null, typeof(BoxCollider), typeof(ControlGrid), typeof(PauseMenu)) { Active = false },
 				new RootSpec("GameArea", null, typeof(BoxCollider), typeof(GameAreaController), typeof(Tooltip)),
 				new RootSpec("TooltipWindow", null, typeof(TooltipWindow)),
 			};
 			roots.Add(hud);
+			roots.Add(new RootSpec("SelectionArrow", null, typeof(MeshFilter), typeof(MeshRenderer), typeof(SelectionArrow)));
 		}
 		roots.Add(new RootSpec("DialogWindows", "DialogWindows"));
 		roots.Add(new RootSpec("GraphWindows", "GraphWindows"));
 		return roots.ToArray();
+	}
+
+	/// <summary>A button of the HUD's icon bar: a checkbox with its icon.</summary>
+	private static RootSpec BarButton(string name)
+	{
+		RootSpec button = new RootSpec(name, null, typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton));
+		button.Children = new RootSpec[] { new RootSpec("Icon", null, typeof(UISprite)) };
+		return button;
+	}
+
+	/// <summary>Links a component's field to another object of the scene in place of the
+	/// placeholder it was given, which goes.</summary>
+	private static void Link(Component owner, string field, object value)
+	{
+		System.Reflection.FieldInfo f = owner.GetType().GetField(field);
+		object old = f.GetValue(owner);
+		GameObject placeholder = old is Component ? ((Component)old).gameObject : old as GameObject;
+		f.SetValue(owner, value);
+		if (placeholder != null && placeholder.transform.parent == owner.transform)
+			Object.DestroyImmediate(placeholder);
 	}
 
 	/// <summary>What the scene files set on their objects before they wake.</summary>
@@ -77,10 +100,20 @@ public static partial class Scenes
 		state.GetComponent<PathManager>().m_layerCount = 5;
 		state.GetComponent<ScenarioManager>().m_canActivateObjectives = scene == "Game";
 		state.GetComponent<ObjectManager>().m_cameras = new Camera[] { roots[1].GetComponent<Camera>() };
+		// Every renderer of the scene has its material.
+		foreach (GameObject root in roots)
+		{
+			foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
+			{
+				if (renderer.sharedMaterial == null)
+					renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), renderer.name);
+			}
+		}
 		if (scene != "Game")
 			return;
 		Transform hud = roots[6].transform;
 		int speed = 0;
+		Checkbox[] speedButtons = new Checkbox[4];
 		foreach (string name in new string[] { "Pause", "Play", "Fast", "Fastest" })
 		{
 			Transform button = hud.Find(name);
@@ -88,13 +121,32 @@ public static partial class Scenes
 			Checkbox checkbox = button.GetComponent<Checkbox>();
 			checkbox.option = true;
 			checkbox.startsChecked = speed == 1;
-			speed++;
+			speedButtons[speed++] = checkbox;
 		}
-		foreach (string name in new string[] { "Tools", "Transport", "Views", "Company" })
-			hud.Find(name).GetComponent<IconBarButton>().m_menu = name.ToLowerInvariant();
-		hud.Find("Menu").GetComponent<IconBarButton>().m_menu = "pausemenu";
+		TutorialBar tutorial = hud.Find("TutorialBar").GetComponent<TutorialBar>();
+		foreach (string name in new string[] { "Tools", "Transport", "Views", "Company", "Menu" })
+		{
+			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();
+			button.m_menu = name == "Menu" ? "pausemenu" : name.ToLowerInvariant();
+			Link(button, "m_checkbox", button.GetComponent<Checkbox>());
+			Link(button, "m_icon", button.transform.Find("Icon").GetComponent<UISprite>());
+			// The bar's menus open submenus; the pause menu is a panel of the HUD.
+			Link(button, "panel", name == "Menu" ? hud.Find("PauseMenu").gameObject : null);
+			if (name != "Menu")
+				Link(tutorial, "m_" + name.ToLowerInvariant() + "Button", button.GetComponent<Checkbox>());
+		}
+		foreach (string name in new string[] { "ViewBar", "CompanyBar", "LineBar", "PetitionBar" })
+			Link(tutorial, "m_" + char.ToLowerInvariant(name[0]) + name.Substring(1), hud.Find(name).GetComponent(name));
+		MiniViewport miniViewport = hud.Find("MiniViewport").GetComponent<MiniViewport>();
+		Link(miniViewport, "m_minimapArea", miniViewport.GetComponent<MiniMapArea>());
+		miniViewport.m_timeBarButtons = speedButtons;
+		Link(hud.Find("PetitionBar").GetComponent<PetitionBar>(), "m_miniViewport", miniViewport);
+		Link(roots[7].GetComponent<SelectionArrow>(), "m_miniViewport", miniViewport);
+		Link(roots[5].GetComponent<InfoTool>(), "m_transportButton", hud.Find("Transport").GetComponent<IconBarButton>());
+		// The pause menu's items are menu buttons.
+		hud.Find("PauseMenu").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
 		CameraController camera = roots[1].GetComponent<CameraController>();
 		camera.m_uiCamera = hud.Find("UICamera").GetComponent<Camera>();
-		camera.m_pauseMenuButton = hud.Find("Menu").GetComponent<IconBarButton>();
+		Link(camera, "m_pauseMenuButton", hud.Find("Menu").GetComponent<IconBarButton>());
 	}
 }
