@@ -100,6 +100,12 @@ public static partial class Scenes
 		state.GetComponent<PathManager>().m_layerCount = 5;
 		state.GetComponent<ScenarioManager>().m_canActivateObjectives = scene == "Game";
 		state.GetComponent<ObjectManager>().m_cameras = new Camera[] { roots[1].GetComponent<Camera>() };
+		// The sun is a light with a drawn disc.
+		GameObject sun = roots[2].GetComponent<Weather>().m_sunTransform.gameObject;
+		sun.AddComponent<Light>();
+		sun.AddComponent<MeshFilter>();
+		sun.AddComponent<MeshRenderer>();
+		roots[3].GetComponent<WaterBase>().sharedMaterial = (Material)Placeholders.Blank(typeof(Material), "Water");
 		// Every renderer of the scene has its material.
 		foreach (GameObject root in roots)
 		{
@@ -109,6 +115,14 @@ public static partial class Scenes
 					renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), renderer.name);
 			}
 		}
+		// The tools start off; the tools controller turns on the one in use.
+		foreach (ToolBase tool in roots[5].GetComponents<ToolBase>())
+			tool.enabled = false;
+		// The sun's palette: one white colour.
+		ColorPalette sunLight = roots[2].GetComponent<Weather>().m_sunLightPalette;
+		sunLight.m_colors = new int[] { -1 };
+		sunLight.m_width = 1;
+		sunLight.m_height = 1;
 		if (scene != "Game")
 			return;
 		Transform hud = roots[6].transform;
@@ -143,6 +157,7 @@ public static partial class Scenes
 		Link(hud.Find("PetitionBar").GetComponent<PetitionBar>(), "m_miniViewport", miniViewport);
 		Link(roots[7].GetComponent<SelectionArrow>(), "m_miniViewport", miniViewport);
 		Link(roots[5].GetComponent<InfoTool>(), "m_transportButton", hud.Find("Transport").GetComponent<IconBarButton>());
+		hud.Find("PetitionBar").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(PetitionItem) });
 		// The pause menu's items are menu buttons.
 		hud.Find("PauseMenu").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
 		CameraController camera = roots[1].GetComponent<CameraController>();
