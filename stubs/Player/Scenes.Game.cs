@@ -143,6 +143,7 @@ public static partial class Scenes
 			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();
 			button.m_menu = name == "Menu" ? "pausemenu" : name.ToLowerInvariant();
 			Link(button, "m_checkbox", button.GetComponent<Checkbox>());
+			button.m_checkbox.startsChecked = false;
 			Link(button, "m_icon", button.transform.Find("Icon").GetComponent<UISprite>());
 			// The bar's menus open submenus; the pause menu is a panel of the HUD.
 			Link(button, "panel", name == "Menu" ? hud.Find("PauseMenu").gameObject : null);
