@@ -265,7 +265,7 @@ public class GameState : MonoBehaviour
 
 	public bool m_useSimulationThread;
 	public ErrorDialog m_errorDialogPrefab;
-	public DialogWindow m_progressionDialogPrefab;
+	public ProgressionDialog m_progressionDialogPrefab;
 	public TimeoutDialog m_timeoutDialogPrefab;
 	public MultiplayerEndDialog m_multiplayerEndDialogPrefab;
 

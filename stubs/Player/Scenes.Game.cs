@@ -147,6 +147,8 @@ public static partial class Scenes
 			Link(button, "m_icon", button.transform.Find("Icon").GetComponent<UISprite>());
 			// The bar's menus open submenus; the pause menu is a panel of the HUD.
 			Link(button, "panel", name == "Menu" ? hud.Find("PauseMenu").gameObject : null);
+			if (name == "Menu")
+				Link(button, "m_subMenu", null);
 			if (name != "Menu")
 				Link(tutorial, "m_" + name.ToLowerInvariant() + "Button", button.GetComponent<Checkbox>());
 		}
