@@ -149,7 +149,7 @@ public static partial class Scenes
 			Link(button, "panel", name == "Menu" ? hud.Find("PauseMenu").gameObject : null);
 			if (name == "Menu")
 				Link(button, "m_subMenu", null);
-			if (name != "Menu")
+			else
 				Link(tutorial, "m_" + name.ToLowerInvariant() + "Button", button.GetComponent<Checkbox>());
 		}
 		foreach (string name in new string[] { "ViewBar", "CompanyBar", "LineBar", "PetitionBar" })
