@@ -150,10 +150,9 @@ public class SteamManager : Singleton<SteamManager>
 				this.SteamInterface.Cloud.CloudGetPublishedFileDetailsResult += new ResultEvent<CloudGetPublishedFileDetailsResult>(this.CloudGetPublishedFileDetailsResult);
 				this.SteamInterface.Cloud.CloudDownloadUGCResult += new ResultEvent<CloudDownloadUGCResult>(this.CloudDownloadUGCResult);
 				
-				InitializeSingletons();
-				
 				// Ownership of app 225420 is required for Ready. Without it Failed is set, yet the
-				// callbacks stay registered and stats are still requested.
+				// callbacks stay registered and stats are still requested. The singletons come after
+				// the check, so the cloud is off for a client that failed it.
 				if (this.SteamInterface.Apps.IsSubscribedApp(225420u))
 				{
 					this.Ready = true;
@@ -162,6 +161,8 @@ public class SteamManager : Singleton<SteamManager>
 				{
 					this.Failed = true;
 				}
+				
+				InitializeSingletons();
 				this.SteamInterface.Stats.RequestCurrentStats();
 			}
 			else

@@ -415,8 +415,9 @@ namespace UnityEngine
 			return string.Empty;
 		}
 
-		/// <summary>Gives the keyboard focus to the control of that name, now if it was drawn
-		/// before, else when it is next drawn.</summary>
+		/// <summary>Gives the keyboard focus to the control of that name: now if it was drawn
+		/// before, and again when it is next drawn, since controls drawn before it may change its
+		/// id.</summary>
 		public static void FocusControl(string name)
 		{
 			GUIUtility.s_focusRequest = null;
@@ -427,11 +428,8 @@ namespace UnityEngine
 			}
 			foreach (KeyValuePair<int, string> entry in GUIUtility.s_names)
 			{
-				if (entry.Value == name)
-				{
+				if (entry.Value == name && entry.Key <= GUIUtility.s_nextId)
 					GUIUtility.keyboardControl = entry.Key;
-					return;
-				}
 			}
 			GUIUtility.s_focusRequest = name;
 		}

@@ -18,7 +18,8 @@ public class StartTests
 		Game.Do("click errorDialog(Clone)/OK");
 		Assert.DoesNotContain("errorDialog", Game.Screen);
 		Game.Do("key Escape");
-		Game.Frames(1);
-		Assert.True(Engine.HasQuit);
+		// The game takes the quit over: StatManager saves, cancels the engine's quit and ends the
+		// process at its next Update, so no frame may run here after it.
+		Assert.True(Engine.QuitCancelled);
 	}
 }
