@@ -1,0 +1,156 @@
+// The scene table, continued: what the prefabs of the settings, profile, ruleset and sharing
+// dialogs hold beyond their fields: which handler each of their controls calls, and the rows their
+// grids are made of.
+using System.Reflection;
+using StandIn;
+using UnityEngine;
+
+public static partial class Scenes
+{
+	static partial void RegisterSettings()
+	{
+		s_prefabs[typeof(SettingsDialog)] = delegate(Component c)
+		{
+			SettingsDialog dialog = (SettingsDialog)c;
+			dialog.m_controlsArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(SettingsControlsRow) });
+			Wire(dialog, "aoCheck", "OnSSAOCheck");
+			Wire(dialog, "edgeScrollingCheck", "OnEdgeScrollCheck");
+			WireControls(dialog);
+		};
+		s_prefabs[typeof(ProfileDialog)] = delegate(Component c)
+		{
+			ProfileDialog dialog = (ProfileDialog)c;
+			dialog.m_tabs = Group(dialog, "tabs", new string[] { "OnPlayerPage", "OnCompanyPage", "OnStatisticsPage" }, false);
+			dialog.m_pages = new GameObject[3];
+			for (int i = 0; i < 3; i++)
+			{
+				dialog.m_pages[i] = Child(dialog.transform, "page" + i);
+				dialog.m_pages[i].AddComponent<UIPanel>();
+			}
+			dialog.m_companyColor1Buttons = Checkboxes(Group(dialog, "companyColor1", new string[16], true));
+			dialog.m_companyColor2Buttons = Checkboxes(Group(dialog, "companyColor2", new string[16], true));
+			foreach (Checkbox check in dialog.m_companyColor1Buttons)
+				check.functionName = "OnSelectColor1";
+			foreach (Checkbox check in dialog.m_companyColor2Buttons)
+				check.functionName = "OnSelectColor2";
+			GameObject row = Placeholders.Prefab("statistic", new System.Type[0]);
+			Child(row.transform, "Name Label").AddComponent<UILabel>();
+			Child(row.transform, "Value Label").AddComponent<UILabel>();
+			dialog.m_statisticsGrid.m_prefab = row;
+			WireControls(dialog);
+		};
+		s_prefabs[typeof(RulesetDialog)] = delegate(Component c)
+		{
+			RulesetDialog dialog = (RulesetDialog)c;
+			GameObject tab = Placeholders.Prefab("tab", new System.Type[] { typeof(BoxCollider), typeof(UILabel), typeof(Checkbox) });
+			tab.GetComponent<Checkbox>().option = true;
+			tab.GetComponent<Checkbox>().functionName = "OnPage";
+			dialog.m_tabsGrid.m_prefab = tab;
+			// a row's dialog is the one that fills the row in (RulesetDialog.RefreshPage)
+			System.Func<FieldInfo, bool> isReference = Placeholders.IsReferenceField;
+			Placeholders.IsReferenceField = delegate(FieldInfo f) { return (f.DeclaringType == typeof(RulesetRow) && f.Name == "m_rulesetDialog") || isReference(f); };
+			try
+			{
+				dialog.m_itemsGrid.m_prefab = Placeholders.Prefab("rule", new System.Type[] { typeof(RulesetRow) });
+			}
+			finally
+			{
+				Placeholders.IsReferenceField = isReference;
+			}
+			AddButton(dialog, "New", "OnNewClick");
+			AddButton(dialog, "Load", "OnLoadClick");
+			AddButton(dialog, "Save", "OnSaveClick");
+		};
+	}
+
+	/// <summary>A button with a caption, under the owner, that calls the owner's handler.</summary>
+	private static void AddButton(Component owner, string name, string handler)
+	{
+		GameObject go = Child(owner.transform, name);
+		go.AddComponent<BoxCollider>();
+		Button button = go.AddComponent<Button>();
+		button.m_target = owner.gameObject;
+		button.m_event = handler;
+		go.AddComponent<UILabel>().text = name;
+	}
+
+	private static GameObject Child(Transform parent, string name)
+	{
+		GameObject go = new GameObject(name);
+		go.transform.parent = parent;
+		return go;
+	}
+
+	/// <summary>A row of option checkboxes under a parent of their own, each calling its handler
+	/// (or, unnamed, carrying its index as the parameter), with an icon when they are swatches.</summary>
+	private static GameObject[] Group(Component owner, string name, string[] handlers, bool swatches)
+	{
+		Transform parent = Child(owner.transform, name).transform;
+		GameObject[] items = new GameObject[handlers.Length];
+		for (int i = 0; i < handlers.Length; i++)
+		{
+			items[i] = Child(parent, i.ToString());
+			items[i].AddComponent<BoxCollider>();
+			if (swatches)
+				Child(items[i].transform, "Icon").AddComponent<UISprite>();
+			Checkbox check = items[i].AddComponent<Checkbox>();
+			check.option = true;
+			check.startsChecked = i == 0 && !swatches;
+			check.eventReceiver = owner.gameObject;
+			check.functionName = handlers[i];
+			if (handlers[i] == null)
+				check.parameter = i.ToString();
+		}
+		return items;
+	}
+
+	private static Checkbox[] Checkboxes(GameObject[] items)
+	{
+		Checkbox[] checks = new Checkbox[items.Length];
+		for (int i = 0; i < items.Length; i++)
+			checks[i] = items[i].GetComponent<Checkbox>();
+		return checks;
+	}
+
+	/// <summary>Each checkbox m_xCheck, dropdown m_xDropdown and slider m_xSlider of a dialog
+	/// calls its owner's handler OnxCheck or OnxChange, unless it calls one already.</summary>
+	private static void WireControls(Component owner)
+	{
+		foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+		{
+			string name = field.Name.StartsWith("m_") ? field.Name.Substring(2) : field.Name;
+			string handler = null;
+			if (field.FieldType == typeof(Checkbox))
+				handler = Handler(owner, name);
+			else if (field.FieldType == typeof(DropdownBox) && name.EndsWith("Dropdown"))
+				handler = Handler(owner, name.Substring(0, name.Length - 8) + "Change");
+			else if (field.FieldType == typeof(SliderBar) && name.EndsWith("Slider"))
+				handler = Handler(owner, name.Substring(0, name.Length - 6) + "Change");
+			if (handler != null)
+				Wire(owner, name, handler);
+		}
+	}
+
+	/// <summary>The control in the owner's field m_name calls the owner's handler.</summary>
+	private static void Wire(Component owner, string name, string handler)
+	{
+		object control = owner.GetType().GetField("m_" + name).GetValue(owner);
+		Checkbox check = control as Checkbox;
+		DropdownBox dropdown = control as DropdownBox;
+		SliderBar slider = control as SliderBar;
+		if (check != null && check.eventReceiver == null)
+		{
+			check.eventReceiver = owner.gameObject;
+			check.functionName = handler;
+		}
+		else if (dropdown != null && dropdown.m_target == null)
+		{
+			dropdown.m_target = owner.gameObject;
+			dropdown.m_action = handler;
+		}
+		else if (slider != null && slider.m_event.Length == 0)
+		{
+			slider.m_event = handler;
+		}
+	}
+}
