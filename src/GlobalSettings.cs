@@ -48,30 +48,24 @@ public class GlobalSettings : Singleton <GlobalSettings>
 
 	/// <summary>
 	/// Builds the space-separated autocompletion list of "Class.field" entries. Separators are only
-	/// placed between entries, so {A:[x,y], B:[z]} gives "A.x A.y B.z". A class with null m_fields
-	/// (unregistered) throws here.
+	/// placed between entries, so {A:[x,y], B:[z]} gives "A.x A.y B.z", also when a class offers
+	/// no fields (no object registered: null m_fields).
 	/// </summary>
 	static string BuildStringFromDictionary (Dictionary<string, GlobalSettings.ClassInfo> dic)
 	{
-		int a = 0;
 		string r = string.Empty;
 
 		foreach (KeyValuePair <string, GlobalSettings.ClassInfo> pair in dic)
 		{
-			int b = 0;
+			if (pair.Value.m_fields == null)
+				continue;
+
 			foreach (FieldInfo info in pair.Value.m_fields)
 			{
-				r += pair.Key + "." + info.Name;
-				if (b < pair.Value.m_fields.Count - 1)
+				if (r.Length > 0)
 					r += " ";
-
-				++b;
+				r += pair.Key + "." + info.Name;
 			}
-
-			if (a < dic.Count - 1)
-				r += " ";
-
-			++a;
 		}
 
 		return r;
@@ -91,12 +85,12 @@ public class GlobalSettings : Singleton <GlobalSettings>
 		}
 		else
 		{
-			// args[2] must be exactly "Class.field"; any other shape, or an unknown class or
-			// field, is silently ignored and returns null.
+			// args[2] must be exactly "Class.field"; any other shape, or an unknown or
+			// unregistered class or field, is silently ignored and returns null.
 			string[] command = args[2].Split('.');
 
 			GlobalSettings.ClassInfo info;
-			if (command.Length == 2 && m_watchList.TryGetValue (command[0], out info))
+			if (command.Length == 2 && m_watchList.TryGetValue (command[0], out info) && info.m_fields != null)
 			{
 				foreach (FieldInfo field in info.m_fields)
 				{
@@ -124,7 +118,7 @@ public class GlobalSettings : Singleton <GlobalSettings>
 			string[] command = args[2].Split('.');
 
 			GlobalSettings.ClassInfo info;
-			if (command.Length == 2 && m_watchList.TryGetValue (command[0], out info))
+			if (command.Length == 2 && m_watchList.TryGetValue (command[0], out info) && info.m_fields != null)
 			{
 				foreach (FieldInfo field in info.m_fields)
 				{
