@@ -112,9 +112,9 @@ class COIniFormatter : IFormatter
 						continue;
 
 					// Text after "//" is dropped; a line with no "=" makes set[1] throw, which the
-					// outer catch logs and ends the parse.
+					// outer catch logs and ends the parse. The value is all after the first "=".
 					string[] comments = line.Split(commentDelim, StringSplitOptions.None);
-					string[] set = comments[0].Split(delim);
+					string[] set = comments[0].Split(delim, 2);
 					dict[set[0].Trim()] = set[1].Trim();
 				}
 
