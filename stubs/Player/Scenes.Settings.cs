@@ -61,6 +61,12 @@ public static partial class Scenes
 			AddButton(dialog, "Load", "OnLoadClick");
 			AddButton(dialog, "Save", "OnSaveClick");
 		};
+		s_prefabs[typeof(ShareDialog)] = delegate(Component c)
+		{
+			ShareDialog dialog = (ShareDialog)c;
+			dialog.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
+			dialog.m_confirmDialog = Placeholders.Prefab("confirmDialog", new System.Type[] { typeof(ConfirmDialog) }).GetComponent<ConfirmDialog>();
+		};
 	}
 
 	/// <summary>A button with a caption, under the owner, that calls the owner's handler.</summary>
