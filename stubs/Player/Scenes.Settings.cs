@@ -67,6 +67,14 @@ public static partial class Scenes
 			dialog.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
 			dialog.m_confirmDialog = Placeholders.Prefab("confirmDialog", new System.Type[] { typeof(ConfirmDialog) }).GetComponent<ConfirmDialog>();
 		};
+		s_prefabs[typeof(CustomizeDialog)] = delegate(Component c)
+		{
+			GameObject car = Placeholders.Prefab("car", new System.Type[] { typeof(CustomizeItem) });
+			CustomizeItem item = car.GetComponent<CustomizeItem>();
+			item.m_deleteButton.m_event = "OnDeleteCar";
+			item.m_rightButton.m_event = "OnMoveRight";
+			((CustomizeDialog)c).m_carsGrid.m_prefab = car;
+		};
 	}
 
 	/// <summary>A button with a caption, under the owner, that calls the owner's handler.</summary>
