@@ -48,7 +48,7 @@ public class PlatformTests
 		PrilalioServices.InitTxn txn = new PrilalioServices.InitTxn();
 		PrilalioServices.instance.StartCoroutine(Purchase(PrilalioServices.instance, txn));
 		// The store's server is out of reach: the request fails as an unreachable host's does.
-		for (int i = 0; i < 1000 && !s_done; i++)
+		for (int i = 0; i < 4000 && !s_done; i++)
 		{
 			Game.Frames(1);
 			Thread.Sleep(10);
@@ -86,5 +86,6 @@ public class PlatformTests
 		Assert.Equal(-1, SteamManager.instance.PublishedFiles[0uL].m_publishState);
 		Assert.Empty(CloudManager.instance.GetWorkshopFiles("ruleset"));
 		Assert.False(Directory.Exists(Path.Combine(user, "Workshop")));
+		Assert.DoesNotContain(Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 	}
 }

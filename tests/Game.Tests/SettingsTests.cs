@@ -15,6 +15,12 @@ public class SettingsTests
 		return DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus[name].m_item;
 	}
 
+	/// <summary>No exception was logged on the way.</summary>
+	private static void NoExceptions()
+	{
+		Assert.DoesNotContain(Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
+	}
+
 	/// <summary>What the main menu's item does: its dialog opens.</summary>
 	private static void Open(string item)
 	{
@@ -39,6 +45,7 @@ public class SettingsTests
 		Game.Do("text ProfileDialog(Clone)/playerNameInput Alice", "text ProfileDialog(Clone)/companyNameInput Alice = Sons");
 		Game.Do("click ProfileDialog(Clone)/companyColor1/3", "click ProfileDialog(Clone)/OK");
 		Assert.DoesNotContain("ProfileDialog", Game.Screen);
+		NoExceptions();
 		// The menu's quit item: the credits run, and a key quits.
 		Game.MenuAction("OnQuitGame", Item("quit"));
 		Game.Do("key Escape");
@@ -55,6 +62,7 @@ public class SettingsTests
 		Open("profile");
 		Assert.Contains("ProfileDialog(Clone)/playerNameInput: Alice\n", Game.Screen);
 		Assert.Contains("ProfileDialog(Clone)/companyNameInput: Alice = Sons\n", Game.Screen);
+		NoExceptions();
 	}
 
 	[Fact]
@@ -76,6 +84,7 @@ public class SettingsTests
 		Assert.True(SettingsManager.mouseZoom);
 		Assert.DoesNotContain("SettingsDialog", Game.Screen);
 		Assert.Contains("errorDialog", Game.Screen);
+		NoExceptions();
 	}
 
 	[Fact]
@@ -126,6 +135,7 @@ public class SettingsTests
 		Assert.Equal("cptptt ok", Cars(dialog));
 		Game.Do("click CustomizeDialog(Clone)/carsGrid/car(Clone)[3]/rightButton");
 		Assert.Equal("cpttpt ok", Cars(dialog));
+		NoExceptions();
 	}
 
 	[Fact]
@@ -151,6 +161,7 @@ public class SettingsTests
 		Game.Frames(1);
 		Assert.Contains("RulesetDialog(Clone)/titleLabel: " + string.Format(Locale.Get("MENU_RULESET_EDITOR_TITLE"), "Fast"), Game.Screen);
 		Assert.Contains("rule(Clone)[0]/valueEdit/label: 200%", Game.Screen);
+		NoExceptions();
 	}
 
 	[Fact]
