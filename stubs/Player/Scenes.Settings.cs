@@ -1,6 +1,6 @@
-// The scene table, continued: what the prefabs of the settings, profile, ruleset and sharing
-// dialogs hold beyond their fields: which handler each of their controls calls, and the rows their
-// grids are made of.
+// The scene table, continued: what the prefabs of the settings, profile, ruleset, sharing and
+// train customizing dialogs hold beyond their fields: which handler each of their controls calls,
+// the rows their grids are made of, the dialogs they open.
 using System.Reflection;
 using StandIn;
 using UnityEngine;
