@@ -15,6 +15,7 @@ public static partial class Scenes
 		Grow(Hud("PetitionBar"), typeof(BoxCollider));
 		Grow(Hud("Company"), typeof(Checkbox));
 		Grow(Hud("Views"), typeof(Checkbox));
+		s_referenceFields.AddRange(new string[] { "TutorialBar.m_companyBar", "TutorialBar.m_viewBar", "TutorialBar.m_petitionBar", "ViewBar.m_panelContainer", "GraphItem.m_viewBar", "PetitionBar.m_miniViewport", "InfoTool.m_lineBar", "InfoTool.m_transportButton" });
 		System.Action<List<GameObject>> game;
 		s_links.TryGetValue("Game", out game);
 		s_links["Game"] = delegate(List<GameObject> roots)
@@ -43,6 +44,87 @@ public static partial class Scenes
 			bar.m_loanDurationEdit.m_min = 1;
 			bar.m_loanDurationEdit.m_max = 520;
 			bar.m_loanDurationEdit.m_value = 52;
+		};
+		s_prefabs[typeof(ViewBar)] = delegate(Component c)
+		{
+			ViewBar bar = (ViewBar)c;
+			bar.m_keepActiveCheck.startsChecked = false;
+			// The map data page: three areas, each a legend over a grid of filter checkboxes.
+			GameObject area = Placeholders.Prefab("MapdataArea", new System.Type[] { typeof(BoxCollider), typeof(MapdataArea), typeof(ControlGrid) });
+			area.GetComponent<ControlGrid>().m_prefab = Row(typeof(MapdataItem), typeof(Checkbox));
+			bar.m_mapdataArea.AddComponent<ControlGrid>().m_prefab = area;
+			// The graphs page: a button per graph, and the choice of city or company graphs.
+			Grid(bar.m_graphsArea, typeof(GraphItem), typeof(Button));
+			foreach (string graphs in new string[] { "City", "Company" })
+			{
+				GameObject go = new GameObject(graphs.ToLowerInvariant() + "Graphs");
+				go.transform.parent = bar.m_graphsArea.transform;
+				go.AddComponent<BoxCollider>();
+				Checkbox check = go.AddComponent<Checkbox>();
+				check.option = true;
+				check.startsChecked = graphs == "City";
+				check.eventReceiver = bar.gameObject;
+				check.functionName = "On" + graphs + "Graphs";
+				go.AddComponent<UILabel>().text = graphs;
+			}
+			// The companies page: a row per company.
+			Grid(bar.m_companiesArea, typeof(CompaniesRow));
+		};
+		s_prefabs[typeof(GraphItem)] = delegate(Component c) { c.GetComponent<Button>().m_target = c.gameObject; };
+		s_prefabs[typeof(MapdataItem)] = delegate(Component c)
+		{
+			MapdataItem item = (MapdataItem)c;
+			item.m_checkbox = c.GetComponent<Checkbox>();
+			item.m_checkbox.option = true;
+		};
+		s_prefabs[typeof(SelectionPanel)] = delegate(Component c)
+		{
+			// An object's window: its name, its full info, pages of items and its action buttons.
+			SelectionPanel panel = (SelectionPanel)c;
+			panel.m_infoLabel.m_detail = 2;
+			panel.m_itemGrid.m_prefab = Row(typeof(SelectionPanelItem));
+			string[] pages = { "info", "passengers", "stops", "vehicles", "vehicles1", "vehicles2", "vehicles3", "residents", "workers" };
+			Checkbox[] pageButtons = { panel.m_infoButton, panel.m_passengersButton, panel.m_stopsButton, panel.m_vehiclesButton, panel.m_vehicles1Button, panel.m_vehicles2Button, panel.m_vehicles3Button, panel.m_residentsButton, panel.m_workersButton };
+			for (int i = 0; i < pages.Length; i++)
+			{
+				Toggle(pageButtons[i], panel, "OnPageClick");
+				pageButtons[i].parameter = pages[i];
+				pageButtons[i].option = true;
+				pageButtons[i].startsChecked = i == 0;
+			}
+			Toggle(panel.m_editButton, panel, "OnEditClick");
+			Toggle(panel.m_buyButton, panel, "OnBuyClick");
+			Toggle(panel.m_addButton, panel, "OnAddClick");
+			Toggle(panel.m_timetableButton, panel, "OnTimetableClick");
+			Toggle(panel.m_deleteButton, panel, "OnDeleteClick");
+			Toggle(panel.m_centerButton, panel, "OnCenterClick");
+			Toggle(panel.m_depotButton, panel, "OnChangeDepotClick");
+			Toggle(panel.m_activeButton, panel, "OnActivatePress");
+			Toggle(panel.m_visibleButton, panel, "OnVisiblePress");
+		};
+		s_prefabs[typeof(TimetableDialog)] = delegate(Component c)
+		{
+			// Tabs for the line's timetables, and a row of hours for each group of days.
+			TimetableDialog dialog = (TimetableDialog)c;
+			dialog.m_timetablesGrid.m_prefab = Row(typeof(TimetableItem));
+			dialog.m_dayGrid.m_prefab = Row(typeof(TimetableDay));
+		};
+		s_prefabs[typeof(TimetableDay)] = delegate(Component c) { ((TimetableDay)c).m_hourGrid.m_prefab = Row(typeof(TimetableHour)); };
+		s_prefabs[typeof(PetitionPanel)] = delegate(Component c)
+		{
+			PetitionPanel panel = (PetitionPanel)c;
+			Label(panel.m_okButton, "OK");
+			Label(panel.m_rejectButton, "Reject");
+			Label(panel.m_closeButton, "Close");
+		};
+		s_prefabs[typeof(StatusBar)] = delegate(Component c)
+		{
+			// The money and reputation figures tell more in their tooltips.
+			StatusBar bar = (StatusBar)c;
+			bar.m_moneyTooltip.m_eventTarget = bar.gameObject;
+			bar.m_moneyTooltip.m_eventName = "OnMoneyTooltip";
+			bar.m_reputationTooltip.m_eventTarget = bar.gameObject;
+			bar.m_reputationTooltip.m_eventName = "OnReputationTooltip";
 		};
 		s_prefabs[typeof(PetitionBar)] = delegate(Component c) { c.GetComponent<ControlGrid>().m_prefab = Row(typeof(PetitionItem)); };
 		s_prefabs[typeof(TicketPriceRow)] = delegate(Component c)
@@ -83,18 +165,37 @@ public static partial class Scenes
 		spec.Components = components.ToArray();
 	}
 
+	/// <summary>A toggle button of a window: each change is sent to the window's handler.</summary>
+	private static void Toggle(Checkbox button, Component window, string handler)
+	{
+		button.eventReceiver = window.gameObject;
+		button.functionName = handler;
+		button.startsChecked = false;
+		Label(button, button.name.Replace("Button", string.Empty));
+	}
+
+	/// <summary>What a button shows: its icon's name.</summary>
+	private static void Label(Component button, string text)
+	{
+		button.gameObject.AddComponent<UILabel>().text = text;
+	}
+
 	/// <summary>A grid of rows on an area of a bar.</summary>
-	private static ControlGrid Grid(GameObject area, System.Type row)
+	private static ControlGrid Grid(GameObject area, System.Type row, params System.Type[] with)
 	{
 		ControlGrid grid = area.AddComponent<ControlGrid>();
-		grid.m_prefab = Row(row);
+		grid.m_prefab = Row(row, with);
 		return grid;
 	}
 
-	/// <summary>The prefab of a grid's row: a control of the given type, its size in its collider.</summary>
-	private static GameObject Row(System.Type row)
+	/// <summary>The prefab of a grid's row: a control of the given type with the others, its size
+	/// in its collider.</summary>
+	private static GameObject Row(System.Type row, params System.Type[] with)
 	{
-		return Placeholders.Prefab(row.Name, new System.Type[] { typeof(BoxCollider), row });
+		List<System.Type> components = new List<System.Type> { typeof(BoxCollider) };
+		components.AddRange(with);
+		components.Add(row);
+		return Placeholders.Prefab(row.Name, components.ToArray());
 	}
 
 	private static void LinkedEconomy(List<GameObject> roots)
@@ -120,19 +221,16 @@ public static partial class Scenes
 			button.m_subMenu = subMenu.GetComponent<IconBarSubMenu>();
 			button.panel = hud.Find(name == "Company" ? "CompanyBar" : "ViewBar").gameObject;
 		}
-		// The tutorial watches the bars themselves.
+		// The tutorial watches the bars themselves; graph windows open in their own layer.
 		TutorialBar tutorial = hud.Find("TutorialBar").GetComponent<TutorialBar>();
-		Relink(ref tutorial.m_companyBar, hud.Find("CompanyBar").GetComponent<CompanyBar>());
-		Relink(ref tutorial.m_viewBar, hud.Find("ViewBar").GetComponent<ViewBar>());
-		Relink(ref tutorial.m_petitionBar, hud.Find("PetitionBar").GetComponent<PetitionBar>());
-	}
-
-	/// <summary>A field that the scene file links to another object of the scene: the blank
-	/// placeholder made for it goes.</summary>
-	private static void Relink<T>(ref T field, T target) where T : Component
-	{
-		if (field != null && field != target)
-			Object.DestroyImmediate(field.gameObject);
-		field = target;
+		tutorial.m_companyBar = hud.Find("CompanyBar").GetComponent<CompanyBar>();
+		tutorial.m_viewBar = hud.Find("ViewBar").GetComponent<ViewBar>();
+		tutorial.m_petitionBar = hud.Find("PetitionBar").GetComponent<PetitionBar>();
+		tutorial.m_viewBar.m_panelContainer = GameObject.FindWithTag("GraphWindows");
+		tutorial.m_petitionBar.m_miniViewport = hud.Find("MiniViewport").GetComponent<MiniViewport>();
+		// The info tool opens the line bar through the transport button.
+		InfoTool info = roots[5].GetComponent<InfoTool>();
+		info.m_lineBar = hud.Find("LineBar").GetComponent<LineBar>();
+		info.m_transportButton = hud.Find("Transport").GetComponent<IconBarButton>();
 	}
 }

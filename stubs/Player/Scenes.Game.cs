@@ -77,6 +77,9 @@ public static partial class Scenes
 		state.GetComponent<PathManager>().m_layerCount = 5;
 		state.GetComponent<ScenarioManager>().m_canActivateObjectives = scene == "Game";
 		state.GetComponent<ObjectManager>().m_cameras = new Camera[] { roots[1].GetComponent<Camera>() };
+		// The tools wait disabled until the tools controller makes one current.
+		foreach (ToolBase tool in roots[5].GetComponents<ToolBase>())
+			tool.enabled = false;
 		if (scene != "Game")
 			return;
 		Transform hud = roots[6].transform;

@@ -13,6 +13,8 @@ public static partial class Scenes
 	private static readonly List<string> s_prefabFields = new List<string>();
 	/// <summary>Fields ("Type.m_field") whose scene objects start hidden.</summary>
 	private static readonly List<string> s_inactiveFields = new List<string> { "MainMenu.m_creditsScroller" };
+	/// <summary>Fields ("Type.m_field") that the scene file links to another object of the scene.</summary>
+	private static readonly List<string> s_referenceFields = new List<string>();
 	/// <summary>What a prefab of a type holds beyond its fields, set once its fields are filled.</summary>
 	private static readonly Dictionary<System.Type, System.Action<Component>> s_prefabs = new Dictionary<System.Type, System.Action<Component>>();
 	/// <summary>What a scene file sets on its objects before they wake, by scene.</summary>
@@ -72,7 +74,7 @@ public static partial class Scenes
 	/// <summary>A button's target and a checkbox's receiver are set where the button is used.</summary>
 	private static bool IsReference(FieldInfo field)
 	{
-		return (field.DeclaringType == typeof(Button) && field.Name == "m_target") || (field.DeclaringType == typeof(Checkbox) && field.Name == "eventReceiver");
+		return (field.DeclaringType == typeof(Button) && field.Name == "m_target") || (field.DeclaringType == typeof(Checkbox) && field.Name == "eventReceiver") || s_referenceFields.Contains(field.DeclaringType.Name + "." + field.Name);
 	}
 
 	/// <summary>The standard buttons of a dialog, named after the handlers they call.</summary>

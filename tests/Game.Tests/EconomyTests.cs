@@ -18,30 +18,38 @@ public class EconomyTests
 	{
 		Engine.LogOutput = delegate(string s) { if (s_seen.Add(s)) Out(s); };
 		Game.ToMainMenu();
+		SettingsManager.playTutorial = false;
 		Game.StartSandbox("");
 		Game.Frames(10);
-		Out("=== click company");
-		Game.Do("click GameHUD/Company");
+		Out("=== line");
+		GameState state = Game.State;
+		LineData line = new LineData();
+		line.m_gameState = state;
+		line.m_type = DataStoreManager.GetVehicleTypeInfo("bus");
+		line.m_number = 1;
+		line.m_timeTables = new LineData.TimeTable[6];
+		for (int k = 0; k < 6; k++)
+			line.m_timeTables[k] = TimetableDialog.GenerateDefaultTimetable(k);
+		line.UpdateBounds();
+		state.m_actionManager.AddAction(new AddObjectAction(line, state.m_localPlayer));
+		Game.Frames(5);
+		GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().SelectedObject = line;
 		Game.Frames(5);
 		Out(Game.Screen);
-		Out("=== loans");
-		Game.Do("click SubMenu/SubMenuButton(Clone)[3]");
-		Game.Frames(2);
+		Game.Do("click editButton");
+		Game.Frames(3);
 		Out(Game.Screen);
-		Game.Do("text loanAmountEdit 50000", "text loanDurationEdit 10");
-		Game.Frames(2);
+		Game.Do("text InputDialog(Clone)/input Downtown", "click InputDialog(Clone)/OK");
+		Game.Frames(5);
 		Out(Game.Screen);
-		Game.Do("click takeLoanButton");
-		Game.Frames(10);
-		Out(Game.Screen);
-		Out("=== tickets");
-		Game.Do("click SubMenu/SubMenuButton(Clone)[1]");
-		Game.Frames(2);
-		Out(Game.Screen);
-		Game.Do("text ticketArea/TicketPriceRow(Clone)[0]/masterEdit 12", "text ticketArea/TicketPriceRow(Clone)[1]/oneZoneEdit 3.50");
+		Game.Do("hover GameHUD/StatusBar/moneyTooltip");
 		Game.Frames(30);
 		Out(Game.Screen);
-		CompanyData company = Game.State.m_localPlayer.m_playerData.m_companyData;
-		Out("prices " + company.m_vehicleTypeData[0].m_oneZone + " " + company.m_vehicleTypeData[1].m_oneZone + " loans " + (company.m_loans == null ? 0 : company.m_loans.Length) + " loans rule " + Game.State.m_loans);
+		Game.Do("click GameHUD/Views");
+		Game.Frames(5);
+		Game.Do("click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
+		Game.Frames(5);
+		Out(Game.Screen);
+		Out("view " + Game.State.m_dataManager.m_dataviewState);
 	}
 }
