@@ -44,6 +44,8 @@ public static partial class Scenes
 			bar.m_loanDurationEdit.m_min = 1;
 			bar.m_loanDurationEdit.m_max = 520;
 			bar.m_loanDurationEdit.m_value = 52;
+			// A refused loan is told in the error dialog.
+			bar.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
 		};
 		s_prefabs[typeof(ViewBar)] = delegate(Component c)
 		{
@@ -67,8 +69,14 @@ public static partial class Scenes
 				check.functionName = "On" + graphs + "Graphs";
 				go.AddComponent<UILabel>().text = graphs;
 			}
-			// The companies page: a row per company.
-			Grid(bar.m_companiesArea, typeof(CompaniesRow));
+			// The companies page: a row per company, with room for its players.
+			CompaniesRow row = Grid(bar.m_companiesArea, typeof(CompaniesRow)).m_prefab.GetComponent<CompaniesRow>();
+			row.m_players = new CompaniesPlayer[4];
+			for (int i = 0; i < row.m_players.Length; i++)
+			{
+				row.m_players[i] = Placeholders.Prefab("player", new System.Type[] { typeof(CompaniesPlayer) }).GetComponent<CompaniesPlayer>();
+				row.m_players[i].transform.parent = row.transform;
+			}
 		};
 		s_prefabs[typeof(GraphItem)] = delegate(Component c) { c.GetComponent<Button>().m_target = c.gameObject; };
 		s_prefabs[typeof(MapdataItem)] = delegate(Component c)

@@ -1,55 +1,249 @@
-using System.Collections.Generic;
-using StandIn;
+// The company's economy, the information views and the petitions, run from the start behind the
+// ownership check: a sandbox game, then clicks and typed text on the toolbar's bars and windows.
+using System;
 using UnityEngine;
 using Xunit;
 
 public class EconomyTests
 {
 	[Fact]
-	public void Explore()
+	public void CompanyBarTakesTypedWagesLoansAndTicketPrices()
 	{
-		Isolated.Run(typeof(EconomyTests), nameof(ExploreBody));
+		Isolated.Run(typeof(EconomyTests), nameof(CompanyBarBody));
 	}
 
-	private static HashSet<string> s_seen = new HashSet<string>();
-	private static void Out(string s) { System.IO.File.AppendAllText("/tmp/econ-out.txt", s + "\n"); }
-
-	private static void ExploreBody()
+	private static void CompanyBarBody()
 	{
-		Engine.LogOutput = delegate(string s) { if (s_seen.Add(s)) Out(s); };
+		Sandbox();
+		Game.Do("click GameHUD/Company");
+		Page("wages");
+		Game.Do("text WagesRow(Clone)[2]/wageEdit 1500", "text WagesRow(Clone)[2]/countEdit 12");
+		Game.Until(delegate { return Company.m_inspectorCount == 12; }, 30, "the inspectors to be hired");
+		Page("cashflow");
+		// Twelve inspectors at $1,500 a day cost 12 * 1500 * 7 a week.
+		Assert.Contains("CashflowRow(Clone)[7]/expense1Label: -$126,000", Game.Screen);
+		Page("loans");
+		Game.Do("text loanAmountEdit 50000", "text loanDurationEdit 10", "click takeLoanButton");
+		Game.Until(delegate { return Game.Screen.Contains("LoanRow(Clone)/titleLabel: Loan 1"); }, 30, "the loan");
+		Game.Until(delegate { return Money() > 14900000; }, 30, "the loan's money");
+		Page("tickets");
+		Game.Do("text TicketPriceRow(Clone)[0]/masterEdit 12");
+		Game.Until(delegate { return Company.m_vehicleTypeData[0].m_oneZone == 350; }, 30, "the bus prices to move by $2");
+		Assert.Contains("TicketPriceRow(Clone)[0]/oneZoneMonthlyEdit/label: $105.00", Game.Screen);
+	}
+
+	[Fact]
+	public void LoanBeyondTheLimitIsRefused()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(LoanLimitBody));
+	}
+
+	private static void LoanLimitBody()
+	{
+		Sandbox();
+		Game.Do("click GameHUD/Company");
+		Page("loans");
+		// A million on a company worth a tenth of it: the rate passes 100%.
+		Game.Do("text loanAmountEdit 1000000", "click takeLoanButton");
+		Game.Until(delegate { return Game.Screen.Contains("textLabel: " + Locale.Get("GUI_dialog-toomuchdebt")); }, 30, "the refusal");
+		Assert.Contains("loanInfoLabel: Interest 2000.00%", Game.Screen);
+		Game.Frames(5);
+		Assert.Null(Company.m_loans);
+		Assert.True(Money() <= 10000000);
+	}
+
+	[Fact]
+	public void WageEditIsSentWhenThePageIsLeft()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(WagePageBody));
+	}
+
+	private static void WagePageBody()
+	{
+		Sandbox();
+		Game.Do("click GameHUD/Company");
+		Page("wages");
+		// The page is left before the half second that gathers a burst of edits has passed.
+		Game.Do("text WagesRow(Clone)[0]/wageEdit 25", "click SubMenu/SubMenuButton(Clone)[1]");
+		Game.Until(delegate { return Company.m_driverWage == 2500; }, 30, "the drivers' wage");
+	}
+
+	[Fact]
+	public void ViewsShowMapDataGraphsAndCompanies()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(ViewsBody));
+	}
+
+	private static void ViewsBody()
+	{
+		Sandbox();
+		Game.Do("click GameHUD/Views", "click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
+		Game.Until(delegate { return Game.State.m_dataManager.m_dataviewState == DataManager.DataviewState.Buildings; }, 30, "the buildings view");
+		Assert.Contains("MapdataArea(Clone)[1]/MapdataItem(Clone)[1]/label: " + Locale.Get("GUI_ITEM_BlueCollar"), Game.Screen);
+		Page("graphs");
+		Game.Do("click graphsArea/companyGraphs", "click GraphItem(Clone)[0]");
+		Game.Until(delegate { return Game.Screen.Contains("GraphWindows/panelPrefab(Clone)/titleLabel: Cash flow"); }, 30, "the cash flow graph");
+		string screen = Game.Screen;
+		Assert.Contains("groupGrid/prefab(Clone)[5]: Bus", screen);
+		Assert.Contains("panelPrefab(Clone)/maxLabel: $", screen);
+		// The same graph chosen again closes its window.
+		Game.Do("click GraphItem(Clone)[0]");
+		Game.Frames(2);
+		Assert.DoesNotContain("GraphWindows/panelPrefab", Game.Screen);
+		Page("companies");
+		Assert.Contains("CompaniesRow(Clone)/nameLabel: Player's Transport\\nValue: $100,000", Game.Screen);
+		// The company's players are listed by their portraits, named in their tooltips.
+		Game.Do("hover CompaniesRow(Clone)/player[0]");
+		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: " + Game.State.m_localPlayer.m_playerData.m_name); }, 30, "the player's name");
+	}
+
+	[Fact]
+	public void SelectionPanelShowsALineAndTakesItsNameAndTimetable()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(SelectionBody));
+	}
+
+	private static void SelectionBody()
+	{
+		Sandbox();
+		LineData line = NewLine(1);
+		Info.SelectedObject = line;
+		Game.Until(delegate { return Game.Screen.Contains("objectPanelPrefab(Clone)/infoLabel/label: Owner: Player's Transport"); }, 30, "the line's info");
+		Game.Do("click objectPanelPrefab(Clone)/editButton", "text inputDialogPrefab(Clone)/input Downtown", "click inputDialogPrefab(Clone)/OK");
+		Game.Until(delegate { return Game.Screen.Contains("nameLabel/label: Bus line 1: Downtown"); }, 30, "the new name");
+		Game.Do("click objectPanelPrefab(Clone)/timetableButton", "text timetableDialogPrefab(Clone)/startEdit 6:30", "click timetableDialogPrefab(Clone)/OK");
+		Game.Until(delegate { return line.m_timeTables[0].m_startTime == new TimeSpan(6, 30, 0).Ticks; }, 30, "the timetable's start");
+	}
+
+	[Fact]
+	public void NameDialogStaysOpenOnANumberInUse()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(NumberBody));
+	}
+
+	private static void NumberBody()
+	{
+		Sandbox();
+		NewLine(1);
+		LineData second = NewLine(2);
+		Info.SelectedObject = second;
+		Game.Do("click objectPanelPrefab(Clone)/editButton", "text inputDialogPrefab(Clone)/numberInput 1", "click inputDialogPrefab(Clone)/OK");
+		Game.Until(delegate { return Game.Screen.Contains("textLabel: " + Locale.Get("GUI_dialog-numberalreadyused")); }, 30, "the refusal");
+		Assert.Contains("inputDialogPrefab(Clone)/OK", Game.Screen);
+		Assert.Equal(2, second.m_number);
+	}
+
+	[Fact]
+	public void AcceptedPetitionPaysItsPrizeOnceMet()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(AcceptBody));
+	}
+
+	private static void AcceptBody()
+	{
+		Sandbox();
+		ScenarioData.Objective petition = Petition();
+		Game.Do("click PetitionItem(Clone)/button");
+		Game.Until(delegate { return Game.Screen.Contains("PetitionItem(Clone)/button/label: 66%"); }, 100, "the petition under way");
+		Assert.Contains("descLabel: " + Locale.Get("OBJECTIVE_DESCRIPTION_savings"), Game.Screen);
+		// The bank wants $150,000 in cash: a loan brings it.
+		Game.Do("click GameHUD/Company");
+		Page("loans");
+		Game.Do("text loanAmountEdit 50000", "click takeLoanButton");
+		Game.Until(delegate { return petition.m_state == ScenarioData.Objective.State_Completed; }, 200, "the petition met");
+		Game.Until(delegate { return Money() > 16900000; }, 30, "the prize of $20,000");
+		Game.Until(delegate { return Game.Screen.Contains("descLabel: " + Locale.Get("OBJECTIVE_PASSED_savings")); }, 5, "the bank's thanks");
+	}
+
+	[Fact]
+	public void RejectedPetitionGoesAndIsNotOfferedAgainSoon()
+	{
+		Isolated.Run(typeof(EconomyTests), nameof(RejectBody));
+	}
+
+	private static void RejectBody()
+	{
+		Sandbox();
+		ScenarioData.Objective petition = Petition();
+		Game.Do("click PetitionItem(Clone)/button", "click panelPrefab(Clone)/rejectButton");
+		Game.Until(delegate { return petition.m_state == ScenarioData.Objective.State_Rejected; }, 30, "the rejection");
+		Game.Until(delegate { return !Game.Screen.Contains("PetitionItem"); }, 30, "the petition to go");
+		Console("scenario activate random");
+		Game.Frames(200);
+		Assert.Single(Game.State.m_scenarioManager.m_objectives);
+	}
+
+	// ---- steps ----
+
+	/// <summary>A sandbox game from the main menu, the tutorial turned off as the settings
+	/// dialog's box turns it off.</summary>
+	private static void Sandbox()
+	{
 		Game.ToMainMenu();
 		SettingsManager.playTutorial = false;
 		Game.StartSandbox("");
-		Game.Frames(10);
-		Out("=== line");
+	}
+
+	/// <summary>A page of the open bar, by the submenu button that shows its name.</summary>
+	private static void Page(string name)
+	{
+		for (int i = 0; i < 4; i++)
+		{
+			if (Game.Screen.Contains("SubMenu/SubMenuButton(Clone)[" + i + "]/label: " + name + "\n"))
+			{
+				Game.Do("click SubMenu/SubMenuButton(Clone)[" + i + "]");
+				return;
+			}
+		}
+		Assert.Fail("no page " + name + "\n" + Game.Screen);
+	}
+
+	private static void Console(string command)
+	{
+		Game.Do("key shift+Escape", "type " + command, "key Return", "key shift+Escape");
+	}
+
+	/// <summary>A random petition, offered at once as the console's command asks.</summary>
+	private static ScenarioData.Objective Petition()
+	{
+		Console("scenario activate random");
+		Game.Until(delegate { return Game.State.m_scenarioManager.m_objectives != null; }, 200, "a petition");
+		return Game.State.m_scenarioManager.m_objectives[0];
+	}
+
+	/// <summary>A new bus line, added as the line bar's new-line button adds it.</summary>
+	private static LineData NewLine(int number)
+	{
 		GameState state = Game.State;
 		LineData line = new LineData();
 		line.m_gameState = state;
 		line.m_type = DataStoreManager.GetVehicleTypeInfo("bus");
-		line.m_number = 1;
+		line.m_number = number;
 		line.m_timeTables = new LineData.TimeTable[6];
-		for (int k = 0; k < 6; k++)
-			line.m_timeTables[k] = TimetableDialog.GenerateDefaultTimetable(k);
+		for (int i = 0; i < 6; i++)
+			line.m_timeTables[i] = TimetableDialog.GenerateDefaultTimetable(i);
 		line.UpdateBounds();
 		state.m_actionManager.AddAction(new AddObjectAction(line, state.m_localPlayer));
-		Game.Frames(5);
-		GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().SelectedObject = line;
-		Game.Frames(5);
-		Out(Game.Screen);
-		Game.Do("click editButton");
-		Game.Frames(3);
-		Out(Game.Screen);
-		Game.Do("text InputDialog(Clone)/input Downtown", "click InputDialog(Clone)/OK");
-		Game.Frames(5);
-		Out(Game.Screen);
-		Game.Do("hover GameHUD/StatusBar/moneyTooltip");
-		Game.Frames(30);
-		Out(Game.Screen);
-		Game.Do("click GameHUD/Views");
-		Game.Frames(5);
-		Game.Do("click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
-		Game.Frames(5);
-		Out(Game.Screen);
-		Out("view " + Game.State.m_dataManager.m_dataviewState);
+		Game.Until(delegate { return line.m_objectID != 0; }, 30, "the new line");
+		return line;
+	}
+
+	private static InfoTool Info
+	{
+		get { return GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>(); }
+	}
+
+	private static CompanyData Company
+	{
+		get { return Game.State.m_localPlayer.m_playerData.m_companyData; }
+	}
+
+	/// <summary>The money on the status bar, in cents.</summary>
+	private static long Money()
+	{
+		string screen = Game.Screen;
+		int start = screen.IndexOf("moneyLabel: $") + 13;
+		string text = screen.Substring(start, screen.IndexOf('\n', start) - start);
+		return long.Parse(text.Replace(",", string.Empty).Replace(".", string.Empty));
 	}
 }
