@@ -57,18 +57,8 @@ public static partial class Scenes
 			bar.m_mapdataArea.AddComponent<ControlGrid>().m_prefab = area;
 			// The graphs page: a button per graph, and the choice of city or company graphs.
 			Grid(bar.m_graphsArea, typeof(GraphItem), typeof(Button));
-			foreach (string graphs in new string[] { "City", "Company" })
-			{
-				GameObject go = new GameObject(graphs.ToLowerInvariant() + "Graphs");
-				go.transform.parent = bar.m_graphsArea.transform;
-				go.AddComponent<BoxCollider>();
-				Checkbox check = go.AddComponent<Checkbox>();
-				check.option = true;
-				check.startsChecked = graphs == "City";
-				check.eventReceiver = bar.gameObject;
-				check.functionName = "On" + graphs + "Graphs";
-				go.AddComponent<UILabel>().text = graphs;
-			}
+			Option(bar, bar.m_graphsArea.transform, "cityGraphs", "OnCityGraphs", true);
+			Option(bar, bar.m_graphsArea.transform, "companyGraphs", "OnCompanyGraphs", false);
 			// The companies page: a row per company, with room for its players.
 			CompaniesRow row = Grid(bar.m_companiesArea, typeof(CompaniesRow)).m_prefab.GetComponent<CompaniesRow>();
 			row.m_players = new CompaniesPlayer[4];
@@ -77,6 +67,13 @@ public static partial class Scenes
 				row.m_players[i] = Placeholders.Prefab("player", new System.Type[] { typeof(CompaniesPlayer) }).GetComponent<CompaniesPlayer>();
 				row.m_players[i].transform.parent = row.transform;
 			}
+		};
+		s_prefabs[typeof(GraphPanel)] = delegate(Component c)
+		{
+			// The span of a graph: a day, a week or a month.
+			string[] spans = { "Day", "Week", "Month" };
+			for (int i = 0; i < spans.Length; i++)
+				Option(c, c.transform, spans[i].ToLowerInvariant() + "Button", "On" + spans[i] + "Button", i == ((GraphPanel)c).m_timeMode);
 		};
 		s_prefabs[typeof(GraphItem)] = delegate(Component c) { c.GetComponent<Button>().m_target = c.gameObject; };
 		s_prefabs[typeof(MapdataItem)] = delegate(Component c)
@@ -110,6 +107,8 @@ public static partial class Scenes
 			Toggle(panel.m_activeButton, panel, "OnActivatePress");
 			Toggle(panel.m_visibleButton, panel, "OnVisiblePress");
 		};
+		// A list of objects: a checkbox row each, with the object's name.
+		s_prefabs[typeof(ObjectPanel)] = delegate(Component c) { ((ObjectPanel)c).m_controlGrid.m_prefab = Row(typeof(InfoViewLabel), typeof(Checkbox)); };
 		s_prefabs[typeof(TimetableDialog)] = delegate(Component c)
 		{
 			// Tabs for the line's timetables, and a row of hours for each group of days.
@@ -180,6 +179,19 @@ public static partial class Scenes
 		button.functionName = handler;
 		button.startsChecked = false;
 		Label(button, button.name.Replace("Button", string.Empty));
+	}
+
+	/// <summary>One of a group of option buttons of a window: the one chosen is sent to the
+	/// window's handler.</summary>
+	private static void Option(Component window, Transform parent, string name, string handler, bool chosen)
+	{
+		GameObject go = new GameObject(name);
+		go.transform.parent = parent;
+		go.AddComponent<BoxCollider>();
+		Checkbox check = go.AddComponent<Checkbox>();
+		Toggle(check, window, handler);
+		check.option = true;
+		check.startsChecked = chosen;
 	}
 
 	/// <summary>What a button shows: its icon's name.</summary>
