@@ -221,25 +221,20 @@ public static partial class Scenes
 	private static void LinkedEconomy(List<GameObject> roots)
 	{
 		Transform hud = roots[6].transform;
-		Transform subMenu = hud.Find("SubMenu");
-		if (subMenu == null)
-		{
-			GameObject go = new GameObject("SubMenu");
-			go.transform.parent = hud;
-			go.SetActive(false);
-			GameObject prefab = Placeholders.Prefab("SubMenuButton", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
-			prefab.GetComponent<IconBarButton>().m_checkbox = prefab.GetComponent<Checkbox>();
-			go.AddComponent<ControlGrid>().m_prefab = prefab;
-			go.AddComponent<IconBarSubMenu>();
-			subMenu = go.transform;
-		}
+		// Each button opens its bar with a menu of the bar's pages.
 		foreach (string name in new string[] { "Company", "Views" })
 		{
 			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();
 			button.m_checkbox = button.GetComponent<Checkbox>();
 			button.m_checkbox.startsChecked = false;
-			button.m_subMenu = subMenu.GetComponent<IconBarSubMenu>();
 			button.panel = hud.Find(name == "Company" ? "CompanyBar" : "ViewBar").gameObject;
+			GameObject menu = new GameObject(name + "Menu");
+			menu.transform.parent = hud;
+			menu.SetActive(false);
+			GameObject prefab = Placeholders.Prefab("SubMenuButton", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
+			prefab.GetComponent<IconBarButton>().m_checkbox = prefab.GetComponent<Checkbox>();
+			menu.AddComponent<ControlGrid>().m_prefab = prefab;
+			button.m_subMenu = menu.AddComponent<IconBarSubMenu>();
 		}
 		// The tutorial watches the bars themselves; graph windows open in their own layer.
 		TutorialBar tutorial = hud.Find("TutorialBar").GetComponent<TutorialBar>();

@@ -64,7 +64,7 @@ public class EconomyTests
 		Game.Do("click GameHUD/Company");
 		Page("wages");
 		// The page is left before the half second that gathers a burst of edits has passed.
-		Game.Do("text WagesRow(Clone)[0]/wageEdit 25", "click SubMenu/SubMenuButton(Clone)[1]");
+		Game.Do("text WagesRow(Clone)[0]/wageEdit 25", "click CompanyMenu/SubMenuButton(Clone)[1]");
 		Game.Until(delegate { return Company.m_driverWage == 2500; }, 30, "the drivers' wage");
 	}
 
@@ -184,14 +184,14 @@ public class EconomyTests
 		Game.StartSandbox("");
 	}
 
-	/// <summary>A page of the open bar, by the submenu button that shows its name.</summary>
+	/// <summary>A page of an open bar, by the button of its menu that shows the page's name.</summary>
 	private static void Page(string name)
 	{
-		for (int i = 0; i < 4; i++)
+		foreach (string line in Game.Screen.Split('\n'))
 		{
-			if (Game.Screen.Contains("SubMenu/SubMenuButton(Clone)[" + i + "]/label: " + name + "\n"))
+			if (line.Contains("Menu/SubMenuButton(Clone)") && line.EndsWith("/label: " + name))
 			{
-				Game.Do("click SubMenu/SubMenuButton(Clone)[" + i + "]");
+				Game.Do("click " + line.Substring(0, line.Length - name.Length - 8));
 				return;
 			}
 		}
