@@ -160,7 +160,6 @@ public static partial class Scenes
 		Link(hud.Find("PetitionBar").GetComponent<PetitionBar>(), "m_miniViewport", miniViewport);
 		Link(roots[7].GetComponent<SelectionArrow>(), "m_miniViewport", miniViewport);
 		Link(roots[5].GetComponent<InfoTool>(), "m_transportButton", hud.Find("Transport").GetComponent<IconBarButton>());
-		hud.Find("PetitionBar").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(PetitionItem) });
 		// The pause menu's items are menu buttons.
 		hud.Find("PauseMenu").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
 		CameraController camera = roots[1].GetComponent<CameraController>();
