@@ -299,34 +299,50 @@ public class BuildingData : PlacementData
 	}
 
 	/// <summary>
-	/// Adds this building's homes, work places and leisure site to the city totals. Homes and work
-	/// places that have people count for those people's social groups; the rest are free.
+	/// The building joins the city: it gets its rows of homes and work places, the prefab's
+	/// counts scaled by the ruleset's multipliers (512 is 100%), all empty (an empty slot is a
+	/// free home or job, as the info and selection panels show them), and adds them to the city
+	/// totals.
 	/// </summary>
 	public void AddBuildingToCity()
 	{
+		m_residents = new CitizenData[m_prefabObject.m_homeCount * m_gameState.m_homeMultiplier >> 9];
+		m_employees = new CitizenData[m_prefabObject.m_workPlaceCount * m_gameState.m_workplaceMultiplier >> 9];
 		ChangeCityTotals(1);
 	}
 
+	/// <summary>
+	/// Each home and work place counts for the social group it is for (CityManager); it is free
+	/// while nobody holds it.
+	/// </summary>
 	private void ChangeCityTotals(int sign)
 	{
 		CityData cityData = m_gameState.m_cityManager.m_cityData;
-		int residents = (m_residents != null) ? m_residents.Length : 0;
-		int employees = (m_employees != null) ? m_employees.Length : 0;
-		cityData.m_totalHomeCount += sign * m_prefabObject.m_homeCount;
-		cityData.m_totalWorkPlaceCount += sign * m_prefabObject.m_workPlaceCount;
-		cityData.m_totalFreeHomesCount += sign * (m_prefabObject.m_homeCount - residents);
-		cityData.m_totalFreeWorkPlacesCount += sign * (m_prefabObject.m_workPlaceCount - employees);
+		for (int i = 0; i < m_residents.Length; i++)
+		{
+			CityData.SocialGroupData group = cityData.m_groupData[(int)CityManager.GetHomeGroup(m_prefabObject, i)];
+			group.m_homeCount += sign;
+			cityData.m_totalHomeCount += sign;
+			if (m_residents[i] == null || m_residents[i].m_home != this)
+			{
+				group.m_freeHomesCount += sign;
+				cityData.m_totalFreeHomesCount += sign;
+			}
+		}
+		for (int i = 0; i < m_employees.Length; i++)
+		{
+			CityData.SocialGroupData group = cityData.m_groupData[(int)CityManager.GetWorkPlaceGroup(m_prefabObject, i)];
+			group.m_workPlaceCount += sign;
+			cityData.m_totalWorkPlaceCount += sign;
+			if (m_employees[i] == null || m_employees[i].m_workPlace != this)
+			{
+				group.m_freeWorkPlacesCount += sign;
+				cityData.m_totalFreeWorkPlacesCount += sign;
+			}
+		}
 		if (m_prefabObject.m_recreationValue > 0)
 		{
 			cityData.m_totalLeisureCount += sign;
-		}
-		for (int i = 0; i < residents; i++)
-		{
-			cityData.m_groupData[(int)m_residents[i].m_socialGroup].m_homeCount += sign;
-		}
-		for (int i = 0; i < employees; i++)
-		{
-			cityData.m_groupData[(int)m_employees[i].m_socialGroup].m_workPlaceCount += sign;
 		}
 	}
 
@@ -349,35 +365,23 @@ public class BuildingData : PlacementData
 		{
 			m_gameState.m_lodManager.RemoveBuilding(this);
 		}
-		if (!SessionData.m_editorMode && m_gameState.m_cityManager != null)
+		if (!SessionData.m_editorMode && m_gameState.m_cityManager != null && m_residents != null)
 		{
+			for (int i = 0; i < m_residents.Length; i++)
+			{
+				if (m_residents[i] != null && m_residents[i].m_home == this)
+				{
+					m_residents[i].SetHome(null, true);
+				}
+			}
+			for (int i = 0; i < m_employees.Length; i++)
+			{
+				if (m_employees[i] != null && m_employees[i].m_workPlace == this)
+				{
+					m_employees[i].SetWorkPlace(null, true);
+				}
+			}
 			ChangeCityTotals(-1);
-			CityData cityData = m_gameState.m_cityManager.m_cityData;
-			if (m_residents != null)
-			{
-				for (int i = 0; i < m_residents.Length; i++)
-				{
-					if (m_residents[i].m_home == this)
-					{
-						// Leaving the home freed it; it goes with the building.
-						m_residents[i].SetHome(null, true);
-						cityData.m_groupData[(int)m_residents[i].m_socialGroup].m_freeHomesCount--;
-						cityData.m_totalFreeHomesCount--;
-					}
-				}
-			}
-			if (m_employees != null)
-			{
-				for (int i = 0; i < m_employees.Length; i++)
-				{
-					if (m_employees[i].m_workPlace == this)
-					{
-						m_employees[i].SetWorkPlace(null, true);
-						cityData.m_groupData[(int)m_employees[i].m_socialGroup].m_freeWorkPlacesCount--;
-						cityData.m_totalFreeWorkPlacesCount--;
-					}
-				}
-			}
 			m_residents = null;
 			m_employees = null;
 		}
@@ -385,17 +389,74 @@ public class BuildingData : PlacementData
 	}
 
 	/// <summary>
-	/// Windows are lit from 21:00 to 05:00; a change redraws the building.
+	/// Windows are lit from 21:00 to 05:00; a change redraws the building. A building of the city
+	/// has its turn there (CityManager.BuildingTick).
 	/// </summary>
 	public override void SimulationTick(uint frame, ref ulong seed)
 	{
 		base.SimulationTick(frame, ref seed);
+		if (!SessionData.m_editorMode && m_gameState.m_cityManager != null && m_residents != null)
+		{
+			m_gameState.m_cityManager.BuildingTick(this, ref seed);
+		}
 		int hour = m_gameState.m_simulationTime.Hour;
 		int lights = (hour < 5 || hour >= 21) ? (1 << 24) : 0;
 		if ((m_stateMask & (1 << 24)) != lights)
 		{
 			m_stateMask = (m_stateMask & ~(1 << 24)) | lights;
 			m_gameState.AddUpdatedObject(this, false);
+		}
+	}
+
+	/// <summary>
+	/// The buildings view shows who lives and works here: the colours of their social groups
+	/// (CitizenData.SocialGroupColors) mixed by head count, of the chosen group alone when one is
+	/// chosen, and nothing where nobody of it is.
+	/// </summary>
+	public override void DataViewStateUpdated(DataManager.DataviewState state, CitizenData.SocialGroup group, RoadType.Type group2, VehicleTypeObject group3, int time, CompanyData company)
+	{
+		Color32 color = new Color32(0, 0, 0, 0);
+		if (state == DataManager.DataviewState.Buildings && m_residents != null)
+		{
+			Color sum = new Color(0f, 0f, 0f, 0f);
+			int count = 0;
+			for (int i = 0; i < m_residents.Length; i++)
+			{
+				if (m_residents[i] != null && m_residents[i].m_home == this)
+				{
+					AddToView(m_residents[i], group, ref sum, ref count);
+				}
+			}
+			for (int i = 0; i < m_employees.Length; i++)
+			{
+				if (m_employees[i] != null && m_employees[i].m_workPlace == this)
+				{
+					AddToView(m_employees[i], group, ref sum, ref count);
+				}
+			}
+			if (count != 0)
+			{
+				color = sum / count;
+				color.a = 32;
+			}
+		}
+		if (color.r != m_dataviewColor.r || color.g != m_dataviewColor.g || color.b != m_dataviewColor.b || color.a != m_dataviewColor.a)
+		{
+			m_dataviewColor = color;
+			if (m_gameState.m_minimapRenderer != null)
+			{
+				UpdateMinimap(m_gameState.m_minimapRenderer, false);
+			}
+			m_gameState.AddUpdatedObject(this, false);
+		}
+	}
+
+	private static void AddToView(CitizenData citizen, CitizenData.SocialGroup group, ref Color sum, ref int count)
+	{
+		if (group == CitizenData.SocialGroup.AnySocialGroup || citizen.m_socialGroup == group)
+		{
+			sum += CitizenData.SocialGroupColors[(int)citizen.m_socialGroup];
+			count++;
 		}
 	}
 

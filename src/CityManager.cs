@@ -58,6 +58,7 @@ public class CityManager : MonoBehaviour
 	public void SimulationTick(uint frame)
 	{
 		TickCitizens(frame);
+		TickHomeless(frame);
 		// The economy moves on once an hour of game time.
 		DateTime now = m_gameState.m_simulationTime;
 		DateTime next = new DateTime(now.Ticks + m_gameState.m_frameTimeSpan);
@@ -128,6 +129,190 @@ public class CityManager : MonoBehaviour
 		}
 		citizen.m_nextCitizen = null;
 		m_previousCitizen = previous;
+	}
+
+	/// <summary>
+	/// A building's turn in the city, once every 256 frames (BuildingData.SimulationTick): its
+	/// empty homes are taken by homeless citizens of their groups or, as the city grows, by new
+	/// ones; its empty work places by unemployed citizens of theirs; the buildings view shows
+	/// them; and it becomes a target of the citizens' trips: of work vehicle trips to its area
+	/// type, and of leisure trips when it has recreation.
+	/// </summary>
+	public void BuildingTick(BuildingData building, ref ulong seed)
+	{
+		CityData city = m_cityData;
+		BuildingObject prefab = building.m_prefabObject;
+		CitizenData[] residents = building.m_residents;
+		for (int i = 0; i < residents.Length; i++)
+		{
+			// A citizen who left (or was removed) frees the slot; SetHome has already counted it.
+			if (residents[i] != null && residents[i].m_home != building)
+			{
+				residents[i] = null;
+			}
+			if (residents[i] == null)
+			{
+				residents[i] = MoveIn(building, GetHomeGroup(prefab, i), ref seed);
+			}
+		}
+		CitizenData[] employees = building.m_employees;
+		for (int i = 0; i < employees.Length; i++)
+		{
+			if (employees[i] != null && employees[i].m_workPlace != building)
+			{
+				employees[i] = null;
+			}
+			if (employees[i] == null)
+			{
+				CitizenData worker = city.m_groupData[(int)GetWorkPlaceGroup(prefab, i)].m_unemployed;
+				if (worker != null)
+				{
+					worker.SetWorkPlace(building, false);
+				}
+				employees[i] = worker;
+			}
+		}
+		DataManager data = m_gameState.m_dataManager;
+		building.DataViewStateUpdated(data.m_dataviewState, data.m_dataviewGroup, data.m_dataviewGroup2, data.m_dataviewGroup3, data.m_dataviewTime, data.m_dataviewCompany);
+		if (building is DepotData)
+		{
+			return;
+		}
+		if (city.m_nextTargetBuildings == null)
+		{
+			city.m_nextTargetBuildings = new BuildingData[CityData.AreaTypeCount, 4];
+		}
+		city.m_nextTargetBuildings[(int)prefab.m_areaType, FixedMath.Random(ref seed, 4u)] = building;
+		if (prefab.m_recreationValue > 0)
+		{
+			for (int i = 0; i < CitizenData.SocialGroupCount; i++)
+			{
+				CityData.SocialGroupData group = city.m_groupData[i];
+				int slot = FixedMath.Random(ref seed, 3u);
+				if (slot == 0)
+				{
+					group.m_nextLeisureSite = building;
+				}
+				else if (slot == 1)
+				{
+					group.m_nextLeisureSite2 = building;
+				}
+				else
+				{
+					group.m_nextLeisureSite3 = building;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Who takes an empty home of the group: the group's first homeless citizen, else, by the
+	/// city's growth, a new citizen of the group (names and looks follow from its ID and gender);
+	/// null when nobody does.
+	/// </summary>
+	private CitizenData MoveIn(BuildingData building, CitizenData.SocialGroup group, ref ulong seed)
+	{
+		CitizenData citizen = m_cityData.m_groupData[(int)group].m_homeless;
+		if (citizen == null)
+		{
+			if (FixedMath.Random(ref seed, 1024u) >= GetGrowthChance())
+			{
+				return null;
+			}
+			CitizenData.Gender gender = (CitizenData.Gender)FixedMath.Random(ref seed, 2u);
+			citizen = new CitizenData(m_gameState, FixedMath.RandomBits(ref seed, 31), group, gender);
+			citizen.AddCitizen();
+		}
+		citizen.SetHome(building, false);
+		return citizen;
+	}
+
+	/// <summary>
+	/// The chance in 1024 that an empty home is taken by a new citizen at a building's tick. At
+	/// full growth (100) a home waits half an hour of game time on average, so a new city fills
+	/// up within its first two hours (ScenarioData's citizen count task); 0 stops the growth. A
+	/// scenario's own growth setting applies on top of the session's.
+	/// </summary>
+	private int GetGrowthChance()
+	{
+		long growth = SessionData.m_cityGrowth;
+		ScenarioData scenario = m_gameState.m_scenarioManager != null ? m_gameState.m_scenarioManager.m_scenario : null;
+		if (scenario != null)
+		{
+			growth = growth * scenario.m_cityGrowth / 100;
+		}
+		long interval = 256L * m_gameState.m_frameTimeSpan;
+		return (int)Math.Min(1024L, interval * growth * 1024 / (100L * 30 * TimeSpan.TicksPerMinute));
+	}
+
+	/// <summary>
+	/// Once a game hour, a homeless citizen of each group that has no empty home left leaves
+	/// the city.
+	/// </summary>
+	private void TickHomeless(uint frame)
+	{
+		DateTime now = m_gameState.m_simulationTime;
+		if (new DateTime(now.Ticks + m_gameState.m_frameTimeSpan).Hour == now.Hour)
+		{
+			return;
+		}
+		for (int i = 0; i < CitizenData.SocialGroupCount; i++)
+		{
+			CityData.SocialGroupData group = m_cityData.m_groupData[i];
+			if (group.m_homeless != null && group.m_freeHomesCount <= 0)
+			{
+				group.m_homeless.RemoveCitizen();
+			}
+		}
+	}
+
+	/// <summary>
+	/// The social groups that live in, and that work at, a building of each area type
+	/// (CityData.AreaType order), as the names tell: families with students and pensioners in
+	/// houses and tenements, business people in villas, tourists where they stay; students at
+	/// the school. A building's homes and work places take their groups in turn.
+	/// </summary>
+	private static readonly CitizenData.SocialGroup[][] s_homeGroups = new CitizenData.SocialGroup[][]
+	{
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar, CitizenData.SocialGroup.WhiteCollar, CitizenData.SocialGroup.Student, CitizenData.SocialGroup.Pensioner },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.Student },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.Tourist },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.Tourist },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.Tourist },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar, CitizenData.SocialGroup.Student, CitizenData.SocialGroup.Pensioner },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar, CitizenData.SocialGroup.Student, CitizenData.SocialGroup.Pensioner },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BusinessPeople },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BusinessPeople, CitizenData.SocialGroup.Tourist }
+	};
+	private static readonly CitizenData.SocialGroup[][] s_workPlaceGroups = new CitizenData.SocialGroup[][]
+	{
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar, CitizenData.SocialGroup.WhiteCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar, CitizenData.SocialGroup.BusinessPeople },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.Student },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BlueCollar },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.BusinessPeople },
+		new CitizenData.SocialGroup[] { CitizenData.SocialGroup.WhiteCollar, CitizenData.SocialGroup.BusinessPeople }
+	};
+
+	public static CitizenData.SocialGroup GetHomeGroup(BuildingObject prefab, int index)
+	{
+		CitizenData.SocialGroup[] groups = s_homeGroups[(int)prefab.m_areaType];
+		return groups[index % groups.Length];
+	}
+
+	public static CitizenData.SocialGroup GetWorkPlaceGroup(BuildingObject prefab, int index)
+	{
+		CitizenData.SocialGroup[] groups = s_workPlaceGroups[(int)prefab.m_areaType];
+		return groups[index % groups.Length];
 	}
 
 	/// <summary>
@@ -317,8 +502,8 @@ public class CityManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// A building prefab, each as likely as its probability says; depots and landmarks are not
-	/// generated.
+	/// A building prefab that spawns automatically, each as likely as its probability says;
+	/// depots and landmarks are not generated.
 	/// </summary>
 	private BuildingObject GetRandomBuilding(ref ulong seed)
 	{
@@ -333,7 +518,7 @@ public class CityManager : MonoBehaviour
 					foreach (PlaceableDataStore.PlaceableInfo info in store.m_placeableInfo)
 					{
 						BuildingObject building = info.m_gameObject as BuildingObject;
-						if (building != null && !(building is DepotObject) && !(building is LandmarkObject))
+						if (building != null && building.m_spawnAutomatically && !(building is DepotObject) && !(building is LandmarkObject))
 						{
 							m_buildings.Add(building);
 						}

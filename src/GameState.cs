@@ -717,13 +717,13 @@ public class GameState : MonoBehaviour
 			// The terrain comes after the objects, which shape its final heights; no heights
 			// generate a new terrain.
 			m_terrainManager.serializableData = terrainData != null ? terrainData.m_data : default(TerrainManager.SerializableData);
-			if (!savedGame && !SessionData.m_editorMode && m_cityManager != null)
-			{
-				// A map's objects become the city's.
-				m_objectManager.ResetOwners(m_cityManager.m_cityData);
-			}
 			m_dataManager.serializableData = savedGame ? data.m_historyData : default(DataManager.SerializableData);
 			m_rulesetManager.serializableData = savedGame ? data.m_rulesetData : default(RulesetManager.SerializableData);
+			if (!savedGame && !SessionData.m_editorMode && m_cityManager != null)
+			{
+				// A map's objects become the city's, with homes and work places by the ruleset.
+				m_objectManager.ResetOwners(m_cityManager.m_cityData);
+			}
 			m_scenarioManager.serializableData = savedGame ? data.m_scenarioData : default(ScenarioManager.SerializableData);
 			Weather weather = FindWeather();
 			if (weather != null && data != null && data.m_hasWeatherData)

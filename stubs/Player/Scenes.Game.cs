@@ -10,6 +10,11 @@ public static partial class Scenes
 		s_prefabFields.AddRange(new string[] { "RoadTool.m_heightIndicator", "PlacementTool.m_heightIndicator", "InfoTool.m_inputDialog", "CompanyBar.m_errorDialog" });
 		// A menu button of a control grid (the pause menu's) is a checkbox.
 		s_prefabs[typeof(IconBarButton)] = delegate(Component c) { Link(c, "m_checkbox", c.GetComponent<Checkbox>() ?? c.gameObject.AddComponent<Checkbox>()); };
+		// A building's prefab and the far-away meshes are drawn with their materials, which the
+		// game copies for each instance.
+		s_prefabs[typeof(BuildingObject)] = Drawn;
+		s_prefabs[typeof(BuildingLOD)] = Drawn;
+		s_prefabs[typeof(RoadLOD)] = Drawn;
 		s_links["Loading"] = delegate(List<GameObject> roots) { roots[0].GetComponent<LoadingBar>().m_sceneRoot = roots.ToArray(); };
 		s_links["Game"] = delegate(List<GameObject> roots) { LinkedWorld("Game", roots); };
 		s_links["Editor"] = delegate(List<GameObject> roots) { LinkedWorld("Editor", roots); };
@@ -70,6 +75,12 @@ public static partial class Scenes
 		roots.Add(new RootSpec("DialogWindows", "DialogWindows"));
 		roots.Add(new RootSpec("GraphWindows", "GraphWindows"));
 		return roots.ToArray();
+	}
+
+	private static void Drawn(Component c)
+	{
+		if (c.renderer.sharedMaterial == null)
+			c.renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), c.name);
 	}
 
 	/// <summary>A button of the HUD's icon bar: a checkbox with its icon.</summary>

@@ -1,5 +1,7 @@
-// Jobs 2, 4 and 18: a sandbox game runs, is saved and loaded back, and its speed is set.
+// Jobs 2, 4 and 18: a sandbox game runs, its city fills up, it is saved and loaded back, and its
+// speed is set.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using StandIn;
 using UnityEngine;
@@ -30,6 +32,126 @@ public class GameTests
 		CompanyData company = Game.State.m_localPlayer.m_playerData.m_companyData;
 		Assert.NotNull(Game.State.m_dataManager.GetHistoryData(company, "company-value", false));
 		Assert.Empty(Engine.Errors);
+	}
+
+	[Fact]
+	public void TheMapsTownFillsUpAndItsCitizensGoToWork()
+	{
+		Isolated.Run(typeof(GameTests), nameof(CityBody));
+	}
+
+	private static void CityBody()
+	{
+		Game.ToMainMenu();
+		GameState state = StartTown();
+		CityData city = state.m_cityManager.m_cityData;
+		Assert.Equal(0, city.m_totalCitizenCount);
+		Assert.Equal(city.m_totalHomeCount, city.m_totalFreeHomesCount);
+		Game.Until(delegate { return Walker(city) != null; }, 1500, "a citizen walking");
+		CitizenData walker = Walker(city);
+		Assert.Contains(walker, walker.m_home.m_residents);
+		int population = city.m_totalCitizenCount;
+		// Everybody has a home; the free homes are the empty slots that the panels show.
+		Assert.Equal(city.m_totalHomeCount - population, city.m_totalFreeHomesCount);
+		Assert.Equal(city.m_totalFreeHomesCount, FreeHomes(state));
+		bool working = false;
+		for (CitizenData c = city.m_firstCitizen; c != null; c = c.m_nextCitizen)
+			working |= c.m_workPlace != null && Array.IndexOf(c.m_workPlace.m_employees, c) != -1;
+		Assert.True(working);
+		// The population graph, as its item in the views opens it.
+		GameObject.Find("GameHUD/ViewBar").GetComponent<ViewBar>().OpenGraphPanel(DataStoreManager.GetMenu("graphs").m_subMenus["city"].m_subMenus["population"]);
+		Game.Frames(300);
+		string screen = Game.Screen;
+		Assert.Contains("panelPrefab(Clone)/titleLabel: " + Locale.Get("GUI_GRAPH_population"), screen);
+		Assert.Contains("]: " + Locale.Get("GUI_ITEM_" + walker.m_socialGroup) + "\n", screen);
+		Assert.True(city.m_totalCitizenCount > population);
+		Assert.Empty(Engine.Errors);
+	}
+
+	[Fact]
+	public void ARemovedBuildingsPeopleLoseTheirHomesAndTheCountsFollow()
+	{
+		Isolated.Run(typeof(GameTests), nameof(RemovedBody));
+	}
+
+	private static void RemovedBody()
+	{
+		Game.ToMainMenu();
+		GameState state = StartTown();
+		CityData city = state.m_cityManager.m_cityData;
+		Game.Until(delegate { return city.m_totalCitizenCount >= 20; }, 1500, "20 citizens");
+		Game.Do("click GameHUD/Pause");
+		BuildingData home = city.m_firstCitizen.m_home;
+		List<CitizenData> people = new List<CitizenData>();
+		foreach (CitizenData c in home.m_residents)
+		{
+			if (c != null)
+				people.Add(c);
+		}
+		int homes = city.m_totalHomeCount;
+		state.m_actionManager.AddAction(new RemoveObjectAction(home, state.m_localPlayer));
+		Game.Frames(2);
+		Assert.Equal(homes - home.m_prefabObject.m_homeCount, city.m_totalHomeCount);
+		Assert.Equal(city.m_totalHomeCount - city.m_totalCitizenCount + people.Count, city.m_totalFreeHomesCount);
+		Assert.Equal(city.m_totalFreeHomesCount, FreeHomes(state));
+		foreach (CitizenData c in people)
+		{
+			Assert.Null(c.m_home);
+			Assert.Contains(c, Homeless(city, c.m_socialGroup));
+		}
+		// They move into free homes of their groups.
+		Game.Do("click GameHUD/Play");
+		Game.Until(delegate { return people.TrueForAll(delegate(CitizenData c) { return c.m_home != null; }); }, 1500, "new homes");
+		Assert.Equal(city.m_totalFreeHomesCount, FreeHomes(state));
+	}
+
+	/// <summary>A sandbox on the shipped map, at the fastest speed.</summary>
+	private static GameState StartTown()
+	{
+		GameState state = Game.StartSandbox("filename=" + Application.dataPath + "/Data/Maps/map1.map");
+		Engine.Errors.Clear();
+		Game.Do("click GameHUD/Fastest");
+		return state;
+	}
+
+	private static CitizenData Walker(CityData city)
+	{
+		for (CitizenData c = city.m_firstCitizen; c != null; c = c.m_nextCitizen)
+		{
+			if (c.m_status == CitizenData.Status.Walking && c.m_character != null)
+				return c;
+		}
+		return null;
+	}
+
+	private static List<CitizenData> Homeless(CityData city, CitizenData.SocialGroup group)
+	{
+		List<CitizenData> list = new List<CitizenData>();
+		for (CitizenData c = city.m_groupData[(int)group].m_homeless; c != null; c = c.m_nextHomeless)
+			list.Add(c);
+		return list;
+	}
+
+	/// <summary>The empty home slots of the map's buildings.</summary>
+	private static int FreeHomes(GameState state)
+	{
+		HashSet<ObjectData> seen = new HashSet<ObjectData>();
+		int free = 0;
+		foreach (MapDivision division in state.m_objectManager.m_divisions)
+		{
+			for (int i = 0; i < division.m_largeObjectNum; i++)
+			{
+				BuildingData building = division.m_largeObjects[i] as BuildingData;
+				if (building == null || !seen.Add(building))
+					continue;
+				foreach (CitizenData c in building.m_residents)
+				{
+					if (c == null || c.m_home != building)
+						free++;
+				}
+			}
+		}
+		return free;
 	}
 
 	[Fact]
