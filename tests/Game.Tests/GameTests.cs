@@ -58,8 +58,14 @@ public class GameTests
 		for (CitizenData c = city.m_firstCitizen; c != null; c = c.m_nextCitizen)
 			working |= c.m_workPlace != null && Array.IndexOf(c.m_workPlace.m_employees, c) != -1;
 		Assert.True(working);
-		// The population graph, as its item in the views opens it.
-		GameObject.Find("GameHUD/ViewBar").GetComponent<ViewBar>().OpenGraphPanel(DataStoreManager.GetMenu("graphs").m_subMenus["city"].m_subMenus["population"]);
+		// The population graph, chosen in the views bar's graphs page.
+		Game.Do("click GameHUD/Views");
+		foreach (string line in Game.Screen.Split('\n'))
+		{
+			if (line.Contains("ViewsMenu/SubMenuButton(Clone)") && line.EndsWith("/label: graphs"))
+				Game.Do("click " + line.Substring(0, line.Length - "/label: graphs".Length));
+		}
+		Game.Do("click graphsArea/cityGraphs", "click GraphItem(Clone)[0]");
 		Game.Frames(300);
 		string screen = Game.Screen;
 		Assert.Contains("panelPrefab(Clone)/titleLabel: " + Locale.Get("GUI_GRAPH_population"), screen);
@@ -108,6 +114,7 @@ public class GameTests
 	/// <summary>A sandbox on the shipped map, at the fastest speed.</summary>
 	private static GameState StartTown()
 	{
+		SettingsManager.playTutorial = false;
 		GameState state = Game.StartSandbox("filename=" + Application.dataPath + "/Data/Maps/map1.map");
 		Engine.Errors.Clear();
 		Game.Do("click GameHUD/Fastest");
