@@ -2,7 +2,8 @@
 // SendMessage to the object under the pointer (OnRaycastCollider with the hit point, OnHover,
 // OnPress, OnClick) or to the selected object (OnSelect, OnInput, OnSubmit on Return). The pointer
 // is the Player's input script:
-//   click PATH        the pointer moves onto the object at PATH and clicks it
+//   click PATH        the pointer moves onto the object at PATH and clicks it (or, when no object
+//                     has that path, the GUI control that showed PATH as its caption)
 //   hover PATH        the pointer moves onto the object at PATH
 //   text PATH VALUE   the UIInput at PATH is selected, VALUE typed into it (OnInput), then Return
 // Like the kit's own Update, the events of a line are delivered in the next frame, before the
@@ -124,6 +125,9 @@ public class UICamera : MonoBehaviour
 
 	static void Click(string path)
 	{
+		// Not an object's path: a caption the immediate-mode GUI drew in the last frame.
+		if (Engine.FindPath(path) == null && GUI.StandInClick(path))
+			return;
 		GameObject go = Target("click", path);
 		if (go == null)
 			return;

@@ -1,10 +1,10 @@
 // Stand-in for the engine's GUI: the immediate-mode controls. Nothing is drawn: in the Repaint
 // event each control adds what a person would read to StandIn.Engine.GuiLines (labels and boxes
-// as their text, buttons as [caption], toggles as [x] / [ ] caption, text fields as their text,
-// windows and areas as their title, grids as their captions with the selected one in *stars*).
-// Controls react to the OnGUI pass's events: a text field with the keyboard focus takes typed
-// characters, a button at a rect takes mouse presses, and any button, toggle or grid cell can be
-// clicked by its caption (StandInClick).
+// as their text, buttons as [caption], toggles as [x] / [ ] caption, text fields as their text or
+// _ when empty, windows and areas as their title, grids as their captions with the selected one in
+// *stars*). Controls react to the OnGUI pass's events: a text field with the keyboard focus takes
+// typed characters, a button at a rect takes mouse presses, and any button, toggle, grid cell or
+// text field can be clicked by its caption (StandInClick).
 using System.Collections.Generic;
 using StandIn;
 
@@ -87,6 +87,14 @@ namespace UnityEngine
 			}
 			s_clicks.Clear();
 			return events;
+		}
+
+		/// <summary>What the engine resets before each script's OnGUI: the skin, colours and enabled.</summary>
+		internal static void BeginScript()
+		{
+			s_skin = null;
+			s_color = s_backgroundColor = s_contentColor = Color.white;
+			s_enabled = true;
 		}
 
 		internal static void BeginEvent(Event e)
@@ -191,9 +199,14 @@ namespace UnityEngine
 			int id = GUIUtility.GetControlID(FocusType.Passive);
 			string caption = content.Caption;
 			Show("[" + caption + "]");
-			if (Clickable(caption))
-				return true;
 			Event e = Event.current;
+			if (Clickable(caption))
+			{
+				// The pointer that clicked it is over it.
+				if (rect != null)
+					e.mousePosition = GUIUtility.GUIToScreenPoint(new Vector2(rect.Value.x + rect.Value.width * 0.5f, rect.Value.y + rect.Value.height * 0.5f));
+				return true;
+			}
 			if (rect == null || e == null || !s_enabled)
 				return false;
 			Vector2 mouse = GUIUtility.ScreenToGUIPoint(e.mousePosition);
@@ -243,13 +256,20 @@ namespace UnityEngine
 			return result;
 		}
 
-		/// <summary>A text field: with the keyboard focus it takes the characters typed (KeyDown
-		/// events) at its cursor, Backspace and Delete; a single-line field ignores line breaks.</summary>
+		/// <summary>A text field: clicked (by its text, or _ when empty) it takes the keyboard
+		/// focus; with the focus it takes the characters typed (KeyDown events) at its cursor,
+		/// Backspace and Delete; a single-line field ignores line breaks.</summary>
 		internal static string DoTextField(string text, int maxLength, bool multiline)
 		{
 			text = text ?? string.Empty;
 			int id = GUIUtility.GetControlID(FocusType.Keyboard);
-			Show(text);
+			string caption = text.Length > 0 ? text : "_";
+			Show(caption);
+			if (Clickable(caption))
+			{
+				GUIUtility.keyboardControl = id;
+				return text;
+			}
 			Event e = Event.current;
 			if (e == null || e.type != EventType.KeyDown || GUIUtility.keyboardControl != id || !s_enabled)
 				return text;
@@ -415,8 +435,9 @@ namespace UnityEngine
 			return string.Empty;
 		}
 
-		/// <summary>Gives the keyboard focus to the control of that name, now if it was drawn
-		/// before, else when it is next drawn.</summary>
+		/// <summary>Gives the keyboard focus to the control of that name: now if it was drawn
+		/// before, and again when it is next drawn, since controls drawn before it may change its
+		/// id.</summary>
 		public static void FocusControl(string name)
 		{
 			GUIUtility.s_focusRequest = null;
@@ -427,11 +448,8 @@ namespace UnityEngine
 			}
 			foreach (KeyValuePair<int, string> entry in GUIUtility.s_names)
 			{
-				if (entry.Value == name)
-				{
+				if (entry.Value == name && entry.Key <= GUIUtility.s_nextId)
 					GUIUtility.keyboardControl = entry.Key;
-					return;
-				}
 			}
 			GUIUtility.s_focusRequest = name;
 		}

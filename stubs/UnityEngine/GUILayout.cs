@@ -190,7 +190,8 @@ namespace UnityEngine
 		{
 			Place(GUI.Content(string.Empty), GUI.skin.horizontalSlider, options);
 			GUIUtility.GetControlID(FocusType.Passive);
-			return value;
+			// The slider's thumb stays on the bar: the value comes back within its ends.
+			return Mathf.Clamp(value, Mathf.Min(leftValue, rightValue), Mathf.Max(leftValue, rightValue));
 		}
 
 		public static string TextField(string text, params GUILayoutOption[] options)

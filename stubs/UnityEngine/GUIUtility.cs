@@ -8,7 +8,8 @@ namespace UnityEngine
 {
 	public class GUIUtility
 	{
-		private static int s_nextId;
+		/// <summary>The last id handed out in this event.</summary>
+		internal static int s_nextId;
 		private static int s_keyboardControl;
 		private static int s_hotControl;
 		private static readonly Dictionary<int, object> s_stateObjects = new Dictionary<int, object>();
@@ -83,6 +84,15 @@ namespace UnityEngine
 		/// <summary>A new event of the OnGUI pass: ids start again.</summary>
 		internal static void BeginEvent()
 		{
+			// names of ids the last event did not reach belong to controls no longer drawn
+			List<int> gone = new List<int>();
+			foreach (int id in s_names.Keys)
+			{
+				if (id > s_nextId)
+					gone.Add(id);
+			}
+			foreach (int id in gone)
+				s_names.Remove(id);
 			s_nextId = 0;
 			s_nextName = null;
 			s_offset = Vector2.zero;

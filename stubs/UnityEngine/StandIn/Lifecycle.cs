@@ -214,8 +214,12 @@ namespace StandIn
 		{
 			foreach (MonoBehaviour mb in Snapshot())
 			{
-				if (mb.m_started && Runs(mb) && Find(mb.GetType(), name) != null)
-					Invoke(mb, name);
+				if (!mb.m_started || !Runs(mb) || Find(mb.GetType(), name) == null)
+					continue;
+				// Each script's OnGUI starts from the default GUI state.
+				if (name == "OnGUI")
+					UnityEngine.GUI.BeginScript();
+				Invoke(mb, name);
 			}
 		}
 

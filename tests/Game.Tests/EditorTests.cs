@@ -1,0 +1,241 @@
+// The map editor, the scenario editor and the campaign, from the main menu behind the ownership
+// check, as the menu items start them.
+using System.IO;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+public class EditorTests
+{
+	[Fact]
+	public void EditorNewMapGeneratorAndBrushShapeTheGround()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(GeneratorAndBrushBody));
+	}
+
+	private static void GeneratorAndBrushBody()
+	{
+		TerrainManager terrain = StartEditor("newmap", null).m_terrainManager;
+		Assert.Contains("[gui] " + string.Format(Locale.Get("ID_MAP_LABEL"), string.Empty) + "\n", Game.Screen);
+		Assert.Equal(0f, Highest(terrain));
+		// The terrain tool opens on its generators, the Voronoi filter first.
+		Game.Do("click Terrain", "click Apply");
+		WaitForTools();
+		Assert.True(Highest(terrain) > 100f, "the Voronoi filter raises peaks");
+
+		// The height brush, stroked under the mouse, raises the ground there.
+		Game.Do("click Edit");
+		Vector3 ground = UnderMouse();
+		float before = terrain.SampleFinalHeight(ground);
+		Stroke(1);
+		float raised = terrain.SampleFinalHeight(ground);
+		Assert.True(raised > before + 7f, "raised from " + before + " to " + raised);
+	}
+
+	[Fact]
+	public void EditorFlattenBrushStopsAtItsTarget()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(FlattenBody));
+	}
+
+	private static void FlattenBody()
+	{
+		TerrainManager terrain = StartEditor("newmap", null).m_terrainManager;
+		Game.Do("click Terrain", "click Edit");
+		Vector3 ground = UnderMouse();
+		Stroke(1);
+		Assert.Equal(15f, terrain.SampleFinalHeight(ground));
+		// Flatten to the target 0: 7.5 a step, so the third step would go below it.
+		Game.Do("click " + Locale.Get("ID_TE_FLATTEN_TT"));
+		Stroke(2);
+		Assert.Equal(0f, terrain.SampleFinalHeight(ground));
+	}
+
+	[Fact]
+	public void NormalizeMapsTheLowestGroundToItsMinimumAndTheHighestToItsMaximum()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(NormalizeBody));
+	}
+
+	private static void NormalizeBody()
+	{
+		TerrainManager terrain = StartEditor("newmap", null).m_terrainManager;
+		int size = terrain.m_resolution;
+		float[,] heights = new float[size, size];
+		heights[100, 200] = -6f;
+		heights[300, 400] = 10f;
+		terrain.SetHeights(0, 0, heights);
+		// The normalize filter's own preset maps the map's range onto 0..1.
+		Game.Do("click Terrain", "click " + Locale.Get("ID_TE_NORMALIZE_FILTER_TT"), "click Apply");
+		WaitForTools();
+		Assert.Equal(0f, terrain.GetHeight(200, 100));
+		Assert.Equal(1f, terrain.GetHeight(400, 300));
+		Assert.Equal(0.375f, terrain.GetHeight(0, 0));
+	}
+
+	[Fact]
+	public void GeneratorSettingsStayForTheNextEditorSession()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(SettingsBody));
+	}
+
+	private static void SettingsBody()
+	{
+		StartEditor("newmap", null);
+		Game.Do("click Terrain", "click " + Locale.Get("ID_TE_SINE_TT"), "click " + Locale.Get("ID_TE_ADD"));
+		ExitToMenu();
+		StartEditor("newmap", null);
+		Game.Do("click Terrain");
+		string screen = Game.Screen;
+		Assert.Contains("Linear | *Sine* | Tangent", screen);
+		Assert.Contains("Blend | *Add* | Subtract", screen);
+	}
+
+	[Fact]
+	public void EditorSavesTheMapUnderTheUserMapsAndTheSandboxDialogListsIt()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(SaveMapBody));
+	}
+
+	private static void SaveMapBody()
+	{
+		StartEditor("newmap", null);
+		Game.Do("click " + Locale.Get("ID_SAVE_LEVEL_TT"), "click _", "type hills", "click OK");
+		string file = Application.persistentDataPath + "/Maps/hills.map";
+		Game.Until(delegate { return File.Exists(file) && !ProgressBar.IsShowing(); }, 300, "the map saved");
+		Game.Frames(1);
+		Assert.Contains("[gui] " + string.Format(Locale.Get("ID_MAP_LABEL"), "hills") + "\n", Game.Screen);
+		ExitToMenu();
+		Game.MenuAction("OnDialog", MenuItem("main", "sandbox"));
+		Game.Until(delegate { return Game.Screen.Contains("SandboxDialog(Clone)/filesArea/prefab(Clone)[1]: *hills"); }, 30, "the sandbox dialog lists the map");
+	}
+
+	[Fact]
+	public void ScenarioEditorSavesAnObjectiveWithItsTaskAndLoadsThem()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(ScenarioBody));
+	}
+
+	private static void ScenarioBody()
+	{
+		Game.ToMainMenu();
+		// The user has a map of their own; the new-scenario item's file dialog hands it over.
+		string maps = Application.persistentDataPath + "/Maps";
+		Directory.CreateDirectory(maps);
+		File.Copy(Application.dataPath + "/Data/Maps/map1.map", maps + "/valley.map");
+		StartEditor("newscenario", maps + "/valley.map");
+		Game.Do("click _", "type Link the valley", "click " + Locale.Get("ID_TASK_TYPE_0"), "click " + Locale.Get("ID_TASK_TYPE_1"));
+		Game.Do("click " + Locale.Get("ID_SAVE_LEVEL_TT"), "click _", "type first", "click OK");
+		string file = Application.persistentDataPath + "/Scenarios/first.scenario";
+		Game.Until(delegate { return File.Exists(file) && !ProgressBar.IsShowing(); }, 300, "the scenario saved");
+		ExitToMenu();
+
+		// The load-scenario item's file dialog hands the file over.
+		GameState state = StartEditor("loadscenario", file);
+		Assert.Equal(maps + "/valley.map", state.m_lastMapName);
+		ScenarioData scenario = state.m_scenarioManager.m_scenario;
+		Assert.Equal("*valley", scenario.m_mapFileName);
+		Assert.Single(scenario.m_objectives);
+		Assert.Equal("Link the valley", scenario.m_objectives[0].m_descriptionText);
+		Assert.Equal(ScenarioData.Task.Type_BuildLines, scenario.m_objectives[0].m_tasks[0].m_type);
+		string screen = Game.Screen;
+		Assert.Contains("[gui] " + string.Format(Locale.Get("ID_SCENARIO_LABEL"), "first") + "\n", screen);
+		Assert.Contains("[gui] [" + Locale.Get("ID_TASK_TYPE_1") + "]\n", screen);
+	}
+
+	[Fact]
+	public void CampaignScenarioObjectivePassesByTheConsoleCommand()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(CampaignBody));
+	}
+
+	private static void CampaignBody()
+	{
+		Game.ToMainMenu();
+		// The tutorial is switched off, as the settings dialog's tutorial box does; with it on, a
+		// first campaign plays the tutorial instead.
+		SettingsManager.playTutorial = false;
+		Game.MenuAction("OnDialog", MenuItem("main", "campaign"));
+		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)"); }, 30, "the campaign's scenarios");
+		Game.Do("click CampaignDialog(Clone)/OK");
+		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted && Game.State.m_scenarioManager.m_objectives != null; }, 900, "the scenario's objective");
+		ScenarioData.Objective objective = Game.State.m_scenarioManager.m_objectives[0];
+		Assert.Equal("default/scenario1", objective.m_scenarioName);
+		Assert.Equal(ScenarioData.Objective.State_Waiting, objective.m_state);
+		// The petition is accepted as its button does.
+		Game.State.m_actionManager.AddAction(new PetitionAction(objective, true, Game.State.m_localPlayer));
+		Game.Until(delegate { return objective.m_state == ScenarioData.Objective.State_Active; }, 60, "the objective taken on");
+		Game.Frames(60);
+		Assert.Equal(ScenarioData.Objective.State_Active, objective.m_state);
+		Game.Do("key shift+Escape", "type scenario pass objective", "key Return");
+		Game.Until(delegate { return objective.m_state == ScenarioData.Objective.State_Completed; }, 300, "the objective passed");
+	}
+
+	// ---- steps ----
+
+	private static MenuDataStore.MenuItemInfo MenuItem(string page, string name)
+	{
+		return DataStoreManager.GetMenu("mainmenu").m_subMenus[page].m_subMenus[name].m_item;
+	}
+
+	/// <summary>From the main menu, the editor as the editor page's item starts it: the new-map
+	/// item by itself, the others with the file their dialog hands over.</summary>
+	private static GameState StartEditor(string item, string file)
+	{
+		if (GameObject.FindWithTag("MainMenu") == null)
+			Game.ToMainMenu();
+		// The pointer rests on the middle of the screen.
+		Game.Do("mouse " + Screen.width / 2 + " " + Screen.height / 2);
+		MenuDataStore.MenuItemInfo info = MenuItem("editor", item);
+		if (file == null)
+			Game.MenuAction(info.m_action, info);
+		else
+			Game.MenuAction(Utilities.StringSplit(info.m_options, ',')[0].Substring(3), file);
+		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the editor");
+		Game.Frames(2);
+		return Game.State;
+	}
+
+	private static void ExitToMenu()
+	{
+		Game.Do("click " + Locale.Get("ID_EXIT_BUTTON"), "click " + Locale.Get("ID_OK"));
+		Game.Until(delegate { return GameObject.FindWithTag("MainMenu") != null && DataStoreManager.GetMenu("mainmenu") != null; }, 300, "the main menu");
+	}
+
+	private static void WaitForTools()
+	{
+		Game.Frames(2);
+		Game.Until(delegate { return !ProgressBar.IsShowing(); }, 5000, "the tool to finish");
+	}
+
+	private static float Highest(TerrainManager terrain)
+	{
+		float highest = float.MinValue;
+		foreach (float h in terrain.GetHeights(0, 0, terrain.m_resolution, terrain.m_resolution))
+			highest = Mathf.Max(highest, h);
+		return highest;
+	}
+
+	/// <summary>The ground under the pointer, as the camera sees it once it has come to rest over
+	/// the ground.</summary>
+	private static Vector3 UnderMouse()
+	{
+		Transform camera = GameObject.FindWithTag("MainCamera").transform;
+		Vector3 last = Vector3.zero;
+		Game.Until(delegate { bool rest = camera.position == last; last = camera.position; return rest; }, 300, "the camera to rest");
+		RaycastHit hit;
+		Ray ray = camera.camera.ScreenPointToRay(Input.mousePosition);
+		Assert.True(Physics.Raycast(ray, out hit, float.PositiveInfinity, 1 << LayerMask.NameToLayer("Terrain")), "the terrain under the pointer");
+		return hit.point;
+	}
+
+	/// <summary>The left button pressed where the pointer is, dragged over the same spot, released.</summary>
+	private static void Stroke(int drags)
+	{
+		string at = "mouse " + Screen.width / 2 + " " + Screen.height / 2;
+		Game.Do("mousedown 0");
+		for (int i = 0; i < drags; i++)
+			Game.Do(at);
+		Game.Do("mouseup 0");
+	}
+}
