@@ -20,8 +20,7 @@ public class EditorTests
 		Assert.Equal(0f, Highest(terrain));
 		// The terrain tool opens on its generators, the Voronoi filter first.
 		Game.Do("click Terrain", "click Apply");
-		WaitForTools();
-		Assert.True(Highest(terrain) > 100f, "the Voronoi filter raises peaks");
+		WaitForTools(delegate { return Highest(terrain) > 100f; }, "the Voronoi filter to raise peaks");
 
 		// The height brush, stroked under the mouse, raises the ground there.
 		Game.Do("click Edit");
@@ -67,7 +66,7 @@ public class EditorTests
 		terrain.SetHeights(0, 0, heights);
 		// The normalize filter's own preset maps the map's range onto 0..1.
 		Game.Do("click Terrain", "click " + Locale.Get("ID_TE_NORMALIZE_FILTER_TT"), "click Apply");
-		WaitForTools();
+		WaitForTools(delegate { return terrain.GetHeight(400, 300) != 10f; }, "the normalize filter");
 		Assert.Equal(0f, terrain.GetHeight(200, 100));
 		Assert.Equal(1f, terrain.GetHeight(400, 300));
 		Assert.Equal(0.375f, terrain.GetHeight(0, 0));
@@ -171,6 +170,22 @@ public class EditorTests
 		Game.Until(delegate { return objective.m_state == ScenarioData.Objective.State_Completed; }, 300, "the objective passed");
 	}
 
+	[Fact]
+	public void AFirstCampaignPlaysTheTutorialInsteadOfItsScenario()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(TutorialBody));
+	}
+
+	private static void TutorialBody()
+	{
+		Game.ToMainMenu();
+		Game.MenuAction("OnDialog", MenuItem("main", "campaign"));
+		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)"); }, 30, "the campaign's scenarios");
+		Game.Do("click CampaignDialog(Clone)/OK");
+		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TutorialBar/textLabel: " + Locale.Get("TUTORIAL_TEXT_1")); }, 900, "the tutorial's first step");
+		Assert.Null(Game.State.m_scenarioManager.m_scenarioFileName);
+	}
+
 	// ---- steps ----
 
 	private static MenuDataStore.MenuItemInfo MenuItem(string page, string name)
@@ -202,17 +217,21 @@ public class EditorTests
 		Game.Until(delegate { return GameObject.FindWithTag("MainMenu") != null && DataStoreManager.GetMenu("mainmenu") != null; }, 300, "the main menu");
 	}
 
-	private static void WaitForTools()
+	/// <summary>A generator works on a thread of its own; its progress bar goes once it is done.</summary>
+	private static void WaitForTools(System.Func<bool> done, string what)
 	{
-		Game.Frames(2);
-		Game.Until(delegate { return !ProgressBar.IsShowing(); }, 5000, "the tool to finish");
+		Game.Until(delegate { return done() && !ProgressBar.IsShowing(); }, 20000, what);
 	}
 
+	/// <summary>The highest ground, looked for every 16 height points.</summary>
 	private static float Highest(TerrainManager terrain)
 	{
 		float highest = float.MinValue;
-		foreach (float h in terrain.GetHeights(0, 0, terrain.m_resolution, terrain.m_resolution))
-			highest = Mathf.Max(highest, h);
+		for (int z = 0; z < terrain.m_resolution; z += 16)
+		{
+			for (int x = 0; x < terrain.m_resolution; x += 16)
+				highest = Mathf.Max(highest, terrain.GetHeight(x, z));
+		}
 		return highest;
 	}
 
