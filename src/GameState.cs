@@ -465,6 +465,8 @@ public class GameState : MonoBehaviour
 		m_instancePool = GetComponent<InstancePool>();
 		m_lightManager = GetComponent<LightManager>();
 		m_billboardManager = GetComponent<BillboardManager>();
+		// The trees' billboards: a group for each cell of the map's 8 by 8 grid (TreeData).
+		m_billboardManager.Initialize(64);
 		m_hudOrganizer = GetComponent<HudOrganizer>();
 
 		// Parents for the pooled map objects, spread round-robin by the objects that use them.

@@ -26,6 +26,10 @@ public static partial class Scenes
 			if (world != null)
 				world(roots);
 			GameObject tools = roots.Find(delegate(GameObject go) { return go.name == "PlayerTools"; });
+			// The asset browser shows a texture on a plane of its own.
+			GameObject plane = Placeholders.Prefab("PreviewPlane", new System.Type[] { typeof(MeshFilter), typeof(MeshRenderer) });
+			plane.renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), "PreviewPlane");
+			tools.GetComponent<AssetBrowser>().m_previewPlane = plane;
 			foreach (ToolBase tool in tools.GetComponents<ToolBase>())
 			{
 				string name;

@@ -51,6 +51,49 @@ public class EditorTests
 	}
 
 	[Fact]
+	public void EditorPaintsATextureAndPlantsTreesUnderTheBrush()
+	{
+		Isolated.Run(typeof(EditorTests), nameof(TexturesAndTreesBody));
+	}
+
+	private static void TexturesAndTreesBody()
+	{
+		GameState state = StartEditor("newmap", null);
+		Game.Do("click Terrain", "click Edit", "click " + Locale.Get("ID_TE_TEXTURE_TT"));
+		Vector3 ground = UnderMouse();
+		// The cell of the texture map under the pointer: the map spans its cells from edge to edge.
+		float span = FixedMath.FixedToFloat((state.m_terrainManager.m_resolution - 1) * state.m_terrainManager.m_scale);
+		int x = Mathf.FloorToInt((ground.x / span + 0.5f) * (state.m_terrainManager.m_resolution - 1));
+		int z = Mathf.FloorToInt((ground.z / span + 0.5f) * (state.m_terrainManager.m_resolution - 1));
+		// The asset browser offers the terrain's textures; grass is painted to full strength in two
+		// steps of 0.5.
+		Game.Do("click Grass");
+		Stroke(1);
+		Assert.Equal(255u, state.m_terrainManager.GetAlphamaps(x, z, 1, 1)[0, 0] & 0xFF);
+
+		Game.Do("click " + Locale.Get("ID_TE_TREE_TT"));
+		Stroke(1);
+		FixedBounds3D around;
+		around.minX = FixedMath.FloatToFixed(ground.x - 100f);
+		around.maxX = FixedMath.FloatToFixed(ground.x + 100f);
+		around.minZ = FixedMath.FloatToFixed(ground.z - 100f);
+		around.maxZ = FixedMath.FloatToFixed(ground.z + 100f);
+		around.minY = -10485760;
+		around.maxY = 10485760;
+		int trees = 0;
+		for (ObjectData o = state.m_objectManager.GetProps(around); o != null; )
+		{
+			ObjectData next = o.m_tempNext;
+			o.m_tempNext = null;
+			// A planted tree is drawn as a billboard.
+			if (o is TreeData && ((TreeData)o).m_billboardID != -1)
+				trees++;
+			o = next;
+		}
+		Assert.True(trees > 0, "trees planted");
+	}
+
+	[Fact]
 	public void NormalizeMapsTheLowestGroundToItsMinimumAndTheHighestToItsMaximum()
 	{
 		Isolated.Run(typeof(EditorTests), nameof(NormalizeBody));
