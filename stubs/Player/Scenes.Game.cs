@@ -126,8 +126,8 @@ public static partial class Scenes
 					renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), renderer.name);
 			}
 		}
-		// The tools start off; the tools controller turns on the one in use.
-		foreach (ToolBase tool in roots[5].GetComponents<ToolBase>())
+		// The tools of the tool window start off; the tools controller turns on the one in use.
+		foreach (ToolBase tool in roots[5].GetComponents<ToolBaseAnchored>())
 			tool.enabled = false;
 		// The sun's palette: one white colour.
 		ColorPalette sunLight = roots[2].GetComponent<Weather>().m_sunLightPalette;

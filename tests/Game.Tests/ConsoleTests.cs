@@ -68,7 +68,7 @@ public class ConsoleTests
 		Run("log enable Locale");
 		Assert.Contains("Loading English with", Run("locale set English"));
 		Assert.Contains("<< English\n", Run("locale list"));
-		Assert.Contains("[gui] << Locale unloaded\n[gui] clear close exit help locale log network setting\n[gui] [ ] ID_CON_COLLAPSE\n", Run("locale unload"));
+		Assert.Contains("[gui] << Locale unloaded\n[gui] clear close exit help locale log network setting\n[gui] _\n[gui] [ ] ID_CON_COLLAPSE\n", Run("locale unload"));
 		Assert.Contains("<< Locale is now set to: English\n", Run("locale set English"));
 		Game.Do("type clear", "key Return");
 		Game.Frames(1);
