@@ -117,7 +117,10 @@ public class Networking : Singleton<Networking>
 					ConsoleCommand.UserParameters(2) 
 				}),
 			new ConsoleCommand("disconnect", Command_Disconnect, "Stops listening / Disconnects"),
-			new ConsoleCommand("message", Command_Message, "Sends message to all connections - message <message>"),
+			new ConsoleCommand("message", Command_Message, "Sends message to all connections - message <message>", new ConsoleCommand[]
+				{
+					ConsoleCommand.UserParameter
+				}),
 			new ConsoleCommand("start", Command_Start, "Start session"),
 		});
 		Console.RegisterCommand(command);
@@ -148,7 +151,9 @@ public class Networking : Singleton<Networking>
 			
 		int port;
 		Networking.NatPunchthrough nat = Networking.NatPunchthrough.Never;
-		if(args[3] == "auto")
+		if(args.Length <= 3)
+			nat = Networking.NatPunchthrough.Never;
+		else if(args[3] == "auto")
 			nat = Networking.NatPunchthrough.Automatic;
 		else if(args[3] == "forced")
 			nat = Networking.NatPunchthrough.Always;
