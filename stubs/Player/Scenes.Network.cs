@@ -1,6 +1,7 @@
 // The scene table, continued: the lobby dialog's prefab as its file holds it: a company slot
 // prefab for each number of players a company can have (one to four), holding that many player
-// slots, and the ready checkbox that tells the dialog.
+// slots, the ready checkbox that tells the dialog, and its error dialog; the lobby that the
+// multiplayer end dialog opens for the next game.
 using StandIn;
 using UnityEngine;
 
@@ -34,6 +35,12 @@ public static partial class Scenes
 			lobby.m_readyCheckbox.eventReceiver = lobby.gameObject;
 			lobby.m_readyCheckbox.functionName = "OnReadyPressed";
 			lobby.m_readyCheckbox.startsChecked = false;
+			if (!(lobby.m_errorDialog is ErrorDialog))
+				lobby.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
+		};
+		s_prefabs[typeof(MultiplayerEndDialog)] = delegate(Component c)
+		{
+			((MultiplayerEndDialog)c).m_lobbyDialogPrefab = Placeholders.Prefab("lobbyDialog", new System.Type[] { typeof(UIPanel), typeof(LobbyDialog) }).GetComponent<LobbyDialog>();
 		};
 	}
 }

@@ -247,6 +247,14 @@ namespace StandIn
 
 		internal static NetworkConnectionError Listen(int connections, int port)
 		{
+			if (s_session != null && s_session.m_server)
+			{
+				// A server that initializes again starts anew: its clients are let go, and they
+				// connect again (the game's next lobby after a match does so).
+				foreach (Connection c in s_session.m_clients.ToArray())
+					c.Send(new byte[] { 1, 0, 0, 0, Bye });
+				End(s_session, true);
+			}
 			if (s_session != null)
 			{
 				Debug.LogError("Failed to initialize the server: a network session is already running");
