@@ -1,0 +1,230 @@
+// Multiplayer: a host's lobby, a second Player that joins it by address, ready, start, lockstep
+// play, kick and the end of a match. The second Player is either a Player process typing console
+// lines, or a second load of the game on a thread (behind the ownership check the Player alone
+// cannot leave the main menu); the two talk over TCP on this machine.
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using StandIn;
+using UnityEngine;
+using Xunit;
+
+public class NetworkTests
+{
+	// What the host game dialog sends to the lobby for two companies of one player each.
+	private const string Host = "mapname=coast,companies=2,players=1,iamhost,goaltarget=0,growth=100,timelimit=0,loans=100,private=0,rulesets=";
+
+	[Fact]
+	public void AConsoleJoinsTheHostsLobbyAndItsMessageArrives()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(ConsoleJoinBody));
+	}
+
+	private static void ConsoleJoinBody()
+	{
+		// The host's Console is opened at the start, so that it shows what arrives.
+		Game.Boot();
+		Game.Do("key shift+Escape");
+		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
+		Game.Do("click okButton");
+		Game.Until(delegate { return Game.Screen.Contains("errorDialog"); }, 60, "the error dialog");
+		int port = HostLobby("Anna", Host + ",goaltype=0");
+		Process other = StartPlayer("frames 5", "key shift+Escape", "frames 2",
+			"type setting set SettingsManager.m_playerName Bert", "key Return", "frames 2",
+			"type network connect 127.0.0.1 " + port, "key Return", "frames 60",
+			"type network message hello", "key Return", "frames 10", "screen", "quit");
+		string output = string.Empty;
+		try
+		{
+			Game.Until(delegate { return Game.Screen.Contains("playerSlot0/nameLabel: Bert"); }, 900, "the other Player's slot");
+			Game.Until(delegate { return Game.Screen.Contains("[gui] hello"); }, 300, "the other Player's message");
+			output = other.StandardOutput.ReadToEnd();
+			Assert.True(other.WaitForExit(30000));
+		}
+		finally
+		{
+			if (!other.HasExited)
+				other.Kill();
+		}
+		Assert.Contains("Player joined: Anna", output);
+	}
+
+	[Fact]
+	public void TwoPlayersReadyPlayInLockstepAndTheHostKicksTheOther()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(KickBody));
+	}
+
+	private static void KickBody()
+	{
+		Thread other = Second(nameof(KickedBody));
+		Game.ToMainMenu();
+		HostLobby("Anna", Host + ",goaltype=0");
+		ReadyAndStart("Bert");
+		// The other's speed reaches the host as a lockstep action of its frame.
+		Game.Until(delegate { return Game.State.m_players[1].m_gameSpeed == 2; }, 300, "the other Player's speed");
+		// What a company bar's kick button does.
+		GameState state = Game.State;
+		state.m_actionManager.AddAction(new KickPlayerAction(1, 1, state.m_localPlayer));
+		Game.Until(delegate { return !Singleton<Networking>.instance.m_players[1].m_connected; }, 300, "the kicked Player to leave");
+		Assert.True(state.m_players[1].m_kicked);
+		// The game goes on without the kicked Player's frames.
+		uint frame = state.m_simulationFrame;
+		Game.Frames(30);
+		Assert.True(state.m_simulationFrame > frame + 20);
+		End(other);
+	}
+
+	private static void KickedBody()
+	{
+		JoinLobby("Bert");
+		ReadyAndStart("Anna");
+		Game.Do("click GameHUD/Fast");
+		Game.Until(delegate { return Game.State.m_localPlayer.m_kicked && Singleton<Networking>.instance.m_connectionStatus == Networking.ConnectionStatus.None; }, 600, "the kick");
+	}
+
+	[Fact]
+	public void AMatchThatReachesItsGoalEndsForBothAndTheyMeetInTheNextLobby()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(EndBody));
+	}
+
+	private static void EndBody()
+	{
+		Thread other = Second(nameof(EndOtherBody));
+		Game.ToMainMenu();
+		// A company value of 0 is reached at once.
+		HostLobby("Anna", Host + ",goaltype=1");
+		ReadyAndStart("Bert");
+		EndAndMeet();
+		End(other);
+	}
+
+	private static void EndOtherBody()
+	{
+		JoinLobby("Bert");
+		ReadyAndStart("Anna");
+		EndAndMeet();
+	}
+
+	[Fact]
+	public void JoiningAnAddressWhereNoGameIsHostedShowsTheConnectionError()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(NoHostBody));
+	}
+
+	private static void NoHostBody()
+	{
+		Game.ToMainMenu();
+		Join(FreePort());
+		Game.Until(delegate { return Game.Screen.Contains(Locale.Get("GUI_dialog-connectionlost")); }, 300, "the connection error");
+		Assert.Equal(Networking.ConnectionStatus.Failed, Singleton<Networking>.instance.m_connectionStatus);
+	}
+
+	/// <summary>From the main menu, the host game dialog's lobby with its options, on a free
+	/// port of this machine set as the host port; returns the port.</summary>
+	private static int HostLobby(string name, string options)
+	{
+		SettingsManager.playerName = name;
+		SettingsManager.hostGamePort = FreePort();
+		MenuDataStore.MenuItemInfo item = DataStoreManager.GetMenu("mainmenu").m_subMenus["multiplayer"].m_subMenus["hostgame"].m_item;
+		item.m_gameObject.GetComponent<SandboxDialog>().m_lobbyDialog.CreateInstance(null, options);
+		Game.Frames(1);
+		Assert.Equal(Networking.ConnectionStatus.Listening, Singleton<Networking>.instance.m_connectionStatus);
+		AppDomain.CurrentDomain.SetData("net.port", SettingsManager.hostGamePort);
+		return SettingsManager.hostGamePort;
+	}
+
+	/// <summary>The second Player: from the main menu it joins the lobby at the host's port.</summary>
+	private static void JoinLobby(string name)
+	{
+		Game.ToMainMenu();
+		SettingsManager.playerName = name;
+		Game.Until(delegate { return AppDomain.CurrentDomain.GetData("net.port") != null; }, 3000, "the host's lobby");
+		Join((int)AppDomain.CurrentDomain.GetData("net.port"));
+	}
+
+	/// <summary>The lobby that the find game dialog opens for an address.</summary>
+	private static void Join(int port)
+	{
+		MenuDataStore.MenuItemInfo item = DataStoreManager.GetMenu("mainmenu").m_subMenus["multiplayer"].m_subMenus["findgame"].m_item;
+		item.m_gameObject.GetComponent<FindgameDialog>().m_lobbyDialog.CreateInstance(null, "address=127.0.0.1,port=" + port + ",guid=");
+	}
+
+	/// <summary>Once the other's slot shows in the lobby, ready; both go into the game.</summary>
+	private static void ReadyAndStart(string other)
+	{
+		Game.Until(delegate { return Game.Screen.Contains("playerSlot0/nameLabel: " + other); }, 900, "the other Player's slot");
+		Game.Do("click readyCheckbox");
+		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the game to start");
+		Assert.Equal(2, Game.State.m_players.Length);
+	}
+
+	/// <summary>The end dialog names the winner, the host's company; the host's next lobby
+	/// opens, and the other Player's one joins it.</summary>
+	private static void EndAndMeet()
+	{
+		Game.Until(delegate { return Game.Screen.Contains("titleLabel: " + string.Format(Locale.Get("GUI_MULTIPLAYER_WON_PATTERN"), Game.State.m_companies[0].m_name)); }, 300, "the end dialog");
+		string slot = "lobbyDialog(Clone)/companyArea/companySlot1(Clone)[{0}]/playerSlot0/nameLabel: {1}";
+		Game.Until(delegate { return Game.Screen.Contains(string.Format(slot, 0, "Anna")) && Game.Screen.Contains(string.Format(slot, 1, "Bert")); }, 600, "the next lobby");
+	}
+
+	private static int FreePort()
+	{
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		return port;
+	}
+
+	/// <summary>A Player process on a new user folder, reading these input lines.</summary>
+	private static Process StartPlayer(params string[] lines)
+	{
+		ProcessStartInfo info = new ProcessStartInfo("dotnet");
+		info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+		info.ArgumentList.Add(Isolated.DataPath);
+		info.ArgumentList.Add(Isolated.NewUserPath());
+		info.RedirectStandardInput = true;
+		info.RedirectStandardOutput = true;
+		info.RedirectStandardError = true;
+		Process process = Process.Start(info);
+		process.ErrorDataReceived += delegate { };
+		process.BeginErrorReadLine();
+		process.StandardInput.Write(string.Join("\n", lines) + "\n");
+		process.StandardInput.Close();
+		return process;
+	}
+
+	/// <summary>A second Player in a fresh load of the game on its own thread.</summary>
+	private static Thread Second(string body)
+	{
+		Thread thread = new Thread(delegate()
+		{
+			try
+			{
+				Isolated.Run(typeof(NetworkTests), body);
+			}
+			catch (Exception e)
+			{
+				AppDomain.CurrentDomain.SetData("net.failure", e.ToString());
+			}
+		});
+		AppDomain.CurrentDomain.SetData("net.port", null);
+		AppDomain.CurrentDomain.SetData("net.failure", null);
+		thread.Start();
+		return thread;
+	}
+
+	/// <summary>Runs the host's frames until the second Player is done; its failure fails the test.</summary>
+	private static void End(Thread other)
+	{
+		for (int i = 0; i < 900 && other.IsAlive; i++)
+			Game.Frames(1);
+		Assert.True(other.Join(1000), "the second Player to finish");
+		Assert.Null(AppDomain.CurrentDomain.GetData("net.failure"));
+	}
+}
