@@ -1,7 +1,8 @@
 // The scene table, continued: the lobby dialog's prefab as its file holds it: a company slot
 // prefab for each number of players a company can have (one to four), holding that many player
 // slots, the ready checkbox that tells the dialog, and its error dialog; the lobby that the
-// multiplayer end dialog opens for the next game.
+// multiplayer end dialog opens for the next game; the find game dialog's row of a game found at
+// an address, which selects it, and its buttons for an address and a new search.
 using StandIn;
 using UnityEngine;
 
@@ -38,9 +39,27 @@ public static partial class Scenes
 			if (!(lobby.m_errorDialog is ErrorDialog))
 				lobby.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
 		};
+		s_prefabs[typeof(FindgameDialog)] = delegate(Component c)
+		{
+			FindgameDialog find = (FindgameDialog)c;
+			GameObject row = Placeholders.Prefab("gameRow", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(Tooltip), typeof(FindgameDialogRow) });
+			row.GetComponent<Checkbox>().functionName = "OnSelectGame";
+			row.GetComponent<Checkbox>().startsChecked = false;
+			find.m_gamesArea.m_prefab = row;
+			foreach (string handler in new string[] { "OnManualAddress", "OnRefresh" })
+			{
+				GameObject go = new GameObject(handler.Substring(2));
+				go.transform.parent = find.transform;
+				go.AddComponent<BoxCollider>();
+				Button button = go.AddComponent<Button>();
+				button.m_target = find.gameObject;
+				button.m_event = handler;
+				go.AddComponent<UILabel>().text = handler.Substring(2);
+			}
+		};
 		s_prefabs[typeof(MultiplayerEndDialog)] = delegate(Component c)
 		{
-			((MultiplayerEndDialog)c).m_lobbyDialogPrefab = Placeholders.Prefab("lobbyDialog", new System.Type[] { typeof(UIPanel), typeof(LobbyDialog) }).GetComponent<LobbyDialog>();
+			((MultiplayerEndDialog)c).m_lobbyDialogPrefab = Placeholders.Prefab("LobbyDialog", new System.Type[] { typeof(UIPanel), typeof(LobbyDialog) }).GetComponent<LobbyDialog>();
 		};
 	}
 }

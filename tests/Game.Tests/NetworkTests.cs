@@ -39,7 +39,7 @@ public class NetworkTests
 		string output = string.Empty;
 		try
 		{
-			Game.Until(delegate { return Game.Screen.Contains("playerSlot0/nameLabel: Bert"); }, 900, "the other Player's slot");
+			Game.Until(delegate { return Game.Screen.Contains(Slot(1, "Bert")); }, 900, "the other Player's slot");
 			Game.Until(delegate { return Game.Screen.Contains("[gui] hello"); }, 300, "the other Player's message");
 			output = other.StandardOutput.ReadToEnd();
 			Assert.True(other.WaitForExit(30000));
@@ -62,15 +62,16 @@ public class NetworkTests
 	{
 		Thread other = Second(nameof(KickedBody));
 		Game.ToMainMenu();
-		HostLobby("Anna", Host + ",goaltype=0");
-		ReadyAndStart("Bert");
+		HostLobby("Anna", Host.Replace("companies=2", "companies=3") + ",goaltype=0");
+		// The other Player joins the emptiest company, then takes the third.
+		ReadyAndStart(Slot(2, "Bert"));
 		// The other's speed reaches the host as a lockstep action of its frame.
 		Game.Until(delegate { return Game.State.m_players[1].m_gameSpeed == 2; }, 300, "the other Player's speed");
 		// What a company bar's kick button does.
 		GameState state = Game.State;
 		state.m_actionManager.AddAction(new KickPlayerAction(1, 1, state.m_localPlayer));
-		Game.Until(delegate { return !Singleton<Networking>.instance.m_players[1].m_connected; }, 300, "the kicked Player to leave");
-		Assert.True(state.m_players[1].m_kicked);
+		// The kicked Player leaves once its own game applies the kick.
+		Game.Until(delegate { return state.m_players[1].m_kicked && !Singleton<Networking>.instance.m_players[1].m_connected; }, 300, "the kicked Player to leave");
 		// The game goes on without the kicked Player's frames.
 		uint frame = state.m_simulationFrame;
 		Game.Frames(30);
@@ -81,7 +82,10 @@ public class NetworkTests
 	private static void KickedBody()
 	{
 		JoinLobby("Bert");
-		ReadyAndStart("Anna");
+		Game.Until(delegate { return Game.Screen.Contains(Slot(1, "Bert")); }, 900, "the own slot");
+		Game.Do("click companySlot1(Clone)[2]/playerSlot0");
+		Game.Until(delegate { return Game.Screen.Contains(Slot(2, "Bert")); }, 300, "the move to the third company");
+		ReadyAndStart(Slot(0, "Anna"));
 		Game.Do("click GameHUD/Fast");
 		Game.Until(delegate { return Game.State.m_localPlayer.m_kicked && Singleton<Networking>.instance.m_connectionStatus == Networking.ConnectionStatus.None; }, 600, "the kick");
 	}
@@ -98,7 +102,9 @@ public class NetworkTests
 		Game.ToMainMenu();
 		// A company value of 0 is reached at once.
 		HostLobby("Anna", Host + ",goaltype=1");
-		ReadyAndStart("Bert");
+		ReadyAndStart(Slot(1, "Bert"));
+		// The host's end would close the session before the other Player's game has started.
+		Await("net.started");
 		EndAndMeet();
 		End(other);
 	}
@@ -106,7 +112,8 @@ public class NetworkTests
 	private static void EndOtherBody()
 	{
 		JoinLobby("Bert");
-		ReadyAndStart("Anna");
+		ReadyAndStart(Slot(0, "Anna"));
+		AppDomain.CurrentDomain.SetData("net.started", true);
 		EndAndMeet();
 	}
 
@@ -143,7 +150,7 @@ public class NetworkTests
 	{
 		Game.ToMainMenu();
 		SettingsManager.playerName = name;
-		Game.Until(delegate { return AppDomain.CurrentDomain.GetData("net.port") != null; }, 3000, "the host's lobby");
+		Await("net.port");
 		Join((int)AppDomain.CurrentDomain.GetData("net.port"));
 	}
 
@@ -154,10 +161,16 @@ public class NetworkTests
 		item.m_gameObject.GetComponent<FindgameDialog>().m_lobbyDialog.CreateInstance(null, "address=127.0.0.1,port=" + port + ",guid=");
 	}
 
-	/// <summary>Once the other's slot shows in the lobby, ready; both go into the game.</summary>
-	private static void ReadyAndStart(string other)
+	/// <summary>A player's slot in the lobby: the first of a company of one.</summary>
+	private static string Slot(int company, string name)
 	{
-		Game.Until(delegate { return Game.Screen.Contains("playerSlot0/nameLabel: " + other); }, 900, "the other Player's slot");
+		return "LobbyDialog(Clone)/companyArea/companySlot1(Clone)[" + company + "]/playerSlot0/nameLabel: " + name;
+	}
+
+	/// <summary>Once the other's slot shows in the lobby, ready; both go into the game.</summary>
+	private static void ReadyAndStart(string otherSlot)
+	{
+		Game.Until(delegate { return Game.Screen.Contains(otherSlot); }, 900, "the other Player's slot");
 		Game.Do("click readyCheckbox");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the game to start");
 		Assert.Equal(2, Game.State.m_players.Length);
@@ -168,8 +181,8 @@ public class NetworkTests
 	private static void EndAndMeet()
 	{
 		Game.Until(delegate { return Game.Screen.Contains("titleLabel: " + string.Format(Locale.Get("GUI_MULTIPLAYER_WON_PATTERN"), Game.State.m_companies[0].m_name)); }, 300, "the end dialog");
-		string slot = "lobbyDialog(Clone)/companyArea/companySlot1(Clone)[{0}]/playerSlot0/nameLabel: {1}";
-		Game.Until(delegate { return Game.Screen.Contains(string.Format(slot, 0, "Anna")) && Game.Screen.Contains(string.Format(slot, 1, "Bert")); }, 600, "the next lobby");
+		Game.Until(delegate { return Game.Screen.Contains(Slot(0, "Anna")) && Game.Screen.Contains(Slot(1, "Bert")); }, 600, "the next lobby");
+		Assert.Equal(Network.isServer ? Networking.ConnectionStatus.Listening : Networking.ConnectionStatus.Connected, Singleton<Networking>.instance.m_connectionStatus);
 	}
 
 	private static int FreePort()
@@ -214,9 +227,18 @@ public class NetworkTests
 			}
 		});
 		AppDomain.CurrentDomain.SetData("net.port", null);
+		AppDomain.CurrentDomain.SetData("net.started", null);
 		AppDomain.CurrentDomain.SetData("net.failure", null);
 		thread.Start();
 		return thread;
+	}
+
+	/// <summary>Waits (running no frames) for what the other Player tells.</summary>
+	private static void Await(string key)
+	{
+		for (int i = 0; i < 3000 && AppDomain.CurrentDomain.GetData(key) == null && AppDomain.CurrentDomain.GetData("net.failure") == null; i++)
+			Thread.Sleep(10);
+		Assert.True(AppDomain.CurrentDomain.GetData(key) != null, key + " " + AppDomain.CurrentDomain.GetData("net.failure"));
 	}
 
 	/// <summary>Runs the host's frames until the second Player is done; its failure fails the test.</summary>
@@ -225,6 +247,7 @@ public class NetworkTests
 		for (int i = 0; i < 900 && other.IsAlive; i++)
 			Game.Frames(1);
 		Assert.True(other.Join(1000), "the second Player to finish");
-		Assert.Null(AppDomain.CurrentDomain.GetData("net.failure"));
+		string failure = (string)AppDomain.CurrentDomain.GetData("net.failure");
+		Assert.True(failure == null, failure);
 	}
 }
