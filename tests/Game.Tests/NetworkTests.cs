@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using StandIn;
 using UnityEngine;
@@ -32,24 +33,24 @@ public class NetworkTests
 		Game.Do("click okButton");
 		Game.Until(delegate { return Game.Screen.Contains("errorDialog"); }, 60, "the error dialog");
 		int port = HostLobby("Anna", Host + ",goaltype=0");
-		Process other = StartPlayer("frames 5", "key shift+Escape", "frames 2",
+		StringBuilder output = new StringBuilder();
+		Process other = StartPlayer(output, "frames 5", "key shift+Escape", "frames 2",
 			"type setting set SettingsManager.m_playerName Bert", "key Return", "frames 2",
 			"type network connect 127.0.0.1 " + port, "key Return", "frames 60",
 			"type network message hello", "key Return", "frames 10", "screen", "quit");
-		string output = string.Empty;
 		try
 		{
 			Game.Until(delegate { return Game.Screen.Contains(Slot(1, "Bert")); }, 900, "the other Player's slot");
 			Game.Until(delegate { return Game.Screen.Contains("[gui] hello"); }, 300, "the other Player's message");
-			output = other.StandardOutput.ReadToEnd();
 			Assert.True(other.WaitForExit(30000));
+			other.WaitForExit();
 		}
 		finally
 		{
 			if (!other.HasExited)
 				other.Kill();
 		}
-		Assert.Contains("Player joined: Anna", output);
+		Assert.Contains("Player joined: Anna", output.ToString());
 	}
 
 	[Fact]
@@ -67,6 +68,10 @@ public class NetworkTests
 		ReadyAndStart(Slot(2, "Bert"));
 		// The other's speed reaches the host as a lockstep action of its frame.
 		Game.Until(delegate { return Game.State.m_players[1].m_gameSpeed == 2; }, 300, "the other Player's speed");
+		// While the other's frames do not come, the host waits for them and says so.
+		Game.Until(delegate { return Game.Screen.Contains(Locale.Get("GUI_TIMEOUT_TEXT") + "\\n\\nBert: "); }, 300, "the timeout dialog");
+		AppDomain.CurrentDomain.SetData("net.waited", true);
+		Game.Until(delegate { return !Game.Screen.Contains(Locale.Get("GUI_TIMEOUT_TEXT")); }, 300, "the other Player's frames");
 		// What a company bar's kick button does.
 		GameState state = Game.State;
 		state.m_actionManager.AddAction(new KickPlayerAction(1, 1, state.m_localPlayer));
@@ -87,6 +92,8 @@ public class NetworkTests
 		Game.Until(delegate { return Game.Screen.Contains(Slot(2, "Bert")); }, 300, "the move to the third company");
 		ReadyAndStart(Slot(0, "Anna"));
 		Game.Do("click GameHUD/Fast");
+		// The game stops for a while, as a Player's that hangs.
+		Await("net.waited");
 		Game.Until(delegate { return Game.State.m_localPlayer.m_kicked && Singleton<Networking>.instance.m_connectionStatus == Networking.ConnectionStatus.None; }, 600, "the kick");
 	}
 
@@ -194,8 +201,9 @@ public class NetworkTests
 		return port;
 	}
 
-	/// <summary>A Player process on a new user folder, reading these input lines.</summary>
-	private static Process StartPlayer(params string[] lines)
+	/// <summary>A Player process on a new user folder, reading these input lines; what it prints
+	/// goes to output.</summary>
+	private static Process StartPlayer(StringBuilder output, params string[] lines)
 	{
 		ProcessStartInfo info = new ProcessStartInfo("dotnet");
 		info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
@@ -205,7 +213,9 @@ public class NetworkTests
 		info.RedirectStandardOutput = true;
 		info.RedirectStandardError = true;
 		Process process = Process.Start(info);
+		process.OutputDataReceived += delegate(object sender, DataReceivedEventArgs e) { lock (output) output.AppendLine(e.Data); };
 		process.ErrorDataReceived += delegate { };
+		process.BeginOutputReadLine();
 		process.BeginErrorReadLine();
 		process.StandardInput.Write(string.Join("\n", lines) + "\n");
 		process.StandardInput.Close();
@@ -228,6 +238,7 @@ public class NetworkTests
 		});
 		AppDomain.CurrentDomain.SetData("net.port", null);
 		AppDomain.CurrentDomain.SetData("net.started", null);
+		AppDomain.CurrentDomain.SetData("net.waited", null);
 		AppDomain.CurrentDomain.SetData("net.failure", null);
 		thread.Start();
 		return thread;
