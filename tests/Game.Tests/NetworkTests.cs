@@ -16,7 +16,7 @@ using Xunit;
 public class NetworkTests
 {
 	// What the host game dialog sends to the lobby for two companies of one player each.
-	private const string Host = "mapname=coast,companies=2,players=1,iamhost,goaltarget=0,growth=100,timelimit=0,loans=100,private=0,rulesets=";
+	private const string Host = "mapname=map1,companies=2,players=1,iamhost,goaltarget=0,growth=100,timelimit=0,loans=100,private=0,rulesets=";
 
 	[Fact]
 	public void AConsoleJoinsTheHostsLobbyAndItsMessageArrives()

@@ -337,8 +337,8 @@ namespace StandIn
 					if (go.transform.m_parent == null && !go.m_dontDestroyOnLoad && !go.m_destroyed)
 						go.DestroyNow();
 				}
-				LoadedLevel = name;
 			}
+			LoadedLevel = additive ? LoadedLevel + "+" + name : name;
 			Log("loading scene " + name);
 			List<GameObject> built = new List<GameObject>();
 			Lifecycle.Suspend();
