@@ -202,10 +202,19 @@ namespace StandIn
 			foreach (Type t in components)
 			{
 				Component c = go.AddComponent(t);
+				Drawn(c);
 				if (depth < MaxDepth)
 					Fill(c, depth);
 			}
 			return go;
+		}
+
+		/// <summary>A placeholder's renderer draws with a blank material, as the art would give it.</summary>
+		private static void Drawn(Component c)
+		{
+			Renderer renderer = c as Renderer;
+			if (renderer != null && renderer.sharedMaterial == null)
+				renderer.sharedMaterial = (Material)Blank(typeof(Material), c.gameObject.name);
 		}
 
 		/// <summary>A placeholder asked for a component it lacks: it grows one.</summary>
@@ -219,6 +228,7 @@ namespace StandIn
 			try
 			{
 				c = go.AddComponent(concrete);
+				Drawn(c);
 				Fill(c, 1 + Depth(c));
 			}
 			finally
