@@ -252,6 +252,42 @@ public class JunctionData : RoadBaseData
 		}
 	}
 
+	/// <summary>
+	/// The ray meets the junction where it crosses the junction's level within its reach: as far
+	/// from the centre as a road begins, and at least half that road's width.
+	/// </summary>
+	public override bool Raycast(Vector3 origin, Vector3 direction, ref float closest)
+	{
+		if (m_roads == null || direction.y == 0f)
+		{
+			return false;
+		}
+		Vector3 centre = m_position;
+		float distance = (centre.y - origin.y) / direction.y;
+		if (distance < 0f || distance >= closest)
+		{
+			return false;
+		}
+		float reach = 0f;
+		for (int i = 0; i < m_roads.Length; i++)
+		{
+			RoadData road = m_roads[i].m_road;
+			if (road == null || road.m_segments == null || road.m_segments.Length == 0)
+			{
+				continue;
+			}
+			Vector3 end = StartsHere(road) ? road.m_segments[0].m_v1 : road.m_segments[road.m_segments.Length - 1].m_v4;
+			reach = Mathf.Max(reach, Mathf.Max(new Vector2(end.x - centre.x, end.z - centre.z).magnitude, FixedMath.FixedToFloat(road.m_type.GetWidth() >> 1)));
+		}
+		Vector3 hit = origin + direction * distance;
+		if (new Vector2(hit.x - centre.x, hit.z - centre.z).magnitude > reach)
+		{
+			return false;
+		}
+		closest = distance;
+		return true;
+	}
+
 	public override int GetLayer()
 	{
 		if (m_typeInfo != null)

@@ -1180,8 +1180,8 @@ public class ObjectManager : MonoBehaviour
 						{
 							// The crossed range is padded by 8192, a one-cell margin, on the minor
 							// axis.
-							int minDivZ = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(current.z, next.z)) + 4194304 - 8192 >> 16);
-							int maxDivZ = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(current.z, next.z)) + 4194304 + 8192 >> 16);
+							int minDivZ = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(previous.z, next.z)) + 4194304 - 8192 >> 16);
+							int maxDivZ = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(previous.z, next.z)) + 4194304 + 8192 >> 16);
 							if (maxDivZ >= minDivZ)
 							{
 								FixedBounds3D bounds = default(FixedBounds3D);
@@ -1242,8 +1242,8 @@ public class ObjectManager : MonoBehaviour
 					{
 						if (divX <= 127)
 						{
-							int minDivZ = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(current.z, next.z)) + 4194304 - 8192 >> 16);
-							int maxDivZ = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(current.z, next.z)) + 4194304 + 8192 >> 16);
+							int minDivZ = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(previous.z, next.z)) + 4194304 - 8192 >> 16);
+							int maxDivZ = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(previous.z, next.z)) + 4194304 + 8192 >> 16);
 							if (maxDivZ >= minDivZ)
 							{
 								FixedBounds3D bounds = default(FixedBounds3D);
@@ -1301,8 +1301,8 @@ public class ObjectManager : MonoBehaviour
 				{
 					if (divZ >= 0)
 					{
-						int minDivX = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(current.x, next.x)) + 4194304 - 8192 >> 16);
-						int maxDivX = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(current.x, next.x)) + 4194304 + 8192 >> 16);
+						int minDivX = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(previous.x, next.x)) + 4194304 - 8192 >> 16);
+						int maxDivX = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(previous.x, next.x)) + 4194304 + 8192 >> 16);
 						if (maxDivX >= minDivX)
 						{
 							FixedBounds3D bounds = default(FixedBounds3D);
@@ -1359,8 +1359,8 @@ public class ObjectManager : MonoBehaviour
 				{
 					if (divZ <= 127)
 					{
-						int minDivX = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(current.x, next.x)) + 4194304 - 8192 >> 16);
-						int maxDivX = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(current.x, next.x)) + 4194304 + 8192 >> 16);
+						int minDivX = Mathf.Max(0, FixedMath.FloatToFixed(Mathf.Min(previous.x, next.x)) + 4194304 - 8192 >> 16);
+						int maxDivX = Mathf.Min(127, FixedMath.FloatToFixed(Mathf.Max(previous.x, next.x)) + 4194304 + 8192 >> 16);
 						if (maxDivX >= minDivX)
 						{
 							FixedBounds3D bounds = default(FixedBounds3D);

@@ -13,6 +13,7 @@ public static partial class Scenes
 		s_prefabs[typeof(StopObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Roads"); };
 		s_prefabs[typeof(BuildingObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); };
 		s_prefabs[typeof(PropObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); };
+		s_prefabs[typeof(HudObject)] = Hud;
 		foreach (string scene in new string[] { "Game", "Editor" })
 		{
 			System.Action<List<GameObject>> world;
@@ -24,6 +25,21 @@ public static partial class Scenes
 					world(roots);
 				LinkedTools(name, roots);
 			};
+		}
+	}
+
+	/// <summary>A marker over a stop, depot or vehicle: a background sprite and a label, on the
+	/// layer that the line tool's ray picks.</summary>
+	private static void Hud(Component hud)
+	{
+		hud.gameObject.layer = LayerMask.NameToLayer("HUD");
+		BoxCollider box = hud.gameObject.AddComponent<BoxCollider>();
+		box.size = new Vector3(24f, 24f, 1f);
+		foreach (System.Type widget in new System.Type[] { typeof(UISprite), typeof(UILabel) })
+		{
+			GameObject child = new GameObject(widget == typeof(UISprite) ? "background" : "label");
+			child.transform.parent = hud.transform;
+			child.AddComponent(widget);
 		}
 	}
 

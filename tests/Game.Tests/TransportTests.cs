@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -18,17 +19,57 @@ public class TransportTests
 		return r;
 	}
 
-	private static string At(Camera cam, float x, float z)
+	private static Vector3 s_centre;
+
+	private static string At(float x, float z)
 	{
-		Vector3 p = cam.WorldToScreenPoint(new Vector3(x, 0, z));
-		return "mouse " + (int)p.x + " " + (int)p.y;
+		Vector3 p = Camera.main.WorldToScreenPoint(new Vector3(s_centre.x + x, 0, s_centre.z + z));
+		return "mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
 	}
 
-	private static System.Collections.Generic.List<ObjectData> Objects(GameState state)
+	private static void Click(string at)
 	{
-		System.Collections.Generic.List<ObjectData> list = new System.Collections.Generic.List<ObjectData>();
+		Game.Do(at);
+		Game.Do("mousedown 0", "mouseup 0");
+		Game.Frames(2);
+	}
+
+	private static List<ObjectData> Objects(GameState state)
+	{
+		List<ObjectData> list = new List<ObjectData>();
 		for (uint id = 1; id < 2000; id++) { ObjectData o = state.m_objectManager.GetObject(id); if (o != null) list.Add(o); }
 		return list;
+	}
+
+	private static void Tool(string path)
+	{
+		string[] parts = path.Split('/');
+		MenuDataStore.Menu menu = DataStoreManager.GetMenu(parts[0]);
+		for (int i = 1; i < parts.Length; i++) menu = menu.m_subMenus[parts[i]];
+		GameObject.Find("GameHUD/Tools").SendMessage(menu.m_item.m_action, menu.m_item);
+	}
+
+	private static void Road(float x1, float z1, float x2, float z2)
+	{
+		Click(At(x1, z1));
+		Click(At(x2, z2));
+		Click(At(x2, z2));
+		RoadTool rt = GameObject.FindWithTag("PlayerTools").GetComponent<RoadTool>();
+		Engine.LogOutput("ROAD " + x1 + "," + z1 + " -> " + x2 + "," + z2 + " errors" + Errs(rt));
+	}
+
+	private static void Dump(GameState state)
+	{
+		foreach (ObjectData o in Objects(state))
+		{
+			StopData sd = o as StopData;
+			RoadData rd = o as RoadData;
+			JunctionData jd = o as JunctionData;
+			if (sd != null) { RoadData r = sd.GetRoad(); Engine.LogOutput("STOPINFO " + sd.m_objectID + " road=" + (r == null ? 0 : r.m_objectID) + " lane=" + sd.m_laneIndex + " mask=" + (r == null ? 0 : r.m_lanes[sd.m_laneIndex].m_typeMask).ToString("x")); }
+			else if (rd != null) Engine.LogOutput("ROADINFO " + rd.m_objectID + " start=" + rd.m_startJunction.m_objectID + " end=" + rd.m_endJunction.m_objectID + " v1=" + rd.m_segments[0].m_v1.x / 1024 + "," + rd.m_segments[0].m_v1.z / 1024 + " v4=" + rd.m_segments[rd.m_segments.Length - 1].m_v4.x / 1024 + "," + rd.m_segments[rd.m_segments.Length - 1].m_v4.z / 1024);
+			else if (jd != null) Engine.LogOutput("JUNC " + jd.m_objectID + " roads=" + jd.m_roads.Length + " at " + jd.m_position.x / 1024 + "," + jd.m_position.z / 1024);
+			else Engine.LogOutput("OBJ " + o.GetType().Name + " " + o.m_objectID);
+		}
 	}
 
 	private static void ScratchBody()
@@ -38,31 +79,67 @@ public class TransportTests
 		Game.ToMainMenu();
 		GameState state = Game.StartSandbox("");
 		Game.Frames(30);
-		MenuDataStore.Menu road = DataStoreManager.GetMenu("tools").m_subMenus["roads"].m_subMenus["road"];
-		GameObject.Find("GameHUD/Tools").SendMessage(road.m_item.m_action, road.m_item);
-		Camera cam = Camera.main;
-		Engine.LogOutput("CAM " + cam.transform.position.x + "," + cam.transform.position.y + "," + cam.transform.position.z + " fwd " + cam.transform.forward.x + "," + cam.transform.forward.y + "," + cam.transform.forward.z + " fov " + cam.fieldOfView + " near " + cam.nearClipPlane);
-		Engine.LogOutput("PIX " + cam.pixelWidth + "x" + cam.pixelHeight + " aspect " + cam.aspect + " center dir " + cam.ScreenPointToRay(new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0)).direction.x + "," + cam.ScreenPointToRay(new Vector3(cam.pixelWidth / 2f, cam.pixelHeight / 2f, 0)).direction.y + " fwd->screen " + cam.WorldToScreenPoint(cam.transform.position + cam.transform.forward * 100) + " rot " + cam.transform.rotation.eulerAngles + " q " + cam.transform.rotation.x + "," + cam.transform.rotation.y + "," + cam.transform.rotation.z + "," + cam.transform.rotation.w + " parent " + (cam.transform.parent == null ? "none" : cam.transform.parent.name));
-		foreach (TerrainCollider tc in UnityEngine.Object.FindObjectsOfType(typeof(TerrainCollider))) Engine.LogOutput("TER " + tc.transform.position + " size " + tc.terrainData.size + " b " + tc.bounds.min + " " + tc.bounds.max + " scale " + tc.terrainData.heightmapScale);
-		for (int y = 100; y < 720; y += 100) { Ray r = cam.ScreenPointToRay(new Vector3(640, y, 0)); RaycastHit h; bool ok = Physics.Raycast(r, out h, 100000, 1 << 9); Engine.LogOutput("RAY y=" + y + " o=" + r.origin + " d=" + r.direction.x + "," + r.direction.y + "," + r.direction.z + " " + ok + " " + h.point); }
-		foreach (string line in new string[] { At(cam, -1200, -3000), "mousedown 0", "mouseup 0", At(cam, -700, -3000), "mousedown 0", "mouseup 0", "mousedown 0", "mouseup 0" })
+		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
+		Game.Frames(90);
+		RaycastHit centre;
+		Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2, Screen.height / 2, 0)), out centre, 100000f, 1 << LayerMask.NameToLayer("Terrain"));
+		s_centre = centre.point;
+		Engine.LogOutput("CAM " + Camera.main.transform.position + " fwd " + Camera.main.transform.forward + " centre " + s_centre + " -100,-60 at " + At(-100, -60) + " 100,60 at " + At(100, 60));
+		Tool("tools/roads/road");
+		Road(-100, -60, 100, -60);
+		Road(100, -60, 100, 60);
+		Road(100, 60, -100, 60);
+		Road(-100, 60, -100, -60);
+		Tool("tools/structures/bus/bus-stop");
+		Click(At(-50, -63));
+		Click(At(50, -63));
+		Tool("tools/structures/bus/bus-depot");
+		Click(At(0, -57));
+		Game.Frames(5);
+		Dump(state);
+		LineData bus = new LineData();
+		bus.m_gameState = state;
+		bus.m_type = DataStoreManager.GetVehicleTypeInfo("bus");
+		bus.m_number = 1;
+		bus.m_timeTables = new LineData.TimeTable[6];
+		for (int k = 0; k < 6; k++) bus.m_timeTables[k] = TimetableDialog.GenerateDefaultTimetable(k);
+		bus.UpdateBounds();
+		state.m_actionManager.AddAction(new AddObjectAction(bus, state.m_localPlayer));
+		Game.Frames(5);
+		LineData temp = new LineData();
+		temp.m_gameState = state; temp.m_type = bus.m_type; temp.m_number = 1; temp.m_timeTables = bus.m_timeTables;
+		LineTool lt = GameObject.FindWithTag("PlayerTools").GetComponent<LineTool>();
+		lt.SetLines(bus, temp);
+		GameObject.FindWithTag("PlayerTools").GetComponent<ToolsController>().currentTool = lt;
+		List<ObjectData> order = new List<ObjectData>();
+		foreach (ObjectData o in Objects(state)) if (o is DepotData) order.Add(o);
+		foreach (ObjectData o in Objects(state)) if (o is StopData) order.Add(o);
+		order.Add(order[0]);
+		foreach (ObjectData o in order)
 		{
-			Game.Do(line);
+			MapObject mo = o.m_mapObject;
+			HudObject hud = o is DepotData ? ((DepotObject)mo).m_hudObject : ((StopObject)mo).m_hudObject;
+			Vector3 sp = Camera.main.WorldToScreenPoint(hud.transform.position);
+			Game.Do("mouse " + (int)sp.x + " " + (int)sp.y);
+			Game.Frames(5);
+			Game.Do("mousedown 0", "mouseup 0");
 			Game.Frames(3);
-			RoadTool rt = GameObject.FindWithTag("PlayerTools").GetComponent<RoadTool>();
-			Engine.LogOutput("STEP " + line + " errors=" + rt.m_errorCount + " tool=" + rt.enabled + Errs(rt));
+			Engine.LogOutput("LSTEP errors=" + lt.m_errorCount + Errs(lt) + " stops=" + (bus.m_stops == null ? 0 : bus.m_stops.Length) + " complete=" + bus.m_complete);
 		}
-		MenuDataStore.Menu stop = DataStoreManager.GetMenu("tools").m_subMenus["structures"].m_subMenus["bus"].m_subMenus["bus-stop"];
-		GameObject.Find("GameHUD/Tools").SendMessage(stop.m_item.m_action, stop.m_item);
-		foreach (string line in new string[] { At(cam, -1100, -3000), "mousedown 0", "mouseup 0", At(cam, -800, -3000), "mousedown 0", "mouseup 0" })
+		Game.Do("mouse 10 10");
+		VehicleObject busPrefab = DataStoreManager.GetVehicleInfo("standard-bus");
+		DepotData dep = (DepotData)order[0];
+		LineData.TimeTable[] tables = new LineData.TimeTable[] { TimetableDialog.GenerateTimetable(127, 8 * TimeSpan.TicksPerHour, 22 * TimeSpan.TicksPerHour, 5 * TimeSpan.TicksPerMinute, 0, 0u) };
+		state.m_actionManager.AddAction(new SetTimeTableAction(bus, tables, state.m_localPlayer));
+		state.m_actionManager.AddAction(new SetVehicleAction(dep, null, -1, dep.m_nextID, 1, busPrefab, state.m_localPlayer));
+		for (int f = 0; f < 40; f++)
 		{
-			Game.Do(line);
-			Game.Frames(3);
-			PlacementTool pt = GameObject.FindWithTag("PlayerTools").GetComponent<PlacementTool>();
-			Engine.LogOutput("PSTEP " + line + " errors=" + pt.m_errorCount + " tool=" + pt.enabled + Errs(pt));
+			Game.Frames(30);
+			string v = "";
+			if (bus.m_vehicles != null) foreach (LineData.Vehicle lv in bus.m_vehicles) v += " [" + lv.m_nextStopIndex + " dep " + lv.m_nextDeparture + " pos " + (lv.m_vehicle == null ? "-" : (lv.m_vehicle.m_position.x / 1024) + "," + (lv.m_vehicle.m_position.z / 1024) + " err=" + lv.m_vehicle.m_errorState + " obj=" + (lv.m_vehicle.m_gameObject != null)) + "]";
+			string paths = "";
+			foreach (LineData.Stop st in bus.m_stops) paths += (st.m_path == null ? "null" : st.m_path.Length.ToString()) + (st.m_pathDirty ? "*" : "") + " ";
+			Engine.LogOutput("TICK " + state.m_simulationTime + " depotVehicles=" + (dep.m_vehicles == null ? 0 : dep.m_vehicles.Length) + " free=" + dep.m_freeVehicles + " lineVehicles=" + v + " paths=" + paths);
 		}
-		foreach (ObjectData o in Objects(state)) Engine.LogOutput("OBJ " + o.GetType().Name + " " + o.m_objectID + " " + o.m_bounds.GetCenter());
-		System.IO.File.WriteAllText("/tmp/tr/screen.txt", Game.Screen);
-		System.IO.File.WriteAllText("/tmp/tr/errors.txt", string.Join("\n", Engine.Errors));
 	}
 }

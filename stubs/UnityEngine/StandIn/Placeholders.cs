@@ -209,6 +209,16 @@ namespace StandIn
 			return go;
 		}
 
+		/// <summary>The game's own base class right below MonoBehaviour, or null.</summary>
+		private static Type Family(Type t)
+		{
+			if (!IsGameType(t) || !typeof(MonoBehaviour).IsAssignableFrom(t))
+				return null;
+			while (t.BaseType != typeof(MonoBehaviour))
+				t = t.BaseType;
+			return t;
+		}
+
 		/// <summary>A placeholder's renderer draws with a blank material, as the art would give it.</summary>
 		private static void Drawn(Component c)
 		{
@@ -223,6 +233,12 @@ namespace StandIn
 			Type concrete = Concrete(type);
 			if (concrete == null || !typeof(Component).IsAssignableFrom(concrete))
 				return null;
+			// A prefab holds one object of a kind: a stop's prefab is no depot, a sprite no label.
+			foreach (Component held in go.m_components)
+			{
+				if (Family(held.GetType()) != null && Family(held.GetType()) == Family(concrete))
+					return null;
+			}
 			Lifecycle.Suspend();
 			Component c;
 			try
