@@ -1,5 +1,6 @@
-// The scene table, continued: what the Game and Editor scene files hold for the transport tools,
-// lines, depots and vehicles.
+// The scene table, continued: what the Game and Editor scene files and the prefabs hold for the
+// transport jobs: the tools, the icon bar's submenus, the line bar, the selection panel of lines,
+// depots and stops, the vehicle shop and the timetable dialog, and the world's own prefabs.
 using System.Collections.Generic;
 using StandIn;
 using UnityEngine;
@@ -14,6 +15,15 @@ public static partial class Scenes
 		s_prefabs[typeof(BuildingObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); };
 		s_prefabs[typeof(PropObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); };
 		s_prefabs[typeof(HudObject)] = Hud;
+		s_prefabs[typeof(LineArea)] = delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); };
+		s_prefabs[typeof(LineItem)] = LineItem;
+		s_prefabs[typeof(SelectionPanel)] = SelectionPanel;
+		s_prefabs[typeof(SelectionPanelItem)] = delegate(Component c) { Press(((SelectionPanelItem)c).m_deleteButton, c, "OnDeletePress"); };
+		s_prefabs[typeof(VehicleShopDialog)] = VehicleShop;
+		s_prefabs[typeof(VehicleShopItem)] = delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); };
+		s_prefabs[typeof(TimetableDialog)] = Timetable;
+		s_prefabs[typeof(TimetableItem)] = delegate(Component c) { Check(((TimetableItem)c).m_checkbox, c, "OnSelect", null); };
+		s_prefabs[typeof(TimetableDay)] = delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); };
 		foreach (string scene in new string[] { "Game", "Editor" })
 		{
 			System.Action<List<GameObject>> world;
@@ -23,33 +33,167 @@ public static partial class Scenes
 			{
 				if (world != null)
 					world(roots);
-				LinkedTools(name, roots);
+				LinkedTransport(name, roots);
 			};
 		}
 	}
 
-	/// <summary>A marker over a stop, depot or vehicle: a background sprite and a label, on the
-	/// layer that the line tool's ray picks.</summary>
-	private static void Hud(Component hud)
-	{
-		hud.gameObject.layer = LayerMask.NameToLayer("HUD");
-		BoxCollider box = hud.gameObject.AddComponent<BoxCollider>();
-		box.size = new Vector3(24f, 24f, 1f);
-		foreach (System.Type widget in new System.Type[] { typeof(UISprite), typeof(UILabel) })
-		{
-			GameObject child = new GameObject(widget == typeof(UISprite) ? "background" : "label");
-			child.transform.parent = hud.transform;
-			child.AddComponent(widget);
-		}
-	}
-
 	/// <summary>The tools wait switched off until one is chosen; in a game they are chosen from
-	/// the icon bar, not from the editor's tool window.</summary>
-	private static void LinkedTools(string scene, List<GameObject> roots)
+	/// the icon bar, not from the editor's tool window. The bar's transport menu opens the line
+	/// bar, which starts hidden and lists the lines, depots, stops and vehicles in a grid.</summary>
+	private static void LinkedTransport(string scene, List<GameObject> roots)
 	{
 		GameObject tools = roots.Find(delegate(GameObject go) { return go.name == "PlayerTools"; });
 		foreach (ToolBase tool in tools.GetComponents<ToolBase>())
 			tool.enabled = false;
 		tools.GetComponent<ToolsController>().m_showToolWindow = scene != "Game";
+		if (scene != "Game")
+			return;
+		Transform hud = roots.Find(delegate(GameObject go) { return go.name == "GameHUD"; }).transform;
+		GameObject lineBar = hud.Find("LineBar").gameObject;
+		lineBar.AddComponent<BoxCollider>();
+		Grid(lineBar.AddComponent<ControlGrid>(), "area", typeof(LineArea));
+		lineBar.active = false;
+		hud.Find("Transport").GetComponent<IconBarButton>().panel = lineBar;
+		foreach (string name in new string[] { "Tools", "Transport" })
+		{
+			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();
+			if (button.m_parentMenu != null)
+				Object.DestroyImmediate(button.m_parentMenu.gameObject);
+			button.m_parentMenu = null;
+			SubMenus(button.m_subMenu, button.transform, 1);
+		}
+		tools.GetComponent<InfoTool>().m_lineBar = lineBar.GetComponent<LineBar>();
+	}
+
+	/// <summary>A marker over a stop, depot or vehicle: a background sprite coloured by the
+	/// marker and a label, on the layer that the line tool's ray picks.</summary>
+	private static void Hud(Component c)
+	{
+		HudObject hud = (HudObject)c;
+		hud.gameObject.layer = LayerMask.NameToLayer("HUD");
+		hud.gameObject.AddComponent<BoxCollider>().size = new Vector3(24f, 24f, 1f);
+		if (hud.m_colorTarget != null)
+			Object.DestroyImmediate(hud.m_colorTarget.gameObject);
+		hud.m_colorTarget = Child(hud, "background", typeof(UISprite)).GetComponent<UISprite>();
+		Child(hud, "label", typeof(UILabel));
+	}
+
+	/// <summary>The submenus of an icon bar button, three deep: each a grid of menu buttons,
+	/// hidden until a button opens it; the next one lies beside it, not in it, so that opening
+	/// one does not open the next.</summary>
+	private static void SubMenus(IconBarSubMenu menu, Transform button, int level)
+	{
+		menu.gameObject.active = false;
+		Grid(menu.GetComponent<ControlGrid>() ?? menu.gameObject.AddComponent<ControlGrid>(), "button", typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton));
+		if (menu.m_subMenu != null && menu.m_subMenu.transform.parent == menu.transform)
+			Object.DestroyImmediate(menu.m_subMenu.gameObject);
+		menu.m_subMenu = null;
+		if (level == 3)
+			return;
+		menu.m_subMenu = Child(button, "subMenu" + (level + 1), typeof(IconBarSubMenu)).GetComponent<IconBarSubMenu>();
+		SubMenus(menu.m_subMenu, button, level + 1);
+	}
+
+	/// <summary>A row of a line bar's list: a button that selects the row's object (or creates a
+	/// line, or opens the vehicle shop) and a check that shows it on the map.</summary>
+	private static void LineItem(Component c)
+	{
+		LineItem item = (LineItem)c;
+		item.GetComponent<Button>().m_target = item.gameObject;
+		// The row's area is the one whose list shows it.
+		if (item.m_lineArea != null)
+			Object.DestroyImmediate(item.m_lineArea.gameObject);
+		Check(item.m_visibleCheck, item, "OnVisiblePress", null);
+	}
+
+	/// <summary>The panel of a selected object: its pages and its actions are checks that call
+	/// the panel; the lists of stops and vehicles are grids of items.</summary>
+	private static void SelectionPanel(Component c)
+	{
+		SelectionPanel panel = (SelectionPanel)c;
+		panel.m_infoLabel.m_detail = 2;
+		Grid(panel.m_itemGrid, "item", typeof(BoxCollider), typeof(SelectionPanelItem));
+		foreach (string page in new string[] { "info", "passengers", "stops", "vehicles", "vehicles1", "vehicles2", "vehicles3", "residents", "workers" })
+		{
+			Checkbox button = (Checkbox)panel.GetType().GetField("m_" + page + "Button").GetValue(panel);
+			button.option = true;
+			Check(button, panel, "OnPageClick", page);
+		}
+		string[,] actions =
+		{
+			{ "edit", "OnEditClick" }, { "buy", "OnBuyClick" }, { "add", "OnAddClick" }, { "timetable", "OnTimetableClick" },
+			{ "delete", "OnDeleteClick" }, { "center", "OnCenterClick" }, { "depot", "OnChangeDepotClick" },
+			{ "active", "OnActivatePress" }, { "visible", "OnVisiblePress" },
+		};
+		for (int i = 0; i < actions.GetLength(0); i++)
+			Check((Checkbox)panel.GetType().GetField("m_" + actions[i, 0] + "Button").GetValue(panel), panel, actions[i, 1], null);
+	}
+
+	/// <summary>The vehicle shop: a grid of the vehicles to choose from, and how many to buy.</summary>
+	private static void VehicleShop(Component c)
+	{
+		VehicleShopDialog shop = (VehicleShopDialog)c;
+		Grid(shop.m_vehicleGrid, "vehicle", typeof(BoxCollider), typeof(VehicleShopItem));
+		shop.m_quantityEdit.m_min = 1;
+		shop.m_quantityEdit.m_max = 10;
+		shop.m_quantityEdit.m_value = 1;
+		shop.m_quantityEdit.m_event = "OnQuantityChange";
+	}
+
+	/// <summary>The timetable dialog: a grid of the line's timetables, and one of the days, each
+	/// with its hours.</summary>
+	private static void Timetable(Component c)
+	{
+		TimetableDialog dialog = (TimetableDialog)c;
+		Grid(dialog.m_timetablesGrid, "timetable", typeof(BoxCollider), typeof(TimetableItem));
+		Grid(dialog.m_dayGrid, "day", typeof(BoxCollider), typeof(TimetableDay));
+	}
+
+	/// <summary>The grid prefabs being made: a control that links back to its list (a line bar's
+	/// row to its area) holds a blank one.</summary>
+	private static readonly List<string> s_grids = new List<string>();
+
+	/// <summary>A grid whose controls are made from a prefab with these components.</summary>
+	private static void Grid(ControlGrid grid, string name, params System.Type[] components)
+	{
+		string kind = components[components.Length - 1].Name;
+		if (s_grids.Contains(kind))
+			return;
+		s_grids.Add(kind);
+		try
+		{
+			grid.m_prefab = Placeholders.Prefab(name, components);
+		grid.m_number = 0;
+		}
+		finally
+		{
+			s_grids.Remove(kind);
+		}
+	}
+
+	/// <summary>A check whose changes call the owner's handler, with a label of its name.</summary>
+	private static void Check(Checkbox check, Component owner, string handler, string parameter)
+	{
+		check.eventReceiver = owner.gameObject;
+		check.functionName = handler;
+		check.parameter = parameter ?? string.Empty;
+		if (check.GetComponentsInChildren<UILabel>().Length == 0)
+			Child(check, "label", typeof(UILabel)).GetComponent<UILabel>().text = check.name.Replace("Button", string.Empty).Replace("Check", string.Empty).ToLowerInvariant();
+	}
+
+	/// <summary>A button that calls the owner's handler.</summary>
+	private static void Press(Button button, Component owner, string handler)
+	{
+		button.m_target = owner.gameObject;
+		button.m_event = handler;
+	}
+
+	private static GameObject Child(Component parent, string name, System.Type component)
+	{
+		GameObject child = new GameObject(name);
+		child.transform.parent = parent.transform;
+		child.AddComponent(component);
+		return child;
 	}
 }

@@ -97,20 +97,27 @@ public class TransportTests
 		Click(At(0, -57));
 		Game.Frames(5);
 		Dump(state);
-		LineData bus = new LineData();
-		bus.m_gameState = state;
-		bus.m_type = DataStoreManager.GetVehicleTypeInfo("bus");
-		bus.m_number = 1;
-		bus.m_timeTables = new LineData.TimeTable[6];
-		for (int k = 0; k < 6; k++) bus.m_timeTables[k] = TimetableDialog.GenerateDefaultTimetable(k);
-		bus.UpdateBounds();
-		state.m_actionManager.AddAction(new AddObjectAction(bus, state.m_localPlayer));
-		Game.Frames(5);
-		LineData temp = new LineData();
-		temp.m_gameState = state; temp.m_type = bus.m_type; temp.m_number = 1; temp.m_timeTables = bus.m_timeTables;
+		Engine.LogOutput("PRE sub active=" + GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>().m_subMenu.gameObject.activeInHierarchy + " self=" + GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>().m_subMenu.gameObject.activeSelf);
+		GameObject.Find("GameHUD/Transport").SendMessage("OnActivate", true);
+		Game.Frames(3);
+		Engine.LogOutput("SCREENBAR " + Game.Screen);
+		{
+			IconBarButton tb = GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>();
+			Engine.LogOutput("TB panel=" + tb.panel + " item=" + tb.m_menuItem + " sub=" + tb.m_subMenu + " subactive=" + (tb.m_subMenu == null ? false : tb.m_subMenu.gameObject.activeInHierarchy) + " cb=" + tb.m_checkbox.enabled + " menu=" + tb.m_menu);
+			ControlGrid g = tb.m_subMenu.GetComponent<ControlGrid>();
+			Engine.LogOutput("TB grid n=" + g.m_number + " prefab=" + g.m_prefab + " controls=" + (g.m_controls == null ? -1 : g.m_controls.Length) + " buttons=" + tb.m_subMenu.m_buttons + " linebar=" + GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().m_lineBar.gameObject.activeInHierarchy);
+			foreach (Transform ch in tb.m_subMenu.transform) Engine.LogOutput("TB child " + ch.name + " " + ch.gameObject.activeInHierarchy);
+		}
+		Game.Do("click GameHUD/LineBar/area(Clone)[0]/controlGrid/item(Clone)");
+		Game.Frames(3);
+		Engine.LogOutput("SCREENNEW " + Game.Screen);
+		LineData[] lines = null;
+		state.m_transportManager.ListLines(ref lines, state.m_localPlayer.m_playerData.m_companyData);
+		LineData bus = lines[0];
+		Game.Do("click DialogWindows/objectPanelPrefab(Clone)/addButton");
+		Game.Frames(3);
 		LineTool lt = GameObject.FindWithTag("PlayerTools").GetComponent<LineTool>();
-		lt.SetLines(bus, temp);
-		GameObject.FindWithTag("PlayerTools").GetComponent<ToolsController>().currentTool = lt;
+		Engine.LogOutput("CURTOOL " + GameObject.FindWithTag("PlayerTools").GetComponent<ToolsController>().currentTool);
 		List<ObjectData> order = new List<ObjectData>();
 		foreach (ObjectData o in Objects(state)) if (o is DepotData) order.Add(o);
 		foreach (ObjectData o in Objects(state)) if (o is StopData) order.Add(o);
@@ -127,6 +134,13 @@ public class TransportTests
 			Engine.LogOutput("LSTEP errors=" + lt.m_errorCount + Errs(lt) + " stops=" + (bus.m_stops == null ? 0 : bus.m_stops.Length) + " complete=" + bus.m_complete);
 		}
 		Game.Do("mouse 10 10");
+		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
+		info.SelectedObject = bus;
+		Game.Frames(3);
+		Engine.LogOutput("SCREENLINE " + Game.Screen);
+		info.SelectedObject = order[0];
+		Game.Frames(3);
+		Engine.LogOutput("SCREENDEPOT " + Game.Screen);
 		VehicleObject busPrefab = DataStoreManager.GetVehicleInfo("standard-bus");
 		DepotData dep = (DepotData)order[0];
 		LineData.TimeTable[] tables = new LineData.TimeTable[] { TimetableDialog.GenerateTimetable(127, 8 * TimeSpan.TicksPerHour, 22 * TimeSpan.TicksPerHour, 5 * TimeSpan.TicksPerMinute, 0, 0u) };
