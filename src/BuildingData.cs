@@ -172,6 +172,60 @@ public class BuildingData : PlacementData
 		return m_prefabObject.GetElectricityConsumption();
 	}
 
+	/// <summary>
+	/// The ray meets the building's walls, one on each side of its footprint from the base up to
+	/// the roof, or its roof; the nearest hit closer than closest wins.
+	/// </summary>
+	public override bool Raycast(Vector3 origin, Vector3 direction, ref float closest)
+	{
+		int[] area = (m_prefabObject.m_generatedInfo != null) ? m_prefabObject.m_generatedInfo.m_collisionArea : null;
+		if (area == null || area.Length < 6)
+		{
+			return false;
+		}
+		bool result = false;
+		int count = area.Length >> 1;
+		float floor = FixedMath.FixedToFloat(m_position.y - m_baseHeight);
+		Vector3 up = new Vector3(0f, FixedMath.FixedToFloat(m_baseHeight + m_prefabObject.m_generatedInfo.m_height), 0f);
+		Vector3[] corners = new Vector3[count];
+		for (int i = 0; i < count; i++)
+		{
+			corners[i] = ToWorld(area[i << 1], area[(i << 1) + 1]);
+			corners[i].y = floor;
+		}
+		for (int i = 0; i < count; i++)
+		{
+			Vector3 corner = corners[i];
+			float distance = COMath.LineRectIntersect3D(corners[(i + 1) % count] - corner, up, origin - corner, direction);
+			if (distance >= 0f && distance < closest)
+			{
+				closest = distance;
+				result = true;
+			}
+		}
+		if (direction.y != 0f)
+		{
+			float distance = (floor + up.y - origin.y) / direction.y;
+			Vector3 point = origin + direction * distance;
+			// The roof point lies inside the footprint when a line from it crosses the sides an
+			// odd number of times.
+			bool inside = false;
+			for (int i = 0, j = count - 1; i < count; j = i++)
+			{
+				if ((corners[i].z > point.z) != (corners[j].z > point.z) && point.x < corners[i].x + (corners[j].x - corners[i].x) * (point.z - corners[i].z) / (corners[j].z - corners[i].z))
+				{
+					inside = !inside;
+				}
+			}
+			if (inside && distance >= 0f && distance < closest)
+			{
+				closest = distance;
+				result = true;
+			}
+		}
+		return result;
+	}
+
 	public override int GetLayer()
 	{
 		return m_prefabObject.gameObject.layer;

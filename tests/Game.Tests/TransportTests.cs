@@ -12,6 +12,60 @@ public class TransportTests
 		Isolated.Run(typeof(TransportTests), nameof(ScratchBody));
 	}
 
+	[Fact]
+	public void Scratch2()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(Scratch2Body));
+	}
+
+	private static void Scratch2Body()
+	{
+		System.IO.StreamWriter log = new System.IO.StreamWriter("/tmp/tr/log2.txt");
+		Engine.LogOutput = delegate(string x) { log.WriteLine(x); log.Flush(); };
+		Game.ToMainMenu();
+		GameState state = Game.StartSandbox("");
+		Game.Frames(30);
+		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
+		Game.Frames(90);
+		RaycastHit centre;
+		Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2, Screen.height / 2, 0)), out centre, 100000f, 1 << LayerMask.NameToLayer("Terrain"));
+		s_centre = centre.point;
+		Tool("tools/roads/road");
+		Road(-100, -60, 100, -60);
+		Road(0, -60, 0, 60);
+		Dump(state);
+		Tool("tools/roads/tram-track");
+		Click(At(50, -62));
+		Game.Frames(5);
+		foreach (ObjectData o in Objects(state)) { RoadData r = o as RoadData; if (r == null) continue; string m = ""; foreach (RoadLane l in r.m_lanes) m += " " + l.m_typeMask.ToString("x"); Engine.LogOutput("LANES " + r.m_objectID + m); }
+		RoadTool rt = GameObject.FindWithTag("PlayerTools").GetComponent<RoadTool>();
+		Engine.LogOutput("TRAM errors" + Errs(rt));
+		Tool("tools/structures/tram/tram-stop");
+		Click(At(-50, -63));
+		PlacementTool pt = GameObject.FindWithTag("PlayerTools").GetComponent<PlacementTool>();
+		Engine.LogOutput("TRAMSTOP plain errors" + Errs(pt));
+		Click(At(50, -63));
+		Engine.LogOutput("TRAMSTOP track errors" + Errs(pt));
+		Tool("tools/structures/landmarks/landmark");
+		Click(At(-50, 20));
+		Engine.LogOutput("LANDMARK errors" + Errs(pt));
+		Tool("tools/structures/props/bench");
+		Click(At(50, 20));
+		Engine.LogOutput("BENCH errors" + Errs(pt));
+		Game.Frames(5);
+		Dump(state);
+		Tool("tools/bulldozer");
+		BulldozerTool bt = GameObject.FindWithTag("PlayerTools").GetComponent<BulldozerTool>();
+		Click(At(-50, 20));
+		Engine.LogOutput("BULL landmark errors" + Errs(bt));
+		Click(At(50, 20));
+		Engine.LogOutput("BULL bench errors" + Errs(bt));
+		Click(At(0, 30));
+		Engine.LogOutput("BULL road errors" + Errs(bt));
+		Game.Frames(5);
+		Dump(state);
+	}
+
 	private static string Errs(ToolBase t)
 	{
 		string r = "";
@@ -134,18 +188,26 @@ public class TransportTests
 			Engine.LogOutput("LSTEP errors=" + lt.m_errorCount + Errs(lt) + " stops=" + (bus.m_stops == null ? 0 : bus.m_stops.Length) + " complete=" + bus.m_complete);
 		}
 		Game.Do("mouse 10 10");
-		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
-		info.SelectedObject = bus;
-		Game.Frames(3);
+		DepotData dep = (DepotData)order[0];
 		Engine.LogOutput("SCREENLINE " + Game.Screen);
-		info.SelectedObject = order[0];
+		Game.Do("click DialogWindows/objectPanelPrefab(Clone)/timetableButton");
+		Game.Frames(2);
+		Engine.LogOutput("SCREENTT " + Game.Screen);
+		Game.Do("text DialogWindows/timetableDialogPrefab(Clone)/startEdit 8:00", "text DialogWindows/timetableDialogPrefab(Clone)/intervalEdit 0:05");
+		Game.Frames(2);
+		Game.Do("click DialogWindows/timetableDialogPrefab(Clone)/OK");
+		Game.Frames(3);
+		Engine.LogOutput("TT rows=" + bus.m_timeTables[0].m_rows.Length + " start=" + new DateTime(bus.m_timeTables[0].m_startTime) + " interval=" + new TimeSpan(bus.m_timeTables[0].m_interval));
+		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
+		info.SelectedObject = dep;
 		Game.Frames(3);
 		Engine.LogOutput("SCREENDEPOT " + Game.Screen);
-		VehicleObject busPrefab = DataStoreManager.GetVehicleInfo("standard-bus");
-		DepotData dep = (DepotData)order[0];
-		LineData.TimeTable[] tables = new LineData.TimeTable[] { TimetableDialog.GenerateTimetable(127, 8 * TimeSpan.TicksPerHour, 22 * TimeSpan.TicksPerHour, 5 * TimeSpan.TicksPerMinute, 0, 0u) };
-		state.m_actionManager.AddAction(new SetTimeTableAction(bus, tables, state.m_localPlayer));
-		state.m_actionManager.AddAction(new SetVehicleAction(dep, null, -1, dep.m_nextID, 1, busPrefab, state.m_localPlayer));
+		Game.Do("click DialogWindows/objectPanelPrefab(Clone)[1]/buyButton");
+		Game.Frames(3);
+		Engine.LogOutput("SCREENSHOP " + Game.Screen);
+		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
+		Game.Frames(3);
+		Engine.LogOutput("SCREENBOUGHT " + Game.Screen);
 		for (int f = 0; f < 40; f++)
 		{
 			Game.Frames(30);
