@@ -1,221 +1,402 @@
+// Jobs 8 to 11: roads and tracks, placement, lines and vehicles, in a sandbox game behind the
+// ownership check. The tools are chosen as the toolbar's items choose them and driven with the
+// mouse over the ground; panels and dialogs are clicked as a user clicks them.
 using System;
 using System.Collections.Generic;
-using StandIn;
 using UnityEngine;
 using Xunit;
 
 public class TransportTests
 {
+	private const string Panel = "DialogWindows/objectPanelPrefab(Clone)";
+
 	[Fact]
-	public void Scratch()
+	public void RoadsMeetInJunctionsTakeTramTrackAndAreBulldozed()
 	{
-		Isolated.Run(typeof(TransportTests), nameof(ScratchBody));
+		Isolated.Run(typeof(TransportTests), nameof(RoadsBody));
+	}
+
+	private static void RoadsBody()
+	{
+		GameState state = StartGame();
+		Tool("tools/roads/road");
+		Road(-100, -60, 100, -60);
+		// A road ending on the first one's end joins it there; one ending on its middle splits it.
+		Road(100, -60, 100, 60);
+		Road(0, -60, 0, 60);
+		Assert.Equal(4, Objects<RoadData>(state).Count);
+		Assert.Single(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 3; }));
+		Assert.Single(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 2; }));
+
+		// Tram track goes onto the lanes of the road clicked.
+		Tool("tools/roads/tram-track");
+		Click(50, -62);
+		List<RoadData> tracked = Objects<RoadData>(state).FindAll(delegate(RoadData r) { return (r.m_lanes[0].m_typeMask & RoadLane.Trams) != 0; });
+		Assert.Single(tracked);
+		Assert.InRange(s_centre.x + 50f, FixedMath.FixedToFloat(tracked[0].m_bounds.minX), FixedMath.FixedToFloat(tracked[0].m_bounds.maxX));
+
+		// The side road goes; the roads it split join again.
+		Tool("tools/bulldozer");
+		long money = state.m_localPlayer.m_playerData.m_companyData.m_money;
+		Click(0, 30);
+		Assert.Equal(3, Objects<RoadData>(state).Count);
+		Assert.Empty(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 3; }));
+		Assert.True(state.m_localPlayer.m_playerData.m_companyData.m_money < money, "bulldozing costs");
 	}
 
 	[Fact]
-	public void Scratch2()
+	public void StopsDepotsBuildingsAndPropsArePlacedAndRemoved()
 	{
-		Isolated.Run(typeof(TransportTests), nameof(Scratch2Body));
+		Isolated.Run(typeof(TransportTests), nameof(PlacementBody));
 	}
 
-	private static void Scratch2Body()
+	private static void PlacementBody()
 	{
-		System.IO.StreamWriter log = new System.IO.StreamWriter("/tmp/tr/log2.txt");
-		Engine.LogOutput = delegate(string x) { log.WriteLine(x); log.Flush(); };
+		GameState state = StartGame();
+		Tool("tools/roads/road");
+		Road(-100, -60, 100, -60);
+		CompanyData company = state.m_localPlayer.m_playerData.m_companyData;
+		long money = company.m_money;
+		Tool("tools/structures/bus/bus-stop");
+		Click(-50, -63);
+		Tool("tools/structures/bus/bus-depot");
+		Click(50, -57);
+		Tool("tools/structures/landmarks/landmark");
+		Click(-50, 20);
+		Tool("tools/structures/props/bench");
+		Click(50, 20);
+		StopData stop = Objects<StopData>(state)[0];
+		DepotData depot = Objects<DepotData>(state)[0];
+		Assert.Equal(company, stop.m_owner);
+		Assert.Equal(stop.m_parent, stop.GetRoad());
+		// The depot's own road joins the road it faces.
+		Assert.NotNull(depot.GetRoad());
+		Assert.Single(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 3; }));
+		Assert.Single(Objects<LandmarkData>(state));
+		Assert.Single(Objects<PropData>(state));
+		Assert.True(company.m_money < money - 10000, "the depot and the landmark are paid for");
+
+		Tool("tools/bulldozer");
+		Click(-50, 20);
+		Click(50, 20);
+		Game.Do(Marker(stop), "mousedown 0", "mouseup 0");
+		Game.Frames(2);
+		Assert.Empty(Objects<LandmarkData>(state));
+		Assert.Empty(Objects<PropData>(state));
+		Assert.Empty(Objects<StopData>(state));
+		Assert.Equal(0u, stop.m_objectID);
+	}
+
+	[Fact]
+	public void LineIsDrawnThroughItsStopsAndGetsATimetable()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(LineBody));
+	}
+
+	private static void LineBody()
+	{
+		GameState state = StartGame();
+		Network();
+		LineData line = Line(state);
+		Assert.True(line.m_complete);
+		Assert.Equal(3, line.m_stops.Length);
+		Assert.IsType<DepotData>(line.m_stops[0].m_stop);
+		// Each leg has its road path once the searches are done.
+		Game.Until(delegate { return Array.TrueForAll(line.m_stops, delegate(LineData.Stop s) { return !s.m_pathDirty; }); }, 300, "the paths");
+		Assert.All(line.m_stops, delegate(LineData.Stop s) { Assert.NotEmpty(s.m_path); });
+		string screen = Game.Screen;
+		Assert.Contains(Panel + "/nameLabel/label: Bus line 1", screen);
+		Assert.Contains(Panel + "/itemGrid/item(Clone)[1]/mainLabel/label: Stop 1", screen);
+		Assert.Contains(Panel + "/itemGrid/item(Clone)[2]/mainLabel/label: Stop 2", screen);
+		Assert.Contains("GameHUD/LineBar/area(Clone)[0]/controlGrid/item(Clone)[0]/titleLabel: Line 1", screen);
+
+		Timetable("8:00", "0:05");
+		LineData.TimeTable table = line.m_timeTables[0];
+		Assert.Equal(new TimeSpan(8, 0, 0).Ticks, table.m_startTime);
+		Assert.Equal(new TimeSpan(0, 5, 0).Ticks, table.m_interval);
+		// Every five minutes from 8:00 to 22:00.
+		Assert.Equal(169, table.m_rows.Length);
+		Assert.Equal(new TimeSpan(8, 5, 0).Ticks, table.m_rows[1].m_departure);
+	}
+
+	[Fact]
+	public void VehicleBoughtAtTheDepotRunsTheLine()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(VehicleBody));
+	}
+
+	private static void VehicleBody()
+	{
+		GameState state = StartGame();
+		Network();
+		LineData line = Line(state);
+		Timetable("8:00", "0:05");
+		DepotData depot = (DepotData)line.m_stops[0].m_stop;
+		long money = state.m_localPlayer.m_playerData.m_companyData.m_money;
+		Buy(depot);
+		Assert.Single(depot.m_vehicles);
+		Assert.Equal(money - DataStoreManager.GetVehicleInfo("standard-bus").GetPrice() * state.m_spendMultiplier / 100, state.m_localPlayer.m_playerData.m_companyData.m_money);
+		Assert.Contains(Panel + "[1]/itemGrid/item(Clone)/mainLabel/label: Bus 1\\nStanding in Bus depot 1", Game.Screen);
+
+		// The next departure takes the bus out of the depot and along the road.
+		Game.Until(delegate { return line.m_vehicles != null && line.m_vehicles.Length == 1; }, 3000, "the bus to leave");
+		VehicleData bus = line.m_vehicles[0].m_vehicle;
+		Assert.Same(depot.m_vehicles[0], line.m_vehicles[0].m_depotVehicle);
+		FixedVector3D start = bus.m_position;
+		Game.Frames(300);
+		Assert.True(FixedMath.VectorLength3D(bus.m_position - start) > 10 * 1024, "the bus moves");
+		Game.Until(delegate { return line.m_vehicles[0].m_nextStopIndex == 2; }, 6000, "the bus to reach its first stop and go on");
+		Assert.Contains(Panel + "[0]/nameLabel/label: Bus line 1\\n1 of", Game.Screen);
+	}
+
+	[Fact]
+	public void StopsAreRefusedOnLanesTheirVehiclesDoNotUse()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(RefusedStopBody));
+	}
+
+	private static void RefusedStopBody()
+	{
+		GameState state = StartGame();
+		Tool("tools/roads/metro-track");
+		Road(-100, -60, 100, -60);
+		Tool("tools/structures/bus/bus-stop");
+		Click(-50, -61);
+		PlacementTool placement = GameObject.FindWithTag("PlayerTools").GetComponent<PlacementTool>();
+		Assert.Equal(ToolBase.ToolError.CannotBuildStopHere, placement.m_errors[0].m_code);
+		Assert.Empty(Objects<StopData>(state));
+		Tool("tools/structures/metro/metro-stop");
+		Click(-50, -61);
+		Assert.Single(Objects<StopData>(state));
+	}
+
+	[Fact]
+	public void LineToolKeepsTheDepotFirstAndClosesOnlyWithStops()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(LineRulesBody));
+	}
+
+	private static void LineRulesBody()
+	{
+		GameState state = StartGame();
+		Network();
+		LineData line = NewLine(state);
+		LineTool tool = GameObject.FindWithTag("PlayerTools").GetComponent<LineTool>();
+		DepotData depot = Objects<DepotData>(state)[0];
+		List<StopData> stops = Stops(state);
+		Pick(stops[0]);
+		Assert.Equal(ToolBase.ToolError.StartFromDepot, tool.m_errors[0].m_code);
+		Assert.Null(line.m_stops);
+		Pick(depot);
+		Pick(stops[0]);
+		Pick(depot);
+		Assert.Equal(ToolBase.ToolError.NotEnoughStops, tool.m_errors[0].m_code);
+		Assert.False(line.m_complete);
+		Assert.Equal(2, line.m_stops.Length);
+	}
+
+	[Fact]
+	public void RemovingAStopKeepsTheLineRunning()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(RemoveStopBody));
+	}
+
+	private static void RemoveStopBody()
+	{
+		GameState state = StartGame();
+		Network();
+		LineData line = Line(state);
+		StopData first = (StopData)line.m_stops[1].m_stop;
+		Assert.Equal(1, first.m_lineCount);
+		// The stop's row in the line's panel has a delete button.
+		Game.Do("click " + Panel + "/itemGrid/item(Clone)[1]/deleteButton");
+		Game.Frames(3);
+		Assert.Equal(2, line.m_stops.Length);
+		Assert.True(line.m_complete);
+		Assert.Equal(0, first.m_lineCount);
+		Assert.Equal(-1, line.GetStopIndex(first));
+		// The leg from the depot is searched again, now to the remaining stop.
+		Game.Until(delegate { return !line.m_stops[0].m_pathDirty; }, 300, "the new path");
+		Assert.NotEmpty(line.m_stops[0].m_path);
+		Assert.DoesNotContain(Panel + "/itemGrid/item(Clone)[1]/mainLabel/label: Stop 1", Game.Screen);
+	}
+
+	[Fact]
+	public void BulldozerRefusesJunctionsOfThreeRoadsAndDepotsWithVehicles()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(RefusedBulldozeBody));
+	}
+
+	private static void RefusedBulldozeBody()
+	{
+		GameState state = StartGame();
+		Tool("tools/roads/road");
+		Road(-100, -60, 100, -60);
+		Tool("tools/structures/bus/bus-depot");
+		Click(0, -57);
+		DepotData depot = Objects<DepotData>(state)[0];
+		Buy(depot);
+		Tool("tools/bulldozer");
+		BulldozerTool bulldozer = GameObject.FindWithTag("PlayerTools").GetComponent<BulldozerTool>();
+		JunctionData junction = Objects<JunctionData>(state).Find(delegate(JunctionData j) { return j.m_roads.Length == 3; });
+		Vector3 centre = junction.m_position;
+		Click(centre.x - s_centre.x, centre.z - s_centre.z);
+		Assert.Equal(ToolBase.ToolError.CannotBulldozeJunction, bulldozer.m_errors[0].m_code);
+		Game.Do(Marker(depot), "mousedown 0", "mouseup 0");
+		Game.Frames(2);
+		Assert.Equal(ToolBase.ToolError.CannotBulldozeNonEmptyDepot, bulldozer.m_errors[0].m_code);
+		Assert.NotEqual(0u, depot.m_objectID);
+		Assert.Equal(3, Objects<RoadData>(state).Count);
+	}
+
+	// ---- steps ----
+
+	/// <summary>The ground point the view is centred on; the tools are used around it.</summary>
+	private static Vector3 s_centre;
+
+	/// <summary>A sandbox game from the main menu, the view centred and zoomed in (Home, =).</summary>
+	private static GameState StartGame()
+	{
 		Game.ToMainMenu();
-		GameState state = Game.StartSandbox("");
-		Game.Frames(30);
+		GameState state = Game.StartSandbox(string.Empty);
 		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
 		Game.Frames(90);
 		RaycastHit centre;
 		Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2, Screen.height / 2, 0)), out centre, 100000f, 1 << LayerMask.NameToLayer("Terrain"));
 		s_centre = centre.point;
-		Tool("tools/roads/road");
-		Road(-100, -60, 100, -60);
-		Road(0, -60, 0, 60);
-		Dump(state);
-		Tool("tools/roads/tram-track");
-		Click(At(50, -62));
-		Game.Frames(5);
-		foreach (ObjectData o in Objects(state)) { RoadData r = o as RoadData; if (r == null) continue; string m = ""; foreach (RoadLane l in r.m_lanes) m += " " + l.m_typeMask.ToString("x"); Engine.LogOutput("LANES " + r.m_objectID + m); }
-		RoadTool rt = GameObject.FindWithTag("PlayerTools").GetComponent<RoadTool>();
-		Engine.LogOutput("TRAM errors" + Errs(rt));
-		Tool("tools/structures/tram/tram-stop");
-		Click(At(-50, -63));
-		PlacementTool pt = GameObject.FindWithTag("PlayerTools").GetComponent<PlacementTool>();
-		Engine.LogOutput("TRAMSTOP plain errors" + Errs(pt));
-		Click(At(50, -63));
-		Engine.LogOutput("TRAMSTOP track errors" + Errs(pt));
-		Tool("tools/structures/landmarks/landmark");
-		Click(At(-50, 20));
-		Engine.LogOutput("LANDMARK errors" + Errs(pt));
-		Tool("tools/structures/props/bench");
-		Click(At(50, 20));
-		Engine.LogOutput("BENCH errors" + Errs(pt));
-		Game.Frames(5);
-		Dump(state);
-		Tool("tools/bulldozer");
-		BulldozerTool bt = GameObject.FindWithTag("PlayerTools").GetComponent<BulldozerTool>();
-		Click(At(-50, 20));
-		Engine.LogOutput("BULL landmark errors" + Errs(bt));
-		Click(At(50, 20));
-		Engine.LogOutput("BULL bench errors" + Errs(bt));
-		Click(At(0, 30));
-		Engine.LogOutput("BULL road errors" + Errs(bt));
-		Game.Frames(5);
-		Dump(state);
+		return state;
 	}
 
-	private static string Errs(ToolBase t)
+	/// <summary>What the toolbar's item does: its action sent to the bar's button with the item.</summary>
+	private static void Tool(string path)
 	{
-		string r = "";
-		for (int i = 0; i < t.m_errorCount; i++) r += " " + t.m_errors[i].m_code + "(" + (t.m_errors[i].m_a == null ? "-" : t.m_errors[i].m_a.GetType().Name + t.m_errors[i].m_a.m_objectID) + "," + (t.m_errors[i].m_b == null ? "-" : t.m_errors[i].m_b.GetType().Name + t.m_errors[i].m_b.m_objectID) + ")@" + t.m_errors[i].m_pos;
-		return r;
+		string[] parts = path.Split('/');
+		MenuDataStore.Menu menu = DataStoreManager.GetMenu(parts[0]);
+		for (int i = 1; i < parts.Length; i++)
+			menu = menu.m_subMenus[parts[i]];
+		GameObject.Find("GameHUD/Tools").SendMessage(menu.m_item.m_action, menu.m_item);
 	}
 
-	private static Vector3 s_centre;
-
+	/// <summary>The mouse over the ground at x, z from the centre of the view.</summary>
 	private static string At(float x, float z)
 	{
 		Vector3 p = Camera.main.WorldToScreenPoint(new Vector3(s_centre.x + x, 0, s_centre.z + z));
 		return "mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
 	}
 
-	private static void Click(string at)
+	private static void Click(float x, float z)
 	{
-		Game.Do(at);
-		Game.Do("mousedown 0", "mouseup 0");
+		Game.Do(At(x, z), "mousedown 0", "mouseup 0");
 		Game.Frames(2);
 	}
 
-	private static List<ObjectData> Objects(GameState state)
-	{
-		List<ObjectData> list = new List<ObjectData>();
-		for (uint id = 1; id < 2000; id++) { ObjectData o = state.m_objectManager.GetObject(id); if (o != null) list.Add(o); }
-		return list;
-	}
-
-	private static void Tool(string path)
-	{
-		string[] parts = path.Split('/');
-		MenuDataStore.Menu menu = DataStoreManager.GetMenu(parts[0]);
-		for (int i = 1; i < parts.Length; i++) menu = menu.m_subMenus[parts[i]];
-		GameObject.Find("GameHUD/Tools").SendMessage(menu.m_item.m_action, menu.m_item);
-	}
-
+	/// <summary>A road from one point to another: its start, its end, and a click on the end
+	/// finishes it (a click on a road or junction finishes it at once).</summary>
 	private static void Road(float x1, float z1, float x2, float z2)
 	{
-		Click(At(x1, z1));
-		Click(At(x2, z2));
-		Click(At(x2, z2));
-		RoadTool rt = GameObject.FindWithTag("PlayerTools").GetComponent<RoadTool>();
-		Engine.LogOutput("ROAD " + x1 + "," + z1 + " -> " + x2 + "," + z2 + " errors" + Errs(rt));
+		Click(x1, z1);
+		Click(x2, z2);
+		Click(x2, z2);
 	}
 
-	private static void Dump(GameState state)
+	/// <summary>A loop of four roads, two bus stops on its north side and a depot inside it.</summary>
+	private static void Network()
 	{
-		foreach (ObjectData o in Objects(state))
-		{
-			StopData sd = o as StopData;
-			RoadData rd = o as RoadData;
-			JunctionData jd = o as JunctionData;
-			if (sd != null) { RoadData r = sd.GetRoad(); Engine.LogOutput("STOPINFO " + sd.m_objectID + " road=" + (r == null ? 0 : r.m_objectID) + " lane=" + sd.m_laneIndex + " mask=" + (r == null ? 0 : r.m_lanes[sd.m_laneIndex].m_typeMask).ToString("x")); }
-			else if (rd != null) Engine.LogOutput("ROADINFO " + rd.m_objectID + " start=" + rd.m_startJunction.m_objectID + " end=" + rd.m_endJunction.m_objectID + " v1=" + rd.m_segments[0].m_v1.x / 1024 + "," + rd.m_segments[0].m_v1.z / 1024 + " v4=" + rd.m_segments[rd.m_segments.Length - 1].m_v4.x / 1024 + "," + rd.m_segments[rd.m_segments.Length - 1].m_v4.z / 1024);
-			else if (jd != null) Engine.LogOutput("JUNC " + jd.m_objectID + " roads=" + jd.m_roads.Length + " at " + jd.m_position.x / 1024 + "," + jd.m_position.z / 1024);
-			else Engine.LogOutput("OBJ " + o.GetType().Name + " " + o.m_objectID);
-		}
-	}
-
-	private static void ScratchBody()
-	{
-		System.IO.StreamWriter log = new System.IO.StreamWriter("/tmp/tr/log.txt");
-		Engine.LogOutput = delegate(string x) { log.WriteLine(x); log.Flush(); };
-		Game.ToMainMenu();
-		GameState state = Game.StartSandbox("");
-		Game.Frames(30);
-		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
-		Game.Frames(90);
-		RaycastHit centre;
-		Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2, Screen.height / 2, 0)), out centre, 100000f, 1 << LayerMask.NameToLayer("Terrain"));
-		s_centre = centre.point;
-		Engine.LogOutput("CAM " + Camera.main.transform.position + " fwd " + Camera.main.transform.forward + " centre " + s_centre + " -100,-60 at " + At(-100, -60) + " 100,60 at " + At(100, 60));
 		Tool("tools/roads/road");
 		Road(-100, -60, 100, -60);
 		Road(100, -60, 100, 60);
 		Road(100, 60, -100, 60);
 		Road(-100, 60, -100, -60);
 		Tool("tools/structures/bus/bus-stop");
-		Click(At(-50, -63));
-		Click(At(50, -63));
+		Click(-50, -57);
+		Click(50, -57);
 		Tool("tools/structures/bus/bus-depot");
-		Click(At(0, -57));
-		Game.Frames(5);
-		Dump(state);
-		Engine.LogOutput("PRE sub active=" + GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>().m_subMenu.gameObject.activeInHierarchy + " self=" + GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>().m_subMenu.gameObject.activeSelf);
+		Click(0, -57);
+	}
+
+	/// <summary>A new bus line from the line bar (the transport menu opens it), its panel open.</summary>
+	private static LineData NewLine(GameState state)
+	{
 		GameObject.Find("GameHUD/Transport").SendMessage("OnActivate", true);
-		Game.Frames(3);
-		Engine.LogOutput("SCREENBAR " + Game.Screen);
-		{
-			IconBarButton tb = GameObject.Find("GameHUD/Transport").GetComponent<IconBarButton>();
-			Engine.LogOutput("TB panel=" + tb.panel + " item=" + tb.m_menuItem + " sub=" + tb.m_subMenu + " subactive=" + (tb.m_subMenu == null ? false : tb.m_subMenu.gameObject.activeInHierarchy) + " cb=" + tb.m_checkbox.enabled + " menu=" + tb.m_menu);
-			ControlGrid g = tb.m_subMenu.GetComponent<ControlGrid>();
-			Engine.LogOutput("TB grid n=" + g.m_number + " prefab=" + g.m_prefab + " controls=" + (g.m_controls == null ? -1 : g.m_controls.Length) + " buttons=" + tb.m_subMenu.m_buttons + " linebar=" + GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().m_lineBar.gameObject.activeInHierarchy);
-			foreach (Transform ch in tb.m_subMenu.transform) Engine.LogOutput("TB child " + ch.name + " " + ch.gameObject.activeInHierarchy);
-		}
+		Game.Frames(2);
 		Game.Do("click GameHUD/LineBar/area(Clone)[0]/controlGrid/item(Clone)");
-		Game.Frames(3);
-		Engine.LogOutput("SCREENNEW " + Game.Screen);
-		LineData[] lines = null;
-		state.m_transportManager.ListLines(ref lines, state.m_localPlayer.m_playerData.m_companyData);
-		LineData bus = lines[0];
-		Game.Do("click DialogWindows/objectPanelPrefab(Clone)/addButton");
-		Game.Frames(3);
-		LineTool lt = GameObject.FindWithTag("PlayerTools").GetComponent<LineTool>();
-		Engine.LogOutput("CURTOOL " + GameObject.FindWithTag("PlayerTools").GetComponent<ToolsController>().currentTool);
-		List<ObjectData> order = new List<ObjectData>();
-		foreach (ObjectData o in Objects(state)) if (o is DepotData) order.Add(o);
-		foreach (ObjectData o in Objects(state)) if (o is StopData) order.Add(o);
-		order.Add(order[0]);
-		foreach (ObjectData o in order)
-		{
-			MapObject mo = o.m_mapObject;
-			HudObject hud = o is DepotData ? ((DepotObject)mo).m_hudObject : ((StopObject)mo).m_hudObject;
-			Vector3 sp = Camera.main.WorldToScreenPoint(hud.transform.position);
-			Game.Do("mouse " + (int)sp.x + " " + (int)sp.y);
-			Game.Frames(5);
-			Game.Do("mousedown 0", "mouseup 0");
-			Game.Frames(3);
-			Engine.LogOutput("LSTEP errors=" + lt.m_errorCount + Errs(lt) + " stops=" + (bus.m_stops == null ? 0 : bus.m_stops.Length) + " complete=" + bus.m_complete);
-		}
-		Game.Do("mouse 10 10");
-		DepotData dep = (DepotData)order[0];
-		Engine.LogOutput("SCREENLINE " + Game.Screen);
-		Game.Do("click DialogWindows/objectPanelPrefab(Clone)/timetableButton");
 		Game.Frames(2);
-		Engine.LogOutput("SCREENTT " + Game.Screen);
-		Game.Do("text DialogWindows/timetableDialogPrefab(Clone)/startEdit 8:00", "text DialogWindows/timetableDialogPrefab(Clone)/intervalEdit 0:05");
+		Game.Do("click " + Panel + "/addButton");
+		return Objects<LineData>(state)[0];
+	}
+
+	/// <summary>A bus line drawn with the line tool: depot, the stops from west to east, depot.</summary>
+	private static LineData Line(GameState state)
+	{
+		LineData line = NewLine(state);
+		DepotData depot = Objects<DepotData>(state)[0];
+		Pick(depot);
+		foreach (StopData stop in Stops(state))
+			Pick(stop);
+		Pick(depot);
+		Game.Do("mouse 0 0");
+		return line;
+	}
+
+	/// <summary>The mouse on the marker over a stop or depot.</summary>
+	private static string Marker(PlacementData place)
+	{
+		HudObject marker = place is DepotData ? ((DepotObject)place.m_mapObject).m_hudObject : ((StopObject)place.m_mapObject).m_hudObject;
+		Vector3 p = Camera.main.WorldToScreenPoint(marker.transform.position);
+		return "mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
+	}
+
+	/// <summary>A click on the marker over a stop or depot.</summary>
+	private static void Pick(PlacementData place)
+	{
+		Game.Do(Marker(place));
+		// The path to the stop is searched while the mouse rests on it.
+		Game.Frames(5);
+		Game.Do("mousedown 0", "mouseup 0");
 		Game.Frames(2);
-		Game.Do("click DialogWindows/timetableDialogPrefab(Clone)/OK");
-		Game.Frames(3);
-		Engine.LogOutput("TT rows=" + bus.m_timeTables[0].m_rows.Length + " start=" + new DateTime(bus.m_timeTables[0].m_startTime) + " interval=" + new TimeSpan(bus.m_timeTables[0].m_interval));
-		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
-		info.SelectedObject = dep;
-		Game.Frames(3);
-		Engine.LogOutput("SCREENDEPOT " + Game.Screen);
-		Game.Do("click DialogWindows/objectPanelPrefab(Clone)[1]/buyButton");
-		Game.Frames(3);
-		Engine.LogOutput("SCREENSHOP " + Game.Screen);
+	}
+
+	/// <summary>The line panel's timetable: its first table from start every interval.</summary>
+	private static void Timetable(string start, string interval)
+	{
+		string dialog = "DialogWindows/timetableDialogPrefab(Clone)";
+		Game.Do("click " + Panel + "/timetableButton");
+		Game.Do("text " + dialog + "/startEdit " + start, "text " + dialog + "/intervalEdit " + interval);
+		Game.Do("click " + dialog + "/OK");
+		// The line takes the tables when the action is applied.
+		Game.Frames(2);
+	}
+
+	/// <summary>One vehicle from the vehicle shop of the depot's panel; the info tool (the
+	/// toolbar's menu closed) opens the panel of the depot clicked.</summary>
+	private static void Buy(DepotData depot)
+	{
+		GameObject.Find("GameHUD/Tools").SendMessage("OnInfoTool");
+		Game.Do(Marker(depot), "mousedown 0", "mouseup 0");
+		Game.Frames(2);
+		string panel = StandIn.Engine.PathOf(GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().m_selectionPanels[depot].gameObject);
+		Game.Do("click " + panel + "/buyButton");
 		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
 		Game.Frames(3);
-		Engine.LogOutput("SCREENBOUGHT " + Game.Screen);
-		for (int f = 0; f < 40; f++)
+	}
+
+	/// <summary>The stops from west to east.</summary>
+	private static List<StopData> Stops(GameState state)
+	{
+		List<StopData> stops = Objects<StopData>(state);
+		stops.Sort(delegate(StopData a, StopData b) { return a.m_position.x.CompareTo(b.m_position.x); });
+		return stops;
+	}
+
+	private static List<T> Objects<T>(GameState state) where T : ObjectData
+	{
+		List<T> list = new List<T>();
+		for (uint id = 1; id < 1000; id++)
 		{
-			Game.Frames(30);
-			string v = "";
-			if (bus.m_vehicles != null) foreach (LineData.Vehicle lv in bus.m_vehicles) v += " [" + lv.m_nextStopIndex + " dep " + lv.m_nextDeparture + " pos " + (lv.m_vehicle == null ? "-" : (lv.m_vehicle.m_position.x / 1024) + "," + (lv.m_vehicle.m_position.z / 1024) + " err=" + lv.m_vehicle.m_errorState + " obj=" + (lv.m_vehicle.m_gameObject != null)) + "]";
-			string paths = "";
-			foreach (LineData.Stop st in bus.m_stops) paths += (st.m_path == null ? "null" : st.m_path.Length.ToString()) + (st.m_pathDirty ? "*" : "") + " ";
-			Engine.LogOutput("TICK " + state.m_simulationTime + " depotVehicles=" + (dep.m_vehicles == null ? 0 : dep.m_vehicles.Length) + " free=" + dep.m_freeVehicles + " lineVehicles=" + v + " paths=" + paths);
+			T o = state.m_objectManager.GetObject(id) as T;
+			if (o != null)
+				list.Add(o);
 		}
+		return list;
 	}
 }
