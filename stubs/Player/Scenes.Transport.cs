@@ -15,6 +15,8 @@ public static partial class Scenes
 		s_prefabs[typeof(BuildingObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); };
 		s_prefabs[typeof(PropObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); };
 		s_prefabs[typeof(HudObject)] = Hud;
+		// A line is drawn as a ribbon that shows when the mouse is over it.
+		s_prefabs[typeof(LineObject)] = delegate(Component c) { c.gameObject.AddComponent<HudObject>(); };
 		s_prefabs[typeof(LineArea)] = delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); };
 		s_prefabs[typeof(LineItem)] = LineItem;
 		s_prefabs[typeof(SelectionPanel)] = SelectionPanel;
