@@ -19,13 +19,13 @@ public static partial class Scenes
 		s_prefabs[typeof(LineObject)] = delegate(Component c) { c.gameObject.AddComponent<HudObject>(); };
 		s_prefabs[typeof(LineArea)] = delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); };
 		s_prefabs[typeof(LineItem)] = LineItem;
-		s_prefabs[typeof(SelectionPanel)] = SelectionPanel;
+		Default(typeof(SelectionPanel), SelectionPanel);
 		s_prefabs[typeof(SelectionPanelItem)] = delegate(Component c) { Press(((SelectionPanelItem)c).m_deleteButton, c, "OnDeletePress"); };
 		s_prefabs[typeof(VehicleShopDialog)] = VehicleShop;
 		s_prefabs[typeof(VehicleShopItem)] = delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); };
-		s_prefabs[typeof(TimetableDialog)] = Timetable;
+		Default(typeof(TimetableDialog), Timetable);
 		s_prefabs[typeof(TimetableItem)] = delegate(Component c) { Check(((TimetableItem)c).m_checkbox, c, "OnSelect", null); };
-		s_prefabs[typeof(TimetableDay)] = delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); };
+		Default(typeof(TimetableDay), delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); });
 		foreach (string scene in new string[] { "Game", "Editor" })
 		{
 			System.Action<List<GameObject>> world;
@@ -150,6 +150,14 @@ public static partial class Scenes
 		TimetableDialog dialog = (TimetableDialog)c;
 		Grid(dialog.m_timetablesGrid, "timetable", typeof(BoxCollider), typeof(TimetableItem));
 		Grid(dialog.m_dayGrid, "day", typeof(BoxCollider), typeof(TimetableDay));
+	}
+
+	/// <summary>What a prefab holds, unless another part of the table says it already (the
+	/// selection panel and the timetable dialog serve other jobs too).</summary>
+	private static void Default(System.Type type, System.Action<Component> prefab)
+	{
+		if (!s_prefabs.ContainsKey(type))
+			s_prefabs[type] = prefab;
 	}
 
 	/// <summary>The grid prefabs being made: a control that links back to its list (a line bar's

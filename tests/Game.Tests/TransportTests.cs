@@ -106,8 +106,8 @@ public class TransportTests
 		Assert.All(line.m_stops, delegate(LineData.Stop s) { Assert.NotEmpty(s.m_path); });
 		string screen = Game.Screen;
 		Assert.Contains(Panel + "/nameLabel/label: Bus line 1", screen);
-		Assert.Contains(Panel + "/itemGrid/item(Clone)[1]/mainLabel/label: Stop 1", screen);
-		Assert.Contains(Panel + "/itemGrid/item(Clone)[2]/mainLabel/label: Stop 2", screen);
+		Assert.Contains(Row(line.m_stops[1].m_stop) + "/mainLabel/label: Stop 1", screen);
+		Assert.Contains(Row(line.m_stops[2].m_stop) + "/mainLabel/label: Stop 2", screen);
 		Assert.Contains("GameHUD/LineBar/area(Clone)[0]/controlGrid/item(Clone)[0]/titleLabel: Line 1", screen);
 
 		Timetable("8:00", "0:05");
@@ -136,7 +136,7 @@ public class TransportTests
 		Buy(depot);
 		Assert.Single(depot.m_vehicles);
 		Assert.Equal(money - DataStoreManager.GetVehicleInfo("standard-bus").GetPrice() * state.m_spendMultiplier / 100, state.m_localPlayer.m_playerData.m_companyData.m_money);
-		Assert.Contains(Panel + "[1]/itemGrid/item(Clone)/mainLabel/label: Bus 1\\nStanding in Bus depot 1", Game.Screen);
+		Assert.Contains("/mainLabel/label: Bus 1\\nStanding in Bus depot 1", Game.Screen);
 
 		// The next departure takes the bus out of the depot and along the road.
 		Game.Until(delegate { return line.m_vehicles != null && line.m_vehicles.Length == 1; }, 3000, "the bus to leave");
@@ -209,7 +209,7 @@ public class TransportTests
 		StopData first = (StopData)line.m_stops[1].m_stop;
 		Assert.Equal(1, first.m_lineCount);
 		// The stop's row in the line's panel has a delete button.
-		Game.Do("click " + Panel + "/itemGrid/item(Clone)[1]/deleteButton");
+		Game.Do("click " + Row(first) + "/deleteButton");
 		Game.Frames(3);
 		Assert.Equal(2, line.m_stops.Length);
 		Assert.True(line.m_complete);
@@ -218,7 +218,7 @@ public class TransportTests
 		// The leg from the depot is searched again, now to the remaining stop.
 		Game.Until(delegate { return !line.m_stops[0].m_pathDirty; }, 300, "the new path");
 		Assert.NotEmpty(line.m_stops[0].m_path);
-		Assert.DoesNotContain(Panel + "/itemGrid/item(Clone)[1]/mainLabel/label: Stop 1", Game.Screen);
+		Assert.DoesNotContain("mainLabel/label: Stop 1", Game.Screen);
 	}
 
 	[Fact]
@@ -258,6 +258,8 @@ public class TransportTests
 	private static GameState StartGame()
 	{
 		Game.ToMainMenu();
+		// No tutorial, as the settings dialog's box turns it off.
+		SettingsManager.playTutorial = false;
 		GameState state = Game.StartSandbox(string.Empty);
 		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
 		Game.Frames(90);
@@ -378,6 +380,17 @@ public class TransportTests
 		Game.Do("click " + panel + "/buyButton");
 		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
 		Game.Frames(3);
+	}
+
+	/// <summary>The path of the line panel's row that shows the stop.</summary>
+	private static string Row(IStopData stop)
+	{
+		foreach (SelectionPanelItem item in UnityEngine.Object.FindObjectsOfType(typeof(SelectionPanelItem)))
+		{
+			if (item.m_stop != null && item.m_stop.m_stop == stop)
+				return StandIn.Engine.PathOf(item.gameObject);
+		}
+		return null;
 	}
 
 	/// <summary>The stops from west to east.</summary>
