@@ -24,7 +24,7 @@ public static partial class Scenes
 		s_prefabs[typeof(VehicleShopDialog)] = VehicleShop;
 		s_prefabs[typeof(VehicleShopItem)] = delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); };
 		Default(typeof(TimetableDialog), Timetable);
-		s_prefabs[typeof(TimetableItem)] = delegate(Component c) { Check(((TimetableItem)c).m_checkbox, c, "OnSelect", null); };
+		s_prefabs[typeof(TimetableItem)] = TimetableTab;
 		Default(typeof(TimetableDay), delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); });
 		foreach (string scene in new string[] { "Game", "Editor" })
 		{
@@ -152,6 +152,18 @@ public static partial class Scenes
 		Grid(dialog.m_dayGrid, "day", typeof(BoxCollider), typeof(TimetableDay));
 	}
 
+	/// <summary>A tab of the timetable dialog: one of a group of checks, and a button that
+	/// switches to its timetable.</summary>
+	private static void TimetableTab(Component c)
+	{
+		TimetableItem tab = (TimetableItem)c;
+		if (tab.m_checkbox != null && tab.m_checkbox.gameObject != tab.gameObject)
+			Object.DestroyImmediate(tab.m_checkbox.gameObject);
+		tab.m_checkbox = tab.GetComponent<Checkbox>() ?? tab.gameObject.AddComponent<Checkbox>();
+		tab.m_checkbox.option = true;
+		(tab.GetComponent<Button>() ?? tab.gameObject.AddComponent<Button>()).m_target = tab.gameObject;
+	}
+
 	/// <summary>What a prefab holds, unless another part of the table says it already (the
 	/// selection panel and the timetable dialog serve other jobs too).</summary>
 	private static void Default(System.Type type, System.Action<Component> prefab)
@@ -174,7 +186,7 @@ public static partial class Scenes
 		try
 		{
 			grid.m_prefab = Placeholders.Prefab(name, components);
-		grid.m_number = 0;
+			grid.m_number = 0;
 		}
 		finally
 		{
