@@ -10,47 +10,42 @@ public static partial class Scenes
 	static partial void RegisterTransport()
 	{
 		// The world's prefabs lie on the layers that the tools' rays look at.
-		s_prefabs[typeof(RoadBaseObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Roads"); };
-		s_prefabs[typeof(StopObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Roads"); };
-		s_prefabs[typeof(BuildingObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); };
-		s_prefabs[typeof(PropObject)] = delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); };
-		s_prefabs[typeof(HudObject)] = Hud;
+		Also(typeof(RoadBaseObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Roads"); });
+		Also(typeof(StopObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Roads"); });
+		Also(typeof(BuildingObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); });
+		Also(typeof(PropObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); });
+		Also(typeof(HudObject), Hud);
 		// A line is drawn as a ribbon that shows when the mouse is over it.
-		s_prefabs[typeof(LineObject)] = delegate(Component c) { c.gameObject.AddComponent<HudObject>(); };
-		s_prefabs[typeof(LineArea)] = delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); };
-		s_prefabs[typeof(LineItem)] = LineItem;
+		Also(typeof(LineObject), delegate(Component c) { c.gameObject.AddComponent<HudObject>(); });
+		Also(typeof(LineArea), delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); });
+		Also(typeof(LineItem), LineItem);
 		Default(typeof(SelectionPanel), SelectionPanel);
-		s_prefabs[typeof(SelectionPanelItem)] = delegate(Component c) { Press(((SelectionPanelItem)c).m_deleteButton, c, "OnDeletePress"); };
-		s_prefabs[typeof(VehicleShopDialog)] = VehicleShop;
-		s_prefabs[typeof(VehicleShopItem)] = delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); };
+		Also(typeof(SelectionPanelItem), delegate(Component c) { Press(((SelectionPanelItem)c).m_deleteButton, c, "OnDeletePress"); });
+		Also(typeof(VehicleShopDialog), VehicleShop);
+		Also(typeof(VehicleShopItem), delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); });
 		Default(typeof(TimetableDialog), Timetable);
-		s_prefabs[typeof(TimetableItem)] = TimetableTab;
+		Also(typeof(TimetableItem), TimetableTab);
 		Default(typeof(TimetableDay), delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); });
-		foreach (string scene in new string[] { "Game", "Editor" })
+		System.Action<List<GameObject>> game;
+		s_links.TryGetValue("Game", out game);
+		s_links["Game"] = delegate(List<GameObject> roots)
 		{
-			System.Action<List<GameObject>> world;
-			s_links.TryGetValue(scene, out world);
-			string name = scene;
-			s_links[scene] = delegate(List<GameObject> roots)
-			{
-				if (world != null)
-					world(roots);
-				LinkedTransport(name, roots);
-			};
-		}
+			if (game != null)
+				game(roots);
+			LinkedTransport(roots);
+		};
 	}
 
 	/// <summary>The tools wait switched off until one is chosen; in a game they are chosen from
-	/// the icon bar, not from the editor's tool window. The bar's transport menu opens the line
-	/// bar, which starts hidden and lists the lines, depots, stops and vehicles in a grid.</summary>
-	private static void LinkedTransport(string scene, List<GameObject> roots)
+	/// the icon bar, not from the editor's tool window. The bar's tools and transport menus open
+	/// their submenus; the transport menu opens the line bar, which starts hidden and lists the
+	/// lines, depots, stops and vehicles in a grid.</summary>
+	private static void LinkedTransport(List<GameObject> roots)
 	{
 		GameObject tools = roots.Find(delegate(GameObject go) { return go.name == "PlayerTools"; });
-		foreach (ToolBase tool in tools.GetComponents<ToolBase>())
+		foreach (ToolBase tool in tools.GetComponents<ToolBaseAnchored>())
 			tool.enabled = false;
-		tools.GetComponent<ToolsController>().m_showToolWindow = scene != "Game";
-		if (scene != "Game")
-			return;
+		tools.GetComponent<ToolsController>().m_showToolWindow = false;
 		Transform hud = roots.Find(delegate(GameObject go) { return go.name == "GameHUD"; }).transform;
 		GameObject lineBar = hud.Find("LineBar").gameObject;
 		lineBar.AddComponent<BoxCollider>();
@@ -162,6 +157,16 @@ public static partial class Scenes
 		tab.m_checkbox = tab.GetComponent<Checkbox>() ?? tab.gameObject.AddComponent<Checkbox>();
 		tab.m_checkbox.option = true;
 		(tab.GetComponent<Button>() ?? tab.gameObject.AddComponent<Button>()).m_target = tab.gameObject;
+	}
+
+	/// <summary>What a prefab holds besides what another part of the table gives it.</summary>
+	private static void Also(System.Type type, System.Action<Component> prefab)
+	{
+		System.Action<Component> other;
+		if (s_prefabs.TryGetValue(type, out other))
+			s_prefabs[type] = delegate(Component c) { other(c); prefab(c); };
+		else
+			s_prefabs[type] = prefab;
 	}
 
 	/// <summary>What a prefab holds, unless another part of the table says it already (the
