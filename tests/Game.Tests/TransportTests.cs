@@ -35,7 +35,7 @@ public class TransportTests
 		Assert.Single(tracked);
 		Assert.InRange(s_centre.x + 50f, FixedMath.FixedToFloat(tracked[0].m_bounds.minX), FixedMath.FixedToFloat(tracked[0].m_bounds.maxX));
 
-		// The side road goes; the roads it split join again.
+		// The side road goes; the road it split keeps its two halves, now only joined.
 		Tool("tools/bulldozer");
 		long money = state.m_localPlayer.m_playerData.m_companyData.m_money;
 		Click(0, 30);
@@ -74,7 +74,8 @@ public class TransportTests
 		Assert.Single(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 3; }));
 		Assert.Single(Objects<LandmarkData>(state));
 		Assert.Single(Objects<PropData>(state));
-		Assert.True(company.m_money < money - 10000, "the depot and the landmark are paid for");
+		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice();
+		Assert.True(company.m_money <= money - prices * state.m_spendMultiplier / 100, "the depot and the landmark are paid for");
 
 		Tool("tools/bulldozer");
 		Click(-50, 20);
