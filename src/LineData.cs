@@ -1683,6 +1683,7 @@ public class LineData : ObjectData
 		{
 			m_mapObject = ((GameObject)UnityEngine.Object.Instantiate(m_type.m_linePrefab.gameObject)).GetComponent<MapObject>();
 			m_mapObject.m_objectData = this;
+			m_mapObject.GetComponent<HudObject>().m_gameObject = m_mapObject.gameObject;
 		}
 		if (m_mapObject != null)
 		{

@@ -15,8 +15,9 @@ public static partial class Scenes
 		Also(typeof(BuildingObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Buildings"); });
 		Also(typeof(PropObject), delegate(Component c) { c.gameObject.layer = LayerMask.NameToLayer("Props"); });
 		Also(typeof(HudObject), Hud);
-		// A line is drawn as a ribbon that shows when the mouse is over it.
-		Also(typeof(LineObject), delegate(Component c) { c.gameObject.AddComponent<HudObject>(); });
+		// A line is drawn as a ribbon that shows when the mouse is over it, on the layer of the
+		// markers that the tools' rays pick first.
+		Also(typeof(LineObject), delegate(Component c) { c.gameObject.AddComponent<HudObject>(); c.gameObject.layer = LayerMask.NameToLayer("HUD"); });
 		Also(typeof(LineArea), delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); });
 		Also(typeof(LineItem), LineItem);
 		Default(typeof(SelectionPanel), SelectionPanel);

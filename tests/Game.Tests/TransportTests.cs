@@ -250,6 +250,37 @@ public class TransportTests
 		Assert.Equal(3, Objects<RoadData>(state).Count);
 	}
 
+	[Fact]
+	public void LineIsBulldozedOnlyOnceTheDialogConfirms()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(BulldozeLineBody));
+	}
+
+	private static void BulldozeLineBody()
+	{
+		GameState state = StartGame();
+		Network();
+		LineData line = Line(state);
+		Game.Do(At(0, 0));
+		Game.Until(delegate { return Array.TrueForAll(line.m_stops, delegate(LineData.Stop s) { return !s.m_pathDirty; }); }, 300, "the paths");
+		Game.Frames(2);
+		Tool("tools/bulldozer");
+		// The mouse on the middle of the line's ribbon, a click asks first; Escape keeps the line.
+		Transform ribbon = line.m_mapObject.transform;
+		Vector3[] v = ribbon.GetComponent<MeshFilter>().sharedMesh.vertices;
+		Vector3 p = Camera.main.WorldToScreenPoint(ribbon.TransformPoint((v[v.Length / 2] + v[v.Length / 2 + 1]) * 0.5f));
+		string dialog = "DialogWindows/confirmDialogPrefab(Clone)";
+		Game.Do("mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y), "mousedown 0", "mouseup 0");
+		Assert.Contains(dialog + "/textLabel: Delete this line?", Game.Screen);
+		Game.Do("key Escape");
+		Assert.DoesNotContain(dialog, Game.Screen);
+		Assert.Single(Objects<LineData>(state));
+		Game.Do("mousedown 0", "mouseup 0", "click " + dialog + "/OK");
+		Game.Frames(2);
+		Assert.Empty(Objects<LineData>(state));
+		Assert.Equal(0, Stops(state)[0].m_lineCount);
+	}
+
 	// ---- steps ----
 
 	/// <summary>The ground point the view is centred on; the tools are used around it.</summary>
