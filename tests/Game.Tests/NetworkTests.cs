@@ -138,6 +138,34 @@ public class NetworkTests
 		Assert.Equal(Networking.ConnectionStatus.Failed, Singleton<Networking>.instance.m_connectionStatus);
 	}
 
+	[Fact]
+	public void AnEmptyAddressIsRefusedAndATypedOneIsPeeked()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(ManualAddressBody));
+	}
+
+	private static void ManualAddressBody()
+	{
+		Game.ToMainMenu();
+		MenuDataStore.MenuItemInfo item = DataStoreManager.GetMenu("mainmenu").m_subMenus["multiplayer"].m_subMenus["findgame"].m_item;
+		Game.MenuAction(item.m_action, item);
+		// The join-by-address prompt is the input dialog that does not allow an empty text.
+		Game.Do("click FindgameDialog(Clone)/ManualAddress");
+		string dialog = "DialogWindows/InputDialog(Clone)";
+		Assert.Contains(dialog + "/titleLabel: " + Locale.Get("GUI_dialog-joinipaddress"), Game.Screen);
+		Game.Do("text " + dialog + "/input", "click " + dialog + "/OK");
+		Game.Frames(2);
+		Assert.Contains(dialog + "/OK", Game.Screen);
+		Networking net = Singleton<Networking>.instance;
+		Assert.Equal(Networking.ConnectionStatus.None, net.m_connectionStatus);
+		int port = FreePort();
+		Game.Do("text " + dialog + "/input localhost:" + port, "click " + dialog + "/OK");
+		Game.Frames(2);
+		Assert.DoesNotContain(dialog, Game.Screen);
+		Assert.Equal("localhost", net.m_connectAddress);
+		Assert.Equal(port, net.m_connectPort);
+	}
+
 	/// <summary>From the main menu, the host game dialog's lobby with its options, on a free
 	/// port of this machine set as the host port; returns the port.</summary>
 	private static int HostLobby(string name, string options)

@@ -261,6 +261,7 @@ public class TransportTests
 		GameState state = StartGame();
 		Network();
 		LineData line = Line(state);
+		// The mouse off the view's edge, where it would scroll the view.
 		Game.Do(At(0, 0));
 		Game.Until(delegate { return Array.TrueForAll(line.m_stops, delegate(LineData.Stop s) { return !s.m_pathDirty; }); }, 300, "the paths");
 		Game.Frames(2);
@@ -268,10 +269,10 @@ public class TransportTests
 		// The mouse on the middle of the line's ribbon, a click asks first; Escape keeps the line.
 		Transform ribbon = line.m_mapObject.transform;
 		Vector3[] v = ribbon.GetComponent<MeshFilter>().sharedMesh.vertices;
-		Vector3 p = Camera.main.WorldToScreenPoint(ribbon.TransformPoint((v[v.Length / 2] + v[v.Length / 2 + 1]) * 0.5f));
+		Vector3 p = Camera.main.WorldToScreenPoint(ribbon.TransformPoint((v[v.Length / 4 * 2] + v[v.Length / 4 * 2 + 1]) * 0.5f));
 		string dialog = "DialogWindows/confirmDialogPrefab(Clone)";
 		Game.Do("mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y), "mousedown 0", "mouseup 0");
-		Assert.Contains(dialog + "/textLabel: Delete this line?", Game.Screen);
+		Assert.Contains(dialog + "/textLabel: " + Locale.Get("GUI_dialog-deleteline"), Game.Screen);
 		Game.Do("key Escape");
 		Assert.DoesNotContain(dialog, Game.Screen);
 		Assert.Single(Objects<LineData>(state));
