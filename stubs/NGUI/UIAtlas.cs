@@ -11,6 +11,7 @@ public class UIAtlas : MonoBehaviour
 		public string name = string.Empty;
 	}
 
+	[SerializeField]
 	List<Sprite> mSprites = new List<Sprite>();
 
 	public List<Sprite> spriteList

@@ -35,6 +35,12 @@ namespace UnityEngine
 		}
 	}
 
+	/// <summary>Marks a private field that the engine serializes all the same.</summary>
+	[AttributeUsage(AttributeTargets.Field)]
+	public sealed class SerializeField : Attribute
+	{
+	}
+
 	/// <summary>Marks a method that a NetworkView's RPC calls by name.</summary>
 	[AttributeUsage(AttributeTargets.Method)]
 	public sealed class RPC : Attribute
