@@ -16,14 +16,7 @@ public static partial class Scenes
 		Grow(Hud("Company"), typeof(Checkbox));
 		Grow(Hud("Views"), typeof(Checkbox));
 		s_referenceFields.AddRange(new string[] { "TutorialBar.m_companyBar", "TutorialBar.m_viewBar", "TutorialBar.m_petitionBar", "ViewBar.m_panelContainer", "GraphItem.m_viewBar", "PetitionBar.m_miniViewport", "InfoTool.m_lineBar", "InfoTool.m_transportButton" });
-		System.Action<List<GameObject>> game;
-		s_links.TryGetValue("Game", out game);
-		s_links["Game"] = delegate(List<GameObject> roots)
-		{
-			if (game != null)
-				game(roots);
-			LinkedEconomy(roots);
-		};
+		AddLink("Game", LinkedEconomy);
 		s_prefabs[typeof(CompanyBar)] = delegate(Component c)
 		{
 			CompanyBar bar = (CompanyBar)c;

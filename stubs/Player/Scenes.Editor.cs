@@ -19,12 +19,8 @@ public static partial class Scenes
 
 	static partial void RegisterEditor()
 	{
-		System.Action<List<GameObject>> world;
-		s_links.TryGetValue("Editor", out world);
-		s_links["Editor"] = delegate(List<GameObject> roots)
+		AddLink("Editor", delegate(List<GameObject> roots)
 		{
-			if (world != null)
-				world(roots);
 			GameObject tools = roots.Find(delegate(GameObject go) { return go.name == "PlayerTools"; });
 			// The asset browser shows a texture on a plane of its own.
 			GameObject plane = Placeholders.Prefab("PreviewPlane", new System.Type[] { typeof(MeshFilter), typeof(MeshRenderer) });
@@ -36,7 +32,7 @@ public static partial class Scenes
 				if (s_toolNames.TryGetValue(tool.GetType(), out name))
 					tool.m_toolNameID = name;
 			}
-		};
+		});
 		// The campaign dialog lists a campaign's scenarios in rows; a row's box selects its
 		// scenario, one at a time.
 		s_prefabs[typeof(CampaignDialog)] = delegate(Component c)

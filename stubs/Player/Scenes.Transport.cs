@@ -27,14 +27,7 @@ public static partial class Scenes
 		Default(typeof(TimetableDialog), Timetable);
 		Also(typeof(TimetableItem), TimetableTab);
 		Default(typeof(TimetableDay), delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); });
-		System.Action<List<GameObject>> game;
-		s_links.TryGetValue("Game", out game);
-		s_links["Game"] = delegate(List<GameObject> roots)
-		{
-			if (game != null)
-				game(roots);
-			LinkedTransport(roots);
-		};
+		AddLink("Game", LinkedTransport);
 	}
 
 	/// <summary>The tools wait switched off until one is chosen; in a game they are chosen from

@@ -138,6 +138,14 @@ public static partial class Scenes
 		return null;
 	}
 
+	/// <summary>Adds what a part of the table links in a scene, after what is linked already.</summary>
+	private static void AddLink(string scene, System.Action<List<GameObject>> link)
+	{
+		System.Action<List<GameObject>> before;
+		s_links.TryGetValue(scene, out before);
+		s_links[scene] = before + link;
+	}
+
 	/// <summary>The links between a scene's own objects.</summary>
 	private static void Linked(string scene, List<GameObject> roots)
 	{
