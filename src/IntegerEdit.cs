@@ -25,11 +25,8 @@ public class IntegerEdit : MonoBehaviour
 
 	void Update()
 	{
-		if (m_input == null)
-			m_input = GetComponentInChildren<UIInput>();
-		if (m_input != null && m_input.text.Length != 0 && UICamera.selectedObject != m_input.gameObject) {
-			string typed = m_input.text;
-			m_input.text = string.Empty;
+		string typed = TakeTyped(this, ref m_input);
+		if (typed != null) {
 			int value;
 			if (Parse(typed, out value)) {
 				value = Clamp(value);
@@ -52,11 +49,32 @@ public class IntegerEdit : MonoBehaviour
 
 	private int Clamp(int value)
 	{
-		if (m_interval > 1) {
-			long steps = ((long)value - m_min + (value >= m_min ? m_interval / 2 : -(m_interval / 2))) / m_interval;
-			value = (int)System.Math.Max(int.MinValue, System.Math.Min(int.MaxValue, m_min + steps * m_interval));
+		return Snap(value, m_min, m_max, m_interval);
+	}
+
+	/// <summary>The value on the nearest of the interval's steps from min, within min..max.</summary>
+	internal static int Snap(int value, int min, int max, int interval)
+	{
+		if (interval > 1) {
+			long steps = ((long)value - min + (value >= min ? interval / 2 : -(interval / 2))) / interval;
+			value = (int)System.Math.Max(int.MinValue, System.Math.Min(int.MaxValue, min + steps * interval));
 		}
-		return Mathf.Clamp(value, m_min, m_max);
+		return Mathf.Clamp(value, min, max);
+	}
+
+	/// <summary>
+	/// The text typed into the owner's UIInput child once the input is left, which empties the
+	/// input; null while there is none. The edit fields of money and time take their input so too.
+	/// </summary>
+	internal static string TakeTyped(Component owner, ref UIInput input)
+	{
+		if (input == null)
+			input = owner.GetComponentInChildren<UIInput>();
+		if (input == null || input.text.Length == 0 || UICamera.selectedObject == input.gameObject)
+			return null;
+		string typed = input.text;
+		input.text = string.Empty;
+		return typed;
 	}
 
 	/// <summary>The first whole number in the text, e.g. "40 %" gives 40.</summary>

@@ -24,11 +24,8 @@ public class MoneyEdit : MonoBehaviour
 
 	void Update()
 	{
-		if (m_input == null)
-			m_input = GetComponentInChildren<UIInput>();
-		if (m_input != null && m_input.text.Length != 0 && UICamera.selectedObject != m_input.gameObject) {
-			string typed = m_input.text;
-			m_input.text = string.Empty;
+		string typed = IntegerEdit.TakeTyped(this, ref m_input);
+		if (typed != null) {
 			long amount;
 			if (Parse(typed, out amount)) {
 				int value = Clamp((int)System.Math.Max(int.MinValue, System.Math.Min(int.MaxValue, amount)));
@@ -52,11 +49,7 @@ public class MoneyEdit : MonoBehaviour
 
 	private int Clamp(int value)
 	{
-		if (m_interval > 1) {
-			long steps = ((long)value - m_min + (value >= m_min ? m_interval / 2 : -(m_interval / 2))) / m_interval;
-			value = (int)System.Math.Max(int.MinValue, System.Math.Min(int.MaxValue, m_min + steps * m_interval));
-		}
-		return Mathf.Clamp(value, m_min, m_max);
+		return IntegerEdit.Snap(value, m_min, m_max, m_interval);
 	}
 
 	/// <summary>

@@ -25,11 +25,8 @@ public class TimeEdit : MonoBehaviour
 
 	void Update()
 	{
-		if (m_input == null)
-			m_input = GetComponentInChildren<UIInput>();
-		if (m_input != null && m_input.text.Length != 0 && UICamera.selectedObject != m_input.gameObject) {
-			string typed = m_input.text;
-			m_input.text = string.Empty;
+		string typed = IntegerEdit.TakeTyped(this, ref m_input);
+		if (typed != null) {
 			long ticks;
 			if (Parse(typed, out ticks)) {
 				ticks = Clamp(ticks);
