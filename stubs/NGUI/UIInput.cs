@@ -1,11 +1,15 @@
 // Stand-in for the widget kit's UIInput: a text field. It takes the characters that UICamera sends
-// to it while it is selected (OnInput; "\b" erases one) and, on Return, sends OnSubmit to its
-// object and gives up the selection. `screen` lists its text while its panel shows.
+// to it while it is selected (OnInput; "\b" erases one) and, on Return, sends its functionName
+// (OnSubmit) to its eventReceiver (its own object by default) and gives up the selection. `screen`
+// lists its text while its panel shows.
 using UnityEngine;
 
 public class UIInput : MonoBehaviour, StandIn.IScreenText
 {
 	string mText = string.Empty;
+
+	public GameObject eventReceiver;
+	public string functionName = "OnSubmit";
 
 	public string text
 	{
@@ -34,10 +38,10 @@ public class UIInput : MonoBehaviour, StandIn.IScreenText
 		}
 	}
 
-	/// <summary>Return was pressed in the field: the receivers hear OnSubmit, the field is left.</summary>
+	/// <summary>Return was pressed in the field: the receiver hears the function, the field is left.</summary>
 	internal void Submit()
 	{
-		gameObject.SendMessage("OnSubmit", SendMessageOptions.DontRequireReceiver);
+		(eventReceiver != null ? eventReceiver : gameObject).SendMessage(functionName, SendMessageOptions.DontRequireReceiver);
 		if (UICamera.selectedObject == gameObject)
 			UICamera.selectedObject = null;
 	}

@@ -97,6 +97,10 @@ public static partial class Scenes
 			Toggle(panel.m_deleteButton, panel, "OnDeleteClick");
 			Toggle(panel.m_centerButton, panel, "OnCenterClick");
 			Toggle(panel.m_depotButton, panel, "OnChangeDepotClick");
+			// The depot button opens its dropdown of the depots a vehicle can move to.
+			DropdownBox depots = panel.m_depotButton.GetComponent<DropdownBox>();
+			depots.m_target = panel.gameObject;
+			depots.m_action = "OnDepotChange";
 			Toggle(panel.m_activeButton, panel, "OnActivatePress");
 			Toggle(panel.m_visibleButton, panel, "OnVisiblePress");
 		};
@@ -108,6 +112,8 @@ public static partial class Scenes
 			TimetableDialog dialog = (TimetableDialog)c;
 			dialog.m_timetablesGrid.m_prefab = Row(typeof(TimetableItem));
 			dialog.m_dayGrid.m_prefab = Row(typeof(TimetableDay));
+			Wire(dialog, "preferDropdown", "OnSizeChange");
+			Wire(dialog, "copyDropdown", "OnCopySelected");
 		};
 		s_prefabs[typeof(TimetableDay)] = delegate(Component c) { ((TimetableDay)c).m_hourGrid.m_prefab = Row(typeof(TimetableHour)); };
 		s_prefabs[typeof(PetitionPanel)] = delegate(Component c)

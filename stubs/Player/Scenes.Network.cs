@@ -46,6 +46,7 @@ public static partial class Scenes
 			row.GetComponent<Checkbox>().functionName = "OnSelectGame";
 			row.GetComponent<Checkbox>().startsChecked = false;
 			find.m_gamesArea.m_prefab = row;
+			Wire(find, "playersDropdown", "OnPlayerNumChange");
 			foreach (string handler in new string[] { "OnManualAddress", "OnRefresh" })
 			{
 				GameObject go = new GameObject(handler.Substring(2));

@@ -1,6 +1,6 @@
-// The scene table, continued: what the prefabs of the settings, profile, ruleset, sharing and
-// train customizing dialogs hold beyond their fields: which handler each of their controls calls,
-// the rows their grids are made of, the dialogs they open.
+// The scene table, continued: what the prefabs of the settings, profile, ruleset, sandbox, sharing
+// and train customizing dialogs hold beyond their fields: which handler each of their controls
+// calls, the rows their grids are made of, the dialogs they open; and the lists that dropdowns open.
 using System.Reflection;
 using StandIn;
 using UnityEngine;
@@ -15,7 +15,13 @@ public static partial class Scenes
 			dialog.m_controlsArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(SettingsControlsRow) });
 			Wire(dialog, "aoCheck", "OnSSAOCheck");
 			Wire(dialog, "edgeScrollingCheck", "OnEdgeScrollCheck");
-			WireControls(dialog);
+			// The language's down button is the one the dialog turns off outside the main menu;
+			// the host port is typed into the dropdown's input and submitted to its handler.
+			dialog.m_languageDownButton = dialog.m_languageDropdown.transform.Find("down").GetComponent<Button>();
+			UIInput port = Child(dialog.m_hostPortDropdown.transform, "input").AddComponent<UIInput>();
+			port.eventReceiver = dialog.gameObject;
+			port.functionName = "OnHostPortChange";
+			dialog.m_hostPortDropdown.m_input = port;
 		};
 		s_prefabs[typeof(ProfileDialog)] = delegate(Component c)
 		{
@@ -37,7 +43,21 @@ public static partial class Scenes
 			Child(row.transform, "Name Label").AddComponent<UILabel>();
 			Child(row.transform, "Value Label").AddComponent<UILabel>();
 			dialog.m_statisticsGrid.m_prefab = row;
-			WireControls(dialog);
+			// The portrait's parts step back and forth on the player's page, the logo on the
+			// company's; the colour selectors pick from their palettes (a blank texture's colours).
+			for (int i = 0; i < 9; i++)
+			{
+				AddButton(dialog, dialog.m_pages[0].transform, "previousStyle" + i, "OnPreviousStyle").m_parameter = i.ToString();
+				AddButton(dialog, dialog.m_pages[0].transform, "nextStyle" + i, "OnNextStyle").m_parameter = i.ToString();
+			}
+			AddButton(dialog, dialog.m_pages[1].transform, "previousLogo", "OnPreviousLogo");
+			AddButton(dialog, dialog.m_pages[1].transform, "nextLogo", "OnNextLogo");
+			foreach (ColorSelector selector in new ColorSelector[] { dialog.m_skinColorSelector, dialog.m_hairColorSelector, dialog.m_shirtColorSelector, dialog.m_hatColorSelector })
+			{
+				selector.m_target = dialog.gameObject;
+				selector.m_event = "OnSelectPlayerColor";
+				selector.m_palette.UpdateColors();
+			}
 		};
 		s_prefabs[typeof(RulesetDialog)] = delegate(Component c)
 		{
@@ -57,6 +77,10 @@ public static partial class Scenes
 			{
 				Placeholders.IsReferenceField = isReference;
 			}
+			// A rule is a percentage that the file keeps in 16 bits; rulesets combine within 1..1000.
+			IntegerEdit value = dialog.m_itemsGrid.m_prefab.GetComponent<RulesetRow>().m_valueEdit;
+			value.m_min = 1;
+			value.m_max = 1000;
 			AddButton(dialog, "New", "OnNewClick");
 			AddButton(dialog, "Load", "OnLoadClick");
 			AddButton(dialog, "Save", "OnSaveClick");
@@ -75,17 +99,96 @@ public static partial class Scenes
 			item.m_rightButton.m_event = "OnMoveRight";
 			((CustomizeDialog)c).m_carsGrid.m_prefab = car;
 		};
+		s_prefabs[typeof(SandboxDialog)] = delegate(Component c)
+		{
+			// The goal slider holds the default target; the host game dialog offers the nine modes.
+			SandboxDialog dialog = (SandboxDialog)c;
+			dialog.m_goalSlider.m_min = 100000;
+			dialog.m_goalSlider.m_max = 1000000;
+			if (dialog.name != "HostgameDialog")
+				return;
+			dialog.m_modeButtons = Checkboxes(Group(dialog, "modes", new string[9], false));
+			foreach (Checkbox mode in dialog.m_modeButtons)
+			{
+				mode.functionName = "OnSelectMode";
+				mode.gameObject.AddComponent<UILabel>();
+			}
+		};
+		// A dropdown opens its list with its down button (the selection panel's depot button opens
+		// its own); a name field's dropdown fills in the field.
+		s_referenceFields.AddRange(new string[] { "DropdownBox.m_listPrefab", "DropdownBox.m_target", "DropdownBox.m_input", "DropdownMultiBox.m_listPrefab", "ColorSelector.m_target" });
+		s_dropdownLists = new DialogWindow[2];
+		s_prefabs[typeof(DropdownBox)] = delegate(Component c)
+		{
+			DropdownBox dropdown = (DropdownBox)c;
+			dropdown.m_listPrefab = DropdownList(false);
+			dropdown.m_input = dropdown.GetComponent("UIInput") as UIInput;
+			if (dropdown.GetComponent("Checkbox") == null)
+				AddButton(dropdown, "down", "OnDownPress");
+		};
+		s_prefabs[typeof(DropdownMultiBox)] = delegate(Component c)
+		{
+			((DropdownMultiBox)c).m_listPrefab = DropdownList(true);
+			AddButton(c, "down", "OnDownPress");
+		};
+	}
+
+	/// <summary>The lists that dropdowns open: of single and of multiple choice.</summary>
+	private static DialogWindow[] s_dropdownLists;
+
+	/// <summary>The list a dropdown opens: a window with a background, a scroll bar over a clipped
+	/// area, and in it a grid of items, buttons (or, for multiple choice, checkboxes) with a sprite
+	/// and a label that report to the dropdown.</summary>
+	private static DialogWindow DropdownList(bool multiple)
+	{
+		int kind = multiple ? 1 : 0;
+		if (s_dropdownLists[kind] != null)
+			return s_dropdownLists[kind];
+		GameObject list = Placeholders.Prefab("dropdownList", new System.Type[] { typeof(BoxCollider) });
+		GameObject area = Child(list.transform, "items");
+		area.AddComponent<UIPanel>();
+		area.AddComponent<BoxCollider>();
+		ControlGrid grid = area.AddComponent<ControlGrid>();
+		grid.m_number = 0;
+		Child(list.transform, "scrollBar").AddComponent<ScrollBar>().m_scrollArea = area;
+		DropdownWindow window = list.AddComponent<DropdownWindow>();
+		window.m_background = Child(list.transform, "background").AddComponent<UISprite>();
+		grid.m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider) });
+		UISprite sprite = Child(grid.m_prefab.transform, "sprite").AddComponent<UISprite>();
+		if (multiple)
+		{
+			Child(grid.m_prefab.transform, "background").AddComponent<UISlicedSprite>();
+			Checkbox check = grid.m_prefab.AddComponent<Checkbox>();
+			check.spriteObject = sprite;
+			check.functionName = "OnItemPress";
+		}
+		else
+		{
+			Button button = grid.m_prefab.AddComponent<Button>();
+			button.spriteObject = sprite;
+			button.m_event = "OnItemPress";
+		}
+		Child(grid.m_prefab.transform, "label").AddComponent<UILabel>();
+		s_dropdownLists[kind] = window;
+		return window;
 	}
 
 	/// <summary>A button with a caption, under the owner, that calls the owner's handler.</summary>
 	private static void AddButton(Component owner, string name, string handler)
 	{
-		GameObject go = Child(owner.transform, name);
+		AddButton(owner, owner.transform, name, handler);
+	}
+
+	/// <summary>A button with a caption, under the parent, that calls the owner's handler.</summary>
+	private static Button AddButton(Component owner, Transform parent, string name, string handler)
+	{
+		GameObject go = Child(parent, name);
 		go.AddComponent<BoxCollider>();
 		Button button = go.AddComponent<Button>();
 		button.m_target = owner.gameObject;
 		button.m_event = handler;
 		go.AddComponent<UILabel>().text = name;
+		return button;
 	}
 
 	private static GameObject Child(Transform parent, string name)
