@@ -35,6 +35,30 @@ public class GameTests
 	}
 
 	[Fact]
+	public void SandboxDifficultyAndGoalArePickedFromTheirDropdowns()
+	{
+		Isolated.Run(typeof(GameTests), nameof(DropdownsBody));
+	}
+
+	private static void DropdownsBody()
+	{
+		Game.ToMainMenu();
+		Game.MenuAction("OnDialog", DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus["sandbox"].m_item);
+		Game.Frames(2);
+		Game.Do("click SandboxDialog(Clone)/difficultyDropdown/down");
+		Assert.Contains("dropdownList(Clone)/items/item(Clone)[0]/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
+		Game.Do("click dropdownList(Clone)/items/item(Clone)[0]");
+		Assert.Contains("SandboxDialog(Clone)/difficultyDropdown/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
+		Assert.DoesNotContain("dropdownList", Game.Screen);
+		// The goal's choice reaches the dialog's handler: without a goal, its target is not set.
+		Game.Do("click SandboxDialog(Clone)/goalDropdown/down", "click dropdownList(Clone)/items/item(Clone)[0]");
+		Assert.False(GameObject.Find("SandboxDialog(Clone)").GetComponent<SandboxDialog>().m_goalSlider.enabled);
+		Game.Do("click SandboxDialog(Clone)/OK");
+		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the sandbox game to start");
+		Assert.Equal(150, Game.State.m_incomeMultiplier);
+	}
+
+	[Fact]
 	public void TheMapsTownFillsUpAndItsCitizensGoToWork()
 	{
 		Isolated.Run(typeof(GameTests), nameof(CityBody));

@@ -40,10 +40,11 @@ public class SettingsTests
 		Game.ToMainMenu();
 		AppContext.SetData(UserKey, Application.persistentDataPath);
 		Open("settings");
-		Game.Do("click SettingsDialog(Clone)/edgeScrollingCheck", "click SettingsDialog(Clone)/OK");
+		Game.Do("click SettingsDialog(Clone)/edgeScrollingCheck", "text SettingsDialog(Clone)/hostPortDropdown/input 35791", "click SettingsDialog(Clone)/OK");
 		Open("profile");
 		Game.Do("text ProfileDialog(Clone)/playerNameInput Alice", "text ProfileDialog(Clone)/companyNameInput Alice = Sons");
-		Game.Do("click ProfileDialog(Clone)/companyColor1/3", "click ProfileDialog(Clone)/OK");
+		Game.Do("hover ProfileDialog(Clone)/skinColorSelector", "click ProfileDialog(Clone)/skinColorSelector", "click ProfileDialog(Clone)/page0/nextStyle1");
+		Game.Do("click ProfileDialog(Clone)/tabs/1", "click ProfileDialog(Clone)/page1/nextLogo", "click ProfileDialog(Clone)/companyColor1/3", "click ProfileDialog(Clone)/OK");
 		Assert.DoesNotContain("ProfileDialog", Game.Screen);
 		NoExceptions();
 		// The menu's quit item: the credits run, and a key quits.
@@ -57,6 +58,9 @@ public class SettingsTests
 		Player.Boot(Isolated.DataPath, (string)AppContext.GetData(UserKey));
 		Game.Until(delegate { return Game.Screen.Contains("errorDialog"); }, 600, "the error dialog, with no language dialog");
 		Assert.False(SettingsManager.edgeScrolling);
+		Assert.Equal(35791, SettingsManager.hostGamePort);
+		Assert.Equal("circle", SettingsManager.companyLogo);
+		Assert.Equal(0x10, SettingsManager.headStyles);
 		Assert.Equal(0xFF490E14u, SettingsManager.companyColor1.ConvertColor());
 		Assert.Equal(2L, StatManager.Get<StatManager.Long>("launches-application").m_value);
 		Open("profile");
@@ -149,7 +153,7 @@ public class SettingsTests
 		Game.ToMainMenu();
 		Open("rulesets");
 		Game.Until(delegate { return Game.Screen.Contains("itemsGrid/rule(Clone)[0]/valueEdit/label: 100%"); }, 60, "the rules");
-		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]/valueEdit/input 200", "click RulesetDialog(Clone)/Save");
+		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]/valueEdit/input 99999", "click RulesetDialog(Clone)/Save");
 		Game.Frames(1);
 		Game.Do("text FileDialog(Clone)/nameInput Fast", "click FileDialog(Clone)/OK");
 		Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Rulesets/Fast.ruleset")));
@@ -160,7 +164,8 @@ public class SettingsTests
 		Game.Do("click FileDialog(Clone)/fileGrid/prefab(Clone)", "click FileDialog(Clone)/OK");
 		Game.Frames(1);
 		Assert.Contains("RulesetDialog(Clone)/titleLabel: " + string.Format(Locale.Get("MENU_RULESET_EDITOR_TITLE"), "Fast"), Game.Screen);
-		Assert.Contains("rule(Clone)[0]/valueEdit/label: 200%", Game.Screen);
+		// A rule is kept within what the file holds.
+		Assert.Contains("rule(Clone)[0]/valueEdit/label: 1000%", Game.Screen);
 		NoExceptions();
 	}
 
