@@ -81,8 +81,7 @@ public static partial class Scenes
 	private static readonly string[] s_dialogButtons = { "OK", "Close", "Apply" };
 
 	/// <summary>What a prefab holds beyond its fields: a button field m_xButton calls its
-	/// owner's handler Onx, its other controls theirs (WireControls); a window has buttons for its
-	/// standard handlers.</summary>
+	/// owner's handler Onx; a window has buttons for its standard handlers.</summary>
 	private static void Filled(Component owner)
 	{
 		System.Action<Component> prefab;
@@ -91,6 +90,7 @@ public static partial class Scenes
 			if (s_prefabs.TryGetValue(t, out prefab))
 				prefab(owner);
 		}
+		// Its checkboxes, dropdowns and sliders call theirs.
 		WireControls(owner);
 		List<string> wired = new List<string>();
 		foreach (FieldInfo field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))

@@ -153,7 +153,10 @@ public class SettingsTests
 		Game.ToMainMenu();
 		Open("rulesets");
 		Game.Until(delegate { return Game.Screen.Contains("itemsGrid/rule(Clone)[0]/valueEdit/label: 100%"); }, 60, "the rules");
-		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]/valueEdit/input 99999", "click RulesetDialog(Clone)/Save");
+		// A rule is kept within what the file holds and what rulesets combine to.
+		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[1]/valueEdit/input 99999");
+		Assert.Contains("rule(Clone)[1]/valueEdit/label: 1000%", Game.Screen);
+		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]/valueEdit/input 200", "click RulesetDialog(Clone)/Save");
 		Game.Frames(1);
 		Game.Do("text FileDialog(Clone)/nameInput Fast", "click FileDialog(Clone)/OK");
 		Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "Rulesets/Fast.ruleset")));
@@ -164,8 +167,7 @@ public class SettingsTests
 		Game.Do("click FileDialog(Clone)/fileGrid/prefab(Clone)", "click FileDialog(Clone)/OK");
 		Game.Frames(1);
 		Assert.Contains("RulesetDialog(Clone)/titleLabel: " + string.Format(Locale.Get("MENU_RULESET_EDITOR_TITLE"), "Fast"), Game.Screen);
-		// A rule is kept within what the file holds.
-		Assert.Contains("rule(Clone)[0]/valueEdit/label: 1000%", Game.Screen);
+		Assert.Contains("rule(Clone)[0]/valueEdit/label: 200%", Game.Screen);
 		NoExceptions();
 	}
 
