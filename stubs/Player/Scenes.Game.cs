@@ -171,6 +171,9 @@ public static partial class Scenes
 		Link(hud.Find("PetitionBar").GetComponent<PetitionBar>(), "m_miniViewport", miniViewport);
 		Link(roots[7].GetComponent<SelectionArrow>(), "m_miniViewport", miniViewport);
 		Link(roots[5].GetComponent<InfoTool>(), "m_transportButton", hud.Find("Transport").GetComponent<IconBarButton>());
+		// The game area's tooltip asks the game area, which asks the tool in use.
+		GameObject gameArea = hud.Find("GameArea").gameObject;
+		Link(gameArea.GetComponent<Tooltip>(), "m_eventTarget", gameArea);
 		// The pause menu's items are menu buttons.
 		hud.Find("PauseMenu").GetComponent<ControlGrid>().m_prefab = Placeholders.Prefab("item", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton) });
 		CameraController camera = roots[1].GetComponent<CameraController>();

@@ -172,6 +172,23 @@ public class TransportTests
 	}
 
 	[Fact]
+	public void ARefusedRoadTellsWhyInTheTooltip()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(RefusedRoadBody));
+	}
+
+	private static void RefusedRoadBody()
+	{
+		StartGame();
+		Tool("tools/roads/road");
+		// With the pointer over the game area, a road that ends where it starts is refused.
+		Game.Do("hover GameArea");
+		Click(0, 0);
+		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TooltipWindow/label: "); }, 60, "the tool's tooltip");
+		Assert.Contains(Locale.Get("GUI_ERROR_RoadIsEmpty"), Game.Screen);
+	}
+
+	[Fact]
 	public void LineToolKeepsTheDepotFirstAndClosesOnlyWithStops()
 	{
 		Isolated.Run(typeof(TransportTests), nameof(LineRulesBody));
