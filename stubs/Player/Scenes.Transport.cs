@@ -76,7 +76,12 @@ public static partial class Scenes
 	private static void SubMenus(IconBarSubMenu menu, Transform button, int level)
 	{
 		menu.gameObject.active = false;
-		Grid(menu.GetComponent<ControlGrid>() ?? menu.gameObject.AddComponent<ControlGrid>(), "button", typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton));
+		ControlGrid grid = menu.GetComponent<ControlGrid>() ?? menu.gameObject.AddComponent<ControlGrid>();
+		Grid(grid, "button", typeof(BoxCollider), typeof(Checkbox), typeof(IconBarButton));
+		// A submenu's entries are options: the one chosen lets go of the one chosen before; an
+		// entry opens no panel of its own.
+		grid.m_prefab.GetComponent<Checkbox>().option = true;
+		Link(grid.m_prefab.GetComponent<IconBarButton>(), "panel", null);
 		if (menu.m_subMenu != null && menu.m_subMenu.transform.parent == menu.transform)
 			Object.DestroyImmediate(menu.m_subMenu.gameObject);
 		menu.m_subMenu = null;

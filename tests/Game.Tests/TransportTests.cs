@@ -189,6 +189,29 @@ public class TransportTests
 	}
 
 	[Fact]
+	public void OneClickOnAToolbarEntryListsItsItems()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(ToolbarBody));
+	}
+
+	private static void ToolbarBody()
+	{
+		StartGame();
+		Game.Do("click GameHUD/Tools");
+		Game.Do("click " + Entry("subMenu", "structures"));
+		Game.Do("click " + Entry("subMenu2", "bus"));
+		Assert.NotNull(Entry("subMenu3", "bus-stop"));
+		Game.Do("click " + Entry("subMenu2", "landmarks"));
+		Assert.NotNull(Entry("subMenu3", "landmark"));
+		Assert.Null(Entry("subMenu3", "bus-stop"));
+		// A chosen item closes its entry's menu; the entry opens it again with one click.
+		Game.Do("click " + Entry("subMenu3", "landmark"));
+		Assert.Null(Entry("subMenu2", "landmarks"));
+		Game.Do("click " + Entry("subMenu", "structures"));
+		Assert.NotNull(Entry("subMenu3", "landmark"));
+	}
+
+	[Fact]
 	public void LineToolKeepsTheDepotFirstAndClosesOnlyWithStops()
 	{
 		Isolated.Run(typeof(TransportTests), nameof(LineRulesBody));
@@ -388,6 +411,17 @@ public class TransportTests
 		Pick(depot);
 		Game.Do("mouse 0 0");
 		return line;
+	}
+
+	/// <summary>The path of the toolbar's entry with that name in a tools submenu, or null.</summary>
+	private static string Entry(string menu, string name)
+	{
+		foreach (string line in Game.Screen.Split('\n'))
+		{
+			if (line.StartsWith("GameHUD/Tools/" + menu + "/") && line.EndsWith("/label: " + name))
+				return line.Substring(0, line.Length - name.Length - 8);
+		}
+		return null;
 	}
 
 	/// <summary>The mouse on the marker over a stop or depot.</summary>
