@@ -135,6 +135,8 @@ public static partial class Scenes
 		shop.m_quantityEdit.m_max = 10;
 		shop.m_quantityEdit.m_value = 1;
 		shop.m_quantityEdit.m_event = "OnQuantityChange";
+		// Too little money for the purchase is told in the error dialog.
+		shop.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
 	}
 
 	/// <summary>The timetable dialog: a grid of the line's timetables, and one of the days, each

@@ -205,6 +205,11 @@ public class GameTests
 		// The quick save key, then the pause menu's save under a name.
 		Game.Do("key F5");
 		Game.Do("click GameHUD/Menu", "click GameHUD/PauseMenu/item(Clone)[0]");
+		// An empty name is refused with a message; its OK closes it.
+		Game.Do("click FileDialog(Clone)/OK");
+		Assert.Contains("DialogWindows/ErrorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-invalidfilename"), Game.Screen);
+		Game.Do("click ErrorDialog(Clone)/OK");
+		Assert.DoesNotContain("ErrorDialog", Game.Screen);
 		Game.Do("text FileDialog(Clone)/nameInput mygame", "click FileDialog(Clone)/cloudCheckbox", "click FileDialog(Clone)/OK");
 		string saves = Application.persistentDataPath + "/Saves/";
 		Game.Until(delegate { return File.Exists(saves + "mygame.save"); }, 10, "the saved game");

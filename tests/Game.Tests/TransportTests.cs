@@ -212,6 +212,28 @@ public class TransportTests
 	}
 
 	[Fact]
+	public void APurchaseBeyondTheMoneyIsRefusedWithAMessage()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(TooDearBody));
+	}
+
+	private static void TooDearBody()
+	{
+		GameState state = StartGame();
+		Network();
+		GameObject.Find("GameHUD/Tools").SendMessage("OnInfoTool");
+		Game.Do(Marker(Objects<DepotData>(state)[0]), "mousedown 0", "mouseup 0");
+		Game.Frames(2);
+		// Ten buses cost more than the company has: the shop says so, and OK closes the message.
+		Game.Do("click buyButton", "text quantityEdit 10", "click purchaseButton");
+		Game.Frames(2);
+		Assert.Contains("DialogWindows/errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-notenoughmoney"), Game.Screen);
+		Game.Do("click errorDialog(Clone)/OK");
+		Assert.DoesNotContain("errorDialog", Game.Screen);
+		Assert.Contains("vehicleShopDialogPrefab(Clone)/priceLabel: ", Game.Screen);
+	}
+
+	[Fact]
 	public void LineToolKeepsTheDepotFirstAndClosesOnlyWithStops()
 	{
 		Isolated.Run(typeof(TransportTests), nameof(LineRulesBody));
