@@ -36,6 +36,8 @@ public static partial class Scenes
 		s_links["Intro"] = delegate(List<GameObject> roots) { roots[1].GetComponent<IntroController>().m_sceneRoot = roots.ToArray(); };
 		// The credits show over the main menu while its panel is off: they have a panel of their own.
 		s_prefabs[typeof(CreditsScroller)] = delegate(Component c) { c.gameObject.AddComponent<UIPanel>(); };
+		// A confirm dialog can be turned down: its Cancel keeps what it asks about.
+		s_prefabs[typeof(ConfirmDialog)] = delegate(Component c) { AddButton(c, "Cancel", "OnCancel"); };
 		Engine.Scenes["Intro"] = new RootSpec[]
 		{
 			new RootSpec("Starter", null, typeof(Starter)),

@@ -161,6 +161,13 @@ public class SettingsTests
 		Game.Frames(1);
 		Assert.Contains("RulesetDialog(Clone)/titleLabel: " + string.Format(Locale.Get("MENU_RULESET_EDITOR_TITLE"), "Fast"), Game.Screen);
 		Assert.Contains("rule(Clone)[0]/valueEdit/label: 200%", Game.Screen);
+		// Leaving with changes asks first; Cancel keeps the dialog and its changes.
+		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]/valueEdit/input 300", "key Escape");
+		Game.Frames(1);
+		Assert.Contains("ConfirmDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-rulesetquit"), Game.Screen);
+		Game.Do("click ConfirmDialog(Clone)/Cancel");
+		Assert.DoesNotContain("ConfirmDialog", Game.Screen);
+		Assert.Contains("rule(Clone)[0]/valueEdit/label: 300%", Game.Screen);
 		NoExceptions();
 	}
 
