@@ -149,6 +149,8 @@ public static partial class Scenes
 			speedButtons[speed++] = checkbox;
 		}
 		TutorialBar tutorial = hud.Find("TutorialBar").GetComponent<TutorialBar>();
+		// The tutorial's button to the next step.
+		AddButton(tutorial, "Next", "OnNextClick");
 		foreach (string name in new string[] { "Tools", "Transport", "Views", "Company", "Menu" })
 		{
 			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();

@@ -227,6 +227,12 @@ public class EditorTests
 		Game.Do("click CampaignDialog(Clone)/OK");
 		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TutorialBar/textLabel: " + Locale.Get("TUTORIAL_TEXT_1")); }, 900, "the tutorial's first step");
 		Assert.Null(Game.State.m_scenarioManager.m_scenarioFileName);
+		// The camera moved and turned, the bar's button goes on to the next step.
+		Game.Do("key Home", "key Q");
+		Game.Frames(30);
+		Game.Do("click TutorialBar/Next");
+		string second = string.Format(Locale.Get("TUTORIAL_TITLE_PATTERN"), Locale.Get("TUTORIAL_TITLE_2"), 2, 18);
+		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TutorialBar/titleLabel: " + second); }, 60, "the tutorial's second step");
 	}
 
 	// ---- steps ----
