@@ -1,6 +1,6 @@
 // The scene table, continued: the lobby dialog's prefab as its file holds it: a company slot
 // prefab for each number of players a company can have (one to four), holding that many player
-// slots, the ready checkbox that tells the dialog, and its error and confirm dialogs; the lobby that the
+// slots, the ready checkbox that tells the dialog, its error and confirm dialogs; the lobby that the
 // multiplayer end dialog opens for the next game; the find game dialog's row of a game found at
 // an address, which selects it, and its buttons for an address and a new search.
 using StandIn;
