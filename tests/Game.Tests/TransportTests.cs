@@ -172,6 +172,68 @@ public class TransportTests
 	}
 
 	[Fact]
+	public void ARefusedRoadTellsWhyInTheTooltip()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(RefusedRoadBody));
+	}
+
+	private static void RefusedRoadBody()
+	{
+		StartGame();
+		Tool("tools/roads/road");
+		// With the pointer over the game area, a road that ends where it starts is refused.
+		Game.Do("hover GameArea");
+		Click(0, 0);
+		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TooltipWindow/label: "); }, 60, "the tool's tooltip");
+		Assert.Contains(Locale.Get("GUI_ERROR_RoadIsEmpty"), Game.Screen);
+	}
+
+	[Fact]
+	public void OneClickOnAToolbarEntryListsItsItems()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(ToolbarBody));
+	}
+
+	private static void ToolbarBody()
+	{
+		StartGame();
+		Game.Do("click GameHUD/Tools");
+		Game.Do("click " + Entry("subMenu", "structures"));
+		Game.Do("click " + Entry("subMenu2", "bus"));
+		Assert.NotNull(Entry("subMenu3", "bus-stop"));
+		Game.Do("click " + Entry("subMenu2", "landmarks"));
+		Assert.NotNull(Entry("subMenu3", "landmark"));
+		Assert.Null(Entry("subMenu3", "bus-stop"));
+		// A chosen item closes its entry's menu; the entry opens it again with one click.
+		Game.Do("click " + Entry("subMenu3", "landmark"));
+		Assert.Null(Entry("subMenu2", "landmarks"));
+		Game.Do("click " + Entry("subMenu", "structures"));
+		Assert.NotNull(Entry("subMenu3", "landmark"));
+	}
+
+	[Fact]
+	public void APurchaseBeyondTheMoneyIsRefusedWithAMessage()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(TooDearBody));
+	}
+
+	private static void TooDearBody()
+	{
+		GameState state = StartGame();
+		Network();
+		GameObject.Find("GameHUD/Tools").SendMessage("OnInfoTool");
+		Game.Do(Marker(Objects<DepotData>(state)[0]), "mousedown 0", "mouseup 0");
+		Game.Frames(2);
+		// Ten buses cost more than the company has: the shop says so, and OK closes the message.
+		Game.Do("click buyButton", "text quantityEdit 10", "click purchaseButton");
+		Game.Frames(2);
+		Assert.Contains("DialogWindows/errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-notenoughmoney"), Game.Screen);
+		Game.Do("click errorDialog(Clone)/OK");
+		Assert.DoesNotContain("errorDialog", Game.Screen);
+		Assert.Contains("vehicleShopDialogPrefab(Clone)/priceLabel: ", Game.Screen);
+	}
+
+	[Fact]
 	public void LineToolKeepsTheDepotFirstAndClosesOnlyWithStops()
 	{
 		Isolated.Run(typeof(TransportTests), nameof(LineRulesBody));
@@ -371,6 +433,17 @@ public class TransportTests
 		Pick(depot);
 		Game.Do("mouse 0 0");
 		return line;
+	}
+
+	/// <summary>The path of the toolbar's entry with that name in a tools submenu, or null.</summary>
+	private static string Entry(string menu, string name)
+	{
+		foreach (string line in Game.Screen.Split('\n'))
+		{
+			if (line.StartsWith("GameHUD/Tools/" + menu + "/") && line.EndsWith("/label: " + name))
+				return line.Substring(0, line.Length - name.Length - 8);
+		}
+		return null;
 	}
 
 	/// <summary>The mouse on the marker over a stop or depot.</summary>
