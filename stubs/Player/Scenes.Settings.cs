@@ -74,7 +74,22 @@ public static partial class Scenes
 			item.m_deleteButton.m_event = "OnDeleteCar";
 			item.m_rightButton.m_event = "OnMoveRight";
 			((CustomizeDialog)c).m_carsGrid.m_prefab = car;
+			Label(item.m_deleteButton, "Delete");
+			Label(item.m_rightButton, ">");
+			CustomizeDialog dialog = (CustomizeDialog)c;
+			Label(dialog.m_addPowerCarButton, "Power car");
+			Label(dialog.m_addTrailerCarButton, "Trailer car");
+			Label(dialog.m_okButton, "OK");
+			dialog.m_errorLabel.text = "Too few power cars";
 		};
+		// The timetable dialog holds the customise dialog (a prefab of its own, made whole) and
+		// the button that opens it.
+		Also(typeof(TimetableDialog), delegate(Component c)
+		{
+			TimetableDialog dialog = (TimetableDialog)c;
+			dialog.m_customizeDialog = Placeholders.Prefab("customizeDialog", new System.Type[] { typeof(CustomizeDialog) }).GetComponent<CustomizeDialog>();
+			Label(dialog.m_customSizeButton, "Customize");
+		});
 	}
 
 	/// <summary>A button with a caption, under the owner, that calls the owner's handler.</summary>
