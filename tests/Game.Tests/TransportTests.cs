@@ -61,6 +61,9 @@ public class TransportTests
 		Click(-50, -63);
 		Tool("tools/structures/bus/bus-depot");
 		Click(50, -57);
+		// A metro depot brings its own track, as the bus depot its road.
+		Tool("tools/structures/metro/metro-depot");
+		Click(0, -20);
 		Tool("tools/structures/landmarks/landmark");
 		Click(-50, 20);
 		Tool("tools/structures/props/bench");
@@ -74,8 +77,9 @@ public class TransportTests
 		Assert.Single(Objects<JunctionData>(state).FindAll(delegate(JunctionData j) { return j.m_roads.Length == 3; }));
 		Assert.Single(Objects<LandmarkData>(state));
 		Assert.Single(Objects<PropData>(state));
-		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice();
-		Assert.True(company.m_money <= money - prices * state.m_spendMultiplier / 100, "the depot and the landmark are paid for");
+		Assert.Equal(RoadType.Type.Track, Objects<DepotData>(state)[1].GetRoad().m_type.m_type);
+		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("metro-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice();
+		Assert.True(company.m_money <= money - prices * state.m_spendMultiplier / 100, "the depots and the landmark are paid for");
 
 		Tool("tools/bulldozer");
 		Click(-50, 20);
