@@ -104,41 +104,6 @@ public class SettingsTests
 	}
 
 	[Fact]
-	public void TrainIsCustomizedWithAPowerCarForEveryThreeCars()
-	{
-		Isolated.Run(typeof(SettingsTests), nameof(CustomizeBody));
-	}
-
-	/// <summary>The cars the dialog shows, by their icons; and whether its OK takes them.</summary>
-	private static string Cars(CustomizeDialog dialog)
-	{
-		string cars = string.Empty;
-		foreach (CustomizeItem item in dialog.GetComponentsInChildren<CustomizeItem>())
-			cars += item.m_icon.spriteName.Substring(4, 1);
-		return cars + (dialog.m_okButton.Enabled ? " ok" : " no");
-	}
-
-	private static void CustomizeBody()
-	{
-		Game.ToMainMenu();
-		// As a line's timetable opens it, with the timetable's train: control car, power car,
-		// two trailers, power car, trailer.
-		TimetableDialog timetable = new GameObject("timetable").AddComponent<TimetableDialog>();
-		timetable.enabled = false;
-		CustomizeDialog prefab = Placeholders.Prefab("CustomizeDialog", new Type[] { typeof(CustomizeDialog) }).GetComponent<CustomizeDialog>();
-		CustomizeDialog dialog = prefab.CreateInstance(timetable, 3833u);
-		Game.Frames(1);
-		Assert.Equal("cpttpt ok", Cars(dialog));
-		Game.Do("click CustomizeDialog(Clone)/addTrailerCarButton");
-		Assert.Equal("cpttptt no", Cars(dialog));
-		Game.Do("click CustomizeDialog(Clone)/carsGrid/car(Clone)[2]/deleteButton");
-		Assert.Equal("cptptt ok", Cars(dialog));
-		Game.Do("click CustomizeDialog(Clone)/carsGrid/car(Clone)[3]/rightButton");
-		Assert.Equal("cpttpt ok", Cars(dialog));
-		NoExceptions();
-	}
-
-	[Fact]
 	public void RulesetIsEditedSavedAndLoadedBack()
 	{
 		Isolated.Run(typeof(SettingsTests), nameof(RulesetBody));

@@ -3,6 +3,7 @@
 // mouse over the ground; panels and dialogs are clicked as a user clicks them.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -152,6 +153,68 @@ public class TransportTests
 		Assert.True(FixedMath.VectorLength3D(bus.m_position - start) > 10 * 1024, "the bus moves");
 		Game.Until(delegate { return line.m_vehicles[0].m_nextStopIndex == 2; }, 6000, "the bus to reach its first stop and go on");
 		Assert.Contains(Panel + "[0]/nameLabel/label: Bus line 1\\n1 of", Game.Screen);
+	}
+
+	[Fact]
+	public void TrainIsCustomizedWithAPowerCarForEveryThreeCars()
+	{
+		Isolated.Run(typeof(TransportTests), nameof(CustomizeBody));
+	}
+
+	/// <summary>The cars the customise dialog shows, by their icons; and whether its OK takes them.</summary>
+	private static string Cars()
+	{
+		CustomizeDialog dialog = (CustomizeDialog)UnityEngine.Object.FindObjectOfType(typeof(CustomizeDialog));
+		string cars = string.Empty;
+		foreach (CustomizeItem item in dialog.GetComponentsInChildren<CustomizeItem>())
+			cars += item.m_icon.spriteName.Substring(4, 1);
+		return cars + (dialog.m_okButton.Enabled ? " ok" : " no");
+	}
+
+	private static void CustomizeBody()
+	{
+		GameState state = StartGame();
+		// A metro depot and, from the end of its track, a loop that turns no sharper than a
+		// train does, with a stop on each side.
+		Tool("tools/structures/metro/metro-depot");
+		Click(0, -20);
+		Tool("tools/roads/metro-track");
+		float[] loop = { 0, 10, 40, 50, 40, 100, 15, 125, -15, 125, -40, 100, -40, 50, 0, 10 };
+		for (int i = 0; i + 2 < loop.Length; i += 2)
+			Road(loop[i], loop[i + 1], loop[i + 2], loop[i + 3]);
+		Tool("tools/structures/metro/metro-stop");
+		Click(-37, 75);
+		Click(37, 75);
+		LineData line = Line(state, 3);
+		Assert.True(line.m_complete);
+		string timetable = "DialogWindows/timetableDialogPrefab(Clone)";
+		// The store answers unpaid: the timetable offers no customised train.
+		Game.Do("click " + Panel + "/timetableButton");
+		Assert.Contains(timetable + "/titleLabel: Timetable of Metro line 1", Game.Screen);
+		Assert.DoesNotContain("customSizeButton", Game.Screen);
+		// The panel's timetable button is released in the frame after the dialog closes.
+		Game.Do("click " + timetable + "/Close");
+		Game.Frames(1);
+		// Owned by this test's own call, the item opens the customise dialog on the train
+		// that the timetable gives it: control car, power car, two trailers, power car, trailer.
+		Dictionary<string, int> items = new Dictionary<string, int> { { "cim2.custom_metro", 1 } };
+		typeof(PigsManager).GetField("m_items", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(PigsManager.instance, items);
+		Game.Do("click " + Panel + "/timetableButton", "click " + timetable + "/customSizeButton");
+		Assert.Equal("cpttpt ok", Cars());
+		// A train needs a power car for every three cars.
+		Game.Do("click customizeDialog(Clone)/addTrailerCarButton");
+		Assert.Equal("cpttptt no", Cars());
+		Game.Do("click customizeDialog(Clone)/carsGrid/car(Clone)[2]/deleteButton");
+		Assert.Equal("cptptt ok", Cars());
+		Game.Do("click customizeDialog(Clone)/carsGrid/car(Clone)[1]/rightButton");
+		Assert.Equal("ctpptt ok", Cars());
+		Game.Do("click customizeDialog(Clone)/okButton");
+		Assert.Contains(timetable + "/preferDropdown/label: Custom", Game.Screen);
+		Game.Do("click " + timetable + "/OK");
+		Game.Frames(2);
+		// The line keeps the train: slots of two bits, control car 1, power car 2, trailer 3.
+		Assert.Equal(1u | 3u << 2 | 2u << 4 | 2u << 6 | 3u << 8 | 3u << 10, line.m_timeTables[0].m_trainConfiguration);
+		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 	}
 
 	[Fact]
@@ -353,21 +416,22 @@ public class TransportTests
 		Click(0, -57);
 	}
 
-	/// <summary>A new bus line from the line bar (the transport menu opens it), its panel open.</summary>
-	private static LineData NewLine(GameState state)
+	/// <summary>A new line from the line bar (the transport menu opens it), its panel open: a bus
+	/// line, or one of another area of the bar (3: metro).</summary>
+	private static LineData NewLine(GameState state, int area = 0)
 	{
 		GameObject.Find("GameHUD/Transport").SendMessage("OnActivate", true);
 		Game.Frames(2);
-		Game.Do("click GameHUD/LineBar/area(Clone)[0]/controlGrid/item(Clone)");
+		Game.Do("click GameHUD/LineBar/area(Clone)[" + area + "]/controlGrid/item(Clone)");
 		Game.Frames(2);
 		Game.Do("click " + Panel + "/addButton");
 		return Objects<LineData>(state)[0];
 	}
 
-	/// <summary>A bus line drawn with the line tool: depot, the stops from west to east, depot.</summary>
-	private static LineData Line(GameState state)
+	/// <summary>A line drawn with the line tool: depot, the stops from west to east, depot.</summary>
+	private static LineData Line(GameState state, int area = 0)
 	{
-		LineData line = NewLine(state);
+		LineData line = NewLine(state, area);
 		DepotData depot = Objects<DepotData>(state)[0];
 		Pick(depot);
 		foreach (StopData stop in Stops(state))
