@@ -168,6 +168,8 @@ public class EconomyTests
 		Game.Do("click PetitionItem(Clone)/button", "click panelPrefab(Clone)/rejectButton");
 		Game.Until(delegate { return petition.m_state == ScenarioData.Objective.State_Rejected; }, 30, "the rejection");
 		Game.Until(delegate { return !Game.Screen.Contains("PetitionItem"); }, 30, "the petition to go");
+		// The panel, gone with its petition, runs no more.
+		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 		Console("scenario activate random");
 		Game.Frames(200);
 		Assert.Single(Game.State.m_scenarioManager.m_objectives);

@@ -78,6 +78,7 @@ public class TransportTests
 		Assert.Single(Objects<LandmarkData>(state));
 		Assert.Single(Objects<PropData>(state));
 		Assert.Equal(RoadType.Type.Track, Objects<DepotData>(state)[1].GetRoad().m_type.m_type);
+		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("metro-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice();
 		Assert.True(company.m_money <= money - prices * state.m_spendMultiplier / 100, "the depots and the landmark are paid for");
 

@@ -193,7 +193,21 @@ namespace StandIn
 
 		private static bool Runs(MonoBehaviour mb)
 		{
-			return !mb.m_destroyed && mb.m_enabled && mb.m_awoken && mb.gameObject.activeInHierarchy;
+			return !mb.m_destroyed && mb.m_enabled && mb.m_awoken && mb.gameObject.activeInHierarchy && !Doomed(mb);
+		}
+
+		/// <summary>Destroyed in this frame (its destruction waits for the frame's end): the
+		/// engine calls it no more.</summary>
+		private static bool Doomed(MonoBehaviour mb)
+		{
+			if (mb.m_destroyPending)
+				return true;
+			for (Transform t = mb.transform; t != null; t = t.m_parent)
+			{
+				if (t.gameObject.m_destroyPending)
+					return true;
+			}
+			return false;
 		}
 
 		internal static void StartPending()
