@@ -485,6 +485,10 @@ public class GameState : MonoBehaviour
 		m_simulationStart = new DateTime(2013, 1, 7, 8, 0, 0);
 		m_simulationTime = m_simulationStart;
 		m_simulationSpeed = SessionData.m_editorMode ? 0 : 1;
+		// The session's rules hold before the load too, so the HUD's first reading shows them
+		// (unlimited money as such); a saved game brings its own on load.
+		m_spendMultiplier = SessionData.m_spendMultiplier;
+		m_incomeMultiplier = SessionData.m_incomeMultiplier;
 
 		// Until the session is loaded the local player runs a company of its own, so whatever
 		// reads it meanwhile finds one.

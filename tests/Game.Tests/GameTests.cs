@@ -170,7 +170,9 @@ public class GameTests
 	private static void SpeedBody()
 	{
 		Game.ToMainMenu();
-		GameState state = Game.StartSandbox(string.Empty);
+		// Unlimited money, as the sandbox dialog's money rule gives it: the status bar says so.
+		GameState state = Game.StartSandbox("spend=0");
+		Assert.Contains("GameHUD/StatusBar/moneyLabel: " + Locale.Get("GUI_INFINITY_SYMBOL"), Game.Screen);
 		Game.Do("click GameHUD/Pause");
 		DateTime paused = state.m_simulationTime;
 		Game.Frames(30);
