@@ -199,6 +199,8 @@ public class EditorTests
 		SettingsManager.playTutorial = false;
 		Game.MenuAction("OnDialog", MenuItem("main", "campaign"));
 		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)"); }, 30, "the campaign's scenarios");
+		// The second scenario waits for the first to be completed.
+		Assert.DoesNotContain(Locale.Get("SCENARIO_NAME_default-scenario2"), Game.Screen);
 		Game.Do("click CampaignDialog(Clone)/OK");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted && Game.State.m_scenarioManager.m_objectives != null; }, 900, "the scenario's objective");
 		ScenarioData.Objective objective = Game.State.m_scenarioManager.m_objectives[0];
@@ -211,6 +213,16 @@ public class EditorTests
 		Assert.Equal(ScenarioData.Objective.State_Active, objective.m_state);
 		Game.Do("key shift+Escape", "type scenario pass objective", "key Return");
 		Game.Until(delegate { return objective.m_state == ScenarioData.Objective.State_Completed; }, 300, "the objective passed");
+
+		// The scenario's last objective follows and completes it: its panel saves the game, then
+		// its OK leads back to the menu, where the campaign offers the second scenario.
+		string panel = "DialogWindows/panelPrefab(Clone)";
+		Game.Until(delegate { return Game.Screen.Contains(panel + "/descLabel: The scenario is completed."); }, 600, "the scenario completed");
+		Game.Until(delegate { return Game.Screen.Contains(panel + "/okButton"); }, 30, "the game saved");
+		Game.Do("click " + panel + "/okButton");
+		Game.Until(delegate { return GameObject.FindWithTag("MainMenu") != null && DataStoreManager.GetMenu("mainmenu") != null; }, 300, "the main menu");
+		Game.MenuAction("OnDialog", MenuItem("main", "campaign"));
+		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)[1]/nameLabel: " + Locale.Get("SCENARIO_NAME_default-scenario2")); }, 30, "the second scenario offered");
 	}
 
 	[Fact]
