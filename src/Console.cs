@@ -83,10 +83,11 @@ public class Console : SingletonGameObject<Console>
 
     private void OnGUI()
     {
-        // While hidden the window is not drawn, so shift+Escape is caught here to open it; once
-        // shown, the window's own check closes it. The window fades in and out with m_show.
+        // While hidden the window is not drawn, so shift+Escape is caught here to open it, where
+        // the m_enable setting allows it; once shown, the window's own check closes it. The window
+        // fades in and out with m_show.
         Event currentEvent = Event.current;
-        if (!m_show && currentEvent.keyCode == KeyCode.Escape && currentEvent.shift && currentEvent.type == EventType.KeyUp)
+        if (m_enable && !m_show && currentEvent.keyCode == KeyCode.Escape && currentEvent.shift && currentEvent.type == EventType.KeyUp)
         {
             m_show = true;
             m_refocus = true;

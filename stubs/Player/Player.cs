@@ -2,6 +2,7 @@
 // folder from its arguments, holds the scene table (Scenes.cs), loads the first scene (Intro) and
 // runs the input script's lines (the device's stand-in) until Application.Quit or the script's end.
 //   Player [DATA_FOLDER [USER_FOLDER [INPUT_SCRIPT]]]   (the script is read from stdin without one)
+// Arguments that begin with '-' (such as -console) are left to the game, which reads the command line.
 using System;
 using System.IO;
 using StandIn;
@@ -42,6 +43,7 @@ public static class Player
 
 	public static int Main(string[] args)
 	{
+		args = Array.FindAll(args, delegate(string a) { return !a.StartsWith("-"); });
 		string dataPath = args.Length > 0 ? args[0] : ".";
 		string userPath = args.Length > 1 ? args[1] : Path.Combine(dataPath, "User");
 		TextReader input = args.Length > 2 ? new StreamReader(args[2]) : System.Console.In;

@@ -1,5 +1,5 @@
-// The Console (shift+Escape) from the start: its commands typed in, what they print read from the
-// screen's [gui] lines.
+// The Console (shift+Escape, where its setting enables it) from the start: its commands typed in,
+// what they print read from the screen's [gui] lines.
 using System;
 using System.IO;
 using StandIn;
@@ -11,7 +11,7 @@ public class ConsoleTests
 	/// <summary>A first run up to the language dialog: the main menu before the error dialog.</summary>
 	private static void ToLanguageDialog()
 	{
-		Game.Boot();
+		Game.Boot(true);
 		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
 	}
 
@@ -90,6 +90,10 @@ public class ConsoleTests
 		Game.Do("click SettingsDialog(Clone)/OK");
 		OpenConsole();
 		Assert.DoesNotContain("Exception", Run("setting get SettingsDialog.m_hostPortHistory"));
+		// A server that cannot start is reported, and the input is empty for the next command.
+		string listen = Run("network listen 99999");
+		Assert.Contains("[gui] << Operation failed\n", listen);
+		Assert.Contains("\n[gui] _\n", listen);
 		Assert.Contains("<< Unrecognized command\n", Run("sett"));
 		Assert.Contains("<< Missing arguments\\nUsage: Gets the setting named", Run("setting get"));
 		Assert.Contains("<< Too many arguments\\nUsage: Invoke help", Run("help me"));
@@ -114,7 +118,7 @@ public class ConsoleTests
 
 	private static void OverTheErrorDialogBody()
 	{
-		Game.ToMainMenu();
+		Game.ToMainMenu(true);
 		OpenConsole();
 		Assert.Contains("[gui] Loading asset bundle: Menu/Menu  [Core]\n", Game.Screen);
 		// Escape also reaches the main menu, which cancels its front dialog: the error dialog's

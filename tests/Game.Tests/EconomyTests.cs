@@ -141,7 +141,7 @@ public class EconomyTests
 
 	private static void AcceptBody()
 	{
-		Sandbox();
+		Sandbox(true);
 		ScenarioData.Objective petition = Petition();
 		Game.Do("click PetitionItem(Clone)/button");
 		Game.Until(delegate { return Game.Screen.Contains("PetitionItem(Clone)/button/label: 66%"); }, 100, "the petition under way");
@@ -163,7 +163,7 @@ public class EconomyTests
 
 	private static void RejectBody()
 	{
-		Sandbox();
+		Sandbox(true);
 		ScenarioData.Objective petition = Petition();
 		Game.Do("click PetitionItem(Clone)/button", "click panelPrefab(Clone)/rejectButton");
 		Game.Until(delegate { return petition.m_state == ScenarioData.Objective.State_Rejected; }, 30, "the rejection");
@@ -176,10 +176,10 @@ public class EconomyTests
 	// ---- steps ----
 
 	/// <summary>A sandbox game from the main menu, the tutorial turned off as the settings
-	/// dialog's box turns it off.</summary>
-	private static void Sandbox()
+	/// dialog's box turns it off; with console, the Console's key enabled.</summary>
+	private static void Sandbox(bool console = false)
 	{
-		Game.ToMainMenu();
+		Game.ToMainMenu(console);
 		SettingsManager.playTutorial = false;
 		Game.StartSandbox("");
 	}

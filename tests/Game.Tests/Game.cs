@@ -1,15 +1,19 @@
 // The steps a test takes through the Player, as a user would: boot, frames, input lines, screen.
 using System;
+using System.IO;
 using StandIn;
 using UnityEngine;
 using Xunit;
 
 public static class Game
 {
-	/// <summary>Starts the Player on a new user folder (a first run).</summary>
-	public static string Boot()
+	/// <summary>Starts the Player on a new user folder (a first run); with console, its settings
+	/// file enables the Console's key, as a user does to use the Console.</summary>
+	public static string Boot(bool console = false)
 	{
 		string user = Isolated.NewUserPath();
+		if (console)
+			File.WriteAllText(Path.Combine(user, "DefaultPlayer.ini"), "[Console]\nm_enable = True\n");
 		Player.Boot(Isolated.DataPath, user);
 		return user;
 	}
@@ -50,9 +54,9 @@ public static class Game
 	/// <summary>Boots and goes through the start to the main menu: the language is chosen, and
 	/// the ownership check refuses, so the error dialog shows. Tests of the game's jobs begin
 	/// behind it.</summary>
-	public static MainMenu ToMainMenu()
+	public static MainMenu ToMainMenu(bool console = false)
 	{
-		Boot();
+		Boot(console);
 		Until(delegate { return Screen.Contains("languageDialog"); }, 600, "the language dialog");
 		Do("click okButton");
 		Until(delegate { return Screen.Contains("errorDialog"); }, 60, "the error dialog");

@@ -26,15 +26,16 @@ public class NetworkTests
 
 	private static void ConsoleJoinBody()
 	{
-		// The host's Console is opened at the start, so that it shows what arrives.
-		Game.Boot();
+		// The host's Console is opened at the start, so that it shows what arrives; the other
+		// Player's shows with -console.
+		Game.Boot(true);
 		Game.Do("key shift+Escape");
 		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
 		Game.Do("click okButton");
 		Game.Until(delegate { return Game.Screen.Contains("errorDialog"); }, 60, "the error dialog");
 		int port = HostLobby("Anna", Host + ",goaltype=0");
 		StringBuilder output = new StringBuilder();
-		Process other = StartPlayer(output, "frames 5", "key shift+Escape", "frames 2",
+		Process other = StartPlayer(output, "frames 5",
 			"type setting set SettingsManager.m_playerName Bert", "key Return", "frames 2",
 			"type network connect 127.0.0.1 " + port, "key Return", "frames 60",
 			"type network message hello", "key Return", "frames 10", "screen", "quit");
@@ -237,6 +238,7 @@ public class NetworkTests
 		info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
 		info.ArgumentList.Add(Isolated.DataPath);
 		info.ArgumentList.Add(Isolated.NewUserPath());
+		info.ArgumentList.Add("-console");
 		info.RedirectStandardInput = true;
 		info.RedirectStandardOutput = true;
 		info.RedirectStandardError = true;

@@ -14,6 +14,10 @@ public class StartTests
 	{
 		Game.Boot();
 		Game.Until(delegate { return Game.Screen.Contains("languageDialog(Clone)/languagesArea/prefab(Clone): English"); }, 600, "the language dialog on a first run");
+		// The Console's key opens nothing unless its setting enables it.
+		Game.Do("key shift+Escape");
+		Game.Frames(2);
+		Assert.DoesNotContain("[gui] Console", Game.Screen);
 		Game.Do("click okButton");
 		Game.Until(delegate { return Game.Screen.Contains("errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-steamfailed")); }, 60, "the platform error");
 		Game.Do("click errorDialog(Clone)/OK");
