@@ -212,10 +212,11 @@ namespace UnityEngine
 			}
 			Vector2 delta = new Vector2(x - s_pendingMousePosition.x, y - s_pendingMousePosition.y);
 			s_pendingMousePosition = new Vector3(x, y, 0f);
-			bool dragging = false;
-			for (int b = 0; b < 3; b++)
-				dragging |= s_held.Contains(KeyCode.Mouse0 + b) || s_pendingDown.Contains(KeyCode.Mouse0 + b);
-			s_pendingEvents.Add(Event.Mouse(dragging ? EventType.MouseDrag : EventType.MouseMove, 0, s_pendingMousePosition, new Vector2(delta.x, -delta.y)));
+			int button = -1;
+			for (int b = 2; b >= 0; b--)
+				if (s_held.Contains(KeyCode.Mouse0 + b) || s_pendingDown.Contains(KeyCode.Mouse0 + b))
+					button = b;
+			s_pendingEvents.Add(Event.Mouse(button >= 0 ? EventType.MouseDrag : EventType.MouseMove, Math.Max(button, 0), s_pendingMousePosition, new Vector2(delta.x, -delta.y)));
 		}
 
 		/// <summary>`mousedown N` / `mouseup N`: button N pressed or released at the mouse.</summary>

@@ -29,6 +29,9 @@ public class EditorTests
 		Stroke(1);
 		float raised = terrain.SampleFinalHeight(ground);
 		Assert.True(raised > before + 7f, "raised from " + before + " to " + raised);
+		// Stroked with the right button, it lowers the ground.
+		Stroke(1, 1);
+		Assert.True(terrain.SampleFinalHeight(ground) < raised - 7f, "lowered from " + raised + " to " + terrain.SampleFinalHeight(ground));
 	}
 
 	[Fact]
@@ -193,7 +196,7 @@ public class EditorTests
 
 	private static void CampaignBody()
 	{
-		Game.ToMainMenu();
+		Game.ToMainMenu(true);
 		// The tutorial is switched off, as the settings dialog's tutorial box does; with it on, a
 		// first campaign plays the tutorial instead.
 		SettingsManager.playTutorial = false;
@@ -291,13 +294,14 @@ public class EditorTests
 		return hit.point;
 	}
 
-	/// <summary>The left button pressed where the pointer is, dragged over the same spot, released.</summary>
-	private static void Stroke(int drags)
+	/// <summary>A button (the left one unless named) pressed where the pointer is, dragged over the
+	/// same spot, released.</summary>
+	private static void Stroke(int drags, int button = 0)
 	{
 		string at = "mouse " + Screen.width / 2 + " " + Screen.height / 2;
-		Game.Do("mousedown 0");
+		Game.Do("mousedown " + button);
 		for (int i = 0; i < drags; i++)
 			Game.Do(at);
-		Game.Do("mouseup 0");
+		Game.Do("mouseup " + button);
 	}
 }
