@@ -260,12 +260,13 @@ namespace StandIn
 				Debug.LogError("Failed to initialize the server: a network session is already running");
 				return NetworkConnectionError.CreateSocketOrThreadFailure;
 			}
-			TcpListener listener = new TcpListener(IPAddress.Any, port);
+			TcpListener listener;
 			try
 			{
+				listener = new TcpListener(IPAddress.Any, port);
 				listener.Start();
 			}
-			catch (SocketException e)
+			catch (Exception e) when (e is SocketException || e is ArgumentOutOfRangeException)
 			{
 				Debug.LogError("Failed to initialize the server on port " + port + ": " + e.Message);
 				return NetworkConnectionError.CreateSocketOrThreadFailure;
