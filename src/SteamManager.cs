@@ -152,7 +152,8 @@ public class SteamManager : Singleton<SteamManager>
 				
 				// Ownership of app 225420 is required for Ready. Without it Failed is set, yet the
 				// callbacks stay registered and stats are still requested. The singletons come after
-				// the check, so the cloud is off for a client that failed it.
+				// the check: the cloud and the store read Failed as they start, so both stay off for
+				// a client that failed it.
 				if (this.SteamInterface.Apps.IsSubscribedApp(225420u))
 				{
 					this.Ready = true;
