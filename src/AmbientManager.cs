@@ -244,7 +244,7 @@ public class AmbientManager : MonoBehaviour
 	        AudioSource activeSource = (m_musicSource == 1) ? m_musicSource1 : m_musicSource2;
 	        // Starting 5.1 s before the clip ends, a new track is queued. At a fade speed of 0.2
 	        // per second the crossfade takes 5 s, so it finishes before the old clip runs out.
-	        if(m_musicSource != -1 && activeSource.clip != null && activeSource.time >= activeSource.clip.length - 5.1f)
+	        if(m_musicSource != -1 && activeSource.time >= activeSource.clip.length - 5.1f)
 	        {
 	            changeMusic = true;
 	        }

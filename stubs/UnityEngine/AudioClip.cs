@@ -1,5 +1,5 @@
 // Stand-in for the engine's AudioClip: a sound's length, no samples (audio is silent). A clip read
-// from a .wav file takes its length from the file's header; any other clip is empty.
+// from a .wav or an .ogg file takes its length from the file; any other clip is empty.
 using System;
 using System.IO;
 
@@ -43,6 +43,21 @@ namespace UnityEngine
 				if (size < 0)
 					break;
 				pos += 8 + size + (size & 1);
+			}
+			return 0f;
+		}
+
+		/// <summary>The length of an Ogg Vorbis file's sound: the last page's granule position (its
+		/// sample count) over the rate in the first page's identification header.</summary>
+		internal static float OggLength(byte[] data)
+		{
+			if (data == null || data.Length < 28 || data[0] != 'O' || data[1] != 'g' || data[2] != 'g' || data[3] != 'S' || 27 + data[26] + 16 > data.Length)
+				return 0f;
+			int rate = BitConverter.ToInt32(data, 27 + data[26] + 12);
+			for (int pos = data.Length - 27; pos >= 0; pos--)
+			{
+				if (data[pos] == 'O' && data[pos + 1] == 'g' && data[pos + 2] == 'g' && data[pos + 3] == 'S')
+					return rate > 0 ? (float)BitConverter.ToInt64(data, pos + 6) / rate : 0f;
 			}
 			return 0f;
 		}

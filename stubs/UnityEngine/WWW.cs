@@ -76,10 +76,11 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>A silent clip named after the file, as long as a .wav file's header says.</summary>
+		/// <summary>A silent clip named after the file, as long as the .wav or .ogg file says.</summary>
 		public AudioClip GetAudioClip(bool threeD, bool stream)
 		{
-			return new AudioClip(Path.GetFileNameWithoutExtension(m_url), AudioClip.WavLength(m_bytes));
+			float length = m_url.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) ? AudioClip.OggLength(m_bytes) : AudioClip.WavLength(m_bytes);
+			return new AudioClip(Path.GetFileNameWithoutExtension(m_url), length);
 		}
 
 		public void Dispose()
