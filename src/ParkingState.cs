@@ -1,9 +1,8 @@
 /// <summary>
-/// Values of VehicleData.m_parkingState. Undefined is the state a vehicle has while it leaves a
-/// parking place and its lane is not settled yet; VehicleData keeps such a vehicle moving while it
-/// waits for space, and WaterVehicleData does the same.
+/// Values of VehicleData.m_parkingState. Undefined is a vehicle without a parking state, as a new
+/// one has; WaterVehicleData keeps such a vehicle steering while it waits for space.
 /// </summary>
 public static class ParkingState
 {
-	public const int Undefined = 3;
+	public const int Undefined = 0;
 }

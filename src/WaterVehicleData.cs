@@ -180,8 +180,8 @@ public class WaterVehicleData : VehicleData {
 			}
 
 			if (m_errorState != ErrorState.FatalError) {
-				// A waiting vehicle stays put until the area ahead is clear, unless it is leaving a
-				// parking place, as in VehicleData.
+				// A vehicle parked while waiting is skipped entirely; a waiting vehicle without a
+				// parking state still steers toward its target.
 				if(m_errorState != ErrorState.WaitingSpace || m_parkingState == ParkingState.Undefined) {
 
 					delta = new FixedVector3D();
