@@ -1,5 +1,5 @@
-// The platform behind the ownership check: the check refuses, and what rests on the platform
-// (its cloud and workshop, the in-game store) answers no.
+// The platform behind the ownership check (the check's refusal itself: StartTests): what rests on
+// the platform (its workshop, the in-game store) answers no.
 using System;
 using System.Collections;
 using System.IO;
@@ -10,24 +10,6 @@ using Xunit;
 
 public class PlatformTests
 {
-	[Fact]
-	public void OwnershipCheckRefusesThroughSteamManager()
-	{
-		Isolated.Run(typeof(PlatformTests), nameof(OwnershipBody));
-	}
-
-	private static void OwnershipBody()
-	{
-		Game.Boot();
-		Game.Frames(1);
-		Assert.True(SteamManager.instance.Failed);
-		Assert.False(SteamManager.instance.Ready);
-		// What rests on the check stays shut: the cloud, the downloadable content, the store.
-		Assert.Null(CloudManager.instance.m_files);
-		Assert.False(PigsManager.instance.OwnItem(null, 225426));
-		Assert.False(PigsManager.instance.PurchaseOffers(new string[] { "cim2.custom_metro" }));
-	}
-
 	private static bool s_done;
 
 	private static IEnumerator Purchase(PrilalioServices services, PrilalioServices.InitTxn txn)

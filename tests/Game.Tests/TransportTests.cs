@@ -45,6 +45,15 @@ public class TransportTests
 	}
 
 	[Fact]
+	public void SquareRootsOfLengthsRoundDownUpToTheLargestRoot()
+	{
+		// Road and path lengths are integer square roots, rounded down: just below a square, and at
+		// the largest root, where a floating-point root rounds up.
+		Assert.Equal(1023, FixedMath.Sqrt(1024L * 1024 - 1));
+		Assert.Equal(int.MaxValue - 1, FixedMath.Sqrt((long)int.MaxValue * int.MaxValue - 1));
+	}
+
+	[Fact]
 	public void StopsDepotsBuildingsAndPropsArePlacedAndRemoved()
 	{
 		Isolated.Run(typeof(TransportTests), nameof(PlacementBody));
