@@ -37,7 +37,6 @@ namespace UnityEngine
 		private RectOffset m_padding = new RectOffset();
 		private RectOffset m_margin = new RectOffset();
 		private float m_fixedWidth;
-		private float m_fixedHeight;
 
 		public GUIStyle()
 		{
@@ -61,7 +60,6 @@ namespace UnityEngine
 		public RectOffset padding { get { return m_padding; } set { m_padding = value; } }
 		public RectOffset margin { get { return m_margin; } set { m_margin = value; } }
 		public float fixedWidth { get { return m_fixedWidth; } set { m_fixedWidth = value; } }
-		public float fixedHeight { get { return m_fixedHeight; } set { m_fixedHeight = value; } }
 
 		/// <summary>The size the content takes in this style: its text on one line per line
 		/// break, or its image, plus the padding.</summary>
@@ -89,8 +87,6 @@ namespace UnityEngine
 			h = Mathf.Max(h, LineHeight) + m_padding.vertical;
 			if (m_fixedWidth > 0f)
 				w = m_fixedWidth;
-			if (m_fixedHeight > 0f)
-				h = m_fixedHeight;
 			return new Vector2(w, h);
 		}
 

@@ -367,17 +367,6 @@ namespace UnityEngine
 			return null;
 		}
 
-		public static GameObject[] FindGameObjectsWithTag(string tag)
-		{
-			List<GameObject> result = new List<GameObject>();
-			foreach (GameObject go in Engine.SceneObjects())
-			{
-				if (go.m_tag == tag && go.activeInHierarchy)
-					result.Add(go);
-			}
-			return result.ToArray();
-		}
-
 		internal override void DestroyNow()
 		{
 			if (m_destroyed)

@@ -22,11 +22,6 @@ namespace UnityEngine
 			set { m_name = value ?? string.Empty; }
 		}
 
-		public int GetInstanceID()
-		{
-			return m_instanceId;
-		}
-
 		public override int GetHashCode()
 		{
 			return m_instanceId;

@@ -6,7 +6,6 @@ namespace UnityEngine
 	{
 		private bool m_enabled = true;
 		private bool m_castShadows = true;
-		private bool m_receiveShadows = true;
 		private Material m_sharedMaterial;
 		private bool m_ownMaterial;
 
@@ -20,12 +19,6 @@ namespace UnityEngine
 		{
 			get { return m_castShadows; }
 			set { m_castShadows = value; }
-		}
-
-		public bool receiveShadows
-		{
-			get { return m_receiveShadows; }
-			set { m_receiveShadows = value; }
 		}
 
 		public Material sharedMaterial

@@ -4,17 +4,10 @@ namespace UnityEngine
 {
 	public class Rigidbody : Component
 	{
-		private Vector3 m_centerOfMass = Vector3.zero;
-
-		public Vector3 centerOfMass
-		{
-			get { return m_centerOfMass; }
-			set { m_centerOfMass = value; }
-		}
-
+		/// <summary>The body's centre: its transform's position.</summary>
 		public Vector3 worldCenterOfMass
 		{
-			get { return transform.TransformPoint(m_centerOfMass); }
+			get { return transform.position; }
 		}
 	}
 }
