@@ -28,12 +28,6 @@ public class UIWidget : MonoBehaviour
 		set { mColor = value; }
 	}
 
-	public Pivot pivot
-	{
-		get { return mPivot; }
-		set { mPivot = value; }
-	}
-
 	public int depth
 	{
 		get { return mDepth; }

@@ -43,11 +43,6 @@ namespace UnityEngine
 			return true;
 		}
 
-		public void CrossFade(string animation)
-		{
-			CrossFade(animation, 0.3f);
-		}
-
 		public void CrossFade(string animation, float fadeLength)
 		{
 			if (IsPlaying(animation))
@@ -63,15 +58,6 @@ namespace UnityEngine
 				state.time = 0f;
 			}
 			m_playing = null;
-		}
-
-		public void Stop(string name)
-		{
-			AnimationState state = this[name];
-			state.enabled = false;
-			state.time = 0f;
-			if (m_playing == state)
-				m_playing = null;
 		}
 	}
 }

@@ -46,12 +46,6 @@ namespace UnityEngine
 			SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 		}
 
-		public void Expand(float amount)
-		{
-			amount *= 0.5f;
-			m_extents += new Vector3(amount, amount, amount);
-		}
-
 		public void Expand(Vector3 amount)
 		{
 			m_extents += amount * 0.5f;

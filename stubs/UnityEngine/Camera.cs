@@ -20,7 +20,6 @@ namespace UnityEngine
 		private bool m_hdr;
 		private RenderingPath m_renderingPath = RenderingPath.UsePlayerSettings;
 		private RenderTexture m_targetTexture;
-		private float m_depth;
 
 		public Camera()
 		{
@@ -119,12 +118,6 @@ namespace UnityEngine
 		{
 			get { return m_targetTexture; }
 			set { m_targetTexture = value; }
-		}
-
-		public float depth
-		{
-			get { return m_depth; }
-			set { m_depth = value; }
 		}
 
 		/// <summary>The first enabled camera tagged MainCamera.</summary>

@@ -14,12 +14,6 @@ namespace UnityEngine
 
 		private int m_mask;
 
-		public int value
-		{
-			get { return m_mask; }
-			set { m_mask = value; }
-		}
-
 		public static implicit operator int(LayerMask mask)
 		{
 			return mask.m_mask;

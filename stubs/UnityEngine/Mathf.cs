@@ -28,26 +28,10 @@ namespace UnityEngine
 			return m;
 		}
 
-		public static float Min(params float[] values)
-		{
-			float m = values.Length > 0 ? values[0] : 0f;
-			foreach (float v in values)
-				m = v < m ? v : m;
-			return m;
-		}
-
 		public static int Max(params int[] values)
 		{
 			int m = values.Length > 0 ? values[0] : 0;
 			foreach (int v in values)
-				m = v > m ? v : m;
-			return m;
-		}
-
-		public static float Max(params float[] values)
-		{
-			float m = values.Length > 0 ? values[0] : 0f;
-			foreach (float v in values)
 				m = v > m ? v : m;
 			return m;
 		}

@@ -18,9 +18,6 @@ namespace UnityEngine
 			m_distance = d;
 		}
 
-		public Vector3 normal { get { return m_normal; } set { m_normal = value; } }
-		public float distance { get { return m_distance; } set { m_distance = value; } }
-
 		public float GetDistanceToPoint(Vector3 inPt)
 		{
 			return Vector3.Dot(m_normal, inPt) + m_distance;

@@ -3,18 +3,7 @@ namespace UnityEngine
 {
 	public sealed class Random
 	{
-		private static int s_seed = 12345;
 		private static System.Random s_random = new System.Random(12345);
-
-		public static int seed
-		{
-			get { return s_seed; }
-			set
-			{
-				s_seed = value;
-				s_random = new System.Random(value);
-			}
-		}
 
 		/// <summary>Both ends included, as the engine's float Range.</summary>
 		public static float Range(float min, float max)

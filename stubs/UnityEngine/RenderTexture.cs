@@ -6,8 +6,6 @@ namespace UnityEngine
 	{
 		private static RenderTexture s_active;
 
-		private int m_depth;
-		private RenderTextureFormat m_format;
 		private bool m_created;
 		internal Color m_clearColor = new Color(0f, 0f, 0f, 0f);
 
@@ -15,8 +13,6 @@ namespace UnityEngine
 		{
 			m_width = width;
 			m_height = height;
-			m_depth = depth;
-			m_format = format;
 		}
 
 		public RenderTexture(int width, int height, int depth)
@@ -38,18 +34,6 @@ namespace UnityEngine
 				if (value != null)
 					value.m_created = true;
 			}
-		}
-
-		public int depth
-		{
-			get { return m_depth; }
-			set { m_depth = value; }
-		}
-
-		public RenderTextureFormat format
-		{
-			get { return m_format; }
-			set { m_format = value; }
 		}
 
 		public bool Create()

@@ -123,11 +123,6 @@ namespace UnityEngine
 			return result;
 		}
 
-		public void SetHeights(int xBase, int yBase, float[,] heights)
-		{
-			SetHeightsDelayLOD(xBase, yBase, heights);
-		}
-
 		/// <summary>The engine's non-public setter that skips the LOD rebuild (the game calls it
 		/// by reflection); here heights are stored the same way, clamped to 0..1.</summary>
 		internal void SetHeightsDelayLOD(int xBase, int yBase, float[,] heights)

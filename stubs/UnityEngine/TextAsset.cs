@@ -22,14 +22,5 @@ namespace UnityEngine
 		{
 			get { return (byte[])m_bytes.Clone(); }
 		}
-
-		public string text
-		{
-			get
-			{
-				int skip = m_bytes.Length >= 3 && m_bytes[0] == 0xEF && m_bytes[1] == 0xBB && m_bytes[2] == 0xBF ? 3 : 0;
-				return Encoding.UTF8.GetString(m_bytes, skip, m_bytes.Length - skip);
-			}
-		}
 	}
 }

@@ -53,21 +53,6 @@ namespace UnityEngine
 			return copy;
 		}
 
-		private int Index(int x, int y)
-		{
-			if (wrapMode == TextureWrapMode.Repeat)
-			{
-				x = ((x % m_width) + m_width) % m_width;
-				y = ((y % m_height) + m_height) % m_height;
-			}
-			else
-			{
-				x = Mathf.Clamp(x, 0, m_width - 1);
-				y = Mathf.Clamp(y, 0, m_height - 1);
-			}
-			return y * m_width + x;
-		}
-
 		public void SetPixel(int x, int y, Color color)
 		{
 			if (x < 0 || y < 0 || x >= m_width || y >= m_height)

@@ -39,11 +39,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isDone
-		{
-			get { return true; }
-		}
-
 		public float progress
 		{
 			get { return 1f; }
@@ -52,12 +47,6 @@ namespace UnityEngine
 		bool IWaitable.IsDone
 		{
 			get { return true; }
-		}
-
-		/// <summary>Null when the fetch worked.</summary>
-		public string error
-		{
-			get { return m_error; }
 		}
 
 		/// <summary>The bundle in the fetched bytes, or null (with an error logged) when they are
