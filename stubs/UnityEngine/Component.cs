@@ -31,12 +31,6 @@ namespace UnityEngine
 			}
 		}
 
-		public string tag
-		{
-			get { return m_gameObject.tag; }
-			set { m_gameObject.tag = value; }
-		}
-
 		public Collider collider
 		{
 			get { return m_gameObject.collider; }
@@ -82,19 +76,9 @@ namespace UnityEngine
 			return m_gameObject.GetComponent(type);
 		}
 
-		public Component[] GetComponents(Type type)
-		{
-			return m_gameObject.GetComponents(type);
-		}
-
 		public T[] GetComponents<T>() where T : Component
 		{
 			return m_gameObject.GetComponents<T>();
-		}
-
-		public Component GetComponentInChildren(Type type)
-		{
-			return m_gameObject.GetComponentInChildren(type);
 		}
 
 		public T GetComponentInChildren<T>() where T : Component
@@ -102,24 +86,9 @@ namespace UnityEngine
 			return m_gameObject.GetComponentInChildren<T>();
 		}
 
-		public Component[] GetComponentsInChildren(Type type)
-		{
-			return m_gameObject.GetComponentsInChildren(type);
-		}
-
-		public Component[] GetComponentsInChildren(Type type, bool includeInactive)
-		{
-			return m_gameObject.GetComponentsInChildren(type, includeInactive);
-		}
-
 		public T[] GetComponentsInChildren<T>() where T : Component
 		{
 			return m_gameObject.GetComponentsInChildren<T>();
-		}
-
-		public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component
-		{
-			return m_gameObject.GetComponentsInChildren<T>(includeInactive);
 		}
 
 		public void SendMessage(string methodName)
@@ -140,21 +109,6 @@ namespace UnityEngine
 		public void SendMessage(string methodName, object value, SendMessageOptions options)
 		{
 			m_gameObject.SendMessage(methodName, value, options);
-		}
-
-		public void BroadcastMessage(string methodName)
-		{
-			m_gameObject.BroadcastMessage(methodName);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter)
-		{
-			m_gameObject.BroadcastMessage(methodName, parameter);
-		}
-
-		public void BroadcastMessage(string methodName, object parameter, SendMessageOptions options)
-		{
-			m_gameObject.BroadcastMessage(methodName, parameter, options);
 		}
 
 		internal override void DestroyNow()

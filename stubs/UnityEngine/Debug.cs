@@ -36,15 +36,7 @@ namespace UnityEngine
 			LogError(message);
 		}
 
-		public static void DrawLine(Vector3 start, Vector3 end)
-		{
-		}
-
 		public static void DrawLine(Vector3 start, Vector3 end, Color color)
-		{
-		}
-
-		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
 		{
 		}
 

@@ -330,11 +330,6 @@ namespace UnityEngine
 			Show(content.Caption);
 		}
 
-		public static void Label(Rect position, GUIContent content, GUIStyle style)
-		{
-			Show(content.Caption);
-		}
-
 		public static void Box(Rect position, string text)
 		{
 			Show(text);
@@ -349,37 +344,12 @@ namespace UnityEngine
 		{
 		}
 
-		public static void Box(Rect position, GUIContent content)
-		{
-			Show(content.text);
-		}
-
-		public static bool Button(Rect position, string text)
-		{
-			return DoButton(position, Content(text));
-		}
-
 		public static bool Button(Rect position, string text, GUIStyle style)
 		{
 			return DoButton(position, Content(text));
 		}
 
-		public static bool Button(Rect position, GUIContent content)
-		{
-			return DoButton(position, content);
-		}
-
-		public static bool Button(Rect position, GUIContent content, GUIStyle style)
-		{
-			return DoButton(position, content);
-		}
-
 		public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount)
-		{
-			return DoSelection(selected, Contents(texts));
-		}
-
-		public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style)
 		{
 			return DoSelection(selected, Contents(texts));
 		}
@@ -415,10 +385,6 @@ namespace UnityEngine
 
 		/// <summary>Windows are not dragged: there is no pointer to drag them with.</summary>
 		public static void DragWindow(Rect position)
-		{
-		}
-
-		public static void DragWindow()
 		{
 		}
 

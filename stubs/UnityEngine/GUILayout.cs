@@ -34,11 +34,6 @@ namespace UnityEngine
 			return new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
 		}
 
-		public static void BeginArea(Rect screenRect)
-		{
-			GUI.BeginArea(screenRect, null);
-		}
-
 		public static void BeginArea(Rect screenRect, GUIStyle style)
 		{
 			GUI.BeginArea(screenRect, null);

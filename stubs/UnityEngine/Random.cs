@@ -1,4 +1,4 @@
-// Stand-in for the engine's Random: a seedable pseudo-random source.
+// Stand-in for the engine's Random: a pseudo-random source with a fixed seed.
 namespace UnityEngine
 {
 	public sealed class Random
