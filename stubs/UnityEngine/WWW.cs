@@ -39,11 +39,6 @@ namespace UnityEngine
 			}
 		}
 
-		public bool isDone
-		{
-			get { return true; }
-		}
-
 		public float progress
 		{
 			get { return 1f; }
@@ -52,12 +47,6 @@ namespace UnityEngine
 		bool IWaitable.IsDone
 		{
 			get { return true; }
-		}
-
-		/// <summary>Null when the fetch worked.</summary>
-		public string error
-		{
-			get { return m_error; }
 		}
 
 		/// <summary>The bundle in the fetched bytes, or null (with an error logged) when they are
@@ -76,10 +65,11 @@ namespace UnityEngine
 			}
 		}
 
-		/// <summary>A silent clip named after the file, as long as a .wav file's header says.</summary>
+		/// <summary>A silent clip named after the file, as long as the .wav or .ogg file says.</summary>
 		public AudioClip GetAudioClip(bool threeD, bool stream)
 		{
-			return new AudioClip(Path.GetFileNameWithoutExtension(m_url), AudioClip.WavLength(m_bytes));
+			float length = m_url.EndsWith(".ogg", StringComparison.OrdinalIgnoreCase) ? AudioClip.OggLength(m_bytes) : AudioClip.WavLength(m_bytes);
+			return new AudioClip(Path.GetFileNameWithoutExtension(m_url), length);
 		}
 
 		public void Dispose()
