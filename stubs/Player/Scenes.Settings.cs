@@ -17,6 +17,13 @@ public static partial class Scenes
 			Wire(dialog, "edgeScrollingCheck", "OnEdgeScrollCheck");
 			WireControls(dialog);
 		};
+		// The first run's language dialog: its title and its OK button's caption, in English.
+		s_prefabs[typeof(LanguageDialog)] = delegate(Component c)
+		{
+			LanguageDialog dialog = (LanguageDialog)c;
+			dialog.m_titleLabel.text = "Language:";
+			Label(dialog.m_okButton, "OK");
+		};
 		s_prefabs[typeof(ProfileDialog)] = delegate(Component c)
 		{
 			ProfileDialog dialog = (ProfileDialog)c;
