@@ -223,18 +223,18 @@ public class GraphItem : MonoBehaviour
         m_ignoreEvents = true;
 
         var atlasInfo = DataStoreManager.GetAtlasInfo("graphs-" + m_graph.m_item.m_name);
-        // Uses the graph's sprite when an atlas exists for it, otherwise falls back to showing the
-        // graph name as text.
+        // Uses the graph's sprite when an atlas exists for it; the graph's name shows as text
+        // either way.
         if (atlasInfo != null)
         {
             m_icon.atlas = atlasInfo;
             m_icon.spriteName = "graphs-" + m_graph.m_item.m_name;
-            m_label.text = string.Empty;
+            m_label.text = Locale.Get("GUI_GRAPH_" + m_graph.m_item.m_name);
         }
         else
         {
             m_icon.spriteName = string.Empty;
-            m_label.text = m_graph.m_item.m_name;
+            m_label.text = Locale.Get("GUI_GRAPH_" + m_graph.m_item.m_name);
         }
 
         GraphPanel panel;

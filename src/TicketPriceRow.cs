@@ -35,11 +35,11 @@ public class TicketPriceRow : MonoBehaviour {
 		if(atlasInfo != null) {
 			m_icon.atlas = atlasInfo;
 			m_icon.spriteName = "vehicletypes-" + m_ticketPrices.m_type;
-			m_titleLabel.text = "";
+			m_titleLabel.text = Locale.Get("GUI_ITEM_" + m_ticketPrices.m_type);
 		}
 		else {
 			m_icon.spriteName = "";
-			m_titleLabel.text = m_ticketPrices.m_type;
+			m_titleLabel.text = Locale.Get("GUI_ITEM_" + m_ticketPrices.m_type);
 		}
 		
 		m_singleLineEdit.SetValue((int)m_ticketPrices.m_singleLine);

@@ -52,6 +52,8 @@ public static partial class Scenes
 			Grid(bar.m_graphsArea, typeof(GraphItem), typeof(Button));
 			Option(bar, bar.m_graphsArea.transform, "cityGraphs", "OnCityGraphs", true);
 			Option(bar, bar.m_graphsArea.transform, "companyGraphs", "OnCompanyGraphs", false);
+			bar.m_graphsArea.transform.Find("cityGraphs").GetComponent<UILabel>().text = "City";
+			bar.m_graphsArea.transform.Find("companyGraphs").GetComponent<UILabel>().text = "Company";
 			// The companies page: a row per company, with room for its players.
 			CompaniesRow row = Grid(bar.m_companiesArea, typeof(CompaniesRow)).m_prefab.GetComponent<CompaniesRow>();
 			row.m_players = new CompaniesPlayer[4];
