@@ -138,6 +138,8 @@ public class TransportTests
 		Assert.Single(depot.m_vehicles);
 		Assert.Equal(money - DataStoreManager.GetVehicleInfo("standard-bus").GetPrice() * state.m_spendMultiplier / 100, state.m_localPlayer.m_playerData.m_companyData.m_money);
 		Assert.Contains("/nameLabel/label: Depot 1\\nVehicles available: 1 of 1", Game.Screen);
+		// The depot's info lists its lines, each with its vehicles running of those it needs.
+		Assert.Contains("\\n\\nVehicles running\\n\t· Bus line 1: 0 of ", Game.Screen);
 
 		// The next departure takes the bus out of the depot and along the road.
 		Game.Until(delegate { return line.m_vehicles != null && line.m_vehicles.Length == 1; }, 3000, "the bus to leave");
