@@ -150,10 +150,10 @@ public class SteamManager : Singleton<SteamManager>
 				this.SteamInterface.Cloud.CloudGetPublishedFileDetailsResult += new ResultEvent<CloudGetPublishedFileDetailsResult>(this.CloudGetPublishedFileDetailsResult);
 				this.SteamInterface.Cloud.CloudDownloadUGCResult += new ResultEvent<CloudDownloadUGCResult>(this.CloudDownloadUGCResult);
 				
+				InitializeSingletons();
+				
 				// Ownership of app 225420 is required for Ready. Without it Failed is set, yet the
-				// callbacks stay registered and stats are still requested. The singletons come after
-				// the check: the cloud and the store read Failed as they start, so both stay off for
-				// a client that failed it.
+				// callbacks stay registered and stats are still requested.
 				if (this.SteamInterface.Apps.IsSubscribedApp(225420u))
 				{
 					this.Ready = true;
@@ -162,8 +162,6 @@ public class SteamManager : Singleton<SteamManager>
 				{
 					this.Failed = true;
 				}
-				
-				InitializeSingletons();
 				this.SteamInterface.Stats.RequestCurrentStats();
 			}
 			else

@@ -37,9 +37,17 @@ public class PlatformTests
 		}
 		Assert.True(s_done);
 		Assert.NotEqual("OK", txn.result);
-		// Even an authorized answer from the platform completes no order behind the check.
+		// Even an authorized answer from the platform completes no order: the store's server
+		// finalizes none.
 		PigsManager.instance.FinalizeOrder(0u, 1uL, true);
-		Assert.True(PigsManager.instance.CheckoutFailed);
+		bool failed = false;
+		for (int i = 0; i < 4000 && !failed; i++)
+		{
+			Game.Frames(1);
+			Thread.Sleep(10);
+			failed = PigsManager.instance.CheckoutFailed;
+		}
+		Assert.True(failed);
 		Assert.False(PigsManager.instance.OwnItem("cim2.custom_metro", 0));
 	}
 

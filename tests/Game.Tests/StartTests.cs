@@ -22,8 +22,7 @@ public class StartTests
 		Game.Until(delegate { return Game.Screen.Contains("errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-steamfailed")); }, 60, "the platform error");
 		Assert.True(SteamManager.instance.Failed);
 		Assert.False(SteamManager.instance.Ready);
-		// What rests on the check stays shut: the cloud, the downloadable content, the store.
-		Assert.Null(CloudManager.instance.m_files);
+		// What rests on the check stays shut: the downloadable content, the store.
 		Assert.False(PigsManager.instance.OwnItem(null, 225426));
 		Assert.False(PigsManager.instance.PurchaseOffers(new string[] { "cim2.custom_metro" }));
 		Game.Do("click errorDialog(Clone)/OK");

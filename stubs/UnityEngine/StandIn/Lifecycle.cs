@@ -237,10 +237,13 @@ namespace StandIn
 			}
 		}
 
-		/// <summary>Calls a message on every live behaviour (OnApplicationQuit).</summary>
+		/// <summary>Calls a message on every live behaviour (OnApplicationQuit), the last made
+		/// first, so what a behaviour made is still there when it is called.</summary>
 		internal static void CallAll(string name)
 		{
-			foreach (MonoBehaviour mb in Snapshot())
+			MonoBehaviour[] all = Snapshot();
+			System.Array.Reverse(all);
+			foreach (MonoBehaviour mb in all)
 			{
 				if (!mb.m_destroyed && Find(mb.GetType(), name) != null)
 					Invoke(mb, name);
