@@ -54,13 +54,16 @@ public static partial class Scenes
 			Option(bar, bar.m_graphsArea.transform, "companyGraphs", "OnCompanyGraphs", false);
 			bar.m_graphsArea.transform.Find("cityGraphs").GetComponent<UILabel>().text = "City";
 			bar.m_graphsArea.transform.Find("companyGraphs").GetComponent<UILabel>().text = "Company";
-			// The companies page: a row per company, with room for its players.
+			// The companies page: a row per company, with room for its players; a player's kick
+			// checkbox votes through its player.
 			CompaniesRow row = Grid(bar.m_companiesArea, typeof(CompaniesRow)).m_prefab.GetComponent<CompaniesRow>();
 			row.m_players = new CompaniesPlayer[4];
 			for (int i = 0; i < row.m_players.Length; i++)
 			{
 				row.m_players[i] = Placeholders.Prefab("player", new System.Type[] { typeof(CompaniesPlayer) }).GetComponent<CompaniesPlayer>();
 				row.m_players[i].transform.parent = row.transform;
+				row.m_players[i].m_kickButton.eventReceiver = row.m_players[i].gameObject;
+				row.m_players[i].m_kickButton.functionName = "OnKickPlayer";
 			}
 		};
 		s_prefabs[typeof(GraphPanel)] = delegate(Component c)

@@ -99,6 +99,64 @@ public class NetworkTests
 	}
 
 	[Fact]
+	public void ThreeCompaniesHostedFromTheDialogPlayOnAndTheHostVotesAKickOnTheCompaniesPage()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(ThreeBody));
+	}
+
+	private static void ThreeBody()
+	{
+		Thread bert = Second(nameof(BertBody));
+		Thread cleo = Second(nameof(CleoBody));
+		Game.ToMainMenu();
+		SettingsManager.playerName = "Anna";
+		SettingsManager.hostGamePort = FreePort();
+		Game.MenuAction("OnDialog", DataStoreManager.GetMenu("mainmenu").m_subMenus["multiplayer"].m_subMenus["hostgame"].m_item);
+		Game.Frames(2);
+		Engine.Errors.Clear();
+		// The mode for three companies, with the default goal: a company value of $200,000.
+		Game.Do("click HostgameDialog(Clone)/modes/1", "click HostgameDialog(Clone)/OK");
+		AppDomain.CurrentDomain.SetData("net.port", SettingsManager.hostGamePort);
+		// One joins after the other: a Player that joins while another's join is under way would
+		// hear of that one twice.
+		Game.Until(delegate { return Game.Screen.Contains(Slot(1, "Bert")); }, 900, "Bert's slot");
+		AppDomain.CurrentDomain.SetData("net.started", true);
+		ReadyAndStart(Slot(2, "Cleo"), 3);
+		GameState state = Game.State;
+		Game.Until(delegate { return state.m_simulationFrame >= 100; }, 900, "a hundred frames played");
+		Assert.Equal(3, state.m_companies.Length);
+		Assert.Equal(-1, state.m_gameWinner);
+		// With more than two players, a player's kick checkbox votes.
+		Game.Do("click GameHUD/Views", "click ViewsMenu/SubMenuButton(Clone)[2]", "click CompaniesRow(Clone)[1]/player[0]/kickButton");
+		Game.Until(delegate { return Game.Screen.Contains("[gui] " + string.Format(Locale.Get("GUI_MESSAGE_PLAYER_WANTS_TO_KICK"), "Anna", state.m_players[1].m_playerData.m_name)); }, 60, "the vote");
+		Assert.Empty(Engine.Errors);
+		AppDomain.CurrentDomain.SetData("net.waited", true);
+		End(bert);
+		End(cleo);
+	}
+
+	private static void BertBody()
+	{
+		PlayOfThree("Bert", "net.port");
+	}
+
+	private static void CleoBody()
+	{
+		PlayOfThree("Cleo", "net.started");
+	}
+
+	/// <summary>A player of three joins once told, readies and plays until the host has voted.</summary>
+	private static void PlayOfThree(string name, string after)
+	{
+		Game.ToMainMenu();
+		SettingsManager.playerName = name;
+		Await(after);
+		Join((int)AppDomain.CurrentDomain.GetData("net.port"));
+		ReadyAndStart(Slot(0, "Anna"), 3);
+		Game.Until(delegate { return AppDomain.CurrentDomain.GetData("net.waited") != null; }, 3000, "the host's vote");
+	}
+
+	[Fact]
 	public void AMatchThatReachesItsGoalEndsForBothAndTheyMeetInTheNextLobby()
 	{
 		Isolated.Run(typeof(NetworkTests), nameof(EndBody));
@@ -204,12 +262,12 @@ public class NetworkTests
 	}
 
 	/// <summary>Once the other's slot shows in the lobby, ready; both go into the game.</summary>
-	private static void ReadyAndStart(string otherSlot)
+	private static void ReadyAndStart(string otherSlot, int players = 2)
 	{
 		Game.Until(delegate { return Game.Screen.Contains(otherSlot); }, 900, "the other Player's slot");
 		Game.Do("click readyCheckbox");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the game to start");
-		Assert.Equal(2, Game.State.m_players.Length);
+		Assert.Equal(players, Game.State.m_players.Length);
 	}
 
 	/// <summary>The end dialog names the winner, the host's company; the host's next lobby
