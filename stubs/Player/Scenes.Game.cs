@@ -109,6 +109,8 @@ public static partial class Scenes
 		GameObject state = roots[0];
 		// Path layers: 0 cars, 1 tracks and trams, 2 pedestrians, 3 the transport graph, 4 trolleys.
 		state.GetComponent<PathManager>().m_layerCount = 5;
+		// The terrain keeps its heights in the simulation's own buffers, which the water checks read.
+		state.GetComponent<TerrainManager>().m_doubleBuffered = true;
 		state.GetComponent<ScenarioManager>().m_canActivateObjectives = scene == "Game";
 		state.GetComponent<ObjectManager>().m_cameras = new Camera[] { roots[1].GetComponent<Camera>() };
 		// The sun is a light with a drawn disc.
