@@ -33,7 +33,7 @@ public static partial class Scenes
 				typeof(AmbientManager)),
 			new RootSpec("Main Camera", "MainCamera", typeof(Camera), typeof(CameraController), typeof(AudioListener), typeof(ZoneEffect), typeof(TiltShift)),
 			new RootSpec("Weather", "Weather", typeof(Weather), typeof(Fog), typeof(MeshRenderer), typeof(MeshFilter)),
-			new RootSpec("Water", "Water", typeof(WaterBase), typeof(PlanarReflection)),
+			new RootSpec("Water", "Water", typeof(WaterBase), typeof(PlanarReflection), typeof(BoxCollider)),
 			new RootSpec("Player", "Player", editor ? typeof(EditorPlayer) : typeof(LocalPlayer)),
 			new RootSpec("PlayerTools", "PlayerTools", editor
 				? new System.Type[] { typeof(ToolsController), typeof(AssetBrowser), typeof(InfoTool), typeof(TerrainTool), typeof(RoadTool), typeof(PlacementTool),
@@ -119,6 +119,11 @@ public static partial class Scenes
 		sun.AddComponent<MeshFilter>();
 		sun.AddComponent<MeshRenderer>();
 		roots[3].GetComponent<WaterBase>().sharedMaterial = (Material)Placeholders.Blank(typeof(Material), "Water");
+		// The water's surface, over the whole map 9 units below zero (the ground shows as shore above
+		// it, trees grow no lower), on the Water layer where the water tools look for it.
+		roots[3].layer = LayerMask.NameToLayer("Water");
+		roots[3].transform.position = new Vector3(0f, -9f, 0f);
+		roots[3].GetComponent<BoxCollider>().size = new Vector3(8192f, 0f, 8192f);
 		// Every renderer of the scene has its material.
 		foreach (GameObject root in roots)
 		{
