@@ -304,6 +304,11 @@ public class BuildingData : PlacementData
 					}
 				}
 				m_position.y = maxHeight + m_elevation;
+				// A water depot floats on the water's surface, 9 units below zero, over ground deeper
+				// than that.
+				DepotObject depot = m_prefabObject as DepotObject;
+				if (depot != null && depot.m_type.m_waterVehicle)
+					m_position.y = -9216 + m_elevation;
 				m_baseHeight = m_position.y - minHeight;
 			}
 			else
