@@ -62,7 +62,8 @@ public class TransportTests
 
 	private static void PlacementBody()
 	{
-		GameState state = StartGame();
+		// The shipped map, as the sandbox dialog hands it over: it has a lake north of the view.
+		GameState state = StartGame("filename=" + Isolated.DataPath + "/Data/Maps/map1.map");
 		Tool("tools/roads/road");
 		Road(-100, -60, 100, -60);
 		CompanyData company = state.m_localPlayer.m_playerData.m_companyData;
@@ -78,6 +79,8 @@ public class TransportTests
 		Click(-50, 20);
 		Tool("tools/structures/props/bench");
 		Click(50, 20);
+		Tool("tools/structures/waterbus/waterbus-depot");
+		Click(0, 110);
 		StopData stop = Objects<StopData>(state)[0];
 		DepotData depot = Objects<DepotData>(state)[0];
 		Assert.Equal(company, stop.m_owner);
@@ -88,8 +91,10 @@ public class TransportTests
 		Assert.Single(Objects<LandmarkData>(state));
 		Assert.Single(Objects<PropData>(state));
 		Assert.Equal(RoadType.Type.Track, Objects<DepotData>(state)[1].GetRoad().m_type.m_type);
+		Assert.Equal("waterbus-depot", Objects<DepotData>(state)[2].m_prefabObject.m_id);
 		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
-		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("metro-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice();
+		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("metro-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice()
+			+ DataStoreManager.GetPlaceablePrefab("waterbus-depot").GetPrice();
 		Assert.True(company.m_money <= money - prices * state.m_spendMultiplier / 100, "the depots and the landmark are paid for");
 
 		Tool("tools/bulldozer");
@@ -429,12 +434,12 @@ public class TransportTests
 	private static Vector3 s_centre;
 
 	/// <summary>A sandbox game from the main menu, the view centred and zoomed in (Home, =).</summary>
-	private static GameState StartGame()
+	private static GameState StartGame(string options = "")
 	{
 		Game.ToMainMenu();
 		// No tutorial, as the settings dialog's box turns it off.
 		SettingsManager.playTutorial = false;
-		GameState state = Game.StartSandbox(string.Empty);
+		GameState state = Game.StartSandbox(options);
 		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
 		Game.Frames(90);
 		RaycastHit centre;
