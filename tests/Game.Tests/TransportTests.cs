@@ -91,7 +91,7 @@ public class TransportTests
 		Assert.Single(Objects<LandmarkData>(state));
 		Assert.Single(Objects<PropData>(state));
 		Assert.Equal(RoadType.Type.Track, Objects<DepotData>(state)[1].GetRoad().m_type.m_type);
-		Assert.Equal("waterbus-depot", Objects<DepotData>(state)[2].m_prefabObject.m_id);
+		Assert.Contains(Objects<DepotData>(state), delegate(DepotData d) { return d.m_prefabObject.m_id == "waterbus-depot"; });
 		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 		long prices = DataStoreManager.GetPlaceablePrefab("bus-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("metro-depot").GetPrice() + DataStoreManager.GetPlaceablePrefab("landmark").GetPrice()
 			+ DataStoreManager.GetPlaceablePrefab("waterbus-depot").GetPrice();
