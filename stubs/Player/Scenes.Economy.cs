@@ -50,10 +50,8 @@ public static partial class Scenes
 			bar.m_mapdataArea.AddComponent<ControlGrid>().m_prefab = area;
 			// The graphs page: a button per graph, and the choice of city or company graphs.
 			Grid(bar.m_graphsArea, typeof(GraphItem), typeof(Button));
-			Option(bar, bar.m_graphsArea.transform, "cityGraphs", "OnCityGraphs", true);
-			Option(bar, bar.m_graphsArea.transform, "companyGraphs", "OnCompanyGraphs", false);
-			bar.m_graphsArea.transform.Find("cityGraphs").GetComponent<UILabel>().text = "City";
-			bar.m_graphsArea.transform.Find("companyGraphs").GetComponent<UILabel>().text = "Company";
+			Option(bar, bar.m_graphsArea.transform, "cityGraphs", "OnCityGraphs", true).text = "City";
+			Option(bar, bar.m_graphsArea.transform, "companyGraphs", "OnCompanyGraphs", false).text = "Company";
 			// The companies page: a row per company, with room for its players; a player's kick
 			// checkbox votes through its player.
 			CompaniesRow row = Grid(bar.m_companiesArea, typeof(CompaniesRow)).m_prefab.GetComponent<CompaniesRow>();
@@ -186,8 +184,8 @@ public static partial class Scenes
 	}
 
 	/// <summary>One of a group of option buttons of a window: the one chosen is sent to the
-	/// window's handler.</summary>
-	private static void Option(Component window, Transform parent, string name, string handler, bool chosen)
+	/// window's handler. Its caption is its label.</summary>
+	private static UILabel Option(Component window, Transform parent, string name, string handler, bool chosen)
 	{
 		GameObject go = new GameObject(name);
 		go.transform.parent = parent;
@@ -196,6 +194,7 @@ public static partial class Scenes
 		Toggle(check, window, handler);
 		check.option = true;
 		check.startsChecked = chosen;
+		return go.GetComponent<UILabel>();
 	}
 
 	/// <summary>What a button shows: its icon's name.</summary>

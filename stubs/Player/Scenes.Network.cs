@@ -50,15 +50,7 @@ public static partial class Scenes
 			find.m_gamesArea.m_prefab = row;
 			Wire(find, "playersDropdown", "OnPlayerNumChange");
 			foreach (string handler in new string[] { "OnManualAddress", "OnRefresh" })
-			{
-				GameObject go = new GameObject(handler.Substring(2));
-				go.transform.parent = find.transform;
-				go.AddComponent<BoxCollider>();
-				Button button = go.AddComponent<Button>();
-				button.m_target = find.gameObject;
-				button.m_event = handler;
-				go.AddComponent<UILabel>().text = handler.Substring(2);
-			}
+				AddButton(find, handler.Substring(2), handler);
 		};
 		s_prefabs[typeof(MultiplayerEndDialog)] = delegate(Component c)
 		{

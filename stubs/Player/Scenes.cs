@@ -112,15 +112,8 @@ public static partial class Scenes
 		foreach (string name in s_dialogButtons)
 		{
 			string handler = Handler(owner, name);
-			if (handler == null || wired.Contains(handler))
-				continue;
-			GameObject go = new GameObject(name);
-			go.transform.parent = owner.transform;
-			go.AddComponent<BoxCollider>();
-			Button button = go.AddComponent<Button>();
-			button.m_target = owner.gameObject;
-			button.m_event = handler;
-			go.AddComponent<UILabel>().text = name;
+			if (handler != null && !wired.Contains(handler))
+				AddButton(owner, name, handler);
 		}
 	}
 
