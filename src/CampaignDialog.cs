@@ -133,11 +133,11 @@ public class CampaignDialog : DialogWindow
 			};
 			if (m_incomeMultiplier > 100)
 			{
-				m_difficultyDropdown.SetValue(2);
+				m_difficultyDropdown.SetValue(0);
 			}
 			else if (m_incomeMultiplier < 100)
 			{
-				m_difficultyDropdown.SetValue(0);
+				m_difficultyDropdown.SetValue(2);
 			}
 			else
 			{

@@ -346,15 +346,15 @@ public class SandboxDialog : DialogWindow
 			m_difficultyDropdown.m_options[1] = Locale.Get("MENU_DIFFICULTY_NORMAL");
 			m_difficultyDropdown.m_options[2] = Locale.Get("MENU_DIFFICULTY_HARD");
 
-			// Difficulty is kept only as an income multiplier: above 100 shows hard, below shows
-			// easy, exactly 100 normal.
+			// Difficulty is kept only as an income multiplier: above 100 shows easy, below shows
+			// hard, exactly 100 normal.
 			if (m_incomeMultiplier > 100)
 			{
-				m_difficultyDropdown.SetValue(2);
+				m_difficultyDropdown.SetValue(0);
 			}
 			else if (m_incomeMultiplier < 100)
 			{
-				m_difficultyDropdown.SetValue(0);
+				m_difficultyDropdown.SetValue(2);
 			}
 			else
 			{

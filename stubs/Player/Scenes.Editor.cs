@@ -33,15 +33,16 @@ public static partial class Scenes
 					tool.m_toolNameID = name;
 			}
 		});
-		// The campaign dialog lists a campaign's scenarios in rows; a row's box selects its
-		// scenario, one at a time.
+		// The campaign dialog lists a campaign's scenarios in rows; a row is its own box, so the
+		// rows are one option group under the list and select their scenario one at a time.
 		s_prefabs[typeof(CampaignDialog)] = delegate(Component c)
 		{
 			((CampaignDialog)c).m_scenarioArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(BoxCollider), typeof(CampaignDialogRow) });
 		};
 		s_prefabs[typeof(CampaignDialogRow)] = delegate(Component c)
 		{
-			Checkbox box = ((CampaignDialogRow)c).m_checkbox;
+			Checkbox box = c.GetComponent<Checkbox>() ?? c.gameObject.AddComponent<Checkbox>();
+			Link(c, "m_checkbox", box);
 			box.functionName = "OnSelectScenario";
 			box.option = true;
 		};

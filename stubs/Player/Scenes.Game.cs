@@ -156,8 +156,9 @@ public static partial class Scenes
 			speedButtons[speed++] = checkbox;
 		}
 		TutorialBar tutorial = hud.Find("TutorialBar").GetComponent<TutorialBar>();
-		// The tutorial's button to the next step.
+		// The tutorial's button to the next step, and the dialogs it points at.
 		AddButton(tutorial, "Next", "OnNextClick");
+		Link(tutorial, "m_dialogWindows", roots.Find(delegate(GameObject go) { return go.name == "DialogWindows"; }));
 		foreach (string name in new string[] { "Tools", "Transport", "Views", "Company", "Menu" })
 		{
 			IconBarButton button = hud.Find(name).GetComponent<IconBarButton>();

@@ -56,6 +56,15 @@ public class GameTests
 		Game.Do("click SandboxDialog(Clone)/OK");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the sandbox game to start");
 		Assert.Equal(150, Game.State.m_incomeMultiplier);
+		// The dialog opened again shows the saved difficulty, and starts at it.
+		Game.Do("click GameHUD/Menu", "click GameHUD/PauseMenu/item(Clone)[3]");
+		Game.Until(delegate { return GameObject.FindWithTag("MainMenu") != null && DataStoreManager.GetMenu("mainmenu") != null; }, 300, "the main menu");
+		Game.MenuAction("OnDialog", DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus["sandbox"].m_item);
+		Game.Frames(2);
+		Assert.Contains("SandboxDialog(Clone)/difficultyDropdown/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
+		Game.Do("click SandboxDialog(Clone)/OK");
+		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the sandbox game to start again");
+		Assert.Equal(150, Game.State.m_incomeMultiplier);
 	}
 
 	[Fact]
