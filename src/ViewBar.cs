@@ -203,7 +203,7 @@ public void Refresh () {
 		switch(m_gameState.m_dataManager.m_dataviewState){
 		case DataManager.DataviewState.Buildings:
 			typeMapdataArea.SetColor(Color.green, Locale.Get("GUI_MAPDATA_BUILDINGS_A"), Color.yellow, Locale.Get("GUI_MAPDATA_BUILDINGS_D"));
-			groupMapdataArea.SetColor(Color.red, Locale.Get("GUI_MAPDATA_BUILDINGS_B"), Color.magenta, Locale.Get("GUI_MAPDATA_BUILDINGS_E"));
+			groupMapdataArea.SetColor(Color.red, Locale.Get("GUI_MAPDATA_BUILDINGS_B"), Color.gray, Locale.Get("GUI_MAPDATA_BUILDINGS_E"));
 			timeMapdataArea.SetColor(Color.blue, Locale.Get("GUI_MAPDATA_BUILDINGS_C"), Color.white, Locale.Get("GUI_MAPDATA_BUILDINGS_F"));
 			break;
 		case DataManager.DataviewState.TrafficDensity:

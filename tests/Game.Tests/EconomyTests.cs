@@ -80,6 +80,8 @@ public class EconomyTests
 		Game.Do("click GameHUD/Views", "click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
 		Game.Until(delegate { return Game.State.m_dataManager.m_dataviewState == DataManager.DataviewState.Buildings; }, 30, "the buildings view");
 		Assert.Contains("MapdataArea(Clone)[1]/MapdataItem(Clone)[1]/label: " + Locale.Get("GUI_ITEM_BlueCollar"), Game.Screen);
+		// Its legend names the social group each colour stands for.
+		Assert.Contains("MapdataArea(Clone)[0]/colorLabel: Students\n", Game.Screen);
 		Page("graphs");
 		Game.Do("click graphsArea/companyGraphs", "click GraphItem(Clone)[0]");
 		Game.Until(delegate { return Game.Screen.Contains("GraphWindows/panelPrefab(Clone)/titleLabel: Cash flow"); }, 30, "the cash flow graph");

@@ -82,6 +82,10 @@ public class SettingsTests
 		Game.Do("click SettingsDialog(Clone)/edgeScrollingCheck", "click SettingsDialog(Clone)/mouseZoomCheck");
 		Assert.False(SettingsManager.edgeScrolling);
 		Assert.False(SettingsManager.mouseZoom);
+		// Shadows chosen by hand make the quality the custom entry.
+		Game.Do("click SettingsDialog(Clone)/shadowsDropdown/down", "click dropdownList(Clone)/items/item(Clone)[3]");
+		Assert.Contains("SettingsDialog(Clone)/shadowsDropdown/label: High\n", Game.Screen);
+		Assert.Contains("SettingsDialog(Clone)/qualityDropdown/label: Custom\n", Game.Screen);
 		// Escape cancels the front dialog only.
 		Game.Do("key Escape");
 		Assert.True(SettingsManager.edgeScrolling);
