@@ -1086,8 +1086,8 @@ public class TutorialBar : MonoBehaviour
 				m_tutorialArrow.SetTarget(null);
 			}
 
-			// Passes once the cash flow graph panel is open.
-			if (m_viewBar.m_graphPanels.ContainsKey("cashflow"))
+			// Passes once a company-value graph panel is open.
+			if (m_viewBar.m_graphPanels.ContainsKey("company-value"))
 			{
 				CompleteStep();
 			}

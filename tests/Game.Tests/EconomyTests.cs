@@ -92,6 +92,11 @@ public class EconomyTests
 		Game.Do("click GraphItem(Clone)[0]");
 		Game.Frames(2);
 		Assert.DoesNotContain("GraphWindows/panelPrefab", Game.Screen);
+		// The company's value is charted by its parts.
+		Game.Do("click GraphItem(Clone)[2]");
+		Game.Until(delegate { return Game.Screen.Contains("GraphWindows/panelPrefab(Clone)/titleLabel: Company value"); }, 30, "the company value graph");
+		Assert.Contains(": " + Locale.Get("GUI_ITEM_infra-value") + "\n", Game.Screen);
+		Game.Do("click GraphItem(Clone)[2]");
 		Page("companies");
 		Assert.Contains("CompaniesRow(Clone)/nameLabel: Player's Transport\\nValue: $100,000", Game.Screen);
 		// The company's players are listed by their portraits, named in their tooltips.
