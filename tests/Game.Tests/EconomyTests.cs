@@ -80,6 +80,8 @@ public class EconomyTests
 		Game.Do("click GameHUD/Views", "click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
 		Game.Until(delegate { return Game.State.m_dataManager.m_dataviewState == DataManager.DataviewState.Buildings; }, 30, "the buildings view");
 		Assert.Contains("MapdataArea(Clone)[1]/MapdataItem(Clone)[1]/label: " + Locale.Get("GUI_ITEM_BlueCollar"), Game.Screen);
+		// Its legend names the social group each colour stands for.
+		Assert.Contains("MapdataArea(Clone)[0]/colorLabel: Students\n", Game.Screen);
 		Page("graphs");
 		Game.Do("click graphsArea/companyGraphs", "click GraphItem(Clone)[0]");
 		Game.Until(delegate { return Game.Screen.Contains("GraphWindows/panelPrefab(Clone)/titleLabel: Cash flow"); }, 30, "the cash flow graph");
@@ -90,6 +92,11 @@ public class EconomyTests
 		Game.Do("click GraphItem(Clone)[0]");
 		Game.Frames(2);
 		Assert.DoesNotContain("GraphWindows/panelPrefab", Game.Screen);
+		// The company's value is charted by its parts.
+		Game.Do("click GraphItem(Clone)[2]");
+		Game.Until(delegate { return Game.Screen.Contains("GraphWindows/panelPrefab(Clone)/titleLabel: Company value"); }, 30, "the company value graph");
+		Assert.Contains(": " + Locale.Get("GUI_ITEM_infra-value") + "\n", Game.Screen);
+		Game.Do("click GraphItem(Clone)[2]");
 		Page("companies");
 		Assert.Contains("CompaniesRow(Clone)/nameLabel: Player's Transport\\nValue: $100,000", Game.Screen);
 		// The company's players are listed by their portraits, named in their tooltips.
