@@ -37,11 +37,11 @@ public static partial class Scenes
 		// rows are one option group under the list and select their scenario one at a time.
 		s_prefabs[typeof(CampaignDialog)] = delegate(Component c)
 		{
-			((CampaignDialog)c).m_scenarioArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(BoxCollider), typeof(CampaignDialogRow) });
+			((CampaignDialog)c).m_scenarioArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(BoxCollider), typeof(Checkbox), typeof(CampaignDialogRow) });
 		};
 		s_prefabs[typeof(CampaignDialogRow)] = delegate(Component c)
 		{
-			Checkbox box = c.GetComponent<Checkbox>() ?? c.gameObject.AddComponent<Checkbox>();
+			Checkbox box = c.GetComponent<Checkbox>();
 			Link(c, "m_checkbox", box);
 			box.functionName = "OnSelectScenario";
 			box.option = true;

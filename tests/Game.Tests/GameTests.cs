@@ -43,7 +43,8 @@ public class GameTests
 	private static void DropdownsBody()
 	{
 		Game.ToMainMenu();
-		Game.MenuAction("OnDialog", DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus["sandbox"].m_item);
+		MenuDataStore.MenuItemInfo sandbox = DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus["sandbox"].m_item;
+		Game.MenuAction("OnDialog", sandbox);
 		Game.Frames(2);
 		Game.Do("click SandboxDialog(Clone)/difficultyDropdown/down");
 		Assert.Contains("dropdownList(Clone)/items/item(Clone)[0]/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
@@ -59,7 +60,7 @@ public class GameTests
 		// The dialog opened again shows the saved difficulty, and starts at it.
 		Game.Do("click GameHUD/Menu", "click GameHUD/PauseMenu/item(Clone)[3]");
 		Game.Until(delegate { return GameObject.FindWithTag("MainMenu") != null && DataStoreManager.GetMenu("mainmenu") != null; }, 300, "the main menu");
-		Game.MenuAction("OnDialog", DataStoreManager.GetMenu("mainmenu").m_subMenus["main"].m_subMenus["sandbox"].m_item);
+		Game.MenuAction("OnDialog", sandbox);
 		Game.Frames(2);
 		Assert.Contains("SandboxDialog(Clone)/difficultyDropdown/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
 		Game.Do("click SandboxDialog(Clone)/OK");
