@@ -680,7 +680,8 @@ public class GameState : MonoBehaviour
 				m_playTime = data.m_playTime;
 				m_playTimeDeterministic = data.m_playTimeDeterministic;
 				m_spendMultiplier = data.m_spendMultiplier;
-				m_incomeMultiplier = data.m_incomeMultiplier;
+				// A campaign's scenario continued from a save runs at the income its dialog sent.
+				m_incomeMultiplier = SessionData.m_scenario != null ? SessionData.m_incomeMultiplier : data.m_incomeMultiplier;
 				m_randomObjectives = data.m_randomObjectives;
 				m_loans = data.m_loans;
 				m_goalType = data.m_goalType;

@@ -8,9 +8,8 @@ public static partial class Scenes
 {
 	static partial void RegisterEconomy()
 	{
-		// The bars open from the toolbar; the petition bar lists its petitions in a grid.
-		Hud("CompanyBar").Active = false;
-		Hud("ViewBar").Active = false;
+		// The bars open from the toolbar (awake from the scene's start, their buttons hide them as
+		// they start); the petition bar lists its petitions in a grid.
 		Grow(Hud("PetitionBar"), typeof(ControlGrid));
 		Grow(Hud("PetitionBar"), typeof(BoxCollider));
 		Grow(Hud("Company"), typeof(Checkbox));

@@ -178,22 +178,14 @@ namespace UnityEngine
 			return Convert<T>(GetComponents(typeof(T)));
 		}
 
+		/// <summary>The first active component of the type here or below; a placeholder asked for
+		/// one that none holds grows it on itself, not on the objects below it.</summary>
 		public Component GetComponentInChildren(Type type)
 		{
-			if (activeInHierarchy || m_isAsset)
-			{
-				foreach (Component c in m_components)
-				{
-					if (type.IsInstanceOfType(c) && !c.m_destroyed)
-						return c;
-				}
-			}
-			foreach (Transform child in m_transform.m_children)
-			{
-				Component c = child.gameObject.GetComponentInChildren(type);
-				if (c != null)
-					return c;
-			}
+			List<Component> found = new List<Component>();
+			CollectInChildren(type, false, found);
+			if (found.Count > 0)
+				return found[0];
 			if (m_placeholder)
 				return Placeholders.Grow(this, type);
 			return null;

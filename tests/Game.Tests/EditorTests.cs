@@ -204,8 +204,9 @@ public class EditorTests
 		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)"); }, 30, "the campaign's scenarios");
 		// The second scenario waits for the first to be completed.
 		Assert.DoesNotContain(Locale.Get("SCENARIO_NAME_default-scenario2"), Game.Screen);
-		Game.Do("click CampaignDialog(Clone)/difficultyDropdown/down", "click dropdownList(Clone)/items/item(Clone)[0]", "click CampaignDialog(Clone)/OK");
+		Game.Do("click CampaignDialog(Clone)/difficultyDropdown/down", "click dropdownList(Clone)/items/item(Clone)[1]", "click CampaignDialog(Clone)/OK");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted && Game.State.m_scenarioManager.m_objectives != null; }, 900, "the scenario's objective");
+		Assert.Equal(100, Game.State.m_incomeMultiplier);
 		ScenarioData.Objective objective = Game.State.m_scenarioManager.m_objectives[0];
 		Assert.Equal("default/scenario1", objective.m_scenarioName);
 		Assert.Equal(ScenarioData.Objective.State_Waiting, objective.m_state);
@@ -227,11 +228,12 @@ public class EditorTests
 		Game.MenuAction("OnDialog", MenuItem("main", "campaign"));
 		Game.Until(delegate { return Game.Screen.Contains("CampaignDialog(Clone)/scenarioArea/row(Clone)[1]/nameLabel: " + Locale.Get("SCENARIO_NAME_default-scenario2")); }, 30, "the second scenario offered");
 		// The saved difficulty shows again; the rows select one scenario at a time.
-		Assert.Contains("CampaignDialog(Clone)/difficultyDropdown/label: " + Locale.Get("MENU_DIFFICULTY_EASY"), Game.Screen);
+		Assert.Contains("CampaignDialog(Clone)/difficultyDropdown/label: " + Locale.Get("MENU_DIFFICULTY_NORMAL"), Game.Screen);
 		Game.Do("click CampaignDialog(Clone)/scenarioArea/row(Clone)[0]");
 		string first = string.Format(Locale.Get("MENU_CAMPAIGN_SCENARIO_PATTERN"), Locale.Get("SCENARIO_NAME_default-scenario1"));
 		Assert.Contains("CampaignDialog(Clone)/scenarioLabel: " + first, Game.Screen);
-		Game.Do("click CampaignDialog(Clone)/scenarioArea/row(Clone)[1]", "click CampaignDialog(Clone)/OK");
+		// The second continues from the first one's save, at the difficulty picked for it.
+		Game.Do("click CampaignDialog(Clone)/scenarioArea/row(Clone)[1]", "click CampaignDialog(Clone)/difficultyDropdown/down", "click dropdownList(Clone)/items/item(Clone)[0]", "click CampaignDialog(Clone)/OK");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted && Game.State.m_scenarioManager.m_objectives != null; }, 900, "the second scenario's objective");
 		Assert.Equal("default/scenario2", Game.State.m_scenarioManager.m_objectives[0].m_scenarioName);
 		Assert.Equal(150, Game.State.m_incomeMultiplier);
@@ -257,13 +259,23 @@ public class EditorTests
 		Game.Do("click TutorialBar/Next");
 		string second = string.Format(Locale.Get("TUTORIAL_TITLE_PATTERN"), Locale.Get("TUTORIAL_TITLE_2"), 2, 18);
 		Game.Until(delegate { return Game.Screen.Contains("GameHUD/TutorialBar/titleLabel: " + second); }, 60, "the tutorial's second step");
-		// The button skips on; the vehicle shop's and the timetable's steps look for their dialog.
-		for (int step = 3; step <= 7; step++)
+		// The button skips on, to the graphs' step with the views bar never opened. At the vehicle
+		// shop's step a depot's panel is open: the shop's and the timetable's steps find no dialog
+		// of theirs under the dialog windows, and make none.
+		for (int step = 3; step <= 14; step++)
 		{
 			Game.Do("click TutorialBar/Next");
+			if (step == 6)
+			{
+				TransportTests.Centre();
+				TransportTests.Network();
+				TransportTests.OpenPanel(TransportTests.Objects<DepotData>(Game.State)[0]);
+			}
 			Game.Frames(60);
 			string title = string.Format(Locale.Get("TUTORIAL_TITLE_PATTERN"), Locale.Get("TUTORIAL_TITLE_" + step), step, 18);
 			Assert.Contains("GameHUD/TutorialBar/titleLabel: " + title, Game.Screen);
+			Assert.Empty(Object.FindObjectsOfType(typeof(VehicleShopDialog)));
+			Assert.Empty(Object.FindObjectsOfType(typeof(TimetableDialog)));
 		}
 		Assert.DoesNotContain(StandIn.Engine.Errors, delegate(string e) { return e.Contains("Exception"); });
 	}

@@ -440,12 +440,18 @@ public class TransportTests
 		// No tutorial, as the settings dialog's box turns it off.
 		SettingsManager.playTutorial = false;
 		GameState state = Game.StartSandbox(options);
+		Centre();
+		return state;
+	}
+
+	/// <summary>The view centred and zoomed in (Home, =); the tools are used around its centre.</summary>
+	internal static void Centre()
+	{
 		Game.Do("key Home", "key Equals", "key Equals", "key Equals", "key Equals");
 		Game.Frames(90);
 		RaycastHit centre;
 		Physics.Raycast(Camera.main.ScreenPointToRay(new Vector3(Screen.width / 2, Screen.height / 2, 0)), out centre, 100000f, 1 << LayerMask.NameToLayer("Terrain"));
 		s_centre = centre.point;
-		return state;
 	}
 
 	/// <summary>What the toolbar's item does: its action sent to the bar's button with the item.</summary>
@@ -481,7 +487,7 @@ public class TransportTests
 	}
 
 	/// <summary>A loop of four roads, two bus stops on its north side and a depot inside it.</summary>
-	private static void Network()
+	internal static void Network()
 	{
 		Tool("tools/roads/road");
 		Road(-100, -60, 100, -60);
@@ -560,17 +566,22 @@ public class TransportTests
 		Game.Frames(2);
 	}
 
-	/// <summary>One vehicle from the vehicle shop of the depot's panel; the info tool (the
-	/// toolbar's menu closed) opens the panel of the depot clicked.</summary>
+	/// <summary>One vehicle from the vehicle shop of the depot's panel.</summary>
 	private static void Buy(DepotData depot)
+	{
+		Game.Do("click " + OpenPanel(depot) + "/buyButton");
+		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
+		Game.Frames(3);
+	}
+
+	/// <summary>The depot's panel, opened by the info tool (the toolbar's menu closed) on a click
+	/// on the depot; its path.</summary>
+	internal static string OpenPanel(DepotData depot)
 	{
 		GameObject.Find("GameHUD/Tools").SendMessage("OnInfoTool");
 		Game.Do(Marker(depot), "mousedown 0", "mouseup 0");
 		Game.Frames(2);
-		string panel = StandIn.Engine.PathOf(GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().m_selectionPanels[depot].gameObject);
-		Game.Do("click " + panel + "/buyButton");
-		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
-		Game.Frames(3);
+		return StandIn.Engine.PathOf(GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().m_selectionPanels[depot].gameObject);
 	}
 
 	/// <summary>The path of the line panel's row that shows the stop.</summary>
@@ -592,7 +603,7 @@ public class TransportTests
 		return stops;
 	}
 
-	private static List<T> Objects<T>(GameState state) where T : ObjectData
+	internal static List<T> Objects<T>(GameState state) where T : ObjectData
 	{
 		List<T> list = new List<T>();
 		for (uint id = 1; id < 1000; id++)
