@@ -15,6 +15,9 @@ public static partial class Scenes
 		s_prefabs[typeof(BuildingObject)] = Drawn;
 		s_prefabs[typeof(BuildingLOD)] = Drawn;
 		s_prefabs[typeof(RoadLOD)] = Drawn;
+		s_prefabs[typeof(MiniViewport)] = MiniViewportPanel;
+		// A minimap's view cone is drawn with its material, the large map's as the side panel's.
+		s_prefabs[typeof(MiniMapArea)] = delegate(Component c) { Drawn(((MiniMapArea)c).m_frustum); };
 		s_links["Loading"] = delegate(List<GameObject> roots) { roots[0].GetComponent<LoadingBar>().m_sceneRoot = roots.ToArray(); };
 		s_links["Game"] = delegate(List<GameObject> roots) { LinkedWorld("Game", roots); };
 		s_links["Editor"] = delegate(List<GameObject> roots) { LinkedWorld("Editor", roots); };
@@ -63,8 +66,10 @@ public static partial class Scenes
 				new RootSpec("LineBar", null, typeof(LineBar)),
 				new RootSpec("PetitionBar", null, typeof(BoxCollider), typeof(ControlGrid), typeof(PetitionBar)),
 				new RootSpec("TutorialBar", null, typeof(TutorialBar)),
-				new RootSpec("MiniViewport", null, typeof(MiniViewport), typeof(MiniMapArea)),
-				new RootSpec("SecondaryCamera", null, typeof(Camera), typeof(SecondaryCamera)),
+				// The side panel's tabs show its minimap or the view of the selected object, which a
+				// click takes the main camera to.
+				new RootSpec("MiniViewport", null, typeof(MiniViewport)) { Children = new RootSpec[] { new RootSpec("MiniMap", null, typeof(MiniMap), typeof(MiniMapArea)), Tab("mapTab"), Tab("viewTab") } },
+				new RootSpec("SecondaryCamera", null, typeof(Camera), typeof(BoxCollider), typeof(Button), typeof(SecondaryCamera)),
 				new RootSpec("PauseMenu", null, typeof(BoxCollider), typeof(ControlGrid), typeof(PauseMenu)) { Active = false },
 				new RootSpec("GameArea", null, typeof(BoxCollider), typeof(GameAreaController), typeof(Tooltip)),
 				new RootSpec("TooltipWindow", null, typeof(TooltipWindow)),
@@ -81,6 +86,29 @@ public static partial class Scenes
 	{
 		if (c.renderer.sharedMaterial == null)
 			c.renderer.sharedMaterial = (Material)Placeholders.Blank(typeof(Material), c.name);
+	}
+
+	/// <summary>A tab of the side panel: a checkbox that shows its panel while checked.</summary>
+	private static RootSpec Tab(string name)
+	{
+		return new RootSpec(name, null, typeof(BoxCollider), typeof(Checkbox), typeof(MiniViewportTabButton));
+	}
+
+	/// <summary>The side panel: its toggles start off and call their handlers; its buttons act on
+	/// the selection.</summary>
+	private static void MiniViewportPanel(Component c)
+	{
+		MiniViewport panel = (MiniViewport)c;
+		Toggle(panel.m_undergroundButton, panel, "OnUndergroundView");
+		Toggle(panel.m_mapButton, panel, "OnShowLargeMap");
+		Toggle(panel.m_zonesButton, panel, "OnToggleZones");
+		string[,] buttons =
+		{
+			{ "previous", "OnSelectPrevious" }, { "history", "OnSelectionHistory" }, { "passengers", "OnPassengersButton" }, { "residents", "OnResidentsButton" },
+			{ "workers", "OnWorkersButton" }, { "vehicles", "OnVehiclesButton" }, { "edit", "OnEditButton" }, { "center", "OnCenterButton" },
+		};
+		for (int i = 0; i < buttons.GetLength(0); i++)
+			AddButton(panel, panel.transform, buttons[i, 0] + "Button", buttons[i, 1]).GetComponent<UILabel>().text = buttons[i, 0];
 	}
 
 	/// <summary>A button of the HUD's icon bar: a checkbox with its icon.</summary>
@@ -176,7 +204,19 @@ public static partial class Scenes
 		foreach (string name in new string[] { "ViewBar", "CompanyBar", "LineBar", "PetitionBar" })
 			Link(tutorial, "m_" + char.ToLowerInvariant(name[0]) + name.Substring(1), hud.Find(name).GetComponent(name));
 		MiniViewport miniViewport = hud.Find("MiniViewport").GetComponent<MiniViewport>();
-		Link(miniViewport, "m_minimapArea", miniViewport.GetComponent<MiniMapArea>());
+		Transform map = miniViewport.transform.Find("MiniMap");
+		Link(miniViewport, "m_minimapArea", map.GetComponent<MiniMapArea>());
+		Link(miniViewport, "m_minimap", map.GetComponent<MiniMap>());
+		GameObject view = hud.Find("SecondaryCamera").gameObject;
+		foreach (string name in new string[] { "mapTab", "viewTab" })
+		{
+			MiniViewportTabButton tab = miniViewport.transform.Find(name).GetComponent<MiniViewportTabButton>();
+			Link(tab, "panel", name == "mapTab" ? map.gameObject : view);
+			tab.GetComponent<Checkbox>().option = true;
+			tab.GetComponent<Checkbox>().startsChecked = name == "mapTab";
+			Label(tab, name.Replace("Tab", string.Empty));
+		}
+		Press(view.GetComponent<Button>(), view.GetComponent<SecondaryCamera>(), "OnMouseClick");
 		miniViewport.m_timeBarButtons = speedButtons;
 		Link(hud.Find("PetitionBar").GetComponent<PetitionBar>(), "m_miniViewport", miniViewport);
 		Link(roots[7].GetComponent<SelectionArrow>(), "m_miniViewport", miniViewport);

@@ -145,6 +145,55 @@ public class GameTests
 		Assert.Equal(city.m_totalFreeHomesCount, FreeHomes(state));
 	}
 
+	[Fact]
+	public void TheSidePanelsKeysAndButtonsReachTheMapZonesUndergroundAndTheSelection()
+	{
+		Isolated.Run(typeof(GameTests), nameof(SidePanelBody));
+	}
+
+	private static void SidePanelBody()
+	{
+		Game.ToMainMenu();
+		GameState state = StartTown();
+		// The pointer rests mid-view, where it does not scroll the view.
+		Game.Do("mouse " + Screen.width / 2 + " " + Screen.height / 2);
+		CameraController camera = GameObject.FindWithTag("MainCamera").GetComponent<CameraController>();
+		// M, Z and U open the large map, show the zones on the minimap and switch to the
+		// underground view; the toggles' clicks undo each.
+		Game.Do("key M", "key Z", "key U");
+		Assert.Contains("DialogWindows/panelPrefab(Clone)/", Game.Screen);
+		Assert.True(state.m_minimapRenderer.m_showZones);
+		Assert.True(camera.undergroundMode);
+		Game.Do("click MiniViewport/mapButton", "click MiniViewport/zonesButton", "click MiniViewport/undergroundButton");
+		Assert.DoesNotContain("DialogWindows/panelPrefab(Clone)/", Game.Screen);
+		Assert.False(state.m_minimapRenderer.m_showZones);
+		Assert.False(camera.undergroundMode);
+
+		// With a house selected, its residents are listed and the view centres on it.
+		CityData city = state.m_cityManager.m_cityData;
+		Game.Until(delegate { return city.m_firstCitizen != null && city.m_firstCitizen.m_home != null; }, 1500, "a resident");
+		CitizenData resident = city.m_firstCitizen;
+		BuildingData home = resident.m_home;
+		GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>().SelectedObject = home;
+		Game.Do("click MiniViewport/residentsButton");
+		Assert.Contains("DialogWindows/historyPrefab(Clone)/titleLabel: " + string.Format(Locale.Get("GUI_RESIDENT_LIST_TITLE"), home.GetName()), Game.Screen);
+		Assert.Contains("/label: " + resident.GetName() + "\\n", Game.Screen);
+		Game.Do("click MiniViewport/centerButton");
+		Assert.InRange(Flat(camera.position, home.m_position), 0f, 1f);
+		// The small view frames the selection; a click on it takes the view there as well.
+		Game.Do("key Home");
+		Game.Until(delegate { return Flat(camera.position, Vector3.zero) < 1f; }, 200, "the view back at the centre");
+		Game.Do("click MiniViewport/viewTab", "click GameHUD/SecondaryCamera");
+		Assert.InRange(Flat(camera.position, home.m_position), 0f, 1f);
+		Assert.Empty(Engine.Errors);
+	}
+
+	/// <summary>How far apart two points are on the ground.</summary>
+	private static float Flat(Vector3 a, Vector3 b)
+	{
+		return new Vector2(a.x - b.x, a.z - b.z).magnitude;
+	}
+
 	/// <summary>A sandbox on the shipped map, at the fastest speed.</summary>
 	private static GameState StartTown()
 	{
