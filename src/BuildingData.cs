@@ -470,7 +470,7 @@ public class BuildingData : PlacementData
 	/// <summary>
 	/// The buildings view shows who lives and works here: the colours of their social groups
 	/// (CitizenData.SocialGroupColors) mixed by head count, of the chosen group alone when one is
-	/// chosen, and nothing where nobody of it is.
+	/// chosen, and nothing where nobody of it is. The coverage view shows how many lines reach it.
 	/// </summary>
 	public override void DataViewStateUpdated(DataManager.DataviewState state, CitizenData.SocialGroup group, RoadType.Type group2, VehicleTypeObject group3, int time, CompanyData company)
 	{
@@ -498,6 +498,22 @@ public class BuildingData : PlacementData
 				color = sum / count;
 				color.a = 32;
 			}
+		}
+		else if (state == DataManager.DataviewState.Coverage && m_residents != null)
+		{
+			// The lines of the chosen vehicle type and company (any where none is chosen) whose
+			// stops reach here, unchained as they are counted: two or more give good coverage,
+			// one some, none no coverage, in the legend's colours.
+			int lines = 0;
+			ObjectData next;
+			for (ObjectData line = m_gameState.m_transportManager.LineCoverage(m_position, group3, company); line != null; line = next)
+			{
+				next = line.m_tempNext;
+				line.m_tempNext = null;
+				lines++;
+			}
+			color = lines == 0 ? Color.red : (lines == 1 ? Color.yellow : Color.green);
+			color.a = 32;
 		}
 		if (color.r != m_dataviewColor.r || color.g != m_dataviewColor.g || color.b != m_dataviewColor.b || color.a != m_dataviewColor.a)
 		{

@@ -76,7 +76,7 @@ public class EconomyTests
 
 	private static void ViewsBody()
 	{
-		Sandbox();
+		GameState state = TransportTests.StartGame();
 		Game.Do("click GameHUD/Views", "click MapdataArea(Clone)[0]/MapdataItem(Clone)[1]");
 		Game.Until(delegate { return Game.State.m_dataManager.m_dataviewState == DataManager.DataviewState.Buildings; }, 30, "the buildings view");
 		Assert.Contains("MapdataArea(Clone)[1]/MapdataItem(Clone)[1]/label: " + Locale.Get("GUI_ITEM_BlueCollar"), Game.Screen);
@@ -102,6 +102,31 @@ public class EconomyTests
 		// The company's players are listed by their portraits, named in their tooltips.
 		Game.Do("hover CompaniesRow(Clone)/player[0]");
 		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: " + Game.State.m_localPlayer.m_playerData.m_name); }, 30, "the player's name");
+
+		// The coverage view: with a bus line through two stops, the depot beside them has one
+		// line's coverage and a landmark far off none; filtered on trams, neither is covered.
+		TransportTests.Network();
+		TransportTests.Line(state);
+		TransportTests.Tool("tools/structures/landmarks/landmark");
+		TransportTests.Click(0, 200);
+		Page("mapdata");
+		Game.Do("click MapdataArea(Clone)[0]/MapdataItem(Clone)[3]");
+		Assert.Contains("MapdataArea(Clone)[1]/MapdataItem(Clone)[2]/label: Tram\n", Game.Screen);
+		BuildingData depot = TransportTests.Objects<DepotData>(state)[0];
+		BuildingData landmark = TransportTests.Objects<LandmarkData>(state)[0];
+		Assert.Equal(Legend(Color.yellow), depot.m_dataviewColor);
+		Assert.Equal(Legend(Color.red), landmark.m_dataviewColor);
+		Game.Do("click MapdataArea(Clone)[1]/MapdataItem(Clone)[2]");
+		Assert.Equal(Legend(Color.red), depot.m_dataviewColor);
+		Assert.Equal(Legend(Color.red), landmark.m_dataviewColor);
+	}
+
+	/// <summary>A legend's colour as the map data view tints a building with it.</summary>
+	private static Color32 Legend(Color color)
+	{
+		Color32 tint = color;
+		tint.a = 32;
+		return tint;
 	}
 
 	[Fact]

@@ -434,7 +434,7 @@ public class TransportTests
 	private static Vector3 s_centre;
 
 	/// <summary>A sandbox game from the main menu, the view centred and zoomed in (Home, =).</summary>
-	private static GameState StartGame(string options = "")
+	internal static GameState StartGame(string options = "")
 	{
 		Game.ToMainMenu();
 		// No tutorial, as the settings dialog's box turns it off.
@@ -449,7 +449,7 @@ public class TransportTests
 	}
 
 	/// <summary>What the toolbar's item does: its action sent to the bar's button with the item.</summary>
-	private static void Tool(string path)
+	internal static void Tool(string path)
 	{
 		string[] parts = path.Split('/');
 		MenuDataStore.Menu menu = DataStoreManager.GetMenu(parts[0]);
@@ -465,7 +465,7 @@ public class TransportTests
 		return "mouse " + Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
 	}
 
-	private static void Click(float x, float z)
+	internal static void Click(float x, float z)
 	{
 		Game.Do(At(x, z), "mousedown 0", "mouseup 0");
 		Game.Frames(2);
@@ -481,7 +481,7 @@ public class TransportTests
 	}
 
 	/// <summary>A loop of four roads, two bus stops on its north side and a depot inside it.</summary>
-	private static void Network()
+	internal static void Network()
 	{
 		Tool("tools/roads/road");
 		Road(-100, -60, 100, -60);
@@ -508,7 +508,7 @@ public class TransportTests
 	}
 
 	/// <summary>A line drawn with the line tool: depot, the stops from west to east, depot.</summary>
-	private static LineData Line(GameState state, int area = 0)
+	internal static LineData Line(GameState state, int area = 0)
 	{
 		LineData line = NewLine(state, area);
 		DepotData depot = Objects<DepotData>(state)[0];
@@ -592,7 +592,7 @@ public class TransportTests
 		return stops;
 	}
 
-	private static List<T> Objects<T>(GameState state) where T : ObjectData
+	internal static List<T> Objects<T>(GameState state) where T : ObjectData
 	{
 		List<T> list = new List<T>();
 		for (uint id = 1; id < 1000; id++)
