@@ -634,6 +634,36 @@ public class SettingsDialog : DialogWindow{
         m_controlsInfoLabel.enabled = true;
     }
 
+    void Update(){
+        if(m_modifyControl == -1) return;
+
+        // Keys count from the frame after the press that chose the row, so that press is not
+        // taken for the key. Escape leaves the key as it was.
+        if(m_timer > 0.0f){
+            foreach(KeyCode key in m_keyCodes){
+                if(!Input.GetKeyDown(key))
+                    continue;
+                SettingsControlsRow row = m_controlsArea.m_controls[m_modifyControl].GetComponent<SettingsControlsRow>();
+                if(key != KeyCode.Escape && m_primaryKey){
+                    SettingsManager.SetPrimaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
+                    row.m_primaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
+                }else if(key != KeyCode.Escape){
+                    SettingsManager.SetSecondaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
+                    row.m_secondaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
+                }
+                row.m_primaryCheck.isChecked = false;
+                row.m_secondaryCheck.isChecked = false;
+                m_modifyControl = -1;
+                SettingsManager.inputStealer = null;
+                SettingsManager.stealInputUI = false;
+                Screen.lockCursor = false;
+                m_controlsInfoLabel.enabled = false;
+                return;
+            }
+        }
+        m_timer += Time.deltaTime;
+    }
+
     void OnTutorialCheck(bool selected){
         if(m_refreshing) return;
 

@@ -106,6 +106,8 @@ public static partial class Scenes
 			depots.m_action = "OnDepotChange";
 			Toggle(panel.m_activeButton, panel, "OnActivatePress");
 			Toggle(panel.m_visibleButton, panel, "OnVisiblePress");
+			// A link in the info text tells of its object.
+			Tip(panel, "m_linkTooltip", panel.m_infoLabel, "OnLinkTooltip");
 		};
 		// A list of objects: a checkbox row each, with the object's name.
 		s_prefabs[typeof(ObjectPanel)] = delegate(Component c) { ((ObjectPanel)c).m_controlGrid.m_prefab = Row(typeof(InfoViewLabel), typeof(Checkbox)); };
@@ -117,6 +119,9 @@ public static partial class Scenes
 			dialog.m_dayGrid.m_prefab = Row(typeof(TimetableDay));
 			Wire(dialog, "preferDropdown", "OnSizeChange");
 			Wire(dialog, "copyDropdown", "OnCopySelected");
+			// Its buttons fill in the default timetable, or the one of the line chosen to copy.
+			AddButton(dialog, "Default", "OnLoadDefault");
+			AddButton(dialog, "Copy", "OnCopyTimetable");
 		};
 		s_prefabs[typeof(TimetableDay)] = delegate(Component c) { ((TimetableDay)c).m_hourGrid.m_prefab = Row(typeof(TimetableHour)); };
 		s_prefabs[typeof(PetitionPanel)] = delegate(Component c)
@@ -142,7 +147,9 @@ public static partial class Scenes
 			TicketPriceRow row = (TicketPriceRow)c;
 			row.m_masterEdit.m_event = "OnMasterChange";
 			row.m_masterEdit.m_value = 1000;
+			Tip(row, "m_tooltip", row, null);
 		};
+		s_prefabs[typeof(WagesRow)] = delegate(Component c) { Tip(c, "m_tooltip", c, null); };
 	}
 
 	/// <summary>A child of the Game scene's GameHUD in the table.</summary>
@@ -201,6 +208,17 @@ public static partial class Scenes
 	private static void Label(Component button, string text)
 	{
 		button.gameObject.AddComponent<UILabel>().text = text;
+	}
+
+	/// <summary>The tooltip of an owner's field, on the control that a user hovers, in place of
+	/// the blank one; it asks the owner's handler for its text (by default OnShowTooltip).</summary>
+	private static void Tip(Component owner, string field, Component control, string handler)
+	{
+		Tooltip tip = control.gameObject.AddComponent<Tooltip>();
+		tip.m_eventTarget = owner.gameObject;
+		if (handler != null)
+			tip.m_eventName = handler;
+		Link(owner, field, tip);
 	}
 
 	/// <summary>A grid of rows on an area of a bar.</summary>

@@ -13,6 +13,32 @@ public static partial class Scenes
 		{
 			SettingsDialog dialog = (SettingsDialog)c;
 			dialog.m_controlsArea.m_prefab = Placeholders.Prefab("row", new System.Type[] { typeof(SettingsControlsRow) });
+			// A control's row: its keys' checks wait for the next key pressed.
+			SettingsControlsRow row = dialog.m_controlsArea.m_prefab.GetComponent<SettingsControlsRow>();
+			row.m_primaryCheck.functionName = "OnPrimaryButton";
+			row.m_primaryCheck.startsChecked = false;
+			row.m_secondaryCheck.functionName = "OnSecondaryButton";
+			row.m_secondaryCheck.startsChecked = false;
+			dialog.m_controlsInfoLabel.text = "Press a key";
+			// A tab and a page for each group of the dialog's controls, as its handlers are grouped.
+			string[] tabs = { "Graphics", "Audio", "Controls", "Misc" };
+			string[][] pages =
+			{
+				new string[] { "resolutionDropdown", "fullScreenCheck", "qualityDropdown", "shadowsDropdown", "reflectionDropdown", "texturingDropdown", "lodDropdown", "hdrCheck", "bloomCheck", "fogCheck", "aoCheck", "aaCheck" },
+				new string[] { "masterVolumeSlider", "musicVolumeSlider", "ambienceVolumeSlider", "ingameMusicCheck", "menuMusicCheck", "speakerModeDropdown" },
+				new string[] { "controlsArea", "mouseZoomCheck", "mouseRotateCheck", "edgeScrollingCheck", "mouseSensitivitySlider", "controlsInfoLabel" },
+				new string[] { "tutorialCheck", "brightModeCheck", "hostPortDropdown", "natModeDropdown", "languageDropdown", "languageDownSprite" },
+			};
+			dialog.m_tabs = Checkboxes(Group(dialog, "tabs", new string[] { "OnGraphicsPage", "OnAudioPage", "OnControlsPage", "OnMiscPage" }, false));
+			dialog.m_pages = new GameObject[tabs.Length];
+			for (int i = 0; i < tabs.Length; i++)
+			{
+				dialog.m_tabs[i].gameObject.AddComponent<UILabel>().text = tabs[i];
+				dialog.m_pages[i] = Child(dialog.transform, "page" + i);
+				dialog.m_pages[i].AddComponent<UIPanel>();
+				foreach (string name in pages[i])
+					((Component)typeof(SettingsDialog).GetField("m_" + name).GetValue(dialog)).transform.parent = dialog.m_pages[i].transform;
+			}
 			Wire(dialog, "aoCheck", "OnSSAOCheck");
 			Wire(dialog, "edgeScrollingCheck", "OnEdgeScrollCheck");
 			// The language's down button is the one the dialog turns off outside the main menu;
@@ -29,6 +55,13 @@ public static partial class Scenes
 			LanguageDialog dialog = (LanguageDialog)c;
 			dialog.m_titleLabel.text = "Language:";
 			Label(dialog.m_okButton, "OK");
+			// A language's row is one of a group of checks that picks its language.
+			GameObject language = dialog.m_languagesArea.m_prefab;
+			language.AddComponent<BoxCollider>();
+			Checkbox check = language.AddComponent<Checkbox>();
+			check.option = true;
+			check.functionName = "OnSelectLanguage";
+			language.AddComponent<UILabel>();
 		};
 		s_prefabs[typeof(ProfileDialog)] = delegate(Component c)
 		{
@@ -85,7 +118,9 @@ public static partial class Scenes
 				Placeholders.IsReferenceField = isReference;
 			}
 			// A rule is a percentage that the file keeps in 16 bits; rulesets combine within 1..1000.
-			IntegerEdit value = dialog.m_itemsGrid.m_prefab.GetComponent<RulesetRow>().m_valueEdit;
+			RulesetRow rule = dialog.m_itemsGrid.m_prefab.GetComponent<RulesetRow>();
+			Tip(rule, "m_tooltip", rule, null);
+			IntegerEdit value = rule.m_valueEdit;
 			value.m_min = 1;
 			value.m_max = 1000;
 			AddButton(dialog, "New", "OnNewClick");

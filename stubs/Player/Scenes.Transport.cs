@@ -18,10 +18,18 @@ public static partial class Scenes
 		// A line is drawn as a ribbon that shows when the mouse is over it, on the layer of the
 		// markers that the tools' rays pick first.
 		Also(typeof(LineObject), delegate(Component c) { c.gameObject.AddComponent<HudObject>(); c.gameObject.layer = LayerMask.NameToLayer("HUD"); });
-		Also(typeof(LineArea), delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); });
+		Also(typeof(LineArea), delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); Tip(c, "m_tooltip", ((LineArea)c).m_icon, null); });
 		Also(typeof(LineItem), LineItem);
 		Default(typeof(SelectionPanel), SelectionPanel);
-		Also(typeof(SelectionPanelItem), delegate(Component c) { Press(((SelectionPanelItem)c).m_deleteButton, c, "OnDeletePress"); });
+		Also(typeof(SelectionPanelItem), delegate(Component c)
+		{
+			// The row's delete button sells its vehicle or removes its stop; the tooltips tell
+			// the price and what the row's object is.
+			SelectionPanelItem item = (SelectionPanelItem)c;
+			Press(item.m_deleteButton, c, "OnDeletePress");
+			Tip(c, "m_deleteTooltip", item.m_deleteButton, "OnDeleteTooltip");
+			Tip(c, "m_itemTooltip", item.m_mainLabel, null);
+		});
 		Also(typeof(VehicleShopDialog), VehicleShop);
 		Also(typeof(VehicleShopItem), delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); });
 		Default(typeof(TimetableDialog), Timetable);

@@ -47,6 +47,8 @@ public static partial class Scenes
 		{
 			new RootSpec("MainMenu", "MainMenu", typeof(MainMenu), typeof(UIPanel)),
 			new RootSpec("DialogWindows", "DialogWindows"),
+			// The tooltips of the menu's dialogs (a rule's, a found game's) show in it.
+			new RootSpec("TooltipWindow", null, typeof(TooltipWindow)),
 		};
 		RegisterGame();
 		RegisterEconomy();

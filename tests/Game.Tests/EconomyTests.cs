@@ -30,6 +30,9 @@ public class EconomyTests
 		Game.Do("text TicketPriceRow(Clone)[0]/masterEdit 12");
 		Game.Until(delegate { return Company.m_vehicleTypeData[0].m_oneZone == 350; }, 30, "the bus prices to move by $2");
 		Assert.Contains("TicketPriceRow(Clone)[0]/oneZoneMonthlyEdit/label: $105.00", Game.Screen);
+		// A row tells its vehicle type in its tooltip.
+		Game.Do("hover TicketPriceRow(Clone)[0]");
+		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: Bus\n"); }, 30, "the row's vehicle type");
 	}
 
 	[Fact]
@@ -118,8 +121,16 @@ public class EconomyTests
 		Game.Until(delegate { return Game.Screen.Contains("objectPanelPrefab(Clone)/infoLabel/label: Owner: Player's Transport"); }, 30, "the line's info");
 		Game.Do("click objectPanelPrefab(Clone)/editButton", "text inputDialogPrefab(Clone)/input Downtown", "click inputDialogPrefab(Clone)/OK");
 		Game.Until(delegate { return Game.Screen.Contains("nameLabel/label: Bus line 1: Downtown"); }, 30, "the new name");
-		Game.Do("click objectPanelPrefab(Clone)/timetableButton", "text timetableDialogPrefab(Clone)/startEdit 6:30", "click timetableDialogPrefab(Clone)/OK");
-		Game.Until(delegate { return line.m_timeTables[0].m_startTime == new TimeSpan(6, 30, 0).Ticks; }, 30, "the timetable's start");
+		// The timetable's default fills in its start; another line's, chosen to copy, its own.
+		LineData other = NewLine(2);
+		other.m_timeTables[0].m_startTime = new TimeSpan(7, 15, 0).Ticks;
+		string dialog = "timetableDialogPrefab(Clone)/";
+		Game.Do("click objectPanelPrefab(Clone)/timetableButton", "text " + dialog + "startEdit 6:30", "click " + dialog + "Default");
+		Assert.Contains(dialog + "startEdit/label: 6:00\n", Game.Screen);
+		Game.Do("click " + dialog + "copyDropdown/down", "click dropdownList(Clone)/items/item(Clone)[1]", "click " + dialog + "Copy");
+		Assert.Contains(dialog + "startEdit/label: 7:15\n", Game.Screen);
+		Game.Do("click " + dialog + "OK");
+		Game.Until(delegate { return line.m_timeTables[0].m_startTime == new TimeSpan(7, 15, 0).Ticks; }, 30, "the timetable's start");
 	}
 
 	[Fact]

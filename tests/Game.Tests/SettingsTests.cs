@@ -40,7 +40,19 @@ public class SettingsTests
 		Game.ToMainMenu();
 		AppContext.SetData(UserKey, Application.persistentDataPath);
 		Open("settings");
-		Game.Do("click SettingsDialog(Clone)/edgeScrollingCheck", "text SettingsDialog(Clone)/hostPortDropdown/input 35791", "click SettingsDialog(Clone)/OK");
+		// Each tab shows its page alone.
+		Assert.Contains("SettingsDialog(Clone)/page0/qualityDropdown/label: ", Game.Screen);
+		Game.Do("click SettingsDialog(Clone)/tabs/2", "click page2/edgeScrollingCheck");
+		Assert.DoesNotContain("SettingsDialog(Clone)/page0/", Game.Screen);
+		// A control's primary key takes the next key pressed.
+		Game.Do("click page2/controlsArea/row(Clone)[8]/primaryCheck", "key J");
+		Assert.Contains("page2/controlsArea/row(Clone)[8]/primaryLabel: J\n", Game.Screen);
+		Game.Do("click SettingsDialog(Clone)/tabs/3", "text page3/hostPortDropdown/input 35791", "click SettingsDialog(Clone)/OK");
+		// The dialog opens again on the page it was left on.
+		Open("settings");
+		Assert.Contains("SettingsDialog(Clone)/page3/", Game.Screen);
+		Assert.DoesNotContain("SettingsDialog(Clone)/page2/", Game.Screen);
+		Game.Do("key Escape");
 		Open("profile");
 		Game.Do("text ProfileDialog(Clone)/playerNameInput Alice", "text ProfileDialog(Clone)/companyNameInput Alice = Sons");
 		Game.Do("hover ProfileDialog(Clone)/skinColorSelector", "click ProfileDialog(Clone)/skinColorSelector", "click ProfileDialog(Clone)/page0/nextStyle1");
@@ -66,6 +78,15 @@ public class SettingsTests
 		Open("profile");
 		Assert.Contains("ProfileDialog(Clone)/playerNameInput: Alice\n", Game.Screen);
 		Assert.Contains("ProfileDialog(Clone)/companyNameInput: Alice = Sons\n", Game.Screen);
+		// In a game, the camera turns left by the key it was given, not by the one it had.
+		SettingsManager.playTutorial = false;
+		Game.StartSandbox("");
+		CameraController camera = UnityEngine.Object.FindObjectOfType(typeof(CameraController)) as CameraController;
+		Quaternion angle = camera.m_rotation.target;
+		Game.Do("key Q");
+		Assert.Equal(angle, camera.m_rotation.target);
+		Game.Do("key J");
+		Assert.NotEqual(angle, camera.m_rotation.target);
 		NoExceptions();
 	}
 
@@ -79,17 +100,23 @@ public class SettingsTests
 	{
 		Game.ToMainMenu();
 		Open("settings");
-		Game.Do("click SettingsDialog(Clone)/edgeScrollingCheck", "click SettingsDialog(Clone)/mouseZoomCheck");
+		Game.Do("click SettingsDialog(Clone)/tabs/2", "click page2/edgeScrollingCheck", "click page2/mouseZoomCheck");
 		Assert.False(SettingsManager.edgeScrolling);
 		Assert.False(SettingsManager.mouseZoom);
+		// Escape leaves a key waiting for a new one as it was; a secondary key takes the next key.
+		string row = "page2/controlsArea/row(Clone)[8]/";
+		Game.Do("click " + row + "primaryCheck", "key Escape", "click " + row + "secondaryCheck", "key J");
+		Assert.Contains(row + "primaryLabel: Q\n", Game.Screen);
+		Assert.Contains(row + "secondaryLabel: J\n", Game.Screen);
 		// Shadows chosen by hand make the quality the custom entry.
-		Game.Do("click SettingsDialog(Clone)/shadowsDropdown/down", "click dropdownList(Clone)/items/item(Clone)[3]");
-		Assert.Contains("SettingsDialog(Clone)/shadowsDropdown/label: High\n", Game.Screen);
-		Assert.Contains("SettingsDialog(Clone)/qualityDropdown/label: Custom\n", Game.Screen);
+		Game.Do("click SettingsDialog(Clone)/tabs/0", "click page0/shadowsDropdown/down", "click dropdownList(Clone)/items/item(Clone)[3]");
+		Assert.Contains("SettingsDialog(Clone)/page0/shadowsDropdown/label: High\n", Game.Screen);
+		Assert.Contains("SettingsDialog(Clone)/page0/qualityDropdown/label: Custom\n", Game.Screen);
 		// Escape cancels the front dialog only.
 		Game.Do("key Escape");
 		Assert.True(SettingsManager.edgeScrolling);
 		Assert.True(SettingsManager.mouseZoom);
+		Assert.Equal(KeyCode.None, SettingsManager.GetSecondaryKey(SettingsManager.InputKeyType.CameraRotateLeft));
 		Assert.DoesNotContain("SettingsDialog", Game.Screen);
 		Assert.Contains("errorDialog", Game.Screen);
 		NoExceptions();
@@ -122,6 +149,9 @@ public class SettingsTests
 		Game.ToMainMenu();
 		Open("rulesets");
 		Game.Until(delegate { return Game.Screen.Contains("itemsGrid/rule(Clone)[0]/valueEdit/label: 100%"); }, 60, "the rules");
+		// A rule's row tells what the rule does in its tooltip.
+		Game.Do("hover RulesetDialog(Clone)/itemsGrid/rule(Clone)[0]");
+		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: " + Locale.Get("RULESET_HINT_time-speed") + "\n"); }, 30, "the rule's hint");
 		// A rule is kept within what the file holds and what rulesets combine to.
 		Game.Do("text RulesetDialog(Clone)/itemsGrid/rule(Clone)[1]/valueEdit/input 99999");
 		Assert.Contains("rule(Clone)[1]/valueEdit/label: 1000%", Game.Screen);

@@ -160,6 +160,14 @@ public class TransportTests
 		Assert.Contains("/nameLabel/label: Depot 1\\nVehicles available: 1 of 1", Game.Screen);
 		// The depot's info lists its lines, each with its vehicles running of those it needs.
 		Assert.Contains("\\n\\nVehicles running\\n\t· Bus line 1: 0 of ", Game.Screen);
+		// The vehicle's delete button tells its selling price in its tooltip.
+		string vehicles = "DialogWindows/objectPanelPrefab(Clone)[1]/";
+		Game.Do("click " + vehicles + "vehiclesButton", "hover " + vehicles + "itemGrid/SelectionPanelItem(Clone)/deleteButton");
+		string price = string.Format(Locale.Get("GUI_DEPOTPANEL_PRICE_PATTERN"), Locale.FormatMoneyLong(depot.CalculateSellingPrice(0)));
+		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: " + Locale.Get("GUI_DEPOTPANEL_SELL") + "\\n\\n" + price + "\n"); }, 30, "the selling price");
+		// Its row tells what the vehicle is.
+		Game.Do("hover " + vehicles + "itemGrid/SelectionPanelItem(Clone)/mainLabel");
+		Game.Until(delegate { return Game.Screen.Contains("TooltipWindow/label: Bus 1\\nOwner: Player's Transport\\nModel: Standard bus"); }, 30, "the vehicle's tooltip");
 
 		// The next departure takes the bus out of the depot and along the road.
 		Game.Until(delegate { return line.m_vehicles != null && line.m_vehicles.Length == 1; }, 3000, "the bus to leave");
