@@ -1046,6 +1046,9 @@ public class GameState : MonoBehaviour
 		}
 		companies.RemoveAll(delegate(CompanyData company) { return company == null; });
 		m_companies = companies.ToArray();
+		// The views bar, awake since the scene's start, takes the session's own company when it
+		// next opens, not the one the local player ran until now.
+		m_dataManager.m_dataviewCompanyInitialized = false;
 		foreach (CompanyData company in m_companies)
 		{
 			company.m_playerCount = 0;
