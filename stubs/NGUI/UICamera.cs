@@ -141,7 +141,10 @@ public class UICamera : MonoBehaviour
 	static void Text(string rest)
 	{
 		rest = rest.TrimStart();
+		// A path may hold spaces: it ends at the first space after which it names an object.
 		int space = rest.IndexOf(' ');
+		while (space >= 0 && Engine.FindPath(rest.Substring(0, space)) == null && rest.IndexOf(' ', space + 1) >= 0)
+			space = rest.IndexOf(' ', space + 1);
 		string path = space < 0 ? rest : rest.Substring(0, space);
 		string value = space < 0 ? string.Empty : rest.Substring(space + 1);
 		GameObject go = Target("text", path);

@@ -105,6 +105,10 @@ public static partial class Scenes
 			depots.m_action = "OnDepotChange";
 			Toggle(panel.m_activeButton, panel, "OnActivatePress");
 			Toggle(panel.m_visibleButton, panel, "OnVisiblePress");
+			// The buttons that the tutorial points at go by the names it looks for.
+			panel.m_addButton.name = "Add Button";
+			panel.m_buyButton.name = "Buy Button";
+			panel.m_timetableButton.name = "Timetable Button";
 			// A link in the info text tells of its object.
 			Tip(panel, "m_linkTooltip", panel.m_infoLabel, "OnLinkTooltip");
 		};
@@ -118,6 +122,7 @@ public static partial class Scenes
 			dialog.m_dayGrid.m_prefab = Row(typeof(TimetableDay));
 			Wire(dialog, "preferDropdown", "OnSizeChange");
 			Wire(dialog, "copyDropdown", "OnCopySelected");
+			dialog.m_intervalEdit.name = "Interval Edit";
 			// Its buttons fill in the default timetable, or the one of the line chosen to copy.
 			AddButton(dialog, "Default", "OnLoadDefault");
 			AddButton(dialog, "Copy", "OnCopyTimetable");

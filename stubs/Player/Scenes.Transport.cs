@@ -20,7 +20,6 @@ public static partial class Scenes
 		Also(typeof(LineObject), delegate(Component c) { c.gameObject.AddComponent<HudObject>(); c.gameObject.layer = LayerMask.NameToLayer("HUD"); });
 		Also(typeof(LineArea), delegate(Component c) { Grid(((LineArea)c).m_controlGrid, "item", typeof(Button), typeof(LineItem)); Tip(c, "m_tooltip", ((LineArea)c).m_icon, null); });
 		Also(typeof(LineItem), LineItem);
-		Default(typeof(SelectionPanel), SelectionPanel);
 		Also(typeof(SelectionPanelItem), delegate(Component c)
 		{
 			// The row's delete button sells its vehicle or removes its stop; the tooltips tell
@@ -32,9 +31,7 @@ public static partial class Scenes
 		});
 		Also(typeof(VehicleShopDialog), VehicleShop);
 		Also(typeof(VehicleShopItem), delegate(Component c) { Check(((VehicleShopItem)c).m_checkBox, c, "OnSelectVehicle", null); });
-		Default(typeof(TimetableDialog), Timetable);
 		Also(typeof(TimetableItem), TimetableTab);
-		Default(typeof(TimetableDay), delegate(Component c) { Grid(((TimetableDay)c).m_hourGrid, "hour", typeof(TimetableHour)); });
 		AddLink("Game", LinkedTransport);
 	}
 
@@ -111,29 +108,6 @@ public static partial class Scenes
 		Check(item.m_visibleCheck, item, "OnVisiblePress", null);
 	}
 
-	/// <summary>The panel of a selected object: its pages and its actions are checks that call
-	/// the panel; the lists of stops and vehicles are grids of items.</summary>
-	private static void SelectionPanel(Component c)
-	{
-		SelectionPanel panel = (SelectionPanel)c;
-		panel.m_infoLabel.m_detail = 2;
-		Grid(panel.m_itemGrid, "item", typeof(BoxCollider), typeof(SelectionPanelItem));
-		foreach (string page in new string[] { "info", "passengers", "stops", "vehicles", "vehicles1", "vehicles2", "vehicles3", "residents", "workers" })
-		{
-			Checkbox button = (Checkbox)panel.GetType().GetField("m_" + page + "Button").GetValue(panel);
-			button.option = true;
-			Check(button, panel, "OnPageClick", page);
-		}
-		string[,] actions =
-		{
-			{ "edit", "OnEditClick" }, { "buy", "OnBuyClick" }, { "add", "OnAddClick" }, { "timetable", "OnTimetableClick" },
-			{ "delete", "OnDeleteClick" }, { "center", "OnCenterClick" }, { "depot", "OnChangeDepotClick" },
-			{ "active", "OnActivatePress" }, { "visible", "OnVisiblePress" },
-		};
-		for (int i = 0; i < actions.GetLength(0); i++)
-			Check((Checkbox)panel.GetType().GetField("m_" + actions[i, 0] + "Button").GetValue(panel), panel, actions[i, 1], null);
-	}
-
 	/// <summary>The vehicle shop: a grid of the vehicles to choose from, and how many to buy.</summary>
 	private static void VehicleShop(Component c)
 	{
@@ -145,15 +119,6 @@ public static partial class Scenes
 		shop.m_quantityEdit.m_event = "OnQuantityChange";
 		// Too little money for the purchase is told in the error dialog.
 		shop.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
-	}
-
-	/// <summary>The timetable dialog: a grid of the line's timetables, and one of the days, each
-	/// with its hours.</summary>
-	private static void Timetable(Component c)
-	{
-		TimetableDialog dialog = (TimetableDialog)c;
-		Grid(dialog.m_timetablesGrid, "timetable", typeof(BoxCollider), typeof(TimetableItem));
-		Grid(dialog.m_dayGrid, "day", typeof(BoxCollider), typeof(TimetableDay));
 	}
 
 	/// <summary>A tab of the timetable dialog: one of a group of checks, and a button that
@@ -175,14 +140,6 @@ public static partial class Scenes
 		if (s_prefabs.TryGetValue(type, out other))
 			s_prefabs[type] = delegate(Component c) { other(c); prefab(c); };
 		else
-			s_prefabs[type] = prefab;
-	}
-
-	/// <summary>What a prefab holds, unless another part of the table says it already (the
-	/// selection panel and the timetable dialog serve other jobs too).</summary>
-	private static void Default(System.Type type, System.Action<Component> prefab)
-	{
-		if (!s_prefabs.ContainsKey(type))
 			s_prefabs[type] = prefab;
 	}
 

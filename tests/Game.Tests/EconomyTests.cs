@@ -150,7 +150,7 @@ public class EconomyTests
 		LineData other = NewLine(2);
 		other.m_timeTables[0].m_startTime = new TimeSpan(7, 15, 0).Ticks;
 		string dialog = "timetableDialogPrefab(Clone)/";
-		Game.Do("click objectPanelPrefab(Clone)/timetableButton", "text " + dialog + "startEdit 6:30", "click " + dialog + "Default");
+		Game.Do("click objectPanelPrefab(Clone)/Timetable Button", "text " + dialog + "startEdit 6:30", "click " + dialog + "Default");
 		Assert.Contains(dialog + "startEdit/label: 6:00\n", Game.Screen);
 		Game.Do("click " + dialog + "copyDropdown/down", "click dropdownList(Clone)/items/item(Clone)[1]", "click " + dialog + "Copy");
 		Assert.Contains(dialog + "startEdit/label: 7:15\n", Game.Screen);

@@ -269,7 +269,13 @@ public class EditorTests
 			{
 				TransportTests.Centre();
 				TransportTests.Network();
-				TransportTests.OpenPanel(TransportTests.Objects<DepotData>(Game.State)[0]);
+				DepotData depot = TransportTests.Objects<DepotData>(Game.State)[0];
+				TransportTests.OpenPanel(depot);
+				Game.Frames(2);
+				// The step's pointer goes to the panel's Buy button.
+				TutorialBar bar = GameObject.Find("GameHUD/TutorialBar").GetComponent<TutorialBar>();
+				object target = typeof(TutorialArrow).GetField("m_target", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(bar.m_tutorialArrow);
+				Assert.Same(bar.m_infoTool.m_selectionPanels[depot].m_buyButton.collider, target);
 			}
 			Game.Frames(60);
 			string title = string.Format(Locale.Get("TUTORIAL_TITLE_PATTERN"), Locale.Get("TUTORIAL_TITLE_" + step), step, 18);

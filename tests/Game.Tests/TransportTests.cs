@@ -214,7 +214,7 @@ public class TransportTests
 		Assert.True(line.m_complete);
 		string timetable = "DialogWindows/timetableDialogPrefab(Clone)";
 		// The store answers unpaid: the timetable offers no customised train.
-		Game.Do("click " + Panel + "/timetableButton");
+		Game.Do("click " + Panel + "/Timetable Button");
 		Assert.Contains(timetable + "/titleLabel: Timetable of Metro line 1", Game.Screen);
 		Assert.DoesNotContain("customSizeButton", Game.Screen);
 		// The panel's timetable button is released in the frame after the dialog closes.
@@ -224,7 +224,7 @@ public class TransportTests
 		// that the timetable gives it: control car, power car, two trailers, power car, trailer.
 		Dictionary<string, int> items = new Dictionary<string, int> { { "cim2.custom_metro", 1 } };
 		typeof(PigsManager).GetField("m_items", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(PigsManager.instance, items);
-		Game.Do("click " + Panel + "/timetableButton", "click " + timetable + "/customSizeButton");
+		Game.Do("click " + Panel + "/Timetable Button", "click " + timetable + "/customSizeButton");
 		Assert.Equal("cpttpt ok", Cars());
 		// A train needs a power car for every three cars.
 		Game.Do("click customizeDialog(Clone)/addTrailerCarButton");
@@ -317,7 +317,7 @@ public class TransportTests
 		Game.Do(Marker(Objects<DepotData>(state)[0]), "mousedown 0", "mouseup 0");
 		Game.Frames(2);
 		// Ten buses cost more than the company has: the shop says so, and OK closes the message.
-		Game.Do("click buyButton", "text quantityEdit 10", "click purchaseButton");
+		Game.Do("click Buy Button", "text quantityEdit 10", "click purchaseButton");
 		Game.Frames(2);
 		Assert.Contains("DialogWindows/errorDialog(Clone)/textLabel: " + Locale.Get("GUI_dialog-notenoughmoney"), Game.Screen);
 		Game.Do("click errorDialog(Clone)/OK");
@@ -517,7 +517,7 @@ public class TransportTests
 		Game.Frames(2);
 		Game.Do("click GameHUD/LineBar/area(Clone)[" + area + "]/controlGrid/item(Clone)");
 		Game.Frames(2);
-		Game.Do("click " + Panel + "/addButton");
+		Game.Do("click " + Panel + "/Add Button");
 		return Objects<LineData>(state)[0];
 	}
 
@@ -567,8 +567,8 @@ public class TransportTests
 	private static void Timetable(string start, string interval)
 	{
 		string dialog = "DialogWindows/timetableDialogPrefab(Clone)";
-		Game.Do("click " + Panel + "/timetableButton");
-		Game.Do("text " + dialog + "/startEdit " + start, "text " + dialog + "/intervalEdit " + interval);
+		Game.Do("click " + Panel + "/Timetable Button");
+		Game.Do("text " + dialog + "/startEdit " + start, "text " + dialog + "/Interval Edit " + interval);
 		Game.Do("click " + dialog + "/OK");
 		// The line takes the tables when the action is applied.
 		Game.Frames(2);
@@ -577,7 +577,7 @@ public class TransportTests
 	/// <summary>One vehicle from the vehicle shop of the depot's panel.</summary>
 	private static void Buy(DepotData depot)
 	{
-		Game.Do("click " + OpenPanel(depot) + "/buyButton");
+		Game.Do("click " + OpenPanel(depot) + "/Buy Button");
 		Game.Do("click DialogWindows/vehicleShopDialogPrefab(Clone)/purchaseButton");
 		Game.Frames(3);
 	}
