@@ -644,12 +644,14 @@ public class SettingsDialog : DialogWindow{
                 if(!Input.GetKeyDown(key))
                     continue;
                 SettingsControlsRow row = m_controlsArea.m_controls[m_modifyControl].GetComponent<SettingsControlsRow>();
-                if(key != KeyCode.Escape && m_primaryKey){
-                    SettingsManager.SetPrimaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
-                    row.m_primaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
-                }else if(key != KeyCode.Escape){
-                    SettingsManager.SetSecondaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
-                    row.m_secondaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
+                if(key != KeyCode.Escape){
+                    if(m_primaryKey){
+                        SettingsManager.SetPrimaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
+                        row.m_primaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
+                    }else{
+                        SettingsManager.SetSecondaryKey((SettingsManager.InputKeyType)m_modifyControl, key);
+                        row.m_secondaryLabel.text = Locale.Get("KEYCODE_" + key.ToString());
+                    }
                 }
                 row.m_primaryCheck.isChecked = false;
                 row.m_secondaryCheck.isChecked = false;

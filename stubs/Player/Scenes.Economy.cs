@@ -37,7 +37,7 @@ public static partial class Scenes
 			bar.m_loanDurationEdit.m_max = 520;
 			bar.m_loanDurationEdit.m_value = 52;
 			// A refused loan is told in the error dialog.
-			bar.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
+			bar.m_errorDialog = Prefab<ErrorDialog>("errorDialog");
 		};
 		s_prefabs[typeof(ViewBar)] = delegate(Component c)
 		{
@@ -57,7 +57,7 @@ public static partial class Scenes
 			row.m_players = new CompaniesPlayer[4];
 			for (int i = 0; i < row.m_players.Length; i++)
 			{
-				row.m_players[i] = Placeholders.Prefab("player", new System.Type[] { typeof(CompaniesPlayer) }).GetComponent<CompaniesPlayer>();
+				row.m_players[i] = Prefab<CompaniesPlayer>("player");
 				row.m_players[i].transform.parent = row.transform;
 				row.m_players[i].m_kickButton.eventReceiver = row.m_players[i].gameObject;
 				row.m_players[i].m_kickButton.functionName = "OnKickPlayer";

@@ -37,9 +37,9 @@ public static partial class Scenes
 			lobby.m_readyCheckbox.functionName = "OnReadyPressed";
 			lobby.m_readyCheckbox.startsChecked = false;
 			if (!(lobby.m_errorDialog is ErrorDialog))
-				lobby.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
+				lobby.m_errorDialog = Prefab<ErrorDialog>("errorDialog");
 			if (!(lobby.m_confirmDialog is ConfirmDialog))
-				lobby.m_confirmDialog = Placeholders.Prefab("confirmDialog", new System.Type[] { typeof(ConfirmDialog) }).GetComponent<ConfirmDialog>();
+				lobby.m_confirmDialog = Prefab<ConfirmDialog>("confirmDialog");
 		};
 		s_prefabs[typeof(FindgameDialog)] = delegate(Component c)
 		{

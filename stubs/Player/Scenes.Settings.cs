@@ -130,8 +130,8 @@ public static partial class Scenes
 		s_prefabs[typeof(ShareDialog)] = delegate(Component c)
 		{
 			ShareDialog dialog = (ShareDialog)c;
-			dialog.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
-			dialog.m_confirmDialog = Placeholders.Prefab("confirmDialog", new System.Type[] { typeof(ConfirmDialog) }).GetComponent<ConfirmDialog>();
+			dialog.m_errorDialog = Prefab<ErrorDialog>("errorDialog");
+			dialog.m_confirmDialog = Prefab<ConfirmDialog>("confirmDialog");
 		};
 		s_prefabs[typeof(CustomizeDialog)] = delegate(Component c)
 		{
@@ -153,7 +153,7 @@ public static partial class Scenes
 		Also(typeof(TimetableDialog), delegate(Component c)
 		{
 			TimetableDialog dialog = (TimetableDialog)c;
-			dialog.m_customizeDialog = Placeholders.Prefab("customizeDialog", new System.Type[] { typeof(CustomizeDialog) }).GetComponent<CustomizeDialog>();
+			dialog.m_customizeDialog = Prefab<CustomizeDialog>("customizeDialog");
 			Label(dialog.m_customSizeButton, "Customize");
 		});
 		s_prefabs[typeof(SandboxDialog)] = delegate(Component c)

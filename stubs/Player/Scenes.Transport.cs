@@ -118,7 +118,7 @@ public static partial class Scenes
 		shop.m_quantityEdit.m_value = 1;
 		shop.m_quantityEdit.m_event = "OnQuantityChange";
 		// Too little money for the purchase is told in the error dialog.
-		shop.m_errorDialog = Placeholders.Prefab("errorDialog", new System.Type[] { typeof(ErrorDialog) }).GetComponent<ErrorDialog>();
+		shop.m_errorDialog = Prefab<ErrorDialog>("errorDialog");
 	}
 
 	/// <summary>A tab of the timetable dialog: one of a group of checks, and a button that

@@ -137,6 +137,12 @@ public static partial class Scenes
 		return null;
 	}
 
+	/// <summary>A prefab that holds one component, made blank; its component.</summary>
+	private static T Prefab<T>(string name) where T : Component
+	{
+		return Placeholders.Prefab(name, new System.Type[] { typeof(T) }).GetComponent<T>();
+	}
+
 	/// <summary>Adds what a part of the table links in a scene, after what is linked already.</summary>
 	private static void AddLink(string scene, System.Action<List<GameObject>> link)
 	{

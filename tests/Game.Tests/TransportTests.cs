@@ -313,9 +313,7 @@ public class TransportTests
 	{
 		GameState state = StartGame();
 		Network();
-		GameObject.Find("GameHUD/Tools").SendMessage("OnInfoTool");
-		Game.Do(Marker(Objects<DepotData>(state)[0]), "mousedown 0", "mouseup 0");
-		Game.Frames(2);
+		OpenPanel(Objects<DepotData>(state)[0]);
 		// Ten buses cost more than the company has: the shop says so, and OK closes the message.
 		Game.Do("click Buy Button", "text quantityEdit 10", "click purchaseButton");
 		Game.Frames(2);
