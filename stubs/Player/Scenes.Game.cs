@@ -52,10 +52,12 @@ public static partial class Scenes
 				new RootSpec("UICamera", null, typeof(Camera), typeof(UICamera)),
 				new RootSpec("StatusBar", null, typeof(StatusBar)),
 				new RootSpec("Time", null, typeof(TimeBarTime)),
-				new RootSpec("Pause", null, typeof(Checkbox), typeof(TimeBarButton)),
-				new RootSpec("Play", null, typeof(Checkbox), typeof(TimeBarButton)),
-				new RootSpec("Fast", null, typeof(Checkbox), typeof(TimeBarButton)),
-				new RootSpec("Fastest", null, typeof(Checkbox), typeof(TimeBarButton)),
+				// The speed buttons are a group of options of their own, apart from the side panel's tabs.
+				new RootSpec("TimeBar", null) { Children = new RootSpec[] {
+					new RootSpec("Pause", null, typeof(Checkbox), typeof(TimeBarButton)),
+					new RootSpec("Play", null, typeof(Checkbox), typeof(TimeBarButton)),
+					new RootSpec("Fast", null, typeof(Checkbox), typeof(TimeBarButton)),
+					new RootSpec("Fastest", null, typeof(Checkbox), typeof(TimeBarButton)) } },
 				BarButton("Tools"),
 				BarButton("Transport"),
 				BarButton("Views"),
@@ -176,7 +178,7 @@ public static partial class Scenes
 		Checkbox[] speedButtons = new Checkbox[4];
 		foreach (string name in new string[] { "Pause", "Play", "Fast", "Fastest" })
 		{
-			Transform button = hud.Find(name);
+			Transform button = hud.Find("TimeBar/" + name);
 			button.GetComponent<TimeBarButton>().m_simulationSpeed = speed == 3 ? 4 : speed;
 			Checkbox checkbox = button.GetComponent<Checkbox>();
 			checkbox.option = true;

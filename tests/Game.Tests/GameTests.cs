@@ -120,7 +120,7 @@ public class GameTests
 		GameState state = StartTown();
 		CityData city = state.m_cityManager.m_cityData;
 		Game.Until(delegate { return city.m_totalCitizenCount >= 20; }, 1500, "20 citizens");
-		Game.Do("click GameHUD/Pause");
+		Game.Do("click TimeBar/Pause");
 		BuildingData home = city.m_firstCitizen.m_home;
 		List<CitizenData> people = new List<CitizenData>();
 		foreach (CitizenData c in home.m_residents)
@@ -140,7 +140,7 @@ public class GameTests
 			Assert.Contains(c, Homeless(city, c.m_socialGroup));
 		}
 		// They move into free homes of their groups.
-		Game.Do("click GameHUD/Play");
+		Game.Do("click TimeBar/Play");
 		Game.Until(delegate { return people.TrueForAll(delegate(CitizenData c) { return c.m_home != null; }); }, 1500, "new homes");
 		Assert.Equal(city.m_totalFreeHomesCount, FreeHomes(state));
 	}
@@ -200,7 +200,7 @@ public class GameTests
 		SettingsManager.playTutorial = false;
 		GameState state = Game.StartSandbox("filename=" + Application.dataPath + "/Data/Maps/map1.map");
 		Engine.Errors.Clear();
-		Game.Do("click GameHUD/Fastest");
+		Game.Do("click TimeBar/Fastest");
 		return state;
 	}
 
@@ -256,14 +256,14 @@ public class GameTests
 		// Unlimited money, as the sandbox dialog's money rule gives it: the status bar says so.
 		GameState state = Game.StartSandbox("spend=0");
 		Assert.Contains("GameHUD/StatusBar/moneyLabel: " + Locale.Get("GUI_INFINITY_SYMBOL"), Game.Screen);
-		Game.Do("click GameHUD/Pause");
+		Game.Do("click TimeBar/Pause");
 		DateTime paused = state.m_simulationTime;
 		Game.Frames(30);
 		Assert.Equal(paused, state.m_simulationTime);
-		Game.Do("click GameHUD/Play");
+		Game.Do("click TimeBar/Play");
 		Game.Frames(30);
 		Assert.True(state.m_simulationTime > paused);
-		Game.Do("click GameHUD/Fast");
+		Game.Do("click TimeBar/Fast");
 		DateTime fast = state.m_simulationTime;
 		Game.Frames(30);
 		Assert.True(state.m_simulationTime - fast > TimeSpan.FromSeconds(30 * 0.5));
@@ -283,7 +283,7 @@ public class GameTests
 		loan.m_amount = 500000;
 		state.m_actionManager.AddAction(new TakeLoanAction(loan, state.m_localPlayer));
 		Game.Frames(60);
-		Game.Do("click GameHUD/Pause");
+		Game.Do("click TimeBar/Pause");
 		DateTime time = state.m_simulationTime;
 		long money = state.m_localPlayer.m_playerData.m_companyData.m_money;
 		Assert.NotEqual(SessionData.m_startingMoney, money);

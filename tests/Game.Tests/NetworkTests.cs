@@ -92,7 +92,7 @@ public class NetworkTests
 		Game.Do("click companySlot1(Clone)[2]/playerSlot0");
 		Game.Until(delegate { return Game.Screen.Contains(Slot(2, "Bert")); }, 300, "the move to the third company");
 		ReadyAndStart(Slot(0, "Anna"));
-		Game.Do("click GameHUD/Fast");
+		Game.Do("click TimeBar/Fast");
 		// The game stops for a while, as a Player's that hangs.
 		Await("net.waited");
 		Game.Until(delegate { return Game.State.m_localPlayer.m_kicked && Singleton<Networking>.instance.m_connectionStatus == Networking.ConnectionStatus.None; }, 600, "the kick");
