@@ -152,6 +152,24 @@ public class AmbientManager : MonoBehaviour
                 Destroy(clip);
             }
         }
+        if(m_musicSource1 != null)
+        {
+            AudioClip clip = m_musicSource1.clip;
+            m_musicSource1.clip = null;
+            if(clip != null)
+            {
+                Destroy(clip);
+            }
+        }
+        if(m_musicSource2 != null)
+        {
+            AudioClip clip = m_musicSource2.clip;
+            m_musicSource2.clip = null;
+            if(clip != null)
+            {
+                Destroy(clip);
+            }
+        }
     }
 
 	void Update()
@@ -244,7 +262,7 @@ public class AmbientManager : MonoBehaviour
 	        AudioSource activeSource = (m_musicSource == 1) ? m_musicSource1 : m_musicSource2;
 	        // Starting 5.1 s before the clip ends, a new track is queued. At a fade speed of 0.2
 	        // per second the crossfade takes 5 s, so it finishes before the old clip runs out.
-	        if(m_musicSource != -1 && activeSource.time >= activeSource.clip.length - 5.1f)
+	        if(m_musicSource != -1 && activeSource.clip != null && activeSource.time >= activeSource.clip.length - 5.1f)
 	        {
 	            changeMusic = true;
 	        }
