@@ -49,7 +49,11 @@ public class AnimatableValue<T> where T : new() {
 	void StartAnim(T source, T target) {
 		System.Collections.Generic.EqualityComparer<T> comp = System.Collections.Generic.EqualityComparer<T>.Default;
 		// Setting the same target again does not restart the animation.
-		if (comp.Equals(source, target) || comp.Equals(m_target, target)) {
+		if (comp.Equals(source, target)) {
+			StopAnim(target);
+			return;
+		}
+		if (comp.Equals(m_target, target)) {
 			return;
 		}
 		
