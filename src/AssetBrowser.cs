@@ -143,7 +143,7 @@ public class AssetBrowser : ToolBase
 
 	private string[] m_typeTypes;
 
-	private string m_selectedType;
+	private string m_selectedType = string.Empty;
 
 	private int m_categoryFilter;
 
@@ -151,7 +151,7 @@ public class AssetBrowser : ToolBase
 
 	private string[] m_categoryTypes;
 
-	private string m_selectedCategory;
+	private string m_selectedCategory = string.Empty;
 
 	private string m_searchString = string.Empty;
 
@@ -880,6 +880,8 @@ public class AssetBrowser : ToolBase
 		catch (Exception ex)
 		{
 			AllaNia.Error(LogLevel.Editor, ex.Message + "\n" + ex.StackTrace);
+			m_guiContent = m_info.Select((ContentInfo info) => info.m_guiContent).ToArray();
+			SetSelected(b);
 		}
 		return num;
 	}
