@@ -413,7 +413,7 @@ public class BillboardManager : MonoBehaviour {
 		}
 
 		// Set shadow casting
-		if (m_setShadowCast) {
+		if (m_setShadowCast && camera != null) {
 			for (int i = 0; i < m_groups.Length; i++) {
 				if (m_groups[i].m_meshFilter != null) {
 					Renderer renderer = m_groups[i].m_meshFilter.renderer;
@@ -425,7 +425,9 @@ public class BillboardManager : MonoBehaviour {
 		}
 
 		// Restore global shader parameters
-		Shader.SetGlobalVector("_TreeSoftOcclusionCameraPosition", camera.position);
+		if (camera != null) {
+			Shader.SetGlobalVector("_TreeSoftOcclusionCameraPosition", camera.position);
+		}
 	}
 
 
