@@ -247,6 +247,10 @@ public class BundlesManager : Singleton<BundlesManager>
 				if (data.m_bundle == null) // get textures etc onto the graphics card before unloading the bundle
 					assetBundle.Unload(false);
 			}
+			else
+			{
+				assetBundle.Unload(false);
+			}
 			download.Dispose();
 		}
 		m_request = null;
