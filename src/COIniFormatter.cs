@@ -93,6 +93,7 @@ class COIniFormatter : IFormatter
 				if (classType == null)
 					AllaNia.Warn(LogLevel.Serialization, "Missing class type \""+line+"\"");
 				Dictionary<string, string> dict = new Dictionary<string, string>();
+				bool header = false;
 
 
 				while( reader.Peek() >= 0 )
@@ -105,7 +106,10 @@ class COIniFormatter : IFormatter
 					// A new bracketed header ends the current section and is carried over to the
 					// next loop pass.
 					if (b)
+					{
+						header = true;
 						break;
+					}
 						
 					// comment, continue loop
 					if (line == string.Empty || line.StartsWith(commentDelim[0]) )
@@ -119,8 +123,14 @@ class COIniFormatter : IFormatter
 				}
 
 				GlobalSettings.ClassInfo settings;
-				// An unknown type leaves classType null, so this line throws and parsing stops at
-				// that section.
+				// An unknown type leaves classType null, so that section is skipped and parsing
+				// continues with the next header.
+				if (classType == null)
+				{
+					if (!header)
+						break;
+					continue;
+				}
 				if(!this.m_target.TryGetValue(classType.Name, out settings))
 				{
 					settings = new GlobalSettings.ClassInfo();
