@@ -267,7 +267,7 @@ public class CameraController : MonoBehaviour
 	{
 		// Wheel input is ignored while the secondary mouse action rotates, or while the tools have
 		// mouse input turned off.
-		if (SettingsManager.mouseRotate && SettingsManager.GetKey(SettingsManager.InputKeyType.ToolActionSecondary) || !m_toolsController.m_enableMouseInput)
+		if (SettingsManager.mouseRotate && SettingsManager.GetKey(SettingsManager.InputKeyType.ToolActionSecondary) || (m_toolsController != null && !m_toolsController.m_enableMouseInput))
 			return; // shortcut
 
 		if (m_cameraMode == Mode.Focus || m_cameraMode == Mode.Free)
