@@ -1135,10 +1135,10 @@ public class CitizenData : OwnerBase, ISerializable
                                     // here.
                                     LineData.Stop prev = stop.m_line.m_stops[(i + stop.m_line.m_stops.Length - 1) % stop.m_line.m_stops.Length];
                                     endSegment[len].m_segment = prev.m_segment;
-                                    // The distance is measured from the source location, not the
-                                    // target, and only stops found on their line get a segment.
+                                    // The distance is measured from the target location, and
+                                    // only stops found on their line get a segment.
                                     // endSegment can keep empty items.
-                                    endSegment[len].m_offset = FixedMath.VectorLength3D(m_sourceLocation.m_position - ((PlacementData)stop.m_stop).m_position) * 2;
+                                    endSegment[len].m_offset = FixedMath.VectorLength3D(m_targetLocation.m_position - ((PlacementData)stop.m_stop).m_position) * 2;
                                 }
                             }
                         }
@@ -1464,7 +1464,7 @@ public class CitizenData : OwnerBase, ISerializable
                     walkQuality = 0;
                 long driveQuality = FixedMath.Random(ref seed, 0x5d, 0x6c) - ((m_vehiclePrefab != null) ? m_vehiclePrefab.GetQuality() : 50);
                 if (driveQuality <= 0)
-                    driveQuality = 0;
+                    driveQuality = 1;
 
                 // Determine money importance
                 int moneyImportance = MoneyImportance[(int)m_socialGroup];
