@@ -156,7 +156,7 @@ public class CloudStream : Stream
 				MemoryStream stream=new MemoryStream(size);
 				stream.SetLength(size);
 
-				if (iCloud.Read(m_cloudName + "-part" + m_part, stream.GetBuffer()) == size)
+				if (size > 0 && iCloud.Read(m_cloudName + "-part" + m_part, stream.GetBuffer()) == size)
 					m_stream=stream;
 				else if (m_part == 0 && File.Exists(m_filename))
 				{
