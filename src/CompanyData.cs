@@ -158,7 +158,7 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
         {
             m_generalVehicleTypeData = (CompanyVehicleTypeData)info.GetValue("generalPrices", typeof(CompanyVehicleTypeData));
             m_vehicleTypeData = (CompanyVehicleTypeData[])info.GetValue("ticketPrices", typeof(CompanyVehicleTypeData[]));
-            if (gameState.m_dataFormatVersion >= 2012052100)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012052100)
             {
                 m_driverWage = info.GetInt64("driverWage");
                 m_maintenanceWage = info.GetInt64("maintenanceWage");
@@ -168,15 +168,15 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
                 m_pendingExpenses = info.GetInt64("pendingExpenses");
                 m_pendingMiscExpenses = info.GetInt64("pendingMiscExpenses");
             }
-            if (gameState.m_dataFormatVersion >= 2012052300)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012052300)
             {
                 m_loadedZones = (uint[])info.GetValue("zones", typeof(uint[]));
             }
-            if (gameState.m_dataFormatVersion >= 2012052800)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012052800)
             {
                 m_loans = (CompanyLoanData[])info.GetValue("loans", typeof(CompanyLoanData[]));
             }
-            if (gameState.m_dataFormatVersion >= 2012060800)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012060800)
             {
                 m_overcrowding = info.GetInt32("overcrowding");
                 m_reputations = (int[])info.GetValue("reputations", typeof(int[]));
@@ -192,13 +192,13 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
                     m_reputations[i] = 0x80000;
                 }
             }
-            if (gameState.m_dataFormatVersion >= 2012082100)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012082100)
             {
                 m_infraValue = info.GetInt64("infraValue");
                 m_vehicleValue = info.GetInt64("vehicleValue");
                 m_businessValue = info.GetInt64("businessValue");
             }
-            if (gameState.m_dataFormatVersion >= 2012111900)
+            if (gameState == null || gameState.m_dataFormatVersion >= 2012111900)
             {
                 m_transportedWithTwoVehicles = info.GetInt32("transportedWithTwoVehicles");
             }
