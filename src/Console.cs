@@ -764,7 +764,7 @@ public class Console : SingletonGameObject<Console>
         ConsoleCommand oldCommand;
         if (m_commandTable.TryGetValue(command.m_name, out oldCommand))
         {
-            if ((command.m_params != null) && (oldCommand != null))
+            if ((command.m_params != null) && (oldCommand.m_params != null))
             {
                 // add subcommand
                 oldCommand.m_usage += " | " + command.m_usage;
