@@ -67,8 +67,8 @@ public class Fog : ImageEffectBase {
 		material.SetFloat("_FogHeightDensityAtViewer", heightDensityAtCamera);
 		material.SetColor("_FogColor", m_weather != null ? (m_weather.GetFogColor() * 0.7f) : m_fogColor);
 		material.SetColor("_SunColor", m_sunLight != null ? (m_sunLight.color * 0.7f) : m_sunColor);
-		// Unlike the colour line above, this line dereferences m_sunLight without a null check.
-		Vector3 sunDir = -m_sunLight.transform.forward;
+		// Like the colour line above, this line falls back when no sun light is assigned.
+		Vector3 sunDir = m_sunLight != null ? -m_sunLight.transform.forward : Vector3.zero;
 		material.SetVector("_SunDirection_Intensity", new Vector4(sunDir.x, sunDir.y, sunDir.z, m_sunIntensity));
 		material.SetMatrix("_FrustumCornersWS", frustumCorners);
 		material.SetVector("_CameraWS", camera.transform.position);
