@@ -601,8 +601,7 @@ public class GraphPanel : FloatingWindow
                 if (option_column)
                 {
                     // Column sprites are a transparent filler, one slot per group (or one for a
-                    // single total), and a transparent top filler; negative values leave unused
-                    // slots at zero height.
+                    // single total), and a transparent top filler.
                     int barCount = ((groupsNumber == 0) ? 3 : (groupsNumber + 2));
                     for (int bar = 0; bar < verticalCount; bar++)
                     {
@@ -656,11 +655,8 @@ public class GraphPanel : FloatingWindow
                         if (groupsNumber == 0)
                         {
                             int singleValue = historyData.GetData((verticalCount - bar) * timeDiv + m_lastTime.Hour % timeDiv, timeDiv, graphLength);
-                            if (singleValue < 0)
-                            {
-                                spriteHeights[groups] = (float)singleValue * axisScale / axisRange;
-                                spriteColors[groups++] = Color.white;
-                            }
+                            spriteHeights[groups] = (float)singleValue * axisScale / axisRange;
+                            spriteColors[groups++] = Color.white;
                         }
                         else
                         {
