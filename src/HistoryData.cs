@@ -184,7 +184,7 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 			offset = Mathf.Min(offset + 2, 767);
 			// Example: offset 0, count 1 becomes offset 2, count 3; count is clamped so the window
 			// never passes the newest slot.
-			count = Mathf.Min(count + offset - num3 + 2, offset);
+			count = Mathf.Min(count + offset - num3, offset);
 			for (int i = 0; i < count; i++)
 			{
 				int num4 = (m_position + 768 - offset + i) % 768;
