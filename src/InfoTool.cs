@@ -182,6 +182,8 @@ public class InfoTool : ToolBaseAnchored {
 			if (m_selectedObject != value) {
 				m_gameState.m_localPlayer.PlayFeedbackSound (value != null ? m_selectSound : m_cancelSound);
 				m_selectedObject = value;
+				m_historyPosition = 0;
+				UpdateSelection ();
 			}
 			OpenSelectionPanel (value, true);
 		}

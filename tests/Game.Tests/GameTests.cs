@@ -185,6 +185,14 @@ public class GameTests
 		Game.Until(delegate { return Flat(camera.position, Vector3.zero) < 1f; }, 200, "the view back at the centre");
 		Game.Do("click MiniViewport/viewTab", "click GameHUD/SecondaryCamera");
 		Assert.InRange(Flat(camera.position, home.m_position), 0f, 1f);
+		// The history lists the selections; Previous goes back to the one before.
+		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
+		info.SelectedObject = resident;
+		Game.Do("click MiniViewport/historyButton");
+		Assert.Contains("/titleLabel: " + Locale.Get("GUI_SELECTION_HISTORY_TITLE") + "\n", Game.Screen);
+		Assert.Contains("/InfoViewLabel(Clone)[1]/label: " + home.GetName() + "\\n", Game.Screen);
+		Game.Do("click MiniViewport/previousButton");
+		Assert.Same(home, info.SelectedObject);
 		Assert.Empty(Engine.Errors);
 	}
 
