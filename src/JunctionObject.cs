@@ -420,6 +420,22 @@ public class JunctionObject : RoadBaseObject
 								vertexCount += 69;
 								triangleCount += 174;
 						}
+						for (int lane = 0; lane < onlyRoad.m_lanes.Length; lane++) {
+								if ((onlyRoad.m_startJunction == junctionData || onlyRoad.m_startJunction == junctionData.m_originalJunction) == ((onlyRoad.m_lanes[lane].m_typeMask & RoadLane.Backward) != 0)) {
+										RoadLaneDestination destination = onlyRoad.m_lanes[lane].m_destinations;
+										while (destination != null) {
+												if ((destination.m_types & RoadLane.Trams) != 0) {
+														tramVertexCount += 34;
+														tramTriangleCount += 96;
+												}
+												if ((destination.m_types & RoadLane.Trolleys) != 0) {
+														trolleyVertexCount += 10;
+														trolleyTriangleCount += 24;
+												}
+												destination = destination.m_next;
+										}
+								}
+						}
 				} else {
 						RoadData lastRoad = junctionData.m_roads[junctionData.m_roads.Length - 1].m_road;
 						// Centre fan: N roads give N-2 triangles, e.g. 4 roads give 2 triangles,
