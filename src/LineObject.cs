@@ -98,6 +98,7 @@ public class LineObject : MapObject {
 				{
 					filter.sharedMesh.Clear();
 				}
+				m_lastSum = double.NaN;
 				return;
 			}
 
