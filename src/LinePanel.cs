@@ -92,9 +92,9 @@ public class LinePanel : SelectionPanel
 				this.m_tempLine.m_timeTables = null;
 			}
 		}
-		this.m_timetablesGrid.m_number = this.m_tempLine.m_timeTables.Length;
+		this.m_timetablesGrid.m_number = (this.m_tempLine.m_timeTables != null) ? this.m_tempLine.m_timeTables.Length : 0;
 		this.m_timetablesGrid.Refresh();
-		for (int k = 0; k < this.m_tempLine.m_timeTables.Length; k++)
+		for (int k = 0; this.m_tempLine.m_timeTables != null && k < this.m_tempLine.m_timeTables.Length; k++)
 		{
 			TimetableItem item = this.m_timetablesGrid.m_controls[k].GetComponent<TimetableItem>();
 			item.m_timetableIndex = k;
