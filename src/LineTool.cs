@@ -476,7 +476,7 @@ public class LineTool : ToolBaseAnchored
 										startSegment = ((fromRoad.m_lanes[fromLane].m_typeMask & RoadLane.Forward) != 0 ? fromRoad.m_roadSegmentA : fromRoad.m_roadSegmentB);
 										endSegment = ((toRoad.m_lanes[toLane].m_typeMask & RoadLane.Forward) != 0 ? toRoad.m_roadSegmentA : toRoad.m_roadSegmentB);
 									}
-									m_pathFindActions[n] = new PathManager.PathFindAction(0u, 102400u, 10u, 10u, startSegment, fromLanePos, endSegment, toLanePos, null, 0, null, 0, 0uL);
+									m_pathFindActions[n] = new PathManager.PathFindAction(m_currentLine.m_type.m_stopTrackSide ? RoadPathSegment.Trains : 0u, 102400u, 10u, 10u, startSegment, fromLanePos, endSegment, toLanePos, null, 0, null, 0, 0uL);
 									if (m_currentLine.m_type.m_trackVehicle)
 									{
 										m_gameState.m_pathManager.AddAction(PathManager.PathType.TrainPath, m_pathFindActions[n]);
@@ -528,9 +528,8 @@ public class LineTool : ToolBaseAnchored
 										start = ((lastRoad.m_lanes[lastLane].m_typeMask & RoadLane.Forward) != 0 ? lastRoad.m_roadSegmentA : lastRoad.m_roadSegmentB);
 										end = ((newRoad.m_lanes[newLane].m_typeMask & RoadLane.Forward) != 0 ? newRoad.m_roadSegmentA : newRoad.m_roadSegmentB);
 									}
-									// Only the open-line search passes the Trains flag for
-									// track-side stop types; the closed-line searches always pass
-									// 0.
+									// The Trains flag is passed for track-side stop types, as in
+									// the closed-line searches.
 									m_pathFindActions[0] = new PathManager.PathFindAction(m_currentLine.m_type.m_stopTrackSide ? RoadPathSegment.Trains : 0u, 102400u, 10u, 10u, start, lastLanePos, end, newLanePos, null, 0, null, 0, 0uL);
 									if (m_currentLine.m_type.m_trackVehicle)
 									{
