@@ -84,6 +84,7 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 	{
 		m_currentLocaleDictionary = new Dictionary<string, string>();
 		m_languageLinkers = new List<LanguageLinker>();
+		m_currentCultureInfo = CultureInfo.CurrentCulture;
 	}
 
 	private string Command_Locale(params string[] args)
@@ -382,7 +383,17 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 	{
 		Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 		XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
-		LocaleData[] array = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+		LocaleData[] array;
+		try
+		{
+			array = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+		}
+		catch (Exception ex)
+		{
+			AllaNia.Error(LogLevel.Locale, "Failed to read " + path + ": " + ex.Message);
+			stream.Dispose();
+			return;
+		}
 		string text = null;
 		string text2 = null;
 		LocaleData[] array2 = array;
