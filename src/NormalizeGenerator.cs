@@ -40,7 +40,7 @@ public class NormalizeGenerator : HeightGeneratorTool
                 // Maps the found low to m_normalizeMin and the found high to m_normalizeMax. For
                 // example, with heights 0.2..0.6 and a preset of 0..1, a height of 0.4 becomes
                 // 0.5.
-                float val2 = (val - gLow) / workRange * workRange2;
+                float val2 = workRange > 0f ? (val - gLow) / workRange * workRange2 : 0f;
                 m_heightMap[z, x] = normalizePreset.m_normalizeMin + val2;
 
                 ToolsController.DisplayProgressBar("Normalize Filter", "Normalizing height map. Please wait.", 0.5f + (z * m_width + x) / total * 0.5f);
