@@ -576,7 +576,7 @@ public class PathManager : MonoBehaviour
 								continue;
 							uint length;
 							if (s2.m_start)
-								length = (uint)Mathf.Max(0, (int)s2.m_length - s.m_startOffset);
+								length = (uint)Mathf.Max(0, (int)s2.m_length - s2.m_startOffset);
 							else
 								length = s2.m_length;
 							length += s.GetConnectionLengthFrom(i);
