@@ -367,6 +367,9 @@ public class PlacementTool :  ToolBaseAnchored {
                             if (((DepotObject)depotData.m_prefabObject).m_type != ((DepotObject)otherDepot.m_prefabObject).m_type) {
                                 reuse = false;
                             }
+                            if ((object)otherDepot.m_owner != (object)m_gameState.m_localPlayer.m_playerData.m_companyData) {
+                                reuse = false;
+                            }
                             if (reuse) {
                                 m_placementData.m_parent = otherDepot.m_parent;
                                 m_placementData.m_lockedToParent = otherDepot.m_lockedToParent;
