@@ -50,7 +50,7 @@ public class PropData : PlacementData
     public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
     {
         base.GetObjectData(info, context);
-        info.AddValue("prefabID", this.m_prefabObject.m_id);
+        info.AddValue("prefabID", (this.m_prefabObject == null) ? string.Empty : this.m_prefabObject.m_id);
         info.AddValue("activeState", this.m_activeState);
         if (context.State != System.Runtime.Serialization.StreamingContextStates.Clone)
         {
