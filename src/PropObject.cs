@@ -34,7 +34,7 @@ public class PropObject : PlaceableObject {
 
 	public override void UnFinalizeMesh()
 	{
-		base.FinalizeMesh();
+		base.UnFinalizeMesh();
 	}
 
 	public override PlacementData CreatePlacementData()
