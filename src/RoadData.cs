@@ -3645,7 +3645,7 @@ public class RoadData : RoadBaseData
                     }
                     else if (flag && !tunnelC && !tunnelC2)
                     {
-                        slope += 4096;
+                        num10 += 4096;
                     }
                 }
                 FixedVector3D v = new FixedVector3D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.y - slope, fixedVector3D.z + fixedVector2D.x);
