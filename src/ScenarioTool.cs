@@ -586,6 +586,12 @@ public class ScenarioTool : ToolBaseAnchored
 				for(int j = 0; j < newLocations.Length; j++)
 					newLocations[j] = objective.m_locations[(j < i) ? j : (j + 1)];
 
+				for(int j = 0; j < objective.m_tasks.Length; j++)
+				{
+					objective.m_tasks[j].m_fromLocations = RemoveLocationBit(objective.m_tasks[j].m_fromLocations, i);
+					objective.m_tasks[j].m_toLocations = RemoveLocationBit(objective.m_tasks[j].m_toLocations, i);
+				}
+
 				objective.m_locations = newLocations;
 				m_pickLocation = -1;
 				GUI.changed = true;
@@ -1027,6 +1033,17 @@ public class ScenarioTool : ToolBaseAnchored
 			RefreshAssetBrowser();
 			m_assetBrowser.ResetGuiContent();
 		}
+	}
+
+	// Drops the bit of a removed location and moves the bits of later locations down by one;
+	// a mask that had only that location keeps its "not any" bit.
+	private static int RemoveLocationBit(int mask, int index)
+	{
+		if(mask == 0)
+			return 0;
+
+		int result = (mask & ((1 << index) - 1)) | (((mask & 0xFFFF) >> (index + 1)) << index) | (mask & ~0xFFFF);
+		return result != 0 ? result : 0x10000;
 	}
 
 	public override void Clear()
