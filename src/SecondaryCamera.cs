@@ -180,7 +180,10 @@ public class SecondaryCamera : MonoBehaviour
 		this.m_wasReflection = this.m_reflection.enabled;
 		// Planar reflection is turned off for this camera and put back in OnPostRender.
 		this.m_reflection.enabled = false;
-		this.m_gameState.m_billboardManager.PrepareRealInstances(vector);
+		if (this.m_gameState != null && this.m_gameState.m_billboardManager != null)
+		{
+			this.m_gameState.m_billboardManager.PrepareRealInstances(vector);
+		}
 		if (this.m_gameState != null && this.m_gameState.m_lightManager != null)
 		{
 			this.m_gameState.m_lightManager.CheckLights(base.transform.position);
