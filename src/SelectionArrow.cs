@@ -126,12 +126,12 @@ public class SelectionArrow : MonoBehaviour
 				this.m_mesh.enabled = false;
 				if (this.m_mapItem1 != null)
 				{
-					UnityEngine.Object.Destroy(this.m_mapItem1);
+					UnityEngine.Object.Destroy(this.m_mapItem1.gameObject);
 					this.m_mapItem1 = null;
 				}
 				if (this.m_mapItem2 != null)
 				{
-					UnityEngine.Object.Destroy(this.m_mapItem2);
+					UnityEngine.Object.Destroy(this.m_mapItem2.gameObject);
 					this.m_mapItem2 = null;
 				}
 				return;
@@ -159,7 +159,7 @@ public class SelectionArrow : MonoBehaviour
 		}
 		else if (!this.m_miniViewport.m_minimapArea.gameObject.active)
 		{
-			UnityEngine.Object.Destroy(this.m_mapItem1);
+			UnityEngine.Object.Destroy(this.m_mapItem1.gameObject);
 			this.m_mapItem1 = null;
 		}
 		if (this.m_mapItem2 == null)
@@ -173,7 +173,7 @@ public class SelectionArrow : MonoBehaviour
 		}
 		else if (this.m_miniViewport.m_mapPanel == null || !this.m_miniViewport.m_mapPanel.gameObject.active)
 		{
-			UnityEngine.Object.Destroy(this.m_mapItem2);
+			UnityEngine.Object.Destroy(this.m_mapItem2.gameObject);
 			this.m_mapItem2 = null;
 		}
 		if (this.m_mapItem1 != null)
@@ -195,12 +195,12 @@ public class SelectionArrow : MonoBehaviour
 	{
 		if (this.m_mapItem1 != null)
 		{
-			UnityEngine.Object.Destroy(this.m_mapItem1);
+			UnityEngine.Object.Destroy(this.m_mapItem1.gameObject);
 			this.m_mapItem1 = null;
 		}
 		if (this.m_mapItem2 != null)
 		{
-			UnityEngine.Object.Destroy(this.m_mapItem2);
+			UnityEngine.Object.Destroy(this.m_mapItem2.gameObject);
 			this.m_mapItem2 = null;
 		}
 	}

@@ -185,6 +185,12 @@ public class GameTests
 		Game.Until(delegate { return Flat(camera.position, Vector3.zero) < 1f; }, 200, "the view back at the centre");
 		Game.Do("click MiniViewport/viewTab", "click GameHUD/SecondaryCamera");
 		Assert.InRange(Flat(camera.position, home.m_position), 0f, 1f);
+		// The minimap, shown again, marks the selection once: the marker hidden with it is gone.
+		Game.Do("click MiniViewport/mapTab");
+		int markers = 0;
+		foreach (Transform marker in GameObject.Find("MiniViewport").GetComponent<MiniViewport>().m_minimapArea.m_overlay.transform)
+			markers++;
+		Assert.Equal(1, markers);
 		// The history lists the selections; Previous goes back to the one before.
 		InfoTool info = GameObject.FindWithTag("PlayerTools").GetComponent<InfoTool>();
 		info.SelectedObject = resident;
