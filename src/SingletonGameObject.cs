@@ -18,6 +18,7 @@ public abstract class SingletonGameObject<T> : MonoBehaviour where T : Component
                 if (gameObject2 == null)
                 {
                     gameObject2 = new GameObject("SystemInternals");
+                    UnityEngine.Object.DontDestroyOnLoad(gameObject2);
                 }
                 gameObject.transform.parent = gameObject2.transform;
             }
