@@ -819,9 +819,9 @@ public class TerrainManager : MonoBehaviour
     int x = Mathf.Clamp((worldPosition.x >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
     int z = Mathf.Clamp((worldPosition.z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
     float height = GetHeight(x, z);
-    float height2 = GetHeight(x + 1, z);
-    float height3 = GetHeight(x, z + 1);
-    float height4 = GetHeight(x + 1, z + 1);
+    float height2 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), z);
+    float height3 = GetHeight(x, Mathf.Min(z + 1, m_resolution - 1));
+    float height4 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), Mathf.Min(z + 1, m_resolution - 1));
     // Central-difference slope from the 2x2 heights. The 0.125 factor sets how steep the slope
     // appears against the unit y.
     Vector3 normal = new Vector3((height + height3 - height2 - height4) * 0.125f, 1f, (height + height2 - height3 - height4) * 0.125f);
