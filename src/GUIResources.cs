@@ -59,6 +59,7 @@ public static class GUIResources
 			{
 				new GUIContent(Locale.Get("ID_TE_CREATE"), Locale.Get("ID_TE_CREATE_TT")),
 				new GUIContent(Locale.Get("ID_TE_EDIT"), Locale.Get("ID_TE_EDIT_TT")),
+				new GUIContent(Locale.Get("ID_TE_SETTINGS"), Locale.Get("ID_TE_SETTINGS_TT")),
 			};
 			// Order matters for all these arrays: toolbar code selects by index, so reordering
 			// entries changes which tool an index means.

@@ -1384,6 +1384,9 @@ public class TerrainTool : ToolBaseAnchored
 			case EditorMode.Edit:
                 ShowEditingTools();
                 break;
+			case EditorMode.Settings:
+                ShowSettingsTools();
+                break;
         }
     }
 

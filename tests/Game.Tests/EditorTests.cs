@@ -32,6 +32,9 @@ public class EditorTests
 		// Stroked with the right button, it lowers the ground.
 		Stroke(1, 1);
 		Assert.True(terrain.SampleFinalHeight(ground) < raised - 7f, "lowered from " + raised + " to " + terrain.SampleFinalHeight(ground));
+		// The third mode sets the day and the fog.
+		Game.Do("click " + Locale.Get("ID_TE_SETTINGS"));
+		Assert.Contains("[gui] " + Locale.Get("ID_FOG_SETTINGS") + "\n", Game.Screen);
 	}
 
 	[Fact]
