@@ -222,6 +222,9 @@ public class ToolsController : MonoBehaviour {
 				int oldInt = m_selectedToolInt;
 				// Shortcuts are read before the toolbar and tool GUI can consume the key event.
 				HandleToolShortcuts(evt); // Early in case the tool doesn't use the event
+				if (m_selectedToolInt >= m_anchored.Count) {
+					m_selectedToolInt = oldInt;
+				}
 				// -1 means nothing chosen yet; the first anchored tool becomes the default.
 				if (m_selectedToolInt == -1) {
 					m_selectedToolInt = 0;

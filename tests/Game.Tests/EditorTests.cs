@@ -189,6 +189,9 @@ public class EditorTests
 		string screen = Game.Screen;
 		Assert.Contains("[gui] " + string.Format(Locale.Get("ID_SCENARIO_LABEL"), "first") + "\n", screen);
 		Assert.Contains("[gui] [" + Locale.Get("ID_TASK_TYPE_1") + "]\n", screen);
+		// The editor has one tool, so the third tool's key changes nothing.
+		Game.Do("key F3");
+		Assert.Contains("[gui] [" + Locale.Get("ID_TASK_TYPE_1") + "]\n", Game.Screen);
 	}
 
 	[Fact]
