@@ -807,6 +807,16 @@ public class TransportManager : MonoBehaviour
 						m_lastStop = previous;
 					}
 
+					if (m_currentStop == stop)
+					{
+						m_currentStop = stop.m_nextStop;
+
+						if (m_currentStop == null)
+						{
+							m_currentStop = m_firstStop;
+						}
+					}
+
 					m_stopCount--;
 					break;
 				}
