@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using UnityEngine;
 
 public static class ValueConverter
@@ -87,9 +88,9 @@ public static class ValueConverter
 		if (vals.Length == 2)
 		{
 			float result;
-			if (float.TryParse (vals [0].Trim (), out result))
+			if (float.TryParse (vals [0].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.x = result;
-			if (float.TryParse (vals [1].Trim (), out result))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.y = result;
 		}
 		else
@@ -120,17 +121,17 @@ public static class ValueConverter
 			float min = 0.0f;
 			float max = 0.0f;
 			float fq = 0.0f;
-			if (float.TryParse (vals [1].Trim (), out fResult))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
 			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			VoronoiGenerator.SlopeType s = (VoronoiGenerator.SlopeType)Enum.Parse (typeof(VoronoiGenerator.SlopeType), vals [3].Trim ());
 			if (int.TryParse (vals [4].Trim (), out iResult))
 				seed = iResult;
-			if (float.TryParse (vals [5].Trim (), out fResult))
+			if (float.TryParse (vals [5].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				min = fResult;
-			if (float.TryParse (vals [6].Trim (), out fResult))
+			if (float.TryParse (vals [6].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				max = fResult;
-			if (float.TryParse (vals [7].Trim (), out fResult))
+			if (float.TryParse (vals [7].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				fq = fResult;
 			preset = new VoronoiPreset (name, s, seed, min, max, fq, priority, b);
 		}
@@ -159,12 +160,12 @@ public static class ValueConverter
 			int seed = 0;
 			float fq = 0.0f;
 			int octaveCount = 0;
-			if (float.TryParse (vals [1].Trim (), out fResult))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
 			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			if (int.TryParse (vals [3].Trim (), out iResult))
 				seed = iResult;
-			if (float.TryParse (vals [4].Trim (), out fResult))
+			if (float.TryParse (vals [4].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				fq = fResult;
 			if (int.TryParse (vals [5].Trim (), out iResult))
 				octaveCount = iResult;
@@ -193,12 +194,12 @@ public static class ValueConverter
 			float priority = 0.0f;
 			float min = 0.0f;
 			float max = 0.0f;
-			if (float.TryParse (vals [1].Trim (), out fResult))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
 			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
-			if (float.TryParse (vals [3].Trim (), out fResult))
+			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				min = fResult;
-			if (float.TryParse (vals [4].Trim (), out fResult))
+			if (float.TryParse (vals [4].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				max = fResult;
 			preset = new NormalizePreset (name, min, max, priority, b);
 		}
@@ -224,10 +225,10 @@ public static class ValueConverter
 			string name = vals [0].Trim ();
 			float priority = 0.0f;
 			float maxHeight = 0.0f;
-			if (float.TryParse (vals [1].Trim (), out fResult))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
 			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
-			if (float.TryParse (vals [3].Trim (), out fResult))
+			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				maxHeight = fResult;
 			preset = new FractalPreset (name, maxHeight, priority, b);
 		}
@@ -254,7 +255,7 @@ public static class ValueConverter
 			string name = vals [0].Trim ();
 			float priority = 0.0f;
 			int iterations = 0;
-			if (float.TryParse (vals [1].Trim (), out fResult))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
 			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			SmoothGenerator.Neighbourhood n = (SmoothGenerator.Neighbourhood)Enum.Parse (typeof(SmoothGenerator.Neighbourhood), vals [3].Trim ());
@@ -278,11 +279,11 @@ public static class ValueConverter
 		if (vals.Length == 3)
 		{
 			float result;
-			if (float.TryParse (vals [0].Trim (), out result))
+			if (float.TryParse (vals [0].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.x = result;
-			if (float.TryParse (vals [1].Trim (), out result))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.y = result;
-			if (float.TryParse (vals [2].Trim (), out result))
+			if (float.TryParse (vals [2].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.z = result;
 		}
 		else
@@ -301,13 +302,13 @@ public static class ValueConverter
 		if (vals.Length == 4)
 		{
 			float result;
-			if (float.TryParse (vals [0].Trim (), out result))
+			if (float.TryParse (vals [0].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.x = result;
-			if (float.TryParse (vals [1].Trim (), out result))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.y = result;
-			if (float.TryParse (vals [2].Trim (), out result))
+			if (float.TryParse (vals [2].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.z = result;
-			if (float.TryParse (vals [3].Trim (), out result))
+			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				vec.w = result;
 		}
 		else
@@ -326,13 +327,13 @@ public static class ValueConverter
 		if (vals.Length == 4)
 		{
 			float result;
-			if (float.TryParse(vals[0].Trim(), out result))
+			if (float.TryParse (vals[0].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				quat.x = result;
-			if (float.TryParse(vals[1].Trim(), out result))
+			if (float.TryParse (vals[1].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				quat.y = result;
-			if (float.TryParse(vals[2].Trim(), out result))
+			if (float.TryParse (vals[2].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				quat.z = result;
-			if (float.TryParse(vals[3].Trim(), out result))
+			if (float.TryParse (vals[3].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				quat.w = result;
 		}
 		else
@@ -353,13 +354,13 @@ public static class ValueConverter
 		if (vals.Length == 4)
 		{
 			float result;
-			if (float.TryParse (vals [0].Trim (), out result))
+			if (float.TryParse (vals [0].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				col.r = result;
-			if (float.TryParse (vals [1].Trim (), out result))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				col.g = result;
-			if (float.TryParse (vals [2].Trim (), out result))
+			if (float.TryParse (vals [2].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				col.b = result;
-			if (float.TryParse (vals [3].Trim (), out result))
+			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				col.a = result;
 		}
 		else
@@ -380,13 +381,13 @@ public static class ValueConverter
 		if (vals.Length == 4)
 		{
 			float result;
-			if (float.TryParse (vals [0].Trim (), out result))
+			if (float.TryParse (vals [0].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				rect.xMin = result;
-			if (float.TryParse (vals [1].Trim (), out result))
+			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				rect.yMin = result;
-			if (float.TryParse (vals [2].Trim (), out result))
+			if (float.TryParse (vals [2].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				rect.width = result;
-			if (float.TryParse (vals [3].Trim (), out result))
+			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out result))
 				rect.height = result;
 		}
 		else
@@ -397,7 +398,7 @@ public static class ValueConverter
 
 	public static string RectToString(Rect r)
 	{
-		return "(" + r.xMin + ", " + r.yMin + ", " + r.width + ", " + r.height + ")";
+		return "(" + r.xMin.ToString (CultureInfo.InvariantCulture) + ", " + r.yMin.ToString (CultureInfo.InvariantCulture) + ", " + r.width.ToString (CultureInfo.InvariantCulture) + ", " + r.height.ToString (CultureInfo.InvariantCulture) + ")";
 	}
 
 	/// <summary>
