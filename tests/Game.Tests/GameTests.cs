@@ -1,4 +1,4 @@
-// Jobs 2, 4 and 18: a sandbox game runs, its city fills up, it is saved and loaded back, and its
+// A sandbox game runs, its city fills up, it is saved and loaded back, and its
 // speed is set.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs 8 to 11: roads and tracks, placement, lines and vehicles, in a sandbox game behind the
+// Roads and tracks, placement, lines and vehicles, in a sandbox game behind the
 // ownership check. The tools are chosen as the toolbar's items choose them and driven with the
 // mouse over the ground; panels and dialogs are clicked as a user clicks them.
 using System;
