@@ -113,13 +113,13 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 		info.AddValue("position", m_position);
 		info.AddValue("percent", m_percent);
 		info.AddValue("incremental", m_incremental);
-		Group[] array = new Group[m_groups.Count];
-		int num = 0;
+		Group[] groups = new Group[m_groups.Count];
+		int index = 0;
 		foreach (Group value in m_groups.Values)
 		{
-			array[num++] = value;
+			groups[index++] = value;
 		}
-		info.AddValue("groups", array);
+		info.AddValue("groups", groups);
 	}
 
 	public void Serialize(DataSerializer s)
@@ -131,13 +131,13 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 		s.WriteInt16(m_position);
 		s.WriteBool(m_percent);
 		s.WriteBool(m_incremental);
-		Group[] array = new Group[m_groups.Count];
-		int num = 0;
+		Group[] groups = new Group[m_groups.Count];
+		int index = 0;
 		foreach (Group value in m_groups.Values)
 		{
-			array[num++] = value;
+			groups[index++] = value;
 		}
-		s.WriteObjectArray(array);
+		s.WriteObjectArray(groups);
 	}
 
 	public void Deserialize(DataSerializer s)
@@ -158,8 +158,7 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 	{
 		if (m_tempGroups != null)
 		{
-			Group[] tempGroups = m_tempGroups;
-			foreach (Group group in tempGroups)
+			foreach (Group group in m_tempGroups)
 			{
 				m_groups.Add(group.m_name, group);
 			}
@@ -174,44 +173,44 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 	/// </summary>
 	public int GetData(Group group, int offset, int count, int shift)
 	{
-		int num = 0;
-		int num2 = 0;
+		int valueSum = 0;
+		int dividerSum = 0;
 		if (m_percent)
 		{
-			int num3 = offset;
+			int requestedOffset = offset;
 			// Percent reads start two slots further back, capped at 767 so the window never wraps
 			// onto the slot being written.
 			offset = Mathf.Min(offset + 2, 767);
 			// Example: offset 0, count 1 becomes offset 2, count 3; count is clamped so the window
 			// never passes the newest slot.
-			count = Mathf.Min(count + offset - num3, offset);
+			count = Mathf.Min(count + offset - requestedOffset, offset);
 			for (int i = 0; i < count; i++)
 			{
-				int num4 = (m_position + 768 - offset + i) % 768;
-				num += group.m_historyValues[num4];
-				num2 += group.m_historyDividers[num4];
+				int slot = (m_position + 768 - offset + i) % 768;
+				valueSum += group.m_historyValues[slot];
+				dividerSum += group.m_historyDividers[slot];
 			}
 			// With no divider in the window, fall back to the nearest newer slot with data, then
 			// the nearest older one, so a percentage can still be given for sparse data.
-			if (num2 == 0)
+			if (dividerSum == 0)
 			{
 				for (int j = count; j < offset; j++)
 				{
-					int num5 = (m_position + 768 - offset + j) % 768;
-					if (group.m_historyDividers[num5] != 0)
+					int slot = (m_position + 768 - offset + j) % 768;
+					if (group.m_historyDividers[slot] != 0)
 					{
-						num += group.m_historyValues[num5];
-						num2 += group.m_historyDividers[num5];
+						valueSum += group.m_historyValues[slot];
+						dividerSum += group.m_historyDividers[slot];
 						break;
 					}
 				}
 				for (int k = -1; k > offset - 768; k--)
 				{
-					int num6 = (m_position + 768 - offset + k) % 768;
-					if (group.m_historyDividers[num6] != 0)
+					int slot = (m_position + 768 - offset + k) % 768;
+					if (group.m_historyDividers[slot] != 0)
 					{
-						num += group.m_historyValues[num6];
-						num2 += group.m_historyDividers[num6];
+						valueSum += group.m_historyValues[slot];
+						dividerSum += group.m_historyDividers[slot];
 						break;
 					}
 				}
@@ -221,23 +220,23 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 		{
 			for (int l = 0; l < count; l++)
 			{
-				int num7 = (m_position + 768 - offset + l) % 768;
-				num += group.m_historyValues[num7];
-				num2 += group.m_historyDividers[num7];
+				int slot = (m_position + 768 - offset + l) % 768;
+				valueSum += group.m_historyValues[slot];
+				dividerSum += group.m_historyDividers[slot];
 			}
 		}
 		// Widened to long before shifting so a large value does not overflow; shift sets the
 		// fixed-point scale of the result.
-		if (m_percent && num2 != 0)
+		if (m_percent && dividerSum != 0)
 		{
-			return (int)(((long)num << shift) / num2);
+			return (int)(((long)valueSum << shift) / dividerSum);
 		}
 		if (m_incremental)
 		{
-			return num;
+			return valueSum;
 		}
 		// count must be non-zero here or this divides by zero.
-		return (num + (count >> 1)) / count;
+		return (valueSum + (count >> 1)) / count;
 	}
 
 	/// <summary>
@@ -282,14 +281,14 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 
 	public void SetData(string group, int value, int divider)
 	{
-		Group value2;
-		if (!m_groups.TryGetValue(group, out value2))
+		Group entry;
+		if (!m_groups.TryGetValue(group, out entry))
 		{
-			value2 = new Group(group);
-			m_groups.Add(group, value2);
+			entry = new Group(group);
+			m_groups.Add(group, entry);
 		}
-		value2.m_value = value;
-		value2.m_divider = divider;
+		entry.m_value = value;
+		entry.m_divider = divider;
 	}
 
 	public void SetData(int value, int divider)
@@ -304,42 +303,42 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 	/// </summary>
 	public void TimeStep(bool setStats)
 	{
-		StatManager.Array array = setStats ? StatManager.Get<StatManager.Array>(m_name) : null;
+		StatManager.Array stats = setStats ? StatManager.Get<StatManager.Array>(m_name) : null;
 		if (m_groups.Count != 0)
 		{
 			// When named groups exist the base group is rebuilt as their sum, overwriting whatever
 			// was set on it directly.
 			m_baseGroup.m_value = 0;
 			m_baseGroup.m_divider = 0;
-			foreach (KeyValuePair<string, Group> group2 in m_groups)
+			foreach (KeyValuePair<string, Group> entry in m_groups)
 			{
-				Group value = group2.Value;
-				value.m_historyValues[m_position] = value.m_value;
-				value.m_historyDividers[m_position] = value.m_divider;
-				if (value.m_divider != 0)
+				Group group = entry.Value;
+				group.m_historyValues[m_position] = group.m_value;
+				group.m_historyDividers[m_position] = group.m_divider;
+				if (group.m_divider != 0)
 				{
 					// Any non-zero divider switches the series to percent mode for good; nothing
 					// here turns it off.
 					m_percent = true;
 				}
-				m_baseGroup.m_value += value.m_value;
-				m_baseGroup.m_divider += value.m_divider;
+				m_baseGroup.m_value += group.m_value;
+				m_baseGroup.m_divider += group.m_divider;
 				if (setStats)
 				{
-					if (m_percent && value.m_divider != 0)
+					if (m_percent && group.m_divider != 0)
 					{
 						// Ratio published in 20-bit fixed point, so 1 << 20 means 100%.
-						array.Get<StatManager.Long>(group2.Key).Modify(true, ((long)value.m_value << 20) / value.m_divider);
+						stats.Get<StatManager.Long>(entry.Key).Modify(true, ((long)group.m_value << 20) / group.m_divider);
 					}
 					else
 					{
-						array.Get<StatManager.Long>(group2.Key).Modify(true, value.m_value);
+						stats.Get<StatManager.Long>(entry.Key).Modify(true, group.m_value);
 					}
 				}
 				if (m_incremental)
 				{
-					value.m_value = 0;
-					value.m_divider = 0;
+					group.m_value = 0;
+					group.m_divider = 0;
 				}
 			}
 		}
@@ -354,11 +353,11 @@ public class HistoryData : ISerializable, IDeserializationCallback, IDataContain
 			if (m_percent && m_baseGroup.m_divider != 0)
 			{
 				// The base group appears in the stats array under the empty-string key.
-				array.Get<StatManager.Long>(string.Empty).Modify(true, ((long)m_baseGroup.m_value << 20) / m_baseGroup.m_divider);
+				stats.Get<StatManager.Long>(string.Empty).Modify(true, ((long)m_baseGroup.m_value << 20) / m_baseGroup.m_divider);
 			}
 			else
 			{
-				array.Get<StatManager.Long>(string.Empty).Modify(true, m_baseGroup.m_value);
+				stats.Get<StatManager.Long>(string.Empty).Modify(true, m_baseGroup.m_value);
 			}
 		}
 		if (m_incremental)
