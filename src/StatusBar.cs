@@ -67,33 +67,33 @@ public class StatusBar : MonoBehaviour {
 
 	private void OnMoneyTooltip() {
 		// Cash is shown scaled by the spend multiplier as a percentage.
-		long num = m_player.m_playerData.m_companyData.m_money * m_gameState.m_spendMultiplier / 100;
-		long num2 = 0L;
+		long cash = m_player.m_playerData.m_companyData.m_money * m_gameState.m_spendMultiplier / 100;
+		long debt = 0L;
 		CompanyLoanData[] loans = m_player.m_playerData.m_companyData.m_loans;
 		if (loans != null) {
 			foreach (CompanyLoanData companyLoanData in loans) {
 				// Loans are summed as a negative debt.
-				num2 -= companyLoanData.m_amount;
+				debt -= companyLoanData.m_amount;
 			}
 		}
-		long num3 = num + num2;
-		long num4 = m_player.m_playerData.m_companyData.m_infraValue;
-		long num5 = m_player.m_playerData.m_companyData.m_vehicleValue;
-		long num6 = m_player.m_playerData.m_companyData.m_businessValue;
-		long num7 = m_player.m_playerData.m_companyData.m_companyValue;
-		string text = string.Format(Locale.Get("GUI_STATUS_COMPANY_VALUE_PATTERN"), GetValueColor(num7) + Locale.FormatMoneyLong(num7) + "[-]");
+		long netCash = cash + debt;
+		long infraValue = m_player.m_playerData.m_companyData.m_infraValue;
+		long vehicleValue = m_player.m_playerData.m_companyData.m_vehicleValue;
+		long businessValue = m_player.m_playerData.m_companyData.m_businessValue;
+		long companyValue = m_player.m_playerData.m_companyData.m_companyValue;
+		string tooltipText = string.Format(Locale.Get("GUI_STATUS_COMPANY_VALUE_PATTERN"), GetValueColor(companyValue) + Locale.FormatMoneyLong(companyValue) + "[-]");
 		// Cash, debt and net cash are left out when money is unlimited.
 		if (m_gameState.m_spendMultiplier != 0) {
-			text += "\n";
-			text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_CASH_PATTERN"), GetValueColor(num) + Locale.FormatMoneyLong(num) + "[-]");
-			text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_DEBT_PATTERN"), GetValueColor(num2) + Locale.FormatMoneyLong(num2) + "[-]");
-			text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_NET_CASH_PATTERN"), GetValueColor(num3) + Locale.FormatMoneyLong(num3) + "[-]");
+			tooltipText += "\n";
+			tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_CASH_PATTERN"), GetValueColor(cash) + Locale.FormatMoneyLong(cash) + "[-]");
+			tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_DEBT_PATTERN"), GetValueColor(debt) + Locale.FormatMoneyLong(debt) + "[-]");
+			tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_NET_CASH_PATTERN"), GetValueColor(netCash) + Locale.FormatMoneyLong(netCash) + "[-]");
 		}
-		text += "\n";
-		text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_INFRA_VALUE_PATTERN"), GetValueColor(num4) + Locale.FormatMoneyLong(num4) + "[-]");
-		text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_VEHICLE_VALUE_PATTERN"), GetValueColor(num5) + Locale.FormatMoneyLong(num5) + "[-]");
-		text = text + "\n" + string.Format(Locale.Get("GUI_STATUS_BUSINESS_VALUE_PATTERN"), GetValueColor(num6) + Locale.FormatMoneyLong(num6) + "[-]");
-		m_moneyTooltip.m_tooltipText = text;
+		tooltipText += "\n";
+		tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_INFRA_VALUE_PATTERN"), GetValueColor(infraValue) + Locale.FormatMoneyLong(infraValue) + "[-]");
+		tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_VEHICLE_VALUE_PATTERN"), GetValueColor(vehicleValue) + Locale.FormatMoneyLong(vehicleValue) + "[-]");
+		tooltipText = tooltipText + "\n" + string.Format(Locale.Get("GUI_STATUS_BUSINESS_VALUE_PATTERN"), GetValueColor(businessValue) + Locale.FormatMoneyLong(businessValue) + "[-]");
+		m_moneyTooltip.m_tooltipText = tooltipText;
 	}
 
 	private string GetReputationColor(int rep) {
@@ -114,16 +114,16 @@ public class StatusBar : MonoBehaviour {
 
 	private void OnReputationTooltip() {
 		// Converts the 1 << 20 fixed point to whole percent, e.g. 786432 gives 75.
-		int num = m_player.m_playerData.m_companyData.m_reputation * 100 >> 20;
-		string text = string.Format(Locale.Get("GUI_STATUS_TOTAL_REPUTATION_PATTERN"), GetReputationColor(num) + Locale.FormatPercentage(num) + "[-]");
+		int reputation = m_player.m_playerData.m_companyData.m_reputation * 100 >> 20;
+		string tooltipText = string.Format(Locale.Get("GUI_STATUS_TOTAL_REPUTATION_PATTERN"), GetReputationColor(reputation) + Locale.FormatPercentage(reputation) + "[-]");
 		string format = Locale.Get("GUI_STATUS_REPUTATION_PATTERN");
-		text += "\n";
+		tooltipText += "\n";
 		// Walks six social groups; m_reputations must have at least six entries.
-		for (int i = 0; i < 6; i++) {
-			string arg = Locale.Get("GUI_ITEM_" + (CitizenData.SocialGroup)i);
-			num = (m_player.m_playerData.m_companyData.m_reputations[i] * 100 >> 20);
-			text = text + "\n" + string.Format(format, arg, GetReputationColor(num) + Locale.FormatPercentage(num) + "[-]");
+		for (int i = 0; i < CitizenData.SocialGroupCount; i++) {
+			string groupName = Locale.Get("GUI_ITEM_" + (CitizenData.SocialGroup)i);
+			reputation = (m_player.m_playerData.m_companyData.m_reputations[i] * 100 >> 20);
+			tooltipText = tooltipText + "\n" + string.Format(format, groupName, GetReputationColor(reputation) + Locale.FormatPercentage(reputation) + "[-]");
 		}
-		m_reputationTooltip.m_tooltipText = text;
+		m_reputationTooltip.m_tooltipText = tooltipText;
 	}
 }
