@@ -32,58 +32,58 @@ public class SelectionArrow : MonoBehaviour
 		{
 			return;
 		}
-		bool flag = false;
+		bool hasTarget = false;
 		if (this.m_infoTool != null)
 		{
 			if (this.m_infoTool.SelectedObject != null)
 			{
-				object obj = this.m_infoTool.SelectedObject;
-				if (obj is CitizenData)
+				object selected = this.m_infoTool.SelectedObject;
+				if (selected is CitizenData)
 				{
-					CitizenData citizenData = (CitizenData)obj;
+					CitizenData citizenData = (CitizenData)selected;
 					CharacterData character = citizenData.m_character;
 					VehicleData car = citizenData.m_car;
 					BuildingData buildingData = citizenData.m_sourceLocation;
 					LineData.Vehicle currentTransport = citizenData.m_currentTransport;
 					if (character != null)
 					{
-						obj = character;
+						selected = character;
 					}
 					else if (citizenData.m_status == CitizenData.Status.Driving && car != null)
 					{
-						obj = car;
+						selected = car;
 					}
 					else if (currentTransport != null)
 					{
-						obj = currentTransport.m_vehicle;
+						selected = currentTransport.m_vehicle;
 					}
 					else if (citizenData.m_status == CitizenData.Status.Idle || citizenData.m_status == CitizenData.Status.Init || citizenData.m_status == CitizenData.Status.InitDriving || citizenData.m_status == CitizenData.Status.InitWalking || citizenData.m_status == CitizenData.Status.InitTransport)
 					{
 						if (buildingData != null && citizenData.m_transportIndex == 0)
 						{
-							obj = buildingData;
+							selected = buildingData;
 						}
 					}
 				}
-				else if (obj is DepotData.Vehicle)
+				else if (selected is DepotData.Vehicle)
 				{
-					DepotData.Vehicle vehicle = (DepotData.Vehicle)obj;
+					DepotData.Vehicle vehicle = (DepotData.Vehicle)selected;
 					LineData.Vehicle lineVehicle = vehicle.m_lineVehicle;
 					if (lineVehicle != null)
 					{
-						obj = lineVehicle.m_vehicle;
+						selected = lineVehicle.m_vehicle;
 					}
 					else
 					{
-						obj = vehicle.m_depot;
+						selected = vehicle.m_depot;
 					}
 				}
-				if (obj is ObjectData)
+				if (selected is ObjectData)
 				{
-					ObjectData objectData = (ObjectData)obj;
+					ObjectData objectData = (ObjectData)selected;
 					if (objectData.m_visible)
 					{
-						flag = true;
+						hasTarget = true;
 						// Arrow sits on top of the bounds rather than at their centre.
 						this.m_position = (Vector3)new FixedVector3D(objectData.m_bounds.minX + objectData.m_bounds.maxX >> 1, objectData.m_bounds.maxY, objectData.m_bounds.minZ + objectData.m_bounds.maxZ >> 1);
 						if (objectData is StopData)
@@ -93,30 +93,30 @@ public class SelectionArrow : MonoBehaviour
 						}
 					}
 				}
-				else if (obj is VehicleData)
+				else if (selected is VehicleData)
 				{
-					VehicleData vehicleData = (VehicleData)obj;
+					VehicleData vehicleData = (VehicleData)selected;
 					this.m_gameState.m_objectManager.NeedUpdate(vehicleData);
 					VehicleObject vehicleObject = vehicleData.m_gameObject;
 					if (vehicleObject != null)
 					{
-						flag = true;
-						this.m_position = vehicleObject.transform.position + new Vector3(0f, (float)FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height), 0f);
+						hasTarget = true;
+						this.m_position = vehicleObject.transform.position + new Vector3(0f, FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height), 0f);
 					}
 				}
-				else if (obj is CharacterData)
+				else if (selected is CharacterData)
 				{
-					CharacterData characterData = (CharacterData)obj;
+					CharacterData characterData = (CharacterData)selected;
 					this.m_gameState.m_objectManager.NeedUpdate(characterData);
 					CharacterObject characterObject = characterData.m_gameObject;
 					if (characterObject != null)
 					{
-						flag = true;
+						hasTarget = true;
 						this.m_position = characterObject.transform.position + new Vector3(0f, 2f, 0f);
 					}
 				}
 			}
-			if (flag)
+			if (hasTarget)
 			{
 				this.m_mesh.enabled = true;
 			}
@@ -139,14 +139,14 @@ public class SelectionArrow : MonoBehaviour
 		}
 		// Brightness pulses between +0 and +0.5 on all channels, about once a second, using real
 		// time so pausing does not freeze it.
-		Color c = this.m_color + new Color(1f, 1f, 1f, 1f) * (0.25f + Mathf.Sin(Time.realtimeSinceStartup * 6f) * 0.25f);
-		float num = Vector3.Distance(this.m_mainCamera.transform.position, this.m_position);
+		Color pulseColor = this.m_color + new Color(1f, 1f, 1f, 1f) * (0.25f + Mathf.Sin(Time.realtimeSinceStartup * 6f) * 0.25f);
+		float distance = Vector3.Distance(this.m_mainCamera.transform.position, this.m_position);
 		// Scale by distance and field of view over screen height keeps the arrow roughly the same
 		// on-screen size.
-		float num2 = (num * 0.3f + Mathf.Sqrt(num) * 5f) * this.m_mainCamera.fov / (float)this.m_mainCamera.pixelHeight;
-		base.transform.localPosition = this.m_position + new Vector3(0f, 1f + num2, 0f);
-		base.transform.localScale = new Vector3(num2, num2, num2);
-		this.m_mesh.material.color = c;
+		float scale = (distance * 0.3f + Mathf.Sqrt(distance) * 5f) * this.m_mainCamera.fov / (float)this.m_mainCamera.pixelHeight;
+		base.transform.localPosition = this.m_position + new Vector3(0f, 1f + scale, 0f);
+		base.transform.localScale = new Vector3(scale, scale, scale);
+		this.m_mesh.material.color = pulseColor;
 		// Markers are created lazily when their map opens and destroyed when it closes.
 		if (this.m_mapItem1 == null)
 		{
@@ -179,15 +179,15 @@ public class SelectionArrow : MonoBehaviour
 		if (this.m_mapItem1 != null)
 		{
 			// World position is scaled by map scale/8192, with world z mapped to the map's y.
-			Vector3 vector = base.transform.localPosition * (this.m_miniViewport.m_minimapArea.m_scale / 8192f);
-			this.m_mapItem1.transform.localPosition = new Vector3(vector.x, vector.z, 0f);
-			this.m_mapItem1.color = c;
+			Vector3 mapPosition = base.transform.localPosition * (this.m_miniViewport.m_minimapArea.m_scale / 8192f);
+			this.m_mapItem1.transform.localPosition = new Vector3(mapPosition.x, mapPosition.z, 0f);
+			this.m_mapItem1.color = pulseColor;
 		}
 		if (this.m_mapItem2 != null)
 		{
-			Vector3 vector2 = base.transform.localPosition * (this.m_miniViewport.m_mapPanel.m_minimapArea.m_scale / 8192f);
-			this.m_mapItem2.transform.localPosition = new Vector3(vector2.x, vector2.z, 0f);
-			this.m_mapItem2.color = c;
+			Vector3 mapPosition = base.transform.localPosition * (this.m_miniViewport.m_mapPanel.m_minimapArea.m_scale / 8192f);
+			this.m_mapItem2.transform.localPosition = new Vector3(mapPosition.x, mapPosition.z, 0f);
+			this.m_mapItem2.color = pulseColor;
 		}
 	}
 
