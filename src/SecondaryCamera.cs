@@ -24,115 +24,115 @@ public class SecondaryCamera : MonoBehaviour
 		{
 			return;
 		}
-		bool flag = false;
-		bool flag2 = false;
+		bool trailing = false;
+		bool hasTarget = false;
 		// A selected citizen or depot vehicle is swapped below for the thing it stands for: its
 		// character, car, transport vehicle or home building.
-		object obj = this.m_infoTool.SelectedObject;
+		object selected = this.m_infoTool.SelectedObject;
 		// Default framing distance, used only if nothing visible is found; it is clamped to
 		// 20..far/2 before use.
-		float num = 200f;
-		Quaternion identity = Quaternion.identity;
+		float distance = 200f;
+		Quaternion rotation = Quaternion.identity;
 		if (this.m_infoTool.SelectedObject != null)
 		{
-			if (obj is CitizenData)
+			if (selected is CitizenData)
 			{
-				CitizenData citizenData = (CitizenData)obj;
+				CitizenData citizenData = (CitizenData)selected;
 				CharacterData character = citizenData.m_character;
 				VehicleData car = citizenData.m_car;
 				BuildingData buildingData = citizenData.m_sourceLocation;
 				LineData.Vehicle currentTransport = citizenData.m_currentTransport;
 				if (character != null)
 				{
-					obj = character;
+					selected = character;
 				}
 				else if (citizenData.m_status == CitizenData.Status.Driving && car != null)
 				{
-					obj = car;
+					selected = car;
 				}
 				else if (currentTransport != null)
 				{
-					obj = currentTransport.m_vehicle;
+					selected = currentTransport.m_vehicle;
 				}
 				else if (citizenData.m_status == CitizenData.Status.Idle || citizenData.m_status == CitizenData.Status.Init || citizenData.m_status == CitizenData.Status.InitDriving || citizenData.m_status == CitizenData.Status.InitWalking || citizenData.m_status == CitizenData.Status.InitTransport)
 				{
 					if (buildingData != null && citizenData.m_transportIndex == 0)
 					{
-						obj = buildingData;
+						selected = buildingData;
 					}
 				}
 			}
-			else if (obj is DepotData.Vehicle)
+			else if (selected is DepotData.Vehicle)
 			{
-				DepotData.Vehicle vehicle = (DepotData.Vehicle)obj;
+				DepotData.Vehicle vehicle = (DepotData.Vehicle)selected;
 				LineData.Vehicle lineVehicle = vehicle.m_lineVehicle;
 				if (lineVehicle != null)
 				{
-					obj = lineVehicle.m_vehicle;
+					selected = lineVehicle.m_vehicle;
 				}
 				else
 				{
-					obj = vehicle.m_depot;
+					selected = vehicle.m_depot;
 				}
 			}
-			if (obj is ObjectData)
+			if (selected is ObjectData)
 			{
-				ObjectData objectData = (ObjectData)obj;
+				ObjectData objectData = (ObjectData)selected;
 				if (objectData.m_visible)
 				{
-					flag2 = true;
+					hasTarget = true;
 					this.m_centerPos = (Vector3)new FixedVector3D(objectData.m_bounds.minX + objectData.m_bounds.maxX >> 1, objectData.m_bounds.minY + objectData.m_bounds.maxY >> 1, objectData.m_bounds.minZ + objectData.m_bounds.maxZ >> 1);
 					// Distance grows with footprint: a 10-unit wide, 4-unit tall object gives 10*3
 					// + 4*0.7 = 32.8.
-					num = (float)FixedMath.FixedToFloat(Mathf.Max((objectData.m_bounds.maxX - objectData.m_bounds.minX), objectData.m_bounds.maxZ - objectData.m_bounds.minZ)) * 3f + (float)FixedMath.FixedToFloat(objectData.m_bounds.maxY - objectData.m_bounds.minY) * 0.7f;
+					distance = FixedMath.FixedToFloat(Mathf.Max((objectData.m_bounds.maxX - objectData.m_bounds.minX), objectData.m_bounds.maxZ - objectData.m_bounds.minZ)) * 3f + FixedMath.FixedToFloat(objectData.m_bounds.maxY - objectData.m_bounds.minY) * 0.7f;
 				}
 			}
-			else if (obj is VehicleData)
+			else if (selected is VehicleData)
 			{
-				VehicleData vehicleData = (VehicleData)obj;
+				VehicleData vehicleData = (VehicleData)selected;
 				// Asks the object manager to keep this vehicle's game object current so its
 				// position can be read.
 				this.m_gameState.m_objectManager.NeedUpdate(vehicleData);
 				VehicleObject vehicleObject = vehicleData.m_gameObject;
 				if (vehicleObject != null)
 				{
-					flag2 = true;
+					hasTarget = true;
 					// Only vehicles get the trailing camera; everything else gets the slow orbit.
-					flag = true;
-					this.m_centerPos = vehicleObject.transform.position + new Vector3(0f, (float)FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height >> 1), 0f);
-					num = (float)FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_length) * 3f + (float)FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height) * 0.7f;
-					identity = vehicleObject.transform.rotation;
+					trailing = true;
+					this.m_centerPos = vehicleObject.transform.position + new Vector3(0f, FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height >> 1), 0f);
+					distance = FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_length) * 3f + FixedMath.FixedToFloat(vehicleObject.m_generatedInfo.m_height) * 0.7f;
+					rotation = vehicleObject.transform.rotation;
 				}
 			}
-			else if (obj is CharacterData)
+			else if (selected is CharacterData)
 			{
-				CharacterData characterData = (CharacterData)obj;
+				CharacterData characterData = (CharacterData)selected;
 				this.m_gameState.m_objectManager.NeedUpdate(characterData);
 				CharacterObject characterObject = characterData.m_gameObject;
 				if (characterObject != null)
 				{
-					flag2 = true;
+					hasTarget = true;
 					this.m_centerPos = characterObject.transform.position + new Vector3(0f, 1f, 0f);
-					num = 20f;
+					distance = 20f;
 				}
 			}
 		}
 		// Changing target snaps the trailing camera instead of gliding from the old object's
 		// heading.
-		if (obj != this.m_lastObject)
+		if (selected != this.m_lastObject)
 		{
 			this.m_resetSmooth = true;
-			this.m_lastObject = obj;
+			this.m_lastObject = selected;
 		}
 		// Orbit angle advances 0.1 radians per second regardless of whether anything is shown.
 		this.m_angle += Time.deltaTime * 0.1f;
-		if (flag2)
+		if (hasTarget)
 		{
-			num = Mathf.Clamp(num, 20f, this.m_camera.far * 0.5f);
-			if (flag)
+			distance = Mathf.Clamp(distance, 20f, this.m_camera.far * 0.5f);
+			if (trailing)
 			{
-				// Point num units behind the vehicle along its facing.
-				Vector3 target = identity * new Vector3(0f, 0f, -num);
+				// Point distance units behind the vehicle along its facing.
+				Vector3 target = rotation * new Vector3(0f, 0f, -distance);
 				if (this.m_resetSmooth)
 				{
 					this.m_resetSmooth = false;
@@ -144,21 +144,21 @@ public class SecondaryCamera : MonoBehaviour
 					// are followed with a lag.
 					this.m_rotationTarget = Vector3.Lerp(this.m_rotationTarget, target, Time.deltaTime);
 				}
-				this.m_camera.transform.position = this.m_centerPos + new Vector3(this.m_rotationTarget.x, num * 0.2f, this.m_rotationTarget.z);
+				this.m_camera.transform.position = this.m_centerPos + new Vector3(this.m_rotationTarget.x, distance * 0.2f, this.m_rotationTarget.z);
 				this.m_camera.transform.LookAt(this.m_centerPos);
 				// Trailing view looks along the ground, so shadows reach further (5x) than in the
 				// top-down orbit (1.5x).
-				this.m_newShadowDistance = num * 5f;
+				this.m_newShadowDistance = distance * 5f;
 			}
 			else
 			{
-				this.m_camera.transform.position = this.m_centerPos + new Vector3(Mathf.Sin(this.m_angle) * num * 0.5f, num, Mathf.Cos(this.m_angle) * num * 0.5f);
+				this.m_camera.transform.position = this.m_centerPos + new Vector3(Mathf.Sin(this.m_angle) * distance * 0.5f, distance, Mathf.Cos(this.m_angle) * distance * 0.5f);
 				this.m_camera.transform.LookAt(this.m_centerPos);
-				this.m_newShadowDistance = num * 1.5f;
+				this.m_newShadowDistance = distance * 1.5f;
 			}
 			if (this.m_tiltShift != null)
 			{
-				this.m_tiltShift.focalPoint = num;
+				this.m_tiltShift.focalPoint = distance;
 			}
 		}
 	}
@@ -175,14 +175,14 @@ public class SecondaryCamera : MonoBehaviour
 	private void OnPreCull()
 	{
 		// Weather sits in local space divided by x scale, assuming uniform scale.
-		Vector3 vector = base.transform.localPosition * (1f / base.transform.localScale.x);
-		this.m_weather.transform.localPosition = vector;
+		Vector3 weatherPosition = base.transform.localPosition * (1f / base.transform.localScale.x);
+		this.m_weather.transform.localPosition = weatherPosition;
 		this.m_wasReflection = this.m_reflection.enabled;
 		// Planar reflection is turned off for this camera and put back in OnPostRender.
 		this.m_reflection.enabled = false;
 		if (this.m_gameState != null && this.m_gameState.m_billboardManager != null)
 		{
-			this.m_gameState.m_billboardManager.PrepareRealInstances(vector);
+			this.m_gameState.m_billboardManager.PrepareRealInstances(weatherPosition);
 		}
 		if (this.m_gameState != null && this.m_gameState.m_lightManager != null)
 		{
@@ -220,8 +220,8 @@ public class SecondaryCamera : MonoBehaviour
 	/// </summary>
 	private void OnMouseClick()
 	{
-		CameraController component = GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
-		component.position = this.m_centerPos;
+		CameraController cameraController = GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
+		cameraController.position = this.m_centerPos;
 	}
 
 	public GameState m_gameState;
