@@ -128,7 +128,7 @@ public class GraphPanel : FloatingWindow
             m_groupColors = new Dictionary<string, Color>();
             // The first six social groups are taken by casting the index to the enum, in the same
             // order as CitizenData.SocialGroupColors.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < CitizenData.SocialGroupCount; i++)
             {
                 m_groupColors.Add(((CitizenData.SocialGroup)i).ToString(), CitizenData.SocialGroupColors[i]);
             }
@@ -417,7 +417,6 @@ public class GraphPanel : FloatingWindow
                 }
                 else if (option_line)
                 {
-                    ControlGrid lineGrid = m_lineGrid;
                     int averageLine;
                     if (option_average || groupsNumber == 0)
                     {
@@ -427,7 +426,7 @@ public class GraphPanel : FloatingWindow
                     {
                         averageLine = 0;
                     }
-                    lineGrid.m_number = groupsNumber + averageLine;
+                    m_lineGrid.m_number = groupsNumber + averageLine;
                     m_lineGrid.Refresh();
                 }
                 // At least 1 so the scale division below never divides by zero on an all-zero
@@ -582,7 +581,7 @@ public class GraphPanel : FloatingWindow
                 }
                 // The drawn height uses the rounded spacing plus one pixel per line, so it can be
                 // slightly under 250.
-                float axisRange = (float)(m_horizontalGrid.m_verticalSpace + 1) * (numCount - 1);
+                float axisRange = (m_horizontalGrid.m_verticalSpace + 1) * (numCount - 1);
                 float axisScale = axisRange / axisLimit;
                 if (option_percent)
                 {
@@ -651,12 +650,12 @@ public class GraphPanel : FloatingWindow
                         // Top filler fills from the top of the positive stack up to the top edge.
                         spriteHeights[barCount - 1] = ((((axisMin < 0) ? (axisRange * 0.5f) : axisRange) - (float)columnPos * axisScale) / axisRange);
                         spriteColors[barCount - 1] = new Color(0f, 0f, 0f, 0f);
-                        int groups = 1;
+                        int slot = 1;
                         if (groupsNumber == 0)
                         {
                             int singleValue = historyData.GetData((verticalCount - bar) * timeDiv + m_lastTime.Hour % timeDiv, timeDiv, graphLength);
-                            spriteHeights[groups] = (float)singleValue * axisScale / axisRange;
-                            spriteColors[groups++] = Color.white;
+                            spriteHeights[slot] = (float)singleValue * axisScale / axisRange;
+                            spriteColors[slot++] = Color.white;
                         }
                         else
                         {
@@ -667,8 +666,8 @@ public class GraphPanel : FloatingWindow
                                 int negativeValue = historyData.GetData(negativeEntry.Value, (verticalCount - bar) * timeDiv + m_lastTime.Hour % timeDiv, timeDiv, graphLength);
                                 if (negativeValue < 0)
                                 {
-                                    spriteHeights[groups] = (float)negativeValue * axisScale / axisRange;
-                                    spriteColors[groups++] = m_groupColors[negativeEntry.Key];
+                                    spriteHeights[slot] = (float)negativeValue * axisScale / axisRange;
+                                    spriteColors[slot++] = m_groupColors[negativeEntry.Key];
                                 }
                             }
                             foreach (KeyValuePair<string, HistoryData.Group> positiveEntry in historyData.m_groups)
@@ -678,8 +677,8 @@ public class GraphPanel : FloatingWindow
                                 // every slot gets set.
                                 if (positiveValue >= 0)
                                 {
-                                    spriteHeights[groups] = (float)positiveValue * axisScale / axisRange;
-                                    spriteColors[groups++] = m_groupColors[positiveEntry.Key];
+                                    spriteHeights[slot] = (float)positiveValue * axisScale / axisRange;
+                                    spriteColors[slot++] = m_groupColors[positiveEntry.Key];
                                 }
                             }
                         }
