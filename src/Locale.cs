@@ -53,7 +53,7 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 		/// </summary>
 		public void AddPartialPath(string path, bool resource)
 		{
-			bool flag = true;
+			bool isNewPath = true;
 			using (List<PartialLanguagePath>.Enumerator enumerator = m_paths.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
@@ -61,11 +61,11 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 					PartialLanguagePath current = enumerator.Current;
 					if (path == current.m_path)
 					{
-						flag = false;
+						isNewPath = false;
 					}
 				}
 			}
-			if (flag)
+			if (isNewPath)
 			{
 				m_paths.Add(new PartialLanguagePath(path, resource));
 			}
@@ -180,16 +180,16 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 
 	public string ListLocales()
 	{
-		string text = string.Empty;
+		string names = string.Empty;
 		for (int i = 0; i < m_languageLinkers.Count; i++)
 		{
-			text += m_languageLinkers[i].m_name;
+			names += m_languageLinkers[i].m_name;
 			if (i < m_languageLinkers.Count - 1)
 			{
-				text += " ";
+				names += " ";
 			}
 		}
-		return text;
+		return names;
 	}
 
 	public static string GetCurrentLocaleName()
@@ -212,12 +212,12 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 
 	public static string[] GetLocales()
 	{
-		string[] array = new string[instance.m_languageLinkers.Count];
+		string[] names = new string[instance.m_languageLinkers.Count];
 		for (int i = 0; i < instance.m_languageLinkers.Count; i++)
 		{
-			array[i] = instance.m_languageLinkers[i].m_name;
+			names[i] = instance.m_languageLinkers[i].m_name;
 		}
-		return array;
+		return names;
 	}
 
 	public static bool SetLocale(string language)
@@ -383,10 +383,10 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 	{
 		Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 		XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
-		LocaleData[] array;
+		LocaleData[] entries;
 		try
 		{
-			array = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+			entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
 		}
 		catch (Exception ex)
 		{
@@ -394,43 +394,42 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 			stream.Dispose();
 			return;
 		}
-		string text = null;
-		string text2 = null;
-		LocaleData[] array2 = array;
-		int num = 0;
+		string language = null;
+		string code = null;
+		int i = 0;
 		// Same scan as for the built-in resources: the file counts only when it names both the
 		// language and its ISO code.
-		while (num < array2.Length)
+		while (i < entries.Length)
 		{
-			LocaleData item = array2[num];
+			LocaleData item = entries[i];
 			if (item.m_id == "ID_LANGUAGE")
 			{
-				text = item.m_text;
-				if (text2 != null)
+				language = item.m_text;
+				if (code != null)
 				{
 					break;
 				}
 			}
 			else if (item.m_id == "ID_LANGUAGE_ISO-639-1")
 			{
-				text2 = item.m_text;
-				if (text != null)
+				code = item.m_text;
+				if (language != null)
 				{
 					break;
 				}
 			}
-			num++;
+			i++;
 		}
-		if (text != null && text2 != null)
+		if (language != null && code != null)
 		{
-			LanguageLinker languageLinker = AddLanguageLinker(text, text2, path, false);
+			LanguageLinker languageLinker = AddLanguageLinker(language, code, path, false);
 			// When a data file belongs to the active language, that language is reloaded at once
 			// so the new part takes effect.
 			if (m_currentLanguageLinker != null && languageLinker.m_name == m_currentLanguageLinker.m_name)
 			{
 				SetLocale(m_currentLanguageLinker.m_name);
 			}
-			AllaNia.Log(LogLevel.Locale, "Found data for " + text);
+			AllaNia.Log(LogLevel.Locale, "Found data for " + language);
 		}
 		stream.Dispose();
 	}
@@ -483,9 +482,8 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 						try
 						{
 							XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
-							LocaleData[] array = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
-							LocaleData[] array2 = array;
-							foreach (LocaleData localeData in array2)
+							LocaleData[] entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+							foreach (LocaleData localeData in entries)
 							{
 								// Entries with an empty id are skipped. A repeated id keeps its
 								// first text, because Dictionary.Add throws and the catch drops
@@ -512,7 +510,7 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 						{
 							if (stream != null)
 							{
-								((IDisposable)stream).Dispose();
+								stream.Dispose();
 							}
 						}
 					}
@@ -523,25 +521,24 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 				}
 				else
 				{
-					Stream stream2 = new FileStream(current.m_path, FileMode.Open, FileAccess.Read);
+					Stream stream = new FileStream(current.m_path, FileMode.Open, FileAccess.Read);
 					try
 					{
-						XmlSerializer xmlSerializer2 = new XmlSerializer(typeof(LocaleData[]));
-						LocaleData[] array3 = (LocaleData[])xmlSerializer2.Deserialize(CreateSafeReader(stream2));
-						LocaleData[] array4 = array3;
-						foreach (LocaleData localeData2 in array4)
+						XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
+						LocaleData[] entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+						foreach (LocaleData localeData in entries)
 						{
-							if (localeData2.m_id != string.Empty)
+							if (localeData.m_id != string.Empty)
 							{
 								try
 								{
-									m_currentLocaleDictionary.Add(localeData2.m_id, FilterString(localeData2.m_text));
+									m_currentLocaleDictionary.Add(localeData.m_id, FilterString(localeData.m_text));
 								}
 								catch
 								{
-									if (localeData2.m_id != "ID_LANGUAGE")
+									if (localeData.m_id != "ID_LANGUAGE")
 									{
-										AllaNia.Error(LogLevel.Locale, "Duplicate entry found in " + current.m_path + " with " + localeData2.m_id + "(\"" + localeData2.m_text + "\")");
+										AllaNia.Error(LogLevel.Locale, "Duplicate entry found in " + current.m_path + " with " + localeData.m_id + "(\"" + localeData.m_text + "\")");
 									}
 								}
 							}
@@ -549,9 +546,9 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 					}
 					finally
 					{
-						if (stream2 != null)
+						if (stream != null)
 						{
-							((IDisposable)stream2).Dispose();
+							stream.Dispose();
 						}
 					}
 				}
@@ -563,74 +560,72 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 		if (ll.m_name != "English")
 		{
 			ll = ResolveLinkByLocale("English");
-			int num = 0;
+			int substitutedCount = 0;
 			if (ll != null)
 			{
-				using (List<LanguageLinker.PartialLanguagePath>.Enumerator enumerator2 = ll.m_paths.GetEnumerator())
+				using (List<LanguageLinker.PartialLanguagePath>.Enumerator enumerator = ll.m_paths.GetEnumerator())
 				{
-					while (enumerator2.MoveNext())
+					while (enumerator.MoveNext())
 					{
-						LanguageLinker.PartialLanguagePath current2 = enumerator2.Current;
-						if (current2.m_resource)
+						LanguageLinker.PartialLanguagePath current = enumerator.Current;
+						if (current.m_resource)
 						{
-							TextAsset textAsset2 = (TextAsset)Resources.Load(current2.m_path, typeof(TextAsset));
-							if (textAsset2 != null)
+							TextAsset textAsset = (TextAsset)Resources.Load(current.m_path, typeof(TextAsset));
+							if (textAsset != null)
 							{
-								Stream stream3 = new MemoryStream(textAsset2.bytes);
+								Stream stream = new MemoryStream(textAsset.bytes);
 								try
 								{
-									XmlSerializer xmlSerializer3 = new XmlSerializer(typeof(LocaleData[]));
-									LocaleData[] array5 = (LocaleData[])xmlSerializer3.Deserialize(CreateSafeReader(stream3));
-									LocaleData[] array6 = array5;
-									foreach (LocaleData localeData3 in array6)
+									XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
+									LocaleData[] entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+									foreach (LocaleData localeData in entries)
 									{
-										if (localeData3.m_id != string.Empty && !m_currentLocaleDictionary.ContainsKey(localeData3.m_id))
+										if (localeData.m_id != string.Empty && !m_currentLocaleDictionary.ContainsKey(localeData.m_id))
 										{
-											m_currentLocaleDictionary.Add(localeData3.m_id, FilterString(localeData3.m_text));
-											num++;
+											m_currentLocaleDictionary.Add(localeData.m_id, FilterString(localeData.m_text));
+											substitutedCount++;
 										}
 									}
 								}
 								finally
 								{
-									if (stream3 != null)
+									if (stream != null)
 									{
-										((IDisposable)stream3).Dispose();
+										stream.Dispose();
 									}
 								}
 							}
 						}
 						else
 						{
-							Stream stream4 = new FileStream(current2.m_path, FileMode.Open, FileAccess.Read);
+							Stream stream = new FileStream(current.m_path, FileMode.Open, FileAccess.Read);
 							try
 							{
-								XmlSerializer xmlSerializer4 = new XmlSerializer(typeof(LocaleData[]));
-								LocaleData[] array7 = (LocaleData[])xmlSerializer4.Deserialize(CreateSafeReader(stream4));
-								LocaleData[] array8 = array7;
-								foreach (LocaleData localeData4 in array8)
+								XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
+								LocaleData[] entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+								foreach (LocaleData localeData in entries)
 								{
-									if (localeData4.m_id != string.Empty && !m_currentLocaleDictionary.ContainsKey(localeData4.m_id))
+									if (localeData.m_id != string.Empty && !m_currentLocaleDictionary.ContainsKey(localeData.m_id))
 									{
-										m_currentLocaleDictionary.Add(localeData4.m_id, FilterString(localeData4.m_text));
-										num++;
+										m_currentLocaleDictionary.Add(localeData.m_id, FilterString(localeData.m_text));
+										substitutedCount++;
 									}
 								}
 							}
 							finally
 							{
-								if (stream4 != null)
+								if (stream != null)
 								{
-									((IDisposable)stream4).Dispose();
+									stream.Dispose();
 								}
 							}
 						}
 					}
 				}
 			}
-			if (num != 0)
+			if (substitutedCount != 0)
 			{
-				AllaNia.Warn(LogLevel.Locale, num + " missings strings substituted with English!");
+				AllaNia.Warn(LogLevel.Locale, substitutedCount + " missings strings substituted with English!");
 			}
 		}
 		// Each of these copies the first id's text to the second id only when the second id is
@@ -643,16 +638,16 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 		// the separator entries as well.
 		m_currentCultureInfo = new CultureInfo(CultureInfo.CurrentCulture.LCID);
 		m_currentCultureInfo.NumberFormat.NumberDecimalSeparator = Get("ID_DECIMAL_SEPARATOR");
-		string text = Get("ID_GROUP_SEPARATOR");
+		string groupSeparator = Get("ID_GROUP_SEPARATOR");
 		// "{SPACE}" stands for a plain space because a bare space would not survive as text in the
 		// data file.
-		if (text == "{SPACE}")
+		if (groupSeparator == "{SPACE}")
 		{
 			m_currentCultureInfo.NumberFormat.NumberGroupSeparator = " ";
 		}
 		else
 		{
-			m_currentCultureInfo.NumberFormat.NumberGroupSeparator = text;
+			m_currentCultureInfo.NumberFormat.NumberGroupSeparator = groupSeparator;
 		}
 		return true;
 	}
@@ -675,15 +670,15 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 	/// </summary>
 	private LanguageLinker AddLanguageLinker(string language, string code, string path, bool resource)
 	{
-		bool flag = false;
+		bool isNewLanguage = false;
 		LanguageLinker languageLinker = ResolveLinkByLocale(language);
 		if (languageLinker == null)
 		{
 			languageLinker = new LanguageLinker(language, code);
-			flag = true;
+			isNewLanguage = true;
 		}
 		languageLinker.AddPartialPath(path, resource);
-		if (flag)
+		if (isNewLanguage)
 		{
 			m_languageLinkers.Add(languageLinker);
 		}
@@ -696,63 +691,60 @@ public class Locale : Singleton<Locale>, FileWatcherInterface
 		// Data/Locale. A file whose ID_LANGUAGE matches a built-in language is added to that
 		// language's parts instead of becoming a new language.
 		m_languageLinkers.Clear();
-		UnityEngine.Object[] array = Resources.LoadAll("Locale");
-		UnityEngine.Object[] array2 = array;
-		foreach (UnityEngine.Object @object in array2)
+		UnityEngine.Object[] assets = Resources.LoadAll("Locale");
+		foreach (UnityEngine.Object asset in assets)
 		{
 			// Only assets named "strings_*" are read. Any other asset under Locale is reported and
 			// ignored.
-			if (@object.name.StartsWith("strings_"))
+			if (asset.name.StartsWith("strings_"))
 			{
-				TextAsset textAsset = Utilities.SafeCast<TextAsset>(@object);
+				TextAsset textAsset = Utilities.SafeCast<TextAsset>(asset);
 				if (textAsset != null)
 				{
 					Stream stream = new MemoryStream(textAsset.bytes);
 					XmlSerializer xmlSerializer = new XmlSerializer(typeof(LocaleData[]));
-					LocaleData[] array3 = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
-					string text = null;
-					string text2 = null;
-					LocaleData[] array4 = array3;
-					int num = 0;
+					LocaleData[] entries = (LocaleData[])xmlSerializer.Deserialize(CreateSafeReader(stream));
+					string language = null;
+					string code = null;
+					int i = 0;
 					// Scanning stops once both ID_LANGUAGE and ID_LANGUAGE_ISO-639-1 have been
 					// seen. A file lacking either one is not listed.
-					while (num < array4.Length)
+					while (i < entries.Length)
 					{
-						LocaleData localeData = array4[num];
+						LocaleData localeData = entries[i];
 						if (localeData.m_id == "ID_LANGUAGE")
 						{
-							text = localeData.m_text;
-							if (text2 != null)
+							language = localeData.m_text;
+							if (code != null)
 							{
 								break;
 							}
 						}
 						else if (localeData.m_id == "ID_LANGUAGE_ISO-639-1")
 						{
-							text2 = localeData.m_text;
-							if (text != null)
+							code = localeData.m_text;
+							if (language != null)
 							{
 								break;
 							}
 						}
-						num++;
+						i++;
 					}
-					if (text != null && text2 != null)
+					if (language != null && code != null)
 					{
-						AddLanguageLinker(text, text2, "Locale/" + textAsset.name, true);
-						AllaNia.Log(LogLevel.Locale, "Found Resource for " + text);
+						AddLanguageLinker(language, code, "Locale/" + textAsset.name, true);
+						AllaNia.Log(LogLevel.Locale, "Found Resource for " + language);
 					}
 				}
 			}
 			else
 			{
-				AllaNia.Warn(LogLevel.Locale, "Ignoring " + @object.name + "(This file does not belong here)");
+				AllaNia.Warn(LogLevel.Locale, "Ignoring " + asset.name + "(This file does not belong here)");
 			}
 		}
 		DirectoryInfo directoryInfo = new DirectoryInfo(Application.dataPath + "/Data/Locale");
 		FileInfo[] files = directoryInfo.GetFiles("*.xml");
-		FileInfo[] array5 = files;
-		foreach (FileInfo fileInfo in array5)
+		foreach (FileInfo fileInfo in files)
 		{
 			AddLocale(fileInfo.FullName);
 		}
