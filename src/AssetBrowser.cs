@@ -398,15 +398,15 @@ public class AssetBrowser : ToolBase
 		{
 			return null;
 		}
-		int num = Mathf.RoundToInt(size.width);
-		int num2 = Mathf.RoundToInt(size.height);
+		int width = Mathf.RoundToInt(size.width);
+		int height = Mathf.RoundToInt(size.height);
 		// The render texture is released before resizing because its size can't change while it is
 		// created. The next render recreates it at the new size.
-		if (m_previewTexture.width != num || m_previewTexture.height != num2)
+		if (m_previewTexture.width != width || m_previewTexture.height != height)
 		{
 			m_previewTexture.Release();
-			m_previewTexture.width = num;
-			m_previewTexture.height = num2;
+			m_previewTexture.width = width;
+			m_previewTexture.height = height;
 		}
 		ContentInfo selected = GetSelected();
 		if (selected != null)
@@ -468,10 +468,10 @@ public class AssetBrowser : ToolBase
 					if (m_previewObject != null)
 					{
 						Utilities.SetLayerRecursively(m_previewObject.transform, LayerMask.NameToLayer("Preview"));
-						Light[] componentsInChildren = m_previewObject.GetComponentsInChildren<Light>();
-						foreach (Light obj in componentsInChildren)
+						Light[] lights = m_previewObject.GetComponentsInChildren<Light>();
+						foreach (Light light in lights)
 						{
-							obj.cullingMask |= 1 << LayerMask.NameToLayer("Preview");
+							light.cullingMask |= 1 << LayerMask.NameToLayer("Preview");
 						}
 						m_previewObject.transform.parent = m_sceneContainer;
 					}
@@ -481,28 +481,28 @@ public class AssetBrowser : ToolBase
 				}
 				else if (selected.m_dataStore is RoadTypeDataStore)
 				{
-					RoadTool component = GetComponent<RoadTool>();
+					RoadTool roadTool = GetComponent<RoadTool>();
 					m_previewPlaneObject.renderer.material.mainTexture = null;
 					m_previewPlaneObject.renderer.material.SetTexture("_BumpMap", null);
 					m_previewPlaneObject.renderer.material.SetFloat("_Shininess", 0f);
 					m_previewPlaneObject.transform.localScale = Vector3.one * 15f;
 					RoadData roadData = new RoadData();
-					roadData.m_typeInfo = component.CurrentTypeInfo;
-					roadData.m_type = component.CurrentType;
+					roadData.m_typeInfo = roadTool.CurrentTypeInfo;
+					roadData.m_type = roadTool.CurrentType;
 					roadData.m_segments = new RoadSegmentData[1];
 					roadData.m_segments[0] = new RoadSegmentData();
 					// Road preview length is at least 12288 fixed-point units, or the road type's
 					// width if that is larger, so wide roads still show as longer than wide.
-					int num3 = Mathf.Max(12288, roadData.m_type.GetWidth());
-					roadData.m_segments[0].m_length = num3;
+					int roadLength = Mathf.Max(12288, roadData.m_type.GetWidth());
+					roadData.m_segments[0].m_length = roadLength;
 					// The four control points sit on the z axis at -L/2, -L/4, L/4 and L/2, so the
 					// segment is straight and centred on the origin. With L = 12288 they are
 					// -6144, -3072, 3072 and 6144.
-					roadData.m_segments[0].m_v1 = new FixedVector3D(0, 0, -num3 >> 1);
-					roadData.m_segments[0].m_v2 = new FixedVector3D(0, 0, -num3 >> 2);
-					roadData.m_segments[0].m_v3 = new FixedVector3D(0, 0, num3 >> 2);
-					roadData.m_segments[0].m_v4 = new FixedVector3D(0, 0, num3 >> 1);
-					roadData.m_length = num3;
+					roadData.m_segments[0].m_v1 = new FixedVector3D(0, 0, -roadLength >> 1);
+					roadData.m_segments[0].m_v2 = new FixedVector3D(0, 0, -roadLength >> 2);
+					roadData.m_segments[0].m_v3 = new FixedVector3D(0, 0, roadLength >> 2);
+					roadData.m_segments[0].m_v4 = new FixedVector3D(0, 0, roadLength >> 1);
+					roadData.m_length = roadLength;
 					roadData.UpdateLaneData(true, true);
 					// Regular and bus lanes are set to a single direction after lane data is
 					// built. UpdateLaneData would overwrite this if it ran later.
@@ -519,8 +519,8 @@ public class AssetBrowser : ToolBase
 					roadData.SetVisible(true);
 					m_previewObject = roadData.m_mapObject.gameObject;
 					Utilities.SetLayerRecursively(m_previewObject.transform, LayerMask.NameToLayer("Preview"));
-					Light[] componentsInChildren = m_previewObject.GetComponentsInChildren<Light>();
-					foreach (Light light in componentsInChildren)
+					Light[] lights = m_previewObject.GetComponentsInChildren<Light>();
+					foreach (Light light in lights)
 					{
 						light.cullingMask |= 1 << LayerMask.NameToLayer("Preview");
 					}
@@ -549,41 +549,41 @@ public class AssetBrowser : ToolBase
 				m_sceneContainer.gameObject.SetActiveRecursively(true);
 				// The fallback distance of 10 applies only when no renderer is found, and then
 				// nothing is rendered.
-				float num4 = 10f;
-				Renderer componentInChildren = go.GetComponentInChildren<Renderer>();
-				if (componentInChildren != null)
+				float cameraDistance = 10f;
+				Renderer previewRenderer = go.GetComponentInChildren<Renderer>();
+				if (previewRenderer != null)
 				{
-					AllaNia.DrawBounds(componentInChildren.bounds, Color.red);
+					AllaNia.DrawBounds(previewRenderer.bounds, Color.red);
 					// The camera distance scales with the largest bounds half-extent. For extents
 					// (3, 5, 2) and direction (2, 1.2, -1), the camera sits at center + (10, 6,
 					// -5).
-					num4 = Mathf.Max(Mathf.Max(componentInChildren.bounds.extents.x, componentInChildren.bounds.extents.y), componentInChildren.bounds.extents.z);
-					m_camera.transform.position = componentInChildren.bounds.center + m_cameraDirDist * num4;
-					m_camera.transform.LookAt(componentInChildren.bounds.center);
+					cameraDistance = Mathf.Max(Mathf.Max(previewRenderer.bounds.extents.x, previewRenderer.bounds.extents.y), previewRenderer.bounds.extents.z);
+					m_camera.transform.position = previewRenderer.bounds.center + m_cameraDirDist * cameraDistance;
+					m_camera.transform.LookAt(previewRenderer.bounds.center);
 					m_light.transform.position = m_camera.transform.position;
 					m_light.transform.rotation = m_camera.transform.rotation;
 					// Textures rotate the light around the plane so the normal map and specular
 					// change. Buildings and roads rotate the camera instead.
 					if (selected.m_dataStore is TextureDataStore)
 					{
-						m_light.transform.RotateAround(componentInChildren.bounds.center, Vector3.up, m_previewRotation);
+						m_light.transform.RotateAround(previewRenderer.bounds.center, Vector3.up, m_previewRotation);
 					}
 					else if (selected.m_dataStore is PlaceableDataStore)
 					{
-						m_camera.transform.RotateAround(componentInChildren.bounds.center, Vector3.up, m_previewRotation);
+						m_camera.transform.RotateAround(previewRenderer.bounds.center, Vector3.up, m_previewRotation);
 					}
 					else if (selected.m_dataStore is RoadTypeDataStore)
 					{
-						m_camera.transform.RotateAround(componentInChildren.bounds.center, Vector3.up, m_previewRotation);
+						m_camera.transform.RotateAround(previewRenderer.bounds.center, Vector3.up, m_previewRotation);
 					}
 					// The Weather-tagged object is looked up only until a Fog is found and then
 					// cached.
 					if (m_fog == null)
 					{
-						GameObject gameObject = GameObject.FindGameObjectWithTag("Weather");
-						if (gameObject != null)
+						GameObject weatherObject = GameObject.FindGameObjectWithTag("Weather");
+						if (weatherObject != null)
 						{
-							m_fog = gameObject.GetComponent<Fog>();
+							m_fog = weatherObject.GetComponent<Fog>();
 						}
 					}
 					// Scene fog and ambient light are global, so they are overridden only for this
@@ -634,9 +634,9 @@ public class AssetBrowser : ToolBase
 		{
 			AllaNia.Error(LogLevel.Core, ex.Message + "\n" + ex.StackTrace);
 		}
-		for (ObjectData objectData = o.m_children; objectData != null; objectData = objectData.m_nextChild)
+		for (ObjectData child = o.m_children; child != null; child = child.m_nextChild)
 		{
-			GenerateMesh(objectData);
+			GenerateMesh(child);
 		}
 	}
 
@@ -663,16 +663,16 @@ public class AssetBrowser : ToolBase
 	/// </summary>
 	private int CreateGUIContents()
 	{
-		int num = 0;
+		int assetCount = 0;
 		ContentInfo selected = GetSelected();
 		// The selected name is captured before the list is cleared, because GetSelected reads from
 		// m_info.
-		string b = (selected != null) ? selected.m_guiContent.text : string.Empty;
+		string selectedName = (selected != null) ? selected.m_guiContent.text : string.Empty;
 		m_info.Clear();
 		m_selected = 0;
-		HashSet<string> hashSet = new HashSet<string>();
-		HashSet<string> hashSet2 = new HashSet<string>();
-		int num2 = 0;
+		HashSet<string> types = new HashSet<string>();
+		HashSet<string> categories = new HashSet<string>();
+		int index = 0;
 		foreach (DataStore datastore in m_datastores)
 		{
 			TextureDataStore textureDataStore = Utilities.SafeCast<TextureDataStore>(datastore);
@@ -680,55 +680,52 @@ public class AssetBrowser : ToolBase
 			AssetDataStore assetDataStore;
 			if (textureDataStore != null)
 			{
-				// num2 restarts for each store so it matches that store's array index. It is
+				// index restarts for each store so it matches that store's array index. It is
 				// incremented even for skipped items so indices stay aligned.
-				num2 = 0;
-				TextureDataStore.TextureInfo[] texturesInfo = textureDataStore.m_texturesInfo;
-				foreach (TextureDataStore.TextureInfo textureInfo in texturesInfo)
+				index = 0;
+				foreach (TextureDataStore.TextureInfo textureInfo in textureDataStore.m_texturesInfo)
 				{
 					if (!textureInfo.m_internalOnly)
 					{
-						string item = "Texture";
-						if (m_selectedType == string.Empty || m_selectedType == item)
+						string type = "Texture";
+						if (m_selectedType == string.Empty || m_selectedType == type)
 						{
-							m_info.Add(new ContentInfo(new GUIContent(textureInfo.m_name, textureInfo.m_texture, textureInfo.m_name), datastore, num2));
+							m_info.Add(new ContentInfo(new GUIContent(textureInfo.m_name, textureInfo.m_texture, textureInfo.m_name), datastore, index));
 						}
-						hashSet.Add(item);
+						types.Add(type);
 					}
-					num2++;
-					num++;
+					index++;
+					assetCount++;
 				}
 			}
 			else if ((detailTextureDataStore = Utilities.SafeCast<DetailTextureDataStore>(datastore)) != null)
 			{
-				num2 = 0;
-				DetailTextureDataStore.TextureInfo[] texturesInfo2 = detailTextureDataStore.m_texturesInfo;
-				foreach (DetailTextureDataStore.TextureInfo textureInfo2 in texturesInfo2)
+				index = 0;
+				foreach (DetailTextureDataStore.TextureInfo textureInfo in detailTextureDataStore.m_texturesInfo)
 				{
-					string item2 = "Texture";
-					if (m_selectedType == string.Empty || m_selectedType == item2)
+					string type = "Texture";
+					if (m_selectedType == string.Empty || m_selectedType == type)
 					{
-						m_info.Add(new ContentInfo(new GUIContent(textureInfo2.m_name, textureInfo2.m_texture, textureInfo2.m_name), datastore, num2));
+						m_info.Add(new ContentInfo(new GUIContent(textureInfo.m_name, textureInfo.m_texture, textureInfo.m_name), datastore, index));
 					}
-					hashSet.Add(item2);
-					num2++;
-					num++;
+					types.Add(type);
+					index++;
+					assetCount++;
 				}
 			}
 			else if ((assetDataStore = Utilities.SafeCast<AssetDataStore>(datastore)) != null)
 			{
-				num2 = 0;
-				AssetDataStore.AssetInfo[] assetsInfo = assetDataStore.m_assetsInfo;
-				foreach (AssetDataStore.AssetInfo assetInfo in assetsInfo)
+				index = 0;
+				foreach (AssetDataStore.AssetInfo assetInfo in assetDataStore.m_assetsInfo)
 				{
 					string type = assetInfo.m_gameObject.GetType().ToString();
 					if (m_selectedType == string.Empty || m_selectedType == type)
 					{
-						m_info.Add(new ContentInfo(new GUIContent(assetInfo.m_name, ThumbnailManager.GetPreview(assetInfo.m_gameObject, assetInfo), assetInfo.m_name), datastore, num2));
+						m_info.Add(new ContentInfo(new GUIContent(assetInfo.m_name, ThumbnailManager.GetPreview(assetInfo.m_gameObject, assetInfo), assetInfo.m_name), datastore, index));
 					}
-					hashSet.Add(type);
-					num2++;
-					num++;
+					types.Add(type);
+					index++;
+					assetCount++;
 				}
 			}
 			else
@@ -737,36 +734,36 @@ public class AssetBrowser : ToolBase
 				if (placeableDataStore != null)
 				{
 					int itemCount = placeableDataStore.GetItemCount();
-					num2 = 0;
-					while (num2 < itemCount)
+					index = 0;
+					while (index < itemCount)
 					{
-						PlaceableDataStore.PlaceableInfo item3 = placeableDataStore.GetItem(num2);
+						PlaceableDataStore.PlaceableInfo placeableInfo = placeableDataStore.GetItem(index);
 						// Depots, stops and pillars are excluded, and so are items the player
 						// doesn't own. Only accepted items count toward the returned total, unlike
 						// the other stores.
-						if (m_placeableType.IsInstanceOfType(item3.m_gameObject) && !(item3.m_gameObject is DepotObject) && !(item3.m_gameObject is StopObject) && !(item3.m_gameObject is PillarObject) && Singleton<PigsManager>.instance.OwnItem(item3.m_gameObject.m_storeItem, item3.m_gameObject.m_dlcApp))
+						if (m_placeableType.IsInstanceOfType(placeableInfo.m_gameObject) && !(placeableInfo.m_gameObject is DepotObject) && !(placeableInfo.m_gameObject is StopObject) && !(placeableInfo.m_gameObject is PillarObject) && Singleton<PigsManager>.instance.OwnItem(placeableInfo.m_gameObject.m_storeItem, placeableInfo.m_gameObject.m_dlcApp))
 						{
 							BuildingObject buildingObject;
-							string type2 = item3.m_gameObject.GetType().ToString();
-							string text = string.Empty;
+							string type = placeableInfo.m_gameObject.GetType().ToString();
+							string category = string.Empty;
 							// Only buildings with an area type add a category. Everything else has
 							// the empty category, so it is hidden once any category is chosen.
-							if ((buildingObject = (item3.m_gameObject as BuildingObject)) != null && buildingObject.m_areaType != CityData.AreaType.None)
+							if ((buildingObject = (placeableInfo.m_gameObject as BuildingObject)) != null && buildingObject.m_areaType != CityData.AreaType.None)
 							{
-								text = buildingObject.m_areaType.ToString();
-								hashSet2.Add(text);
+								category = buildingObject.m_areaType.ToString();
+								categories.Add(category);
 							}
-							if (m_selectedType == string.Empty || m_selectedType == type2)
+							if (m_selectedType == string.Empty || m_selectedType == type)
 							{
-								if (m_selectedCategory == string.Empty || m_selectedCategory == text)
+								if (m_selectedCategory == string.Empty || m_selectedCategory == category)
 								{
-									m_info.Add(new ContentInfo(new GUIContent(item3.m_gameObject.m_id, ThumbnailManager.GetPreview(item3.GetGameObject(), item3), item3.m_gameObject.m_id), datastore, num2));
+									m_info.Add(new ContentInfo(new GUIContent(placeableInfo.m_gameObject.m_id, ThumbnailManager.GetPreview(placeableInfo.GetGameObject(), placeableInfo), placeableInfo.m_gameObject.m_id), datastore, index));
 								}
 							}
-							hashSet.Add(type2);
-							num++;
+							types.Add(type);
+							assetCount++;
 						}
-						num2++;
+						index++;
 					}
 				}
 				else
@@ -774,21 +771,21 @@ public class AssetBrowser : ToolBase
 					RoadTypeDataStore roadTypeDataStore = Utilities.SafeCast<RoadTypeDataStore>(datastore);
 					if (roadTypeDataStore != null)
 					{
-						num2 = 0;
-						while (num2 < roadTypeDataStore.m_roadTypeInfo.Length)
+						index = 0;
+						while (index < roadTypeDataStore.m_roadTypeInfo.Length)
 						{
-							RoadTypeDataStore.RoadTypeInfo roadTypeInfo = roadTypeDataStore.m_roadTypeInfo[num2];
+							RoadTypeDataStore.RoadTypeInfo roadTypeInfo = roadTypeDataStore.m_roadTypeInfo[index];
 							if (!roadTypeInfo.m_internalOnly)
 							{
-								string text2 = roadTypeInfo.m_type.m_type.ToString();
-								if (m_selectedType == string.Empty || m_selectedType == text2)
+								string type = roadTypeInfo.m_type.m_type.ToString();
+								if (m_selectedType == string.Empty || m_selectedType == type)
 								{
-									m_info.Add(new ContentInfo(new GUIContent(roadTypeInfo.m_name, ThumbnailManager.GetPreview(roadTypeInfo, roadTypeInfo), roadTypeInfo.m_name), datastore, num2));
+									m_info.Add(new ContentInfo(new GUIContent(roadTypeInfo.m_name, ThumbnailManager.GetPreview(roadTypeInfo, roadTypeInfo), roadTypeInfo.m_name), datastore, index));
 								}
-								hashSet.Add(text2);
+								types.Add(type);
 							}
-							num++;
-							num2++;
+							assetCount++;
+							index++;
 						}
 					}
 					else
@@ -796,21 +793,20 @@ public class AssetBrowser : ToolBase
 						PersonDataStore personDataStore = Utilities.SafeCast<PersonDataStore>(datastore);
 						if (personDataStore != null)
 						{
-							num2 = 0;
-							PersonDataStore.PersonInfo[] personInfo = personDataStore.m_personInfo;
-							foreach (PersonDataStore.PersonInfo personInfo2 in personInfo)
+							index = 0;
+							foreach (PersonDataStore.PersonInfo personInfo in personDataStore.m_personInfo)
 							{
-								if (!personInfo2.m_internalOnly)
+								if (!personInfo.m_internalOnly)
 								{
-									string item4 = "Person";
-									if (m_selectedType == string.Empty || m_selectedType == item4)
+									string type = "Person";
+									if (m_selectedType == string.Empty || m_selectedType == type)
 									{
-										m_info.Add(new ContentInfo(new GUIContent(personInfo2.m_name, ThumbnailManager.GetPreview(personInfo2, personInfo2), personInfo2.m_name), datastore, num2));
+										m_info.Add(new ContentInfo(new GUIContent(personInfo.m_name, ThumbnailManager.GetPreview(personInfo, personInfo), personInfo.m_name), datastore, index));
 									}
-									hashSet.Add(item4);
+									types.Add(type);
 								}
-								num2++;
-								num++;
+								index++;
+								assetCount++;
 							}
 						}
 					}
@@ -821,40 +817,40 @@ public class AssetBrowser : ToolBase
 		// Slot 0 is "any", with an empty filter value. Type and category lists are rebuilt from
 		// what the stores contain, and the filter index is recovered by name because the set order
 		// may change.
-		m_typeStrings = new string[hashSet.Count + 1];
-		m_typeTypes = new string[hashSet.Count + 1];
+		m_typeStrings = new string[types.Count + 1];
+		m_typeTypes = new string[types.Count + 1];
 		m_typeFilter = 0;
 		m_typeStrings[0] = Locale.Get("GUI_ITEM_ANY");
 		m_typeTypes[0] = string.Empty;
-		int num3 = 1;
-		foreach (string item5 in hashSet)
+		int slot = 1;
+		foreach (string type in types)
 		{
-			if (m_selectedType == item5)
+			if (m_selectedType == type)
 			{
-				m_typeFilter = num3;
+				m_typeFilter = slot;
 			}
-			m_typeStrings[num3] = Locale.Get("GUI_ITEM_" + item5);
-			m_typeTypes[num3] = item5;
-			num3++;
+			m_typeStrings[slot] = Locale.Get("GUI_ITEM_" + type);
+			m_typeTypes[slot] = type;
+			slot++;
 		}
 		// If the previous type no longer exists, the index stays 0 and the filter falls back to
 		// "any".
 		m_selectedType = m_typeTypes[m_typeFilter];
-		m_categoryStrings = new string[hashSet2.Count + 1];
-		m_categoryTypes = new string[hashSet2.Count + 1];
+		m_categoryStrings = new string[categories.Count + 1];
+		m_categoryTypes = new string[categories.Count + 1];
 		m_categoryFilter = 0;
 		m_categoryStrings[0] = Locale.Get("GUI_ITEM_ANY");
 		m_categoryTypes[0] = string.Empty;
-		num3 = 1;
-		foreach (string item6 in hashSet2)
+		slot = 1;
+		foreach (string category in categories)
 		{
-			if (m_selectedCategory == item6)
+			if (m_selectedCategory == category)
 			{
-				m_categoryFilter = num3;
+				m_categoryFilter = slot;
 			}
-			m_categoryStrings[num3] = Locale.Get("GUI_ITEM_" + item6);
-			m_categoryTypes[num3] = item6;
-			num3++;
+			m_categoryStrings[slot] = Locale.Get("GUI_ITEM_" + category);
+			m_categoryTypes[slot] = category;
+			slot++;
 		}
 		m_selectedCategory = m_categoryTypes[m_categoryFilter];
 		try
@@ -867,23 +863,23 @@ public class AssetBrowser : ToolBase
 				// An empty result returns without SetSelected, so m_selected stays 0 and
 				// GetSelected returns null.
 				m_guiContent = new GUIContent[0];
-				return num;
+				return assetCount;
 			}
 			List<GUIContent> list = new List<GUIContent>();
-			foreach (ContentInfo item7 in m_info)
+			foreach (ContentInfo contentInfo in m_info)
 			{
-				list.Add(item7.m_guiContent);
+				list.Add(contentInfo.m_guiContent);
 			}
 			m_guiContent = list.ToArray();
-			SetSelected(b);
+			SetSelected(selectedName);
 		}
 		catch (Exception ex)
 		{
 			AllaNia.Error(LogLevel.Editor, ex.Message + "\n" + ex.StackTrace);
 			m_guiContent = m_info.Select((ContentInfo info) => info.m_guiContent).ToArray();
-			SetSelected(b);
+			SetSelected(selectedName);
 		}
-		return num;
+		return assetCount;
 	}
 
 	/// <summary>
@@ -892,19 +888,19 @@ public class AssetBrowser : ToolBase
 	/// </summary>
 	private static int SelectionGrid(int selected, GUIContent[] contents, int horizontalItems, string emptyString)
 	{
-		int num = 0;
+		int selection = 0;
 		if (contents != null && contents.Length != 0)
 		{
 			float xCount = horizontalItems;
-			int num2 = (int)Mathf.Ceil((float)contents.Length / xCount);
-			Rect rect = GUILayoutUtility.GetAspectRect(xCount / (float)num2);
-			num = GUI.SelectionGrid(rect, selected, contents, horizontalItems, "SelectionGrid");
+			int rowCount = (int)Mathf.Ceil((float)contents.Length / xCount);
+			Rect rect = GUILayoutUtility.GetAspectRect(xCount / (float)rowCount);
+			selection = GUI.SelectionGrid(rect, selected, contents, horizontalItems, "SelectionGrid");
 		}
 		else
 		{
 			GUILayout.Label(emptyString);
 		}
-		return Mathf.Max(0, num);
+		return Mathf.Max(0, selection);
 	}
 
 	public override void OnToolGUI()
@@ -915,7 +911,7 @@ public class AssetBrowser : ToolBase
 		}
 		GUI.skin = m_editorGUISkin;
 		Event current = Event.current;
-		int num = 0;
+		int assetCount = 0;
 		if (m_horizontalLayout)
 		{
 			if (!m_minimized)
@@ -956,7 +952,7 @@ public class AssetBrowser : ToolBase
 				}
 				CreateGUIContents();
 			}
-			GUILayout.Label(string.Format(Locale.Get("ID_ASSETCOUNT_PATTERN"), m_datastores.Count, num));
+			GUILayout.Label(string.Format(Locale.Get("ID_ASSETCOUNT_PATTERN"), m_datastores.Count, assetCount));
 			if (GUILayout.Button(GUIResources.assetBrowser_VerticalLayoutIcon, GUI.skin.box, GUILayout.Width(27f), GUILayout.Height(27f)))
 			{
 				m_horizontalLayout = false;
@@ -990,12 +986,12 @@ public class AssetBrowser : ToolBase
 			GUILayout.EndHorizontal();
 			GUILayout.BeginHorizontal();
 			GUILayout.Label(Locale.Get("ID_SEARCH"));
-			string searchString2 = m_searchString;
+			string searchString = m_searchString;
 			m_searchString = GUILayout.TextField(m_searchString, GUILayout.MinWidth(130f));
 			GUILayout.EndHorizontal();
 			GUILayout.BeginHorizontal();
 			GUILayout.Label(Locale.Get("ID_TYPE"));
-			int typeFilter2 = m_typeFilter;
+			int typeFilter = m_typeFilter;
 			if (m_typeStrings != null)
 			{
 				m_typeFilter = DropDownMenu.Show(m_dropdownDummy, 0, m_typeFilter, m_typeStrings);
@@ -1003,36 +999,36 @@ public class AssetBrowser : ToolBase
 			GUILayout.EndHorizontal();
 			GUILayout.BeginHorizontal();
 			GUILayout.Label(Locale.Get("ID_CATEGORY"));
-			int categoryFilter2 = m_categoryFilter;
+			int categoryFilter = m_categoryFilter;
 			if (m_categoryStrings != null)
 			{
 				m_categoryFilter = DropDownMenu.Show(m_dropdownDummy, 1, m_categoryFilter, m_categoryStrings);
 			}
 			GUILayout.EndHorizontal();
-			if (m_typeFilter != typeFilter2 || m_categoryFilter != categoryFilter2 || m_searchString != searchString2 || m_guiContent == null)
+			if (m_typeFilter != typeFilter || m_categoryFilter != categoryFilter || m_searchString != searchString || m_guiContent == null)
 			{
-				if (m_typeFilter != typeFilter2)
+				if (m_typeFilter != typeFilter)
 				{
 					m_selectedType = m_typeTypes[m_typeFilter];
 				}
-				if (m_categoryFilter != categoryFilter2)
+				if (m_categoryFilter != categoryFilter)
 				{
 					m_selectedCategory = m_categoryTypes[m_categoryFilter];
 				}
 				CreateGUIContents();
 			}
 			GUILayout.BeginHorizontal();
-			GUILayout.Label(string.Format(Locale.Get("ID_ASSETCOUNT_PATTERN"), m_datastores.Count, num));
+			GUILayout.Label(string.Format(Locale.Get("ID_ASSETCOUNT_PATTERN"), m_datastores.Count, assetCount));
 			GUILayout.EndHorizontal();
 			m_scrollPos = GUILayout.BeginScrollView(m_scrollPos);
 			m_selected = SelectionGrid(m_selected, m_guiContent, 3, string.Empty);
 			GUILayout.EndScrollView();
 			GUILayout.EndArea();
 		}
-		Rect value = m_rect;
+		Rect titleBar = m_rect;
 		// Only the title bar strip, as tall as the window's top padding, toggles minimized state.
-		value.height = GUI.skin.window.padding.top;
-		if (current.type == EventType.mouseDown && value.Contains(current.mousePosition))
+		titleBar.height = GUI.skin.window.padding.top;
+		if (current.type == EventType.mouseDown && titleBar.Contains(current.mousePosition))
 		{
 			m_minimized = !m_minimized;
 		}
@@ -1054,8 +1050,8 @@ public class AssetBrowser : ToolBase
 				ContentInfo selected = GetSelected();
 				if (selected != null)
 				{
-					GameObject gameObject = new GameObject("DragObject");
-					gameObject.AddComponent<DragThumbnail>().m_thumbnailInfo = selected;
+					GameObject dragObject = new GameObject("DragObject");
+					dragObject.AddComponent<DragThumbnail>().m_thumbnailInfo = selected;
 				}
 			}
 		}
