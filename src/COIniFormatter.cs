@@ -75,17 +75,17 @@ class COIniFormatter : IFormatter
 				// next class name without reading again.
 				if ((line == null) || (line.Length == 0))
 				{
-					bool b = false;
+					bool bracketed = false;
 					while (reader.Peek() >= 0)
 					{
 						line = reader.ReadLine();
-						b = false;
-						line = Utilities.RemoveLeadingAndTrailingChar(line,"[","]", out b);
-						if (b)
+						bracketed = false;
+						line = Utilities.RemoveLeadingAndTrailingChar(line,"[","]", out bracketed);
+						if (bracketed)
 							break;
 					}
 					// End of stream without finding any bracketed header ends the parse.
-					if (b == false)
+					if (bracketed == false)
 						break;
 				}
 
@@ -101,11 +101,11 @@ class COIniFormatter : IFormatter
 					line = reader.ReadLine();
 					line = line.Trim();
 
-					bool b = false;
-					line = Utilities.RemoveLeadingAndTrailingChar(line,"[","]", out b);
+					bool bracketed = false;
+					line = Utilities.RemoveLeadingAndTrailingChar(line,"[","]", out bracketed);
 					// A new bracketed header ends the current section and is carried over to the
 					// next loop pass.
-					if (b)
+					if (bracketed)
 					{
 						header = true;
 						break;
