@@ -123,8 +123,8 @@ public static class ValueConverter
 			float fq = 0.0f;
 			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
-			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
-			VoronoiGenerator.SlopeType s = (VoronoiGenerator.SlopeType)Enum.Parse (typeof(VoronoiGenerator.SlopeType), vals [3].Trim ());
+			PresetBase.BlendType blendType = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
+			VoronoiGenerator.SlopeType slopeType = (VoronoiGenerator.SlopeType)Enum.Parse (typeof(VoronoiGenerator.SlopeType), vals [3].Trim ());
 			if (int.TryParse (vals [4].Trim (), out iResult))
 				seed = iResult;
 			if (float.TryParse (vals [5].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
@@ -133,7 +133,7 @@ public static class ValueConverter
 				max = fResult;
 			if (float.TryParse (vals [7].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				fq = fResult;
-			preset = new VoronoiPreset (name, s, seed, min, max, fq, priority, b);
+			preset = new VoronoiPreset (name, slopeType, seed, min, max, fq, priority, blendType);
 		}
 		else
 			throw new FormatException ("VoronoiPreset parsing parameter not equal to 8 components");
@@ -162,14 +162,14 @@ public static class ValueConverter
 			int octaveCount = 0;
 			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
-			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
+			PresetBase.BlendType blendType = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			if (int.TryParse (vals [3].Trim (), out iResult))
 				seed = iResult;
 			if (float.TryParse (vals [4].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				fq = fResult;
 			if (int.TryParse (vals [5].Trim (), out iResult))
 				octaveCount = iResult;
-			preset = new PerlinPreset (name, seed, fq, octaveCount, priority, b);
+			preset = new PerlinPreset (name, seed, fq, octaveCount, priority, blendType);
 		}
 		else
 			throw new FormatException ("PerlinPreset parsing parameter not equal to 6 components");
@@ -196,12 +196,12 @@ public static class ValueConverter
 			float max = 0.0f;
 			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
-			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
+			PresetBase.BlendType blendType = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				min = fResult;
 			if (float.TryParse (vals [4].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				max = fResult;
-			preset = new NormalizePreset (name, min, max, priority, b);
+			preset = new NormalizePreset (name, min, max, priority, blendType);
 		}
 		else
 			throw new FormatException ("NormalizePreset parsing parameter not equal to 5 components");
@@ -227,10 +227,10 @@ public static class ValueConverter
 			float maxHeight = 0.0f;
 			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
-			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
+			PresetBase.BlendType blendType = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
 			if (float.TryParse (vals [3].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				maxHeight = fResult;
-			preset = new FractalPreset (name, maxHeight, priority, b);
+			preset = new FractalPreset (name, maxHeight, priority, blendType);
 		}
 		else
 			throw new FormatException ("FractalPreset parsing parameter not equal to 4 components");
@@ -257,11 +257,11 @@ public static class ValueConverter
 			int iterations = 0;
 			if (float.TryParse (vals [1].Trim (), NumberStyles.Float, CultureInfo.InvariantCulture, out fResult))
 				priority = fResult;
-			PresetBase.BlendType b = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
-			SmoothGenerator.Neighbourhood n = (SmoothGenerator.Neighbourhood)Enum.Parse (typeof(SmoothGenerator.Neighbourhood), vals [3].Trim ());
+			PresetBase.BlendType blendType = (PresetBase.BlendType)Enum.Parse (typeof(PresetBase.BlendType), vals [2].Trim ());
+			SmoothGenerator.Neighbourhood neighbourhood = (SmoothGenerator.Neighbourhood)Enum.Parse (typeof(SmoothGenerator.Neighbourhood), vals [3].Trim ());
 			if (int.TryParse (vals [4].Trim (), out iResult))
 				iterations = iResult;
-			preset = new SmoothPreset (name, n, iterations, priority, b);
+			preset = new SmoothPreset (name, neighbourhood, iterations, priority, blendType);
 		}
 		else
 			throw new FormatException ("SmoothPreset parsing parameter not equal to 5 components");
