@@ -143,17 +143,17 @@ public class PropData : PlacementData
         // name.
         while (true)
         {
-            string text = Locale.TryGet("OBJECT_NAME_" + prefix);
-            if (text != null)
+            string localizedName = Locale.TryGet("OBJECT_NAME_" + prefix);
+            if (localizedName != null)
             {
-                return text;
+                return localizedName;
             }
-            int num = prefix.LastIndexOf('-');
-            if (num == -1)
+            int dashIndex = prefix.LastIndexOf('-');
+            if (dashIndex == -1)
             {
                 break;
             }
-            prefix = prefix.Substring(0, num);
+            prefix = prefix.Substring(0, dashIndex);
         }
         return Locale.Get("GUI_ITEM_Prop");
     }
@@ -237,10 +237,10 @@ public class PropData : PlacementData
         {
             if (this.m_mapObject == null)
             {
-                bool flag;
+                bool isNew;
                 if (this.m_gameState == null)
                 {
-                    flag = true;
+                    isNew = true;
                     // With no game state there is no pool, so a plain instance is created and
                     // attached to the parent's object.
                     this.m_mapObject = ((GameObject) UnityEngine.Object.Instantiate(this.m_prefabObject.gameObject)).GetComponent<MapObject>();
@@ -251,13 +251,13 @@ public class PropData : PlacementData
                 }
                 else
                 {
-                    this.m_mapObject = this.m_gameState.m_instancePool.CreateInstance<PropObject>(this.m_prefabObject, out flag);
+                    this.m_mapObject = this.m_gameState.m_instancePool.CreateInstance<PropObject>(this.m_prefabObject, out isNew);
                     // Pooled instances can come back hidden, so they are made visible again.
                     if (!this.m_mapObject.renderer.enabled)
                     {
                         this.m_mapObject.SetVisible(this.m_gameState, true);
                     }
-                    if (flag)
+                    if (isNew)
                     {
                         // New instances are spread round-robin over 64 pool parents; the & 0x3f
                         // wraps the index from 63 back to 0.
@@ -274,10 +274,10 @@ public class PropData : PlacementData
                 // Only fresh instances get per-instance material copies and a light list; reused
                 // instances keep theirs. Every renderer shares the one m_mainMaterial field, so
                 // only the last copy is kept there.
-                if (flag)
+                if (isNew)
                 {
-                    MeshRenderer[] componentsInChildren = this.m_mapObject.gameObject.GetComponentsInChildren<MeshRenderer>();
-                    foreach (MeshRenderer renderer in componentsInChildren)
+                    MeshRenderer[] renderers = this.m_mapObject.gameObject.GetComponentsInChildren<MeshRenderer>();
+                    foreach (MeshRenderer renderer in renderers)
                     {
                         propObject.m_mainMaterial = UnityEngine.Object.Instantiate(renderer.sharedMaterial) as Material;
                         renderer.sharedMaterial = propObject.m_mainMaterial;
@@ -289,70 +289,70 @@ public class PropData : PlacementData
                 // white.
                 if ((propObject.m_mainMaterial != null) && (this.m_parent is StopData))
                 {
-                    StopData m_stop = ((StopData)this.m_parent).m_originalStop;
-                    Color color;
+                    StopData originalStop = ((StopData)this.m_parent).m_originalStop;
+                    Color color1;
                     Color color2;
                     if (this.m_parent.m_owner is CompanyData)
                     {
-                        CompanyData data = (CompanyData)this.m_parent.m_owner;
-                        color = FixedMath.ConvertColor(data.m_color1);
-                        color2 = FixedMath.ConvertColor(data.m_color2);
+                        CompanyData parentCompany = (CompanyData)this.m_parent.m_owner;
+                        color1 = FixedMath.ConvertColor(parentCompany.m_color1);
+                        color2 = FixedMath.ConvertColor(parentCompany.m_color2);
                     }
-                    else if ((m_stop != null) && (m_stop.m_owner is CompanyData))
+                    else if ((originalStop != null) && (originalStop.m_owner is CompanyData))
                     {
-                        CompanyData data2 = (CompanyData)m_stop.m_owner;
-                        color = FixedMath.ConvertColor(data2.m_color1);
-                        color2 = FixedMath.ConvertColor(data2.m_color2);
+                        CompanyData stopCompany = (CompanyData)originalStop.m_owner;
+                        color1 = FixedMath.ConvertColor(stopCompany.m_color1);
+                        color2 = FixedMath.ConvertColor(stopCompany.m_color2);
                     }
                     else if (m_gameState != null)
                     {
-                        color = FixedMath.ConvertColor(m_gameState.m_localPlayer.m_playerData.m_companyData.m_color1);
+                        color1 = FixedMath.ConvertColor(m_gameState.m_localPlayer.m_playerData.m_companyData.m_color1);
                         color2 = FixedMath.ConvertColor(m_gameState.m_localPlayer.m_playerData.m_companyData.m_color2);
                     }
                     else
                     {
-                        color = Color.white;
+                        color1 = Color.white;
                         color2 = Color.white;
                     }
-                    propObject.m_mainMaterial.SetColor("_MaskedColorR0", color);
+                    propObject.m_mainMaterial.SetColor("_MaskedColorR0", color1);
                     propObject.m_mainMaterial.SetColor("_MaskedColorG0", color2);
                 }
                 // A new instance has unknown light state, so the light pass below is forced to
                 // run.
                 this.m_lightsOn = 0;
             }
-            var m_mapObject = (PropObject)this.m_mapObject;
+            var mapObject = (PropObject)this.m_mapObject;
             // Fixed-point units are 1/1024 of a world unit, so x = 2048 becomes 2.0.
-            m_mapObject.transform.position = new Vector3(this.m_position.x * 0.0009765625f, this.m_position.y * 0.0009765625f, this.m_position.z * 0.0009765625f);
+            mapObject.transform.position = new Vector3(this.m_position.x * 0.0009765625f, this.m_position.y * 0.0009765625f, this.m_position.z * 0.0009765625f);
             // Only the low 16 bits of the angle count, mapped onto 360 degrees; for example,
             // 0x4000 gives 90 degrees.
-            m_mapObject.transform.rotation = Quaternion.AngleAxis(360f * (this.m_angle & 0xffff) * 0.000015258789f, Vector3.up);
-            if ((m_mapObject.m_lights != null) && (m_mapObject.m_lights.Length != 0))
+            mapObject.transform.rotation = Quaternion.AngleAxis(360f * (this.m_angle & 0xffff) * 0.000015258789f, Vector3.up);
+            if ((mapObject.m_lights != null) && (mapObject.m_lights.Length != 0))
             {
                 // Lights follow the road that is the parent or grandparent; props with no road are
                 // left alone.
-                RoadData m_parent = this.m_parent as RoadData;
-                if ((m_parent == null) && (this.m_parent != null))
+                RoadData road = this.m_parent as RoadData;
+                if ((road == null) && (this.m_parent != null))
                 {
-                    m_parent = this.m_parent.m_parent as RoadData;
+                    road = this.m_parent.m_parent as RoadData;
                 }
-                if (m_parent != null)
+                if (road != null)
                 {
                     // An activeState of 1 follows the road's light state, 2 forces the lights on,
                     // and any other value forces them off.
-                    bool flag2 = (this.m_activeState == 1) ? (m_parent.m_lightState == 2) : (this.m_activeState == 2);
-                    if (m_mapObject.m_mainMaterial != null)
+                    bool lightsOn = (this.m_activeState == 1) ? (road.m_lightState == 2) : (this.m_activeState == 2);
+                    if (mapObject.m_mainMaterial != null)
                     {
-                        m_mapObject.m_mainMaterial.SetColor("_MaskedColorR1", flag2 ? new Color(3f, 3f, 3f, 1f) : new Color(0f, 0f, 0f, 0f));
+                        mapObject.m_mainMaterial.SetColor("_MaskedColorR1", lightsOn ? new Color(3f, 3f, 3f, 1f) : new Color(0f, 0f, 0f, 0f));
                     }
                     // Lights are only switched when the wanted state differs from m_lightsOn,
                     // where 2 means on, 1 means off and 0 means unknown.
-                    if (this.m_gameState != null && (!flag2 || this.m_lightsOn != 2) && (flag2 || this.m_lightsOn != 1))
+                    if (this.m_gameState != null && (!lightsOn || this.m_lightsOn != 2) && (lightsOn || this.m_lightsOn != 1))
                     {
-                        foreach (UnityEngine.Light light in m_mapObject.m_lights)
+                        foreach (UnityEngine.Light light in mapObject.m_lights)
                         {
                             light.gameObject.active = (this.m_visible);
-                            if (flag2)
+                            if (lightsOn)
                             {
                                 this.m_gameState.m_lightManager.EnableLight(light);
                             }
@@ -362,7 +362,7 @@ public class PropData : PlacementData
                             }
                         }
                     }
-                    this.m_lightsOn = flag2 ? 2 : 1;
+                    this.m_lightsOn = lightsOn ? 2 : 1;
                 }
             }
             if ((this.m_animation != null) && (this.m_mapObject.animation != null))
@@ -382,10 +382,10 @@ public class PropData : PlacementData
     {
         if (this.m_gameState != null && this.m_mapObject != null)
         {
-            var m_mapObject = (PropObject)this.m_mapObject;
-            if ((this.m_gameState != null) && (m_mapObject.m_lights != null))
+            var mapObject = (PropObject)this.m_mapObject;
+            if ((this.m_gameState != null) && (mapObject.m_lights != null))
             {
-                foreach (UnityEngine.Light light in m_mapObject.m_lights)
+                foreach (UnityEngine.Light light in mapObject.m_lights)
                 {
                     // Lights are turned off before the instance goes back to the pool, so a reused
                     // instance does not keep them on.
@@ -393,7 +393,7 @@ public class PropData : PlacementData
                 }
             }
             this.m_mapObject.m_objectData = null;
-            this.m_gameState.m_instancePool.DestroyInstance(this.m_prefabObject, m_mapObject);
+            this.m_gameState.m_instancePool.DestroyInstance(this.m_prefabObject, mapObject);
             this.m_mapObject = null;
         }
         // The light state is reset, so the next creation switches the lights again.
@@ -421,7 +421,7 @@ public class PropData : PlacementData
 
     public override bool OverlapQuad(FixedVector2D a, FixedVector2D b, FixedVector2D c, FixedVector2D d, int minY, int maxY, ref FixedBounds3D area, int ignoreMin, int ignoreMax, bool checkAll)
     {
-        bool flag = false;
+        bool overlaps = false;
         FixedBounds3D bounds;
         bounds.minX = Mathf.Min(Mathf.Min(a.x, b.x), Mathf.Min(c.x, d.x));
         bounds.minY = minY;
@@ -447,10 +447,10 @@ public class PropData : PlacementData
                 {
                     return true;
                 }
-                flag = true;
+                overlaps = true;
             }
         }
-        return flag;
+        return overlaps;
     }
 
     public override bool OverlapObject(ObjectData o, ref FixedBounds3D area, bool checkAll)
@@ -474,7 +474,7 @@ public class PropData : PlacementData
         {
             return false;
         }
-        bool flag = false;
+        bool overlaps = false;
         if (this.m_bounds.Overlap(o.m_bounds))
         {
             FixedVector2D a = new FixedVector2D(this.m_bounds.minX, this.m_bounds.maxZ);
@@ -489,72 +489,72 @@ public class PropData : PlacementData
                 {
                     return true;
                 }
-                flag = true;
+                overlaps = true;
             }
         }
-        return flag;
+        return overlaps;
     }
 
     public override bool Raycast(Vector3 origin, Vector3 direction, ref float closest)
     {
         // The box is tested as five faces: four vertical sides of width 2r and height equal to the
         // bounds height, plus the bottom square. The nearest hit closer than closest wins.
-        Vector3 vector = origin - (Vector3) this.m_position;
-        float num = FixedMath.FixedToFloat(this.m_radius);
-        float num2 = FixedMath.FixedToFloat(this.m_radius << 1);
-        float num3 = FixedMath.FixedToFloat(this.m_bounds.maxY - this.m_bounds.minY);
-        bool flag = false;
-        float distance = COMath.LineRectIntersect3D(new Vector3(num2, 0f, 0f), new Vector3(0f, num3, 0f), vector + new Vector3(num, 0f, num), direction);
+        Vector3 localOrigin = origin - (Vector3) this.m_position;
+        float radius = FixedMath.FixedToFloat(this.m_radius);
+        float diameter = FixedMath.FixedToFloat(this.m_radius << 1);
+        float height = FixedMath.FixedToFloat(this.m_bounds.maxY - this.m_bounds.minY);
+        bool hit = false;
+        float distance = COMath.LineRectIntersect3D(new Vector3(diameter, 0f, 0f), new Vector3(0f, height, 0f), localOrigin + new Vector3(radius, 0f, radius), direction);
         if ((distance >= 0f) && (distance < closest))
         {
             closest = distance;
-            flag = true;
+            hit = true;
         }
-        distance = COMath.LineRectIntersect3D(new Vector3(num2, 0f, 0f), new Vector3(0f, num3, 0f), vector + new Vector3(num, 0f, -num), direction);
+        distance = COMath.LineRectIntersect3D(new Vector3(diameter, 0f, 0f), new Vector3(0f, height, 0f), localOrigin + new Vector3(radius, 0f, -radius), direction);
         if ((distance >= 0f) && (distance < closest))
         {
             closest = distance;
-            flag = true;
+            hit = true;
         }
-        distance = COMath.LineRectIntersect3D(new Vector3(0f, 0f, num2), new Vector3(0f, num3, 0f), vector + new Vector3(num, 0f, num), direction);
+        distance = COMath.LineRectIntersect3D(new Vector3(0f, 0f, diameter), new Vector3(0f, height, 0f), localOrigin + new Vector3(radius, 0f, radius), direction);
         if ((distance >= 0f) && (distance < closest))
         {
             closest = distance;
-            flag = true;
+            hit = true;
         }
-        distance = COMath.LineRectIntersect3D(new Vector3(0f, 0f, num2), new Vector3(0f, num3, 0f), vector + new Vector3(-num, 0f, num), direction);
+        distance = COMath.LineRectIntersect3D(new Vector3(0f, 0f, diameter), new Vector3(0f, height, 0f), localOrigin + new Vector3(-radius, 0f, radius), direction);
         if ((distance >= 0f) && (distance < closest))
         {
             closest = distance;
-            flag = true;
+            hit = true;
         }
-        distance = COMath.LineRectIntersect3D(new Vector3(num2, 0f, 0f), new Vector3(0f, 0f, num2), vector + new Vector3(num, 0f, num), direction);
+        distance = COMath.LineRectIntersect3D(new Vector3(diameter, 0f, 0f), new Vector3(0f, 0f, diameter), localOrigin + new Vector3(radius, 0f, radius), direction);
         if ((distance >= 0f) && (distance < closest))
         {
             closest = distance;
-            flag = true;
+            hit = true;
         }
-        return flag;
+        return hit;
     }
 
     public override void SetOverlayColor(bool enabled, Color color, float parameter)
     {
         if (this.m_mapObject)
         {
-            MeshRenderer component = (MeshRenderer)this.m_mapObject.gameObject.renderer;
+            MeshRenderer meshRenderer = (MeshRenderer)this.m_mapObject.gameObject.renderer;
             if (enabled)
             {
                 // The shared prefab material is copied before tinting, so other instances are not
                 // highlighted.
-                if (component.sharedMaterial == this.m_prefabObject.renderer.sharedMaterial)
+                if (meshRenderer.sharedMaterial == this.m_prefabObject.renderer.sharedMaterial)
                 {
-                    component.sharedMaterial = UnityEngine.Object.Instantiate(this.m_prefabObject.renderer.sharedMaterial) as Material;
+                    meshRenderer.sharedMaterial = UnityEngine.Object.Instantiate(this.m_prefabObject.renderer.sharedMaterial) as Material;
                 }
-                component.material.SetColor("_EmissiveColor", color);
+                meshRenderer.material.SetColor("_EmissiveColor", color);
             }
-            else if (component.sharedMaterial != this.m_prefabObject.renderer.sharedMaterial)
+            else if (meshRenderer.sharedMaterial != this.m_prefabObject.renderer.sharedMaterial)
             {
-                component.sharedMaterial.SetColor("_EmissiveColor", new Color(0f, 0f, 0f, 0f));
+                meshRenderer.sharedMaterial.SetColor("_EmissiveColor", new Color(0f, 0f, 0f, 0f));
             }
         }
     }
@@ -565,10 +565,10 @@ public class PropData : PlacementData
         // the free space in the array. For example, with density 256 and radius 0, 256 * 1024 >>
         // 18 gives 1.
         int particleCount = Mathf.Min((density * (0x400 + this.m_radius)) >> 0x12, positions.Length - count);
-        Vector3 vector = (Vector3) this.m_position;
+        Vector3 position = (Vector3) this.m_position;
         for (int i = 0; i < particleCount; i++)
         {
-            positions[count++] = vector;
+            positions[count++] = position;
         }
         base.EmitParticles(positions, ref count, density);
     }
