@@ -131,11 +131,11 @@ public class TerrainManager : MonoBehaviour
     return -1;
   }
   private string[] SaveTerrainTextures() {
-    string[] array = new string[m_textures.Length];
+    string[] names = new string[m_textures.Length];
     for (int index = 0; index < m_textures.Length; index++) {
-      array[index] = m_textures[index].m_name;
+      names[index] = m_textures[index].m_name;
     }
-    return array;
+    return names;
   }
   public TerrainManager.SerializableData serializableData {
     get {
@@ -214,7 +214,7 @@ public class TerrainManager : MonoBehaviour
       return;
     }
     Singleton<TerrainContainer>.instance.gameObject.layer = LayerMask.NameToLayer("Terrain");
-    Terrain[] array = new Terrain[m_tileCount * m_tileCount];
+    Terrain[] terrains = new Terrain[m_tileCount * m_tileCount];
     m_terrains = new TerrainController[m_tileCount * m_tileCount];
     GameObject terrainsGO = Singleton<TerrainContainer>.instance.gameObject;
     m_terrainHeightMap = new Texture2D(512, 512, TextureFormat.ARGB32, false, true);
@@ -234,7 +234,7 @@ public class TerrainManager : MonoBehaviour
         Terrain terrain = Terrain.CreateTerrainGameObject(terrainData).GetComponent<Terrain>();
         DontDestroyOnLoad(terrain.gameObject);
         TerrainController terrainController = terrain.gameObject.AddComponent<TerrainController>();
-        terrain.transform.parent = (Transform)terrainsGO.transform;
+        terrain.transform.parent = terrainsGO.transform;
         // The world origin sits at grid index m_resolution>>1. The tile is dropped by half of
         // m_terrainHeight so that heights below 0 can be shown.
         terrain.transform.position = new Vector3(FixedMath.FixedToFloat((
@@ -253,7 +253,7 @@ public class TerrainManager : MonoBehaviour
         terrainController.m_width = m_tileResolution;
         terrainController.m_length = m_tileResolution;
         terrainController.Initialize();
-        array[z * m_tileCount + x] = terrain;
+        terrains[z * m_tileCount + x] = terrain;
         m_terrains[z * m_tileCount + x] = terrainController;
       }
     }
@@ -262,34 +262,34 @@ public class TerrainManager : MonoBehaviour
     for (int z = 0; z < m_tileCount; z++) {
       for (int x = 0; x < m_tileCount; x++) {
         // The neighbor arguments are left, +z, right, -z. Tiles on the grid border get null.
-        array[z * m_tileCount + x].SetNeighbors(x > 0 ? array[z * m_tileCount + x - 1] : null,
-                                                z < m_tileCount - 1 ? array[(z + 1) * m_tileCount + x] : null,
-                                                x < m_tileCount - 1 ? array[z * m_tileCount + x + 1] : null,
-                                                z > 0 ? array[(z - 1) * m_tileCount + x] : null);
+        terrains[z * m_tileCount + x].SetNeighbors(x > 0 ? terrains[z * m_tileCount + x - 1] : null,
+                                                z < m_tileCount - 1 ? terrains[(z + 1) * m_tileCount + x] : null,
+                                                x < m_tileCount - 1 ? terrains[z * m_tileCount + x + 1] : null,
+                                                z > 0 ? terrains[(z - 1) * m_tileCount + x] : null);
       }
     }
     m_edgeMeshes = new Mesh[4];
     for (int i = 0; i < 4; i++) {
-      GameObject gameObject = UnityEngine.Object.Instantiate((UnityEngine.Object)m_edgePrefab) as GameObject;
-      DontDestroyOnLoad(gameObject);
-      gameObject.transform.parent = terrainsGO.transform;
+      GameObject edgeObject = UnityEngine.Object.Instantiate((UnityEngine.Object)m_edgePrefab) as GameObject;
+      DontDestroyOnLoad(edgeObject);
+      edgeObject.transform.parent = terrainsGO.transform;
       if (i == 0) {
         // Edge 0 is the -x wall, 1 is -z, 2 is +x and 3 is +z, each half the map span from the
         // center. UpdateEdge and Update use the same numbering.
-        gameObject.transform.localPosition = new Vector3(-FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1), 0f, 0f);
+        edgeObject.transform.localPosition = new Vector3(-FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1), 0f, 0f);
       }
       else if (i == 1) {
-        gameObject.transform.localPosition = new Vector3(0f, 0f, -FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1));
+        edgeObject.transform.localPosition = new Vector3(0f, 0f, -FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1));
       }
       else if (i == 2) {
-        gameObject.transform.localPosition = new Vector3(FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1), 0f, 0f);
+        edgeObject.transform.localPosition = new Vector3(FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1), 0f, 0f);
       }
       else if (i == 3) {
-        gameObject.transform.localPosition = new Vector3(0f, 0f, FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1));
+        edgeObject.transform.localPosition = new Vector3(0f, 0f, FixedMath.FixedToFloat((m_resolution - 1) * m_scale >> 1));
       }
-      MeshFilter component = gameObject.GetComponent<MeshFilter>();
+      MeshFilter meshFilter = edgeObject.GetComponent<MeshFilter>();
       m_edgeMeshes[i] = new Mesh();
-      component.mesh = m_edgeMeshes[i];
+      meshFilter.mesh = m_edgeMeshes[i];
     }
     // Each edge uses two vertices per grid column, one at the top and one at the bottom, and two
     // triangles per gap.
@@ -356,21 +356,21 @@ public class TerrainManager : MonoBehaviour
     EnsureBuffers();
     // The seed is unseeded, so every generated map is different.
     System.Random random = new System.Random();
-    PerlinGenerator.PerlinNoise2D perlinNoise2D = new PerlinGenerator.PerlinNoise2D(random, 21, 1f);
-    PerlinGenerator.PerlinNoise2D perlinNoise2D2 = new PerlinGenerator.PerlinNoise2D(random, 16, 1f);
-    PerlinGenerator.PerlinNoise2D perlinNoise2D3 = new PerlinGenerator.PerlinNoise2D(random, 5, 1f);
+    PerlinGenerator.PerlinNoise2D perlin16 = new PerlinGenerator.PerlinNoise2D(random, 21, 1f);
+    PerlinGenerator.PerlinNoise2D perlin32 = new PerlinGenerator.PerlinNoise2D(random, 16, 1f);
+    PerlinGenerator.PerlinNoise2D perlin256 = new PerlinGenerator.PerlinNoise2D(random, 5, 1f);
     for (int y = 0; y < m_resolution - 1; y++) {
       for (int x = 0; x < m_resolution - 1; x++) {
         // Perlin octaves with 16-, 32- and 256-cell periods. The fraction is the position inside
         // the cell, in steps of 1/period.
-        float num = (float)perlinNoise2D.GetInterpolatedPoint(x >> 4, (x >> 4) + 1, y >> 4, (y >> 4) + 1, (x & 15) * 0.0625f, (y & 15) * 0.0625f);
-        num += (float)random.NextDouble();
-        float num2 = (float)perlinNoise2D2.GetInterpolatedPoint(x >> 5, (x >> 5) + 1, y >> 5, (y >> 5) + 1, (x & 31) * 0.03125f, (y & 31) * 0.03125f);
-        float num3 = (float)perlinNoise2D3.GetInterpolatedPoint(x >> 8, (x >> 8) + 1, y >> 8, (y >> 8) + 1, (x & 255) * 0.00390625f, (y & 255) * 0.00390625f);
+        float noise16 = (float)perlin16.GetInterpolatedPoint(x >> 4, (x >> 4) + 1, y >> 4, (y >> 4) + 1, (x & 15) * 0.0625f, (y & 15) * 0.0625f);
+        noise16 += (float)random.NextDouble();
+        float noise32 = (float)perlin32.GetInterpolatedPoint(x >> 5, (x >> 5) + 1, y >> 5, (y >> 5) + 1, (x & 31) * 0.03125f, (y & 31) * 0.03125f);
+        float noise256 = (float)perlin256.GetInterpolatedPoint(x >> 8, (x >> 8) + 1, y >> 8, (y >> 8) + 1, (x & 255) * 0.00390625f, (y & 255) * 0.00390625f);
         // Packing per cell: the low byte is layer 1, the next byte is layer 2, then layer 3 (which
-        // only begins where num3*150 exceeds 100), and the top byte is roughly 128 plus noise.
+        // only begins where noise256*150 exceeds 100), and the top byte is roughly 128 plus noise.
         // Because of precedence, the 128 is added before the <<24.
-        m_baseAlphas[y, x] = 128u + (uint)(num * 15f) << 24 | (uint)(num2 * 120f) | (uint)(num3 * 100f) << 8 | (uint)Mathf.Max(0f, num3 * 150f - 100f) << 16;
+        m_baseAlphas[y, x] = 128u + (uint)(noise16 * 15f) << 24 | (uint)(noise32 * 120f) | (uint)(noise256 * 100f) << 8 | (uint)Mathf.Max(0f, noise256 * 150f - 100f) << 16;
       }
     }
     if (m_doubleBuffered) {
@@ -470,11 +470,10 @@ public class TerrainManager : MonoBehaviour
     }
     // Bit mask of the edges touched by a height block: 1 is x=0, 2 is z=0, 4 is far x and 8 is far
     // z. Each wall is rebuilt once per frame.
-    int num = 0;
+    int touchedEdges = 0;
     while (terrainModification != null) {
-      TerrainController[] terrains = m_terrains;
-      for (int i = 0; i < terrains.Length; i++) {
-        TerrainController terrainController = terrains[i];
+      for (int i = 0; i < m_terrains.Length; i++) {
+        TerrainController terrainController = m_terrains[i];
         if (terrainModification.m_heights != null) {
           terrainController.SetHeights(terrainModification.m_x, terrainModification.m_z, terrainModification.m_heights, false);
         }
@@ -485,31 +484,31 @@ public class TerrainManager : MonoBehaviour
       if (terrainModification.m_heights != null) {
         UpdateHeightMap(terrainModification.m_x, terrainModification.m_z, terrainModification.m_heights);
         if (terrainModification.m_x == 0) {
-          num |= 1;
+          touchedEdges |= 1;
         }
         if (terrainModification.m_z == 0) {
-          num |= 2;
+          touchedEdges |= 2;
         }
         if (terrainModification.m_x + terrainModification.m_heights.GetLength(1) == m_resolution) {
-          num |= 4;
+          touchedEdges |= 4;
         }
         if (terrainModification.m_z + terrainModification.m_heights.GetLength(0) == m_resolution) {
-          num |= 8;
+          touchedEdges |= 8;
         }
       }
       terrainModification = terrainModification.m_next;
     }
-    if (num != 0) {
-      if ((num & 1) != 0) {
+    if (touchedEdges != 0) {
+      if ((touchedEdges & 1) != 0) {
         UpdateEdge(0);
       }
-      if ((num & 2) != 0) {
+      if ((touchedEdges & 2) != 0) {
         UpdateEdge(1);
       }
-      if ((num & 4) != 0) {
+      if ((touchedEdges & 4) != 0) {
         UpdateEdge(2);
       }
-      if ((num & 8) != 0) {
+      if ((touchedEdges & 8) != 0) {
         UpdateEdge(3);
       }
     }
@@ -535,33 +534,33 @@ public class TerrainManager : MonoBehaviour
   /// the block are written. A pixel is 1 where the height is above -9216 and 0 where it is lower.
   /// </summary>
   private void UpdateHeightMap(int x, int z, int[,] heights) {
-    int num = x + 1 >> 2;
-    int num2 = z + 1 >> 2;
-    int num3 = x + heights.GetLength(1) - 3 >> 2;
-    int num4 = z + heights.GetLength(0) - 3 >> 2;
-    for (int i = num2; i <= num4; i++) {
-      for (int j = num; j <= num3; j++) {
+    int minPixelX = x + 1 >> 2;
+    int minPixelZ = z + 1 >> 2;
+    int maxPixelX = x + heights.GetLength(1) - 3 >> 2;
+    int maxPixelZ = z + heights.GetLength(0) - 3 >> 2;
+    for (int i = minPixelZ; i <= maxPixelZ; i++) {
+      for (int j = minPixelX; j <= maxPixelX; j++) {
         // Abs is needed because ModifyTerrainWithQuad stores negated values to mark cells it has
         // claimed.
-        int num5 = Mathf.Abs(heights[(i << 2) + 2 - z, (j << 2) + 2 - x]) - 4194304;
-        m_terrainHeightMap.SetPixel(j, i, new Color((num5 > -9216) ? 1f : 0f, 0f, 0f));
+        int height = Mathf.Abs(heights[(i << 2) + 2 - z, (j << 2) + 2 - x]) - 4194304;
+        m_terrainHeightMap.SetPixel(j, i, new Color((height > -9216) ? 1f : 0f, 0f, 0f));
       }
     }
     m_flushHeightMap = true;
   }
   private TerrainController GetTile(int x, int z) {
     // Clamping sends points outside the grid to the nearest border tile.
-    int num = Mathf.Clamp((x - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
-    int num2 = Mathf.Clamp((z - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
-    int num3 = num2 * m_tileCount + num;
-    return m_terrains[num3];
+    int tileX = Mathf.Clamp((x - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
+    int tileZ = Mathf.Clamp((z - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
+    int tileIndex = tileZ * m_tileCount + tileX;
+    return m_terrains[tileIndex];
   }
   private TerrainController GetTile(FixedVector3D worldPosition) {
     // Converts world fixed units to a grid index: add half the map span, then shift by the scale.
-    int num = Mathf.Clamp(((worldPosition.x + (m_resolution - 1 << m_scaleShift - 1) >> m_scaleShift) - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
-    int num2 = Mathf.Clamp(((worldPosition.z + (m_resolution - 1 << m_scaleShift - 1) >> m_scaleShift) - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
-    int num3 = num2 * m_tileCount + num;
-    return m_terrains[num3];
+    int tileX = Mathf.Clamp(((worldPosition.x + (m_resolution - 1 << m_scaleShift - 1) >> m_scaleShift) - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
+    int tileZ = Mathf.Clamp(((worldPosition.z + (m_resolution - 1 << m_scaleShift - 1) >> m_scaleShift) - m_tileOffset) / (m_tileResolution - 1), 0, m_tileCount - 1);
+    int tileIndex = tileZ * m_tileCount + tileX;
+    return m_terrains[tileIndex];
   }
   private float GetFinalHeight(int x, int z) {
     if (m_doubleBuffered) {
@@ -573,7 +572,7 @@ public class TerrainManager : MonoBehaviour
     return 0f;
   }
   private void UpdateEdge(int edge) {
-    Vector3 vector = Vector3.zero;
+    Vector3 normal = Vector3.zero;
     if (edge == 0) {
       for (int i = 0; i < m_resolution; i++) {
         float finalHeight = GetFinalHeight(0, i);
@@ -583,7 +582,7 @@ public class TerrainManager : MonoBehaviour
         m_edgeVertices[i << 1] = new Vector3(0f, finalHeight, z);
         m_edgeVertices[(i << 1) + 1] = new Vector3(0f, -4096f, z);
       }
-      vector = Vector3.left;
+      normal = Vector3.left;
     }
     else if (edge == 1) {
       for (int i = 0; i < m_resolution; i++) {
@@ -594,7 +593,7 @@ public class TerrainManager : MonoBehaviour
         m_edgeVertices[i << 1] = new Vector3(x, finalHeight, 0f);
         m_edgeVertices[(i << 1) + 1] = new Vector3(x, -4096f, 0f);
       }
-      vector = Vector3.back;
+      normal = Vector3.back;
     }
     else if (edge == 2) {
       for (int i = 0; i < m_resolution; i++) {
@@ -603,7 +602,7 @@ public class TerrainManager : MonoBehaviour
         m_edgeVertices[i << 1] = new Vector3(0f, finalHeight, z);
         m_edgeVertices[(i << 1) + 1] = new Vector3(0f, -4096f, z);
       }
-      vector = Vector3.right;
+      normal = Vector3.right;
     }
     else if (edge == 3) {
       for (int i = 0; i < m_resolution; i++) {
@@ -612,11 +611,11 @@ public class TerrainManager : MonoBehaviour
         m_edgeVertices[i << 1] = new Vector3(x, finalHeight, 0f);
         m_edgeVertices[(i << 1) + 1] = new Vector3(x, -4096f, 0f);
       }
-      vector = Vector3.forward;
+      normal = Vector3.forward;
     }
     for (int i = 0; i < m_resolution; i++) {
-      m_edgeNormals[i << 1] = vector;
-      m_edgeNormals[(i << 1) + 1] = vector;
+      m_edgeNormals[i << 1] = normal;
+      m_edgeNormals[(i << 1) + 1] = normal;
     }
     for (int i = 0; i < m_resolution; i++) {
       // The U coordinate repeats once every 8 grid cells along the wall.
@@ -682,15 +681,15 @@ public class TerrainManager : MonoBehaviour
       objectData.UpdateTerrain(false);
     }
     if (m_doubleBuffered) {
-      int[,] array = null;
-      uint[,] array2 = null;
+      int[,] heights = null;
+      uint[,] alphas = null;
       if (m_tempHeights != null) {
-        array = m_tempHeights;
+        heights = m_tempHeights;
         for (int k = 0; k < l; k++) {
           for (int j = 0; j < w; j++) {
             // Abs removes the claim sign, and the offset is taken off to get signed heights.
-            int num = Mathf.Abs(m_tempHeights[k, j]) - 4194304;
-            m_finalHeights[m_clipZ + k, m_clipX + j] = num;
+            int height = Mathf.Abs(m_tempHeights[k, j]) - 4194304;
+            m_finalHeights[m_clipZ + k, m_clipX + j] = height;
           }
         }
         // Ownership of the arrays moves into the queued modification, and the fields are cleared
@@ -698,13 +697,13 @@ public class TerrainManager : MonoBehaviour
         m_tempHeights = null;
       }
       if (m_tempAlphas != null) {
-        array2 = m_tempAlphas;
+        alphas = m_tempAlphas;
         m_tempAlphas = null;
       }
-      if (array != null || array2 != null) {
+      if (heights != null || alphas != null) {
         TerrainManager.TerrainModification terrainModification = new TerrainManager.TerrainModification();
-        terrainModification.m_heights = array;
-        terrainModification.m_alphas = array2;
+        terrainModification.m_heights = heights;
+        terrainModification.m_alphas = alphas;
         terrainModification.m_x = x;
         terrainModification.m_z = z;
         while (!Monitor.TryEnter(m_heightModifiedLock, GameState.SYNCHRONIZE_TIMEOUT)) {
@@ -727,12 +726,11 @@ public class TerrainManager : MonoBehaviour
       // In single-buffered mode heights go straight to the tiles on this thread. Alphas are still
       // queued for Update.
       if (m_tempHeights != null) {
-        int[,] array = m_tempHeights;
-        TerrainController[] terrains = m_terrains;
-        foreach (TerrainController terrainController in terrains) {
-          terrainController.SetHeights(m_clipX, m_clipZ, array, delayed);
+        int[,] heights = m_tempHeights;
+        foreach (TerrainController terrainController in m_terrains) {
+          terrainController.SetHeights(m_clipX, m_clipZ, heights, delayed);
         }
-        UpdateHeightMap(m_clipX, m_clipZ, array);
+        UpdateHeightMap(m_clipX, m_clipZ, heights);
         m_tempHeights = null;
         if (m_clipX == 0) {
           UpdateEdge(0);
@@ -748,21 +746,20 @@ public class TerrainManager : MonoBehaviour
         }
       }
       if (m_tempAlphas != null) {
-        uint[,] array2 = m_tempAlphas;
-        TerrainManager.TerrainModification terrainModification2 = new TerrainManager.TerrainModification();
-        terrainModification2.m_alphas = array2;
-        terrainModification2.m_x = m_clipX;
-        terrainModification2.m_z = m_clipZ;
+        TerrainManager.TerrainModification terrainModification = new TerrainManager.TerrainModification();
+        terrainModification.m_alphas = m_tempAlphas;
+        terrainModification.m_x = m_clipX;
+        terrainModification.m_z = m_clipZ;
         while (!Monitor.TryEnter(m_heightModifiedLock, GameState.SYNCHRONIZE_TIMEOUT)) {
         }
         try {
           if (m_lastModification != null) {
-            m_lastModification.m_next = terrainModification2;
+            m_lastModification.m_next = terrainModification;
           }
           else {
-            m_firstModification = terrainModification2;
+            m_firstModification = terrainModification;
           }
-          m_lastModification = terrainModification2;
+          m_lastModification = terrainModification;
         }
         finally {
           Monitor.Exit(m_heightModifiedLock);
@@ -787,26 +784,26 @@ public class TerrainManager : MonoBehaviour
   public float SampleFinalHeight(Vector3 worldPosition) {
     if (m_doubleBuffered) {
       if (m_finalHeights != null) {
-        int num = FixedMath.FloatToFixed(worldPosition.x);
-        int num2 = FixedMath.FloatToFixed(worldPosition.z);
-        int num3 = Mathf.Clamp((num >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-        int num4 = Mathf.Clamp((num2 >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+        int fixedX = FixedMath.FloatToFixed(worldPosition.x);
+        int fixedZ = FixedMath.FloatToFixed(worldPosition.z);
+        int x = Mathf.Clamp((fixedX >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+        int z = Mathf.Clamp((fixedZ >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
         // Fraction bits inside the cell, 0 to 255. The cell is split along its diagonal, and one
         // of two triangles is chosen for the interpolation.
-        int num5 = (num >> m_scaleShift - 8 & 0xFF);
-        int num6 = (num2 >> m_scaleShift - 8 & 0xFF);
-        if (num5 > num6) {
-          int num7 = m_finalHeights[num4, num3];
-          int num8 = m_finalHeights[num4, Mathf.Min(num3 + 1, m_resolution - 1)];
-          int num9 = m_finalHeights[Mathf.Min(num4 + 1, m_resolution - 1), Mathf.Min(num3 + 1, m_resolution - 1)];
+        int fracX = (fixedX >> m_scaleShift - 8 & 0xFF);
+        int fracZ = (fixedZ >> m_scaleShift - 8 & 0xFF);
+        if (fracX > fracZ) {
+          int upperHeight00 = m_finalHeights[z, x];
+          int upperHeight10 = m_finalHeights[z, Mathf.Min(x + 1, m_resolution - 1)];
+          int upperHeight11 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), Mathf.Min(x + 1, m_resolution - 1)];
           // Upper triangle: step along x at row z, then along z at column x+1. The >>8 scales back
           // by the 8-bit fraction.
-          return FixedMath.FixedToFloat(num7 + ((num8 - num7) * num5 >> 8) + ((num9 - num8) * num6 >> 8));
+          return FixedMath.FixedToFloat(upperHeight00 + ((upperHeight10 - upperHeight00) * fracX >> 8) + ((upperHeight11 - upperHeight10) * fracZ >> 8));
         }
-        int num10 = m_finalHeights[num4, num3];
-        int num11 = m_finalHeights[Mathf.Min(num4 + 1, m_resolution - 1), num3];
-        int num12 = m_finalHeights[Mathf.Min(num4 + 1, m_resolution - 1), Mathf.Min(num3 + 1, m_resolution - 1)];
-        return FixedMath.FixedToFloat(num10 + ((num12 - num11) * num5 >> 8) + ((num11 - num10) * num6 >> 8));
+        int lowerHeight00 = m_finalHeights[z, x];
+        int lowerHeight01 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), x];
+        int lowerHeight11 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), Mathf.Min(x + 1, m_resolution - 1)];
+        return FixedMath.FixedToFloat(lowerHeight00 + ((lowerHeight11 - lowerHeight01) * fracX >> 8) + ((lowerHeight01 - lowerHeight00) * fracZ >> 8));
       }
       return 0f;
     }
@@ -818,32 +815,32 @@ public class TerrainManager : MonoBehaviour
   public Vector3 CalculateNormal(FixedVector3D worldPosition) {
     int x = Mathf.Clamp((worldPosition.x >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
     int z = Mathf.Clamp((worldPosition.z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-    float height = GetHeight(x, z);
-    float height2 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), z);
-    float height3 = GetHeight(x, Mathf.Min(z + 1, m_resolution - 1));
-    float height4 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), Mathf.Min(z + 1, m_resolution - 1));
+    float height00 = GetHeight(x, z);
+    float height10 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), z);
+    float height01 = GetHeight(x, Mathf.Min(z + 1, m_resolution - 1));
+    float height11 = GetHeight(Mathf.Min(x + 1, m_resolution - 1), Mathf.Min(z + 1, m_resolution - 1));
     // Central-difference slope from the 2x2 heights. The 0.125 factor sets how steep the slope
     // appears against the unit y.
-    Vector3 normal = new Vector3((height + height3 - height2 - height4) * 0.125f, 1f, (height + height2 - height3 - height4) * 0.125f);
+    Vector3 normal = new Vector3((height00 + height01 - height10 - height11) * 0.125f, 1f, (height00 + height10 - height01 - height11) * 0.125f);
     normal.Normalize();
     return normal;
   }
   public int SampleFinalHeight(FixedVector3D worldPosition) {
     if (m_doubleBuffered) {
-      int num = Mathf.Clamp((worldPosition.x >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      int num2 = Mathf.Clamp((worldPosition.z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      int num3 = worldPosition.x >> m_scaleShift - 8 & 0xFF;
-      int num4 = worldPosition.z >> m_scaleShift - 8 & 0xFF;
-      if (num3 > num4) {
-        int num5 = m_finalHeights[num2, num];
-        int num6 = m_finalHeights[num2, Mathf.Min(num + 1, m_resolution - 1)];
-        int num7 = m_finalHeights[Mathf.Min(num2 + 1, m_resolution - 1), Mathf.Min(num + 1, m_resolution - 1)];
-        return num5 + ((num6 - num5) * num3 >> 8) + ((num7 - num6) * num4 >> 8);
+      int x = Mathf.Clamp((worldPosition.x >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      int z = Mathf.Clamp((worldPosition.z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      int fracX = worldPosition.x >> m_scaleShift - 8 & 0xFF;
+      int fracZ = worldPosition.z >> m_scaleShift - 8 & 0xFF;
+      if (fracX > fracZ) {
+        int upperHeight00 = m_finalHeights[z, x];
+        int upperHeight10 = m_finalHeights[z, Mathf.Min(x + 1, m_resolution - 1)];
+        int upperHeight11 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), Mathf.Min(x + 1, m_resolution - 1)];
+        return upperHeight00 + ((upperHeight10 - upperHeight00) * fracX >> 8) + ((upperHeight11 - upperHeight10) * fracZ >> 8);
       }
-      int num8 = m_finalHeights[num2, num];
-      int num9 = m_finalHeights[Mathf.Min(num2 + 1, m_resolution - 1), num];
-      int num10 = m_finalHeights[Mathf.Min(num2 + 1, m_resolution - 1), Mathf.Min(num + 1, m_resolution - 1)];
-      return num8 + ((num10 - num9) * num3 >> 8) + ((num9 - num8) * num4 >> 8);
+      int lowerHeight00 = m_finalHeights[z, x];
+      int lowerHeight01 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), x];
+      int lowerHeight11 = m_finalHeights[Mathf.Min(z + 1, m_resolution - 1), Mathf.Min(x + 1, m_resolution - 1)];
+      return lowerHeight00 + ((lowerHeight11 - lowerHeight01) * fracX >> 8) + ((lowerHeight01 - lowerHeight00) * fracZ >> 8);
     }
     return FixedMath.FloatToFixed(GetTile(worldPosition).SampleHeight((Vector3)worldPosition));
   }
@@ -871,8 +868,7 @@ public class TerrainManager : MonoBehaviour
       return array;
     }
     float[,] array2 = new float[l, w];
-    TerrainController[] terrains = m_terrains;
-    foreach (TerrainController terrainController in terrains) {
+    foreach (TerrainController terrainController in m_terrains) {
       terrainController.GetHeights(x, z, array2);
     }
     return array2;
@@ -893,24 +889,24 @@ public class TerrainManager : MonoBehaviour
     m_gameState.EnterSimulationData();
     try {
       int length = h.GetLength(0);
-      int length2 = h.GetLength(1);
+      int width = h.GetLength(1);
       // Callers must keep x+w and z+l inside the grid, because there is no bounds clamping.
-      m_tempHeights = new int[length, length2];
+      m_tempHeights = new int[length, width];
       for (int i = 0; i < length; i++) {
-        for (int j = 0; j < length2; j++) {
+        for (int j = 0; j < width; j++) {
           m_tempHeights[i, j] = Mathf.Max(0, FixedMath.FloatToFixed(h[i, j]) + 4194304);
         }
       }
       if (m_doubleBuffered) {
         for (int k = 0; k < length; k++) {
-          for (int l = 0; l < length2; l++) {
+          for (int l = 0; l < width; l++) {
             // Heights floored by Max(0,...) come back as -4194304 at the lowest, so the stored
             // base is clamped to that range.
             m_baseHeights[z + k, x + l] = m_tempHeights[k, l] - 4194304;
           }
         }
       }
-      TerrainModifiedImplementation(x, z, length2, length, false, false);
+      TerrainModifiedImplementation(x, z, width, length, false, false);
     }
     finally {
       m_gameState.ExitSimulationData();
@@ -920,69 +916,66 @@ public class TerrainManager : MonoBehaviour
     m_gameState.EnterSimulationData();
     try {
       int length = h.GetLength(0);
-      int length2 = h.GetLength(1);
-      m_tempHeights = new int[length, length2];
+      int width = h.GetLength(1);
+      m_tempHeights = new int[length, width];
       for (int i = 0; i < length; i++) {
-        for (int j = 0; j < length2; j++) {
+        for (int j = 0; j < width; j++) {
           m_tempHeights[i, j] = Mathf.Max(0, FixedMath.FloatToFixed(h[i, j]) + 4194304);
         }
       }
       if (m_doubleBuffered) {
         for (int k = 0; k < length; k++) {
-          for (int l = 0; l < length2; l++) {
+          for (int l = 0; l < width; l++) {
             m_baseHeights[z + k, x + l] = m_tempHeights[k, l] - 4194304;
           }
         }
       }
       // This is identical to SetHeights except that the tiles defer their heightmap update until
       // ApplyDelayedModifications is called.
-      TerrainModifiedImplementation(x, z, length2, length, false, true);
+      TerrainModifiedImplementation(x, z, width, length, false, true);
     }
     finally {
       m_gameState.ExitSimulationData();
     }
   }
   public void ApplyDelayedModifications() {
-    TerrainController[] terrains = m_terrains;
-    for (int i = 0; i < terrains.Length; i++) {
-      TerrainController terrainController = terrains[i];
+    for (int i = 0; i < m_terrains.Length; i++) {
+      TerrainController terrainController = m_terrains[i];
       terrainController.ApplyDelayedHeightmapModification();
     }
   }
   public uint[,] GetAlphamaps(int x, int z, int w, int l) {
-    uint[,] array = new uint[l, w];
+    uint[,] alphas = new uint[l, w];
     for (int i = 0; i < l; i++) {
       for (int j = 0; j < w; j++) {
         // The stored cell holds three layer weights in the low 24 bits, and the returned value
         // moves them up one byte. Its low byte is what is left from 255. For example, weights 100,
         // 50 and 0 give 105. The top byte is dropped.
-        uint num = m_baseAlphas[z + i, x + j] << 8;
-        num |= (255 - (num >> 8 & 0xFF) - (num >> 16 & 0xFF) - (num >> 24 & 0xFF) & 0xFF);
-        array[i, j] = num;
+        uint alpha = m_baseAlphas[z + i, x + j] << 8;
+        alpha |= (255 - (alpha >> 8 & 0xFF) - (alpha >> 16 & 0xFF) - (alpha >> 24 & 0xFF) & 0xFF);
+        alphas[i, j] = alpha;
       }
     }
-    return array;
+    return alphas;
   }
   public void SetAlphamaps(int x, int z, uint[,] map) {
-    int length = map.GetLength(1);
-    int length2 = map.GetLength(0);
-    for (int i = 0; i < length2; i++) {
-      for (int j = 0; j < length; j++) {
+    int width = map.GetLength(1);
+    int length = map.GetLength(0);
+    for (int i = 0; i < length; i++) {
+      for (int j = 0; j < width; j++) {
         // Reverses GetAlphamaps while keeping the stored top byte. The caller's map is overwritten
         // with the stored format before it is sent to the tiles.
         map[i, j] = (m_baseAlphas[z + i, x + j] & 0xFF000000u | map[i, j] >> 8);
         m_baseAlphas[z + i, x + j] = map[i, j];
       }
     }
-    TerrainController[] terrains = m_terrains;
-    foreach (TerrainController terrainController in terrains) {
+    foreach (TerrainController terrainController in m_terrains) {
       terrainController.SetAlphamaps(x, z, map);
     }
   }
   public void GetBaseHeights() {
     if (!m_doubleBuffered) {
-      TerrainController[] terrains = m_terrains;
-      foreach (TerrainController terrainController in terrains) {
+      foreach (TerrainController terrainController in m_terrains) {
         terrainController.GetHeights(0, 0, m_baseHeights);
       }
     }
@@ -998,20 +991,19 @@ public class TerrainManager : MonoBehaviour
       return array;
     }
     int[,] array2 = new int[l, w];
-    TerrainController[] terrains = m_terrains;
-    foreach (TerrainController terrainController in terrains) {
+    foreach (TerrainController terrainController in m_terrains) {
       terrainController.GetHeights(x, z, array2);
     }
     return array2;
   }
   public uint[,] GetBaseAlphas(int x, int z, int w, int l) {
-    uint[,] array = new uint[l, w];
+    uint[,] alphas = new uint[l, w];
     for (int i = 0; i < l; i++) {
       for (int j = 0; j < w; j++) {
-        array[i, j] = m_baseAlphas[z + i, x + j];
+        alphas[i, j] = m_baseAlphas[z + i, x + j];
       }
     }
-    return array;
+    return alphas;
   }
   public bool CheckWaterArea(FixedVector3D a, int w) {
     if (!m_doubleBuffered) {
@@ -1019,12 +1011,12 @@ public class TerrainManager : MonoBehaviour
     }
     // The area is water only if every grid point within w is below -10240. Single-buffered mode
     // always answers false.
-    int num = Mathf.Max((a.x - w >> m_scaleShift) + (m_resolution >> 1), 0);
-    int num2 = Mathf.Min((a.x + w >> m_scaleShift) + (m_resolution >> 1), m_resolution - 1);
-    int num3 = Mathf.Max((a.z - w >> m_scaleShift) + (m_resolution >> 1), 0);
-    int num4 = Mathf.Min((a.z + w >> m_scaleShift) + (m_resolution >> 1), m_resolution - 1);
-    for (int i = num3; i <= num4; i++) {
-      for (int j = num; j <= num2; j++) {
+    int minX = Mathf.Max((a.x - w >> m_scaleShift) + (m_resolution >> 1), 0);
+    int maxX = Mathf.Min((a.x + w >> m_scaleShift) + (m_resolution >> 1), m_resolution - 1);
+    int minZ = Mathf.Max((a.z - w >> m_scaleShift) + (m_resolution >> 1), 0);
+    int maxZ = Mathf.Min((a.z + w >> m_scaleShift) + (m_resolution >> 1), m_resolution - 1);
+    for (int i = minZ; i <= maxZ; i++) {
+      for (int j = minX; j <= maxX; j++) {
         if (m_baseHeights[i, j] >= -10240) {
           return false;
         }
@@ -1036,279 +1028,279 @@ public class TerrainManager : MonoBehaviour
     if (!m_doubleBuffered) {
       return false;
     }
-    FixedVector3D fixedVector3D = b - a;
-    int num = FixedMath.VectorLength3D(fixedVector3D);
+    FixedVector3D delta = b - a;
+    int length = FixedMath.VectorLength3D(delta);
     // About one sample per grid cell along the path, taken on two rails offset by ±w to each side.
-    int num2 = (num >> m_scaleShift) + 1;
-    int num3 = (b.x - a.x) / num2;
-    int num4 = (b.z - a.z) / num2;
+    int steps = (length >> m_scaleShift) + 1;
+    int stepX = (b.x - a.x) / steps;
+    int stepZ = (b.z - a.z) / steps;
     // (dz, -dx)·w/len is the perpendicular offset. Max(1, len) guards against a zero-length path.
-    int num5 = a.x + (int)((long)fixedVector3D.z * (long)w / (long)Mathf.Max(1, num));
-    int num6 = a.z - (int)((long)fixedVector3D.x * (long)w / (long)Mathf.Max(1, num));
-    int num7 = a.x - (int)((long)fixedVector3D.z * (long)w / (long)Mathf.Max(1, num));
-    int num8 = a.z + (int)((long)fixedVector3D.x * (long)w / (long)Mathf.Max(1, num));
-    for (int i = 0; i <= num2; i++) {
-      int num9 = Mathf.Clamp((num5 >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      int num10 = Mathf.Clamp((num6 >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      if (m_baseHeights[num10, num9] >= -10240) {
+    int rail1X = a.x + (int)((long)delta.z * (long)w / (long)Mathf.Max(1, length));
+    int rail1Z = a.z - (int)((long)delta.x * (long)w / (long)Mathf.Max(1, length));
+    int rail2X = a.x - (int)((long)delta.z * (long)w / (long)Mathf.Max(1, length));
+    int rail2Z = a.z + (int)((long)delta.x * (long)w / (long)Mathf.Max(1, length));
+    for (int i = 0; i <= steps; i++) {
+      int x = Mathf.Clamp((rail1X >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      int z = Mathf.Clamp((rail1Z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      if (m_baseHeights[z, x] >= -10240) {
         return false;
       }
-      num9 = Mathf.Clamp((num7 >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      num10 = Mathf.Clamp((num8 >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
-      if (m_baseHeights[num10, num9] >= -10240) {
+      x = Mathf.Clamp((rail2X >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      z = Mathf.Clamp((rail2Z >> m_scaleShift) + (m_resolution >> 1), 0, m_resolution - 1);
+      if (m_baseHeights[z, x] >= -10240) {
         return false;
       }
-      num5 += num3;
-      num6 += num4;
-      num7 += num3;
-      num8 += num4;
+      rail1X += stepX;
+      rail1Z += stepZ;
+      rail2X += stepX;
+      rail2Z += stepZ;
     }
     return true;
   }
   public void ModifyTerrainWithQuad(FixedVector3D a, FixedVector3D b, FixedVector3D c, FixedVector3D d, int edges, bool fake, bool setMax, bool setMin, bool setHeights, int setAlpha) {
     // setAlpha packs the target weight in the low byte and the layer index above it. -1 in the
     // upper bits means the alpha is left unchanged.
-    int num = setAlpha & 0xFF;
+    int targetWeight = setAlpha & 0xFF;
     setAlpha >>= 8;
     // When painting alpha, the box grows by one cell on each side, and a box no wider than that is
     // skipped.
-    int num2 = (setAlpha != -1) ? 1 : 0;
+    int margin = (setAlpha != -1) ? 1 : 0;
     // The vertex box is clipped to the current clip rectangle, so nested calls cannot write
     // outside the temp buffer.
-    int num3 = Mathf.Max((Mathf.Min(a.x, b.x, c.x, d.x) >> m_scaleShift) + (m_resolution >> 1) - num2, m_clipX);
-    int num4 = Mathf.Max((Mathf.Min(a.z, b.z, c.z, d.z) >> m_scaleShift) + (m_resolution >> 1) - num2, m_clipZ);
-    int num5 = Mathf.Min((Mathf.Max(a.x, b.x, c.x, d.x) + m_scale - 1 >> m_scaleShift) + (m_resolution >> 1) + num2, m_clipX + m_clipW - 1);
-    int num6 = Mathf.Min((Mathf.Max(a.z, b.z, c.z, d.z) + m_scale - 1 >> m_scaleShift) + (m_resolution >> 1) + num2, m_clipZ + m_clipL - 1);
-    int num7 = num5 - num3 + 1;
-    int num8 = num6 - num4 + 1;
-    if (num7 <= num2 || num8 <= num2) {
+    int minX = Mathf.Max((Mathf.Min(a.x, b.x, c.x, d.x) >> m_scaleShift) + (m_resolution >> 1) - margin, m_clipX);
+    int minZ = Mathf.Max((Mathf.Min(a.z, b.z, c.z, d.z) >> m_scaleShift) + (m_resolution >> 1) - margin, m_clipZ);
+    int maxX = Mathf.Min((Mathf.Max(a.x, b.x, c.x, d.x) + m_scale - 1 >> m_scaleShift) + (m_resolution >> 1) + margin, m_clipX + m_clipW - 1);
+    int maxZ = Mathf.Min((Mathf.Max(a.z, b.z, c.z, d.z) + m_scale - 1 >> m_scaleShift) + (m_resolution >> 1) + margin, m_clipZ + m_clipL - 1);
+    int width = maxX - minX + 1;
+    int length = maxZ - minZ + 1;
+    if (width <= margin || length <= margin) {
       return;
     }
     // Standalone call: it builds its own temp buffers and commits them at the end. When nested, it
     // writes into the caller's buffers.
     if (!m_modifiedProcessing) {
       if (setHeights) {
-        m_tempHeights = GetBaseHeights(num3, num4, num7, num8);
-        for (int i = 0; i < num8; i++) {
-          for (int j = 0; j < num7; j++) {
+        m_tempHeights = GetBaseHeights(minX, minZ, width, length);
+        for (int i = 0; i < length; i++) {
+          for (int j = 0; j < width; j++) {
             m_tempHeights[i, j] = Mathf.Max(0, m_tempHeights[i, j] + 4194304);
           }
         }
       }
       if (setAlpha != -1) {
-        m_tempAlphas = GetBaseAlphas(num3, num4, num7 - 1, num8 - 1);
+        m_tempAlphas = GetBaseAlphas(minX, minZ, width - 1, length - 1);
       }
     }
     // fake refreshes the area from base data, so shapes from other objects are reapplied, without
     // drawing this quad.
     if (fake) {
       if (!m_modifiedProcessing) {
-        TerrainModifiedImplementation(num3, num4, num7, num8, false, false);
+        TerrainModifiedImplementation(minX, minZ, width, length, false, false);
       }
       return;
     }
-    FixedVector2D fixedVector2D = new FixedVector2D(a.x + b.x >> 1, a.z + b.z >> 1);
-    FixedVector2D fixedVector2D2 = new FixedVector2D(c.x + d.x >> 1, c.z + d.z >> 1);
-    FixedVector2D fixedVector2D3 = fixedVector2D2 - fixedVector2D;
+    FixedVector2D midAB = new FixedVector2D(a.x + b.x >> 1, a.z + b.z >> 1);
+    FixedVector2D midDC = new FixedVector2D(c.x + d.x >> 1, c.z + d.z >> 1);
+    FixedVector2D midline = midDC - midAB;
     // Unit directions scaled to 1024, with their lengths kept for projection. A zero length is
     // raised to 1 so the division cannot fail.
-    int num9 = FixedMath.Normalize2D(ref fixedVector2D3, 1024);
-    if (num9 == 0) {
-      num9 = 1;
+    int midlineLength = FixedMath.Normalize2D(ref midline, 1024);
+    if (midlineLength == 0) {
+      midlineLength = 1;
     }
-    FixedVector2D fixedVector2D4 = new FixedVector2D(b.x - a.x, b.z - a.z);
-    int num10 = FixedMath.Normalize2D(ref fixedVector2D4, 1024);
-    if (num10 == 0) {
-      num10 = 1;
+    FixedVector2D dirAB = new FixedVector2D(b.x - a.x, b.z - a.z);
+    int lengthAB = FixedMath.Normalize2D(ref dirAB, 1024);
+    if (lengthAB == 0) {
+      lengthAB = 1;
     }
-    FixedVector2D fixedVector2D5 = new FixedVector2D(c.x - d.x, c.z - d.z);
-    int num11 = FixedMath.Normalize2D(ref fixedVector2D5, 1024);
-    if (num11 == 0) {
-      num11 = 1;
+    FixedVector2D dirDC = new FixedVector2D(c.x - d.x, c.z - d.z);
+    int lengthDC = FixedMath.Normalize2D(ref dirDC, 1024);
+    if (lengthDC == 0) {
+      lengthDC = 1;
     }
-    int num12 = 0;
-    int num13 = 0;
+    int offsetX = 0;
+    int offsetZ = 0;
     // When nested, the buffer starts at the clip origin, so the indices are shifted by this box's
     // offset into it.
     if (m_modifiedProcessing) {
-      num12 = num3 - m_clipX;
-      num13 = num4 - m_clipZ;
+      offsetX = minX - m_clipX;
+      offsetZ = minZ - m_clipZ;
     }
     if (m_tempHeights != null && setHeights) {
-      for (int i = 0; i < num8; i++) {
-        for (int j = 0; j < num7; j++) {
-          FixedVector2D fixedVector2D6 = new FixedVector2D(+num3 + j - (m_resolution >> 1) << m_scaleShift, num4 + i - (m_resolution >> 1) << m_scaleShift);
-          int num14 = 0;
+      for (int i = 0; i < length; i++) {
+        for (int j = 0; j < width; j++) {
+          FixedVector2D point = new FixedVector2D(+minX + j - (m_resolution >> 1) << m_scaleShift, minZ + i - (m_resolution >> 1) << m_scaleShift);
+          int outsideSides = 0;
           // Cross product sign for each side a-b, b-c, c-d, d-a. A set bit means the point lies
           // outside that side.
-          if ((long)(fixedVector2D6.x - a.x) * (long)(b.z - a.z) - (long)(fixedVector2D6.z - a.z) * (long)(b.x - a.x) < 0L) {
-            num14 |= 1;
+          if ((long)(point.x - a.x) * (long)(b.z - a.z) - (long)(point.z - a.z) * (long)(b.x - a.x) < 0L) {
+            outsideSides |= 1;
           }
-          if ((long)(fixedVector2D6.x - b.x) * (long)(c.z - b.z) - (long)(fixedVector2D6.z - b.z) * (long)(c.x - b.x) < 0L) {
-            num14 |= 2;
+          if ((long)(point.x - b.x) * (long)(c.z - b.z) - (long)(point.z - b.z) * (long)(c.x - b.x) < 0L) {
+            outsideSides |= 2;
           }
-          if ((long)(fixedVector2D6.x - c.x) * (long)(d.z - c.z) - (long)(fixedVector2D6.z - c.z) * (long)(d.x - c.x) < 0L) {
-            num14 |= 4;
+          if ((long)(point.x - c.x) * (long)(d.z - c.z) - (long)(point.z - c.z) * (long)(d.x - c.x) < 0L) {
+            outsideSides |= 4;
           }
-          if ((long)(fixedVector2D6.x - d.x) * (long)(a.z - d.z) - (long)(fixedVector2D6.z - d.z) * (long)(a.x - d.x) < 0L) {
-            num14 |= 8;
+          if ((long)(point.x - d.x) * (long)(a.z - d.z) - (long)(point.z - d.z) * (long)(a.x - d.x) < 0L) {
+            outsideSides |= 8;
           }
-          if (num14 != 0) {
+          if (outsideSides != 0) {
             // Outside points are only allowed across sides flagged in edges, and only within one
             // cell (m_scale) of that side, which gives the sloped skirt.
-            if ((~edges & num14) != 0) {
+            if ((~edges & outsideSides) != 0) {
               continue;
             }
-            if ((num14 & 1) != 0) {
-              FixedVector2D a2 = FixedMath.OffsetToLine2D(new FixedVector2D(b.x - a.x, b.z - a.z), new FixedVector2D(a.x - fixedVector2D6.x, a.z - fixedVector2D6.z));
-              if (a2.x < -m_scale || a2.x > m_scale || a2.z < -m_scale || a2.z > m_scale) {
+            if ((outsideSides & 1) != 0) {
+              FixedVector2D offset = FixedMath.OffsetToLine2D(new FixedVector2D(b.x - a.x, b.z - a.z), new FixedVector2D(a.x - point.x, a.z - point.z));
+              if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
                 continue;
               }
             }
-            if ((num14 & 2) != 0) {
-              FixedVector2D a3 = FixedMath.OffsetToLine2D(new FixedVector2D(c.x - b.x, c.z - b.z), new FixedVector2D(b.x - fixedVector2D6.x, b.z - fixedVector2D6.z));
-              if (a3.x < -m_scale || a3.x > m_scale || a3.z < -m_scale || a3.z > m_scale) {
+            if ((outsideSides & 2) != 0) {
+              FixedVector2D offset = FixedMath.OffsetToLine2D(new FixedVector2D(c.x - b.x, c.z - b.z), new FixedVector2D(b.x - point.x, b.z - point.z));
+              if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
                 continue;
               }
             }
-            if ((num14 & 4) != 0) {
-              FixedVector2D a4 = FixedMath.OffsetToLine2D(new FixedVector2D(d.x - c.x, d.z - c.z), new FixedVector2D(c.x - fixedVector2D6.x, c.z - fixedVector2D6.z));
-              if (a4.x < -m_scale || a4.x > m_scale || a4.z < -m_scale || a4.z > m_scale) {
+            if ((outsideSides & 4) != 0) {
+              FixedVector2D offset = FixedMath.OffsetToLine2D(new FixedVector2D(d.x - c.x, d.z - c.z), new FixedVector2D(c.x - point.x, c.z - point.z));
+              if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
                 continue;
               }
             }
-            if ((num14 & 8) != 0) {
-              FixedVector2D a5 = FixedMath.OffsetToLine2D(new FixedVector2D(a.x - d.x, a.z - d.z), new FixedVector2D(d.x - fixedVector2D6.x, d.z - fixedVector2D6.z));
-              if (a5.x < -m_scale || a5.x > m_scale || a5.z < -m_scale || a5.z > m_scale) {
+            if ((outsideSides & 8) != 0) {
+              FixedVector2D offset = FixedMath.OffsetToLine2D(new FixedVector2D(a.x - d.x, a.z - d.z), new FixedVector2D(d.x - point.x, d.z - point.z));
+              if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
                 continue;
               }
             }
           }
-          FixedVector2D fixedVector2D7 = fixedVector2D6 - fixedVector2D;
+          FixedVector2D fromMid = point - midAB;
           // Projection onto the midline and along the two ends gives 10-bit parameters. The height
           // is bilinear: interpolate along a-b and d-c, then between them.
-          long num15 = ((long)fixedVector2D7.x * (long)fixedVector2D3.x + (long)fixedVector2D7.z * (long)fixedVector2D3.z) / num9;
-          FixedVector2D fixedVector2D8 = new FixedVector2D(fixedVector2D6.x - a.x, fixedVector2D6.z - a.z);
-          long num16 = ((long)fixedVector2D8.x * (long)fixedVector2D4.x + (long)fixedVector2D8.z * (long)fixedVector2D4.z) / num10;
-          FixedVector2D fixedVector2D9 = new FixedVector2D(fixedVector2D6.x - d.x, fixedVector2D6.z - d.z);
-          long num17 = ((long)fixedVector2D9.x * (long)fixedVector2D5.x + (long)fixedVector2D9.z * (long)fixedVector2D5.z) / num11;
-          long num18 = a.y + ((long)(b.y - a.y) * num16 >> 10);
-          long num19 = d.y + ((long)(c.y - d.y) * num17 >> 10);
-          int num20 = Mathf.Max(0, (int)(num18 + ((num19 - num18) * num15 >> 10)) + 4194304);
-          int num21 = m_tempHeights[num13 + i, num12 + j];
+          long alongMid = ((long)fromMid.x * (long)midline.x + (long)fromMid.z * (long)midline.z) / midlineLength;
+          FixedVector2D fromA = new FixedVector2D(point.x - a.x, point.z - a.z);
+          long alongAB = ((long)fromA.x * (long)dirAB.x + (long)fromA.z * (long)dirAB.z) / lengthAB;
+          FixedVector2D fromD = new FixedVector2D(point.x - d.x, point.z - d.z);
+          long alongDC = ((long)fromD.x * (long)dirDC.x + (long)fromD.z * (long)dirDC.z) / lengthDC;
+          long heightAB = a.y + ((long)(b.y - a.y) * alongAB >> 10);
+          long heightDC = d.y + ((long)(c.y - d.y) * alongDC >> 10);
+          int height = Mathf.Max(0, (int)(heightAB + ((heightDC - heightAB) * alongMid >> 10)) + 4194304);
+          int currentHeight = m_tempHeights[offsetZ + i, offsetX + j];
           // setMin raises ground to at least the quad height, but skips cells already claimed
           // (negative). Otherwise the cell is claimed by negating it, and where it was already
           // claimed or setMax is set, the lower of the two values is kept.
           if (setMin) {
-            if (num21 >= 0) {
-              num20 = Mathf.Max(num21, num20);
-              m_tempHeights[num13 + i, num12 + j] = num20;
+            if (currentHeight >= 0) {
+              height = Mathf.Max(currentHeight, height);
+              m_tempHeights[offsetZ + i, offsetX + j] = height;
             }
           }
           else {
-            if (num21 < 0 || setMax) {
-              num20 = Mathf.Min(Mathf.Abs(num21), num20);
+            if (currentHeight < 0 || setMax) {
+              height = Mathf.Min(Mathf.Abs(currentHeight), height);
             }
-            m_tempHeights[num13 + i, num12 + j] = -num20;
+            m_tempHeights[offsetZ + i, offsetX + j] = -height;
           }
         }
       }
     }
     if (m_tempAlphas != null && setAlpha != -1) {
-      for (int i = 0; i < num8 - 1; i++) {
-        for (int j = 0; j < num7 - 1; j++) {
-          FixedVector2D fixedVector2D10 = new FixedVector2D((num3 + j - (m_resolution >> 1) << m_scaleShift) + (1 << m_scaleShift >> 1), (num4 + i - (m_resolution >> 1) << m_scaleShift) + (1 << m_scaleShift >> 1));
-          int num22 = 0;
-          if ((long)(fixedVector2D10.x - a.x) * (long)(b.z - a.z) - (long)(fixedVector2D10.z - a.z) * (long)(b.x - a.x) < 0L) {
-            num22 |= 1;
+      for (int i = 0; i < length - 1; i++) {
+        for (int j = 0; j < width - 1; j++) {
+          FixedVector2D cellCenter = new FixedVector2D((minX + j - (m_resolution >> 1) << m_scaleShift) + (1 << m_scaleShift >> 1), (minZ + i - (m_resolution >> 1) << m_scaleShift) + (1 << m_scaleShift >> 1));
+          int outsideSides = 0;
+          if ((long)(cellCenter.x - a.x) * (long)(b.z - a.z) - (long)(cellCenter.z - a.z) * (long)(b.x - a.x) < 0L) {
+            outsideSides |= 1;
           }
-          if ((long)(fixedVector2D10.x - b.x) * (long)(c.z - b.z) - (long)(fixedVector2D10.z - b.z) * (long)(c.x - b.x) < 0L) {
-            num22 |= 2;
+          if ((long)(cellCenter.x - b.x) * (long)(c.z - b.z) - (long)(cellCenter.z - b.z) * (long)(c.x - b.x) < 0L) {
+            outsideSides |= 2;
           }
-          if ((long)(fixedVector2D10.x - c.x) * (long)(d.z - c.z) - (long)(fixedVector2D10.z - c.z) * (long)(d.x - c.x) < 0L) {
-            num22 |= 4;
+          if ((long)(cellCenter.x - c.x) * (long)(d.z - c.z) - (long)(cellCenter.z - c.z) * (long)(d.x - c.x) < 0L) {
+            outsideSides |= 4;
           }
-          if ((long)(fixedVector2D10.x - d.x) * (long)(a.z - d.z) - (long)(fixedVector2D10.z - d.z) * (long)(a.x - d.x) < 0L) {
-            num22 |= 8;
+          if ((long)(cellCenter.x - d.x) * (long)(a.z - d.z) - (long)(cellCenter.z - d.z) * (long)(a.x - d.x) < 0L) {
+            outsideSides |= 8;
           }
-          if ((~edges & num22) != 0) {
+          if ((~edges & outsideSides) != 0) {
             continue;
           }
           // Tracks the smallest signed squared distance to an enabled side, with negative values
           // meaning outside. It starts at 2^30, which makes the interior count as far.
-          long num23 = 1073741824L;
-          FixedVector2D fixedVector2D11 = FixedMath.OffsetToLine2D(new FixedVector2D(b.x - a.x, b.z - a.z), new FixedVector2D(a.x - fixedVector2D10.x, a.z - fixedVector2D10.z));
-          long num24 = FixedMath.VectorLengthSq2D(fixedVector2D11);
-          if ((num22 & 1) != 0) {
-            if (fixedVector2D11.x < -m_scale || fixedVector2D11.x > m_scale || fixedVector2D11.z < -m_scale || fixedVector2D11.z > m_scale) {
+          long minDistanceSq = 1073741824L;
+          FixedVector2D offset = FixedMath.OffsetToLine2D(new FixedVector2D(b.x - a.x, b.z - a.z), new FixedVector2D(a.x - cellCenter.x, a.z - cellCenter.z));
+          long distanceSq = FixedMath.VectorLengthSq2D(offset);
+          if ((outsideSides & 1) != 0) {
+            if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
               continue;
             }
-            num24 = -num24;
+            distanceSq = -distanceSq;
           }
-          if (num24 < num23 && ((edges | num22) & 1) != 0) {
-            num23 = num24;
+          if (distanceSq < minDistanceSq && ((edges | outsideSides) & 1) != 0) {
+            minDistanceSq = distanceSq;
           }
-          fixedVector2D11 = FixedMath.OffsetToLine2D(new FixedVector2D(c.x - b.x, c.z - b.z), new FixedVector2D(b.x - fixedVector2D10.x, b.z - fixedVector2D10.z));
-          num24 = FixedMath.VectorLengthSq2D(fixedVector2D11);
-          if ((num22 & 2) != 0) {
-            if (fixedVector2D11.x < -m_scale || fixedVector2D11.x > m_scale || fixedVector2D11.z < -m_scale || fixedVector2D11.z > m_scale) {
+          offset = FixedMath.OffsetToLine2D(new FixedVector2D(c.x - b.x, c.z - b.z), new FixedVector2D(b.x - cellCenter.x, b.z - cellCenter.z));
+          distanceSq = FixedMath.VectorLengthSq2D(offset);
+          if ((outsideSides & 2) != 0) {
+            if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
               continue;
             }
-            num24 = -num24;
+            distanceSq = -distanceSq;
           }
-          if (num24 < num23 && ((edges | num22) & 2) != 0) {
-            num23 = num24;
+          if (distanceSq < minDistanceSq && ((edges | outsideSides) & 2) != 0) {
+            minDistanceSq = distanceSq;
           }
-          fixedVector2D11 = FixedMath.OffsetToLine2D(new FixedVector2D(d.x - c.x, d.z - c.z), new FixedVector2D(c.x - fixedVector2D10.x, c.z - fixedVector2D10.z));
-          num24 = FixedMath.VectorLengthSq2D(fixedVector2D11);
-          if ((num22 & 4) != 0) {
-            if (fixedVector2D11.x < -m_scale || fixedVector2D11.x > m_scale || fixedVector2D11.z < -m_scale || fixedVector2D11.z > m_scale) {
+          offset = FixedMath.OffsetToLine2D(new FixedVector2D(d.x - c.x, d.z - c.z), new FixedVector2D(c.x - cellCenter.x, c.z - cellCenter.z));
+          distanceSq = FixedMath.VectorLengthSq2D(offset);
+          if ((outsideSides & 4) != 0) {
+            if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
               continue;
             }
-            num24 = -num24;
+            distanceSq = -distanceSq;
           }
-          if (num24 < num23 && ((edges | num22) & 4) != 0) {
-            num23 = num24;
+          if (distanceSq < minDistanceSq && ((edges | outsideSides) & 4) != 0) {
+            minDistanceSq = distanceSq;
           }
-          fixedVector2D11 = FixedMath.OffsetToLine2D(new FixedVector2D(a.x - d.x, a.z - d.z), new FixedVector2D(d.x - fixedVector2D10.x, d.z - fixedVector2D10.z));
-          num24 = FixedMath.VectorLengthSq2D(fixedVector2D11);
-          if ((num22 & 8) != 0) {
-            if (fixedVector2D11.x < -m_scale || fixedVector2D11.x > m_scale || fixedVector2D11.z < -m_scale || fixedVector2D11.z > m_scale) {
+          offset = FixedMath.OffsetToLine2D(new FixedVector2D(a.x - d.x, a.z - d.z), new FixedVector2D(d.x - cellCenter.x, d.z - cellCenter.z));
+          distanceSq = FixedMath.VectorLengthSq2D(offset);
+          if ((outsideSides & 8) != 0) {
+            if (offset.x < -m_scale || offset.x > m_scale || offset.z < -m_scale || offset.z > m_scale) {
               continue;
             }
-            num24 = -num24;
+            distanceSq = -distanceSq;
           }
-          if (num24 < num23 && ((edges | num22) & 8) != 0) {
-            num23 = num24;
+          if (distanceSq < minDistanceSq && ((edges | outsideSides) & 8) != 0) {
+            minDistanceSq = distanceSq;
           }
-          uint num25 = m_tempAlphas[num13 + i, num12 + j];
+          uint cellAlphas = m_tempAlphas[offsetZ + i, offsetX + j];
           if (setAlpha == 3) {
-            uint num26 = num25 >> (setAlpha << 3) & 0xFFu;
-            if (num < 128) {
+            uint weight = cellAlphas >> (setAlpha << 3) & 0xFFu;
+            if (targetWeight < 128) {
               // Layer 3 is centered on 128. A target below 128 only pushes the value down and a
               // target above only pushes it up, with the change growing with distance from the
               // side.
-              num26 = (uint)(128 - Mathf.Clamp((int)(num23 + (2 << (m_scaleShift << 1)) >> 18) * (128 - num) >> 8, Mathf.Max(0, 128 - (int)num26), Mathf.Max(128 - num, 128 - (int)num26)));
+              weight = (uint)(128 - Mathf.Clamp((int)(minDistanceSq + (2 << (m_scaleShift << 1)) >> 18) * (128 - targetWeight) >> 8, Mathf.Max(0, 128 - (int)weight), Mathf.Max(128 - targetWeight, 128 - (int)weight)));
             }
-            else if (num26 >= 128) {
-              num26 = (uint)(128 + Mathf.Clamp((int)(num23 + (2 << (m_scaleShift << 1)) >> 18) * (num - 128) >> 8, (int)(num26 - 128), (int)Mathf.Max(num, num26) - 128));
+            else if (weight >= 128) {
+              weight = (uint)(128 + Mathf.Clamp((int)(minDistanceSq + (2 << (m_scaleShift << 1)) >> 18) * (targetWeight - 128) >> 8, (int)(weight - 128), (int)Mathf.Max(targetWeight, weight) - 128));
             }
-            m_tempAlphas[num13 + i, num12 + j] = (num25 & ~(255u << (setAlpha << 3)));
-            m_tempAlphas[num13 + i, num12 + j] |= num26 << (setAlpha << 3);
+            m_tempAlphas[offsetZ + i, offsetX + j] = (cellAlphas & ~(255u << (setAlpha << 3)));
+            m_tempAlphas[offsetZ + i, offsetX + j] |= weight << (setAlpha << 3);
           }
           else {
-            uint num27 = num25 >> (setAlpha << 3) & 0xFFu;
+            uint weight = cellAlphas >> (setAlpha << 3) & 0xFFu;
             // Other layers only rise toward the target weight. Clamping stops the weight from
             // going below its current value or above the target.
-            num27 = (uint)Mathf.Clamp((int)(num23 + (2 << (m_scaleShift << 1)) >> 18) * num >> 8, (int)num27, Mathf.Max(num, num27));
-            m_tempAlphas[num13 + i, num12 + j] = (num25 & ~(255u << (setAlpha << 3)));
-            m_tempAlphas[num13 + i, num12 + j] |= num27 << (setAlpha << 3);
+            weight = (uint)Mathf.Clamp((int)(minDistanceSq + (2 << (m_scaleShift << 1)) >> 18) * targetWeight >> 8, (int)weight, Mathf.Max(targetWeight, weight));
+            m_tempAlphas[offsetZ + i, offsetX + j] = (cellAlphas & ~(255u << (setAlpha << 3)));
+            m_tempAlphas[offsetZ + i, offsetX + j] |= weight << (setAlpha << 3);
           }
         }
       }
     }
     if (!m_modifiedProcessing) {
-      TerrainModifiedImplementation(num3, num4, num7, num8, false, false);
+      TerrainModifiedImplementation(minX, minZ, width, length, false, false);
     }
   }
 }
