@@ -3576,21 +3576,21 @@ public class RoadData : RoadBaseData
         for (int j = 0; j < m_segments.Length; j++)
         {
             RoadSegmentData roadSegmentData = m_segments[j];
-            FixedVector3D fixedVector3D = roadSegmentData.m_v1;
-            int num = 0;
-            int num2 = subSegmentCount;
-            for (int i = 1; i <= num2; i++)
+            FixedVector3D startPoint = roadSegmentData.m_v1;
+            int startPos = 0;
+            int stepCount = subSegmentCount;
+            for (int i = 1; i <= stepCount; i++)
             {
-                int num3 = i * 32768 / num2;
-                FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num3);
+                int endPos = i * 32768 / stepCount;
+                FixedVector3D endPoint = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, endPos);
                 bool bridgeC2, tunnelC2;
-                if (i < num2)
+                if (i < stepCount)
                 {
-                    int num4 = (i + 1) * 32768 / num2;
+                    int nextEndPos = (i + 1) * 32768 / stepCount;
                     // Bits from the start to the end of the next sub-segment. -1 << a clears the
                     // bits below a, and ~(-2 << b) clears the bits above b.
-                    bridgeC2 = ((int)bridgeM & -1 << (num3 >> 10) & ~(-2 << (num4 - 1 >> 10))) != 0;
-                    tunnelC2 = ((int)tunnelM & -1 << (num3 >> 10) & ~(-2 << (num4 - 1 >> 10))) != 0;
+                    bridgeC2 = ((int)bridgeM & -1 << (endPos >> 10) & ~(-2 << (nextEndPos - 1 >> 10))) != 0;
+                    tunnelC2 = ((int)tunnelM & -1 << (endPos >> 10) & ~(-2 << (nextEndPos - 1 >> 10))) != 0;
                 }
                 else if (j < m_segments.Length - 1)
                 {
@@ -3605,79 +3605,79 @@ public class RoadData : RoadBaseData
                     bridgeC2 = HasBridge(m_endJunction);
                     tunnelC2 = HasTunnel(m_endJunction);
                 }
-                FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num);
-                FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                int num5 = FixedMath.Normalize2D(ref fixedVector2D, m_radius);
-                FixedVector3D fixedVector3D4 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num3);
-                FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D4.x, fixedVector3D4.z);
-                int num6 = FixedMath.Normalize2D(ref fixedVector2D2, m_radius);
+                FixedVector3D startTangent = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, startPos);
+                FixedVector2D startTangent2D = new FixedVector2D(startTangent.x, startTangent.z);
+                int startTangentLength = FixedMath.Normalize2D(ref startTangent2D, m_radius);
+                FixedVector3D endTangent = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, endPos);
+                FixedVector2D endTangent2D = new FixedVector2D(endTangent.x, endTangent.z);
+                int endTangentLength = FixedMath.Normalize2D(ref endTangent2D, m_radius);
                 // The previous (C), current (N) and next (C2) sub-segment flags form a sliding
                 // window. A quad counts as bridge or tunnel only when all three agree, so a short
                 // mask gap does not notch the terrain.
-                bool flag = bridgeN && bridgeC && bridgeC2 && !tunnelN;
-                bool flag2 = tunnelN && tunnelC && tunnelC2;
-                bool flag3 = tunnelN && (!tunnelC || !tunnelC2);
+                bool isBridge = bridgeN && bridgeC && bridgeC2 && !tunnelN;
+                bool isTunnel = tunnelN && tunnelC && tunnelC2;
+                bool isTunnelMouth = tunnelN && (!tunnelC || !tunnelC2);
                 // Depth to lower the terrain quad, grown with vertical tangent change and slope.
                 // Dividing by the summed half-width normals keeps it independent of tangent
                 // length.
-                int slope = ((Mathf.Abs(fixedVector3D3.y - fixedVector3D4.y) * 2000 + Mathf.Abs(fixedVector3D3.y) * 500 + Mathf.Abs(fixedVector3D4.y) * 500) / (num5 + num6 + 1));
-                int num10 = slope;
-                if (flag2)
+                int startDepth = ((Mathf.Abs(startTangent.y - endTangent.y) * 2000 + Mathf.Abs(startTangent.y) * 500 + Mathf.Abs(endTangent.y) * 500) / (startTangentLength + endTangentLength + 1));
+                int endDepth = startDepth;
+                if (isTunnel)
                 {
                     // Inside a tunnel both ends of the quad are lowered the same amount, sinking
                     // the terrain cut well below the road.
-                    slope -= 6656;
-                    num10 -= 6656;
+                    startDepth -= 6656;
+                    endDepth -= 6656;
                 }
                 else
                 {
                     if (tunnelN && tunnelC)
                     {
-                        slope -= 5427;
+                        startDepth -= 5427;
                     }
-                    else if (flag && !tunnelC && !tunnelC2)
+                    else if (isBridge && !tunnelC && !tunnelC2)
                     {
-                        slope += 4096;
+                        startDepth += 4096;
                     }
                     if (tunnelN && tunnelC2)
                     {
-                        num10 -= 5427;
+                        endDepth -= 5427;
                     }
-                    else if (flag && !tunnelC && !tunnelC2)
+                    else if (isBridge && !tunnelC && !tunnelC2)
                     {
-                        num10 += 4096;
+                        endDepth += 4096;
                     }
                 }
-                FixedVector3D v = new FixedVector3D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.y - slope, fixedVector3D.z + fixedVector2D.x);
-                FixedVector3D v2 = new FixedVector3D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.y - num10, fixedVector3D2.z + fixedVector2D2.x);
-                FixedVector3D v3 = new FixedVector3D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.y - num10, fixedVector3D2.z - fixedVector2D2.x);
-                FixedVector3D v4 = new FixedVector3D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.y - slope, fixedVector3D.z - fixedVector2D.x);
-                int num12 = 5;
+                FixedVector3D v = new FixedVector3D(startPoint.x - startTangent2D.z, startPoint.y - startDepth, startPoint.z + startTangent2D.x);
+                FixedVector3D v2 = new FixedVector3D(endPoint.x - endTangent2D.z, endPoint.y - endDepth, endPoint.z + endTangent2D.x);
+                FixedVector3D v3 = new FixedVector3D(endPoint.x + endTangent2D.z, endPoint.y - endDepth, endPoint.z - endTangent2D.x);
+                FixedVector3D v4 = new FixedVector3D(startPoint.x + startTangent2D.z, startPoint.y - startDepth, startPoint.z - startTangent2D.x);
+                int edges = 5;
                 if (!tunnelC2 && tunnelC && tunnelN)
                 {
-                    num12 |= 8;
+                    edges |= 8;
                 }
                 if (!tunnelC && tunnelC2 && tunnelN)
                 {
-                    num12 |= 2;
+                    edges |= 2;
                 }
                 // At a tunnel mouth the terrain is cut twice. The second, wider quad is extended
                 // along the tangent, by 1300 on the tunnel side and 6000 outside, and is limited
                 // to 768.
-                if (flag3)
+                if (isTunnelMouth)
                 {
-                    FixedMath.Normalize3D(ref fixedVector3D3, tunnelC ? 1300 : 6000);
-                    FixedMath.Normalize3D(ref fixedVector3D4, tunnelC2 ? 1300 : 6000);
-                    terrainManager.ModifyTerrainWithQuad(v, v2, v3, v4, num12, removing, false, false, true, -1);
-                    terrainManager.ModifyTerrainWithQuad(v - fixedVector3D3, v2 + fixedVector3D4, v3 + fixedVector3D4, v4 - fixedVector3D3, num12, removing, false, false, false, 768);
+                    FixedMath.Normalize3D(ref startTangent, tunnelC ? 1300 : 6000);
+                    FixedMath.Normalize3D(ref endTangent, tunnelC2 ? 1300 : 6000);
+                    terrainManager.ModifyTerrainWithQuad(v, v2, v3, v4, edges, removing, false, false, true, -1);
+                    terrainManager.ModifyTerrainWithQuad(v - startTangent, v2 + endTangent, v3 + endTangent, v4 - startTangent, edges, removing, false, false, false, 768);
                 }
                 else
                 {
-                    terrainManager.ModifyTerrainWithQuad(v, v2, v3, v4, num12, removing, flag && !tunnelC && !tunnelC2, flag2, true, (flag2 || flag) ? -1 : 959);
+                    terrainManager.ModifyTerrainWithQuad(v, v2, v3, v4, edges, removing, isBridge && !tunnelC && !tunnelC2, isTunnel, true, (isTunnel || isBridge) ? -1 : 959);
                 }
                 // Shifts the window: this step's end becomes the next step's start.
-                fixedVector3D = fixedVector3D2;
-                num = num3;
+                startPoint = endPoint;
+                startPos = endPos;
                 bridgeC = bridgeN;
                 tunnelC = tunnelN;
                 bridgeN = bridgeC2;
