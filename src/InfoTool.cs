@@ -238,9 +238,9 @@ public class InfoTool : ToolBaseAnchored {
 		val = Mathf.RoundToInt (GUILayout.HorizontalSlider ((float)val, (float)min, (float)max));
 		string text = string.Format ("{0,3}", val);
 		text = GUILayout.TextField (text, GUI.skin.label);
-		int val2;
-		if (int.TryParse (text, out val2))
-			val = val2;
+		int parsed;
+		if (int.TryParse (text, out parsed))
+			val = parsed;
 		val = Mathf.Clamp (val, min, max);
 		GUILayout.EndHorizontal ();
 	}
