@@ -383,20 +383,20 @@ public class PlacementTool :  ToolBaseAnchored {
                             SetVisible(false);
                         } else {
                             m_currentPos = (FixedVector3D)hitPoint;
-                            DepotData depotData2 = m_placementData as DepotData;
-                            if (isDepot && ((DepotObject)depotData2.m_prefabObject).m_type.m_waterVehicle) {
+                            DepotData depotData = m_placementData as DepotData;
+                            if (isDepot && ((DepotObject)depotData.m_prefabObject).m_type.m_waterVehicle) {
                                 FixedVector3D pos2 = m_currentPos;
-                                int x2 = FixedMath.Sin(m_currentAngle, 512);
-                                int z2 = FixedMath.Cos(m_currentAngle, 512);
+                                int stepX = FixedMath.Sin(m_currentAngle, 512);
+                                int stepZ = FixedMath.Cos(m_currentAngle, 512);
                                 // A water depot needs both its origin and a point 32 steps ahead
-                                // (x2 << 5) to be in water with a 12288 radius. The search slides
+                                // (stepX << 5) to be in water with a 12288 radius. The search slides
                                 // both points together along the facing.
-                                pos2.x += x2 << 5;
-                                pos2.z += z2 << 5;
+                                pos2.x += stepX << 5;
+                                pos2.z += stepZ << 5;
                                 if (!m_gameState.m_terrainManager.CheckWaterArea(m_currentPos, 12288) || !m_gameState.m_terrainManager.CheckWaterArea(pos2, 12288)) {
                                     for (int j = 0; j < 32; j++) {
-                                        pos2 = new FixedVector3D(m_currentPos.x + x2 * j, m_currentPos.y, m_currentPos.z + z2 * j);
-                                        FixedVector3D pos3 = new FixedVector3D(pos2.x + (x2 << 5), m_currentPos.y, pos2.z + (z2 << 5));
+                                        pos2 = new FixedVector3D(m_currentPos.x + stepX * j, m_currentPos.y, m_currentPos.z + stepZ * j);
+                                        FixedVector3D pos3 = new FixedVector3D(pos2.x + (stepX << 5), m_currentPos.y, pos2.z + (stepZ << 5));
                                         if (m_gameState.m_terrainManager.CheckWaterArea(pos2, 12288) && m_gameState.m_terrainManager.CheckWaterArea(pos3, 12288)) {
                                             m_currentPos = pos2;
                                             break;
@@ -408,8 +408,8 @@ public class PlacementTool :  ToolBaseAnchored {
                                 m_placementData.m_angle = m_currentAngle;
                                 m_placementData.UpdatePosition();
                                 checkCollisions(m_placementData);
-                                pos2.x = m_currentPos.x + (x2 << 5);
-                                pos2.z = m_currentPos.z + (z2 << 5);
+                                pos2.x = m_currentPos.x + (stepX << 5);
+                                pos2.z = m_currentPos.z + (stepZ << 5);
                                 // The water check is repeated after the collision push may have
                                 // moved the depot. The preview still shows, but in the error
                                 // colour.
@@ -419,10 +419,10 @@ public class PlacementTool :  ToolBaseAnchored {
                                 SetVisible(true);
                             } else {
                                 if (isDepot) {
-                                    RoadData roadData2 = null;
+                                    RoadData roadData = null;
                                     JunctionData junctionData = null;
                                     if (m_colliderData is RoadData) {
-                                        roadData2 = (RoadData)m_colliderData;
+                                        roadData = (RoadData)m_colliderData;
                                     } else {
                                         if (m_colliderData is JunctionData) {
                                             junctionData = (JunctionData)m_colliderData;
@@ -438,7 +438,7 @@ public class PlacementTool :  ToolBaseAnchored {
                                             m_placementData.UpdateBounds();
                                             if (CheckOverlaps(m_placementData, ref area, false, ref conflictA, ref conflictB, true)) {
                                                 if (conflictB is RoadData) {
-                                                    roadData2 = (RoadData)conflictB;
+                                                    roadData = (RoadData)conflictB;
                                                 } else {
                                                     if (conflictB is JunctionData) {
                                                         junctionData = (JunctionData)conflictB;
@@ -447,23 +447,23 @@ public class PlacementTool :  ToolBaseAnchored {
                                             }
                                         }
                                     }
-                                    if (roadData2 != null) {
+                                    if (roadData != null) {
                                         int angle;
-                                        GetClosestRoadPosition(roadData2, hitPoint, out m_currentPos, out angle);
+                                        GetClosestRoadPosition(roadData, hitPoint, out m_currentPos, out angle);
                                         // Extra gap from the road edge: 4096 (four units at 1024
                                         // per unit) plus however much m_roadDistance exceeds
                                         // m_clearance, never less than zero.
-                                        int org = 4096 + Mathf.Max(depotData2.m_prefabObject.m_roadDistance - depotData2.m_prefabObject.m_clearance, 0);
+                                        int org = 4096 + Mathf.Max(depotData.m_prefabObject.m_roadDistance - depotData.m_prefabObject.m_clearance, 0);
                                         // The angle is zeroed before UpdateBounds so that
                                         // bounds.maxZ minus position.z measures the unrotated
                                         // depth from the depot origin to its front edge.
-                                        depotData2.m_angle = 0;
-                                        depotData2.UpdateBounds();
+                                        depotData.m_angle = 0;
+                                        depotData.UpdateBounds();
                                         // Distance from the road centre to the depot origin: half
                                         // the road width, plus the depot's front depth, plus the
                                         // gap. For example, width 8192, depth 6144 and gap 4096
                                         // give 4096 + 6144 + 4096 = 14336.
-                                        int dst = (roadData2.m_type.GetWidth() >> 1) + depotData2.m_bounds.maxZ - depotData2.m_position.z + org;
+                                        int dst = (roadData.m_type.GetWidth() >> 1) + depotData.m_bounds.maxZ - depotData.m_position.z + org;
                                         m_currentPos.x += FixedMath.Sin(angle, dst);
                                         m_currentPos.z += FixedMath.Cos(angle, dst);
                                         m_placementData.m_position = m_currentPos;
@@ -478,13 +478,13 @@ public class PlacementTool :  ToolBaseAnchored {
                                         int angle;
                                         int junctionDistance;
                                         GetClosestJunctionPosition(junctionData, hitPoint, out m_currentPos, out angle, out junctionDistance);
-                                        int org = 4096 + Mathf.Max(depotData2.m_prefabObject.m_roadDistance - depotData2.m_prefabObject.m_clearance, 0);
-                                        depotData2.m_angle = 0;
-                                        depotData2.UpdateBounds();
+                                        int org = 4096 + Mathf.Max(depotData.m_prefabObject.m_roadDistance - depotData.m_prefabObject.m_clearance, 0);
+                                        depotData.m_angle = 0;
+                                        depotData.UpdateBounds();
                                         // The same offset as for roads, but measured from the
                                         // junction centre using the clearance distance returned
                                         // for the junction.
-                                        int dst = junctionDistance + depotData2.m_bounds.maxZ - depotData2.m_position.z + org;
+                                        int dst = junctionDistance + depotData.m_bounds.maxZ - depotData.m_position.z + org;
                                         m_currentPos.x += FixedMath.Sin(angle, dst);
                                         m_currentPos.z += FixedMath.Cos(angle, dst);
                                         m_placementData.m_position = m_currentPos;
@@ -582,16 +582,15 @@ public class PlacementTool :  ToolBaseAnchored {
         if(o == null) {
             return toolTip;
         }
-        string str = string.Format(Locale.Get(m_upgrading ? "GUI_HINT_UPGRADE_COST" : "GUI_HINT_CONSTRUCTION_COST"), Locale.FormatMoneyShort(m_price));
+        string hint = string.Format(Locale.Get(m_upgrading ? "GUI_HINT_UPGRADE_COST" : "GUI_HINT_CONSTRUCTION_COST"), Locale.FormatMoneyShort(m_price));
         if(m_elevation != 0) {
             // Shown in whole units: 1024 per unit.
-            str += "\n" + string.Format(Locale.Get("GUI_HINT_HEIGHT_OFFSET2"), Locale.FormatNumberLarge(m_elevation >> 10));
+            hint += "\n" + string.Format(Locale.Get("GUI_HINT_HEIGHT_OFFSET2"), Locale.FormatNumberLarge(m_elevation >> 10));
         }
         if(toolTip != null) {
-            str += "\n\n" + toolTip;
+            hint += "\n\n" + toolTip;
         }
-        toolTip = str;
-        return toolTip;
+        return hint;
     }
 
     public static int GetLanePos(RoadLane lane, int bezierPos) {
@@ -1022,7 +1021,7 @@ public class PlacementTool :  ToolBaseAnchored {
         if(m_placementData == null) {
             return;
         }
-        bool flag = false;
+        bool built = false;
         if(m_placementData.m_visible) {
             if(m_placementData.m_mapObject is StopObject) {
                 StopObject mapObject = (StopObject)m_placementData.m_mapObject;
@@ -1046,14 +1045,14 @@ public class PlacementTool :  ToolBaseAnchored {
                     m_actionManager.EndGroup(m_gameState.m_localPlayer);
                 }
             }
-            flag = true;
+            built = true;
         } else if(m_upgrading) {
             if(m_placementData is StopData) {
                 StopData stopData = (StopData)m_placementData;
-                StopData stopData2 = (StopData)m_colliderData;
-                stopData.m_name = stopData2.m_name;
-                stopData.m_number = stopData2.m_number;
-                stopData.m_originalStop = stopData2;
+                StopData originalStop = (StopData)m_colliderData;
+                stopData.m_name = originalStop.m_name;
+                stopData.m_number = originalStop.m_number;
+                stopData.m_originalStop = originalStop;
                 if(stopData.m_mapObject != null) {
                     StopObject mapObject = (StopObject)stopData.m_mapObject;
                     mapObject.m_showArrow = false;
@@ -1061,10 +1060,10 @@ public class PlacementTool :  ToolBaseAnchored {
                 m_placementData.SetOverlayColor(false, new Color(0.0f, 0.0f, 0.0f, 0.0f), -1.0f);
             } else if(m_placementData is DepotData) {
                 DepotData depotData = (DepotData)m_placementData;
-                DepotData depotData2 = (DepotData)m_colliderData;
-                depotData.m_name = depotData2.m_name;
-                depotData.m_number = depotData2.m_number;
-                depotData.m_originalDepot = depotData2;
+                DepotData originalDepot = (DepotData)m_colliderData;
+                depotData.m_name = originalDepot.m_name;
+                depotData.m_number = originalDepot.m_number;
+                depotData.m_originalDepot = originalDepot;
                 depotData.SetOverlayColor(false, new Color(0.0f, 0.0f, 0.0f, 0.0f), -1.0f);
             }
             // The upgrade keeps the existing object's position, so bounds and children are rebuilt
@@ -1077,9 +1076,9 @@ public class PlacementTool :  ToolBaseAnchored {
             } finally {
                 m_actionManager.SetLocalLock();
             }
-            flag = true;
+            built = true;
         }
-        if(flag) {
+        if(built) {
             m_toolsController.EmitParticles(m_toolsController.m_constructDust, m_placementData, 1000);
             m_randomSeed = FixedMath.CalculateSeed(UnityEngine.Random.Range(0, 32768));
             // Outside the editor, a landmark is placed once: the tool is switched off and no
@@ -1090,7 +1089,7 @@ public class PlacementTool :  ToolBaseAnchored {
                 m_gameState.m_localPlayer.PlayFeedbackSound(m_constructSound);
             } else {
                 // A fresh seed picks a new variation of the same prefab for the next placement.
-                PlaceableObject placeableObject = (PlaceableObject)m_previousPO.GetVariation(ref m_randomSeed);
+                PlaceableObject placeableObject = m_previousPO.GetVariation(ref m_randomSeed);
                 m_placementData = placeableObject.CreatePlacementData();
                 if(m_placementData is BuildingData) {
                     if(SessionData.m_editorMode) {
@@ -1165,7 +1164,7 @@ public class PlacementTool :  ToolBaseAnchored {
             m_roadTool.Clear();
         }
         m_randomSeed = FixedMath.CalculateSeed(UnityEngine.Random.Range(0, 32768));
-        PlaceableObject placeableObject = (PlaceableObject)po.GetVariation(ref m_randomSeed);
+        PlaceableObject placeableObject = po.GetVariation(ref m_randomSeed);
         m_placementData = placeableObject.CreatePlacementData();
         if(m_placementData is LandmarkData) {
             ((BuildingData)m_placementData).m_color1 = 4286611584u;
@@ -1200,9 +1199,9 @@ public class PlacementTool :  ToolBaseAnchored {
         val = Mathf.RoundToInt(GUILayout.HorizontalSlider((float)val, (float)min, (float)max));
         string text = string.Format("{0,3}", val);
         text = GUILayout.TextField(text, GUI.skin.label);
-        int num;
-        if(int.TryParse(text, out num)) {
-            val = num;
+        int parsed;
+        if(int.TryParse(text, out parsed)) {
+            val = parsed;
         }
         val = Mathf.Clamp(val, min, max);
         GUILayout.EndHorizontal();
