@@ -660,21 +660,21 @@ public class ScenarioTool : ToolBaseAnchored
 				// one; e.g. 35 → (35-20)/5+20 = 23, 700 → (700-500)/100+47 = 49, 60000 →
 				// (60000-50000)/10000+89 = 90.
 				if(targetFactor >= 50000)
-					targetFactor = ((int)(targetFactor - 50000) / 10000) + 89;
+					targetFactor = ((targetFactor - 50000) / 10000) + 89;
 				else if(targetFactor >= 20000)
-					targetFactor = ((int)(targetFactor - 20000) / 5000) + 83;
+					targetFactor = ((targetFactor - 20000) / 5000) + 83;
 				else if(targetFactor >= 5000)
-					targetFactor = ((int)(targetFactor - 5000) / 1000) + 68;
+					targetFactor = ((targetFactor - 5000) / 1000) + 68;
 				else if(targetFactor >= 2000)
-					targetFactor = ((int)(targetFactor - 2000) / 500) + 62;
+					targetFactor = ((targetFactor - 2000) / 500) + 62;
 				else if(targetFactor >= 500)
-					targetFactor = ((int)(targetFactor - 500) / 100) + 47;
+					targetFactor = ((targetFactor - 500) / 100) + 47;
 				else if(targetFactor >= 200)
-					targetFactor = ((int)(targetFactor - 200) / 50) + 41;
+					targetFactor = ((targetFactor - 200) / 50) + 41;
 				else if(targetFactor >= 50)
-					targetFactor = ((int)(targetFactor - 50) / 10) + 26;
+					targetFactor = ((targetFactor - 50) / 10) + 26;
 				else if(targetFactor >= 20)
-					targetFactor = ((int)(targetFactor - 20) / 5) + 20;
+					targetFactor = ((targetFactor - 20) / 5) + 20;
 
 				// Slider runs from position 1 to 94, which maps back to targets from 1 up to
 				// (94-89)*10000+50000 = 100000 (times 1000 for funds and moral live).
