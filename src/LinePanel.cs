@@ -336,9 +336,9 @@ public class LinePanel : SelectionPanel
 				}
 				else
 				{
-					FixedVector3D position = this.m_tempLine.m_stops[i].m_stop.m_position;
-					FixedVector3D position2 = this.m_tempLine.m_stops[(i + 1) % this.m_tempLine.m_stops.Length].m_stop.m_position;
-					int length = FixedMath.VectorLength3D(position2 - position);
+					FixedVector3D stopPosition = this.m_tempLine.m_stops[i].m_stop.m_position;
+					FixedVector3D nextStopPosition = this.m_tempLine.m_stops[(i + 1) % this.m_tempLine.m_stops.Length].m_stop.m_position;
+					int length = FixedMath.VectorLength3D(nextStopPosition - stopPosition);
 					firstStopDuration += this.m_tempLine.m_type.CalculateDuration(length, 0, this.m_gameState.m_frameTimeSpan);
 				}
 			}
@@ -389,9 +389,9 @@ public class LinePanel : SelectionPanel
 				}
 				else
 				{
-					FixedVector3D position3 = this.m_tempLine.m_stops[k].m_stop.m_position;
-					FixedVector3D position4 = this.m_tempLine.m_stops[(k + 1) % this.m_tempLine.m_stops.Length].m_stop.m_position;
-					int length = FixedMath.VectorLength3D(position4 - position3);
+					FixedVector3D stopPosition = this.m_tempLine.m_stops[k].m_stop.m_position;
+					FixedVector3D nextStopPosition = this.m_tempLine.m_stops[(k + 1) % this.m_tempLine.m_stops.Length].m_stop.m_position;
+					int length = FixedMath.VectorLength3D(nextStopPosition - stopPosition);
 					lineLength += length;
 					totalDuration += this.m_tempLine.m_type.CalculateDuration(length, 0, this.m_gameState.m_frameTimeSpan);
 				}
@@ -408,10 +408,10 @@ public class LinePanel : SelectionPanel
 		{
 			// On a closed line, the return row shows the round trip minus the departure offset,
 			// rounded up to 5 minutes.
-			long duration2 = (totalDuration - this.m_tempLine.m_departureOffset + 3000000000L - 1L) / 3000000000L * 3000000000L;
+			long returnDuration = (totalDuration - this.m_tempLine.m_departureOffset + 3000000000L - 1L) / 3000000000L * 3000000000L;
 			// Row stops.Length is the return row that Refresh places before the add row.
 			TimetableStop lastStop = this.m_stopsGrid.m_controls[this.m_tempLine.m_stops.Length].GetComponent<TimetableStop>();
-			lastStop.SetDuration(duration2);
+			lastStop.SetDuration(returnDuration);
 		}
 		this.m_estimatedDuration = totalDuration;
 		// Statistics are written only when the length changes and the line is closed. The lock
@@ -424,9 +424,9 @@ public class LinePanel : SelectionPanel
 				StatManager.Lock();
 				try
 				{
-					StatManager.Array array = StatManager.Get<StatManager.Array>("last-line-length");
-					array.Get<StatManager.Long>(string.Empty).Modify(true, lineLength);
-					array.Get<StatManager.Long>(this.m_tempLine.m_type.m_id).Modify(true, lineLength);
+					StatManager.Array lengthStats = StatManager.Get<StatManager.Array>("last-line-length");
+					lengthStats.Get<StatManager.Long>(string.Empty).Modify(true, lineLength);
+					lengthStats.Get<StatManager.Long>(this.m_tempLine.m_type.m_id).Modify(true, lineLength);
 				}
 				finally
 				{
