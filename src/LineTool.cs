@@ -128,7 +128,7 @@ public class LineTool : ToolBaseAnchored
 			RoadData road = segments[i].m_road;
 			if (road != null)
 			{
-				length += (int)road.m_length;
+				length += road.m_length;
 			}
 		}
 		return length;
@@ -209,8 +209,8 @@ public class LineTool : ToolBaseAnchored
 							{
 								if (((StopData)m_mouseOverStop).SupportsType(m_currentLine.m_type))
 								{
-									int stopIndex2 = m_tempLine.GetStopIndex(m_mouseOverStop);
-									if (m_tempLine.m_stops != null && stopIndex2 != -1 && (m_tempLine.m_stops.Length == stopIndex2 + 1 || m_tempLine.m_complete))
+									int stopIndex = m_tempLine.GetStopIndex(m_mouseOverStop);
+									if (m_tempLine.m_stops != null && stopIndex != -1 && (m_tempLine.m_stops.Length == stopIndex + 1 || m_tempLine.m_complete))
 									{
 										setError(stopObject.m_objectData, null, ToolBase.ToolError.StopAlreadyOnLine, stopObject.transform.localPosition);
 										m_mouseOverStop = null;
@@ -247,18 +247,18 @@ public class LineTool : ToolBaseAnchored
 			{
 				if (m_tempAddedStop != null)
 				{
-					int stopIndex3 = m_tempLine.GetStopIndex(m_tempAddedStop);
-					if (stopIndex3 != -1)
+					int stopIndex = m_tempLine.GetStopIndex(m_tempAddedStop);
+					if (stopIndex != -1)
 					{
-						m_tempLine.RemoveStop(stopIndex3);
+						m_tempLine.RemoveStop(stopIndex);
 						if (m_cachedPath != null)
 						{
 							// Removing the preview stop first shrinks m_stops, so the stop before
 							// it sits at (index - 1) modulo the new length; adding the length
 							// keeps index 0 from going negative, e.g. removing index 0 of a 4-stop
 							// line restores the path on index 2 of the remaining 3.
-							m_tempLine.m_stops[(stopIndex3 + m_tempLine.m_stops.Length - 1) % m_tempLine.m_stops.Length].m_path = m_cachedPath;
-							m_tempLine.m_stops[(stopIndex3 + m_tempLine.m_stops.Length - 1) % m_tempLine.m_stops.Length].m_pathDirty = false;
+							m_tempLine.m_stops[(stopIndex + m_tempLine.m_stops.Length - 1) % m_tempLine.m_stops.Length].m_path = m_cachedPath;
+							m_tempLine.m_stops[(stopIndex + m_tempLine.m_stops.Length - 1) % m_tempLine.m_stops.Length].m_pathDirty = false;
 						}
 						meshDirty = true;
 					}
@@ -643,19 +643,19 @@ public class LineTool : ToolBaseAnchored
 	{
 		// The base tooltip (an error text) gets the click hint placed before it; with no error,
 		// the hovered stop's name is shown instead.
-		string text = base.GetToolTip(o, icon);
-		if (text != null)
+		string toolTip = base.GetToolTip(o, icon);
+		if (toolTip != null)
 		{
-			text = Locale.Get("GUI_HINT_CLICK_STOPS") + "\n\n" + text;
+			toolTip = Locale.Get("GUI_HINT_CLICK_STOPS") + "\n\n" + toolTip;
 		}
 		else if (m_mouseOverStop != null)
 		{
-			text = ((PlacementData)m_mouseOverStop).GetName();
+			toolTip = ((PlacementData)m_mouseOverStop).GetName();
 		}
 		else
 		{
-			text = Locale.Get("GUI_HINT_CLICK_STOPS");
+			toolTip = Locale.Get("GUI_HINT_CLICK_STOPS");
 		}
-		return text;
+		return toolTip;
 	}
 }
