@@ -350,7 +350,7 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
             }
         }
 
-        CompanyVehicleTypeData[] data = new CompanyVehicleTypeData[count];
+        CompanyVehicleTypeData[] vehicleTypeData = new CompanyVehicleTypeData[count];
         if (m_generalVehicleTypeData == null)
         {
             m_generalVehicleTypeData = new CompanyVehicleTypeData(null);
@@ -362,7 +362,7 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
                 // Saved entries are placed by their type's current load index, not by their saved
                 // position.
                 int index = DataStoreManager.GetVehicleTypeInfo(serializedData.m_type).m_loadIndex;
-                data[index] = serializedData;
+                vehicleTypeData[index] = serializedData;
             }
         }
 
@@ -372,14 +372,14 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
             foreach (VehicleTypeDataStore.VehicleTypeInfo info in store.m_vehicleTypeInfo)
             {
                 // Vehicle types with no saved entry receive fresh defaults.
-                if (info.m_typeObject.m_publicTransport && data[info.m_typeObject.m_loadIndex] == null)
+                if (info.m_typeObject.m_publicTransport && vehicleTypeData[info.m_typeObject.m_loadIndex] == null)
                 {
-                    data[info.m_typeObject.m_loadIndex] = new CompanyVehicleTypeData(info.m_typeObject);
+                    vehicleTypeData[info.m_typeObject.m_loadIndex] = new CompanyVehicleTypeData(info.m_typeObject);
                 }
             }
         }
 
-        m_vehicleTypeData = data;
+        m_vehicleTypeData = vehicleTypeData;
 
         if (m_loadedZones != null)
         {
@@ -614,14 +614,14 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
         // Fare dodgers go into 20-bit fixed point and are then scaled to a weekly figure for the
         // average.
         cheaters = cheaters << 20;
-        long tmpCheaters = cheaters * simulationTimeDivider;
+        long weeklyCheaters = cheaters * simulationTimeDivider;
 
-        long averageCheaters = (m_cheaters * (tickCountWeek - 1) + tmpCheaters + (tickCountWeek >> 1)) / tickCountWeek;
-        if (tmpCheaters < m_cheaters && averageCheaters == m_cheaters)
+        long averageCheaters = (m_cheaters * (tickCountWeek - 1) + weeklyCheaters + (tickCountWeek >> 1)) / tickCountWeek;
+        if (weeklyCheaters < m_cheaters && averageCheaters == m_cheaters)
         {
             averageCheaters = m_cheaters - 1;
         }
-        if (tmpCheaters > m_cheaters && averageCheaters == m_cheaters)
+        if (weeklyCheaters > m_cheaters && averageCheaters == m_cheaters)
         {
             averageCheaters = m_cheaters + 1;
         }
@@ -682,13 +682,13 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
                     }
                     else
                     {
-                        CompanyLoanData[] tmp = new CompanyLoanData[m_loans.Length - 1];
-                        for (int j = 0; j < tmp.Length; j++)
+                        CompanyLoanData[] remainingLoans = new CompanyLoanData[m_loans.Length - 1];
+                        for (int j = 0; j < remainingLoans.Length; j++)
                         {
                             // Copies every entry except index i into the shorter array.
-                            tmp[j] = m_loans[j < i ? j : j + 1];
+                            remainingLoans[j] = m_loans[j < i ? j : j + 1];
                         }
-                        m_loans = tmp;
+                        m_loans = remainingLoans;
                     }
                 }
                 else
@@ -859,23 +859,23 @@ public class CompanyData : OwnerBase, ISerializable, IDeserializationCallback, I
             CheckTicketPriceOffset((int)data.m_allZones, (int)data.m_allZonesMonthly, (int)data.m_allZonesOptimal >> 10, ref data.m_allZonesOffset, ref min, ref max);
         }
 
-        CompanyVehicleTypeData data1 = m_generalVehicleTypeData;
-        CheckTicketPriceOffset((int)data1.m_oneZone, (int)data1.m_oneZoneMonthly, (int)data1.m_oneZoneOptimal >> 10, ref data1.m_oneZoneOffset, ref min, ref max);
-        CheckTicketPriceOffset((int)data1.m_twoZones, (int)data1.m_twoZonesMonthly, (int)data1.m_twoZonesOptimal >> 10, ref data1.m_twoZonesOffset, ref min, ref max);
-        CheckTicketPriceOffset((int)data1.m_allZones, (int)data1.m_allZonesMonthly, (int)data1.m_allZonesOptimal >> 10, ref data1.m_allZonesOffset, ref min, ref max);
+        CompanyVehicleTypeData generalData = m_generalVehicleTypeData;
+        CheckTicketPriceOffset((int)generalData.m_oneZone, (int)generalData.m_oneZoneMonthly, (int)generalData.m_oneZoneOptimal >> 10, ref generalData.m_oneZoneOffset, ref min, ref max);
+        CheckTicketPriceOffset((int)generalData.m_twoZones, (int)generalData.m_twoZonesMonthly, (int)generalData.m_twoZonesOptimal >> 10, ref generalData.m_twoZonesOffset, ref min, ref max);
+        CheckTicketPriceOffset((int)generalData.m_allZones, (int)generalData.m_allZonesMonthly, (int)generalData.m_allZonesOptimal >> 10, ref generalData.m_allZonesOffset, ref min, ref max);
 
         // A message appears only when some price newly crossed a threshold in this check.
         if (message && min == -3)
         {
             string pattern = Locale.Get("GUI_MESSAGE_INGAME_PATTERN2");
-            string p1 = "[00FFFF]" + Locale.Get("GUI_MESSAGE_LOW_PRICES") + "[-]";
-            gameState.AddMessage(string.Format(pattern, p1));
+            string warning = "[00FFFF]" + Locale.Get("GUI_MESSAGE_LOW_PRICES") + "[-]";
+            gameState.AddMessage(string.Format(pattern, warning));
         }
         if (message && max == 3)
         {
             string pattern = Locale.Get("GUI_MESSAGE_INGAME_PATTERN2");
-            string p1 = "[FF0000]" + Locale.Get("GUI_MESSAGE_HIGH_PRICES") + "[-]";
-            gameState.AddMessage(string.Format(pattern, p1));
+            string warning = "[FF0000]" + Locale.Get("GUI_MESSAGE_HIGH_PRICES") + "[-]";
+            gameState.AddMessage(string.Format(pattern, warning));
         }
     }
 
