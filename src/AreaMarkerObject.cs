@@ -24,7 +24,7 @@ public class AreaMarkerObject : PlaceableObject
 
 	public override void UnFinalizeMesh()
 	{
-		base.FinalizeMesh();
+		base.UnFinalizeMesh();
 	}
 
 	public override PlacementData CreatePlacementData()
