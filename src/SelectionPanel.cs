@@ -151,7 +151,7 @@ public class SelectionPanel : FloatingWindow
 	/// </summary>
 	public SelectionPanel CreateInstance(Transform parent, object o)
 	{
-		Vector3 position = new Vector3((float)Screen.width * 0.5f - 162f, 508f - (float)Screen.height * 0.5f, 0f);
+		Vector3 position = new Vector3(Screen.width * 0.5f - 162f, 508f - Screen.height * 0.5f, 0f);
 		SelectionPanel selectionPanel = (SelectionPanel)CreateInstance(parent, position, true);
 		selectionPanel.m_refreshing = true;
 		selectionPanel.Initialize(o);
@@ -165,10 +165,10 @@ public class SelectionPanel : FloatingWindow
 		m_cameraController = GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
 		m_gameState = GameObject.FindGameObjectWithTag("GameState").GetComponent<GameState>();
 		m_player = GameObject.FindGameObjectWithTag("Player").GetComponent<PlayerBase>();
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		m_toolsController = gameObject.GetComponent<ToolsController>();
-		m_infoTool = gameObject.GetComponent<InfoTool>();
-		m_lineTool = gameObject.GetComponent<LineTool>();
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		m_toolsController = playerTools.GetComponent<ToolsController>();
+		m_infoTool = playerTools.GetComponent<InfoTool>();
+		m_lineTool = playerTools.GetComponent<LineTool>();
 		m_nameLabel.m_selectedObject = o;
 		m_infoLabel.m_selectedObject = o;
 		m_page = "info";
@@ -283,12 +283,12 @@ public class SelectionPanel : FloatingWindow
 		localPosition.x += 30f;
 		if (m_passengersButton != null)
 		{
-			bool flag = vehicle != null || (stopData != null && !stopData.m_prefabObject.m_waypoint);
-			if (flag != m_passengersButton.gameObject.active)
+			bool showPassengers = vehicle != null || (stopData != null && !stopData.m_prefabObject.m_waypoint);
+			if (showPassengers != m_passengersButton.gameObject.active)
 			{
-				m_passengersButton.gameObject.SetActiveRecursively(flag);
+				m_passengersButton.gameObject.SetActiveRecursively(showPassengers);
 			}
-			if (flag)
+			if (showPassengers)
 			{
 				if (m_passengersButton.transform.localPosition != localPosition)
 				{
@@ -299,12 +299,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_stopsButton != null)
 		{
-			bool flag2 = lineData != null;
-			if (flag2 != m_stopsButton.gameObject.active)
+			bool showStops = lineData != null;
+			if (showStops != m_stopsButton.gameObject.active)
 			{
-				m_stopsButton.gameObject.SetActiveRecursively(flag2);
+				m_stopsButton.gameObject.SetActiveRecursively(showStops);
 			}
-			if (flag2)
+			if (showStops)
 			{
 				if (m_stopsButton.transform.localPosition != localPosition)
 				{
@@ -315,12 +315,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_vehiclesButton != null)
 		{
-			bool flag3 = depotData != null || lineData != null;
-			if (flag3 != m_vehiclesButton.gameObject.active)
+			bool showVehicles = depotData != null || lineData != null;
+			if (showVehicles != m_vehiclesButton.gameObject.active)
 			{
-				m_vehiclesButton.gameObject.SetActiveRecursively(flag3);
+				m_vehiclesButton.gameObject.SetActiveRecursively(showVehicles);
 			}
-			if (flag3)
+			if (showVehicles)
 			{
 				if (m_vehiclesButton.transform.localPosition != localPosition)
 				{
@@ -347,12 +347,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_vehicles2Button != null)
 		{
-			bool enableCustomMetro2 = m_enableCustomMetro;
-			if (enableCustomMetro2 != m_vehicles2Button.gameObject.active)
+			bool enableCustomMetro = m_enableCustomMetro;
+			if (enableCustomMetro != m_vehicles2Button.gameObject.active)
 			{
-				m_vehicles2Button.gameObject.SetActiveRecursively(enableCustomMetro2);
+				m_vehicles2Button.gameObject.SetActiveRecursively(enableCustomMetro);
 			}
-			if (enableCustomMetro2)
+			if (enableCustomMetro)
 			{
 				if (m_vehicles2Button.transform.localPosition != localPosition)
 				{
@@ -363,12 +363,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_vehicles3Button != null)
 		{
-			bool enableCustomMetro3 = m_enableCustomMetro;
-			if (enableCustomMetro3 != m_vehicles3Button.gameObject.active)
+			bool enableCustomMetro = m_enableCustomMetro;
+			if (enableCustomMetro != m_vehicles3Button.gameObject.active)
 			{
-				m_vehicles3Button.gameObject.SetActiveRecursively(enableCustomMetro3);
+				m_vehicles3Button.gameObject.SetActiveRecursively(enableCustomMetro);
 			}
-			if (enableCustomMetro3)
+			if (enableCustomMetro)
 			{
 				if (m_vehicles3Button.transform.localPosition != localPosition)
 				{
@@ -379,12 +379,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_residentsButton != null)
 		{
-			bool flag4 = buildingData != null && depotData == null;
-			if (flag4 != m_residentsButton.gameObject.active)
+			bool showResidents = buildingData != null && depotData == null;
+			if (showResidents != m_residentsButton.gameObject.active)
 			{
-				m_residentsButton.gameObject.SetActiveRecursively(flag4);
+				m_residentsButton.gameObject.SetActiveRecursively(showResidents);
 			}
-			if (flag4)
+			if (showResidents)
 			{
 				if (m_residentsButton.transform.localPosition != localPosition)
 				{
@@ -395,12 +395,12 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_workersButton != null)
 		{
-			bool flag5 = buildingData != null && depotData == null;
-			if (flag5 != m_workersButton.gameObject.active)
+			bool showWorkers = buildingData != null && depotData == null;
+			if (showWorkers != m_workersButton.gameObject.active)
 			{
-				m_workersButton.gameObject.SetActiveRecursively(flag5);
+				m_workersButton.gameObject.SetActiveRecursively(showWorkers);
 			}
-			if (flag5)
+			if (showWorkers)
 			{
 				if (m_workersButton.transform.localPosition != localPosition)
 				{
@@ -483,42 +483,42 @@ public class SelectionPanel : FloatingWindow
 		m_centerButton.ForceChecked(m_cameraController.m_centerObject == m_object);
 		localPosition = m_centerButton.transform.localPosition;
 		localPosition.x -= 30f;
-		// flag6 means the local player's company may edit the object. Lines with no owner are
+		// canEdit means the local player's company may edit the object. Lines with no owner are
 		// editable too, and multi-car vehicles never are.
-		bool flag6 = false;
+		bool canEdit = false;
 		if (depotData != null)
 		{
 			OwnerBase owner = depotData.m_owner;
 			if (owner is CompanyData && ((CompanyData)owner).m_localPlayer != null)
 			{
-				flag6 = true;
+				canEdit = true;
 			}
 		}
 		else if (lineData != null)
 		{
-			OwnerBase owner2 = lineData.m_owner;
-			if ((owner2 is CompanyData && ((CompanyData)owner2).m_localPlayer != null) || owner2 == null)
+			OwnerBase owner = lineData.m_owner;
+			if ((owner is CompanyData && ((CompanyData)owner).m_localPlayer != null) || owner == null)
 			{
-				flag6 = true;
+				canEdit = true;
 			}
 		}
 		else if (stopData != null)
 		{
-			OwnerBase owner3 = stopData.m_owner;
-			if (owner3 is CompanyData && ((CompanyData)owner3).m_localPlayer != null)
+			OwnerBase owner = stopData.m_owner;
+			if (owner is CompanyData && ((CompanyData)owner).m_localPlayer != null)
 			{
-				flag6 = true;
+				canEdit = true;
 			}
 		}
 		else if (vehicle != null)
 		{
-			OwnerBase owner4 = vehicle.m_depot.m_owner;
-			if (owner4 is CompanyData && ((CompanyData)owner4).m_localPlayer != null && (vehicle.m_cars == null || vehicle.m_cars.Length == 0))
+			OwnerBase owner = vehicle.m_depot.m_owner;
+			if (owner is CompanyData && ((CompanyData)owner).m_localPlayer != null && (vehicle.m_cars == null || vehicle.m_cars.Length == 0))
 			{
-				flag6 = true;
+				canEdit = true;
 			}
 		}
-		if (flag6)
+		if (canEdit)
 		{
 			m_editButton.gameObject.SetActiveRecursively(true);
 			m_editButton.ForceChecked(m_inputDialog != null);
@@ -532,7 +532,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_editButton.gameObject.SetActiveRecursively(false);
 		}
-		if (depotData != null && flag6)
+		if (depotData != null && canEdit)
 		{
 			m_buyButton.gameObject.SetActiveRecursively(true);
 			m_buyButton.ForceChecked(m_vehicleShopDialog != null);
@@ -546,7 +546,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_buyButton.gameObject.SetActiveRecursively(false);
 		}
-		if (lineData != null && flag6)
+		if (lineData != null && canEdit)
 		{
 			m_deleteButton.gameObject.SetActiveRecursively(true);
 			m_deleteButton.ForceChecked(m_confirmDialog != null);
@@ -556,7 +556,7 @@ public class SelectionPanel : FloatingWindow
 			}
 			localPosition.x -= 30f;
 		}
-		else if (vehicle != null && flag6)
+		else if (vehicle != null && canEdit)
 		{
 			// For a vehicle the delete button sells, so its tooltip is swapped.
 			m_deleteButton.GetComponent<Tooltip>().m_tooltipText = Locale.Get("GUI_DEPOTPANEL_SELL");
@@ -572,7 +572,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_deleteButton.gameObject.SetActiveRecursively(false);
 		}
-		if (lineData != null && flag6)
+		if (lineData != null && canEdit)
 		{
 			m_timetableButton.gameObject.SetActiveRecursively(true);
 			m_timetableButton.ForceChecked(m_timetableDialog != null);
@@ -586,7 +586,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_timetableButton.gameObject.SetActiveRecursively(false);
 		}
-		if (lineData != null && flag6)
+		if (lineData != null && canEdit)
 		{
 			m_addButton.gameObject.SetActiveRecursively(true);
 			m_addButton.ForceChecked(m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData);
@@ -600,7 +600,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_addButton.gameObject.SetActiveRecursively(false);
 		}
-		if (vehicle != null && flag6)
+		if (vehicle != null && canEdit)
 		{
 			if (m_depotDropdown == null)
 			{
@@ -618,22 +618,22 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_depotButton.gameObject.SetActiveRecursively(false);
 		}
-		if (lineData != null && flag6)
+		if (lineData != null && canEdit)
 		{
 			m_visibleButton.gameObject.SetActiveRecursively(true);
 			m_visibleButton.ForceChecked(lineData.m_visible || (m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData));
 		}
-		else if (depotData != null && flag6)
+		else if (depotData != null && canEdit)
 		{
 			m_visibleButton.gameObject.SetActiveRecursively(true);
 			m_visibleButton.ForceChecked(depotData.m_mapObject != null && ((DepotObject)(object)depotData.m_mapObject).m_hudVisible);
 		}
-		else if (stopData != null && flag6)
+		else if (stopData != null && canEdit)
 		{
 			m_visibleButton.gameObject.SetActiveRecursively(true);
 			m_visibleButton.ForceChecked(stopData.m_mapObject != null && ((StopObject)(object)stopData.m_mapObject).m_hudVisible);
 		}
-		else if (vehicle != null && flag6)
+		else if (vehicle != null && canEdit)
 		{
 			m_visibleButton.gameObject.SetActiveRecursively(true);
 			m_visibleButton.ForceChecked(vehicle.m_hudVisible);
@@ -642,7 +642,7 @@ public class SelectionPanel : FloatingWindow
 		{
 			m_visibleButton.gameObject.SetActiveRecursively(false);
 		}
-		if (lineData != null && flag6)
+		if (lineData != null && canEdit)
 		{
 			m_activeButton.gameObject.SetActiveRecursively(true);
 			m_activeButton.ForceChecked(lineData.m_active);
@@ -671,13 +671,13 @@ public class SelectionPanel : FloatingWindow
 	private void RefreshDepotVehicles(int page)
 	{
 		DepotData depotData = (DepotData)m_object;
-		bool flag = false;
+		bool canEdit = false;
 		OwnerBase owner = depotData.m_owner;
 		if (owner is CompanyData && ((CompanyData)owner).m_localPlayer != null)
 		{
-			flag = true;
+			canEdit = true;
 		}
-		int num = 0;
+		int vehicleCount = 0;
 		// Spins until the depot lock is taken, because the depot's vehicle array can be swapped by
 		// the simulation while it is being copied. The matching exit sits in finally.
 		while (!System.Threading.Monitor.TryEnter(depotData, GameState.SYNCHRONIZE_TIMEOUT))
@@ -685,16 +685,16 @@ public class SelectionPanel : FloatingWindow
 		}
 		try
 		{
-			num = ((depotData.m_vehicles != null) ? depotData.m_vehicles.Length : 0);
-			int num2 = (m_tempDepot.m_vehicles != null) ? m_tempDepot.m_vehicles.Length : 0;
+			vehicleCount = ((depotData.m_vehicles != null) ? depotData.m_vehicles.Length : 0);
+			int tempVehicleCount = (m_tempDepot.m_vehicles != null) ? m_tempDepot.m_vehicles.Length : 0;
 			// The copy array is only reallocated when the count changes. Existing entries are
 			// reused and overwritten field by field below.
-			if (num != num2)
+			if (vehicleCount != tempVehicleCount)
 			{
-				m_tempDepot.m_vehicles = new DepotData.Vehicle[num];
+				m_tempDepot.m_vehicles = new DepotData.Vehicle[vehicleCount];
 			}
-			int num3 = 0;
-			for (int i = 0; i < num; i++)
+			int rowCount = 0;
+			for (int i = 0; i < vehicleCount; i++)
 			{
 				if (m_tempDepot.m_vehicles[i] == null)
 				{
@@ -716,63 +716,62 @@ public class SelectionPanel : FloatingWindow
 				}
 				if (page == 0 && sizeClass < VehicleObject.SizeClass.Control)
 				{
-					num3++;
+					rowCount++;
 				}
 				else if (page == 1 && sizeClass == VehicleObject.SizeClass.Control)
 				{
-					num3++;
+					rowCount++;
 				}
 				else if (page == 2 && sizeClass == VehicleObject.SizeClass.Power)
 				{
-					num3++;
+					rowCount++;
 				}
 				else if (page == 3 && sizeClass == VehicleObject.SizeClass.Trailer)
 				{
-					num3++;
+					rowCount++;
 				}
 			}
 			// The first pass only counts matching vehicles so the grid can be sized before the
 			// second pass fills rows with the same filter.
-			m_itemGrid.m_number = num3;
+			m_itemGrid.m_number = rowCount;
 			m_itemGrid.Refresh();
-			num3 = 0;
-			for (int j = 0; j < num; j++)
+			rowCount = 0;
+			for (int j = 0; j < vehicleCount; j++)
 			{
-				bool flag2 = false;
-				bool flag3 = flag;
-				VehicleObject.SizeClass sizeClass2 = depotData.m_vehicles[j].m_prefab.m_sizeClass;
+				bool matchesPage = false;
+				bool canEditVehicle = canEdit;
+				VehicleObject.SizeClass sizeClass = depotData.m_vehicles[j].m_prefab.m_sizeClass;
 				if (depotData.m_vehicles[j].m_cars != null && depotData.m_vehicles[j].m_cars.Length != 0)
 				{
-					sizeClass2 = VehicleObject.SizeClass.None;
-					flag3 = false;
+					sizeClass = VehicleObject.SizeClass.None;
+					canEditVehicle = false;
 				}
-				if (page == 0 && sizeClass2 < VehicleObject.SizeClass.Control)
+				if (page == 0 && sizeClass < VehicleObject.SizeClass.Control)
 				{
-					flag2 = true;
+					matchesPage = true;
 				}
-				else if (page == 1 && sizeClass2 == VehicleObject.SizeClass.Control)
+				else if (page == 1 && sizeClass == VehicleObject.SizeClass.Control)
 				{
-					flag2 = true;
+					matchesPage = true;
 				}
-				else if (page == 2 && sizeClass2 == VehicleObject.SizeClass.Power)
+				else if (page == 2 && sizeClass == VehicleObject.SizeClass.Power)
 				{
-					flag2 = true;
+					matchesPage = true;
 				}
-				else if (page == 3 && sizeClass2 == VehicleObject.SizeClass.Trailer)
+				else if (page == 3 && sizeClass == VehicleObject.SizeClass.Trailer)
 				{
-					flag2 = true;
+					matchesPage = true;
 				}
-				if (flag2)
+				if (matchesPage)
 				{
-					SelectionPanelItem component = m_itemGrid.m_controls[num3++].GetComponent<SelectionPanelItem>();
-					component.m_selectionPanel = this;
-					component.m_stop = null;
-					component.m_vehicle = ((!flag3) ? null : depotData.m_vehicles[j]);
-					component.m_itemIndex = j;
-					component.m_temp = false;
-					InfoViewLabel mainLabel = component.m_mainLabel;
-					mainLabel.m_selectedObject = depotData.m_vehicles[j];
-					component.Refresh();
+					SelectionPanelItem item = m_itemGrid.m_controls[rowCount++].GetComponent<SelectionPanelItem>();
+					item.m_selectionPanel = this;
+					item.m_stop = null;
+					item.m_vehicle = ((!canEditVehicle) ? null : depotData.m_vehicles[j]);
+					item.m_itemIndex = j;
+					item.m_temp = false;
+					item.m_mainLabel.m_selectedObject = depotData.m_vehicles[j];
+					item.Refresh();
 				}
 			}
 			// Keeps the array reference so Update can notice when the depot's array is replaced.
@@ -788,20 +787,19 @@ public class SelectionPanel : FloatingWindow
 	{
 		LineData lineData = (LineData)m_object;
 		m_lastVehicles2 = lineData.m_vehicles;
-		int num = ((m_lastVehicles2 != null) ? m_lastVehicles2.Length : 0);
-		m_itemGrid.m_number = num;
+		int vehicleCount = ((m_lastVehicles2 != null) ? m_lastVehicles2.Length : 0);
+		m_itemGrid.m_number = vehicleCount;
 		m_itemGrid.Refresh();
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < vehicleCount; i++)
 		{
-			SelectionPanelItem component = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
-			component.m_selectionPanel = this;
-			component.m_stop = null;
-			component.m_vehicle = null;
-			component.m_itemIndex = i;
-			component.m_temp = false;
-			InfoViewLabel mainLabel = component.m_mainLabel;
-			mainLabel.m_selectedObject = m_lastVehicles2[i].m_depotVehicle;
-			component.Refresh();
+			SelectionPanelItem item = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
+			item.m_selectionPanel = this;
+			item.m_stop = null;
+			item.m_vehicle = null;
+			item.m_itemIndex = i;
+			item.m_temp = false;
+			item.m_mainLabel.m_selectedObject = m_lastVehicles2[i].m_depotVehicle;
+			item.Refresh();
 		}
 	}
 
@@ -812,11 +810,11 @@ public class SelectionPanel : FloatingWindow
 	private void RefreshLineStops()
 	{
 		LineData lineData = (LineData)m_object;
-		bool flag = false;
+		bool canEdit = false;
 		OwnerBase owner = lineData.m_owner;
 		if (owner is CompanyData && ((CompanyData)owner).m_localPlayer != null)
 		{
-			flag = true;
+			canEdit = true;
 		}
 		m_lastStops = m_tempLine.m_stops;
 		m_lastComplete = m_tempLine.m_complete;
@@ -824,29 +822,28 @@ public class SelectionPanel : FloatingWindow
 		// refresh.
 		m_lastEditing = (m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == m_object);
 		m_lastTempStop = (m_lastEditing ? m_lineTool.GetTempStopIndex() : (-1));
-		int num = ((m_lastStops != null) ? m_lastStops.Length : 0);
+		int rowCount = ((m_lastStops != null) ? m_lastStops.Length : 0);
 		if (m_tempLine.m_complete)
 		{
-			num++;
+			rowCount++;
 		}
-		m_itemGrid.m_number = num;
+		m_itemGrid.m_number = rowCount;
 		m_itemGrid.Refresh();
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < rowCount; i++)
 		{
-			bool flag2 = i >= m_lastStops.Length;
+			bool isClosingRow = i >= m_lastStops.Length;
 			// The extra closing row reuses stop 0's data.
-			int num2 = (!flag2) ? i : 0;
-			SelectionPanelItem component = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
-			component.m_selectionPanel = this;
-			component.m_stop = ((!flag) ? null : m_lastStops[num2]);
-			component.m_vehicle = null;
-			component.m_itemIndex = num2;
+			int stopIndex = (!isClosingRow) ? i : 0;
+			SelectionPanelItem item = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
+			item.m_selectionPanel = this;
+			item.m_stop = ((!canEdit) ? null : m_lastStops[stopIndex]);
+			item.m_vehicle = null;
+			item.m_itemIndex = stopIndex;
 			// Marks the stop the line tool is placing. On a complete line index 0 belongs to the
 			// closing row rather than to the first row.
-			component.m_temp = flag && (flag2 ? (m_lastTempStop == 0) : (m_lastTempStop == num2 && (num2 != 0 || !m_tempLine.m_complete)));
-			InfoViewLabel mainLabel = component.m_mainLabel;
-			mainLabel.m_selectedObject = m_lastStops[num2].m_stop;
-			component.Refresh();
+			item.m_temp = canEdit && (isClosingRow ? (m_lastTempStop == 0) : (m_lastTempStop == stopIndex && (stopIndex != 0 || !m_tempLine.m_complete)));
+			item.m_mainLabel.m_selectedObject = m_lastStops[stopIndex].m_stop;
+			item.Refresh();
 		}
 	}
 
@@ -854,71 +851,71 @@ public class SelectionPanel : FloatingWindow
 	{
 		// The list is capped at 256 citizens, and the walk over the citizen linked list stops
 		// after 1048576 steps so a corrupt or very long chain cannot hang the frame.
-		CitizenData[] array = new CitizenData[256];
+		CitizenData[] citizens = new CitizenData[256];
 		CitizenData citizenData = m_gameState.m_cityManager.m_cityData.m_firstCitizen;
-		int num = 0;
+		int count = 0;
 		DepotData.Vehicle vehicle = m_object as DepotData.Vehicle;
 		if (vehicle != null)
 		{
 			LineData.Vehicle lineVehicle = vehicle.m_lineVehicle;
 			if (lineVehicle != null)
 			{
-				int num2 = 0;
+				int steps = 0;
 				while (citizenData != null)
 				{
 					if (citizenData.m_currentTransport == lineVehicle)
 					{
-						array[num++] = citizenData;
-						if (num == 256)
+						citizens[count++] = citizenData;
+						if (count == 256)
 						{
 							break;
 						}
 					}
 					citizenData = citizenData.m_nextCitizen;
-					if (++num2 == 1048576)
+					if (++steps == 1048576)
 					{
 						break;
 					}
 				}
 			}
 		}
-		RefreshCitizens(array, num);
+		RefreshCitizens(citizens, count);
 	}
 
 	private void RefreshStopPassengers()
 	{
-		CitizenData[] array = new CitizenData[256];
+		CitizenData[] citizens = new CitizenData[256];
 		CitizenData citizenData = m_gameState.m_cityManager.m_cityData.m_firstCitizen;
-		int num = 0;
+		int count = 0;
 		StopData stopData = m_object as StopData;
 		if (stopData != null)
 		{
-			int num2 = 0;
+			int steps = 0;
 			while (citizenData != null)
 			{
 				LineData.Stop currentStop = citizenData.m_currentStop;
 				if (currentStop != null && currentStop.m_stop == stopData)
 				{
-					array[num++] = citizenData;
-					if (num == 256)
+					citizens[count++] = citizenData;
+					if (count == 256)
 					{
 						break;
 					}
 				}
 				citizenData = citizenData.m_nextCitizen;
-				if (++num2 == 1048576)
+				if (++steps == 1048576)
 				{
 					break;
 				}
 			}
 		}
-		RefreshCitizens(array, num);
+		RefreshCitizens(citizens, count);
 	}
 
 	private void RefreshBuildingResidents()
 	{
-		CitizenData[] array = new CitizenData[256];
-		int num = 0;
+		CitizenData[] citizens = new CitizenData[256];
+		int count = 0;
 		BuildingData buildingData = m_object as BuildingData;
 		if (buildingData != null)
 		{
@@ -929,8 +926,8 @@ public class SelectionPanel : FloatingWindow
 				{
 					if (residents[i] != null)
 					{
-						array[num++] = residents[i];
-						if (num == 256)
+						citizens[count++] = residents[i];
+						if (count == 256)
 						{
 							break;
 						}
@@ -938,13 +935,13 @@ public class SelectionPanel : FloatingWindow
 				}
 			}
 		}
-		RefreshCitizens(array, num);
+		RefreshCitizens(citizens, count);
 	}
 
 	private void RefreshBuildingWorkers()
 	{
-		CitizenData[] array = new CitizenData[256];
-		int num = 0;
+		CitizenData[] citizens = new CitizenData[256];
+		int count = 0;
 		BuildingData buildingData = m_object as BuildingData;
 		if (buildingData != null)
 		{
@@ -955,8 +952,8 @@ public class SelectionPanel : FloatingWindow
 				{
 					if (employees[i] != null)
 					{
-						array[num++] = employees[i];
-						if (num == 256)
+						citizens[count++] = employees[i];
+						if (count == 256)
 						{
 							break;
 						}
@@ -964,7 +961,7 @@ public class SelectionPanel : FloatingWindow
 				}
 			}
 		}
-		RefreshCitizens(array, num);
+		RefreshCitizens(citizens, count);
 	}
 
 	private void RefreshCitizens(CitizenData[] citizens, int count)
@@ -973,15 +970,14 @@ public class SelectionPanel : FloatingWindow
 		m_itemGrid.Refresh();
 		for (int i = 0; i < count; i++)
 		{
-			SelectionPanelItem component = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
-			component.m_selectionPanel = this;
-			component.m_stop = null;
-			component.m_vehicle = null;
-			component.m_itemIndex = i;
-			component.m_temp = false;
-			InfoViewLabel mainLabel = component.m_mainLabel;
-			mainLabel.m_selectedObject = citizens[i];
-			component.Refresh();
+			SelectionPanelItem item = m_itemGrid.m_controls[i].GetComponent<SelectionPanelItem>();
+			item.m_selectionPanel = this;
+			item.m_stop = null;
+			item.m_vehicle = null;
+			item.m_itemIndex = i;
+			item.m_temp = false;
+			item.m_mainLabel.m_selectedObject = citizens[i];
+			item.Refresh();
 		}
 		m_lastCitizenCount = count;
 	}
@@ -1011,16 +1007,16 @@ public class SelectionPanel : FloatingWindow
 		{
 			if (m_tempLine != null)
 			{
-				bool num = m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == m_object;
+				bool editing = m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == m_object;
 				// While the line tool edits this line, it owns m_tempLine's stops, so they are
 				// only re-copied from the real line when not editing.
-				if (!num)
+				if (!editing)
 				{
-					LineData lineData2 = (LineData)m_object;
-					LineData.Stop[] stops = lineData2.m_stops;
-					int num2 = ((stops != null) ? stops.Length : 0);
-					int num3 = ((m_tempLine.m_stops != null) ? m_tempLine.m_stops.Length : 0);
-					if (num2 != num3)
+					LineData lineData = (LineData)m_object;
+					LineData.Stop[] stops = lineData.m_stops;
+					int stopCount = ((stops != null) ? stops.Length : 0);
+					int tempStopCount = ((m_tempLine.m_stops != null) ? m_tempLine.m_stops.Length : 0);
+					if (stopCount != tempStopCount)
 					{
 						if (stops != null)
 						{
@@ -1038,10 +1034,10 @@ public class SelectionPanel : FloatingWindow
 						}
 					}
 				}
-				int num4 = num ? m_lineTool.GetTempStopIndex() : (-1);
+				int tempStop = editing ? m_lineTool.GetTempStopIndex() : (-1);
 				// The reference comparison catches a replaced stop array. The other checks catch
 				// completion, tool and temp-stop changes.
-				if (m_lastStops != m_tempLine.m_stops || m_lastComplete != m_tempLine.m_complete || num != m_lastEditing || num4 != m_lastTempStop)
+				if (m_lastStops != m_tempLine.m_stops || m_lastComplete != m_tempLine.m_complete || editing != m_lastEditing || tempStop != m_lastTempStop)
 				{
 					Refresh();
 				}
@@ -1049,7 +1045,7 @@ public class SelectionPanel : FloatingWindow
 		}
 		else if (m_page == "passengers")
 		{
-			int num5 = 0;
+			int passengerCount = 0;
 			DepotData.Vehicle vehicle = m_object as DepotData.Vehicle;
 			StopData stopData = m_object as StopData;
 			if (vehicle != null)
@@ -1057,28 +1053,28 @@ public class SelectionPanel : FloatingWindow
 				LineData.Vehicle lineVehicle = vehicle.m_lineVehicle;
 				if (lineVehicle != null)
 				{
-					VehicleData vehicle2 = lineVehicle.m_vehicle;
-					if (vehicle2 != null)
+					VehicleData vehicleData = lineVehicle.m_vehicle;
+					if (vehicleData != null)
 					{
-						num5 = vehicle2.m_passengerCount;
+						passengerCount = vehicleData.m_passengerCount;
 					}
 				}
 			}
 			else if (stopData != null)
 			{
-				num5 = stopData.m_passengerCount;
+				passengerCount = stopData.m_passengerCount;
 			}
 			// This compares the live passenger count with the listed count. Since the list is
 			// capped at 256, a count above that refreshes again whenever it changes.
-			if (num5 != m_lastCitizenCount)
+			if (passengerCount != m_lastCitizenCount)
 			{
 				Refresh();
-				m_lastCitizenCount = num5;
+				m_lastCitizenCount = passengerCount;
 			}
 		}
 		else if (m_page == "residents")
 		{
-			int num6 = 0;
+			int residentCount = 0;
 			BuildingData buildingData = m_object as BuildingData;
 			if (buildingData != null)
 			{
@@ -1089,49 +1085,49 @@ public class SelectionPanel : FloatingWindow
 					{
 						if (residents[j] != null)
 						{
-							num6++;
+							residentCount++;
 						}
 					}
 				}
 			}
-			if (num6 != m_lastCitizenCount)
+			if (residentCount != m_lastCitizenCount)
 			{
 				Refresh();
-				m_lastCitizenCount = num6;
+				m_lastCitizenCount = residentCount;
 			}
 		}
 		else if (m_page == "workers")
 		{
-			int num7 = 0;
-			BuildingData buildingData2 = m_object as BuildingData;
-			if (buildingData2 != null)
+			int workerCount = 0;
+			BuildingData buildingData = m_object as BuildingData;
+			if (buildingData != null)
 			{
-				CitizenData[] employees = buildingData2.m_employees;
+				CitizenData[] employees = buildingData.m_employees;
 				if (employees != null)
 				{
 					for (int k = 0; k < employees.Length; k++)
 					{
 						if (employees[k] != null)
 						{
-							num7++;
+							workerCount++;
 						}
 					}
 				}
 			}
-			if (num7 != m_lastCitizenCount)
+			if (workerCount != m_lastCitizenCount)
 			{
 				Refresh();
-				m_lastCitizenCount = num7;
+				m_lastCitizenCount = workerCount;
 			}
 		}
 		if (m_tempLine != null)
 		{
-			LineData lineData3 = m_object as LineData;
+			LineData lineData = m_object as LineData;
 			CalculateDuration();
 			CalculateNeededVehicles();
 			// Once the line tool closes the loop and the real line is complete, editing ends by
 			// switching back to the info tool.
-			if (m_toolsController != null && m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData3 && m_lineTool.m_lineClosed && lineData3.m_complete)
+			if (m_toolsController != null && m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData && m_lineTool.m_lineClosed && lineData.m_complete)
 			{
 				m_toolsController.currentTool = m_infoTool;
 			}
@@ -1167,8 +1163,8 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_addButton.gameObject.active && m_addButton.isChecked)
 		{
-			LineData lineData4 = m_object as LineData;
-			if (m_toolsController.currentTool != m_lineTool || m_lineTool.m_currentLine != lineData4)
+			LineData lineData = m_object as LineData;
+			if (m_toolsController.currentTool != m_lineTool || m_lineTool.m_currentLine != lineData)
 			{
 				m_refreshing = true;
 				m_addButton.ForceChecked(false);
@@ -1191,40 +1187,40 @@ public class SelectionPanel : FloatingWindow
 		}
 		if (m_visibleButton.gameObject.active)
 		{
-			bool flag = m_visibleButton.isChecked;
+			bool visible = m_visibleButton.isChecked;
 			if (m_object is LineData)
 			{
-				LineData lineData5 = (LineData)m_object;
-				flag = (lineData5.m_visible || (m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData5));
+				LineData lineData = (LineData)m_object;
+				visible = (lineData.m_visible || (m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData));
 			}
 			else if (m_object is DepotData)
 			{
-				DepotData depotData2 = (DepotData)m_object;
-				flag = (depotData2.m_mapObject != null && ((DepotObject)(object)depotData2.m_mapObject).m_hudVisible);
+				DepotData depotData = (DepotData)m_object;
+				visible = (depotData.m_mapObject != null && ((DepotObject)(object)depotData.m_mapObject).m_hudVisible);
 			}
 			else if (m_object is StopData)
 			{
-				StopData stopData2 = (StopData)m_object;
-				flag = (stopData2.m_mapObject != null && ((StopObject)(object)stopData2.m_mapObject).m_hudVisible);
+				StopData stopData = (StopData)m_object;
+				visible = (stopData.m_mapObject != null && ((StopObject)(object)stopData.m_mapObject).m_hudVisible);
 			}
 			else if (m_object is DepotData.Vehicle)
 			{
-				DepotData.Vehicle vehicle3 = (DepotData.Vehicle)m_object;
-				flag = vehicle3.m_hudVisible;
+				DepotData.Vehicle vehicle = (DepotData.Vehicle)m_object;
+				visible = vehicle.m_hudVisible;
 			}
-			if (flag != m_visibleButton.isChecked)
+			if (visible != m_visibleButton.isChecked)
 			{
 				m_refreshing = true;
-				m_visibleButton.ForceChecked(flag);
+				m_visibleButton.ForceChecked(visible);
 				m_refreshing = false;
 			}
 		}
 		if (m_activeButton.gameObject.active)
 		{
-			LineData lineData6 = m_object as LineData;
-			if (lineData6 != null)
+			LineData lineData = m_object as LineData;
+			if (lineData != null)
 			{
-				bool active = lineData6.m_active;
+				bool active = lineData.m_active;
 				if (active != m_activeButton.isChecked)
 				{
 					// Right after the player toggles, the action has not applied yet, so the
@@ -1243,9 +1239,9 @@ public class SelectionPanel : FloatingWindow
 			}
 		}
 		m_linkTooltip.SetObject(m_infoLabel.m_hoverObject);
-		DepotData.Vehicle vehicle4 = m_object as DepotData.Vehicle;
+		DepotData.Vehicle selectedVehicle = m_object as DepotData.Vehicle;
 		// A multi-car vehicle that has no line vehicle closes its window.
-		if (vehicle4 != null && vehicle4.m_cars != null && vehicle4.m_cars.Length != 0 && vehicle4.m_lineVehicle == null)
+		if (selectedVehicle != null && selectedVehicle.m_cars != null && selectedVehicle.m_cars.Length != 0 && selectedVehicle.m_lineVehicle == null)
 		{
 			UnityEngine.Object.Destroy(base.gameObject);
 		}
@@ -1347,34 +1343,32 @@ public class SelectionPanel : FloatingWindow
 					m_gameState.m_transportManager.ListDepots(ref depots, m_player.m_playerData.m_companyData);
 					// The first pass counts the depots of the same vehicle type other than the
 					// current one. The second pass fills them in.
-					int num = 0;
-					DepotData[] array = depots;
-					foreach (DepotData depotData in array)
+					int depotCount = 0;
+					foreach (DepotData depotData in depots)
 					{
 						if (((DepotObject)(object)depotData.m_prefabObject).m_type == vehicle.m_prefab.m_type && depotData != vehicle.m_depot)
 						{
-							num++;
+							depotCount++;
 						}
 					}
-					string[] options = new string[num];
-					m_targetDepots = new DepotData[num];
-					num = 0;
-					DepotData[] array2 = depots;
-					foreach (DepotData depotData2 in array2)
+					string[] options = new string[depotCount];
+					m_targetDepots = new DepotData[depotCount];
+					depotCount = 0;
+					foreach (DepotData depotData in depots)
 					{
-						if (((DepotObject)(object)depotData2.m_prefabObject).m_type == vehicle.m_prefab.m_type && depotData2 != vehicle.m_depot)
+						if (((DepotObject)(object)depotData.m_prefabObject).m_type == vehicle.m_prefab.m_type && depotData != vehicle.m_depot)
 						{
-							if (num < options.Length)
+							if (depotCount < options.Length)
 							{
-								options[num] = depotData2.GetName();
-								m_targetDepots[num] = depotData2;
+								options[depotCount] = depotData.GetName();
+								m_targetDepots[depotCount] = depotData;
 							}
-							num++;
+							depotCount++;
 						}
 					}
 					// If the list changed between the passes, an empty list is shown instead of
 					// mismatched names and depots.
-					if (num != options.Length)
+					if (depotCount != options.Length)
 					{
 						options = new string[0];
 						m_targetDepots = null;
@@ -1412,41 +1406,41 @@ public class SelectionPanel : FloatingWindow
 
 	private void OnNameOK(string name)
 	{
-		int num = 1;
+		int number = 1;
 		// The dialog may return "number|name". Without a '|' the number stays 1, and a number that
 		// cannot be parsed becomes 0 through TryParse.
-		string[] array = Utilities.StringSplit(name, '|');
-		if (array.Length >= 2)
+		string[] parts = Utilities.StringSplit(name, '|');
+		if (parts.Length >= 2)
 		{
-			int.TryParse(array[0], out num);
-			name = array[1];
+			int.TryParse(parts[0], out number);
+			name = parts[1];
 		}
 		// A number already used by a same-type object of the company is rejected. The dialog is
 		// kept open and an error is shown.
-		if (CheckNumber(num))
+		if (CheckNumber(number))
 		{
-			InfoTool component = m_toolsController.GetComponent<InfoTool>();
-			component.AddToNumberHistory(num);
+			InfoTool infoTool = m_toolsController.GetComponent<InfoTool>();
+			infoTool.AddToNumberHistory(number);
 			if (name != string.Empty)
 			{
-				component.AddToNameHistory(name);
+				infoTool.AddToNameHistory(name);
 			}
 			if (m_object is LineData)
 			{
-				m_gameState.m_actionManager.AddAction(new SetNameAction((LineData)m_object, -1, num, name, m_player));
+				m_gameState.m_actionManager.AddAction(new SetNameAction((LineData)m_object, -1, number, name, m_player));
 			}
 			else if (m_object is DepotData)
 			{
-				m_gameState.m_actionManager.AddAction(new SetNameAction((DepotData)m_object, -1, num, name, m_player));
+				m_gameState.m_actionManager.AddAction(new SetNameAction((DepotData)m_object, -1, number, name, m_player));
 			}
 			else if (m_object is StopData)
 			{
-				m_gameState.m_actionManager.AddAction(new SetNameAction((StopData)m_object, -1, num, name, m_player));
+				m_gameState.m_actionManager.AddAction(new SetNameAction((StopData)m_object, -1, number, name, m_player));
 			}
 			else if (m_object is DepotData.Vehicle)
 			{
 				DepotData.Vehicle vehicle = (DepotData.Vehicle)m_object;
-				m_gameState.m_actionManager.AddAction(new SetNameAction(vehicle.m_depot, vehicle.m_id, num, name, m_player));
+				m_gameState.m_actionManager.AddAction(new SetNameAction(vehicle.m_depot, vehicle.m_id, number, name, m_player));
 			}
 			if (m_infoTool.m_lineBar.gameObject.active)
 			{
@@ -1474,10 +1468,9 @@ public class SelectionPanel : FloatingWindow
 			LineData lineData = (LineData)m_object;
 			LineData[] lines = null;
 			m_gameState.m_transportManager.ListLines(ref lines, m_player.m_playerData.m_companyData);
-			LineData[] array = lines;
-			foreach (LineData lineData2 in array)
+			foreach (LineData otherLine in lines)
 			{
-				if (lineData2 != lineData && lineData2.m_number == number && lineData2.m_type == lineData.m_type)
+				if (otherLine != lineData && otherLine.m_number == number && otherLine.m_type == lineData.m_type)
 				{
 					return false;
 				}
@@ -1489,10 +1482,9 @@ public class SelectionPanel : FloatingWindow
 			VehicleTypeObject type = ((DepotObject)(object)depotData.m_prefabObject).m_type;
 			DepotData[] depots = null;
 			m_gameState.m_transportManager.ListDepots(ref depots, m_player.m_playerData.m_companyData);
-			DepotData[] array2 = depots;
-			foreach (DepotData depotData2 in array2)
+			foreach (DepotData otherDepot in depots)
 			{
-				if (depotData2 != depotData && depotData2.m_number == number && ((DepotObject)(object)depotData2.m_prefabObject).m_type == type)
+				if (otherDepot != depotData && otherDepot.m_number == number && ((DepotObject)(object)otherDepot.m_prefabObject).m_type == type)
 				{
 					return false;
 				}
@@ -1503,10 +1495,9 @@ public class SelectionPanel : FloatingWindow
 			StopData stopData = (StopData)m_object;
 			StopData[] stops = null;
 			m_gameState.m_transportManager.ListStops(ref stops, m_player.m_playerData.m_companyData);
-			StopData[] array3 = stops;
-			foreach (StopData stopData2 in array3)
+			foreach (StopData otherStop in stops)
 			{
-				if (stopData2 != stopData && stopData2.m_number == number && stopData2.SupportsType(stopData))
+				if (otherStop != stopData && otherStop.m_number == number && otherStop.SupportsType(stopData))
 				{
 					return false;
 				}
@@ -1515,25 +1506,23 @@ public class SelectionPanel : FloatingWindow
 		else if (m_object is DepotData.Vehicle)
 		{
 			DepotData.Vehicle vehicle = (DepotData.Vehicle)m_object;
-			VehicleTypeObject type2 = vehicle.m_prefab.m_type;
-			DepotData[] depots2 = null;
-			m_gameState.m_transportManager.ListDepots(ref depots2, m_player.m_playerData.m_companyData);
-			DepotData[] array4 = depots2;
-			foreach (DepotData depotData3 in array4)
+			VehicleTypeObject type = vehicle.m_prefab.m_type;
+			DepotData[] depots = null;
+			m_gameState.m_transportManager.ListDepots(ref depots, m_player.m_playerData.m_companyData);
+			foreach (DepotData depot in depots)
 			{
-				if (((DepotObject)(object)depotData3.m_prefabObject).m_type != type2)
+				if (((DepotObject)(object)depot.m_prefabObject).m_type != type)
 				{
 					continue;
 				}
-				DepotData.Vehicle[] vehicles = depotData3.m_vehicles;
+				DepotData.Vehicle[] vehicles = depot.m_vehicles;
 				if (vehicles == null)
 				{
 					continue;
 				}
-				DepotData.Vehicle[] array5 = vehicles;
-				foreach (DepotData.Vehicle vehicle2 in array5)
+				foreach (DepotData.Vehicle otherVehicle in vehicles)
 				{
-					if (vehicle2 != vehicle && vehicle2.m_number == number && (vehicle2.m_cars == null || vehicle2.m_cars.Length == 0))
+					if (otherVehicle != vehicle && otherVehicle.m_number == number && (otherVehicle.m_cars == null || otherVehicle.m_cars.Length == 0))
 					{
 						return false;
 					}
@@ -1547,14 +1536,14 @@ public class SelectionPanel : FloatingWindow
 	{
 		if (!m_refreshing)
 		{
-			CameraController component = GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
+			CameraController cameraController = GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
 			if (activate)
 			{
-				component.CenterOnObject(m_object);
+				cameraController.CenterOnObject(m_object);
 			}
 			else
 			{
-				component.CenterOnObject(null);
+				cameraController.CenterOnObject(null);
 			}
 		}
 	}
@@ -1614,8 +1603,8 @@ public class SelectionPanel : FloatingWindow
 		{
 			// The selling price is shown in the confirm text, with commas escaped for the option
 			// list.
-			long num = vehicle.m_depot.CalculateSellingPrice(vehicle.m_depot.GetVehicleIndex(vehicle.m_id));
-			m_confirmDialog = m_confirmDialogPrefab.CreateInstance(base.gameObject, "ok=OnSellVehicle,text=sellvehicle,parameter=" + Locale.FormatMoneyLong(num).Replace(',', '<'));
+			long sellingPrice = vehicle.m_depot.CalculateSellingPrice(vehicle.m_depot.GetVehicleIndex(vehicle.m_id));
+			m_confirmDialog = m_confirmDialogPrefab.CreateInstance(base.gameObject, "ok=OnSellVehicle,text=sellvehicle,parameter=" + Locale.FormatMoneyLong(sellingPrice).Replace(',', '<'));
 		}
 	}
 
@@ -1691,13 +1680,13 @@ public class SelectionPanel : FloatingWindow
 		{
 			// While this line is being edited it stays drawn. Hiding it first ends editing, then
 			// it goes through the normal hide path.
-			bool flag = m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData;
-			if (flag && !ispressed)
+			bool editing = m_toolsController.currentTool == m_lineTool && m_lineTool.m_currentLine == lineData;
+			if (editing && !ispressed)
 			{
 				m_toolsController.currentTool = m_infoTool;
-				flag = false;
+				editing = false;
 			}
-			if (!flag && ispressed != lineData.m_visible)
+			if (!editing && ispressed != lineData.m_visible)
 			{
 				lineData.SetVisible(ispressed);
 				if (ispressed)
@@ -1753,17 +1742,17 @@ public class SelectionPanel : FloatingWindow
 	/// </summary>
 	private int GetRoadLength(RoadPathSegment[] path, int index)
 	{
-		int num = 0;
+		int length = 0;
 		RoadPathSegment roadPathSegment = path[index];
 		if (roadPathSegment.m_road != null)
 		{
 			if (roadPathSegment.m_road.m_type.m_expressWay)
 			{
-				num += roadPathSegment.m_road.m_length >> 1;
+				length += roadPathSegment.m_road.m_length >> 1;
 			}
 			else
 			{
-				num += roadPathSegment.m_road.m_length;
+				length += roadPathSegment.m_road.m_length;
 				if (index + 1 < path.Length)
 				{
 					JunctionData junctionData;
@@ -1781,23 +1770,23 @@ public class SelectionPanel : FloatingWindow
 					{
 						if (junctionData.m_roads.Length <= 2)
 						{
-							num += 10240;
+							length += 10240;
 						}
 						else if (junctionData.m_trafficLights != 0)
 						{
 							// Multiplication binds before the shift, so this is (roads * 35) <<
 							// 10.
-							num += junctionData.m_roads.Length * 35 << 10;
+							length += junctionData.m_roads.Length * 35 << 10;
 						}
 						else
 						{
-							num += junctionData.m_roads.Length * 20 << 10;
+							length += junctionData.m_roads.Length * 20 << 10;
 						}
 					}
 				}
 			}
 		}
-		return num;
+		return length;
 	}
 
 	/// <summary>
@@ -1810,7 +1799,7 @@ public class SelectionPanel : FloatingWindow
 		// Paths are ticked first so that dirty flags and path arrays are as fresh as possible
 		// before they are read.
 		m_tempLine.TickPaths(false);
-		long num = 0L;
+		long firstStopDuration = 0L;
 		// Fewer than two stops give no legs, so the duration falls through to the two-slot minimum
 		// below.
 		if (m_tempLine.m_stops != null && m_tempLine.m_stops.Length >= 2)
@@ -1822,7 +1811,7 @@ public class SelectionPanel : FloatingWindow
 			{
 				if (i != 0 && m_tempLine.m_stops[i].m_stop.CanStopHere())
 				{
-					num += m_tempLine.m_type.CalculateDuration(0, 1, m_gameState.m_frameTimeSpan);
+					firstStopDuration += m_tempLine.m_type.CalculateDuration(0, 1, m_gameState.m_frameTimeSpan);
 					break;
 				}
 				// A dirty path on a leg that will be driven makes any estimate wrong, so nothing
@@ -1835,102 +1824,102 @@ public class SelectionPanel : FloatingWindow
 				RoadPathSegment[] path = m_tempLine.m_stops[i].m_path;
 				if (path != null)
 				{
-					int num2 = 0;
+					int pathLength = 0;
 					// The last segment is skipped; the stops' quick positions on their roads
 					// replace it and correct for where on the end roads the stops sit.
 					for (int j = 0; j < path.Length - 1; j++)
 					{
-						num2 += GetRoadLength(path, j);
+						pathLength += GetRoadLength(path, j);
 					}
-					num2 += m_tempLine.m_stops[(i + 1) % m_tempLine.m_stops.Length].m_stop.GetQuickPosition() - m_tempLine.m_stops[i].m_stop.GetQuickPosition();
+					pathLength += m_tempLine.m_stops[(i + 1) % m_tempLine.m_stops.Length].m_stop.GetQuickPosition() - m_tempLine.m_stops[i].m_stop.GetQuickPosition();
 					// The quick-position correction can push a short leg below zero, so it is
 					// clamped.
-					num2 = Mathf.Max(0, num2);
-					num += m_tempLine.m_type.CalculateDuration(num2, 0, m_gameState.m_frameTimeSpan);
+					pathLength = Mathf.Max(0, pathLength);
+					firstStopDuration += m_tempLine.m_type.CalculateDuration(pathLength, 0, m_gameState.m_frameTimeSpan);
 				}
 				else
 				{
-					FixedVector3D position = m_tempLine.m_stops[i].m_stop.m_position;
-					FixedVector3D position2 = m_tempLine.m_stops[(i + 1) % m_tempLine.m_stops.Length].m_stop.m_position;
-					num += m_tempLine.m_type.CalculateDuration(FixedMath.VectorLength3D(position2 - position), 0, m_gameState.m_frameTimeSpan);
+					FixedVector3D stopPosition = m_tempLine.m_stops[i].m_stop.m_position;
+					FixedVector3D nextStopPosition = m_tempLine.m_stops[(i + 1) % m_tempLine.m_stops.Length].m_stop.m_position;
+					firstStopDuration += m_tempLine.m_type.CalculateDuration(FixedMath.VectorLength3D(nextStopPosition - stopPosition), 0, m_gameState.m_frameTimeSpan);
 				}
 			}
 		}
-		// Second pass: num3 is the running time from stop 0 and num4 the total line length in road
-		// units.
-		long num3 = 0L;
-		int num4 = 0;
+		// Second pass: totalDuration is the running time from stop 0 and lineLength the total line
+		// length in road units.
+		long totalDuration = 0L;
+		int lineLength = 0;
 		if (m_tempLine.m_stops != null && m_tempLine.m_stops.Length >= 2)
 		{
 			for (int k = 0; k < m_tempLine.m_stops.Length; k++)
 			{
 				if (k != 0 && m_tempLine.m_stops[k].m_stop.CanStopHere())
 				{
-					num3 += m_tempLine.m_type.CalculateDuration(0, 1, m_gameState.m_frameTimeSpan);
+					totalDuration += m_tempLine.m_type.CalculateDuration(0, 1, m_gameState.m_frameTimeSpan);
 				}
 				if (m_page == "stops")
 				{
-					SelectionPanelItem component = m_itemGrid.m_controls[k].GetComponent<SelectionPanelItem>();
+					SelectionPanelItem item = m_itemGrid.m_controls[k].GetComponent<SelectionPanelItem>();
 					// Rounds up to a multiple of 3000000000. For example, a difference of
 					// 4500000000 becomes 6000000000, and an exact 3000000000 stays as it is.
-					long num5 = (num3 - num + 3000000000L - 1) / 3000000000L * 3000000000L;
+					long duration = (totalDuration - firstStopDuration + 3000000000L - 1) / 3000000000L * 3000000000L;
 					// Stopping points after stop 0 that fall before the reference point would show
 					// a negative time, so they are shown as 0.
-					if (k != 0 && num5 < 0 && m_tempLine.m_stops[k].m_stop.CanStopHere())
+					if (k != 0 && duration < 0 && m_tempLine.m_stops[k].m_stop.CanStopHere())
 					{
-						num5 = 0L;
+						duration = 0L;
 					}
-					component.m_duration = num5;
+					item.m_duration = duration;
 				}
 				if (m_tempLine.m_stops[k].m_pathDirty && (k < m_tempLine.m_stops.Length - 1 || m_tempLine.m_complete))
 				{
 					return;
 				}
-				RoadPathSegment[] path2 = m_tempLine.m_stops[k].m_path;
-				if (path2 != null)
+				RoadPathSegment[] path = m_tempLine.m_stops[k].m_path;
+				if (path != null)
 				{
-					int num6 = 0;
-					for (int l = 0; l < path2.Length - 1; l++)
+					int pathLength = 0;
+					for (int l = 0; l < path.Length - 1; l++)
 					{
-						num6 += GetRoadLength(path2, l);
+						pathLength += GetRoadLength(path, l);
 					}
-					num6 += m_tempLine.m_stops[(k + 1) % m_tempLine.m_stops.Length].m_stop.GetQuickPosition() - m_tempLine.m_stops[k].m_stop.GetQuickPosition();
-					num6 = Mathf.Max(0, num6);
-					num4 += num6;
-					num3 += m_tempLine.m_type.CalculateDuration(num6, 0, m_gameState.m_frameTimeSpan);
+					pathLength += m_tempLine.m_stops[(k + 1) % m_tempLine.m_stops.Length].m_stop.GetQuickPosition() - m_tempLine.m_stops[k].m_stop.GetQuickPosition();
+					pathLength = Mathf.Max(0, pathLength);
+					lineLength += pathLength;
+					totalDuration += m_tempLine.m_type.CalculateDuration(pathLength, 0, m_gameState.m_frameTimeSpan);
 				}
 				else
 				{
-					FixedVector3D position3 = m_tempLine.m_stops[k].m_stop.m_position;
-					FixedVector3D position4 = m_tempLine.m_stops[(k + 1) % m_tempLine.m_stops.Length].m_stop.m_position;
-					int num7 = FixedMath.VectorLength3D(position4 - position3);
-					num4 += num7;
-					num3 += m_tempLine.m_type.CalculateDuration(num7, 0, m_gameState.m_frameTimeSpan);
+					FixedVector3D stopPosition = m_tempLine.m_stops[k].m_stop.m_position;
+					FixedVector3D nextStopPosition = m_tempLine.m_stops[(k + 1) % m_tempLine.m_stops.Length].m_stop.m_position;
+					int length = FixedMath.VectorLength3D(nextStopPosition - stopPosition);
+					lineLength += length;
+					totalDuration += m_tempLine.m_type.CalculateDuration(length, 0, m_gameState.m_frameTimeSpan);
 				}
 			}
 		}
 		// Rounds the round trip up to whole 3000000000 units and enforces a minimum of two units.
 		// For example, 4500000000 becomes 6000000000 and 1000 also becomes 6000000000.
-		num3 = (num3 + 3000000000L - 1) / 3000000000L * 3000000000L;
-		if (num3 < 6000000000L)
+		totalDuration = (totalDuration + 3000000000L - 1) / 3000000000L * 3000000000L;
+		if (totalDuration < 6000000000L)
 		{
-			num3 = 6000000000L;
+			totalDuration = 6000000000L;
 		}
 		// On a complete line the extra last row is the return to the first stop, so its time is
 		// the round trip minus the departure offset, rounded up the same way.
 		if (m_tempLine.m_complete && m_page == "stops")
 		{
-			long num8 = (num3 - m_tempLine.m_departureOffset + 3000000000L - 1) / 3000000000L * 3000000000L;
-			SelectionPanelItem component2 = m_itemGrid.m_controls[m_tempLine.m_stops.Length].GetComponent<SelectionPanelItem>();
-			component2.m_duration = num8;
+			long returnDuration = (totalDuration - m_tempLine.m_departureOffset + 3000000000L - 1) / 3000000000L * 3000000000L;
+			SelectionPanelItem item = m_itemGrid.m_controls[m_tempLine.m_stops.Length].GetComponent<SelectionPanelItem>();
+			item.m_duration = returnDuration;
 		}
 		LineData lineData = m_object as LineData;
-		lineData.m_estimatedDuration = num3;
+		lineData.m_estimatedDuration = totalDuration;
 		// Stats are only touched when the length really changes, so the same length is not
 		// recorded every frame.
-		if (lineData.m_lineLength != num4)
+		if (lineData.m_lineLength != lineLength)
 		{
-			lineData.m_lineLength = num4;
+			lineData.m_lineLength = lineLength;
 			if (m_tempLine.m_complete)
 			{
 				// StatManager is shared, so the lock must be released in finally even if an update
@@ -1938,9 +1927,9 @@ public class SelectionPanel : FloatingWindow
 				StatManager.Lock();
 				try
 				{
-					StatManager.Array array = StatManager.Get<StatManager.Array>("last-line-length");
-					array.Get<StatManager.Long>(string.Empty).Modify(true, num4);
-					array.Get<StatManager.Long>(m_tempLine.m_type.m_id).Modify(true, num4);
+					StatManager.Array lengthStats = StatManager.Get<StatManager.Array>("last-line-length");
+					lengthStats.Get<StatManager.Long>(string.Empty).Modify(true, lineLength);
+					lengthStats.Get<StatManager.Long>(m_tempLine.m_type.m_id).Modify(true, lineLength);
 				}
 				finally
 				{
@@ -1986,33 +1975,33 @@ public class SelectionPanel : FloatingWindow
 				{
 					continue;
 				}
-				int num = rows.Length;
-				for (int k = 0; k < num; k++)
+				int rowCount = rows.Length;
+				for (int k = 0; k < rowCount; k++)
 				{
 					// Start slot is the day offset plus the departure in 3000000000 units. For
 					// example, on day 1 a departure of 30000000000 gives slot 288 + 10 = 298. With
 					// a duration of 6000000000 the end slot is 300, so slots 298 and 299 each gain
 					// one vehicle.
-					int num2 = (i * 288 + (int)(rows[k].m_departure / 3000000000L)) % 2016;
-					int num3 = (i * 288 + (int)((rows[k].m_departure + lineData.m_estimatedDuration) / 3000000000L)) % 2016;
-					for (int l = num2; l < num3; l++)
+					int startSlot = (i * 288 + (int)(rows[k].m_departure / 3000000000L)) % 2016;
+					int endSlot = (i * 288 + (int)((rows[k].m_departure + lineData.m_estimatedDuration) / 3000000000L)) % 2016;
+					for (int l = startSlot; l < endSlot; l++)
 					{
 						m_timeBuffer[l]++;
 					}
 				}
 			}
 		}
-		int num4 = 0;
+		int slotTotal = 0;
 		for (int m = 0; m < 2016; m++)
 		{
-			int num5 = m_timeBuffer[m];
-			lineData.m_vehiclesNeededTop = Mathf.Max(lineData.m_vehiclesNeededTop, num5);
-			num4 += num5;
+			int slotVehicles = m_timeBuffer[m];
+			lineData.m_vehiclesNeededTop = Mathf.Max(lineData.m_vehiclesNeededTop, slotVehicles);
+			slotTotal += slotVehicles;
 			m_timeBuffer[m] = 0;
 		}
 		// The average is fixed point with 1024 meaning one vehicle. For example, a slot total of
 		// 4032 gives 4032 * 1024 / 2016 = 2048, which is 2.0 vehicles.
-		lineData.m_vehiclesNeededAvg = (num4 << 10) / 2016;
+		lineData.m_vehiclesNeededAvg = (slotTotal << 10) / 2016;
 	}
 
 	private void OnHelp(string area)
