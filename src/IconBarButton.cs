@@ -31,57 +31,57 @@ public class IconBarButton : MonoBehaviour
 		{
 			this.m_menuItem = DataStoreManager.GetMenu(this.m_menu);
 		}
-		bool flag = true;
+		bool unlocked = true;
 		if (this.m_menuItem != null && this.m_menuItem.m_item != null)
 		{
 			// Unlocked when the item has no tutorial gate (-1), no tutorial is running (-1), or
 			// the current step has reached the gate. A gate of 0 keeps the item locked for as long
 			// as a tutorial runs, because 0 is excluded from the reached-step test.
-			flag = (this.m_menuItem.m_item.m_tutorialState == -1 || SessionData.m_tutorialStep == -1 || (SessionData.m_tutorialStep >= this.m_menuItem.m_item.m_tutorialState && this.m_menuItem.m_item.m_tutorialState != 0));
-			if (flag && this.m_id == "loans")
+			unlocked = (this.m_menuItem.m_item.m_tutorialState == -1 || SessionData.m_tutorialStep == -1 || (SessionData.m_tutorialStep >= this.m_menuItem.m_item.m_tutorialState && this.m_menuItem.m_item.m_tutorialState != 0));
+			if (unlocked && this.m_id == "loans")
 			{
-				GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
-				GameState component = gameObject.GetComponent<GameState>();
-				flag = (component.m_loans != 0);
+				GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
+				GameState gameState = gameStateObject.GetComponent<GameState>();
+				unlocked = (gameState.m_loans != 0);
 			}
-			if (flag && this.m_menuItem.m_item.m_subMenu2 == "landmarks")
+			if (unlocked && this.m_menuItem.m_item.m_subMenu2 == "landmarks")
 			{
 				if (SessionData.m_multiPlayer)
 				{
-					flag = false;
+					unlocked = false;
 				}
 				else
 				{
-					GameObject gameObject2 = GameObject.FindGameObjectWithTag("GameState");
-					GameState component2 = gameObject2.GetComponent<GameState>();
-					LandmarkData[] landmarks = component2.m_cityManager.m_cityData.m_landmarks;
-					int num = 0;
-					bool flag2 = false;
+					GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
+					GameState gameState = gameStateObject.GetComponent<GameState>();
+					LandmarkData[] landmarks = gameState.m_cityManager.m_cityData.m_landmarks;
+					int placedCount = 0;
+					bool alreadyPlaced = false;
 					for (int i = 0; i < landmarks.Length; i++)
 					{
 						if (landmarks[i] != null)
 						{
 							if (landmarks[i].m_prefabObject.m_id == this.m_menuItem.m_item.m_object)
 							{
-								flag2 = true;
+								alreadyPlaced = true;
 							}
-							num++;
+							placedCount++;
 						}
 					}
 					// Each landmark may be placed only once, and the total placed must stay below
 					// the city's unlock count. For example, with 2 placed and an unlock count of
 					// 2, every landmark entry is greyed out.
-					flag = (!flag2 && num < component2.m_cityManager.m_cityData.m_landmarkUnlockCount);
+					unlocked = (!alreadyPlaced && placedCount < gameState.m_cityManager.m_cityData.m_landmarkUnlockCount);
 				}
 			}
-			if (!flag)
+			if (!unlocked)
 			{
 				// A locked entry must not stay selected, otherwise it could come back active after
 				// the lock applies.
 				this.m_menuItem.m_selected = false;
 			}
 		}
-		this.m_checkbox.enabled = flag;
+		this.m_checkbox.enabled = unlocked;
 		if (this.m_id != null && this.m_id != string.Empty)
 		{
 			if (this.m_menuItem != null && this.m_icon != null)
@@ -91,22 +91,22 @@ public class IconBarButton : MonoBehaviour
 				{
 					this.m_icon.atlas = atlasInfo;
 					this.m_icon.spriteName = this.m_fullId;
-					this.m_icon.color = ((!flag) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
+					this.m_icon.color = ((!unlocked) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
 					this.m_label.text = ((!this.m_showLabel) ? string.Empty : Locale.Get("GUI_" + this.m_fullId));
-					this.m_label.color = ((!flag) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
+					this.m_label.color = ((!unlocked) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
 					if (this.m_showLabel)
 					{
 						// Shifts the icon left by 15 plus half the scaled label width so that icon
 						// and label together stay centred. For example, a label 40 wide at scale 1
 						// puts the icon at x = -35.
-						this.m_icon.transform.localPosition = new Vector3((float)(-(float)15 - (int)(this.m_label.relativeSize.x * this.m_label.transform.localScale.x * 0.5f)), this.m_icon.transform.localPosition.y, this.m_icon.transform.localPosition.z);
+						this.m_icon.transform.localPosition = new Vector3(-15f - (int)(this.m_label.relativeSize.x * this.m_label.transform.localScale.x * 0.5f), this.m_icon.transform.localPosition.y, this.m_icon.transform.localPosition.z);
 					}
 				}
 				else
 				{
 					this.m_icon.spriteName = string.Empty;
 					this.m_label.text = this.m_id;
-					this.m_label.color = ((!flag) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
+					this.m_label.color = ((!unlocked) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
 				}
 			}
 			else if (this.m_menuItem != null && this.m_texture != null)
@@ -131,7 +131,7 @@ public class IconBarButton : MonoBehaviour
 					}
 				}
 				this.m_texture.material = this.m_menuItem.m_material;
-				this.m_texture.color = ((!flag) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
+				this.m_texture.color = ((!unlocked) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
 				this.m_label.text = string.Empty;
 			}
 			else
@@ -141,7 +141,7 @@ public class IconBarButton : MonoBehaviour
 					this.m_icon.spriteName = string.Empty;
 				}
 				this.m_label.text = this.m_id;
-				this.m_label.color = ((!flag) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
+				this.m_label.color = ((!unlocked) ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 1f));
 			}
 		}
 		// Update compares this value with the live tutorial step to decide when a refresh is
@@ -225,8 +225,8 @@ public class IconBarButton : MonoBehaviour
 			{
 				// Emulates radio behaviour among sibling option checkboxes. ForceChecked is used
 				// so the other boxes change state without pressing them.
-				Checkbox[] componentsInChildren = this.transform.parent.GetComponentsInChildren<Checkbox>();
-				foreach (Checkbox checkbox in componentsInChildren)
+				Checkbox[] checkboxes = this.transform.parent.GetComponentsInChildren<Checkbox>();
+				foreach (Checkbox checkbox in checkboxes)
 				{
 					if (checkbox != this.m_checkbox && checkbox.option && checkbox.isChecked)
 					{
@@ -241,14 +241,14 @@ public class IconBarButton : MonoBehaviour
 					base.SendMessage(this.m_menuItem.m_item.m_action, this.m_menuItem.m_item);
 					if (this.m_parentMenu != null && this.m_parentMenu.m_parentMenu != null)
 					{
-						IconBarSubMenu iconBarSubMenu = this.m_parentMenu;
+						IconBarSubMenu topSubMenu = this.m_parentMenu;
 						// Walks up to the submenu directly below the root bar and hides it,
 						// closing the whole nested chain after a pick.
-						while (iconBarSubMenu.m_parentMenu.m_parentMenu != null)
+						while (topSubMenu.m_parentMenu.m_parentMenu != null)
 						{
-							iconBarSubMenu = iconBarSubMenu.m_parentMenu;
+							topSubMenu = topSubMenu.m_parentMenu;
 						}
-						iconBarSubMenu.gameObject.SetActiveRecursively(false);
+						topSubMenu.gameObject.SetActiveRecursively(false);
 					}
 				}
 			}
@@ -261,105 +261,105 @@ public class IconBarButton : MonoBehaviour
 	
 	public void OnInfoTool()
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		ToolsController component = gameObject.GetComponent<ToolsController>();
-		InfoTool component2 = gameObject.GetComponent<InfoTool>();
-		if (component != null && component2 != null)
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		ToolsController toolsController = playerTools.GetComponent<ToolsController>();
+		InfoTool infoTool = playerTools.GetComponent<InfoTool>();
+		if (toolsController != null && infoTool != null)
 		{
-			component.currentTool = component2;
+			toolsController.currentTool = infoTool;
 		}
 	}
 	
 	public void OnBulldozerTool()
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		ToolsController component = gameObject.GetComponent<ToolsController>();
-		BulldozerTool component2 = gameObject.GetComponent<BulldozerTool>();
-		if (component != null && component2 != null)
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		ToolsController toolsController = playerTools.GetComponent<ToolsController>();
+		BulldozerTool bulldozerTool = playerTools.GetComponent<BulldozerTool>();
+		if (toolsController != null && bulldozerTool != null)
 		{
-			component.currentTool = component2;
+			toolsController.currentTool = bulldozerTool;
 		}
 	}
 	
 	public void OnRoadTool(MenuDataStore.MenuItemInfo item)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		ToolsController component = gameObject.GetComponent<ToolsController>();
-		RoadTool component2 = gameObject.GetComponent<RoadTool>();
-		if (component != null && component2 != null)
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		ToolsController toolsController = playerTools.GetComponent<ToolsController>();
+		RoadTool roadTool = playerTools.GetComponent<RoadTool>();
+		if (toolsController != null && roadTool != null)
 		{
-			component.currentTool = component2;
+			toolsController.currentTool = roadTool;
 			RoadTypeDataStore.RoadTypeInfo roadTypeInfo = DataStoreManager.GetRoadTypeInfo(item.m_object);
-			component2.SetTypeInfo(roadTypeInfo, null);
-			int num = roadTypeInfo.m_type.m_laneCountA;
-			bool flag = roadTypeInfo.m_type.m_shoulder;
-			bool flag2 = roadTypeInfo.m_type.m_busLane;
-			bool flag3 = roadTypeInfo.m_type.m_parkingLane;
+			roadTool.SetTypeInfo(roadTypeInfo, null);
+			int laneCount = roadTypeInfo.m_type.m_laneCountA;
+			bool shoulder = roadTypeInfo.m_type.m_shoulder;
+			bool busLane = roadTypeInfo.m_type.m_busLane;
+			bool parkingLane = roadTypeInfo.m_type.m_parkingLane;
 			// Options are comma-separated tokens that override the road type's defaults. A later
 			// lanes= token wins, and unknown tokens are ignored.
-			string[] array = Utilities.StringSplit(item.m_options, ',');
-			foreach (string a in array)
+			string[] options = Utilities.StringSplit(item.m_options, ',');
+			foreach (string option in options)
 			{
-				if (a == "lanes=1")
+				if (option == "lanes=1")
 				{
-					num = 1;
+					laneCount = 1;
 				}
-				else if (a == "lanes=2")
+				else if (option == "lanes=2")
 				{
-					num = 2;
+					laneCount = 2;
 				}
-				else if (a == "lanes=3")
+				else if (option == "lanes=3")
 				{
-					num = 3;
+					laneCount = 3;
 				}
-				else if (a == "lanes=4")
+				else if (option == "lanes=4")
 				{
-					num = 4;
+					laneCount = 4;
 				}
-				else if (a == "lanes=5")
+				else if (option == "lanes=5")
 				{
-					num = 5;
+					laneCount = 5;
 				}
-				else if (a == "shoulder")
+				else if (option == "shoulder")
 				{
-					flag = true;
+					shoulder = true;
 				}
-				else if (a == "buslane")
+				else if (option == "buslane")
 				{
-					flag2 = true;
+					busLane = true;
 				}
-				else if (a == "parking")
+				else if (option == "parking")
 				{
-					flag3 = true;
+					parkingLane = true;
 				}
 			}
-			component2.SetTypeParams(num, flag, flag2, flag3);
+			roadTool.SetTypeParams(laneCount, shoulder, busLane, parkingLane);
 		}
 	}
 	
 	public void OnPlacementTool(MenuDataStore.MenuItemInfo item)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		ToolsController component = gameObject.GetComponent<ToolsController>();
-		PlacementTool component2 = gameObject.GetComponent<PlacementTool>();
-		if (component != null && component2 != null)
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		ToolsController toolsController = playerTools.GetComponent<ToolsController>();
+		PlacementTool placementTool = playerTools.GetComponent<PlacementTool>();
+		if (toolsController != null && placementTool != null)
 		{
-			component.currentTool = component2;
-			component2.SetPlaceableInfo(DataStoreManager.GetPlaceablePrefab(item.m_object));
+			toolsController.currentTool = placementTool;
+			placementTool.SetPlaceableInfo(DataStoreManager.GetPlaceablePrefab(item.m_object));
 		}
 	}
 	
 	public void OnZoneTool(MenuDataStore.MenuItemInfo item)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		ToolsController component = gameObject.GetComponent<ToolsController>();
-		ZoneTool component2 = gameObject.GetComponent<ZoneTool>();
-		if (component != null && component2 != null)
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		ToolsController toolsController = playerTools.GetComponent<ToolsController>();
+		ZoneTool zoneTool = playerTools.GetComponent<ZoneTool>();
+		if (toolsController != null && zoneTool != null)
 		{
-			component.currentTool = component2;
+			toolsController.currentTool = zoneTool;
 			// m_object holds the zone number as text. int.Parse throws if that text is not a
 			// number.
-			component2.m_zone = int.Parse(item.m_object);
+			zoneTool.m_zone = int.Parse(item.m_object);
 		}
 	}
 	
@@ -372,12 +372,12 @@ public class IconBarButton : MonoBehaviour
 	{
 		if (item.m_gameObject != null)
 		{
-			DialogWindow component = item.m_gameObject.GetComponent<DialogWindow>();
-			if (component != null)
+			DialogWindow dialog = item.m_gameObject.GetComponent<DialogWindow>();
+			if (dialog != null)
 			{
 				// The dialog becomes this button's panel. m_checkPanel stops Update from polling
 				// the tutorial and makes it mirror the dialog's visibility instead.
-				this.panel = component.CreateInstance(base.gameObject, item.m_options).gameObject;
+				this.panel = dialog.CreateInstance(base.gameObject, item.m_options).gameObject;
 				this.m_checkPanel = true;
 			}
 		}
@@ -387,10 +387,10 @@ public class IconBarButton : MonoBehaviour
 	{
 		// Disconnects before the scene changes so the session ends cleanly.
 		Singleton<Networking>.instance.Disconnect();
-		GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
+		GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
 		// Worker threads are stopped before the level unloads, so that none keep running against
 		// the old scene.
-		gameObject.SendMessage("OnShutdownThreads");
+		gameStateObject.SendMessage("OnShutdownThreads");
 		Application.LoadLevel("MainMenu");
 	}
 	
@@ -402,10 +402,10 @@ public class IconBarButton : MonoBehaviour
 	
 	public void OnLoadGame(string filename)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
+		GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
 		// Threads stop first, then the session settings are reset to single-player defaults so
 		// nothing carries over from a scenario, multiplayer or tutorial game into the loaded save.
-		gameObject.SendMessage("OnShutdownThreads");
+		gameStateObject.SendMessage("OnShutdownThreads");
 		SessionData.m_editorMode = false;
 		SessionData.m_mapToLoad = filename;
 		SessionData.m_scenario = null;
@@ -428,21 +428,21 @@ public class IconBarButton : MonoBehaviour
 	
 	public void OnSaveGame(string filename)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
-		GameState component = gameObject.GetComponent<GameState>();
+		GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
+		GameState gameState = gameStateObject.GetComponent<GameState>();
 		// The dialog options use commas as separators and '=' for pairs, so commas in the filename
 		// are swapped for '<' to keep it a single parameter.
-		component.m_progressDialog = component.m_progressionDialogPrefab.CreateInstance(gameObject, "text=savinggame,displayed=OnStartSave,parameter=" + filename.Replace(',', '<'));
+		gameState.m_progressDialog = gameState.m_progressionDialogPrefab.CreateInstance(gameStateObject, "text=savinggame,displayed=OnStartSave,parameter=" + filename.Replace(',', '<'));
 	}
 	
 	public void OnSaveMultiplayer(string filename)
 	{
-		GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
-		GameState component = gameObject.GetComponent<GameState>();
+		GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
+		GameState gameState = gameStateObject.GetComponent<GameState>();
 		// Only the bare file name is kept and placed under Multiplayer/. The save runs as a queued
 		// action, so every player's game processes it in order.
 		filename = "Multiplayer/" + System.IO.Path.GetFileName(filename);
-		component.m_actionManager.AddAction(new SaveGameAction(filename, component.m_localPlayer));
+		gameState.m_actionManager.AddAction(new SaveGameAction(filename, gameState.m_localPlayer));
 	}
 	
 	private void OnShowTooltip()
@@ -452,24 +452,24 @@ public class IconBarButton : MonoBehaviour
 		{
 			return;
 		}
-		Tooltip component = base.GetComponent<Tooltip>();
+		Tooltip tooltip = base.GetComponent<Tooltip>();
 		if (this.m_action == "OnPlacementTool" && this.m_menuItem != null)
 		{
 			PlaceableObject placeablePrefab = DataStoreManager.GetPlaceablePrefab(this.m_menuItem.m_item.m_object);
 			if (placeablePrefab is DepotObject)
 			{
 				DepotObject depotObject = (DepotObject)placeablePrefab;
-				string arg = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
+				string objectName = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
 				// {0} is the name. Each added line adds a pattern that uses the next format
 				// argument in order.
-				string text = "{0}";
-				text = text + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
-				text = text + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
-				text = text + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
-				text = text + "\n" + Locale.Get("GUI_HINT_SERVICECAPACITY_PATTERN");
-				component.m_tooltipText = string.Format(text, new object[]
+				string pattern = "{0}";
+				pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_SERVICECAPACITY_PATTERN");
+				tooltip.m_tooltipText = string.Format(pattern, new object[]
 				{
-					arg,
+					objectName,
 					Locale.FormatMoneyShort(placeablePrefab.GetPrice()),
 					Locale.FormatTimeHourMin(placeablePrefab.GetMaintenanceRequirement()),
 					placeablePrefab.GetElectricityConsumption(),
@@ -479,25 +479,25 @@ public class IconBarButton : MonoBehaviour
 			else if (placeablePrefab is StopObject)
 			{
 				StopObject stopObject = (StopObject)placeablePrefab;
-				string arg2 = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
+				string objectName = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
 				if (stopObject.m_waypoint)
 				{
-					string text2 = "{0}";
-					text2 = text2 + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
+					string pattern = "{0}";
+					pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
 					// Waypoints are free and have no running cost, so only the name and the "free"
 					// price text are shown.
-					component.m_tooltipText = string.Format(text2, arg2, Locale.Get("GUI_HINT_PRICE_FREE"));
+					tooltip.m_tooltipText = string.Format(pattern, objectName, Locale.Get("GUI_HINT_PRICE_FREE"));
 				}
 				else
 				{
-					string text3 = "{0}";
-					text3 = text3 + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
-					text3 = text3 + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
-					text3 = text3 + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
-					text3 = text3 + "\n" + Locale.Get("GUI_HINT_SERVICEQUALITY_PATTERN");
-					component.m_tooltipText = string.Format(text3, new object[]
+					string pattern = "{0}";
+					pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
+					pattern = pattern + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
+					pattern = pattern + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
+					pattern = pattern + "\n" + Locale.Get("GUI_HINT_SERVICEQUALITY_PATTERN");
+					tooltip.m_tooltipText = string.Format(pattern, new object[]
 					{
-						arg2,
+						objectName,
 						Locale.FormatMoneyShort(placeablePrefab.GetPrice()),
 						Locale.FormatTimeHourMin(placeablePrefab.GetMaintenanceRequirement()),
 						placeablePrefab.GetElectricityConsumption(),
@@ -507,64 +507,64 @@ public class IconBarButton : MonoBehaviour
 			}
 			else if (placeablePrefab is LandmarkObject)
 			{
-				GameObject gameObject = GameObject.FindGameObjectWithTag("GameState");
-				GameState component2 = gameObject.GetComponent<GameState>();
-				LandmarkData[] landmarks = component2.m_cityManager.m_cityData.m_landmarks;
-				int num = 0;
-				bool flag = false;
+				GameObject gameStateObject = GameObject.FindGameObjectWithTag("GameState");
+				GameState gameState = gameStateObject.GetComponent<GameState>();
+				LandmarkData[] landmarks = gameState.m_cityManager.m_cityData.m_landmarks;
+				int placedCount = 0;
+				bool alreadyPlaced = false;
 				for (int i = 0; i < landmarks.Length; i++)
 				{
 					if (landmarks[i] != null)
 					{
 						if (landmarks[i].m_prefabObject.m_id == this.m_menuItem.m_item.m_object)
 						{
-							flag = true;
+							alreadyPlaced = true;
 						}
-						num++;
+						placedCount++;
 					}
 				}
-				string arg3 = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
-				string text4 = "{0}";
-				if (flag)
+				string objectName = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
+				string pattern = "{0}";
+				if (alreadyPlaced)
 				{
 					// Only one hint is added, checked in this order: already placed, limit
 					// reached, then price. The argument list covers every pattern, so indices {1}
 					// to {3} always resolve.
-					text4 = text4 + "\n\n" + Locale.Get("GUI_HINT_LANDMARK_ALREADY_PLACED");
+					pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_LANDMARK_ALREADY_PLACED");
 				}
-				else if (num >= component2.m_cityManager.m_cityData.m_landmarkUnlockCount)
+				else if (placedCount >= gameState.m_cityManager.m_cityData.m_landmarkUnlockCount)
 				{
-					if (component2.m_cityManager.m_cityData.m_landmarkUnlockTarget != 0)
+					if (gameState.m_cityManager.m_cityData.m_landmarkUnlockTarget != 0)
 					{
-						text4 = text4 + "\n\n" + Locale.Get("GUI_HINT_LANDMARK_PASSENGERS_PATTERN");
+						pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_LANDMARK_PASSENGERS_PATTERN");
 					}
 					else
 					{
-						text4 = text4 + "\n\n" + Locale.Get("GUI_HINT_CANNOT_PLACE_MORE_LANDMARKS");
+						pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_CANNOT_PLACE_MORE_LANDMARKS");
 					}
 				}
 				else
 				{
-					text4 = text4 + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
+					pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
 				}
-				component.m_tooltipText = string.Format(text4, new object[]
+				tooltip.m_tooltipText = string.Format(pattern, new object[]
 				{
-					arg3,
+					objectName,
 					Locale.FormatMoneyShort(placeablePrefab.GetPrice()),
-					Locale.FormatNumberLarge(component2.m_cityManager.m_cityData.m_landmarkUnlockTarget),
-					Locale.FormatNumberLarge(component2.m_cityManager.m_cityData.m_landmarkUnlockProgress)
+					Locale.FormatNumberLarge(gameState.m_cityManager.m_cityData.m_landmarkUnlockTarget),
+					Locale.FormatNumberLarge(gameState.m_cityManager.m_cityData.m_landmarkUnlockProgress)
 				});
 			}
 			else
 			{
-				string arg4 = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
-				string text5 = "{0}";
-				text5 = text5 + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
-				text5 = text5 + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
-				text5 = text5 + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
-				component.m_tooltipText = string.Format(text5, new object[]
+				string objectName = Locale.Get("OBJECT_NAME_" + placeablePrefab.m_id);
+				string pattern = "{0}";
+				pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_PRICE_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_MAINTENANCE_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_ELECTRICITY_PATTERN");
+				tooltip.m_tooltipText = string.Format(pattern, new object[]
 				{
-					arg4,
+					objectName,
 					Locale.FormatMoneyShort(placeablePrefab.GetPrice()),
 					Locale.FormatTimeHourMin(placeablePrefab.GetMaintenanceRequirement()),
 					placeablePrefab.GetElectricityConsumption()
@@ -574,107 +574,107 @@ public class IconBarButton : MonoBehaviour
 		else if (this.m_action == "OnRoadTool" && this.m_menuItem != null)
 		{
 			RoadTypeDataStore.RoadTypeInfo roadTypeInfo = DataStoreManager.GetRoadTypeInfo(this.m_menuItem.m_item.m_object);
-			int num2 = roadTypeInfo.m_type.m_laneCountA;
-			bool flag2 = roadTypeInfo.m_type.m_shoulder;
-			bool flag3 = roadTypeInfo.m_type.m_busLane;
-			bool flag4 = roadTypeInfo.m_type.m_parkingLane;
-			string[] array = Utilities.StringSplit(this.m_menuItem.m_item.m_options, ',');
-			foreach (string a in array)
+			int laneCount = roadTypeInfo.m_type.m_laneCountA;
+			bool shoulder = roadTypeInfo.m_type.m_shoulder;
+			bool busLane = roadTypeInfo.m_type.m_busLane;
+			bool parkingLane = roadTypeInfo.m_type.m_parkingLane;
+			string[] options = Utilities.StringSplit(this.m_menuItem.m_item.m_options, ',');
+			foreach (string option in options)
 			{
-				if (a == "lanes=1")
+				if (option == "lanes=1")
 				{
-					num2 = 1;
+					laneCount = 1;
 				}
-				else if (a == "lanes=2")
+				else if (option == "lanes=2")
 				{
-					num2 = 2;
+					laneCount = 2;
 				}
-				else if (a == "lanes=3")
+				else if (option == "lanes=3")
 				{
-					num2 = 3;
+					laneCount = 3;
 				}
-				else if (a == "lanes=4")
+				else if (option == "lanes=4")
 				{
-					num2 = 4;
+					laneCount = 4;
 				}
-				else if (a == "lanes=5")
+				else if (option == "lanes=5")
 				{
-					num2 = 5;
+					laneCount = 5;
 				}
-				else if (a == "shoulder")
+				else if (option == "shoulder")
 				{
-					flag2 = true;
+					shoulder = true;
 				}
-				else if (a == "buslane")
+				else if (option == "buslane")
 				{
-					flag3 = true;
+					busLane = true;
 				}
-				else if (a == "parking")
+				else if (option == "parking")
 				{
-					flag4 = true;
+					parkingLane = true;
 				}
 			}
 			if (!roadTypeInfo.m_oneWay)
 			{
 				// Two-way roads carry the lane count in both directions. For example, 2 lanes
 				// gives 4 in total.
-				num2 *= 2;
+				laneCount *= 2;
 			}
-			if (flag4)
+			if (parkingLane)
 			{
 				// Parking replaces lanes: 1 when there are fewer than 3 lanes, otherwise 2. For
 				// example, 4 lanes minus 2 leaves 2.
-				num2 -= ((num2 >= 3) ? 2 : 1);
+				laneCount -= ((laneCount >= 3) ? 2 : 1);
 			}
 			// Worked example: a price of 10 with 2 lanes costs 20. A two-way bus lane adds 10*2/2
 			// = 10, giving 30.
-			int num3 = roadTypeInfo.m_price * num2;
-			if (flag3)
+			int price = roadTypeInfo.m_price * laneCount;
+			if (busLane)
 			{
 				// Each bus lane costs half a lane, one per direction.
-				num3 += roadTypeInfo.m_price * ((!roadTypeInfo.m_oneWay) ? 2 : 1) / 2;
+				price += roadTypeInfo.m_price * ((!roadTypeInfo.m_oneWay) ? 2 : 1) / 2;
 			}
-			if (flag4)
+			if (parkingLane)
 			{
 				// Parking also costs half a lane per side, 1 or 2 sides. This test uses the lane
 				// count after the parking reduction.
-				num3 += roadTypeInfo.m_price * ((num2 < 3) ? 1 : 2) / 2;
+				price += roadTypeInfo.m_price * ((laneCount < 3) ? 1 : 2) / 2;
 			}
 			// Strips "_" plus m_id from the end of m_fullId to get the parent key. For example,
 			// "roads_small" with id "small" gives "roads".
-			string arg5 = Locale.Get("GUI_HINT_" + this.m_fullId.Substring(0, this.m_fullId.Length - this.m_id.Length - 1));
-			string text6 = "{0}";
+			string groupHint = Locale.Get("GUI_HINT_" + this.m_fullId.Substring(0, this.m_fullId.Length - this.m_id.Length - 1));
+			string pattern = "{0}";
 			if (roadTypeInfo.m_type.m_type == RoadType.Type.Road)
 			{
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_LANES_PATTERN");
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_SIDEWALKS_PATTERN");
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_BUSLANES_PATTERN");
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_PARKINGSPACES_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_LANES_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_SIDEWALKS_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_BUSLANES_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_PARKINGSPACES_PATTERN");
 			}
 			else if (roadTypeInfo.m_type.m_type == RoadType.Type.Trolley)
 			{
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_LANES_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_LANES_PATTERN");
 			}
 			else
 			{
-				text6 = text6 + "\n" + Locale.Get("GUI_HINT_TRACKS_PATTERN");
+				pattern = pattern + "\n" + Locale.Get("GUI_HINT_TRACKS_PATTERN");
 			}
-			text6 = text6 + "\n\n" + Locale.Get("GUI_HINT_COSTPERMETER_PATTERN");
-			string arg6 = Locale.Get("GUI_YES");
-			string arg7 = Locale.Get("GUI_NO");
-			component.m_tooltipText = string.Format(text6, new object[]
+			pattern = pattern + "\n\n" + Locale.Get("GUI_HINT_COSTPERMETER_PATTERN");
+			string yes = Locale.Get("GUI_YES");
+			string no = Locale.Get("GUI_NO");
+			tooltip.m_tooltipText = string.Format(pattern, new object[]
 			{
-				arg5,
-				num2,
-				(!flag2) ? arg6 : arg7,
-				(!flag3) ? arg7 : arg6,
-				(!flag4) ? arg7 : arg6,
-				Locale.FormatMoneyShort(num3 * 100)
+				groupHint,
+				laneCount,
+				(!shoulder) ? yes : no,
+				(!busLane) ? no : yes,
+				(!parkingLane) ? no : yes,
+				Locale.FormatMoneyShort(price * 100)
 			});
 		}
 		else
 		{
-			component.m_tooltipText = Locale.Get("GUI_HINT_" + this.m_fullId);
+			tooltip.m_tooltipText = Locale.Get("GUI_HINT_" + this.m_fullId);
 		}
 	}
 	
@@ -690,17 +690,17 @@ public class IconBarButton : MonoBehaviour
 		{
 			AllaNia.Error(LogLevel.Core, ex.Message + "\n" + ex.StackTrace);
 		}
-		for (ObjectData objectData = o.m_children; objectData != null; objectData = objectData.m_nextChild)
+		for (ObjectData child = o.m_children; child != null; child = child.m_nextChild)
 		{
-			this.GenerateMesh(objectData);
+			this.GenerateMesh(child);
 		}
 	}
 	
 	private void GenerateMaterial()
 	{
-		GameObject gameObject = null;
+		GameObject previewObject = null;
 		// Camera direction times size. Each preview type overrides it to frame its object.
-		Vector3 a = new Vector3(0.8f, 2f, -2f);
+		Vector3 cameraOffset = new Vector3(0.8f, 2f, -2f);
 		if (this.m_action == "OnPlacementTool" && this.m_menuItem != null)
 		{
 			PlaceableObject placeablePrefab = DataStoreManager.GetPlaceablePrefab(this.m_menuItem.m_item.m_object);
@@ -710,73 +710,73 @@ public class IconBarButton : MonoBehaviour
 				BuildingData buildingData = (BuildingData)placementData;
 				// The seed comes from the prefab height, so the preview's random colours are the
 				// same on every run.
-				ulong num = FixedMath.CalculateSeed(buildingData.m_prefabObject.m_generatedInfo.m_height);
-				buildingData.RandomizeColors(ref num);
+				ulong seed = FixedMath.CalculateSeed(buildingData.m_prefabObject.m_generatedInfo.m_height);
+				buildingData.RandomizeColors(ref seed);
 			}
 			placementData.GenerateChildren();
 			placementData.CreateMapObject(false);
 			this.GenerateMesh(placementData);
 			placementData.SetVisible(true);
-			gameObject = placementData.m_mapObject.gameObject;
-			a = new Vector3(-2f, 1f, 1f) * 3f;
+			previewObject = placementData.m_mapObject.gameObject;
+			cameraOffset = new Vector3(-2f, 1f, 1f) * 3f;
 		}
 		else if (this.m_action == "OnRoadTool" && this.m_menuItem != null)
 		{
 			RoadTypeDataStore.RoadTypeInfo roadTypeInfo = DataStoreManager.GetRoadTypeInfo(this.m_menuItem.m_item.m_object);
 			RoadType roadType = new RoadType(roadTypeInfo.m_type);
-			int num2 = roadTypeInfo.m_type.m_laneCountA;
-			bool flag = roadTypeInfo.m_type.m_shoulder;
-			bool flag2 = roadTypeInfo.m_type.m_busLane;
-			bool flag3 = roadTypeInfo.m_type.m_parkingLane;
-			string[] array = Utilities.StringSplit(this.m_menuItem.m_item.m_options, ',');
-			foreach (string a2 in array)
+			int laneCount = roadTypeInfo.m_type.m_laneCountA;
+			bool shoulder = roadTypeInfo.m_type.m_shoulder;
+			bool busLane = roadTypeInfo.m_type.m_busLane;
+			bool parkingLane = roadTypeInfo.m_type.m_parkingLane;
+			string[] options = Utilities.StringSplit(this.m_menuItem.m_item.m_options, ',');
+			foreach (string option in options)
 			{
-				if (a2 == "lanes=1")
+				if (option == "lanes=1")
 				{
-					num2 = 1;
+					laneCount = 1;
 				}
-				else if (a2 == "lanes=2")
+				else if (option == "lanes=2")
 				{
-					num2 = 2;
+					laneCount = 2;
 				}
-				else if (a2 == "lanes=3")
+				else if (option == "lanes=3")
 				{
-					num2 = 3;
+					laneCount = 3;
 				}
-				else if (a2 == "lanes=4")
+				else if (option == "lanes=4")
 				{
-					num2 = 4;
+					laneCount = 4;
 				}
-				else if (a2 == "lanes=5")
+				else if (option == "lanes=5")
 				{
-					num2 = 5;
+					laneCount = 5;
 				}
-				else if (a2 == "shoulder")
+				else if (option == "shoulder")
 				{
-					flag = true;
+					shoulder = true;
 				}
-				else if (a2 == "buslane")
+				else if (option == "buslane")
 				{
-					flag2 = true;
+					busLane = true;
 				}
-				else if (a2 == "parking")
+				else if (option == "parking")
 				{
-					flag3 = true;
+					parkingLane = true;
 				}
 			}
-			roadType.m_laneCountA = num2;
+			roadType.m_laneCountA = laneCount;
 			if (!roadTypeInfo.m_oneWay)
 			{
-				roadType.m_laneCountB = num2;
+				roadType.m_laneCountB = laneCount;
 			}
-			roadType.m_shoulder = flag;
-			roadType.m_busLane = flag2;
-			roadType.m_parkingLane = flag3;
+			roadType.m_shoulder = shoulder;
+			roadType.m_busLane = busLane;
+			roadType.m_parkingLane = parkingLane;
 			// Platform and sidewalk widths are capped so the road itself fills the small 128x64
 			// icon.
 			roadType.m_platformWidth = Mathf.Min(roadType.m_platformWidth, 5120);
-			roadType.m_sidewalkWidthR = Mathf.Min(roadType.m_sidewalkWidthR, (!flag) ? 3072 : 2048);
-			roadType.m_sidewalkWidthL = Mathf.Min(roadType.m_sidewalkWidthL, (!flag) ? 3072 : 2048);
+			roadType.m_sidewalkWidthR = Mathf.Min(roadType.m_sidewalkWidthR, (!shoulder) ? 3072 : 2048);
+			roadType.m_sidewalkWidthL = Mathf.Min(roadType.m_sidewalkWidthL, (!shoulder) ? 3072 : 2048);
 			RoadData roadData = new RoadData();
 			roadData.m_typeInfo = roadTypeInfo;
 			roadData.m_type = roadType;
@@ -784,13 +784,13 @@ public class IconBarButton : MonoBehaviour
 			roadData.m_segments[0] = new RoadSegmentData();
 			// The segment is at least 12288 long and never narrower than the road width. The four
 			// control points are spaced evenly along z around the origin.
-			int num3 = Mathf.Max(8192 + 4096, roadData.m_type.GetWidth());
-			roadData.m_segments[0].m_length = num3;
-			roadData.m_segments[0].m_v1 = new FixedVector3D(0, 0, -num3 >> 1);
-			roadData.m_segments[0].m_v2 = new FixedVector3D(0, 0, -num3 >> 2);
-			roadData.m_segments[0].m_v3 = new FixedVector3D(0, 0, num3 >> 2);
-			roadData.m_segments[0].m_v4 = new FixedVector3D(0, 0, num3 >> 1);
-			roadData.m_length = num3;
+			int segmentLength = Mathf.Max(8192 + 4096, roadData.m_type.GetWidth());
+			roadData.m_segments[0].m_length = segmentLength;
+			roadData.m_segments[0].m_v1 = new FixedVector3D(0, 0, -segmentLength >> 1);
+			roadData.m_segments[0].m_v2 = new FixedVector3D(0, 0, -segmentLength >> 2);
+			roadData.m_segments[0].m_v3 = new FixedVector3D(0, 0, segmentLength >> 2);
+			roadData.m_segments[0].m_v4 = new FixedVector3D(0, 0, segmentLength >> 1);
+			roadData.m_length = segmentLength;
 			roadData.UpdateLaneData(true, true);
 			for (int j = 0; j < roadData.m_lanes.Length; j++)
 			{
@@ -804,76 +804,76 @@ public class IconBarButton : MonoBehaviour
 			roadData.CreateMapObject(false);
 			this.GenerateMesh(roadData);
 			roadData.SetVisible(true);
-			gameObject = roadData.m_mapObject.gameObject;
+			previewObject = roadData.m_mapObject.gameObject;
 			if (roadType.m_type == RoadType.Type.Trolley)
 			{
-				a = new Vector3(0.8f, 2f, -2f) * 2f;
+				cameraOffset = new Vector3(0.8f, 2f, -2f) * 2f;
 			}
 			else
 			{
-				a = new Vector3(0.8f, 2f, -2f) * 1.2f;
+				cameraOffset = new Vector3(0.8f, 2f, -2f) * 1.2f;
 			}
 		}
 		RenderTexture renderTexture = new RenderTexture(128, 64, 24, RenderTextureFormat.ARGB32);
-		GameObject gameObject2 = new GameObject("PreviewCamera", new Type[]
+		GameObject cameraObject = new GameObject("PreviewCamera", new Type[]
 		{
 			typeof(Camera)
 		});
-		GameObject gameObject3 = new GameObject("PreviewLight", new Type[]
+		GameObject lightObject = new GameObject("PreviewLight", new Type[]
 		{
 			typeof(Light)
 		});
-		Light light = gameObject3.light;
-		light.type = LightType.Directional;
-		light.shadows = LightShadows.Soft;
-		Camera camera = gameObject2.camera;
+		Light previewLight = lightObject.light;
+		previewLight.type = LightType.Directional;
+		previewLight.shadows = LightShadows.Soft;
+		Camera previewCamera = cameraObject.camera;
 		// Disabled, so the camera renders only once through the explicit Render call.
-		camera.enabled = false;
-		camera.targetTexture = renderTexture;
-		camera.backgroundColor = new Color(0f, 0f, 0f, 0f);
-		camera.clearFlags = CameraClearFlags.Color;
-		camera.fov = 20f;
-		camera.ResetAspect();
-		camera.cullingMask = 1 << LayerMask.NameToLayer("Preview");
-		if (gameObject != null)
+		previewCamera.enabled = false;
+		previewCamera.targetTexture = renderTexture;
+		previewCamera.backgroundColor = new Color(0f, 0f, 0f, 0f);
+		previewCamera.clearFlags = CameraClearFlags.Color;
+		previewCamera.fov = 20f;
+		previewCamera.ResetAspect();
+		previewCamera.cullingMask = 1 << LayerMask.NameToLayer("Preview");
+		if (previewObject != null)
 		{
-			Utilities.SetLayerRecursively(gameObject.transform, LayerMask.NameToLayer("Preview"));
-			Light[] componentsInChildren = gameObject.GetComponentsInChildren<Light>();
-			foreach (Light light2 in componentsInChildren)
+			Utilities.SetLayerRecursively(previewObject.transform, LayerMask.NameToLayer("Preview"));
+			Light[] lights = previewObject.GetComponentsInChildren<Light>();
+			foreach (Light childLight in lights)
 			{
 				// Lights inside the object must include the Preview layer, otherwise they would
 				// not light the previewed object.
-				light2.cullingMask |= 1 << (LayerMask.NameToLayer("Preview") & 31);
+				childLight.cullingMask |= 1 << (LayerMask.NameToLayer("Preview") & 31);
 			}
-			Renderer componentInChildren = gameObject.GetComponentInChildren<Renderer>();
-			if (componentInChildren != null)
+			Renderer previewRenderer = previewObject.GetComponentInChildren<Renderer>();
+			if (previewRenderer != null)
 			{
-				AllaNia.DrawBounds(componentInChildren.bounds, Color.red);
+				AllaNia.DrawBounds(previewRenderer.bounds, Color.red);
 				// Depth counts half, because the view is angled. The size scales the camera offset
 				// so objects of any size fill the frame.
-				float num4 = Mathf.Max(Mathf.Max(componentInChildren.bounds.extents.x, componentInChildren.bounds.extents.y), componentInChildren.bounds.extents.z * 0.5f);
-				camera.transform.position = componentInChildren.bounds.center + a * num4;
-				camera.transform.LookAt(componentInChildren.bounds.center);
-				light.transform.position = camera.transform.position;
-				light.transform.rotation = camera.transform.rotation;
-				camera.Render();
+				float size = Mathf.Max(Mathf.Max(previewRenderer.bounds.extents.x, previewRenderer.bounds.extents.y), previewRenderer.bounds.extents.z * 0.5f);
+				previewCamera.transform.position = previewRenderer.bounds.center + cameraOffset * size;
+				previewCamera.transform.LookAt(previewRenderer.bounds.center);
+				previewLight.transform.position = previewCamera.transform.position;
+				previewLight.transform.rotation = previewCamera.transform.rotation;
+				previewCamera.Render();
 			}
 			// The preview object, camera and light are destroyed right away, so no extra objects
 			// stay in the scene.
-			UnityEngine.Object.DestroyImmediate(gameObject);
+			UnityEngine.Object.DestroyImmediate(previewObject);
 		}
-		UnityEngine.Object.DestroyImmediate(gameObject3);
-		UnityEngine.Object.DestroyImmediate(gameObject2);
+		UnityEngine.Object.DestroyImmediate(lightObject);
+		UnityEngine.Object.DestroyImmediate(cameraObject);
 		// ReadPixels copies from the active render texture, so it must be set first and cleared
 		// afterwards.
 		RenderTexture.active = renderTexture;
-		Texture2D texture2D = new Texture2D(renderTexture.width, renderTexture.height, TextureFormat.ARGB32, false, false);
-		texture2D.ReadPixels(new Rect(0f, 0f, (float)renderTexture.width, (float)renderTexture.height), 0, 0);
-		texture2D.Apply();
+		Texture2D iconTexture = new Texture2D(renderTexture.width, renderTexture.height, TextureFormat.ARGB32, false, false);
+		iconTexture.ReadPixels(new Rect(0f, 0f, renderTexture.width, renderTexture.height), 0, 0);
+		iconTexture.Apply();
 		RenderTexture.active = null;
 		UnityEngine.Object.DestroyImmediate(renderTexture);
 		Material material = (Material)UnityEngine.Object.Instantiate(this.m_texture.material);
-		material.mainTexture = texture2D;
+		material.mainTexture = iconTexture;
 		this.m_menuItem.m_material = material;
 	}
 }
