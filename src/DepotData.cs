@@ -87,13 +87,13 @@ public class DepotData : BuildingData, IStopData
 		{
 			if (s.dataFormatVersion >= 2012121101U)
 			{
-				uint num = s.ReadUInt24();
+				uint originalDepotID = s.ReadUInt24();
 				this.m_originalDepot = (DepotData)s.ReadObject();
 				// An id that does not resolve marks this object with uint.MaxValue as a
 				// conflicting action.
-				if (num != 0U)
+				if (originalDepotID != 0U)
 				{
-					this.m_originalDepot = (this.m_gameState.m_objectManager.GetObject(num) as DepotData);
+					this.m_originalDepot = (this.m_gameState.m_objectManager.GetObject(originalDepotID) as DepotData);
 					if (this.m_originalDepot == null)
 					{
 						this.m_objectID = uint.MaxValue;
@@ -143,23 +143,23 @@ public class DepotData : BuildingData, IStopData
 		FixedVector2D p2 = new FixedVector2D(this.m_position.x - 24576, this.m_position.z + 24576);
 		FixedVector2D p3 = new FixedVector2D(this.m_position.x + 24576, this.m_position.z + 24576);
 		FixedVector2D p4 = new FixedVector2D(this.m_position.x + 24576, this.m_position.z - 24576);
-		global::UnityEngine.Color black = new global::UnityEngine.Color(0f, 0f, 0f, 0f);
+		global::UnityEngine.Color color = new global::UnityEngine.Color(0f, 0f, 0f, 0f);
 		if (!remove)
 		{
-			black = ((DepotObject)this.m_prefabObject).m_type.m_defaultColor;
+			color = ((DepotObject)this.m_prefabObject).m_type.m_defaultColor;
 		}
-		minimap.UpdateQuad(1, (global::UnityEngine.Color32)black, p, p2, p3, p4);
+		minimap.UpdateQuad(1, (global::UnityEngine.Color32)color, p, p2, p3, p4);
 	}
 
 	public RoadData GetRoad()
 	{
 		RoadData result = null;
-		FixedBounds3D b = this.m_bounds;
+		FixedBounds3D bounds = this.m_bounds;
 		// Widens the bounds vertically so roads above or below the depot are found.
-		b.minY -= 4194304;
-		b.maxY += 4194304;
+		bounds.minY -= 4194304;
+		bounds.maxY += 4194304;
 		ObjectData nextObject;
-		for (ObjectData objectData = this.m_gameState.m_objectManager.GetLargeObjects(b); objectData != null; objectData = nextObject)
+		for (ObjectData objectData = this.m_gameState.m_objectManager.GetLargeObjects(bounds); objectData != null; objectData = nextObject)
 		{
 			nextObject = objectData.m_tempNext;
 			// m_tempNext links the query result list and is cleared while walking it; the whole
@@ -213,9 +213,9 @@ public class DepotData : BuildingData, IStopData
 		}
 		if (road.m_startJunction.m_roads.Length > 1 == enter)
 		{
-			return (int)road.m_type.m_laneCountA - 1;
+			return road.m_type.m_laneCountA - 1;
 		}
-		return (int)road.m_type.m_laneCountA;
+		return road.m_type.m_laneCountA;
 	}
 
 	public int GetLanePosition(RoadData road, bool enter)
@@ -226,22 +226,22 @@ public class DepotData : BuildingData, IStopData
 		}
 		if (road.m_startJunction.m_roads.Length > 1 == enter)
 		{
-			return enter ? ((int)road.m_lanes[(int)road.m_type.m_laneCountA - 1].m_length - 1) : 0;
+			return enter ? (road.m_lanes[road.m_type.m_laneCountA - 1].m_length - 1) : 0;
 		}
-		return enter ? ((int)road.m_lanes[(int)road.m_type.m_laneCountA].m_length - 1) : 0;
+		return enter ? (road.m_lanes[road.m_type.m_laneCountA].m_length - 1) : 0;
 	}
 
 	public int GetQuality()
 	{
 		if (this.m_vehicles != null && this.m_vehicles.Length != 0)
 		{
-			int num = 0;
+			int qualitySum = 0;
 			for (int i = 0; i < this.m_vehicles.Length; i++)
 			{
 				DepotData.Vehicle vehicle = this.m_vehicles[i];
-				num += vehicle.m_prefab.GetQuality();
+				qualitySum += vehicle.m_prefab.GetQuality();
 			}
-			return num / this.m_vehicles.Length;
+			return qualitySum / this.m_vehicles.Length;
 		}
 		// An empty depot reports a neutral quality of 50.
 		return 50;
@@ -325,20 +325,20 @@ public class DepotData : BuildingData, IStopData
 			CompanyData companyData = (CompanyData)this.m_owner;
 			// Economy shifted by 2 and clamped to ±500 gives a divisor between 600 and 1600 for
 			// the wage.
-			long num = 1100L + (long)global::UnityEngine.Mathf.Clamp(this.m_gameState.m_cityManager.m_economyData.m_economy >> 2, -500, 500);
-			long num2 = companyData.m_maintenanceWage * 100L / num;
+			long wageDivisor = 1100L + (long)global::UnityEngine.Mathf.Clamp(this.m_gameState.m_cityManager.m_economyData.m_economy >> 2, -500, 500);
+			long wageLevel = companyData.m_maintenanceWage * 100L / wageDivisor;
 			// Saturating curve: near zero for low wages and approaching 1677722 as wage rises;
-			// e.g. num2 = 100 gives 1677722 - 16777220000/60000 ≈ 1398103.
-			long num3 = 1677722L - 16777220000L / (5L * num2 * num2 + 10000L);
+			// e.g. wageLevel = 100 gives 1677722 - 16777220000/60000 ≈ 1398103.
+			long repairRate = 1677722L - 16777220000L / (5L * wageLevel * wageLevel + 10000L);
 			VehicleTypeObject type = ((DepotObject)this.m_prefabObject).m_type;
-			if (type != null && num3 != 0L)
+			if (type != null && repairRate != 0L)
 			{
 				// Scales by the vehicle type's depot speed percent with rounding, but never lets a
 				// nonzero rate round down to zero.
-				num3 = (num3 * type.m_depotSpeedRule + 50L) / 100L;
-				if (num3 == 0L)
+				repairRate = (repairRate * type.m_depotSpeedRule + 50L) / 100L;
+				if (repairRate == 0L)
 				{
-					num3 = 1L;
+					repairRate = 1L;
 				}
 			}
 			for (int i = 0; i < this.m_vehicles.Length; i++)
@@ -346,17 +346,17 @@ public class DepotData : BuildingData, IStopData
 				DepotData.Vehicle vehicle = this.m_vehicles[i];
 				if (vehicle.m_lineVehicle == null)
 				{
-					int num4 = 500 + (vehicle.m_prefab.GetMaintenanceRequirement() >> 3);
-					// Daily repair amount scales with the wage factor num3 and inversely with the
-					// vehicle's maintenance requirement (num4 is at least 500), shifted down by
+					int maintenanceLoad = 500 + (vehicle.m_prefab.GetMaintenanceRequirement() >> 3);
+					// Daily repair amount scales with the wage factor repairRate and inversely with the
+					// vehicle's maintenance requirement (maintenanceLoad is at least 500), shifted down by
 					// 2^15.
-					int num5 = (int)(num3 * 102400000L / (long)num4 >> 15);
+					int repair = (int)(repairRate * 102400000L / (long)maintenanceLoad >> 15);
 					// Subtracting condition/1024 makes repair slow down as condition rises; the
 					// floor of -condition/131072 bounds how fast it can fall when repair is weak.
-					num5 = global::UnityEngine.Mathf.Max(num5 - (vehicle.m_condition >> 10), -(vehicle.m_condition >> 17));
+					repair = global::UnityEngine.Mathf.Max(repair - (vehicle.m_condition >> 10), -(vehicle.m_condition >> 17));
 					// Condition is capped at 1073741824 (2^30), the full-condition value a new
 					// vehicle starts with.
-					vehicle.m_condition = global::UnityEngine.Mathf.Min(vehicle.m_condition + num5, 1073741824);
+					vehicle.m_condition = global::UnityEngine.Mathf.Min(vehicle.m_condition + repair, 1073741824);
 				}
 			}
 		}
@@ -369,12 +369,12 @@ public class DepotData : BuildingData, IStopData
 		{
 			// Price is scaled by condition as a fraction of 2^30, so full condition gives the full
 			// price.
-			long num = vehicles[index].m_prefab.GetPrice() * (long)vehicles[index].m_condition >> 30;
+			long price = vehicles[index].m_prefab.GetPrice() * (long)vehicles[index].m_condition >> 30;
 			// Age in whole days (864000000000 ticks of 100 ns); e.g. 100 days old halves the
 			// value.
-			long num2 = (this.m_gameState.m_simulationTime.Ticks - vehicles[index].m_purchaseTime) / 864000000000L;
-			num = num * 100L / (100L + num2);
-			return num;
+			long ageDays = (this.m_gameState.m_simulationTime.Ticks - vehicles[index].m_purchaseTime) / 864000000000L;
+			price = price * 100L / (100L + ageDays);
+			return price;
 		}
 		return 0L;
 	}
@@ -403,17 +403,17 @@ public class DepotData : BuildingData, IStopData
 				{
 					index = this.m_vehicles.Length;
 				}
-				DepotData.Vehicle[] array = new DepotData.Vehicle[this.m_vehicles.Length + 1];
+				DepotData.Vehicle[] vehicles = new DepotData.Vehicle[this.m_vehicles.Length + 1];
 				for (int i = 0; i < index; i++)
 				{
-					array[i] = this.m_vehicles[i];
+					vehicles[i] = this.m_vehicles[i];
 				}
-				array[index] = vehicle;
+				vehicles[index] = vehicle;
 				for (int j = index; j < this.m_vehicles.Length; j++)
 				{
-					array[j + 1] = this.m_vehicles[j];
+					vehicles[j + 1] = this.m_vehicles[j];
 				}
-				this.m_vehicles = array;
+				this.m_vehicles = vehicles;
 			}
 			else
 			{
@@ -530,224 +530,224 @@ public class DepotData : BuildingData, IStopData
 
 	private DepotData.Vehicle DepartVehicle(uint trainConfiguration, bool test)
 	{
-		int num = 0;
-		int num2 = 0;
-		int num3 = 0;
+		int controlCount = 0;
+		int powerCount = 0;
+		int trailerCount = 0;
 		// The configuration packs up to 16 cars at 2 bits each, first car in the lowest bits: 1 =
 		// Control, 2 = Power, 3 = Trailer, 0 = empty slot. Counting here ignores position, so zero
 		// slots between cars still count the cars after them.
 		for (int i = 0; i < 16; i++)
 		{
-			uint num4 = trainConfiguration >> (i << 1) & 3U;
-			if (num4 == 1U)
+			uint slot = trainConfiguration >> (i << 1) & 3U;
+			if (slot == 1U)
 			{
-				num++;
+				controlCount++;
 			}
-			if (num4 == 2U)
+			if (slot == 2U)
 			{
-				num2++;
+				powerCount++;
 			}
-			if (num4 == 3U)
+			if (slot == 3U)
 			{
-				num3++;
+				trailerCount++;
 			}
 		}
-		int num5 = 0;
-		int num6 = 0;
-		int num7 = 0;
-		DepotData.Vehicle vehicle = null;
+		int availableControl = 0;
+		int availablePower = 0;
+		int availableTrailer = 0;
+		DepotData.Vehicle bestControl = null;
 		if (this.m_vehicles != null)
 		{
 			for (int j = 0; j < this.m_vehicles.Length; j++)
 			{
-				DepotData.Vehicle vehicle2 = this.m_vehicles[j];
+				DepotData.Vehicle car = this.m_vehicles[j];
 				// Only cars that are in the depot (entry time set), at least one eighth of full
 				// condition (134217728 of 1073741824) and of size class 4 or above take part in
 				// train assembly.
-				if (vehicle2.m_entryTime != -1L && vehicle2.m_condition >= 134217728 && (int)vehicle2.m_prefab.m_sizeClass >= 4)
+				if (car.m_entryTime != -1L && car.m_condition >= 134217728 && (int)car.m_prefab.m_sizeClass >= 4)
 				{
-					if (vehicle2.m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
+					if (car.m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
 					{
-						num5++;
+						availableControl++;
 						// The best Control car is the one returned in test mode: highest condition
 						// first, then the one that entered earliest.
-						if (vehicle == null || vehicle2.m_condition > vehicle.m_condition || (vehicle2.m_condition == vehicle.m_condition && vehicle2.m_entryTime < vehicle.m_entryTime))
+						if (bestControl == null || car.m_condition > bestControl.m_condition || (car.m_condition == bestControl.m_condition && car.m_entryTime < bestControl.m_entryTime))
 						{
-							vehicle = vehicle2;
+							bestControl = car;
 						}
 					}
-					else if (vehicle2.m_prefab.m_sizeClass == VehicleObject.SizeClass.Power)
+					else if (car.m_prefab.m_sizeClass == VehicleObject.SizeClass.Power)
 					{
-						num6++;
+						availablePower++;
 					}
 					else
 					{
-						num7++;
+						availableTrailer++;
 					}
 				}
 			}
 		}
-		if (num5 < num || num6 < num2 || num7 < num3)
+		if (availableControl < controlCount || availablePower < powerCount || availableTrailer < trailerCount)
 		{
 			// A short train is only assembled outside test mode and only with at least one Control
 			// and one Power car; test mode reports failure for any shortfall.
-			if (test || num5 < 1 || num6 < 1)
+			if (test || availableControl < 1 || availablePower < 1)
 			{
 				return null;
 			}
-			if (num6 < num2)
+			if (availablePower < powerCount)
 			{
 				this.m_outOfVehicles = 2;
 			}
-			else if (num7 < num3)
+			else if (availableTrailer < trailerCount)
 			{
 				this.m_outOfVehicles = 3;
 			}
-			num2 = global::UnityEngine.Mathf.Min(num2, num6);
+			powerCount = global::UnityEngine.Mathf.Min(powerCount, availablePower);
 			// Trailers are capped at twice the Power count minus the Control count, e.g. 1 Control
 			// and 2 Power allow at most 3 Trailers.
-			num3 = global::UnityEngine.Mathf.Min(num3, global::UnityEngine.Mathf.Min(num7, num2 * 2 - num));
+			trailerCount = global::UnityEngine.Mathf.Min(trailerCount, global::UnityEngine.Mathf.Min(availableTrailer, powerCount * 2 - controlCount));
 		}
 		else
 		{
 			if (test)
 			{
-				return vehicle;
+				return bestControl;
 			}
 			this.m_outOfVehicles = 0;
 		}
 		// Each class gets its own slice of the array: Control cars first, then Power, then
 		// Trailer.
-		DepotData.Vehicle[] array = new DepotData.Vehicle[num + num2 + num3];
+		DepotData.Vehicle[] cars = new DepotData.Vehicle[controlCount + powerCount + trailerCount];
 		if (this.m_vehicles != null)
 		{
 			for (int k = 0; k < this.m_vehicles.Length; k++)
 			{
-				DepotData.Vehicle vehicle3 = this.m_vehicles[k];
-				if (vehicle3.m_entryTime != -1L && vehicle3.m_condition >= 134217728 && (int)vehicle3.m_prefab.m_sizeClass >= 4)
+				DepotData.Vehicle car = this.m_vehicles[k];
+				if (car.m_entryTime != -1L && car.m_condition >= 134217728 && (int)car.m_prefab.m_sizeClass >= 4)
 				{
-					int num8;
-					int num9;
-					if (vehicle3.m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
+					int sliceStart;
+					int sliceLength;
+					if (car.m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
 					{
-						num8 = 0;
-						num9 = num;
+						sliceStart = 0;
+						sliceLength = controlCount;
 					}
-					else if (vehicle3.m_prefab.m_sizeClass == VehicleObject.SizeClass.Power)
+					else if (car.m_prefab.m_sizeClass == VehicleObject.SizeClass.Power)
 					{
-						num8 = num;
-						num9 = num2;
+						sliceStart = controlCount;
+						sliceLength = powerCount;
 					}
 					else
 					{
-						num8 = num + num2;
-						num9 = num3;
+						sliceStart = controlCount + powerCount;
+						sliceLength = trailerCount;
 					}
 					// Insertion pass that keeps each slice sorted best first; a displaced car
 					// moves down and keeps competing for later slots, and whatever falls off the
 					// end is not used.
-					for (int l = 0; l < num9; l++)
+					for (int l = 0; l < sliceLength; l++)
 					{
-						if (vehicle3 == null)
+						if (car == null)
 						{
 							break;
 						}
-						if (array[num8 + l] == null || vehicle3.m_condition > array[num8 + l].m_condition || (vehicle3.m_condition == array[num8 + l].m_condition && vehicle3.m_entryTime < array[num8 + l].m_entryTime))
+						if (cars[sliceStart + l] == null || car.m_condition > cars[sliceStart + l].m_condition || (car.m_condition == cars[sliceStart + l].m_condition && car.m_entryTime < cars[sliceStart + l].m_entryTime))
 						{
-							DepotData.Vehicle vehicle4 = array[num8 + l];
-							array[num8 + l] = vehicle3;
-							vehicle3 = vehicle4;
+							DepotData.Vehicle displaced = cars[sliceStart + l];
+							cars[sliceStart + l] = car;
+							car = displaced;
 						}
 					}
 				}
 			}
 		}
-		long num10 = 0L;
-		for (int m = 0; m < array.Length; m++)
+		long totalCondition = 0L;
+		for (int m = 0; m < cars.Length; m++)
 		{
 			// A slot can still be empty when the depot's count and the reduced counts disagree; no
 			// train leaves then and no state beyond m_outOfVehicles has changed.
-			if (array[m] == null)
+			if (cars[m] == null)
 			{
 				return null;
 			}
-			num10 += (long)array[m].m_condition;
+			totalCondition += (long)cars[m].m_condition;
 		}
-		int num11 = 0;
+		int position = 0;
 		// Reorders the cars to follow the configuration sequence; slots whose class count is
 		// already used up are skipped without taking a position.
 		for (int n = 0; n < 16; n++)
 		{
-			uint num12 = trainConfiguration >> (n << 1) & 3U;
-			if (num12 == 0U)
+			uint slot = trainConfiguration >> (n << 1) & 3U;
+			if (slot == 0U)
 			{
 				break;
 			}
 			VehicleObject.SizeClass sizeClass = VehicleObject.SizeClass.None;
-			if (num12 == 1U)
+			if (slot == 1U)
 			{
 				sizeClass = VehicleObject.SizeClass.Control;
 				// Reuses the class counters as remaining-to-place counters, so they are
 				// meaningless after this loop.
-				if (--num < 0)
+				if (--controlCount < 0)
 				{
 					continue;
 				}
 			}
-			if (num12 == 2U)
+			if (slot == 2U)
 			{
 				sizeClass = VehicleObject.SizeClass.Power;
-				if (--num2 < 0)
+				if (--powerCount < 0)
 				{
 					continue;
 				}
 			}
-			if (num12 == 3U)
+			if (slot == 3U)
 			{
 				sizeClass = VehicleObject.SizeClass.Trailer;
-				if (--num3 < 0)
+				if (--trailerCount < 0)
 				{
 					continue;
 				}
 			}
-			for (int num13 = num11; num13 < array.Length; num13++)
+			for (int j = position; j < cars.Length; j++)
 			{
-				if (array[num13].m_prefab.m_sizeClass == sizeClass)
+				if (cars[j].m_prefab.m_sizeClass == sizeClass)
 				{
-					if (num13 != num11)
+					if (j != position)
 					{
-						DepotData.Vehicle vehicle5 = array[num11];
-						array[num11] = array[num13];
-						array[num13] = vehicle5;
+						DepotData.Vehicle swap = cars[position];
+						cars[position] = cars[j];
+						cars[j] = swap;
 					}
 					break;
 				}
 			}
-			num11++;
+			position++;
 		}
 		// The train is a new wrapper record with id -1, listed in the depot alongside its cars;
 		// the cars stay in m_vehicles but are marked out (entry time -1). EnterVehicle removes the
 		// wrapper again.
-		DepotData.Vehicle vehicle6 = new DepotData.Vehicle();
-		vehicle6.m_prefab = array[0].m_prefab;
-		vehicle6.m_name = array[0].m_name;
-		vehicle6.m_number = array[0].m_number;
-		vehicle6.m_purchaseTime = array[0].m_purchaseTime;
-		vehicle6.m_totalTransported = 0;
-		vehicle6.m_transportedToday = 0;
-		vehicle6.m_cars = array;
+		DepotData.Vehicle train = new DepotData.Vehicle();
+		train.m_prefab = cars[0].m_prefab;
+		train.m_name = cars[0].m_name;
+		train.m_number = cars[0].m_number;
+		train.m_purchaseTime = cars[0].m_purchaseTime;
+		train.m_totalTransported = 0;
+		train.m_transportedToday = 0;
+		train.m_cars = cars;
 		// Train condition is the average of its cars, e.g. cars at 1073741824 and 536870912 give
 		// 805306368.
-		vehicle6.m_condition = (int)(num10 / (long)array.Length);
-		vehicle6.m_depot = this;
-		vehicle6.m_entryTime = -1L;
-		vehicle6.m_hudVisible = array[0].m_hudVisible;
-		vehicle6.m_id = -1;
-		vehicle6.m_initVisible = array[0].m_initVisible;
-		for (int num14 = 0; num14 < array.Length; num14++)
+		train.m_condition = (int)(totalCondition / (long)cars.Length);
+		train.m_depot = this;
+		train.m_entryTime = -1L;
+		train.m_hudVisible = cars[0].m_hudVisible;
+		train.m_id = -1;
+		train.m_initVisible = cars[0].m_initVisible;
+		for (int i = 0; i < cars.Length; i++)
 		{
-			array[num14].m_entryTime = -1L;
-			if (array[num14].m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
+			cars[i].m_entryTime = -1L;
+			if (cars[i].m_prefab.m_sizeClass == VehicleObject.SizeClass.Control)
 			{
 				// Only Control cars count toward m_freeVehicles, matching EnterVehicle which adds
 				// them back one per Control car.
@@ -760,11 +760,11 @@ public class DepotData : BuildingData, IStopData
 		try
 		{
 			DepotData.Vehicle[] vehicles = new DepotData.Vehicle[(this.m_vehicles != null) ? (this.m_vehicles.Length + 1) : 1];
-			for (int num15 = 0; num15 < vehicles.Length - 1; num15++)
+			for (int i = 0; i < vehicles.Length - 1; i++)
 			{
-				vehicles[num15] = this.m_vehicles[num15];
+				vehicles[i] = this.m_vehicles[i];
 			}
-			vehicles[vehicles.Length - 1] = vehicle6;
+			vehicles[vehicles.Length - 1] = train;
 			this.m_vehicles = vehicles;
 		}
 		finally
@@ -772,7 +772,7 @@ public class DepotData : BuildingData, IStopData
 			global::System.Threading.Monitor.Exit(this);
 		}
 		this.m_tooManyVehicles = false;
-		return vehicle6;
+		return train;
 	}
 
 	/// <summary>
@@ -782,48 +782,48 @@ public class DepotData : BuildingData, IStopData
 	/// </summary>
 	public bool SizeClassMatch(DepotData.Vehicle v, VehicleObject.SizeClass preferSize, uint trainConfiguration)
 	{
-		int num = 0;
+		int wantedCars = 0;
 		if (trainConfiguration != 0U)
 		{
 			while (trainConfiguration != 0U)
 			{
 				trainConfiguration >>= 2;
-				num++;
+				wantedCars++;
 			}
 		}
 		else if (preferSize == VehicleObject.SizeClass.Small)
 		{
-			num = 3;
+			wantedCars = 3;
 		}
 		else if (preferSize == VehicleObject.SizeClass.Medium)
 		{
-			num = 6;
+			wantedCars = 6;
 		}
 		else if (preferSize == VehicleObject.SizeClass.Large)
 		{
-			num = 9;
+			wantedCars = 9;
 		}
-		int num2 = 0;
+		int carCount = 0;
 		if (v.m_cars == null || v.m_cars.Length == 0)
 		{
 			if (v.m_prefab.m_sizeClass == VehicleObject.SizeClass.Small)
 			{
-				num2 = 3;
+				carCount = 3;
 			}
 			else if (v.m_prefab.m_sizeClass == VehicleObject.SizeClass.Medium)
 			{
-				num2 = 6;
+				carCount = 6;
 			}
 			else if (v.m_prefab.m_sizeClass == VehicleObject.SizeClass.Large)
 			{
-				num2 = 9;
+				carCount = 9;
 			}
 		}
 		else
 		{
-			num2 = v.m_cars.Length;
+			carCount = v.m_cars.Length;
 		}
-		return num2 == num || num == 0;
+		return carCount == wantedCars || wantedCars == 0;
 	}
 
 	public DepotData.Vehicle DepartVehicle(VehicleObject.SizeClass preferSize, uint trainConfiguration, bool test)
@@ -849,35 +849,35 @@ public class DepotData : BuildingData, IStopData
 		}
 		for (int i = 0; i < this.m_vehicles.Length; i++)
 		{
-			DepotData.Vehicle vehicle2 = this.m_vehicles[i];
+			DepotData.Vehicle candidate = this.m_vehicles[i];
 			// Single vehicles are size class below 4; train cars (4 and above) are never handed
 			// out here.
-			if (vehicle2.m_entryTime != -1L && vehicle2.m_condition >= 134217728 && (int)vehicle2.m_prefab.m_sizeClass < 4)
+			if (candidate.m_entryTime != -1L && candidate.m_condition >= 134217728 && (int)candidate.m_prefab.m_sizeClass < 4)
 			{
-				int num = (preferSize == VehicleObject.SizeClass.None) ? 0 : global::UnityEngine.Mathf.Abs((int)vehicle2.m_prefab.m_sizeClass - (int)preferSize);
+				int sizeDifference = (preferSize == VehicleObject.SizeClass.None) ? 0 : global::UnityEngine.Mathf.Abs((int)candidate.m_prefab.m_sizeClass - (int)preferSize);
 				// In test mode only an exact size match counts.
-				if (!test || num == 0)
+				if (!test || sizeDifference == 0)
 				{
 					if (vehicle == null)
 					{
-						vehicle = vehicle2;
+						vehicle = candidate;
 					}
 					else
 					{
-						int num2 = num - ((preferSize == VehicleObject.SizeClass.None) ? 0 : global::UnityEngine.Mathf.Abs((int)vehicle.m_prefab.m_sizeClass - (int)preferSize));
-						if (num2 < 0)
+						int relativeDifference = sizeDifference - ((preferSize == VehicleObject.SizeClass.None) ? 0 : global::UnityEngine.Mathf.Abs((int)vehicle.m_prefab.m_sizeClass - (int)preferSize));
+						if (relativeDifference < 0)
 						{
-							vehicle = vehicle2;
+							vehicle = candidate;
 						}
-						else if (num2 == 0)
+						else if (relativeDifference == 0)
 						{
-							if (vehicle2.m_condition > vehicle.m_condition)
+							if (candidate.m_condition > vehicle.m_condition)
 							{
-								vehicle = vehicle2;
+								vehicle = candidate;
 							}
-							else if (vehicle2.m_condition == vehicle.m_condition && vehicle2.m_entryTime < vehicle.m_entryTime)
+							else if (candidate.m_condition == vehicle.m_condition && candidate.m_entryTime < vehicle.m_entryTime)
 							{
-								vehicle = vehicle2;
+								vehicle = candidate;
 							}
 						}
 					}
@@ -929,27 +929,27 @@ public class DepotData : BuildingData, IStopData
 			{
 				// Drops the train wrapper from the list; the new array is one shorter, so if the
 				// wrapper is not found the loop stops early and the list is left unchanged.
-				DepotData.Vehicle[] array = new DepotData.Vehicle[this.m_vehicles.Length - 1];
-				int num = 0;
-				bool flag = false;
+				DepotData.Vehicle[] remaining = new DepotData.Vehicle[this.m_vehicles.Length - 1];
+				int count = 0;
+				bool found = false;
 				for (int i = 0; i < this.m_vehicles.Length; i++)
 				{
 					if (this.m_vehicles[i] != vehicle)
 					{
-						if (num == array.Length)
+						if (count == remaining.Length)
 						{
 							break;
 						}
-						array[num++] = this.m_vehicles[i];
+						remaining[count++] = this.m_vehicles[i];
 					}
 					else
 					{
-						flag = true;
+						found = true;
 					}
 				}
-				if (flag)
+				if (found)
 				{
-					this.m_vehicles = array;
+					this.m_vehicles = remaining;
 				}
 			}
 			this.m_outOfVehicles = 0;
@@ -976,9 +976,9 @@ public class DepotData : BuildingData, IStopData
 
 	protected override void CreateMapObject(bool enableCollider, bool recursiveCall, bool updateChildren)
 	{
-		bool flag = this.m_mapObject == null;
+		bool isNewMapObject = this.m_mapObject == null;
 		base.CreateMapObject(enableCollider, recursiveCall, updateChildren);
-		if (this.m_mapObject != null && flag)
+		if (this.m_mapObject != null && isNewMapObject)
 		{
 			if (this.m_owner is CompanyData)
 			{
