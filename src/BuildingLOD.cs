@@ -100,18 +100,18 @@ public class BuildingLOD : MonoBehaviour
 
 	public void GenerateMesh()
 	{
-		MeshFilter component = base.GetComponent<MeshFilter>();
-		Transform component2 = base.GetComponent<Transform>();
+		MeshFilter meshFilter = base.GetComponent<MeshFilter>();
+		Transform lodTransform = base.GetComponent<Transform>();
 		// With no buildings the old mesh is cleared and the texture and material stay as they are.
 		if (this.m_buildings == null || this.m_buildings.Length == 0)
 		{
-			if ((UnityEngine.Object)component.sharedMesh != (UnityEngine.Object)null)
+			if ((UnityEngine.Object)meshFilter.sharedMesh != (UnityEngine.Object)null)
 			{
-				component.sharedMesh.Clear();
+				meshFilter.sharedMesh.Clear();
 			}
 			return;
 		}
-		Mesh mesh = component.sharedMesh;
+		Mesh mesh = meshFilter.sharedMesh;
 		if ((UnityEngine.Object)mesh == (UnityEngine.Object)null)
 		{
 			mesh = new Mesh();
@@ -120,45 +120,45 @@ public class BuildingLOD : MonoBehaviour
 				UnityEngine.Object.Destroy(this.m_mesh);
 			}
 			this.m_mesh = mesh;
-			component.sharedMesh = mesh;
+			meshFilter.sharedMesh = mesh;
 		}
 		// At most 2048 buildings get a column. The width is the smallest power of two from 32 to
 		// 2048 that fits, e.g. 300 buildings give 512.
-		int num = Mathf.Min(2048, this.m_buildings.Length);
-		int num2 = 32;
-		if (num > 1024)
+		int buildingCount = Mathf.Min(2048, this.m_buildings.Length);
+		int textureWidth = 32;
+		if (buildingCount > 1024)
 		{
-			num2 = 2048;
+			textureWidth = 2048;
 		}
-		else if (num > 512)
+		else if (buildingCount > 512)
 		{
-			num2 = 1024;
+			textureWidth = 1024;
 		}
-		else if (num > 256)
+		else if (buildingCount > 256)
 		{
-			num2 = 512;
+			textureWidth = 512;
 		}
-		else if (num > 128)
+		else if (buildingCount > 128)
 		{
-			num2 = 256;
+			textureWidth = 256;
 		}
-		else if (num > 64)
+		else if (buildingCount > 64)
 		{
-			num2 = 128;
+			textureWidth = 128;
 		}
-		else if (num > 32)
+		else if (buildingCount > 32)
 		{
-			num2 = 64;
+			textureWidth = 64;
 		}
 		if ((UnityEngine.Object)this.m_colorTexture == (UnityEngine.Object)null)
 		{
-			this.m_colorTexture = new Texture2D(num2, 8, TextureFormat.ARGB32, false, false);
+			this.m_colorTexture = new Texture2D(textureWidth, 8, TextureFormat.ARGB32, false, false);
 		}
-		else if (this.m_colorTexture.width != num2)
+		else if (this.m_colorTexture.width != textureWidth)
 		{
 			// Resize leaves the pixel contents undefined, so every column in use is written again
 			// below.
-			this.m_colorTexture.Resize(num2, 8);
+			this.m_colorTexture.Resize(textureWidth, 8);
 		}
 		if ((UnityEngine.Object)this.m_material == (UnityEngine.Object)null)
 		{
@@ -171,98 +171,98 @@ public class BuildingLOD : MonoBehaviour
 			this.m_material.SetTexture("_SpecularMap", LodManager.m_lod2Specular);
 		}
 		this.m_material.SetTexture("_MaskedColors", this.m_colorTexture);
-		int num3 = 0;
-		int num4 = 0;
+		int vertexCount = 0;
+		int indexCount = 0;
 		// The first pass only sizes the arrays. It has to stop at the same building as the second
 		// pass so the counts match.
-		for (int i = 0; i < num; i++)
+		for (int i = 0; i < buildingCount; i++)
 		{
 			Mesh lod2Mesh = this.m_buildings[i].m_prefabObject.m_lod2Mesh;
 			if (!((UnityEngine.Object)lod2Mesh == (UnityEngine.Object)null))
 			{
 				// Stops before 65000 vertices, under the 16-bit index limit. Buildings after that
 				// point are left out.
-				if (num3 + lod2Mesh.vertexCount > 65000)
+				if (vertexCount + lod2Mesh.vertexCount > 65000)
 				{
 					break;
 				}
-				num3 += lod2Mesh.vertexCount;
-				num4 += lod2Mesh.triangles.Length;
+				vertexCount += lod2Mesh.vertexCount;
+				indexCount += lod2Mesh.triangles.Length;
 			}
 		}
-		if (this.m_vertices == null || this.m_vertices.Length != num3)
+		if (this.m_vertices == null || this.m_vertices.Length != vertexCount)
 		{
-			this.m_vertices = new Vector3[num3];
-			this.m_normals = new Vector3[num3];
-			this.m_uvs = new Vector2[num3];
-			this.m_uvs1 = new Vector2[num3];
+			this.m_vertices = new Vector3[vertexCount];
+			this.m_normals = new Vector3[vertexCount];
+			this.m_uvs = new Vector2[vertexCount];
+			this.m_uvs1 = new Vector2[vertexCount];
 		}
-		if (this.m_triangles == null || this.m_triangles.Length != num4)
+		if (this.m_triangles == null || this.m_triangles.Length != indexCount)
 		{
-			this.m_triangles = new int[num4];
+			this.m_triangles = new int[indexCount];
 		}
-		num3 = 0;
-		num4 = 0;
-		for (int j = 0; j < num; j++)
+		vertexCount = 0;
+		indexCount = 0;
+		for (int j = 0; j < buildingCount; j++)
 		{
 			BuildingObject prefabObject = this.m_buildings[j].m_prefabObject;
-			Mesh lod2Mesh2 = prefabObject.m_lod2Mesh;
-			if (!((UnityEngine.Object)lod2Mesh2 == (UnityEngine.Object)null))
+			Mesh lod2Mesh = prefabObject.m_lod2Mesh;
+			if (!((UnityEngine.Object)lod2Mesh == (UnityEngine.Object)null))
 			{
-				if (num3 + lod2Mesh2.vertexCount > 65000)
+				if (vertexCount + lod2Mesh.vertexCount > 65000)
 				{
 					break;
 				}
-				Vector3[] vertices = lod2Mesh2.vertices;
-				Vector3[] normals = lod2Mesh2.normals;
-				Vector2[] uv = lod2Mesh2.uv;
-				int[] triangles = lod2Mesh2.triangles;
-				int num5 = vertices.Length;
-				int num6 = triangles.Length;
+				Vector3[] vertices = lod2Mesh.vertices;
+				Vector3[] normals = lod2Mesh.normals;
+				Vector2[] uv = lod2Mesh.uv;
+				int[] triangles = lod2Mesh.triangles;
+				int meshVertexCount = vertices.Length;
+				int meshIndexCount = triangles.Length;
 				// The second UV points at column j, sampled at the texel centre. The building's
 				// index in the array is its column.
-				Vector2 vector = new Vector2(((float)j + 0.5f) / (float)num2, 0.0625f);
-				Matrix4x4 matrix4x;
-				matrix4x = new Matrix4x4();
+				Vector2 colorUv = new Vector2(((float)j + 0.5f) / (float)textureWidth, 0.0625f);
+				Matrix4x4 matrix;
+				matrix = new Matrix4x4();
 				// The angle is 16-bit fixed-point, so 16384 gives 90 degrees. The world pose is
 				// then moved into this object's local space.
-				matrix4x.SetTRS((Vector3)this.m_buildings[j].m_position, Quaternion.AngleAxis((float)this.m_buildings[j].m_angle * 360f * 1.52587891E-05f, Vector3.up), Vector3.one);
-				matrix4x = component2.worldToLocalMatrix * matrix4x;
+				matrix.SetTRS((Vector3)this.m_buildings[j].m_position, Quaternion.AngleAxis((float)this.m_buildings[j].m_angle * 360f * 1.52587891E-05f, Vector3.up), Vector3.one);
+				matrix = lodTransform.worldToLocalMatrix * matrix;
 				float xMin = prefabObject.m_lod2AtlasRect.xMin;
 				float yMin = prefabObject.m_lod2AtlasRect.yMin;
 				float width = prefabObject.m_lod2AtlasRect.width;
 				float height = prefabObject.m_lod2AtlasRect.height;
-				for (int k = 0; k < num5; k++)
+				for (int k = 0; k < meshVertexCount; k++)
 				{
-					this.m_vertices[num3 + k] = matrix4x.MultiplyPoint(vertices[k]);
-					this.m_normals[num3 + k] = matrix4x.MultiplyVector(normals[k]);
+					this.m_vertices[vertexCount + k] = matrix.MultiplyPoint(vertices[k]);
+					this.m_normals[vertexCount + k] = matrix.MultiplyVector(normals[k]);
 					// Maps the building's UVs into its rectangle in the shared atlas.
-					this.m_uvs[num3 + k] = new Vector2(xMin + uv[k].x * width, yMin + uv[k].y * height);
-					this.m_uvs1[num3 + k] = vector;
+					this.m_uvs[vertexCount + k] = new Vector2(xMin + uv[k].x * width, yMin + uv[k].y * height);
+					this.m_uvs1[vertexCount + k] = colorUv;
 				}
-				for (int l = 0; l < num6; l++)
+				for (int l = 0; l < meshIndexCount; l++)
 				{
 					// Indices are offset by the vertices already written, so each building points
 					// at its own block.
-					this.m_triangles[num4 + l] = triangles[l] + num3;
+					this.m_triangles[indexCount + l] = triangles[l] + vertexCount;
 				}
 				// Bit 24 turns the window lights on. Three nibble pairs each hold a colour index
 				// (0 to 15) and an intensity in 1/16 steps.
-				int num7 = (((this.m_buildings[j].m_stateMask >> 24) & 1) != 1) ? 0 : this.m_buildings[j].m_stateMask;
-				Color color = BuildingData.m_windowColors[num7 & 0xF] * ((float)((num7 >> 4) & 0xF) * 0.0625f);
-				Color color2 = BuildingData.m_windowColors[(num7 >> 8) & 0xF] * ((float)((num7 >> 12) & 0xF) * 0.0625f);
-				Color color3 = BuildingData.m_windowColors[(num7 >> 16) & 0xF] * ((float)((num7 >> 20) & 0xF) * 0.0625f);
+				int windowState = (((this.m_buildings[j].m_stateMask >> 24) & 1) != 1) ? 0 : this.m_buildings[j].m_stateMask;
+				Color windowColor1 = BuildingData.m_windowColors[windowState & 0xF] * ((float)((windowState >> 4) & 0xF) * 0.0625f);
+				Color windowColor2 = BuildingData.m_windowColors[(windowState >> 8) & 0xF] * ((float)((windowState >> 12) & 0xF) * 0.0625f);
+				Color windowColor3 = BuildingData.m_windowColors[(windowState >> 16) & 0xF] * ((float)((windowState >> 20) & 0xF) * 0.0625f);
 				// Overlay colours with alpha 0.01 or less are treated as unset, and the data-view
 				// colour is used instead.
-				Color color4 = (this.m_buildings[j].m_overlayColor.a <= 0.01f) ? (Color)this.m_buildings[j].m_dataviewColor : this.m_buildings[j].m_overlayColor;
+				Color overlayColor = (this.m_buildings[j].m_overlayColor.a <= 0.01f) ? (Color)this.m_buildings[j].m_dataviewColor : this.m_buildings[j].m_overlayColor;
 				this.m_colorTexture.SetPixel(j, 0, FixedMath.ConvertColor(this.m_buildings[j].m_color1) * (prefabObject.m_colorBrightness * 0.25f));
 				this.m_colorTexture.SetPixel(j, 1, FixedMath.ConvertColor(this.m_buildings[j].m_color2) * (prefabObject.m_colorBrightness * 0.25f));
-				this.m_colorTexture.SetPixel(j, 2, color4);
-				this.m_colorTexture.SetPixel(j, 3, color);
-				this.m_colorTexture.SetPixel(j, 4, color2);
-				this.m_colorTexture.SetPixel(j, 5, color3);
-				num3 += num5;
-				num4 += num6;
+				this.m_colorTexture.SetPixel(j, 2, overlayColor);
+				this.m_colorTexture.SetPixel(j, 3, windowColor1);
+				this.m_colorTexture.SetPixel(j, 4, windowColor2);
+				this.m_colorTexture.SetPixel(j, 5, windowColor3);
+				vertexCount += meshVertexCount;
+				indexCount += meshIndexCount;
 			}
 		}
 		mesh.Clear();
@@ -286,18 +286,18 @@ public class BuildingLOD : MonoBehaviour
 		if (!((UnityEngine.Object)this.m_colorTexture == (UnityEngine.Object)null) && building.m_lod2BuildingIndex < this.m_colorTexture.width)
 		{
 			BuildingObject prefabObject = building.m_prefabObject;
-			int num = (((building.m_stateMask >> 24) & 1) != 1) ? 0 : building.m_stateMask;
-			Color color = BuildingData.m_windowColors[num & 0xF] * ((float)((num >> 4) & 0xF) * 0.0625f);
-			Color color2 = BuildingData.m_windowColors[(num >> 8) & 0xF] * ((float)((num >> 12) & 0xF) * 0.0625f);
-			Color color3 = BuildingData.m_windowColors[(num >> 16) & 0xF] * ((float)((num >> 20) & 0xF) * 0.0625f);
-			Color color4 = (building.m_overlayColor.a <= 0.01f) ? (Color)building.m_dataviewColor : building.m_overlayColor;
+			int windowState = (((building.m_stateMask >> 24) & 1) != 1) ? 0 : building.m_stateMask;
+			Color windowColor1 = BuildingData.m_windowColors[windowState & 0xF] * ((float)((windowState >> 4) & 0xF) * 0.0625f);
+			Color windowColor2 = BuildingData.m_windowColors[(windowState >> 8) & 0xF] * ((float)((windowState >> 12) & 0xF) * 0.0625f);
+			Color windowColor3 = BuildingData.m_windowColors[(windowState >> 16) & 0xF] * ((float)((windowState >> 20) & 0xF) * 0.0625f);
+			Color overlayColor = (building.m_overlayColor.a <= 0.01f) ? (Color)building.m_dataviewColor : building.m_overlayColor;
 			int lod2BuildingIndex = building.m_lod2BuildingIndex;
 			this.m_colorTexture.SetPixel(lod2BuildingIndex, 0, FixedMath.ConvertColor(building.m_color1) * (prefabObject.m_colorBrightness * 0.25f));
 			this.m_colorTexture.SetPixel(lod2BuildingIndex, 1, FixedMath.ConvertColor(building.m_color2) * (prefabObject.m_colorBrightness * 0.25f));
-			this.m_colorTexture.SetPixel(lod2BuildingIndex, 2, color4);
-			this.m_colorTexture.SetPixel(lod2BuildingIndex, 3, color);
-			this.m_colorTexture.SetPixel(lod2BuildingIndex, 4, color2);
-			this.m_colorTexture.SetPixel(lod2BuildingIndex, 5, color3);
+			this.m_colorTexture.SetPixel(lod2BuildingIndex, 2, overlayColor);
+			this.m_colorTexture.SetPixel(lod2BuildingIndex, 3, windowColor1);
+			this.m_colorTexture.SetPixel(lod2BuildingIndex, 4, windowColor2);
+			this.m_colorTexture.SetPixel(lod2BuildingIndex, 5, windowColor3);
 		}
 	}
 
@@ -307,35 +307,35 @@ public class BuildingLOD : MonoBehaviour
 	/// </summary>
 	public void UpdateBase(GameObject basePrefab)
 	{
-		int num = 0;
-		int num2 = 0;
-		int num3 = 0;
+		int buildingCount = 0;
+		int vertexCount = 0;
+		int indexCount = 0;
 		if (this.m_buildings != null)
 		{
-			num = this.m_buildings.Length;
-			for (int i = 0; i < num; i++)
+			buildingCount = this.m_buildings.Length;
+			for (int i = 0; i < buildingCount; i++)
 			{
 				if (this.m_buildings[i].m_lastBaseHeight != 0)
 				{
 					int[] baseArea = this.m_buildings[i].m_prefabObject.m_generatedInfo.m_baseArea;
-					if (num2 + baseArea.Length > 65000)
+					if (vertexCount + baseArea.Length > 65000)
 					{
 						break;
 					}
-					num2 += baseArea.Length;
+					vertexCount += baseArea.Length;
 					// 6 indices for every 4 ints, e.g. 8 ints give 12 indices.
-					num3 += baseArea.Length * 6 >> 2;
+					indexCount += baseArea.Length * 6 >> 2;
 				}
 			}
 		}
-		if (num2 == 0)
+		if (vertexCount == 0)
 		{
 			if (!((UnityEngine.Object)this.m_baseObject == (UnityEngine.Object)null))
 			{
-				MeshFilter component = this.m_baseObject.GetComponent<MeshFilter>();
-				if ((UnityEngine.Object)component.sharedMesh != (UnityEngine.Object)null)
+				MeshFilter meshFilter = this.m_baseObject.GetComponent<MeshFilter>();
+				if ((UnityEngine.Object)meshFilter.sharedMesh != (UnityEngine.Object)null)
 				{
-					component.sharedMesh.Clear();
+					meshFilter.sharedMesh.Clear();
 				}
 			}
 		}
@@ -351,9 +351,9 @@ public class BuildingLOD : MonoBehaviour
 				this.m_baseObject.transform.localPosition = base.gameObject.transform.localPosition;
 				this.m_baseObject.active = !base.gameObject.active;
 			}
-			MeshFilter component2 = this.m_baseObject.GetComponent<MeshFilter>();
-			Transform component3 = this.m_baseObject.GetComponent<Transform>();
-			Mesh mesh = component2.sharedMesh;
+			MeshFilter meshFilter = this.m_baseObject.GetComponent<MeshFilter>();
+			Transform baseTransform = this.m_baseObject.GetComponent<Transform>();
+			Mesh mesh = meshFilter.sharedMesh;
 			if ((UnityEngine.Object)mesh == (UnityEngine.Object)null)
 			{
 				mesh = new Mesh();
@@ -362,74 +362,74 @@ public class BuildingLOD : MonoBehaviour
 					UnityEngine.Object.Destroy(this.m_bMesh);
 				}
 				this.m_bMesh = mesh;
-				component2.sharedMesh = mesh;
+				meshFilter.sharedMesh = mesh;
 			}
-			if (this.m_bVertices == null || this.m_bVertices.Length != num2)
+			if (this.m_bVertices == null || this.m_bVertices.Length != vertexCount)
 			{
-				this.m_bVertices = new Vector3[num2];
-				this.m_bNormals = new Vector3[num2];
-				this.m_bUvs = new Vector2[num2];
-				this.m_bColors = new Color[num2];
+				this.m_bVertices = new Vector3[vertexCount];
+				this.m_bNormals = new Vector3[vertexCount];
+				this.m_bUvs = new Vector2[vertexCount];
+				this.m_bColors = new Color[vertexCount];
 			}
-			if (this.m_bTriangles == null || this.m_bTriangles.Length != num3)
+			if (this.m_bTriangles == null || this.m_bTriangles.Length != indexCount)
 			{
-				this.m_bTriangles = new int[num3];
+				this.m_bTriangles = new int[indexCount];
 			}
-			int num4 = 0;
-			int num5 = 0;
-			for (int j = 0; j < num; j++)
+			int vertexIndex = 0;
+			int triangleIndex = 0;
+			for (int j = 0; j < buildingCount; j++)
 			{
 				int lastBaseHeight = this.m_buildings[j].m_lastBaseHeight;
 				if (lastBaseHeight != 0)
 				{
-					int[] baseArea2 = this.m_buildings[j].m_prefabObject.m_generatedInfo.m_baseArea;
-					if (num4 + baseArea2.Length > 65000)
+					int[] baseArea = this.m_buildings[j].m_prefabObject.m_generatedInfo.m_baseArea;
+					if (vertexIndex + baseArea.Length > 65000)
 					{
 						break;
 					}
-					Vector3 v = new Vector3(0f, 0f - FixedMath.FixedToFloat(lastBaseHeight), 0f);
-					float num6 = 0f;
+					Vector3 heightOffset = new Vector3(0f, 0f - FixedMath.FixedToFloat(lastBaseHeight), 0f);
+					float u = 0f;
 					// The wall's V coordinate runs from 1 at the top down by height/12, so a wall
 					// 6 units tall gives v = 0.5.
-					float num7 = 1f - FixedMath.FixedToFloat(lastBaseHeight) * 0.08333334f;
+					float bottomV = 1f - FixedMath.FixedToFloat(lastBaseHeight) * 0.08333334f;
 					Color color = FixedMath.ConvertColor(this.m_buildings[j].m_color1);
-					Matrix4x4 matrix4x;
-					matrix4x = new Matrix4x4();
-					matrix4x.SetTRS((Vector3)this.m_buildings[j].m_position, Quaternion.AngleAxis((float)this.m_buildings[j].m_angle * 360f * 1.52587891E-05f, Vector3.up), Vector3.one);
-					matrix4x = component3.worldToLocalMatrix * matrix4x;
-					for (int k = 0; k < baseArea2.Length; k += 4)
+					Matrix4x4 matrix;
+					matrix = new Matrix4x4();
+					matrix.SetTRS((Vector3)this.m_buildings[j].m_position, Quaternion.AngleAxis((float)this.m_buildings[j].m_angle * 360f * 1.52587891E-05f, Vector3.up), Vector3.one);
+					matrix = baseTransform.worldToLocalMatrix * matrix;
+					for (int k = 0; k < baseArea.Length; k += 4)
 					{
-						Vector3 vector = new Vector3(FixedMath.FixedToFloat(baseArea2[k]), 0f, FixedMath.FixedToFloat(baseArea2[k + 1]));
-						Vector3 vector2 = new Vector3(FixedMath.FixedToFloat(baseArea2[k + 2]), 0f, FixedMath.FixedToFloat(baseArea2[k + 3]));
+						Vector3 start = new Vector3(FixedMath.FixedToFloat(baseArea[k]), 0f, FixedMath.FixedToFloat(baseArea[k + 1]));
+						Vector3 end = new Vector3(FixedMath.FixedToFloat(baseArea[k + 2]), 0f, FixedMath.FixedToFloat(baseArea[k + 3]));
 						// The normal is the edge direction turned 90 degrees in the XZ plane, so
 						// the winding of the edges decides which way the wall faces.
-						Vector3 v2 = matrix4x.MultiplyVector(Vector3.Normalize(new Vector3(vector.z - vector2.z, 0f, vector2.x - vector.x)));
-						this.m_bVertices[num4] = matrix4x.MultiplyPoint(vector);
-						this.m_bNormals[num4] = v2;
-						this.m_bUvs[num4] = new Vector2(num6, 1f);
-						this.m_bColors[num4] = color;
-						this.m_bVertices[num4 + 1] = matrix4x.MultiplyPoint(vector + v);
-						this.m_bNormals[num4 + 1] = v2;
-						this.m_bUvs[num4 + 1] = new Vector2(num6, num7);
-						this.m_bColors[num4 + 1] = color;
+						Vector3 normal = matrix.MultiplyVector(Vector3.Normalize(new Vector3(start.z - end.z, 0f, end.x - start.x)));
+						this.m_bVertices[vertexIndex] = matrix.MultiplyPoint(start);
+						this.m_bNormals[vertexIndex] = normal;
+						this.m_bUvs[vertexIndex] = new Vector2(u, 1f);
+						this.m_bColors[vertexIndex] = color;
+						this.m_bVertices[vertexIndex + 1] = matrix.MultiplyPoint(start + heightOffset);
+						this.m_bNormals[vertexIndex + 1] = normal;
+						this.m_bUvs[vertexIndex + 1] = new Vector2(u, bottomV);
+						this.m_bColors[vertexIndex + 1] = color;
 						// U grows with the length of each edge /12 along the loop, so the wall
 						// texture tiles without breaking at corners.
-						num6 += Vector3.Distance(vector, vector2) * 0.08333334f;
-						this.m_bVertices[num4 + 2] = matrix4x.MultiplyPoint(vector2);
-						this.m_bNormals[num4 + 2] = v2;
-						this.m_bUvs[num4 + 2] = new Vector2(num6, 1f);
-						this.m_bColors[num4 + 2] = color;
-						this.m_bVertices[num4 + 3] = matrix4x.MultiplyPoint(vector2 + v);
-						this.m_bNormals[num4 + 3] = v2;
-						this.m_bUvs[num4 + 3] = new Vector2(num6, num7);
-						this.m_bColors[num4 + 3] = color;
-						this.m_bTriangles[num5++] = num4;
-						this.m_bTriangles[num5++] = num4 + 1;
-						this.m_bTriangles[num5++] = num4 + 2;
-						this.m_bTriangles[num5++] = num4 + 2;
-						this.m_bTriangles[num5++] = num4 + 1;
-						this.m_bTriangles[num5++] = num4 + 3;
-						num4 += 4;
+						u += Vector3.Distance(start, end) * 0.08333334f;
+						this.m_bVertices[vertexIndex + 2] = matrix.MultiplyPoint(end);
+						this.m_bNormals[vertexIndex + 2] = normal;
+						this.m_bUvs[vertexIndex + 2] = new Vector2(u, 1f);
+						this.m_bColors[vertexIndex + 2] = color;
+						this.m_bVertices[vertexIndex + 3] = matrix.MultiplyPoint(end + heightOffset);
+						this.m_bNormals[vertexIndex + 3] = normal;
+						this.m_bUvs[vertexIndex + 3] = new Vector2(u, bottomV);
+						this.m_bColors[vertexIndex + 3] = color;
+						this.m_bTriangles[triangleIndex++] = vertexIndex;
+						this.m_bTriangles[triangleIndex++] = vertexIndex + 1;
+						this.m_bTriangles[triangleIndex++] = vertexIndex + 2;
+						this.m_bTriangles[triangleIndex++] = vertexIndex + 2;
+						this.m_bTriangles[triangleIndex++] = vertexIndex + 1;
+						this.m_bTriangles[triangleIndex++] = vertexIndex + 3;
+						vertexIndex += 4;
 					}
 				}
 			}
