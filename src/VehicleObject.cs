@@ -117,22 +117,22 @@ public class VehicleObject : InstantiatedObject
 	/// </summary>
 	public int GetCapacity()
 	{
-		int num = m_capacity;
+		int totalCapacity = m_capacity;
 		if (m_trailers != null)
 		{
 			for (int i = 0; i < m_trailers.Length; i++)
 			{
-				num += m_trailers[i].m_capacity;
+				totalCapacity += m_trailers[i].m_capacity;
 			}
 		}
-		if (m_type != null && num != 0)
+		if (m_type != null && totalCapacity != 0)
 		{
 			// Percent scaling rounded to nearest: 45 seats at a rule of 110 gives (4950+50)/100 =
 			// 50. A non-zero total never scales below 1, so a vehicle with seats keeps at least
 			// one.
-			return Mathf.Max(1, (num * m_type.m_vehicleCapacityRule + 50) / 100);
+			return Mathf.Max(1, (totalCapacity * m_type.m_vehicleCapacityRule + 50) / 100);
 		}
-		return num;
+		return totalCapacity;
 	}
 
 	/// <summary>
@@ -214,100 +214,100 @@ public class VehicleObject : InstantiatedObject
 	/// </summary>
 	public void CalculateCollisionArea()
 	{
-		MeshFilter[] componentsInChildren = GetComponentsInChildren<MeshFilter>();
-		SkinnedMeshRenderer[] componentsInChildren2 = GetComponentsInChildren<SkinnedMeshRenderer>();
-		float num = 0f;
-		float num2 = 0f;
-		float num3 = 0f;
-		float num4 = 0f;
+		MeshFilter[] meshFilters = GetComponentsInChildren<MeshFilter>();
+		SkinnedMeshRenderer[] skinnedRenderers = GetComponentsInChildren<SkinnedMeshRenderer>();
+		float halfWidth = 0f;
+		float height = 0f;
+		float front = 0f;
+		float rear = 0f;
 		// Anchor maxima start at -100000 so that a side with no ground-touching vertex stays
 		// negative and falls back to a quarter of the extent further down.
-		float num5 = -100000f;
-		float num6 = 100000f;
-		float num7 = -100000f;
-		float num8 = 100000f;
-		for (int i = 0; i < componentsInChildren.Length; i++)
+		float frontGroundMax = -100000f;
+		float frontGroundMin = 100000f;
+		float rearGroundMax = -100000f;
+		float rearGroundMin = 100000f;
+		for (int i = 0; i < meshFilters.Length; i++)
 		{
-			Transform transform = componentsInChildren[i].transform;
-			Vector3[] vertices = componentsInChildren[i].sharedMesh.vertices;
+			Transform meshTransform = meshFilters[i].transform;
+			Vector3[] vertices = meshFilters[i].sharedMesh.vertices;
 			for (int j = 0; j < vertices.Length; j++)
 			{
-				Vector3 vector = transform.TransformPoint(vertices[j]);
-				num = Mathf.Max(num, Mathf.Abs(vector.x));
-				num2 = Mathf.Max(num2, vector.y);
-				if (vector.y < 2f)
+				Vector3 point = meshTransform.TransformPoint(vertices[j]);
+				halfWidth = Mathf.Max(halfWidth, Mathf.Abs(point.x));
+				height = Mathf.Max(height, point.y);
+				if (point.y < 2f)
 				{
-					num3 = Mathf.Max(num3, 0f - vector.z);
-					num4 = Mathf.Max(num4, vector.z);
+					front = Mathf.Max(front, 0f - point.z);
+					rear = Mathf.Max(rear, point.z);
 				}
-				if (vector.y < 0.05f)
+				if (point.y < 0.05f)
 				{
-					if (vector.z < 0f)
+					if (point.z < 0f)
 					{
-						num5 = Mathf.Max(num5, 0f - vector.z);
-						num6 = Mathf.Min(num6, 0f - vector.z);
+						frontGroundMax = Mathf.Max(frontGroundMax, 0f - point.z);
+						frontGroundMin = Mathf.Min(frontGroundMin, 0f - point.z);
 					}
 					else
 					{
-						num7 = Mathf.Max(num7, vector.z);
-						num8 = Mathf.Min(num8, vector.z);
+						rearGroundMax = Mathf.Max(rearGroundMax, point.z);
+						rearGroundMin = Mathf.Min(rearGroundMin, point.z);
 					}
 				}
 			}
 		}
-		for (int k = 0; k < componentsInChildren2.Length; k++)
+		for (int k = 0; k < skinnedRenderers.Length; k++)
 		{
-			Transform transform2 = componentsInChildren2[k].transform;
-			Vector3[] vertices2 = componentsInChildren2[k].sharedMesh.vertices;
-			for (int l = 0; l < vertices2.Length; l++)
+			Transform meshTransform = skinnedRenderers[k].transform;
+			Vector3[] vertices = skinnedRenderers[k].sharedMesh.vertices;
+			for (int l = 0; l < vertices.Length; l++)
 			{
-				Vector3 vector2 = transform2.TransformPoint(vertices2[l]);
-				num = Mathf.Max(num, Mathf.Abs(vector2.x));
-				num2 = Mathf.Max(num2, vector2.y);
-				if (vector2.y < 2f)
+				Vector3 point = meshTransform.TransformPoint(vertices[l]);
+				halfWidth = Mathf.Max(halfWidth, Mathf.Abs(point.x));
+				height = Mathf.Max(height, point.y);
+				if (point.y < 2f)
 				{
 					// Skinned meshes are read with z mirrored relative to static meshes, so front
 					// and rear swap here; keep both loops consistent if either changes.
-					num3 = Mathf.Max(num3, vector2.z);
-					num4 = Mathf.Max(num4, 0f - vector2.z);
+					front = Mathf.Max(front, point.z);
+					rear = Mathf.Max(rear, 0f - point.z);
 				}
-				if (vector2.y < 0.05f)
+				if (point.y < 0.05f)
 				{
-					if (vector2.z > 0f)
+					if (point.z > 0f)
 					{
-						num5 = Mathf.Max(num5, vector2.z);
-						num6 = Mathf.Min(num6, vector2.z);
+						frontGroundMax = Mathf.Max(frontGroundMax, point.z);
+						frontGroundMin = Mathf.Min(frontGroundMin, point.z);
 					}
 					else
 					{
-						num7 = Mathf.Max(num7, 0f - vector2.z);
-						num8 = Mathf.Min(num8, 0f - vector2.z);
+						rearGroundMax = Mathf.Max(rearGroundMax, 0f - point.z);
+						rearGroundMin = Mathf.Min(rearGroundMin, 0f - point.z);
 					}
 				}
 			}
 		}
 		// Width is twice the half-width because the outline is symmetric about x = 0.
-		m_generatedInfo.m_width = FixedMath.FloatToFixed(num * 2f);
-		m_generatedInfo.m_height = FixedMath.FloatToFixed(num2);
-		m_generatedInfo.m_length = FixedMath.FloatToFixed(num3 + num4);
-		m_generatedInfo.m_pivot = FixedMath.FloatToFixed(num3);
-		if (num5 >= 0f)
+		m_generatedInfo.m_width = FixedMath.FloatToFixed(halfWidth * 2f);
+		m_generatedInfo.m_height = FixedMath.FloatToFixed(height);
+		m_generatedInfo.m_length = FixedMath.FloatToFixed(front + rear);
+		m_generatedInfo.m_pivot = FixedMath.FloatToFixed(front);
+		if (frontGroundMax >= 0f)
 		{
 			// Anchor1 is the pivot distance less the midpoint of the front ground band: pivot 5,
 			// band 3.5 to 4.5 gives 5 - 4 = 1.
-			m_generatedInfo.m_anchor1 = FixedMath.FloatToFixed(num3 - (num5 + num6) * 0.5f);
+			m_generatedInfo.m_anchor1 = FixedMath.FloatToFixed(front - (frontGroundMax + frontGroundMin) * 0.5f);
 		}
 		else
 		{
-			m_generatedInfo.m_anchor1 = FixedMath.FloatToFixed(num3 * 0.25f);
+			m_generatedInfo.m_anchor1 = FixedMath.FloatToFixed(front * 0.25f);
 		}
-		if (num7 >= 0f)
+		if (rearGroundMax >= 0f)
 		{
-			m_generatedInfo.m_anchor2 = FixedMath.FloatToFixed(num3 + (num7 + num8) * 0.5f);
+			m_generatedInfo.m_anchor2 = FixedMath.FloatToFixed(front + (rearGroundMax + rearGroundMin) * 0.5f);
 		}
 		else
 		{
-			m_generatedInfo.m_anchor2 = FixedMath.FloatToFixed(num3 + num4 * 0.25f);
+			m_generatedInfo.m_anchor2 = FixedMath.FloatToFixed(front + rear * 0.25f);
 		}
 	}
 
