@@ -54,20 +54,19 @@ public class CampaignDialog : DialogWindow
 		m_panel = GetComponent<UIPanel>();
 		if (m_options != null)
 		{
-			string text = m_options;
 			char[] separator = new char[1]
 			{
 				','
 			};
-			string[] array = Utilities.StringSplit(text, separator);
-			foreach (string text2 in array)
+			string[] options = Utilities.StringSplit(m_options, separator);
+			foreach (string option in options)
 			{
 				// "transition=" preselects a campaign; 11 is the length of that prefix. '<' is
 				// turned back into ',' because the options themselves are comma-separated,
 				// matching the encoding in OnSuccess.
-				if (text2.StartsWith("transition="))
+				if (option.StartsWith("transition="))
 				{
-					m_selectedCampaign = text2.Substring(11).Replace('<', ',');
+					m_selectedCampaign = option.Substring(11).Replace('<', ',');
 				}
 			}
 		}
@@ -84,45 +83,42 @@ public class CampaignDialog : DialogWindow
 	{
 		// Starts at 1 to reserve the last slot for "custom". For example, stores holding 3 and 2
 		// campaigns give 6 entries.
-		int num = 1;
-		CampaignDataStore[] campaignDataStores = DataStoreManager.campaignDataStores;
-		foreach (CampaignDataStore campaignDataStore in campaignDataStores)
+		int count = 1;
+		foreach (CampaignDataStore campaignDataStore in DataStoreManager.campaignDataStores)
 		{
-			num += campaignDataStore.m_campaignInfo.Length;
+			count += campaignDataStore.m_campaignInfo.Length;
 		}
-		m_campaignIDs = new string[num];
-		string[] array = new string[num];
-		// num2 stays 0 when the saved campaign is unknown or null, so the first campaign is
+		m_campaignIDs = new string[count];
+		string[] campaignNames = new string[count];
+		// selectedIndex stays 0 when the saved campaign is unknown or null, so the first campaign is
 		// selected.
-		num = 0;
-		int num2 = 0;
-		CampaignDataStore[] campaignDataStores2 = DataStoreManager.campaignDataStores;
-		foreach (CampaignDataStore campaignDataStore2 in campaignDataStores2)
+		count = 0;
+		int selectedIndex = 0;
+		foreach (CampaignDataStore campaignDataStore in DataStoreManager.campaignDataStores)
 		{
-			CampaignDataStore.CampaignInfo[] campaignInfo = campaignDataStore2.m_campaignInfo;
-			foreach (CampaignDataStore.CampaignInfo campaignInfo2 in campaignInfo)
+			foreach (CampaignDataStore.CampaignInfo campaignInfo in campaignDataStore.m_campaignInfo)
 			{
-				m_campaignIDs[num] = campaignInfo2.m_name;
-				array[num] = Locale.Get("CAMPAIGN_NAME_" + campaignInfo2.m_name);
-				if (m_selectedCampaign == campaignInfo2.m_name)
+				m_campaignIDs[count] = campaignInfo.m_name;
+				campaignNames[count] = Locale.Get("CAMPAIGN_NAME_" + campaignInfo.m_name);
+				if (m_selectedCampaign == campaignInfo.m_name)
 				{
-					num2 = num;
+					selectedIndex = count;
 				}
-				num++;
+				count++;
 			}
 		}
-		m_campaignIDs[num] = "custom";
-		array[num] = Locale.Get("CAMPAIGN_NAME_custom");
+		m_campaignIDs[count] = "custom";
+		campaignNames[count] = Locale.Get("CAMPAIGN_NAME_custom");
 		if (m_selectedCampaign == "custom")
 		{
-			num2 = num;
+			selectedIndex = count;
 		}
-		num++;
+		count++;
 		// Normalises the saved value to an existing ID so RefreshCampaign never looks up a missing
 		// campaign.
-		m_selectedCampaign = m_campaignIDs[num2];
-		m_campaignDropdown.m_options = array;
-		m_campaignDropdown.SetValue(num2);
+		m_selectedCampaign = m_campaignIDs[selectedIndex];
+		m_campaignDropdown.m_options = campaignNames;
+		m_campaignDropdown.SetValue(selectedIndex);
 		if (m_difficultyDropdown != null)
 		{
 			m_difficultyDropdown.m_options = new string[3]
@@ -166,9 +162,9 @@ public class CampaignDialog : DialogWindow
 		StatManager.Lock();
 		try
 		{
-			StatManager.Array array = StatManager.Get<StatManager.Array>("scenarios-completed");
+			StatManager.Array scenariosCompleted = StatManager.Get<StatManager.Array>("scenarios-completed");
 			// The row count must be final before m_scenarioArea.Refresh(), which creates
-			// m_controls. Workshop rows fill indices first, then local files continue from num.
+			// m_controls. Workshop rows fill indices first, then local files continue from rowIndex.
 			m_scenarioArea.m_number = 0;
 			bool[] os;
 			string[] files = Singleton<CloudManager>.instance.GetFiles(Application.persistentDataPath + "/Scenarios", ".scenario", out os);
@@ -176,48 +172,48 @@ public class CampaignDialog : DialogWindow
 			string[] workshopFiles = Singleton<CloudManager>.instance.GetWorkshopFiles("scenario");
 			m_scenarioArea.m_number += workshopFiles.Length;
 			m_scenarioArea.Refresh();
-			int num = 0;
-			int num2 = -1;
+			int rowIndex = 0;
+			int selectedRow = -1;
 			for (int i = 0; i < workshopFiles.Length; i++)
 			{
-				CampaignDialogRow component = m_scenarioArea.m_controls[num].GetComponent<CampaignDialogRow>();
-				string text = workshopFiles[i];
+				CampaignDialogRow row = m_scenarioArea.m_controls[rowIndex].GetComponent<CampaignDialogRow>();
+				string workshopFile = workshopFiles[i];
 				char[] separator = new char[1]
 				{
 					':'
 				};
-				string[] array2 = text.Split(separator);
-				bool flag = array.Get<StatManager.Long>("workshop/" + text).m_value > 0;
+				string[] fields = workshopFile.Split(separator);
+				bool finished = scenariosCompleted.Get<StatManager.Long>("workshop/" + workshopFile).m_value > 0;
 				// Preselects the first unfinished scenario across both lists, or the very last row
 				// if all are finished.
-				if (num2 == -1 && (!flag || num == m_scenarioArea.m_number - 1))
+				if (selectedRow == -1 && (!finished || rowIndex == m_scenarioArea.m_number - 1))
 				{
-					num2 = num;
+					selectedRow = rowIndex;
 				}
-				component.m_checkbox.eventReceiver = base.gameObject;
-				component.m_checkbox.parameter = text;
-				component.m_checkbox.ForceChecked(num2 == num);
+				row.m_checkbox.eventReceiver = base.gameObject;
+				row.m_checkbox.parameter = workshopFile;
+				row.m_checkbox.ForceChecked(selectedRow == rowIndex);
 				// Workshop IDs are ':'-separated; the third field is the display name when
 				// present.
-				component.m_nameLabel.text = ((array2.Length >= 3) ? array2[2] : text);
-				component.m_icon.spriteName = (flag ? "scenario-finished" : "scenario-notfinished");
-				num++;
+				row.m_nameLabel.text = ((fields.Length >= 3) ? fields[2] : workshopFile);
+				row.m_icon.spriteName = (finished ? "scenario-finished" : "scenario-notfinished");
+				rowIndex++;
 			}
 			for (int j = 0; j < files.Length; j++)
 			{
-				CampaignDialogRow component2 = m_scenarioArea.m_controls[num].GetComponent<CampaignDialogRow>();
-				string text2 = Path.GetFileNameWithoutExtension(files[j]);
-				bool flag2 = array.Get<StatManager.Long>("local/" + text2).m_value > 0;
-				if (num2 == -1 && (!flag2 || num == m_scenarioArea.m_number - 1))
+				CampaignDialogRow row = m_scenarioArea.m_controls[rowIndex].GetComponent<CampaignDialogRow>();
+				string fileName = Path.GetFileNameWithoutExtension(files[j]);
+				bool finished = scenariosCompleted.Get<StatManager.Long>("local/" + fileName).m_value > 0;
+				if (selectedRow == -1 && (!finished || rowIndex == m_scenarioArea.m_number - 1))
 				{
-					num2 = num;
+					selectedRow = rowIndex;
 				}
-				component2.m_checkbox.eventReceiver = base.gameObject;
-				component2.m_checkbox.parameter = text2;
-				component2.m_checkbox.ForceChecked(num2 == num);
-				component2.m_nameLabel.text = "*" + text2;
-				component2.m_icon.spriteName = (flag2 ? "scenario-finished" : "scenario-notfinished");
-				num++;
+				row.m_checkbox.eventReceiver = base.gameObject;
+				row.m_checkbox.parameter = fileName;
+				row.m_checkbox.ForceChecked(selectedRow == rowIndex);
+				row.m_nameLabel.text = "*" + fileName;
+				row.m_icon.spriteName = (finished ? "scenario-finished" : "scenario-notfinished");
+				rowIndex++;
 			}
 		}
 		finally
@@ -228,7 +224,7 @@ public class CampaignDialog : DialogWindow
 
 	/// <summary>
 	/// The requirement test runs twice and must stay identical. The first pass sizes the grid, the
-	/// second fills m_controls[num], which would go out of range if the passes disagreed.
+	/// second fills m_controls[rowIndex], which would go out of range if the passes disagreed.
 	/// </summary>
 	private void RefreshRealCampaign()
 	{
@@ -236,91 +232,89 @@ public class CampaignDialog : DialogWindow
 		StatManager.Lock();
 		try
 		{
-			StatManager.Array array = StatManager.Get<StatManager.Array>("scenarios-completed");
-			StatManager.Array array2 = StatManager.Get<StatManager.Array>("campaigns-completed");
+			StatManager.Array scenariosCompleted = StatManager.Get<StatManager.Array>("scenarios-completed");
+			StatManager.Array campaignsCompleted = StatManager.Get<StatManager.Array>("campaigns-completed");
 			m_scenarioArea.m_number = 0;
 			for (int i = 0; i < campaignInfo.m_scenarios.Length; i++)
 			{
 				CampaignDataStore.ScenarioInfo scenarioInfo = campaignInfo.m_scenarios[i];
-				bool flag = true;
+				bool unlocked = true;
 				// m_requirePassed holds 1-based scenario indices, for example "1,3" needs
 				// scenarios[0] and scenarios[2] completed. int.Parse throws on a non-numeric
 				// entry.
 				if (scenarioInfo.m_requirePassed != string.Empty)
 				{
-					string text = scenarioInfo.m_requirePassed;
 					char[] separator = new char[1]
 					{
 						','
 					};
-					string[] array3 = Utilities.StringSplit(text, separator);
-					foreach (string obj in array3)
+					string[] requiredIndices = Utilities.StringSplit(scenarioInfo.m_requirePassed, separator);
+					foreach (string requiredIndex in requiredIndices)
 					{
-						string key = campaignInfo.m_scenarios[int.Parse(obj) - 1].m_name;
-						if (array.Get<StatManager.Long>(m_selectedCampaign + "/" + key).m_value <= 0)
+						string key = campaignInfo.m_scenarios[int.Parse(requiredIndex) - 1].m_name;
+						if (scenariosCompleted.Get<StatManager.Long>(m_selectedCampaign + "/" + key).m_value <= 0)
 						{
-							flag = false;
+							unlocked = false;
 						}
 					}
 				}
-				if (flag)
+				if (unlocked)
 				{
 					m_scenarioArea.m_number++;
 				}
 			}
 			m_scenarioArea.Refresh();
-			int num = 0;
-			int num2 = -1;
+			int rowIndex = 0;
+			int selectedRow = -1;
 			for (int k = 0; k < campaignInfo.m_scenarios.Length; k++)
 			{
-				CampaignDataStore.ScenarioInfo scenarioInfo2 = campaignInfo.m_scenarios[k];
-				bool flag2 = true;
-				if (scenarioInfo2.m_requirePassed != string.Empty)
+				CampaignDataStore.ScenarioInfo scenarioInfo = campaignInfo.m_scenarios[k];
+				bool unlocked = true;
+				if (scenarioInfo.m_requirePassed != string.Empty)
 				{
-					string text2 = scenarioInfo2.m_requirePassed;
-					char[] separator2 = new char[1]
+					char[] separator = new char[1]
 					{
 						','
 					};
-					string[] array4 = Utilities.StringSplit(text2, separator2);
-					foreach (string obj2 in array4)
+					string[] requiredIndices = Utilities.StringSplit(scenarioInfo.m_requirePassed, separator);
+					foreach (string requiredIndex in requiredIndices)
 					{
-						string key2 = campaignInfo.m_scenarios[int.Parse(obj2) - 1].m_name;
-						if (array.Get<StatManager.Long>(m_selectedCampaign + "/" + key2).m_value <= 0)
+						string key = campaignInfo.m_scenarios[int.Parse(requiredIndex) - 1].m_name;
+						if (scenariosCompleted.Get<StatManager.Long>(m_selectedCampaign + "/" + key).m_value <= 0)
 						{
-							flag2 = false;
+							unlocked = false;
 						}
 					}
 				}
-				if (!flag2)
+				if (!unlocked)
 				{
 					continue;
 				}
-				CampaignDialogRow component = m_scenarioArea.m_controls[num].GetComponent<CampaignDialogRow>();
-				bool flag3 = array.Get<StatManager.Long>(m_selectedCampaign + "/" + scenarioInfo2.m_name).m_value > 0;
-				if (num2 == -1 && (!flag3 || num == m_scenarioArea.m_number - 1))
+				CampaignDialogRow row = m_scenarioArea.m_controls[rowIndex].GetComponent<CampaignDialogRow>();
+				bool finished = scenariosCompleted.Get<StatManager.Long>(m_selectedCampaign + "/" + scenarioInfo.m_name).m_value > 0;
+				if (selectedRow == -1 && (!finished || rowIndex == m_scenarioArea.m_number - 1))
 				{
-					num2 = num;
+					selectedRow = rowIndex;
 					// Reached only when every visible scenario is finished and this is the last
 					// row. Completion is counted once: per campaign, and in the total under the
 					// empty key. The <= 0 check stops the dialog from repeating.
-					if (flag3)
+					if (finished)
 					{
-						StatManager.Long @long = array2.Get<StatManager.Long>(m_selectedCampaign);
-						if (@long.m_value <= 0)
+						StatManager.Long completedCounter = campaignsCompleted.Get<StatManager.Long>(m_selectedCampaign);
+						if (completedCounter.m_value <= 0)
 						{
-							array2.Get<StatManager.Long>(string.Empty).Modify(false, 1L);
-							@long.Modify(false, 1L);
+							campaignsCompleted.Get<StatManager.Long>(string.Empty).Modify(false, 1L);
+							completedCounter.Modify(false, 1L);
 							m_okDialog.CreateInstance(null, "title=congratulations,text=campaigncompleted");
 						}
 					}
 				}
-				component.m_checkbox.eventReceiver = base.gameObject;
-				component.m_checkbox.parameter = scenarioInfo2.m_name;
-				component.m_checkbox.ForceChecked(num2 == num);
-				component.m_nameLabel.text = Locale.Get("SCENARIO_NAME_" + campaignInfo.m_name + "-" + scenarioInfo2.m_name);
-				component.m_icon.spriteName = (flag3 ? "scenario-finished" : "scenario-notfinished");
-				num++;
+				row.m_checkbox.eventReceiver = base.gameObject;
+				row.m_checkbox.parameter = scenarioInfo.m_name;
+				row.m_checkbox.ForceChecked(selectedRow == rowIndex);
+				row.m_nameLabel.text = Locale.Get("SCENARIO_NAME_" + campaignInfo.m_name + "-" + scenarioInfo.m_name);
+				row.m_icon.spriteName = (finished ? "scenario-finished" : "scenario-notfinished");
+				rowIndex++;
 			}
 		}
 		finally
@@ -349,22 +343,22 @@ public class CampaignDialog : DialogWindow
 				byte[] data = File.ReadAllBytes(path);
 				m_texture.LoadImage(data);
 			}
-			string empty = string.Empty;
+			string mapName = string.Empty;
 			for (int i = 0; i < campaignInfo.m_scenarios.Length; i++)
 			{
 				CampaignDataStore.ScenarioInfo scenarioInfo = campaignInfo.m_scenarios[i];
 				if (scenarioInfo.m_name == scenario)
 				{
-					empty = scenarioInfo.m_mapName;
+					mapName = scenarioInfo.m_mapName;
 				}
 			}
-			string text = string.Format(Locale.Get("MENU_CAMPAIGN_SCENARIO_PATTERN"), Locale.Get("SCENARIO_NAME_" + campaignInfo.m_name + "-" + scenario));
-			string text2 = string.Format(Locale.Get("MENU_CAMPAIGN_LOCATION_PATTERN"), Locale.Get("MAP_NAME_" + empty));
-			m_scenarioLabel.text = text + "\n" + text2;
+			string scenarioLine = string.Format(Locale.Get("MENU_CAMPAIGN_SCENARIO_PATTERN"), Locale.Get("SCENARIO_NAME_" + campaignInfo.m_name + "-" + scenario));
+			string locationLine = string.Format(Locale.Get("MENU_CAMPAIGN_LOCATION_PATTERN"), Locale.Get("MAP_NAME_" + mapName));
+			m_scenarioLabel.text = scenarioLine + "\n" + locationLine;
 		}
 		else
 		{
-			string empty2 = scenario;
+			string scenarioName = scenario;
 			string mapname = string.Empty;
 			// Workshop scenarios start with ':' and the whole ID is passed as the file name. Local
 			// ones are resolved under persistentDataPath/Scenarios.
@@ -374,10 +368,10 @@ public class CampaignDialog : DialogWindow
 				{
 					':'
 				};
-				string[] array = scenario.Split(separator);
-				if (array.Length >= 3)
+				string[] fields = scenario.Split(separator);
+				if (fields.Length >= 3)
 				{
-					empty2 = array[2];
+					scenarioName = fields[2];
 				}
 				GenerateMapTexture(scenario, out mapname, m_texture);
 			}
@@ -385,9 +379,9 @@ public class CampaignDialog : DialogWindow
 			{
 				GenerateMapTexture(Application.persistentDataPath + "/Scenarios/" + scenario + ".scenario", out mapname, m_texture);
 			}
-			string text3 = string.Format(Locale.Get("MENU_CAMPAIGN_SCENARIO_PATTERN"), empty2);
-			string text4 = string.Format(Locale.Get("MENU_CAMPAIGN_LOCATION_PATTERN"), mapname);
-			m_scenarioLabel.text = text3 + "\n" + text4;
+			string scenarioLine = string.Format(Locale.Get("MENU_CAMPAIGN_SCENARIO_PATTERN"), scenarioName);
+			string locationLine = string.Format(Locale.Get("MENU_CAMPAIGN_LOCATION_PATTERN"), mapname);
+			m_scenarioLabel.text = scenarioLine + "\n" + locationLine;
 		}
 		m_panel.enabled = false;
 		m_panel.enabled = true;
@@ -416,19 +410,19 @@ public class CampaignDialog : DialogWindow
 				else if (mapname.StartsWith(":"))
 				{
 					path = mapname;
-					string[] array = mapname.Split(':');
-					if (array.Length >= 3)
+					string[] fields = mapname.Split(':');
+					if (fields.Length >= 3)
 					{
-						mapname = array[2];
+						mapname = fields[2];
 					}
 				}
 				else
 				{
 					path = Application.dataPath + "/Data/Maps/" + mapname + ".map";
-					string text = Locale.TryGet("MAP_NAME_" + mapname);
-					if (text != null)
+					string localizedName = Locale.TryGet("MAP_NAME_" + mapname);
+					if (localizedName != null)
 					{
-						mapname = text;
+						mapname = localizedName;
 					}
 				}
 			}
@@ -446,27 +440,27 @@ public class CampaignDialog : DialogWindow
 		{
 			return;
 		}
-		CloudStream cloudStream2 = Singleton<CloudManager>.instance.ReadFile(path, 524288);
-		if (cloudStream2 == null)
+		CloudStream mapStream = Singleton<CloudManager>.instance.ReadFile(path, 524288);
+		if (mapStream == null)
 		{
 			return;
 		}
 		try
 		{
-			GameState.SerializableMetaData serializableMetaData = (GameState.SerializableMetaData)DataSerializer.Deserialize(cloudStream2, true, 4096, null);
+			GameState.SerializableMetaData serializableMetaData = (GameState.SerializableMetaData)DataSerializer.Deserialize(mapStream, true, 4096, null);
 			byte[] minimapData = serializableMetaData.m_minimapData;
 			if (minimapData != null)
 			{
 				texture.LoadImage(minimapData);
 			}
 		}
-		catch (Exception ex2)
+		catch (Exception ex)
 		{
-			AllaNia.Error(LogLevel.Core, "Generate map texture with file dialog failed: " + ex2.Message + "\n" + ex2.StackTrace);
+			AllaNia.Error(LogLevel.Core, "Generate map texture with file dialog failed: " + ex.Message + "\n" + ex.StackTrace);
 		}
 		finally
 		{
-			cloudStream2.Close();
+			mapStream.Close();
 		}
 	}
 
@@ -482,38 +476,38 @@ public class CampaignDialog : DialogWindow
 
 	private void OnSuccess()
 	{
-		string text;
-		string text2;
+		string campaign;
+		string filename;
 		if (m_selectedCampaign != "custom")
 		{
-			text = m_selectedCampaign;
+			campaign = m_selectedCampaign;
 			CampaignDataStore.CampaignInfo campaignInfo = DataStoreManager.GetCampaignInfo(m_selectedCampaign);
-			string empty = string.Empty;
+			string mapName = string.Empty;
 			for (int i = 0; i < campaignInfo.m_scenarios.Length; i++)
 			{
 				CampaignDataStore.ScenarioInfo scenarioInfo = campaignInfo.m_scenarios[i];
 				if (scenarioInfo.m_name == m_selectedScenario)
 				{
-					empty = scenarioInfo.m_mapName;
+					mapName = scenarioInfo.m_mapName;
 				}
 			}
-			text2 = Application.dataPath + "/Data/Maps/" + empty + ".map";
+			filename = Application.dataPath + "/Data/Maps/" + mapName + ".map";
 			// Continues a campaign: if an earlier scenario on the same map left a save, play
 			// starts from it instead of the fresh map. The loop stops at the selected scenario, so
 			// the latest earlier save wins.
 			for (int j = 0; j < campaignInfo.m_scenarios.Length; j++)
 			{
-				CampaignDataStore.ScenarioInfo scenarioInfo2 = campaignInfo.m_scenarios[j];
-				if (scenarioInfo2.m_name == m_selectedScenario)
+				CampaignDataStore.ScenarioInfo scenarioInfo = campaignInfo.m_scenarios[j];
+				if (scenarioInfo.m_name == m_selectedScenario)
 				{
 					break;
 				}
-				if (scenarioInfo2.m_mapName == empty)
+				if (scenarioInfo.m_mapName == mapName)
 				{
-					string path = Application.persistentDataPath + "/Campaign/" + m_selectedCampaign + "/" + scenarioInfo2.m_name + ".save";
+					string path = Application.persistentDataPath + "/Campaign/" + m_selectedCampaign + "/" + scenarioInfo.m_name + ".save";
 					if (Singleton<CloudManager>.instance.FileExists(path))
 					{
-						text2 = path;
+						filename = path;
 					}
 				}
 			}
@@ -537,15 +531,15 @@ public class CampaignDialog : DialogWindow
 		else
 		{
 			// Custom scenarios report "workshop" or "local" as the campaign and pass no map file.
-			text = (m_selectedScenario.StartsWith(":") ? "workshop" : "local");
-			text2 = string.Empty;
+			campaign = (m_selectedScenario.StartsWith(":") ? "workshop" : "local");
+			filename = string.Empty;
 		}
 		// Values get ',' replaced by '<' because the receiver splits on commas, e.g.
 		// "filename=/x/a.map,income=100,scenario=camp/s1".
-		string text3 = "filename=" + text2.Replace(',', '<') + ",income=" + m_incomeMultiplier + ",scenario=" + (text + "/" + m_selectedScenario).Replace(',', '<');
+		string options = "filename=" + filename.Replace(',', '<') + ",income=" + m_incomeMultiplier + ",scenario=" + (campaign + "/" + m_selectedScenario).Replace(',', '<');
 		if (m_receiver != null)
 		{
-			m_receiver.SendMessage(m_successAction, text3, SendMessageOptions.DontRequireReceiver);
+			m_receiver.SendMessage(m_successAction, options, SendMessageOptions.DontRequireReceiver);
 		}
 		UnityEngine.Object.Destroy(base.gameObject);
 	}
