@@ -186,69 +186,67 @@ public class VehicleShopDialog : DialogWindow
 		{
 			m_purchaseButton.Enabled = false;
 		}
-		DepotData[] array = null;
-		m_gameState.m_transportManager.ListDepots(ref array, m_player.m_playerData.m_companyData);
+		DepotData[] depots = null;
+		m_gameState.m_transportManager.ListDepots(ref depots, m_player.m_playerData.m_companyData);
 		// First pass counts matching depots so the name and depot arrays can be sized exactly.
-		int num = 0;
-		DepotData[] array2 = array;
-		foreach (DepotData depotData in array2)
+		int count = 0;
+		foreach (DepotData depotData in depots)
 		{
 			if (((DepotObject)depotData.m_prefabObject).m_type == m_type)
 			{
-				num++;
+				count++;
 			}
 		}
-		string[] array3 = new string[num];
-		m_targetDepots = new DepotData[num];
-		num = 0;
-		int num2 = 0;
-		array2 = array;
-		foreach (DepotData depotData2 in array2)
+		string[] options = new string[count];
+		m_targetDepots = new DepotData[count];
+		count = 0;
+		int selectedIndex = 0;
+		foreach (DepotData depotData in depots)
 		{
-			if (((DepotObject)depotData2.m_prefabObject).m_type == m_type)
+			if (((DepotObject)depotData.m_prefabObject).m_type == m_type)
 			{
-				if (num < array3.Length)
+				if (count < options.Length)
 				{
-					array3[num] = depotData2.GetName();
-					m_targetDepots[num] = depotData2;
-					if (m_depot == depotData2)
+					options[count] = depotData.GetName();
+					m_targetDepots[count] = depotData;
+					if (m_depot == depotData)
 					{
 						// Remembers which dropdown entry is the depot the dialog was opened on;
 						// stays 0 if it is not found.
-						num2 = num;
+						selectedIndex = count;
 					}
 				}
-				num++;
+				count++;
 			}
 		}
 		// If the second pass counted a different number than the first, both lists are dropped
 		// rather than left partly filled.
-		if (num != array3.Length)
+		if (count != options.Length)
 		{
-			array3 = new string[0];
+			options = new string[0];
 			m_targetDepots = null;
 		}
-		m_depotDropdown.m_options = array3;
-		m_depotDropdown.SetValue(num2);
-		if (m_targetDepots != null && num2 >= 0 && num2 < m_targetDepots.Length)
+		m_depotDropdown.m_options = options;
+		m_depotDropdown.SetValue(selectedIndex);
+		if (m_targetDepots != null && selectedIndex >= 0 && selectedIndex < m_targetDepots.Length)
 		{
-			m_depot = m_targetDepots[num2];
+			m_depot = m_targetDepots[selectedIndex];
 		}
-		array3 = new string[6];
+		options = new string[6];
 		for (int j = 0; j < 6; j++)
 		{
-			array3[j] = Locale.Get("VEHICLESHOP_SORT_OPTION_" + j);
+			options[j] = Locale.Get("VEHICLESHOP_SORT_OPTION_" + j);
 		}
-		m_sortDropdown.m_options = array3;
+		m_sortDropdown.m_options = options;
 		m_sortDropdown.SetValue(0);
 		if (m_enableCustomMetro)
 		{
-			array3 = new string[4];
+			options = new string[4];
 			for (int k = 0; k < 4; k++)
 			{
-				array3[k] = Locale.Get("VEHICLESHOP_CLASS" + k);
+				options[k] = Locale.Get("VEHICLESHOP_CLASS" + k);
 			}
-			m_titleDropdown.m_options = array3;
+			m_titleDropdown.m_options = options;
 			m_titleDropdown.SetValue(m_lastClassIndex);
 		}
 		m_refreshing = false;
@@ -266,10 +264,9 @@ public class VehicleShopDialog : DialogWindow
 		m_maxConsumption = 0L;
 		m_minMaintenance = 1000000000000L;
 		m_maxMaintenance = 0L;
-		bool flag = false;
-		ArrayList arrayList = new ArrayList();
-		VehicleDataStore[] vehicleDataStores = DataStoreManager.vehicleDataStores;
-		foreach (VehicleDataStore vehicleDataStore in vehicleDataStores)
+		bool selectedFound = false;
+		ArrayList vehicles = new ArrayList();
+		foreach (VehicleDataStore vehicleDataStore in DataStoreManager.vehicleDataStores)
 		{
 			VehicleDataStore.VehicleInfo[] vehicleInfo = vehicleDataStore.m_vehicleInfo;
 			foreach (VehicleDataStore.VehicleInfo vehicleInfo2 in vehicleInfo)
@@ -301,10 +298,10 @@ public class VehicleShopDialog : DialogWindow
 							continue;
 						}
 					}
-					arrayList.Add(vehicleInfo2.m_vehiclePrefab);
+					vehicles.Add(vehicleInfo2.m_vehiclePrefab);
 					long capacity = vehicleInfo2.m_vehiclePrefab.GetCapacity();
 					long price = vehicleInfo2.m_vehiclePrefab.GetPrice();
-					long num = vehicleInfo2.m_vehiclePrefab.GetFuelConsumption() + vehicleInfo2.m_vehiclePrefab.GetElectricityConsumption();
+					long consumption = vehicleInfo2.m_vehiclePrefab.GetFuelConsumption() + vehicleInfo2.m_vehiclePrefab.GetElectricityConsumption();
 					long maintenanceRequirement = vehicleInfo2.m_vehiclePrefab.GetMaintenanceRequirement();
 					if (capacity < m_minCapacity)
 					{
@@ -322,13 +319,13 @@ public class VehicleShopDialog : DialogWindow
 					{
 						m_maxPrice = price;
 					}
-					if (num < m_minConsumption)
+					if (consumption < m_minConsumption)
 					{
-						m_minConsumption = num;
+						m_minConsumption = consumption;
 					}
-					if (num > m_maxConsumption)
+					if (consumption > m_maxConsumption)
 					{
-						m_maxConsumption = num;
+						m_maxConsumption = consumption;
 					}
 					if (maintenanceRequirement < m_minMaintenance)
 					{
@@ -340,31 +337,31 @@ public class VehicleShopDialog : DialogWindow
 					}
 					if (vehicleInfo2.m_vehiclePrefab == m_selectedVehicle)
 					{
-						flag = true;
+						selectedFound = true;
 					}
 				}
 			}
 		}
-		arrayList.Sort(sort);
+		vehicles.Sort(sort);
 		// A selection that is no longer in the filtered list is cleared, and the loop below then
 		// picks the first vehicle shown.
-		if (!flag)
+		if (!selectedFound)
 		{
 			m_selectedVehicle = null;
 		}
-		m_vehicleGrid.m_number = arrayList.Count;
+		m_vehicleGrid.m_number = vehicles.Count;
 		m_vehicleGrid.Refresh();
-		for (int k = 0; k < arrayList.Count; k++)
+		for (int k = 0; k < vehicles.Count; k++)
 		{
 			// Assumes the grid's Refresh created at least m_number controls.
-			VehicleShopItem component = m_vehicleGrid.m_controls[k].GetComponent<VehicleShopItem>();
-			component.m_dialog = this;
-			component.m_vehicle = (VehicleObject)arrayList[k];
+			VehicleShopItem item = m_vehicleGrid.m_controls[k].GetComponent<VehicleShopItem>();
+			item.m_dialog = this;
+			item.m_vehicle = (VehicleObject)vehicles[k];
 			if (m_selectedVehicle == null)
 			{
-				m_selectedVehicle = component.m_vehicle;
+				m_selectedVehicle = item.m_vehicle;
 			}
-			component.Refresh();
+			item.Refresh();
 		}
 	}
 
@@ -440,8 +437,8 @@ public class VehicleShopDialog : DialogWindow
 
 	private void QuantityChange()
 	{
-		long num = m_selectedVehicle.GetPrice() * m_quantityEdit.m_value;
-		m_priceLabel.text = string.Format(Locale.Get("GUI_VEHICLESHOP_TOTAL_PATTERN"), Locale.FormatMoneyShort(num));
+		long totalPrice = m_selectedVehicle.GetPrice() * m_quantityEdit.m_value;
+		m_priceLabel.text = string.Format(Locale.Get("GUI_VEHICLESHOP_TOTAL_PATTERN"), Locale.FormatMoneyShort(totalPrice));
 	}
 
 	private void OnDepotChange()
@@ -467,42 +464,39 @@ public class VehicleShopDialog : DialogWindow
 			m_errorDialog.CreateInstance(base.gameObject, "text=notenoughmoney");
 			return;
 		}
-		int num2 = m_quantityEdit.m_value;
+		int quantity = m_quantityEdit.m_value;
 		// Room for every existing vehicle of this type plus the new ones, so free numbers can
 		// always be found within the array.
-		int num3 = num2;
-		DepotData[] array = null;
-		m_gameState.m_transportManager.ListDepots(ref array, m_player.m_playerData.m_companyData);
-		DepotData[] array2 = array;
-		foreach (DepotData depotData in array2)
+		int slotCount = quantity;
+		DepotData[] depots = null;
+		m_gameState.m_transportManager.ListDepots(ref depots, m_player.m_playerData.m_companyData);
+		foreach (DepotData depotData in depots)
 		{
 			if (((DepotObject)depotData.m_prefabObject).m_type == m_type)
 			{
 				DepotData.Vehicle[] vehicles = depotData.m_vehicles;
 				if (vehicles != null)
 				{
-					num3 += vehicles.Length;
+					slotCount += vehicles.Length;
 				}
 			}
 		}
-		bool[] array3 = new bool[num3];
-		array2 = array;
-		foreach (DepotData depotData2 in array2)
+		bool[] slotTaken = new bool[slotCount];
+		foreach (DepotData depotData in depots)
 		{
-			if (((DepotObject)depotData2.m_prefabObject).m_type == m_type)
+			if (((DepotObject)depotData.m_prefabObject).m_type == m_type)
 			{
-				DepotData.Vehicle[] vehicles2 = depotData2.m_vehicles;
-				if (vehicles2 != null)
+				DepotData.Vehicle[] vehicles = depotData.m_vehicles;
+				if (vehicles != null)
 				{
-					DepotData.Vehicle[] array4 = vehicles2;
-					foreach (DepotData.Vehicle vehicle in array4)
+					foreach (DepotData.Vehicle vehicle in vehicles)
 					{
 						// Vehicle numbers are 1-based; slot n-1 marks number n as taken, and
 						// out-of-range numbers are ignored.
-						int num4 = vehicle.m_number - 1;
-						if (num4 >= 0 && num4 < num3)
+						int slot = vehicle.m_number - 1;
+						if (slot >= 0 && slot < slotCount)
 						{
-							array3[num4] = true;
+							slotTaken[slot] = true;
 						}
 					}
 				}
@@ -511,46 +505,46 @@ public class VehicleShopDialog : DialogWindow
 		StatManager.Lock();
 		try
 		{
-			StatManager.Array array5 = StatManager.Get<StatManager.Array>("total-vehicles-bought");
-			array5.Get<StatManager.Long>(string.Empty).Modify(false, num2);
-			array5.Get<StatManager.Long>(m_selectedVehicle.m_id).Modify(false, num2);
+			StatManager.Array vehiclesBought = StatManager.Get<StatManager.Array>("total-vehicles-bought");
+			vehiclesBought.Get<StatManager.Long>(string.Empty).Modify(false, quantity);
+			vehiclesBought.Get<StatManager.Long>(m_selectedVehicle.m_id).Modify(false, quantity);
 		}
 		finally
 		{
 			StatManager.Unlock();
 		}
-		GameObject gameObject = GameObject.FindGameObjectWithTag("PlayerTools");
-		InfoTool component = gameObject.GetComponent<InfoTool>();
-		SelectionPanel value;
-		if (!component.m_selectionPanels.TryGetValue(m_depot, out value))
+		GameObject playerTools = GameObject.FindGameObjectWithTag("PlayerTools");
+		InfoTool infoTool = playerTools.GetComponent<InfoTool>();
+		SelectionPanel selectionPanel;
+		if (!infoTool.m_selectionPanels.TryGetValue(m_depot, out selectionPanel))
 		{
-			value = null;
+			selectionPanel = null;
 		}
-		int num5 = m_depot.m_nextID;
-		int num6 = 0;
+		int nextID = m_depot.m_nextID;
+		int number = 0;
 		// Each new vehicle takes the lowest free number: skip taken slots, then step past the free
 		// one. E.g. with 1 and 3 taken, buying two gives 2 and 4.
-		for (int num7 = 0; num7 < num2; num7++)
+		for (int i = 0; i < quantity; i++)
 		{
-			while (num6 < num3 && array3[num6])
+			while (number < slotCount && slotTaken[number])
 			{
-				num6++;
+				number++;
 			}
-			num6++;
+			number++;
 			// m_nextID increases by one per vehicle, so each queued action gets its own ID.
-			m_gameState.m_actionManager.AddAction(new SetVehicleAction(m_depot, null, -1, num5, num6, m_selectedVehicle, m_player));
-			if (value != null)
+			m_gameState.m_actionManager.AddAction(new SetVehicleAction(m_depot, null, -1, nextID, number, m_selectedVehicle, m_player));
+			if (selectionPanel != null)
 			{
 				// Mirrors the purchase into an open selection panel's temporary depot so it shows
 				// the vehicles before the queued actions run.
-				value.m_tempDepot.InsertVehicle(-1, m_selectedVehicle, null, num5, num6);
+				selectionPanel.m_tempDepot.InsertVehicle(-1, m_selectedVehicle, null, nextID, number);
 			}
-			num5++;
+			nextID++;
 		}
 		m_player.PlayFeedbackSound(m_purchaseSound);
-		if (value != null)
+		if (selectionPanel != null)
 		{
-			value.SendMessage("OnVehiclesModified", SendMessageOptions.DontRequireReceiver);
+			selectionPanel.SendMessage("OnVehiclesModified", SendMessageOptions.DontRequireReceiver);
 		}
 		m_purchaseButton.Enabled = false;
 		// Lock is set before the dialog is destroyed, blocking another purchase until the queued
