@@ -38,31 +38,30 @@ public class PetitionPanel : DialogWindow
 
     public PetitionPanel CreateInstance(PetitionBar petitionBar, ScenarioData.Objective objective)
     {
-        PetitionPanel petitionPanel;
         // Each panel gets its own instance; the fields below are set on the copy, never on the
         // prefab this is called on.
-        PetitionPanel petitionPanel1 = (PetitionPanel)CreateInstance();
-        petitionPanel1.m_petitionBar = petitionBar;
-        petitionPanel1.m_objective = objective;
-        petitionPanel1.m_gameState = UnityEngine.GameObject.FindGameObjectWithTag("GameState").GetComponent<GameState>();
-        petitionPanel1.m_player = UnityEngine.GameObject.FindGameObjectWithTag("Player").GetComponent<PlayerBase>();
+        PetitionPanel petitionPanel = (PetitionPanel)CreateInstance();
+        petitionPanel.m_petitionBar = petitionBar;
+        petitionPanel.m_objective = objective;
+        petitionPanel.m_gameState = UnityEngine.GameObject.FindGameObjectWithTag("GameState").GetComponent<GameState>();
+        petitionPanel.m_player = UnityEngine.GameObject.FindGameObjectWithTag("Player").GetComponent<PlayerBase>();
         // The portrait material is cloned so the textures and colours set below affect only this
         // panel, not every panel sharing the prefab material.
-        Material mainTexture = (Material)UnityEngine.Object.Instantiate(petitionPanel1.m_portrait.material);
+        Material portraitMaterial = (Material)UnityEngine.Object.Instantiate(petitionPanel.m_portrait.material);
         PersonDataStore.PersonInfo personInfo = DataStoreManager.GetPersonInfo(objective.m_person);
-        mainTexture.mainTexture = personInfo.m_head[0];
-        mainTexture.SetTexture("_MaskTex", personInfo.m_headMask[0]);
-        mainTexture.SetTexture("_MainTexB", personInfo.m_hair[0]);
-        mainTexture.SetTexture("_MaskTexB", personInfo.m_hairMask[0]);
-        mainTexture.SetTexture("_MainTexC", personInfo.m_eyes[0]);
-        mainTexture.SetTexture("_MainTexD", personInfo.m_eyeBrows[0]);
-        mainTexture.SetTexture("_MainTexE", personInfo.m_mouth[0]);
-        mainTexture.SetTexture("_MainTexF", personInfo.m_moustaches[0]);
-        mainTexture.SetTexture("_MaskTexF", personInfo.m_moustachesMask[0]);
-        mainTexture.SetTexture("_MainTexG", personInfo.m_nose[0]);
-        mainTexture.SetTexture("_MainTexH", personInfo.m_glasses[0]);
-        mainTexture.SetTexture("_MainTexI", personInfo.m_shirt[0]);
-        mainTexture.SetTexture("_MaskTexI", personInfo.m_shirtMask[0]);
+        portraitMaterial.mainTexture = personInfo.m_head[0];
+        portraitMaterial.SetTexture("_MaskTex", personInfo.m_headMask[0]);
+        portraitMaterial.SetTexture("_MainTexB", personInfo.m_hair[0]);
+        portraitMaterial.SetTexture("_MaskTexB", personInfo.m_hairMask[0]);
+        portraitMaterial.SetTexture("_MainTexC", personInfo.m_eyes[0]);
+        portraitMaterial.SetTexture("_MainTexD", personInfo.m_eyeBrows[0]);
+        portraitMaterial.SetTexture("_MainTexE", personInfo.m_mouth[0]);
+        portraitMaterial.SetTexture("_MainTexF", personInfo.m_moustaches[0]);
+        portraitMaterial.SetTexture("_MaskTexF", personInfo.m_moustachesMask[0]);
+        portraitMaterial.SetTexture("_MainTexG", personInfo.m_nose[0]);
+        portraitMaterial.SetTexture("_MainTexH", personInfo.m_glasses[0]);
+        portraitMaterial.SetTexture("_MainTexI", personInfo.m_shirt[0]);
+        portraitMaterial.SetTexture("_MaskTexI", personInfo.m_shirtMask[0]);
         // The seed is copied into a local so the objective's stored seed is left unchanged, which
         // gives the same colours every time this petition is opened.
         ulong randomSeed = objective.m_randomSeed;
@@ -70,42 +69,41 @@ public class PetitionPanel : DialogWindow
         // these blocks changes every colour after the moved one.
         if (personInfo.m_shirtPalette != null)
         {
-            mainTexture.SetColor("_MaskedColorR1", personInfo.m_shirtPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)((int)personInfo.m_shirtPalette.m_colors.Length))));
+            portraitMaterial.SetColor("_MaskedColorR1", personInfo.m_shirtPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)personInfo.m_shirtPalette.m_colors.Length)));
         }
         else
         {
-            mainTexture.SetColor("_MaskedColorR1", personInfo.m_shirtColor);
+            portraitMaterial.SetColor("_MaskedColorR1", personInfo.m_shirtColor);
         }
         if (personInfo.m_hairPalette != null)
         {
-            mainTexture.SetColor("_MaskedColorG0", personInfo.m_hairPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)((int)personInfo.m_hairPalette.m_colors.Length))));
+            portraitMaterial.SetColor("_MaskedColorG0", personInfo.m_hairPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)personInfo.m_hairPalette.m_colors.Length)));
         }
         else
         {
-            mainTexture.SetColor("_MaskedColorG0", personInfo.m_hairColor);
+            portraitMaterial.SetColor("_MaskedColorG0", personInfo.m_hairColor);
         }
         if (personInfo.m_hatPalette != null)
         {
-            mainTexture.SetColor("_MaskedColorB1", personInfo.m_hatPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)((int)personInfo.m_hatPalette.m_colors.Length))));
+            portraitMaterial.SetColor("_MaskedColorB1", personInfo.m_hatPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)personInfo.m_hatPalette.m_colors.Length)));
         }
         else
         {
-            mainTexture.SetColor("_MaskedColorB1", personInfo.m_hatColor);
+            portraitMaterial.SetColor("_MaskedColorB1", personInfo.m_hatColor);
         }
         if (personInfo.m_skinPalette != null)
         {
-            mainTexture.SetColor("_MaskedColorB0", personInfo.m_skinPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)((int)personInfo.m_skinPalette.m_colors.Length))));
+            portraitMaterial.SetColor("_MaskedColorB0", personInfo.m_skinPalette.GetColor(FixedMath.Random(ref randomSeed, (uint)personInfo.m_skinPalette.m_colors.Length)));
         }
         else
         {
-            mainTexture.SetColor("_MaskedColorB0", personInfo.m_skinColor);
+            portraitMaterial.SetColor("_MaskedColorB0", personInfo.m_skinColor);
         }
         // A missing localisation leaves the name label empty rather than showing the key.
-        string item = Locale.TryGet(string.Concat("PERSON_NAME_", personInfo.m_name));
-        petitionPanel1.m_nameLabel.text = (item == null ? string.Empty : item);
-        petitionPanel1.m_portrait.material = mainTexture;
-        petitionPanel1.Refresh();
-        petitionPanel = petitionPanel1;
+        string personName = Locale.TryGet(string.Concat("PERSON_NAME_", personInfo.m_name));
+        petitionPanel.m_nameLabel.text = (personName == null ? string.Empty : personName);
+        petitionPanel.m_portrait.material = portraitMaterial;
+        petitionPanel.Refresh();
         return petitionPanel;
     }
 
@@ -115,55 +113,55 @@ public class PetitionPanel : DialogWindow
     /// </summary>
     private void Refresh()
     {
-        bool flag;
+        bool canReject;
         // An alpha of zero means nothing was sampled this frame, so no location is hovered.
         if (this.m_colorTest.m_currentColor.a != 0f)
         {
             // Colour channels in 0..1 are rounded to bytes and packed as 0xRRGGBB; for example
             // r=1, g=0.5, b=0 gives 0xFF8000.
-            uint num = (uint)(this.m_colorTest.m_currentColor.r * 255f + 0.5f);
-            uint num1 = (uint)(this.m_colorTest.m_currentColor.g * 255f + 0.5f);
-            uint num2 = (uint)(this.m_colorTest.m_currentColor.b * 255f + 0.5f);
-            uint num3 = num << 16 | num1 << 8 | num2;
-            int num4 = -1;
-            for (int i = 0; i < (int)this.m_objective.m_locations.Length; i++)
+            uint red = (uint)(this.m_colorTest.m_currentColor.r * 255f + 0.5f);
+            uint green = (uint)(this.m_colorTest.m_currentColor.g * 255f + 0.5f);
+            uint blue = (uint)(this.m_colorTest.m_currentColor.b * 255f + 0.5f);
+            uint sampledColor = red << 16 | green << 8 | blue;
+            int hoverLocation = -1;
+            for (int i = 0; i < this.m_objective.m_locations.Length; i++)
             {
                 // A location matches either by its own colour (the low 24 bits) or, when it is
                 // already hovered, by its brightened colour, because hovered names are drawn 128
                 // brighter per channel.
-                if ((this.m_objective.m_locations[i].m_color & 16777215) == num3)
+                if ((this.m_objective.m_locations[i].m_color & 16777215) == sampledColor)
                 {
-                    num4 = i;
+                    hoverLocation = i;
                 }
                 else if (this.m_hoverLocation != i)
                 {
                     continue;
                 }
-                uint num5 = this.m_objective.m_locations[i].m_color;
+                uint locationColor = this.m_objective.m_locations[i].m_color;
                 // Each channel plus 128, capped at 255; for example 0x40 becomes 0xC0 and 0xA0
                 // becomes 0xFF. This must match the brightening in GetLocationName.
-                uint single = (uint)Mathf.Min((float)((num5 >> 16 & 255) + 128), 255f);
-                uint num6 = (uint)Mathf.Min((float)((num5 >> 8 & 255) + 128), 255f);
-                uint num7 = (uint)Mathf.Min((float)((num5 & 255) + 128), 255f);
-                if ((single << 16 | num6 << 8 | num7) != num3)
+                uint brightRed = (uint)Mathf.Min((float)((locationColor >> 16 & 255) + 128), 255f);
+                uint brightGreen = (uint)Mathf.Min((float)((locationColor >> 8 & 255) + 128), 255f);
+                uint brightBlue = (uint)Mathf.Min((float)((locationColor & 255) + 128), 255f);
+                if ((brightRed << 16 | brightGreen << 8 | brightBlue) != sampledColor)
                 {
                     continue;
                 }
-                num4 = i;
+                hoverLocation = i;
             }
             // When several locations match, the last one in the array wins; no match sets -1.
-            this.m_hoverLocation = num4;
+            this.m_hoverLocation = hoverLocation;
         }
         else
         {
             this.m_hoverLocation = -1;
         }
-        ScenarioData.Task[] mTasks = this.m_objective.m_tasks;
-        for (int j = 0; j < (int)mTasks.Length; j++)
+        ScenarioData.Task[] tasks = this.m_objective.m_tasks;
+        for (int j = 0; j < tasks.Length; j++)
         {
             // A task of type 9 marks the scenario end; the timer is only armed while it is still
             // zero, so it is not restarted on later frames.
-            if (mTasks[j].m_type == 9 && this.m_scenarioCompletedTimer == 0f)
+            if (tasks[j].m_type == 9 && this.m_scenarioCompletedTimer == 0f)
             {
                 this.m_scenarioCompletedTimer = 0.2f;
             }
@@ -177,10 +175,10 @@ public class PetitionPanel : DialogWindow
         this.m_textArea.size = new UnityEngine.Vector3(this.m_textArea.size.x, this.m_descLabel.relativeSize.y * this.m_descLabel.transform.localScale.y, this.m_textArea.size.z);
         // Reject is offered only for non-mandatory objectives in state 0 or 2 while no completion
         // countdown is running; OnReject checks the same condition again.
-        flag = !this.m_objective.m_mandatory && this.m_scenarioCompletedTimer <= 0f && (this.m_objective.m_state == 0 || this.m_objective.m_state == 2);
-        if (flag != this.m_rejectButton.gameObject.active)
+        canReject = !this.m_objective.m_mandatory && this.m_scenarioCompletedTimer <= 0f && (this.m_objective.m_state == 0 || this.m_objective.m_state == 2);
+        if (canReject != this.m_rejectButton.gameObject.active)
         {
-            this.m_rejectButton.gameObject.SetActiveRecursively(flag);
+            this.m_rejectButton.gameObject.SetActiveRecursively(canReject);
         }
     }
 
@@ -194,22 +192,22 @@ public class PetitionPanel : DialogWindow
         string str;
         if (objective.m_passedMessageState != 2)
         {
-            string mDescriptionText = objective.m_descriptionText;
-            if (mDescriptionText == null)
+            string descriptionText = objective.m_descriptionText;
+            if (descriptionText == null)
             {
-                mDescriptionText = Locale.TryGet(string.Concat("OBJECTIVE_DESCRIPTION_", objective.m_name));
+                descriptionText = Locale.TryGet(string.Concat("OBJECTIVE_DESCRIPTION_", objective.m_name));
             }
-            string item = (mDescriptionText == null ? string.Empty : mDescriptionText);
-            bool flag = true;
-            string str1 = string.Empty;
-            // flag starts true and afterwards holds whether the previous task is in state 3, so
+            string description = (descriptionText == null ? string.Empty : descriptionText);
+            bool previousFinished = true;
+            string taskLines = string.Empty;
+            // previousFinished starts true and afterwards holds whether the previous task is in state 3, so
             // progress is shown for the first task and for each task that follows a finished one.
-            for (int i = 0; i < (int)objective.m_tasks.Length; i++)
+            for (int i = 0; i < objective.m_tasks.Length; i++)
             {
-                // Types 0 and 9 produce no line but still update flag below.
+                // Types 0 and 9 produce no line but still update previousFinished below.
                 if (objective.m_tasks[i].m_type != 9 && objective.m_tasks[i].m_type != 0)
                 {
-                    string str2 = string.Empty;
+                    string taskLine = string.Empty;
                     switch (objective.m_tasks[i].m_type)
                     {
                         case 1:
@@ -217,23 +215,23 @@ public class PetitionPanel : DialogWindow
                             // A null or empty vehicle type picks the generic wording.
                             if (objective.m_tasks[i].m_vehicleType == null || !(objective.m_tasks[i].m_vehicleType != string.Empty))
                             {
-                                object[] mTargetNumber = new object[1];
-                                mTargetNumber[0] = objective.m_tasks[i].m_targetNumber;
-                                str2 = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_BUILD_LINE" : "GUI_TASK_BUILD_LINES")), mTargetNumber);
+                                object[] args = new object[1];
+                                args[0] = objective.m_tasks[i].m_targetNumber;
+                                taskLine = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_BUILD_LINE" : "GUI_TASK_BUILD_LINES")), args);
                             }
                             else
                             {
-                                object[] objArray = new object[2];
-                                objArray[0] = objective.m_tasks[i].m_targetNumber;
-                                objArray[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_", objective.m_tasks[i].m_vehicleType));
-                                str2 = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_BUILD_X_LINE" : "GUI_TASK_BUILD_X_LINES")), objArray);
+                                object[] args = new object[2];
+                                args[0] = objective.m_tasks[i].m_targetNumber;
+                                args[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_", objective.m_tasks[i].m_vehicleType));
+                                taskLine = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_BUILD_X_LINE" : "GUI_TASK_BUILD_X_LINES")), args);
                             }
                             break;
                         }
                         case 2:
                         {
-                            string str3 = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
-                            string str4 = string.Empty;
+                            string groupName = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
+                            string vehicleTypeName = string.Empty;
                             if (objective.m_tasks[i].m_selectType != 1)
                             {
                                 if (objective.m_tasks[i].m_selectType != 2)
@@ -245,52 +243,52 @@ public class PetitionPanel : DialogWindow
                                     else
                                     {
                                         str = Locale.Get("GUI_TASK_TRANSPORT_VEHICLETYPE");
-                                        str4 = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", objective.m_tasks[i].m_vehicleType));
+                                        vehicleTypeName = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", objective.m_tasks[i].m_vehicleType));
                                     }
                                 }
                                 else
                                 {
-                                    bool flag1 = false;
+                                    bool plural = false;
                                     // The singular or plural of "new vehicles" follows the nearest
                                     // earlier purchase task (type 5).
                                     for (int j = i - 1; j >= 0; j--)
                                     {
                                         if (objective.m_tasks[j].m_type == 5)
                                         {
-                                            flag1 = objective.m_tasks[j].m_targetNumber > 1;
+                                            plural = objective.m_tasks[j].m_targetNumber > 1;
                                             break;
                                         }
                                     }
-                                    str = Locale.Get((flag1 ? "GUI_TASK_TRANSPORT_NEWVEHICLES" : "GUI_TASK_TRANSPORT_NEWVEHICLE"));
+                                    str = Locale.Get((plural ? "GUI_TASK_TRANSPORT_NEWVEHICLES" : "GUI_TASK_TRANSPORT_NEWVEHICLE"));
                                 }
                             }
                             else
                             {
-                                bool flag2 = false;
+                                bool plural = false;
                                 // The singular or plural of "new lines" follows the nearest
                                 // earlier line-building task (type 1).
                                 for (int k = i - 1; k >= 0; k--)
                                 {
                                     if (objective.m_tasks[k].m_type == 1)
                                     {
-                                        flag2 = objective.m_tasks[k].m_targetNumber > 1;
+                                        plural = objective.m_tasks[k].m_targetNumber > 1;
                                         break;
                                     }
                                 }
-                                str = Locale.Get((flag2 ? "GUI_TASK_TRANSPORT_NEWLINES" : "GUI_TASK_TRANSPORT_NEWLINE"));
+                                str = Locale.Get((plural ? "GUI_TASK_TRANSPORT_NEWLINES" : "GUI_TASK_TRANSPORT_NEWLINE"));
                             }
                             // Every transport pattern gets the same three arguments: count, group
                             // and vehicle type, with the vehicle type empty when it is unused.
-                            str2 = string.Format(str, objective.m_tasks[i].m_targetNumber, str3, str4);
+                            taskLine = string.Format(str, objective.m_tasks[i].m_targetNumber, groupName, vehicleTypeName);
                             break;
                         }
                         case 3:
                         {
                             str = Locale.Get((objective.m_tasks[i].m_socialGroup == -1 ? "GUI_TASK_REPUTATION" : "GUI_TASK_REPUTATION_AMONG"));
-                            object[] mTargetNumber1 = new object[2];
-                            mTargetNumber1[0] = Locale.FormatPercentage(objective.m_tasks[i].m_targetNumber);
-                            mTargetNumber1[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
-                            str2 = string.Format(str, mTargetNumber1);
+                            object[] args = new object[2];
+                            args[0] = Locale.FormatPercentage(objective.m_tasks[i].m_targetNumber);
+                            args[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
+                            taskLine = string.Format(str, args);
                             break;
                         }
                         case 4:
@@ -298,41 +296,41 @@ public class PetitionPanel : DialogWindow
                             // A targetFactor of -1 means an absolute target; otherwise the factor
                             // is a percentage of the current value, so 150 is shown as +50%.
                             str = Locale.Get((objective.m_tasks[i].m_targetFactor != -1 ? "GUI_TASK_MONEY_GROW" : "GUI_TASK_MONEY"));
-                            object[] occurrences = new object[2];
+                            object[] args = new object[2];
                             // The target is multiplied by 100 before FormatMoneyLong, the same
                             // scale as prizeMoney, which is passed directly.
-                            occurrences[0] = Locale.FormatMoneyLong(objective.m_tasks[i].m_targetNumber * 100L);
-                            occurrences[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
-                            str2 = string.Format(str, occurrences);
+                            args[0] = Locale.FormatMoneyLong(objective.m_tasks[i].m_targetNumber * 100L);
+                            args[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
+                            taskLine = string.Format(str, args);
                             break;
                         }
                         case 5:
                         {
                             if (objective.m_tasks[i].m_vehicleType == null || !(objective.m_tasks[i].m_vehicleType != string.Empty))
                             {
-                                object[] mTargetNumber2 = new object[1];
-                                mTargetNumber2[0] = objective.m_tasks[i].m_targetNumber;
-                                str2 = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_PURCHASE_VEHICLE" : "GUI_TASK_PURCHASE_VEHICLES")), mTargetNumber2);
+                                object[] args = new object[1];
+                                args[0] = objective.m_tasks[i].m_targetNumber;
+                                taskLine = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_PURCHASE_VEHICLE" : "GUI_TASK_PURCHASE_VEHICLES")), args);
                             }
                             else
                             {
-                                object[] objArray1 = new object[2];
-                                objArray1[0] = objective.m_tasks[i].m_targetNumber;
-                                object[] str5 = new object[2];
-                                str5[0] = (objective.m_tasks[i].m_targetNumber == 1 ? "GUI_ITEM_SMALL_VEHICLE_" : "GUI_ITEM_SMALL_PLURAL_");
-                                str5[1] = objective.m_tasks[i].m_vehicleType;
-                                objArray1[1] = Locale.Get(string.Concat(str5));
-                                str2 = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_PURCHASE_X_VEHICLE" : "GUI_TASK_PURCHASE_X_VEHICLES")), objArray1);
+                                object[] args = new object[2];
+                                args[0] = objective.m_tasks[i].m_targetNumber;
+                                object[] keyParts = new object[2];
+                                keyParts[0] = (objective.m_tasks[i].m_targetNumber == 1 ? "GUI_ITEM_SMALL_VEHICLE_" : "GUI_ITEM_SMALL_PLURAL_");
+                                keyParts[1] = objective.m_tasks[i].m_vehicleType;
+                                args[1] = Locale.Get(string.Concat(keyParts));
+                                taskLine = string.Format(Locale.Get((objective.m_tasks[i].m_targetNumber == 1 ? "GUI_TASK_PURCHASE_X_VEHICLE" : "GUI_TASK_PURCHASE_X_VEHICLES")), args);
                             }
                             break;
                         }
                         case 6:
                         {
                             str = Locale.Get((objective.m_tasks[i].m_socialGroup == -1 ? "GUI_TASK_COVERAGE" : "GUI_TASK_COVERAGE_AMONG"));
-                            object[] mCompletion = new object[2];
-                            mCompletion[0] = Locale.FormatPercentage(objective.m_tasks[i].m_targetNumber);
-                            mCompletion[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
-                            str2 = string.Format(str, mCompletion);
+                            object[] args = new object[2];
+                            args[0] = Locale.FormatPercentage(objective.m_tasks[i].m_targetNumber);
+                            args[1] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
+                            taskLine = string.Format(str, args);
                             break;
                         }
                         case 7:
@@ -345,20 +343,20 @@ public class PetitionPanel : DialogWindow
                             {
                                 str = Locale.Get((objective.m_tasks[i].m_targetFactor != -1 ? "GUI_TASK_POPULATION_GROW" : "GUI_TASK_POPULATION"));
                             }
-                            object[] occurrences1 = new object[3];
-                            occurrences1[0] = Locale.FormatNumberLarge(objective.m_tasks[i].m_targetNumber);
-                            occurrences1[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
-                            occurrences1[2] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
-                            str2 = string.Format(str, occurrences1);
+                            object[] args = new object[3];
+                            args[0] = Locale.FormatNumberLarge(objective.m_tasks[i].m_targetNumber);
+                            args[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
+                            args[2] = Locale.Get(string.Concat("GUI_ITEM_SMALL_PLURAL_", ((CitizenData.SocialGroup)objective.m_tasks[i].m_socialGroup).ToString()));
+                            taskLine = string.Format(str, args);
                             break;
                         }
                         case 8:
                         {
                             str = Locale.Get((objective.m_tasks[i].m_targetFactor != -1 ? "GUI_TASK_COMPANYVALUE_GROW" : "GUI_TASK_COMPANYVALUE"));
-                            object[] mTargetNumber3 = new object[2];
-                            mTargetNumber3[0] = Locale.FormatMoneyLong(objective.m_tasks[i].m_targetNumber * 100L);
-                            mTargetNumber3[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
-                            str2 = string.Format(str, mTargetNumber3);
+                            object[] args = new object[2];
+                            args[0] = Locale.FormatMoneyLong(objective.m_tasks[i].m_targetNumber * 100L);
+                            args[1] = Locale.FormatPercentage(objective.m_tasks[i].m_targetFactor - 100);
+                            taskLine = string.Format(str, args);
                             break;
                         }
                     }
@@ -366,97 +364,95 @@ public class PetitionPanel : DialogWindow
                     // masks are worded as "between".
                     if (objective.m_tasks[i].m_fromLocations != 0 || objective.m_tasks[i].m_toLocations != 0)
                     {
-                        string empty = string.Empty;
+                        string locationText = string.Empty;
                         if (objective.m_tasks[i].m_fromLocations == 0)
                         {
-                            empty = string.Format(Locale.Get("GUI_TASK_LOCATION_TO"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_toLocations, hoverLocation, colors));
+                            locationText = string.Format(Locale.Get("GUI_TASK_LOCATION_TO"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_toLocations, hoverLocation, colors));
                         }
                         else if (objective.m_tasks[i].m_fromLocations != objective.m_tasks[i].m_toLocations)
                         {
-                            empty = (objective.m_tasks[i].m_toLocations == 0 ? string.Format(Locale.Get("GUI_TASK_LOCATION_FROM"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors)) : string.Format(Locale.Get("GUI_TASK_LOCATION_FROM_TO"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_toLocations, hoverLocation, colors)));
+                            locationText = (objective.m_tasks[i].m_toLocations == 0 ? string.Format(Locale.Get("GUI_TASK_LOCATION_FROM"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors)) : string.Format(Locale.Get("GUI_TASK_LOCATION_FROM_TO"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_toLocations, hoverLocation, colors)));
                         }
                         else
                         {
-                            empty = string.Format(Locale.Get("GUI_TASK_LOCATION_BETWEEN"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors));
+                            locationText = string.Format(Locale.Get("GUI_TASK_LOCATION_BETWEEN"), PetitionPanel.FormatLocationList(objective, objective.m_tasks[i].m_fromLocations, hoverLocation, colors));
                         }
-                        str2 = string.Format(Locale.Get("GUI_TASK_TARGET_LOCATION"), str2, empty);
+                        taskLine = string.Format(Locale.Get("GUI_TASK_TARGET_LOCATION"), taskLine, locationText);
                     }
-                    if (flag && colors)
+                    if (previousFinished && colors)
                     {
-                        string str6 = Locale.FormatPercentage(objective.m_tasks[i].m_completion);
-                        object[] mCompletion1 = new object[2];
-                        mCompletion1[0] = str2;
+                        string completion = Locale.FormatPercentage(objective.m_tasks[i].m_completion);
+                        object[] args = new object[2];
+                        args[0] = taskLine;
                         // The progress colour goes from red toward green. At 0% it is 0xFF4000; at
                         // 50% it is 0xFFFF00 (R=min(255,256), G=min(255,288)); at 100% it is
                         // 0x00FF00. Blue is always 0.
-                        mCompletion1[1] = string.Format("[{1:X6}]{0}[-]", str6, Mathf.Min(255, 512 - objective.m_tasks[i].m_completion * 512 / 100) << 16 | Mathf.Min(255, 64 + objective.m_tasks[i].m_completion * 448 / 100) << 8);
-                        str2 = string.Format(Locale.Get("GUI_TASK_TARGET_COMPLETION"), mCompletion1);
+                        args[1] = string.Format("[{1:X6}]{0}[-]", completion, Mathf.Min(255, 512 - objective.m_tasks[i].m_completion * 512 / 100) << 16 | Mathf.Min(255, 64 + objective.m_tasks[i].m_completion * 448 / 100) << 8);
+                        taskLine = string.Format(Locale.Get("GUI_TASK_TARGET_COMPLETION"), args);
                     }
                     // Each task line starts with a newline and two tabs to indent it under the
                     // description.
-                    str1 = string.Concat(str1, "\n\t\t", str2);
+                    taskLines = string.Concat(taskLines, "\n\t\t", taskLine);
                 }
-                flag = objective.m_tasks[i].m_state == 3;
+                previousFinished = objective.m_tasks[i].m_state == 3;
             }
-            string empty1 = string.Empty;
+            string rewards = string.Empty;
             if (objective.m_prizeMoney != 0 || objective.m_prizeReputation != 0)
             {
                 // The rewards block appears only when cash or reputation is non-zero; a line break
                 // separates the two only when both are shown.
-                empty1 = (!colors ? string.Concat("\n\n", Locale.Get("GUI_OBJECTIVE_REWARD_TITLE"), "\n\n\t\t") : string.Concat("\n\n[FFFFFF]", Locale.Get("GUI_OBJECTIVE_REWARD_TITLE"), "[-]\n\n\t\t"));
+                rewards = (!colors ? string.Concat("\n\n", Locale.Get("GUI_OBJECTIVE_REWARD_TITLE"), "\n\n\t\t") : string.Concat("\n\n[FFFFFF]", Locale.Get("GUI_OBJECTIVE_REWARD_TITLE"), "[-]\n\n\t\t"));
                 if (objective.m_prizeMoney != 0)
                 {
-                    string str7 = empty1;
-                    object[] mPrizeMoney = new object[1];
-                    mPrizeMoney[0] = Locale.FormatMoneyLong(objective.m_prizeMoney);
-                    empty1 = string.Concat(str7, string.Format(Locale.Get("GUI_OBJECTIVE_REWARD_CASH"), mPrizeMoney));
+                    object[] args = new object[1];
+                    args[0] = Locale.FormatMoneyLong(objective.m_prizeMoney);
+                    rewards = string.Concat(rewards, string.Format(Locale.Get("GUI_OBJECTIVE_REWARD_CASH"), args));
                 }
                 if (objective.m_prizeReputation != 0)
                 {
                     if (objective.m_prizeMoney != 0)
                     {
-                        empty1 = string.Concat(empty1, "\n\t\t");
+                        rewards = string.Concat(rewards, "\n\t\t");
                     }
-                    string str8 = empty1;
-                    object[] mPrizeReputation = new object[1];
-                    mPrizeReputation[0] = Locale.FormatPercentage(objective.m_prizeReputation);
-                    empty1 = string.Concat(str8, string.Format(Locale.Get("GUI_OBJECTIVE_REWARD_REPUTATION"), mPrizeReputation));
+                    object[] args = new object[1];
+                    args[0] = Locale.FormatPercentage(objective.m_prizeReputation);
+                    rewards = string.Concat(rewards, string.Format(Locale.Get("GUI_OBJECTIVE_REWARD_REPUTATION"), args));
                 }
             }
             if (colors)
             {
-                object[] objArray2 = new object[3];
-                objArray2[0] = item;
-                objArray2[1] = str1;
-                objArray2[2] = empty1;
-                str = string.Format("[FFFFFF]{0}[-]\n{1}{2}", objArray2);
+                object[] args = new object[3];
+                args[0] = description;
+                args[1] = taskLines;
+                args[2] = rewards;
+                str = string.Format("[FFFFFF]{0}[-]\n{1}{2}", args);
             }
             else
             {
-                object[] mPrizeMoney1 = new object[3];
-                mPrizeMoney1[0] = item;
-                mPrizeMoney1[1] = str1;
-                mPrizeMoney1[2] = empty1;
-                str = string.Format("{0}\n{1}{2}", mPrizeMoney1);
+                object[] args = new object[3];
+                args[0] = description;
+                args[1] = taskLines;
+                args[2] = rewards;
+                str = string.Format("{0}\n{1}{2}", args);
             }
         }
         else
         {
-            string mCompletionText = objective.m_completionText;
-            if (mCompletionText == null)
+            string completionText = objective.m_completionText;
+            if (completionText == null)
             {
-                mCompletionText = Locale.TryGet(string.Concat("OBJECTIVE_PASSED_", objective.m_name));
+                completionText = Locale.TryGet(string.Concat("OBJECTIVE_PASSED_", objective.m_name));
             }
-            string item1 = (mCompletionText == null ? string.Empty : mCompletionText);
+            string message = (completionText == null ? string.Empty : completionText);
             if (!colors)
             {
-                str = item1;
+                str = message;
             }
             else
             {
-                object[] mMessage = new object[1];
-                mMessage[0] = item1;
-                str = string.Format("[FFFFFF]{0}[-]", mMessage);
+                object[] args = new object[1];
+                args[0] = message;
+                str = string.Format("[FFFFFF]{0}[-]", args);
             }
         }
         return str;
@@ -469,40 +465,40 @@ public class PetitionPanel : DialogWindow
     /// </summary>
     private static string GetLocationName(ScenarioData.Objective objective, int index, int hoverLocation, bool colors)
     {
-        string str;
-        string num;
+        string plainName;
+        string locationName;
         if (objective.m_locations[index].m_buildingID == null)
         {
             // The letter fallback covers only the first 26 indices meaningfully.
-            string chr1 = ((char)(65 + index)).ToString();
-            string str1 = Locale.TryGet(string.Concat("LOCATION_", objective.m_name, "_", chr1));
-            str = (str1 == null ? chr1 : str1);
+            string letter = ((char)(65 + index)).ToString();
+            string localizedName = Locale.TryGet(string.Concat("LOCATION_", objective.m_name, "_", letter));
+            plainName = (localizedName == null ? letter : localizedName);
         }
         else
         {
-            str = BuildingData.GetBuildingName(objective.m_locations[index].m_buildingID);
+            plainName = BuildingData.GetBuildingName(objective.m_locations[index].m_buildingID);
         }
         if (!colors)
         {
-            num = str;
+            locationName = plainName;
         }
         else
         {
-            ScenarioData.Location mLocations = objective.m_locations[index];
-            uint num1 = mLocations.m_color & 16777215;
+            ScenarioData.Location location = objective.m_locations[index];
+            uint color = location.m_color & 16777215;
             if (index == hoverLocation)
             {
-                uint num2 = (uint)Mathf.Min((float)((num1 >> 16 & 255) + 128), 255f);
-                uint num3 = (uint)Mathf.Min((float)((num1 >> 8 & 255) + 128), 255f);
-                uint num4 = (uint)Mathf.Min((float)((num1 & 255) + 128), 255f);
-                num1 = num2 << 16 | num3 << 8 | num4;
+                uint brightRed = (uint)Mathf.Min((float)((color >> 16 & 255) + 128), 255f);
+                uint brightGreen = (uint)Mathf.Min((float)((color >> 8 & 255) + 128), 255f);
+                uint brightBlue = (uint)Mathf.Min((float)((color & 255) + 128), 255f);
+                color = brightRed << 16 | brightGreen << 8 | brightBlue;
             }
-            object[] singleValue = new object[2];
-            singleValue[0] = num1;
-            singleValue[1] = str;
-            num = string.Format("[{0:X6}]{1}[-]", singleValue);
+            object[] args = new object[2];
+            args[0] = color;
+            args[1] = plainName;
+            locationName = string.Format("[{0:X6}]{1}[-]", args);
         }
-        return num;
+        return locationName;
     }
 
     /// <summary>
@@ -513,33 +509,31 @@ public class PetitionPanel : DialogWindow
     private static string FormatLocationList(ScenarioData.Objective objective, int locations, int hoverLocation, bool colors)
     {
         string locationName = string.Empty;
-        int num = 0;
-        int length = (int)objective.m_locations.Length;
+        int count = 0;
+        int length = objective.m_locations.Length;
         for (int i = 0; i < length; i++)
         {
             // Only the low 32 bits are tested, so locations past index 31 repeat the lower bits.
             if ((locations & 1 << (i & 31)) != 0)
             {
-                num++;
-                if (num == 1)
+                count++;
+                if (count == 1)
                 {
                     locationName = PetitionPanel.GetLocationName(objective, i, hoverLocation, colors);
                 }
             }
         }
-        if (num > 1)
+        if (count > 1)
         {
-            int num1 = 0;
-            int length1 = (int)objective.m_locations.Length;
-            for (int j = 0; j < length1; j++)
+            int listed = 0;
+            for (int j = 0; j < length; j++)
             {
                 if ((locations & 1 << (j & 31)) != 0)
                 {
-                    int num2 = num1 + 1;
-                    num1 = num2;
-                    if (num2 != 1)
+                    listed++;
+                    if (listed != 1)
                     {
-                        locationName = string.Format((num1 == num ? Locale.Get("GUI_TASK_LOCATION_PATTERN2") : Locale.Get("GUI_TASK_LOCATION_PATTERN1")), locationName, PetitionPanel.GetLocationName(objective, j, hoverLocation, colors));
+                        locationName = string.Format((listed == count ? Locale.Get("GUI_TASK_LOCATION_PATTERN2") : Locale.Get("GUI_TASK_LOCATION_PATTERN1")), locationName, PetitionPanel.GetLocationName(objective, j, hoverLocation, colors));
                     }
                 }
             }
@@ -563,25 +557,25 @@ public class PetitionPanel : DialogWindow
                 this.m_closeButton.gameObject.SetActiveRecursively(false);
             }
             this.m_progressionLabel.text = Locale.Get("GUI_dialog-savinggame");
-            bool flag = false;
+            bool endReached = false;
             if (this.m_objective.m_tasks != null)
             {
-                ScenarioData.Task[] mTasks = this.m_objective.m_tasks;
-                int length = (int)mTasks.Length;
+                ScenarioData.Task[] tasks = this.m_objective.m_tasks;
+                int length = tasks.Length;
                 for (int i = 0; i < length; i++)
                 {
-                    ScenarioData.Task task = mTasks[i];
+                    ScenarioData.Task task = tasks[i];
                     if (task.m_type == 9 && task.m_state == 3)
                     {
-                        flag = true;
+                        endReached = true;
                     }
                 }
             }
             else
             {
-                flag = true;
+                endReached = true;
             }
-            if (flag && this.m_objective.m_state != 0)
+            if (endReached && this.m_objective.m_state != 0)
             {
                 // The timer step is capped at 0.05 s, so a slow frame cannot skip the 0.2 s delay
                 // in one step.
@@ -593,14 +587,14 @@ public class PetitionPanel : DialogWindow
                     this.m_scenarioCompletedTimer = -1f;
                     // Each scenario saves to its own file under the Campaign folder; the directory
                     // is created first because saving needs it.
-                    string str1 = string.Concat(UnityEngine.Application.persistentDataPath, "/Campaign/", this.m_objective.m_scenarioName, ".save");
-                    Directory.CreateDirectory(Path.GetDirectoryName(str1));
-                    string str2 = this.m_gameState.SaveToFile(str1);
-                    if (str2 != null)
+                    string savePath = string.Concat(UnityEngine.Application.persistentDataPath, "/Campaign/", this.m_objective.m_scenarioName, ".save");
+                    Directory.CreateDirectory(Path.GetDirectoryName(savePath));
+                    string error = this.m_gameState.SaveToFile(savePath);
+                    if (error != null)
                     {
                         // Commas would split the dialog's parameter string, so they are replaced
                         // with '<' in the error text.
-                        this.m_gameState.m_errorDialogPrefab.CreateInstance(base.gameObject, string.Concat("text=savefailedpattern,parameter=", str2.Replace(',', '<')));
+                        this.m_gameState.m_errorDialogPrefab.CreateInstance(base.gameObject, string.Concat("text=savefailedpattern,parameter=", error.Replace(',', '<')));
                     }
                     this.m_okButton.gameObject.SetActiveRecursively(true);
                     this.m_progressionLabel.text = string.Empty;
@@ -688,9 +682,9 @@ public class PetitionPanel : DialogWindow
     {
         if (this.m_hoverLocation != -1)
         {
-            CameraController component = UnityEngine.GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
+            CameraController cameraController = UnityEngine.GameObject.FindGameObjectWithTag("MainCamera").GetComponent<CameraController>();
             // Clicking while a location name is hovered moves the camera to that location.
-            component.position = (UnityEngine.Vector3)this.m_objective.m_locations[this.m_hoverLocation].m_position;
+            cameraController.position = (UnityEngine.Vector3)this.m_objective.m_locations[this.m_hoverLocation].m_position;
         }
     }
 }
