@@ -75,24 +75,24 @@ public class TimetableDialog : DialogWindow
 			timetableDialog.m_customSizeButton.gameObject.SetActiveRecursively(false);
 		}
 		timetableDialog.Refresh();
-		int num = 0;
+		int copyIndex = 0;
 		linePanel.m_gameState.m_transportManager.ListLines(ref timetableDialog.m_lines, linePanel.m_player.m_playerData.m_companyData);
 		if (timetableDialog.m_lines != null)
 		{
-			string[] array = new string[timetableDialog.m_lines.Length];
+			string[] lineNames = new string[timetableDialog.m_lines.Length];
 			for (int i = 0; i < timetableDialog.m_lines.Length; i++)
 			{
-				array[i] = timetableDialog.m_lines[i].GetName();
+				lineNames[i] = timetableDialog.m_lines[i].GetName();
 				// Preselects the line last chosen for copying, found by type id and number,
 				// because an array index can change between openings.
 				if (timetableDialog.m_lines[i].m_type.m_id == m_lastLineType && timetableDialog.m_lines[i].m_number == m_lastLineNumber)
 				{
-					num = i;
+					copyIndex = i;
 				}
 			}
-			timetableDialog.m_copyDropdown.m_options = array;
+			timetableDialog.m_copyDropdown.m_options = lineNames;
 		}
-		timetableDialog.m_copyDropdown.SetValue(num);
+		timetableDialog.m_copyDropdown.SetValue(copyIndex);
 		return timetableDialog;
 	}
 
@@ -106,38 +106,38 @@ public class TimetableDialog : DialogWindow
 		m_timetablesGrid.Refresh();
 		for (int i = 0; i < m_line.m_timeTables.Length; i++)
 		{
-			TimetableItem component = m_timetablesGrid.m_controls[i].GetComponent<TimetableItem>();
-			component.m_timetableDialog = this;
-			component.m_timetableIndex = i;
-			component.Refresh();
+			TimetableItem item = m_timetablesGrid.m_controls[i].GetComponent<TimetableItem>();
+			item.m_timetableDialog = this;
+			item.m_timetableIndex = i;
+			item.Refresh();
 		}
 		m_dayGrid.m_number = 4;
 		m_dayGrid.Refresh();
 		for (int j = 0; j < 4; j++)
 		{
-			TimetableDay component2 = m_dayGrid.m_controls[j].GetComponent<TimetableDay>();
+			TimetableDay day = m_dayGrid.m_controls[j].GetComponent<TimetableDay>();
 			// Rows map to day bits: row 0 is bit 4 but stands for bits 1 to 4, and rows 1 to 3 are
 			// bits 5, 6 and 0.
-			int num = (j + 4) % 7;
+			int weekday = (j + 4) % 7;
 			if (j == 0)
 			{
-				component2.m_label.text = string.Format(Locale.Get("GUI_WEEKDAY_RANGE"), Locale.Get("GUI_WEEKDAY_1"), Locale.Get("GUI_WEEKDAY_4"));
+				day.m_label.text = string.Format(Locale.Get("GUI_WEEKDAY_RANGE"), Locale.Get("GUI_WEEKDAY_1"), Locale.Get("GUI_WEEKDAY_4"));
 			}
 			else
 			{
-				component2.m_label.text = Locale.Get("GUI_WEEKDAY_" + num);
+				day.m_label.text = Locale.Get("GUI_WEEKDAY_" + weekday);
 			}
-			component2.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << num)) != 0);
-			component2.m_checkbox.eventReceiver = base.gameObject;
-			component2.m_hourGrid.m_number = 24;
-			component2.m_hourGrid.Refresh();
+			day.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << weekday)) != 0);
+			day.m_checkbox.eventReceiver = base.gameObject;
+			day.m_hourGrid.m_number = 24;
+			day.m_hourGrid.Refresh();
 			for (int k = 0; k < 24; k++)
 			{
-				TimetableHour component3 = component2.m_hourGrid.m_controls[k].GetComponent<TimetableHour>();
+				TimetableHour hour = day.m_hourGrid.m_controls[k].GetComponent<TimetableHour>();
 				// Hour label text is $"{k:00}:", e.g. "07:".
-				component3.m_label1.text = $"{k:00}:";
-				component3.m_label2.text = string.Empty;
-				component3.m_label1.color = new Color(0.75f, 0.75f, 0.75f, 0.5f);
+				hour.m_label1.text = $"{k:00}:";
+				hour.m_label2.text = string.Empty;
+				hour.m_label1.color = new Color(0.75f, 0.75f, 0.75f, 0.5f);
 			}
 		}
 		m_startEdit.SetTime(new DateTime(timeTable.m_startTime));
@@ -177,25 +177,25 @@ public class TimetableDialog : DialogWindow
 		CalculateTimetableBuffer();
 		for (int i = 0; i < 4; i++)
 		{
-			TimetableDay component = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
+			TimetableDay day = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
 			for (int j = 0; j < 24; j++)
 			{
-				TimetableHour component2 = component.m_hourGrid.m_controls[j].GetComponent<TimetableHour>();
-				bool flag = false;
-				int num = (i + 4) % 7;
+				TimetableHour hour = day.m_hourGrid.m_controls[j].GetComponent<TimetableHour>();
+				bool hasEntry = false;
+				int weekday = (i + 4) % 7;
 				// Buffer index = day*288 + hour*12 + 5-minute slot; 288 slots make one day.
-				int num2 = num * 288 + j * 12;
-				string text = string.Empty;
+				int firstSlot = weekday * 288 + j * 12;
+				string hourText = string.Empty;
 				for (int k = 0; k < 12; k++)
 				{
-					uint slot = m_timeBuffer[num2 + k];
+					uint slot = m_timeBuffer[firstSlot + k];
 					uint entry = slot & 0x1F;
 					// Each slot holds up to six 5-bit entries. Bit 4 marks an entry so size 0 is
 					// still non-zero, bit 3 marks the edited timetable (shown yellow), and bits
 					// 0–2 are the size.
 					for (; entry != 0; entry = slot & 0x1F)
 					{
-						bool flag2 = (entry & 8) != 0;
+						bool edited = (entry & 8) != 0;
 						uint size = entry & 7;
 						string sizeText = string.Empty;
 						string format;
@@ -208,41 +208,41 @@ public class TimetableDialog : DialogWindow
 								3 => Locale.Get("GUI_ITEM_L"), 
 								_ => string.Empty, 
 							};
-							format = (flag2 ? (flag ? "{0},[FFFF00]{1:00}{2}[-]" : "[FFFF00]{1:00}{2}[-]") : (flag ? "{0},{1:00}{2}" : "{1:00}{2}"));
+							format = (edited ? (hasEntry ? "{0},[FFFF00]{1:00}{2}[-]" : "[FFFF00]{1:00}{2}[-]") : (hasEntry ? "{0},{1:00}{2}" : "{1:00}{2}"));
 						}
 						else
 						{
-							format = ((!flag2) ? (flag ? "{0},{1:00}" : "{1:00}") : (flag ? "{0},[FFFF00]{1:00}[-]" : "[FFFF00]{1:00}[-]"));
+							format = ((!edited) ? (hasEntry ? "{0},{1:00}" : "{1:00}") : (hasEntry ? "{0},[FFFF00]{1:00}[-]" : "[FFFF00]{1:00}[-]"));
 						}
-						text = string.Format(format, text, k * 5, sizeText);
-						flag = true;
+						hourText = string.Format(format, hourText, k * 5, sizeText);
+						hasEntry = true;
 						slot >>= 5;
 					}
 					// Slots are cleared after reading so the buffer can be reused on the next
 					// pass.
-					m_timeBuffer[num2 + k] = 0u;
+					m_timeBuffer[firstSlot + k] = 0u;
 				}
-				component2.m_label2.text = text;
-				bool flag3 = false;
+				hour.m_label2.text = hourText;
+				bool active = false;
 				// When end is earlier than start the service runs past midnight: hours up to end
 				// count if the previous row is active, and hours from start count if this row is.
 				if (m_endEdit.m_time.Ticks < m_startEdit.m_time.Ticks)
 				{
-					TimetableDay component3 = m_dayGrid.m_controls[Mathf.Max(0, i - 1)].GetComponent<TimetableDay>();
-					if (component3.m_checkbox.isChecked && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
+					TimetableDay previousDay = m_dayGrid.m_controls[Mathf.Max(0, i - 1)].GetComponent<TimetableDay>();
+					if (previousDay.m_checkbox.isChecked && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
 					{
-						flag3 = true;
+						active = true;
 					}
-					if (component.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks)
+					if (day.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks)
 					{
-						flag3 = true;
+						active = true;
 					}
 				}
-				else if (component.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
+				else if (day.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
 				{
-					flag3 = true;
+					active = true;
 				}
-				component2.m_background.color = (flag3 ? new Color(0.6f, 0.5f, 0.1f, 0.5f) : new Color(0.3f, 0.3f, 0.3f, 0.5f));
+				hour.m_background.color = (active ? new Color(0.6f, 0.5f, 0.1f, 0.5f) : new Color(0.3f, 0.3f, 0.3f, 0.5f));
 			}
 		}
 	}
@@ -254,37 +254,37 @@ public class TimetableDialog : DialogWindow
 			// 7 days × 288 slots = 2016.
 			m_timeBuffer = new uint[2016];
 		}
-		int num = 0;
+		int activeDays = 0;
 		for (int i = 0; i < 4; i++)
 		{
-			TimetableDay component = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
-			if (component.m_checkbox.isChecked)
+			TimetableDay day = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
+			if (day.m_checkbox.isChecked)
 			{
 				if (i == 0)
 				{
 					// 0x1E sets bits 1 to 4, the four days grouped in row 0.
-					num |= 0x1E;
+					activeDays |= 0x1E;
 				}
 				else
 				{
-					int num2 = (i + 4) % 7;
-					num |= 1 << num2;
+					int weekday = (i + 4) % 7;
+					activeDays |= 1 << weekday;
 				}
 			}
 		}
-		LineData.TimeTable tt = GenerateTimetable(num, m_startEdit.m_time.Ticks, m_endEdit.m_time.Ticks, m_intervalEdit.m_time.Ticks, m_preferDropdown.m_selected, m_trainConfiguration);
+		LineData.TimeTable editedTimeTable = GenerateTimetable(activeDays, m_startEdit.m_time.Ticks, m_endEdit.m_time.Ticks, m_intervalEdit.m_time.Ticks, m_preferDropdown.m_selected, m_trainConfiguration);
 		for (int j = 0; j < 7; j++)
 		{
 			for (int k = 0; k < m_line.m_timeTables.Length; k++)
 			{
 				// Uses the unsaved editor values in place of the stored timetable that is being
 				// edited.
-				LineData.TimeTable tt2 = ((k != m_timetableIndex) ? m_line.m_timeTables[k] : tt);
-				if ((tt2.m_activeDays & (1 << j)) == 0)
+				LineData.TimeTable timeTable = ((k != m_timetableIndex) ? m_line.m_timeTables[k] : editedTimeTable);
+				if ((timeTable.m_activeDays & (1 << j)) == 0)
 				{
 					continue;
 				}
-				LineData.TimeTableRow[] rows = tt2.m_rows;
+				LineData.TimeTableRow[] rows = timeTable.m_rows;
 				if (rows == null)
 				{
 					continue;
@@ -292,15 +292,15 @@ public class TimetableDialog : DialogWindow
 				foreach (LineData.TimeTableRow timeTableRow in rows)
 				{
 					// Wraps modulo 2016, so departures past midnight on day 6 land on day 0.
-					int num3 = (j * 288 + (int)(timeTableRow.m_departure / 3000000000L)) % 2016;
-					int num4 = tt2.m_preferSize | 0x10;
+					int slotIndex = (j * 288 + (int)(timeTableRow.m_departure / 3000000000L)) % 2016;
+					int entry = timeTable.m_preferSize | 0x10;
 					if (k == m_timetableIndex)
 					{
-						num4 |= 8;
+						entry |= 8;
 					}
 					// Shifting left by 5 keeps earlier departures in the same slot; more than six
 					// overflow and are lost.
-					m_timeBuffer[num3] = (m_timeBuffer[num3] << 5) | (uint)num4;
+					m_timeBuffer[slotIndex] = (m_timeBuffer[slotIndex] << 5) | (uint)entry;
 				}
 			}
 		}
@@ -397,24 +397,24 @@ public class TimetableDialog : DialogWindow
 
 	private void TimetableChanged()
 	{
-		int num = 0;
+		int activeDays = 0;
 		for (int i = 0; i < 4; i++)
 		{
-			TimetableDay component = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
-			if (component.m_checkbox.isChecked)
+			TimetableDay day = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
+			if (day.m_checkbox.isChecked)
 			{
 				if (i == 0)
 				{
-					num |= 0x1E;
+					activeDays |= 0x1E;
 				}
 				else
 				{
-					int num2 = (i + 4) % 7;
-					num |= 1 << num2;
+					int weekday = (i + 4) % 7;
+					activeDays |= 1 << weekday;
 				}
 			}
 		}
-		m_line.m_timeTables[m_timetableIndex] = GenerateTimetable(num, m_startEdit.m_time.Ticks, m_endEdit.m_time.Ticks, m_intervalEdit.m_time.Ticks, m_preferDropdown.m_selected, m_trainConfiguration);
+		m_line.m_timeTables[m_timetableIndex] = GenerateTimetable(activeDays, m_startEdit.m_time.Ticks, m_endEdit.m_time.Ticks, m_intervalEdit.m_time.Ticks, m_preferDropdown.m_selected, m_trainConfiguration);
 	}
 
 	private void OnOK()
@@ -431,9 +431,9 @@ public class TimetableDialog : DialogWindow
 		LineData.TimeTable timeTable = GenerateDefaultTimetable(m_timetableIndex);
 		for (int i = 0; i < 4; i++)
 		{
-			TimetableDay component = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
-			int num = (i + 4) % 7;
-			component.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << num)) != 0);
+			TimetableDay day = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
+			int weekday = (i + 4) % 7;
+			day.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << weekday)) != 0);
 		}
 		m_startEdit.SetTime(new DateTime(timeTable.m_startTime));
 		m_endEdit.SetTime(new DateTime(timeTable.m_endTime));
@@ -475,9 +475,9 @@ public class TimetableDialog : DialogWindow
 		LineData.TimeTable timeTable = m_lines[m_copyDropdown.m_selected].m_timeTables[m_timetableIndex];
 		for (int i = 0; i < 4; i++)
 		{
-			TimetableDay component = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
-			int num = (i + 4) % 7;
-			component.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << num)) != 0);
+			TimetableDay day = m_dayGrid.m_controls[i].GetComponent<TimetableDay>();
+			int weekday = (i + 4) % 7;
+			day.m_checkbox.ForceChecked((timeTable.m_activeDays & (1 << weekday)) != 0);
 		}
 		m_startEdit.SetTime(new DateTime(timeTable.m_startTime));
 		m_endEdit.SetTime(new DateTime(timeTable.m_endTime));
@@ -550,9 +550,9 @@ public class TimetableDialog : DialogWindow
 		{
 			// Row count wraps through midnight: start 6:00, end 22:00, interval 2:00 gives (16 h /
 			// 2 h) + 1 = 9 departures.
-			int num = (int)((end - start + 864000000000L) % 864000000000L / interval) + 1;
-			timeTable.m_rows = new LineData.TimeTableRow[num];
-			for (int i = 0; i < num; i++)
+			int rowCount = (int)((end - start + 864000000000L) % 864000000000L / interval) + 1;
+			timeTable.m_rows = new LineData.TimeTableRow[rowCount];
+			for (int i = 0; i < rowCount; i++)
 			{
 				timeTable.m_rows[i].m_departure = start + interval * i;
 			}
