@@ -229,16 +229,16 @@ public class TimetableDialog : DialogWindow
 				if (m_endEdit.m_time.Ticks < m_startEdit.m_time.Ticks)
 				{
 					TimetableDay previousDay = m_dayGrid.m_controls[Mathf.Max(0, i - 1)].GetComponent<TimetableDay>();
-					if (previousDay.m_checkbox.isChecked && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
+					if (previousDay.m_checkbox.isChecked && (long)j * TimeSpan.TicksPerHour <= m_endEdit.m_time.Ticks)
 					{
 						active = true;
 					}
-					if (day.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks)
+					if (day.m_checkbox.isChecked && ((long)(j + 1) * TimeSpan.TicksPerHour) - 1L >= m_startEdit.m_time.Ticks)
 					{
 						active = true;
 					}
 				}
-				else if (day.m_checkbox.isChecked && ((long)(j + 1) * 36000000000L) - 1L >= m_startEdit.m_time.Ticks && (long)j * 36000000000L <= m_endEdit.m_time.Ticks)
+				else if (day.m_checkbox.isChecked && ((long)(j + 1) * TimeSpan.TicksPerHour) - 1L >= m_startEdit.m_time.Ticks && (long)j * TimeSpan.TicksPerHour <= m_endEdit.m_time.Ticks)
 				{
 					active = true;
 				}
@@ -550,7 +550,7 @@ public class TimetableDialog : DialogWindow
 		{
 			// Row count wraps through midnight: start 6:00, end 22:00, interval 2:00 gives (16 h /
 			// 2 h) + 1 = 9 departures.
-			int rowCount = (int)((end - start + 864000000000L) % 864000000000L / interval) + 1;
+			int rowCount = (int)((end - start + TimeSpan.TicksPerDay) % TimeSpan.TicksPerDay / interval) + 1;
 			timeTable.m_rows = new LineData.TimeTableRow[rowCount];
 			for (int i = 0; i < rowCount; i++)
 			{
