@@ -749,8 +749,8 @@ public class CitizenData : OwnerBase, ISerializable
             if (travelTime > 0)
             {
                 string socialGroupString = m_socialGroup.ToString();
-                // Trip time is recorded in 600000000-tick units (one minute).
-                m_gameState.m_dataManager.GetHistoryData("trip-time", true).AddData(socialGroupString, (int)(travelTime / 600000000L), 1);
+                // Trip time is recorded in minutes.
+                m_gameState.m_dataManager.GetHistoryData("trip-time", true).AddData(socialGroupString, (int)(travelTime / TimeSpan.TicksPerMinute), 1);
             }
             m_targetLocation.EnterBuilding(ref seed);
         }
@@ -851,9 +851,8 @@ public class CitizenData : OwnerBase, ISerializable
         // Get daily activity
         // Plan values: 1 go home, 2 go to work, 3 go to a leisure site, 4 trip with the work place vehicle, 0 or 7 plan a new day
         DayOfWeek day = m_gameState.m_simulationTime.DayOfWeek;
-        // This is the second of the day, from .NET ticks: 864000000000 ticks make one day and
-        // 10000000 ticks make one second.
-        int secondOfDay = (int)((m_gameState.m_simulationTime.Ticks % 864000000000L) / 10000000L);
+        // This is the second of the day, from .NET ticks.
+        int secondOfDay = (int)((m_gameState.m_simulationTime.Ticks % TimeSpan.TicksPerDay) / TimeSpan.TicksPerSecond);
         // m_dailyPlan is a queue of 3-bit entries. The lowest entry is the current trip and the
         // shift pops it.
         int currentPlan = (int)(m_dailyPlan & 0x7);
@@ -2926,11 +2925,11 @@ public class CitizenData : OwnerBase, ISerializable
                                             SetHappiness(1024 - (company.m_reputations[(int)m_socialGroup] * 1024 >> 20), company, HappinessReason.None);
 
                                             long timeDiff = m_gameState.m_simulationTime.Ticks - m_currentStop.m_stoppedVehicle.m_departure - m_currentStop.m_timeOffset;
-                                            int ticksLate = (int)(timeDiff / 600000000L);
-                                            // Happiness falls 5 points for each 60-second unit
-                                            // beyond 30 late, with a floor of -1023.
-                                            if (ticksLate >= 30)
-                                                SetHappiness(Mathf.Max(-1023, (30 - ticksLate) * 5), company, HappinessReason.Delay);
+                                            int minutesLate = (int)(timeDiff / TimeSpan.TicksPerMinute);
+                                            // Happiness falls 5 points for each minute beyond 30
+                                            // late, with a floor of -1023.
+                                            if (minutesLate >= 30)
+                                                SetHappiness(Mathf.Max(-1023, (30 - minutesLate) * 5), company, HappinessReason.Delay);
                                             m_timer = 1;
                                         }
                                         else
