@@ -370,9 +370,8 @@ public class DepotData : BuildingData, IStopData
 			// Price is scaled by condition as a fraction of 2^30, so full condition gives the full
 			// price.
 			long price = vehicles[index].m_prefab.GetPrice() * (long)vehicles[index].m_condition >> 30;
-			// Age in whole days (864000000000 ticks of 100 ns); e.g. 100 days old halves the
-			// value.
-			long ageDays = (this.m_gameState.m_simulationTime.Ticks - vehicles[index].m_purchaseTime) / 864000000000L;
+			// Age in whole days; e.g. 100 days old halves the value.
+			long ageDays = (this.m_gameState.m_simulationTime.Ticks - vehicles[index].m_purchaseTime) / System.TimeSpan.TicksPerDay;
 			price = price * 100L / (100L + ageDays);
 			return price;
 		}
