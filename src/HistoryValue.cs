@@ -58,18 +58,18 @@ public struct HistoryValue
 	{
 		m_currentValue = value;
 		m_currentDivider = divider;
-		// Multiplier is how many frames fit into the period; 36000000000 is one hour in 100 ns
-		// ticks, so frameTimeSpan must be a non-zero tick count of at most one period.
-		long multiplier = 36000000000L / frameTimeSpan;
+		// Multiplier is how many frames fit into the period, so frameTimeSpan must be a non-zero
+		// tick count of at most one period.
+		long multiplier = TimeSpan.TicksPerHour / frameTimeSpan;
 		UpdateValue(ref m_hourlyValue, value, multiplier);
 		UpdateValue(ref m_hourlyDivider, divider, multiplier);
-		multiplier = 864000000000L / frameTimeSpan;
+		multiplier = TimeSpan.TicksPerDay / frameTimeSpan;
 		UpdateValue(ref m_dailyValue, value, multiplier);
 		UpdateValue(ref m_dailyDivider, divider, multiplier);
-		multiplier = 6048000000000L / frameTimeSpan;
+		multiplier = TimeSpan.TicksPerDay * 7 / frameTimeSpan;
 		UpdateValue(ref m_weeklyValue, value, multiplier);
 		UpdateValue(ref m_weeklyDivider, divider, multiplier);
-		multiplier = 25920000000000L / frameTimeSpan;
+		multiplier = TimeSpan.TicksPerDay * 30 / frameTimeSpan;
 		UpdateValue(ref m_monthlyValue, value, multiplier);
 		UpdateValue(ref m_monthlyDivider, divider, multiplier);
 	}
