@@ -708,19 +708,19 @@ public class RoadData : RoadBaseData
                 }
                 if (count != 0)
                 {
-                    PathManager.Segment[] array = new PathManager.Segment[count];
+                    PathManager.Segment[] segments = new PathManager.Segment[count];
                     count = 0;
                     if (m_roadSegmentA != null)
                     {
-                        array[count++] = m_roadSegmentA;
+                        segments[count++] = m_roadSegmentA;
                     }
                     if (m_roadSegmentB != null)
                     {
-                        array[count++] = m_roadSegmentB;
+                        segments[count++] = m_roadSegmentB;
                     }
                     // Path manager channels: 0 cars, 1 tracks and trams, 2 pedestrians, 4
                     // trolleys.
-                    m_gameState.m_pathManager.AddAction(m_type.m_type == RoadType.Type.Track ? 1 : 0, new PathManager.AddSegmentAction(array));
+                    m_gameState.m_pathManager.AddAction(m_type.m_type == RoadType.Type.Track ? 1 : 0, new PathManager.AddSegmentAction(segments));
                 }
             }
             // Walk segments connect to every registered normal road at both junctions, without the
@@ -801,28 +801,28 @@ public class RoadData : RoadBaseData
                 // Sidewalks are the last two lanes.
                 m_walkSegmentA = new RoadPathSegment(RoadPathSegment.Forward, m_lanes.Length - 2, m_lanes.Length - 2, length, (uint)(100 - m_typeInfo.m_quality), 0, sourceA, targetA, this);
                 m_walkSegmentB = new RoadPathSegment(RoadPathSegment.Backward, m_lanes.Length - 1, m_lanes.Length - 1, length, (uint)(100 - m_typeInfo.m_quality), 0, targetB, sourceB, this);
-                int num = 0;
+                int segmentCount = 0;
                 if (m_walkSegmentA != null)
                 {
-                    num++;
+                    segmentCount++;
                 }
                 if (m_walkSegmentB != null)
                 {
-                    num++;
+                    segmentCount++;
                 }
-                if (num != 0)
+                if (segmentCount != 0)
                 {
-                    PathManager.Segment[] array2 = new PathManager.Segment[num];
-                    num = 0;
+                    PathManager.Segment[] segments = new PathManager.Segment[segmentCount];
+                    segmentCount = 0;
                     if (m_walkSegmentA != null)
                     {
-                        array2[num++] = m_walkSegmentA;
+                        segments[segmentCount++] = m_walkSegmentA;
                     }
                     if (m_walkSegmentB != null)
                     {
-                        array2[num++] = m_walkSegmentB;
+                        segments[segmentCount++] = m_walkSegmentB;
                     }
-                    m_gameState.m_pathManager.AddAction(2, new PathManager.AddSegmentAction(array2));
+                    m_gameState.m_pathManager.AddAction(2, new PathManager.AddSegmentAction(segments));
                 }
             }
         }
@@ -838,57 +838,57 @@ public class RoadData : RoadBaseData
     {
         // Segments are detached from the road before removal so the path manager never reaches
         // back to a removed road.
-        int num = 0;
+        int segmentCount = 0;
         if (m_roadSegmentA != null)
         {
-            num++;
+            segmentCount++;
         }
         if (m_roadSegmentB != null)
         {
-            num++;
+            segmentCount++;
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
-            PathManager.Segment[] array = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] roadSegments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             if (m_roadSegmentA != null)
             {
-                array[num++] = m_roadSegmentA;
+                roadSegments[segmentCount++] = m_roadSegmentA;
                 m_roadSegmentA.m_road = null;
             }
             if (m_roadSegmentB != null)
             {
-                array[num++] = m_roadSegmentB;
+                roadSegments[segmentCount++] = m_roadSegmentB;
                 m_roadSegmentB.m_road = null;
             }
-            m_gameState.m_pathManager.AddAction(m_type.m_type == RoadType.Type.Track ? 1 : 0, new PathManager.RemoveSegmentAction(array));
+            m_gameState.m_pathManager.AddAction(m_type.m_type == RoadType.Type.Track ? 1 : 0, new PathManager.RemoveSegmentAction(roadSegments));
             m_roadSegmentA = null;
             m_roadSegmentB = null;
         }
-        num = 0;
+        segmentCount = 0;
         if (m_walkSegmentA != null)
         {
-            num++;
+            segmentCount++;
         }
         if (m_walkSegmentB != null)
         {
-            num++;
+            segmentCount++;
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
-            PathManager.Segment[] array2 = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] walkSegments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             if (m_walkSegmentA != null)
             {
-                array2[num++] = m_walkSegmentA;
+                walkSegments[segmentCount++] = m_walkSegmentA;
                 m_walkSegmentA.m_road = null;
             }
             if (m_walkSegmentB != null)
             {
-                array2[num++] = m_walkSegmentB;
+                walkSegments[segmentCount++] = m_walkSegmentB;
                 m_walkSegmentB.m_road = null;
             }
-            m_gameState.m_pathManager.AddAction(2, new PathManager.RemoveSegmentAction(array2));
+            m_gameState.m_pathManager.AddAction(2, new PathManager.RemoveSegmentAction(walkSegments));
             m_walkSegmentA = null;
             m_walkSegmentB = null;
         }
@@ -905,7 +905,7 @@ public class RoadData : RoadBaseData
     /// </summary>
     public void RemoveTrackSegments(int lanesMask, bool forceClearOwner)
     {
-        int num = 0;
+        int segmentCount = 0;
         for (int i = 0; i < m_lanes.Length; i++)
         {
             if ((lanesMask & (1 << i)) == 0)
@@ -914,13 +914,13 @@ public class RoadData : RoadBaseData
             }
             if (m_lanes[i].m_tramSegment != null)
             {
-                num++;
+                segmentCount++;
             }
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
-            PathManager.Segment[] array = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] segments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             for (int i = 0; i < m_lanes.Length; i++)
             {
                 if ((lanesMask & (1 << i)) == 0)
@@ -930,7 +930,7 @@ public class RoadData : RoadBaseData
                 if (m_lanes[i].m_tramSegment != null)
                 {
                     m_lanes[i].m_tramSegment.m_road = null;
-                    array[num++] = m_lanes[i].m_tramSegment;
+                    segments[segmentCount++] = m_lanes[i].m_tramSegment;
                     m_lanes[i].m_tramSegment = null;
                     if ((m_lanes[i].m_typeMask & RoadLane.Trams) == 0 || forceClearOwner)
                     {
@@ -938,13 +938,13 @@ public class RoadData : RoadBaseData
                     }
                 }
             }
-            m_gameState.m_pathManager.AddAction(1, new PathManager.RemoveSegmentAction(array));
+            m_gameState.m_pathManager.AddAction(1, new PathManager.RemoveSegmentAction(segments));
         }
     }
 
     public void RemoveTrolleySegments(int lanesMask, bool forceClearOwner)
     {
-        int num = 0;
+        int segmentCount = 0;
         for (int i = 0; i < m_lanes.Length; i++)
         {
             if ((lanesMask & (1 << i)) == 0)
@@ -953,13 +953,13 @@ public class RoadData : RoadBaseData
             }
             if (m_lanes[i].m_trolleySegment != null)
             {
-                num++;
+                segmentCount++;
             }
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
-            PathManager.Segment[] array = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] segments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             for (int i = 0; i < m_lanes.Length; i++)
             {
                 if ((lanesMask & (1 << i)) == 0)
@@ -969,7 +969,7 @@ public class RoadData : RoadBaseData
                 if (m_lanes[i].m_trolleySegment != null)
                 {
                     m_lanes[i].m_trolleySegment.m_road = null;
-                    array[num++] = m_lanes[i].m_trolleySegment;
+                    segments[segmentCount++] = m_lanes[i].m_trolleySegment;
                     m_lanes[i].m_trolleySegment = null;
                     if ((m_lanes[i].m_typeMask & RoadLane.Trolleys) == 0 || forceClearOwner)
                     {
@@ -977,7 +977,7 @@ public class RoadData : RoadBaseData
                     }
                 }
             }
-            m_gameState.m_pathManager.AddAction(4, new PathManager.RemoveSegmentAction(array));
+            m_gameState.m_pathManager.AddAction(4, new PathManager.RemoveSegmentAction(segments));
         }
     }
 
@@ -989,7 +989,7 @@ public class RoadData : RoadBaseData
     /// </summary>
     public void AddTrackSegments(int lanesMask)
     {
-        int num = 0;
+        int segmentCount = 0;
         for (int i = 0; i < m_lanes.Length; i++)
         {
             if ((lanesMask & (1 << i)) == 0)
@@ -998,14 +998,14 @@ public class RoadData : RoadBaseData
             }
             if ((m_lanes[i].m_tramSegment == null) && ((m_lanes[i].m_typeMask & RoadLane.Trams) != 0))
             {
-                num++;
+                segmentCount++;
             }
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
             int roundAbout = FixedMath.VectorLength3D(m_startJunction.m_position - m_segments[0].m_v1) + FixedMath.VectorLength3D(m_endJunction.m_position - m_segments[m_segments.Length - 1].m_v4);
-            PathManager.Segment[] array = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] segments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             for (int i = 0; i < m_lanes.Length; i++)
             {
                 if ((lanesMask & (1 << i)) == 0)
@@ -1014,28 +1014,28 @@ public class RoadData : RoadBaseData
                 }
                 if ((m_lanes[i].m_tramSegment == null) && ((m_lanes[i].m_typeMask & RoadLane.Trams) != 0))
                 {
-                    int num2 = 0;
+                    int connectionCount = 0;
                     RoadLaneDestination destinations = m_lanes[i].m_destinations;
                     while (destinations != null)
                     {
                         if ((destinations.m_types & RoadLane.Trams) != 0 && destinations.m_road.m_lanes[destinations.m_lane].m_tramSegment != null)
                         {
-                            num2++;
+                            connectionCount++;
                         }
                         destinations = destinations.m_next;
                     }
-                    PathManager.Segment[] array2 = new PathManager.Segment[num2];
-                    num2 = 0;
+                    PathManager.Segment[] connectedTo = new PathManager.Segment[connectionCount];
+                    connectionCount = 0;
                     destinations = m_lanes[i].m_destinations;
                     while (destinations != null)
                     {
                         if ((destinations.m_types & RoadLane.Trams) != 0 && destinations.m_road.m_lanes[destinations.m_lane].m_tramSegment != null)
                         {
-                            array2[num2++] = destinations.m_road.m_lanes[destinations.m_lane].m_tramSegment;
+                            connectedTo[connectionCount++] = destinations.m_road.m_lanes[destinations.m_lane].m_tramSegment;
                         }
                         destinations = destinations.m_next;
                     }
-                    num2 = 0;
+                    connectionCount = 0;
                     JunctionData junctionData = ((m_lanes[i].m_typeMask & RoadLane.Forward) != 0) ? m_startJunction : m_endJunction;
                     for (int j = 0; j < junctionData.m_roads.Length; j++)
                     {
@@ -1049,15 +1049,15 @@ public class RoadData : RoadBaseData
                                 {
                                     if ((destinations.m_types & RoadLane.Trams) != 0 && destinations.m_road == this && destinations.m_lane == i)
                                     {
-                                        num2++;
+                                        connectionCount++;
                                     }
                                     destinations = destinations.m_next;
                                 }
                             }
                         }
                     }
-                    PathManager.Segment[] array3 = new PathManager.Segment[num2];
-                    num2 = 0;
+                    PathManager.Segment[] connectedFrom = new PathManager.Segment[connectionCount];
+                    connectionCount = 0;
                     for (int j = 0; j < junctionData.m_roads.Length; j++)
                     {
                         RoadData road = junctionData.m_roads[j].m_road;
@@ -1070,7 +1070,7 @@ public class RoadData : RoadBaseData
                                 {
                                     if ((destinations.m_types & RoadLane.Trams) != 0 && destinations.m_road == this && destinations.m_lane == i)
                                     {
-                                        array3[num2++] = road.m_lanes[k].m_tramSegment;
+                                        connectedFrom[connectionCount++] = road.m_lanes[k].m_tramSegment;
                                     }
                                     destinations = destinations.m_next;
                                 }
@@ -1083,16 +1083,16 @@ public class RoadData : RoadBaseData
                     {
                         flags |= RoadPathSegment.Trains;
                     }
-                    m_lanes[i].m_tramSegment = new RoadPathSegment(flags, i, i, (uint)(m_lanes[i].m_length + roundAbout), (uint)(100 - m_typeInfo.m_quality), 0, array3, array2, this);
+                    m_lanes[i].m_tramSegment = new RoadPathSegment(flags, i, i, (uint)(m_lanes[i].m_length + roundAbout), (uint)(100 - m_typeInfo.m_quality), 0, connectedFrom, connectedTo, this);
                     // A new segment takes the road owner only if the lane has no tram owner yet.
                     if (m_lanes[i].m_tramOwner == null)
                     {
                         m_lanes[i].m_tramOwner = m_owner;
                     }
-                    array[num++] = m_lanes[i].m_tramSegment;
+                    segments[segmentCount++] = m_lanes[i].m_tramSegment;
                 }
             }
-            m_gameState.m_pathManager.AddAction(1, new PathManager.AddSegmentAction(array));
+            m_gameState.m_pathManager.AddAction(1, new PathManager.AddSegmentAction(segments));
         }
     }
 
@@ -1101,7 +1101,7 @@ public class RoadData : RoadBaseData
     /// </summary>
     public void AddTrolleySegments(int lanesMask)
     {
-        int num = 0;
+        int segmentCount = 0;
         for (int i = 0; i < m_lanes.Length; i++)
         {
             if ((lanesMask & (1 << i)) == 0)
@@ -1110,14 +1110,14 @@ public class RoadData : RoadBaseData
             }
             if ((m_lanes[i].m_trolleySegment == null) && ((m_lanes[i].m_typeMask & RoadLane.Trolleys) != 0))
             {
-                num++;
+                segmentCount++;
             }
         }
-        if (num != 0)
+        if (segmentCount != 0)
         {
             int roundAbout = FixedMath.VectorLength3D(m_startJunction.m_position - m_segments[0].m_v1) + FixedMath.VectorLength3D(m_endJunction.m_position - m_segments[m_segments.Length - 1].m_v4);
-            PathManager.Segment[] array = new PathManager.Segment[num];
-            num = 0;
+            PathManager.Segment[] segments = new PathManager.Segment[segmentCount];
+            segmentCount = 0;
             for (int i = 0; i < m_lanes.Length; i++)
             {
                 if ((lanesMask & (1 << i)) == 0)
@@ -1126,28 +1126,28 @@ public class RoadData : RoadBaseData
                 }
                 if ((m_lanes[i].m_trolleySegment == null) && ((m_lanes[i].m_typeMask & RoadLane.Trolleys) != 0))
                 {
-                    int num2 = 0;
+                    int connectionCount = 0;
                     RoadLaneDestination destinations = m_lanes[i].m_destinations;
                     while (destinations != null)
                     {
                         if ((destinations.m_types & RoadLane.Trolleys) != 0 && destinations.m_road.m_lanes[destinations.m_lane].m_trolleySegment != null)
                         {
-                            num2++;
+                            connectionCount++;
                         }
                         destinations = destinations.m_next;
                     }
-                    PathManager.Segment[] array2 = new PathManager.Segment[num2];
-                    num2 = 0;
+                    PathManager.Segment[] connectedTo = new PathManager.Segment[connectionCount];
+                    connectionCount = 0;
                     destinations = m_lanes[i].m_destinations;
                     while (destinations != null)
                     {
                         if ((destinations.m_types & RoadLane.Trolleys) != 0 && destinations.m_road.m_lanes[destinations.m_lane].m_trolleySegment != null)
                         {
-                            array2[num2++] = destinations.m_road.m_lanes[destinations.m_lane].m_trolleySegment;
+                            connectedTo[connectionCount++] = destinations.m_road.m_lanes[destinations.m_lane].m_trolleySegment;
                         }
                         destinations = destinations.m_next;
                     }
-                    num2 = 0;
+                    connectionCount = 0;
                     JunctionData junctionData = ((m_lanes[i].m_typeMask & RoadLane.Forward) != 0) ? m_startJunction : m_endJunction;
                     for (int j = 0; j < junctionData.m_roads.Length; j++)
                     {
@@ -1161,15 +1161,15 @@ public class RoadData : RoadBaseData
                                 {
                                     if ((destinations.m_types & RoadLane.Trolleys) != 0 && destinations.m_road == this && destinations.m_lane == i)
                                     {
-                                        num2++;
+                                        connectionCount++;
                                     }
                                     destinations = destinations.m_next;
                                 }
                             }
                         }
                     }
-                    PathManager.Segment[] array3 = new PathManager.Segment[num2];
-                    num2 = 0;
+                    PathManager.Segment[] connectedFrom = new PathManager.Segment[connectionCount];
+                    connectionCount = 0;
                     for (int j = 0; j < junctionData.m_roads.Length; j++)
                     {
                         RoadData road = junctionData.m_roads[j].m_road;
@@ -1182,7 +1182,7 @@ public class RoadData : RoadBaseData
                                 {
                                     if ((destinations.m_types & RoadLane.Trolleys) != 0 && destinations.m_road == this && destinations.m_lane == i)
                                     {
-                                        array3[num2++] = road.m_lanes[k].m_trolleySegment;
+                                        connectedFrom[connectionCount++] = road.m_lanes[k].m_trolleySegment;
                                     }
                                     destinations = destinations.m_next;
                                 }
@@ -1190,15 +1190,15 @@ public class RoadData : RoadBaseData
                         }
                     }
                     uint flags = ((m_lanes[i].m_typeMask & RoadLane.Forward) != 0) ? RoadPathSegment.Forward : RoadPathSegment.Backward;
-                    m_lanes[i].m_trolleySegment = new RoadPathSegment(flags, i, i, (uint)(m_lanes[i].m_length + roundAbout), (uint)(100 - m_typeInfo.m_quality), 0, array3, array2, this);
+                    m_lanes[i].m_trolleySegment = new RoadPathSegment(flags, i, i, (uint)(m_lanes[i].m_length + roundAbout), (uint)(100 - m_typeInfo.m_quality), 0, connectedFrom, connectedTo, this);
                     if (m_lanes[i].m_trolleyOwner == null)
                     {
                         m_lanes[i].m_trolleyOwner = m_owner;
                     }
-                    array[num++] = m_lanes[i].m_trolleySegment;
+                    segments[segmentCount++] = m_lanes[i].m_trolleySegment;
                 }
             }
-            m_gameState.m_pathManager.AddAction(4, new PathManager.AddSegmentAction(array));
+            m_gameState.m_pathManager.AddAction(4, new PathManager.AddSegmentAction(segments));
         }
     }
 
@@ -1268,20 +1268,20 @@ public class RoadData : RoadBaseData
         long value = CalculateValue(m_length);
         if (m_segments != null)
         {
-            uint unitMask = 0;
+            uint bridgeTunnelBits = 0;
             for (int i = 0; i < m_segments.Length; i++)
             {
-                uint roundAbout = m_segments[i].m_bridgeMask | m_segments[i].m_tunnelMask;
-                if (roundAbout != 0)
+                uint bridgeTunnelMask = m_segments[i].m_bridgeMask | m_segments[i].m_tunnelMask;
+                if (bridgeTunnelMask != 0)
                 {
-                    unitMask += FixedMath.NumberOfSetBits(roundAbout);
+                    bridgeTunnelBits += FixedMath.NumberOfSetBits(bridgeTunnelMask);
                 }
             }
-            if (unitMask != 0)
+            if (bridgeTunnelBits != 0)
             {
                 // Bridge and tunnel parts add their share of all mask bits. Example: one segment
                 // with 16 of 32 bits set adds 50%.
-                value += value * unitMask / ((uint)m_segments.Length * 32);
+                value += value * bridgeTunnelBits / ((uint)m_segments.Length * 32);
             }
         }
         return value;
@@ -1422,10 +1422,10 @@ public class RoadData : RoadBaseData
         {
             if (m_mapObject == null)
             {
-                bool flag;
+                bool isNew;
                 if (m_gameState == null)
                 {
-                    flag = true;
+                    isNew = true;
                     m_mapObject = ((GameObject)UnityEngine.Object.Instantiate(m_typeInfo.m_roadPrefab.gameObject)).GetComponent<MapObject>();
                     if (m_parent != null && m_parent.m_mapObject != null)
                     {
@@ -1434,12 +1434,12 @@ public class RoadData : RoadBaseData
                 }
                 else
                 {
-                    m_mapObject = m_gameState.m_instancePool.CreateInstance<RoadObject>(m_typeInfo.m_roadPrefab, out flag);
+                    m_mapObject = m_gameState.m_instancePool.CreateInstance<RoadObject>(m_typeInfo.m_roadPrefab, out isNew);
                     if (!m_mapObject.renderer.enabled)
                     {
                         m_mapObject.SetVisible(m_gameState, true);
                     }
-                    if (flag)
+                    if (isNew)
                     {
                         m_mapObject.transform.parent = m_gameState.m_poolRoadObjects[m_gameState.m_nextRoadPoolIndex];
                         // New pool instances are spread round-robin over 32 parents.
@@ -1448,7 +1448,7 @@ public class RoadData : RoadBaseData
                 }
                 m_mapObject.m_objectData = this;
                 m_mapObject.transform.position = new FixedVector3D((m_bounds.minX + m_bounds.maxX) >> 1, (m_bounds.minY + m_bounds.maxY) >> 1, (m_bounds.minZ + m_bounds.maxZ) >> 1);
-                if (flag)
+                if (isNew)
                 {
                     RoadObject roadObject = (RoadObject)m_mapObject;
                     MeshRenderer meshRenderer = (MeshRenderer)roadObject.renderer;
@@ -2696,14 +2696,14 @@ public class RoadData : RoadBaseData
     {
         DateTime simulationTime = m_gameState.m_simulationTime;
         // Lights are on between hour 21 and hour 5.
-        int num = ((simulationTime.Hour < 5 || simulationTime.Hour >= 21) ? 2 : 0);
-        if (num != m_lightState)
+        int lightState = ((simulationTime.Hour < 5 || simulationTime.Hour >= 21) ? 2 : 0);
+        if (lightState != m_lightState)
         {
-            m_lightState = num;
+            m_lightState = lightState;
             m_gameState.AddUpdatedObject(this, false);
         }
-        int num2 = 0;
-        int num3 = 0;
+        int reservedSpace = 0;
+        int laneLength = 0;
         for (int i = 0; i < m_lanes.Length; i++)
         {
             int typeMask = m_lanes[i].m_typeMask;
@@ -2711,18 +2711,18 @@ public class RoadData : RoadBaseData
             {
                 // Density compares reserved space, doubled, with total lane length over
                 // non-parking vehicle lanes. Length is kept non-zero for the division. The value
-                // is capped at num4, and both values are recorded for history and map colouring.
-                num2 += m_lanes[i].m_reservedSpace << 1;
-                num3 += m_lanes[i].m_length;
+                // is capped at densityDivider, and both values are recorded for history and map colouring.
+                reservedSpace += m_lanes[i].m_reservedSpace << 1;
+                laneLength += m_lanes[i].m_length;
             }
         }
-        if (num3 == 0)
+        if (laneLength == 0)
         {
-            num3 = 1;
+            laneLength = 1;
         }
-        int num4 = num2 + (num3 >> 5);
-        int num5 = Mathf.Min(num4, (int)(((long)num2 * ((long)num2 + (num3 >> 5))) / num3));
-        m_trafficDensity.SetData(num5, num4, m_gameState.m_frameTimeSpan * 256L);
+        int densityDivider = reservedSpace + (laneLength >> 5);
+        int density = Mathf.Min(densityDivider, (int)(((long)reservedSpace * ((long)reservedSpace + (laneLength >> 5))) / laneLength));
+        m_trafficDensity.SetData(density, densityDivider, m_gameState.m_frameTimeSpan * 256L);
         if (m_gameState.m_dataManager != null)
         {
             DataViewStateUpdated(m_gameState.m_dataManager.m_dataviewState, m_gameState.m_dataManager.m_dataviewGroup, m_gameState.m_dataManager.m_dataviewGroup2, m_gameState.m_dataManager.m_dataviewGroup3, m_gameState.m_dataManager.m_dataviewTime, m_gameState.m_dataManager.m_dataviewCompany);
@@ -2731,7 +2731,7 @@ public class RoadData : RoadBaseData
             {
                 DataViewStateUpdated(dataManager.m_dataviewState, dataManager.m_dataviewGroup, dataManager.m_dataviewGroup2, dataManager.m_dataviewGroup3, dataManager.m_dataviewTime, dataManager.m_dataviewCompany);
                 HistoryData historyData = dataManager.GetHistoryData("traffic-density", true);
-                historyData.AddData(m_typeInfo.m_type.m_type == RoadType.Type.Track ? "Track" : "Road", num5 >> 5, num4 >> 5);
+                historyData.AddData(m_typeInfo.m_type.m_type == RoadType.Type.Track ? "Track" : "Road", density >> 5, densityDivider >> 5);
             }
         }
     }
@@ -2771,13 +2771,13 @@ public class RoadData : RoadBaseData
             return;
         }
 
-        int num = 0;
+        int stepCount = 0;
         for (int i = 0; i < m_segments.Length; i++)
         {
             RoadSegmentData segment = m_segments[i];
             // LOD mesh uses half the sub-segments, rounded up. GenerateLODdata must use the same
             // count so the sizes computed here match what it writes.
-            num += ((CalculateSubSegmentCounts(segment) + 1) >> 1);
+            stepCount += ((CalculateSubSegmentCounts(segment) + 1) >> 1);
             if (segment.m_bridgeMask != 0)
             {
                 bridge = true;
@@ -2787,7 +2787,7 @@ public class RoadData : RoadBaseData
                 tunnel = true;
             }
         }
-        int num2 = 0;
+        int pillarCount = 0;
         if (m_typeInfo.m_bridgePillar != null)
         {
             while (!Monitor.TryEnter(this, GameState.SYNCHRONIZE_TIMEOUT))
@@ -2799,7 +2799,7 @@ public class RoadData : RoadBaseData
                 {
                     if (objectData is PillarData && objectData.m_visible && !objectData.m_disabled)
                     {
-                        num2 += 1;
+                        pillarCount += 1;
                     }
                 }
             }
@@ -2811,15 +2811,15 @@ public class RoadData : RoadBaseData
         // Per step: 2 top vertices and 6 triangle indices, plus 1 extra vertex pair at the start.
         // Bridges add 6 vertices per step (3 extra pairs) and 18 indices for the sides and
         // underside. Each pillar is a 4-sided box: 8 vertices and 24 indices.
-        vertexCount += num + 1 << 1;
-        triangleCount += num * 6;
+        vertexCount += stepCount + 1 << 1;
+        triangleCount += stepCount * 6;
         if (bridge)
         {
-            vertexCount += (num + 1 << 1) * 3;
-            triangleCount += num * 18;
+            vertexCount += (stepCount + 1 << 1) * 3;
+            triangleCount += stepCount * 18;
         }
-        vertexCount += num2 << 3;
-        triangleCount += num2 * 24;
+        vertexCount += pillarCount << 3;
+        triangleCount += pillarCount * 24;
     }
 
     public override void GenerateLODdata(Vector3[] vertices, Vector3[] normals, Vector2[] uvs, Vector2[] uvs1, int[] triangles, Matrix4x4 matrix, float u, ref int vertexOffset, ref int triangleOffset)
