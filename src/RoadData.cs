@@ -2829,235 +2829,235 @@ public class RoadData : RoadBaseData
             return;
         }
 
-        Vector3 vector = new Vector3(0, 0.1f, 0);
-        Vector3 b = new Vector3(0, -2f, 0);
-        float num = 0;
-        float num2 = FixedMath.FixedToFloat(m_type.GetWidth()) * 0.5f;
-        float num3 = 0;
-        float num4 = 0;
+        Vector3 topOffset = new Vector3(0, 0.1f, 0);
+        Vector3 bottomOffset = new Vector3(0, -2f, 0);
+        float textureU = 0;
+        float halfWidth = FixedMath.FixedToFloat(m_type.GetWidth()) * 0.5f;
+        float rightEdgeV = 0;
+        float leftEdgeV = 0;
         if (m_type.m_type == RoadType.Type.Track)
         {
-            num3 = 0.34375f;
-            num4 = 0.296875f;
+            rightEdgeV = 0.34375f;
+            leftEdgeV = 0.296875f;
         }
         else if (m_type.m_pedestrianStreet)
         {
-            float num5 = (float)(m_type.m_laneCountA + m_type.m_laneCountB) * 1.5f;
-            float num6 = num2 / num5 * 4f;
-            num3 = (132f + num6) / 512f;
-            num4 = (132f - num6) / 512f;
+            float scaledLaneCount = (float)(m_type.m_laneCountA + m_type.m_laneCountB) * 1.5f;
+            float halfWidthTexels = halfWidth / scaledLaneCount * 4f;
+            rightEdgeV = (132f + halfWidthTexels) / 512f;
+            leftEdgeV = (132f - halfWidthTexels) / 512f;
         }
         else if (m_type.m_platformWidth != 0)
         {
             if (m_type.m_shoulder)
             {
-                num3 = (208f + num2) / 512f;
-                num4 = (208f - num2) / 512f;
+                rightEdgeV = (208f + halfWidth) / 512f;
+                leftEdgeV = (208f - halfWidth) / 512f;
             }
             else
             {
                 switch (m_type.m_laneCountA)
                 {
                     case 1:
-                        num3 = 0.7890625f;
-                        num4 = 0.74609375f;
+                        rightEdgeV = 0.7890625f;
+                        leftEdgeV = 0.74609375f;
                         break;
                     case 2:
-                        num3 = 0.74609375f;
-                        num4 = 0.69140625f;
+                        rightEdgeV = 0.74609375f;
+                        leftEdgeV = 0.69140625f;
                         break;
                     case 3:
-                        num3 = 0.69140625f;
-                        num4 = 0.625f;
+                        rightEdgeV = 0.69140625f;
+                        leftEdgeV = 0.625f;
                         break;
                     case 4:
-                        num3 = 0.625f;
-                        num4 = 0.546875f;
+                        rightEdgeV = 0.625f;
+                        leftEdgeV = 0.546875f;
                         break;
                     case 5:
-                        num3 = 0.546875f;
-                        num4 = 0.45703125f;
+                        rightEdgeV = 0.546875f;
+                        leftEdgeV = 0.45703125f;
                         break;
                 }
             }
         }
         else if (m_type.m_shoulder)
         {
-            num3 = 0.9140625f;
-            num4 = 0.875f;
+            rightEdgeV = 0.9140625f;
+            leftEdgeV = 0.875f;
         }
         else
         {
-            float num5 = (m_type.m_laneCountA + m_type.m_laneCountB) * 1.5f;
-            float num6 = num2 / num5 * 14f;
-            num3 = (458f + num6) / 512f;
-            num4 = (458f - num6) / 512f;
+            float scaledLaneCount = (m_type.m_laneCountA + m_type.m_laneCountB) * 1.5f;
+            float halfWidthTexels = halfWidth / scaledLaneCount * 14f;
+            rightEdgeV = (458f + halfWidthTexels) / 512f;
+            leftEdgeV = (458f - halfWidthTexels) / 512f;
         }
-        // num7 is the number of vertices emitted per step, 2 or 8 with bridge sides. Triangles
-        // reach back by num7 to the previous step's vertices, so the emit order of each step must
+        // vertsPerStep is the number of vertices emitted per step, 2 or 8 with bridge sides. Triangles
+        // reach back by vertsPerStep to the previous step's vertices, so the emit order of each step must
         // stay fixed.
-        int num7 = 2;
-        bool flag = false;
+        int vertsPerStep = 2;
+        bool hasBridge = false;
         for (int i = 0; i < m_segments.Length; i++)
         {
             RoadSegmentData segment = m_segments[i];
             if (segment.m_bridgeMask != 0)
             {
-                flag = true;
+                hasBridge = true;
             }
         }
-        if (flag)
+        if (hasBridge)
         {
-            num7 += 6;
+            vertsPerStep += 6;
         }
-        float num8 = 0.21875f;
-        float num9 = 0.1875f;
-        RoadSegmentData roadSegmentData = m_segments[0];
-        Vector3 v = roadSegmentData.m_v1;
-        Vector3 vector2 = roadSegmentData.m_v2 - v;
-        Vector3 vector3 = new Vector3(vector2.z, 0, -vector2.x).normalized;
-        Vector3 v2 = vector3 * num2;
-        vertices[vertexOffset] = matrix.MultiplyPoint(v + v2 + vector);
+        float bridgeTopV = 0.21875f;
+        float bridgeBottomV = 0.1875f;
+        RoadSegmentData firstSegment = m_segments[0];
+        Vector3 startPosition = firstSegment.m_v1;
+        Vector3 startTangent = firstSegment.m_v2 - startPosition;
+        Vector3 startSide = new Vector3(startTangent.z, 0, -startTangent.x).normalized;
+        Vector3 startSideOffset = startSide * halfWidth;
+        vertices[vertexOffset] = matrix.MultiplyPoint(startPosition + startSideOffset + topOffset);
         normals[vertexOffset] = Vector3.up;
-        uvs[vertexOffset] = new Vector2(num, num3);
+        uvs[vertexOffset] = new Vector2(textureU, rightEdgeV);
         uvs1[vertexOffset] = new Vector2(u, 0);
         vertexOffset++;
-        vertices[vertexOffset] = matrix.MultiplyPoint(v - v2 + vector);
+        vertices[vertexOffset] = matrix.MultiplyPoint(startPosition - startSideOffset + topOffset);
         normals[vertexOffset] = Vector3.up;
-        uvs[vertexOffset] = new Vector2(num, num4);
+        uvs[vertexOffset] = new Vector2(textureU, leftEdgeV);
         uvs1[vertexOffset] = new Vector2(u, 1);
         vertexOffset++;
-        if (flag)
+        if (hasBridge)
         {
-            vertices[vertexOffset] = matrix.MultiplyPoint(v + v2 + vector);
-            normals[vertexOffset] = vector3;
-            uvs[vertexOffset] = new Vector2(num, num8);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition + startSideOffset + topOffset);
+            normals[vertexOffset] = startSide;
+            uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
-            vertices[vertexOffset] = matrix.MultiplyPoint(v + v2 + b);
-            normals[vertexOffset] = vector3;
-            uvs[vertexOffset] = new Vector2(num, num9);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition + startSideOffset + bottomOffset);
+            normals[vertexOffset] = startSide;
+            uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
-            vertices[vertexOffset] = matrix.MultiplyPoint(v - v2 + vector);
-            normals[vertexOffset] = -vector3;
-            uvs[vertexOffset] = new Vector2(num, num8);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition - startSideOffset + topOffset);
+            normals[vertexOffset] = -startSide;
+            uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
-            vertices[vertexOffset] = matrix.MultiplyPoint(v - v2 + b);
-            normals[vertexOffset] = -vector3;
-            uvs[vertexOffset] = new Vector2(num, num9);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition - startSideOffset + bottomOffset);
+            normals[vertexOffset] = -startSide;
+            uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
-            vertices[vertexOffset] = matrix.MultiplyPoint(v + v2 + b);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition + startSideOffset + bottomOffset);
             normals[vertexOffset] = Vector3.down;
-            uvs[vertexOffset] = new Vector2(num, num8);
+            uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
-            vertices[vertexOffset] = matrix.MultiplyPoint(v - v2 + b);
+            vertices[vertexOffset] = matrix.MultiplyPoint(startPosition - startSideOffset + bottomOffset);
             normals[vertexOffset] = Vector3.down;
-            uvs[vertexOffset] = new Vector2(num, num9);
+            uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
             uvs1[vertexOffset] = new Vector2(-1, 0);
             vertexOffset++;
         }
-        Vector3 vector4 = v;
+        Vector3 prevPosition = startPosition;
         for (int j = 0; j < m_segments.Length; j++)
         {
-            RoadSegmentData roadSegmentData2 = m_segments[j];
-            int num11 = CalculateSubSegmentCounts(roadSegmentData2) + 1 >> 1;
-            Vector3 v3 = roadSegmentData2.m_v1;
-            Vector3 v4 = roadSegmentData2.m_v2;
-            Vector3 v5 = roadSegmentData2.m_v3;
-            Vector3 v6 = roadSegmentData2.m_v4;
-            for (int k = 1; k <= num11; k++)
+            RoadSegmentData segment = m_segments[j];
+            int stepCount = CalculateSubSegmentCounts(segment) + 1 >> 1;
+            Vector3 v1 = segment.m_v1;
+            Vector3 v2 = segment.m_v2;
+            Vector3 v3 = segment.m_v3;
+            Vector3 v4 = segment.m_v4;
+            for (int k = 1; k <= stepCount; k++)
             {
-                Vector3 vector5 = COMath.BezierPosition(v3, v4, v5, v6, k / (float)num11);
-                Vector3 vector6 = COMath.BezierTangent(v3, v4, v5, v6, k / (float)num11);
-                Vector3 vector7 = new Vector3(vector6.z, 0, -vector6.x).normalized;
-                Vector3 v7 = vector7 * num2;
-                Vector3 vector8 = matrix.MultiplyVector(Vector3.Cross(vector6, v7).normalized);
+                Vector3 position = COMath.BezierPosition(v1, v2, v3, v4, k / (float)stepCount);
+                Vector3 tangent = COMath.BezierTangent(v1, v2, v3, v4, k / (float)stepCount);
+                Vector3 side = new Vector3(tangent.z, 0, -tangent.x).normalized;
+                Vector3 sideOffset = side * halfWidth;
+                Vector3 normal = matrix.MultiplyVector(Vector3.Cross(tangent, sideOffset).normalized);
                 // U coordinate advances by world distance / 12, so the texture repeats every 12
                 // units along the road.
-                num += (vector5 - vector4).magnitude * (1f / 12f);
-                vertices[vertexOffset] = matrix.MultiplyPoint(vector5 + v7 + vector);
-                normals[vertexOffset] = vector8;
-                uvs[vertexOffset] = new Vector2(num, num3);
+                textureU += (position - prevPosition).magnitude * (1f / 12f);
+                vertices[vertexOffset] = matrix.MultiplyPoint(position + sideOffset + topOffset);
+                normals[vertexOffset] = normal;
+                uvs[vertexOffset] = new Vector2(textureU, rightEdgeV);
                 uvs1[vertexOffset] = new Vector2(u, 0);
                 vertexOffset++;
-                vertices[vertexOffset] = matrix.MultiplyPoint(vector5 - v7 + vector);
-                normals[vertexOffset] = vector8;
-                uvs[vertexOffset] = new Vector2(num, num4);
+                vertices[vertexOffset] = matrix.MultiplyPoint(position - sideOffset + topOffset);
+                normals[vertexOffset] = normal;
+                uvs[vertexOffset] = new Vector2(textureU, leftEdgeV);
                 uvs1[vertexOffset] = new Vector2(u, 1);
                 vertexOffset++;
-                triangles[triangleOffset++] = vertexOffset - num7 - 2;
-                triangles[triangleOffset++] = vertexOffset - num7 - 1;
+                triangles[triangleOffset++] = vertexOffset - vertsPerStep - 2;
+                triangles[triangleOffset++] = vertexOffset - vertsPerStep - 1;
                 triangles[triangleOffset++] = vertexOffset - 2;
                 triangles[triangleOffset++] = vertexOffset - 2;
-                triangles[triangleOffset++] = vertexOffset - num7 - 1;
+                triangles[triangleOffset++] = vertexOffset - vertsPerStep - 1;
                 triangles[triangleOffset++] = vertexOffset - 1;
-                if (flag)
+                if (hasBridge)
                 {
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 + v7 + vector);
-                    normals[vertexOffset] = vector7;
-                    uvs[vertexOffset] = new Vector2(num, num8);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position + sideOffset + topOffset);
+                    normals[vertexOffset] = side;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 + v7 + b);
-                    normals[vertexOffset] = vector7;
-                    uvs[vertexOffset] = new Vector2(num, num9);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position + sideOffset + bottomOffset);
+                    normals[vertexOffset] = side;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 - v7 + vector);
-                    normals[vertexOffset] = -vector7;
-                    uvs[vertexOffset] = new Vector2(num, num8);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position - sideOffset + topOffset);
+                    normals[vertexOffset] = -side;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 - v7 + b);
-                    normals[vertexOffset] = -vector7;
-                    uvs[vertexOffset] = new Vector2(num, num9);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position - sideOffset + bottomOffset);
+                    normals[vertexOffset] = -side;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 + v7 + b);
-                    normals[vertexOffset] = -vector8;
-                    uvs[vertexOffset] = new Vector2(num, num8);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position + sideOffset + bottomOffset);
+                    normals[vertexOffset] = -normal;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeTopV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    vertices[vertexOffset] = matrix.MultiplyPoint(vector5 - v7 + b);
-                    normals[vertexOffset] = -vector8;
-                    uvs[vertexOffset] = new Vector2(num, num9);
+                    vertices[vertexOffset] = matrix.MultiplyPoint(position - sideOffset + bottomOffset);
+                    normals[vertexOffset] = -normal;
+                    uvs[vertexOffset] = new Vector2(textureU, bridgeBottomV);
                     uvs1[vertexOffset] = new Vector2(-1, 0);
                     vertexOffset++;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 5;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 6;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 5;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 6;
                     triangles[triangleOffset++] = vertexOffset - 6;
                     triangles[triangleOffset++] = vertexOffset - 5;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 5;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 5;
                     triangles[triangleOffset++] = vertexOffset - 6;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 4;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 3;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 4;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 3;
                     triangles[triangleOffset++] = vertexOffset - 4;
                     triangles[triangleOffset++] = vertexOffset - 4;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 3;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 3;
                     triangles[triangleOffset++] = vertexOffset - 3;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 1;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 2;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 1;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 2;
                     triangles[triangleOffset++] = vertexOffset - 2;
                     triangles[triangleOffset++] = vertexOffset - 1;
-                    triangles[triangleOffset++] = vertexOffset - num7 - 1;
+                    triangles[triangleOffset++] = vertexOffset - vertsPerStep - 1;
                     triangles[triangleOffset++] = vertexOffset - 2;
                 }
-                vector4 = vector5;
+                prevPosition = position;
             }
         }
         if (m_typeInfo.m_bridgePillar != null)
         {
-            float num36 = 0.171875f;
-            float num37 = 0.125f;
-            int num38 = m_typeInfo.m_bridgePillar.m_generatedInfo.m_radius;
+            float pillarTopV = 0.171875f;
+            float pillarBottomV = 0.125f;
+            int pillarRadius = m_typeInfo.m_bridgePillar.m_generatedInfo.m_radius;
             if (m_typeInfo.m_bridgePillar.m_sideCount >= 8)
             {
                 // Pillars with 8 or more sides are widened by 1/8 in the LOD box.
-                num38 = num38 + (num38 >> 3);
+                pillarRadius = pillarRadius + (pillarRadius >> 3);
             }
             while (!Monitor.TryEnter(this, GameState.SYNCHRONIZE_TIMEOUT))
             {
@@ -3069,32 +3069,32 @@ public class RoadData : RoadBaseData
                     if (objectData is PillarData && objectData.m_visible && !objectData.m_disabled)
                     {
                         PillarData pillarData = (PillarData)objectData;
-                        int num39 = vertexOffset;
+                        int firstVertex = vertexOffset;
                         for (int l = 0; l < 4; l++)
                         {
                             // l << 14 steps a quarter turn of 65536 per side, giving the 4 corners
                             // of a pillar box.
-                            int num40 = l << 14;
-                            Vector3 vector9 = new Vector3(FixedMath.FixedToFloat(FixedMath.Cos(num40, 1024)), 0, FixedMath.FixedToFloat(FixedMath.Sin(num40, 1024)));
-                            Vector3 v8 = new Vector3(FixedMath.FixedToFloat(pillarData.m_position.x + FixedMath.Cos(num40, num38)), FixedMath.FixedToFloat(pillarData.m_position.y), FixedMath.FixedToFloat(pillarData.m_position.z + FixedMath.Sin(num40, num38)));
-                            vertices[vertexOffset] = matrix.MultiplyPoint(v8);
-                            normals[vertexOffset] = vector9;
-                            uvs[vertexOffset] = new Vector2(1.5258789E-05f * num40, num36);
+                            int angle = l << 14;
+                            Vector3 cornerNormal = new Vector3(FixedMath.FixedToFloat(FixedMath.Cos(angle, 1024)), 0, FixedMath.FixedToFloat(FixedMath.Sin(angle, 1024)));
+                            Vector3 cornerPosition = new Vector3(FixedMath.FixedToFloat(pillarData.m_position.x + FixedMath.Cos(angle, pillarRadius)), FixedMath.FixedToFloat(pillarData.m_position.y), FixedMath.FixedToFloat(pillarData.m_position.z + FixedMath.Sin(angle, pillarRadius)));
+                            vertices[vertexOffset] = matrix.MultiplyPoint(cornerPosition);
+                            normals[vertexOffset] = cornerNormal;
+                            uvs[vertexOffset] = new Vector2(1.5258789E-05f * angle, pillarTopV);
                             uvs1[vertexOffset] = new Vector2(-1, 0);
                             vertexOffset++;
-                            v8.y -= FixedMath.FixedToFloat(pillarData.m_height);
-                            vertices[vertexOffset] = matrix.MultiplyPoint(v8);
-                            normals[vertexOffset] = vector9;
-                            uvs[vertexOffset] = new Vector2(1.5258789E-05f * num40, num37);
+                            cornerPosition.y -= FixedMath.FixedToFloat(pillarData.m_height);
+                            vertices[vertexOffset] = matrix.MultiplyPoint(cornerPosition);
+                            normals[vertexOffset] = cornerNormal;
+                            uvs[vertexOffset] = new Vector2(1.5258789E-05f * angle, pillarBottomV);
                             uvs1[vertexOffset] = new Vector2(-1, 0);
                             vertexOffset++;
                             triangles[triangleOffset++] = vertexOffset - 1;
                             triangles[triangleOffset++] = vertexOffset - 2;
                             // Wraps within this pillar's 8 vertices, so the last side closes onto
                             // the first corner pair.
-                            triangles[triangleOffset++] = (vertexOffset - num39 & 7) + num39;
-                            triangles[triangleOffset++] = (vertexOffset - num39 & 7) + num39;
-                            triangles[triangleOffset++] = (vertexOffset - num39 + 1 & 7) + num39;
+                            triangles[triangleOffset++] = (vertexOffset - firstVertex & 7) + firstVertex;
+                            triangles[triangleOffset++] = (vertexOffset - firstVertex & 7) + firstVertex;
+                            triangles[triangleOffset++] = (vertexOffset - firstVertex + 1 & 7) + firstVertex;
                             triangles[triangleOffset++] = vertexOffset - 1;
                         }
                     }
@@ -3133,99 +3133,99 @@ public class RoadData : RoadBaseData
     /// </summary>
     public uint GetBridgeMask(int segmentIndex)
     {
-        uint num = m_segments[segmentIndex].m_bridgeMask;
+        uint mask = m_segments[segmentIndex].m_bridgeMask;
         if (m_segments[segmentIndex].m_length < 32768)
         {
             // Example: only bit 10 set on a short segment gives bits 7 to 13.
-            num |= num >> 1 | num << 1 | num >> 2 | num << 2 | num >> 3 | num << 3;
+            mask |= mask >> 1 | mask << 1 | mask >> 2 | mask << 2 | mask >> 3 | mask << 3;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num |= 7u;
+                    mask |= 7u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex - 1].m_bridgeMask >> 31 | m_segments[segmentIndex - 1].m_bridgeMask >> 30 | m_segments[segmentIndex - 1].m_bridgeMask >> 29;
+                mask |= m_segments[segmentIndex - 1].m_bridgeMask >> 31 | m_segments[segmentIndex - 1].m_bridgeMask >> 30 | m_segments[segmentIndex - 1].m_bridgeMask >> 29;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
                     // Sets the top three bits, 29 to 31, the mirror of the 7u set at the start.
-                    num |= 3758096384u;
+                    mask |= 3758096384u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex + 1].m_bridgeMask << 31 | m_segments[segmentIndex + 1].m_bridgeMask << 30 | m_segments[segmentIndex + 1].m_bridgeMask << 29;
+                mask |= m_segments[segmentIndex + 1].m_bridgeMask << 31 | m_segments[segmentIndex + 1].m_bridgeMask << 30 | m_segments[segmentIndex + 1].m_bridgeMask << 29;
             }
         }
         else if (m_segments[segmentIndex].m_length < 65536)
         {
-            num |= num >> 1 | num << 1 | num >> 2 | num << 2;
+            mask |= mask >> 1 | mask << 1 | mask >> 2 | mask << 2;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num |= 3u;
+                    mask |= 3u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex - 1].m_bridgeMask >> 31 | m_segments[segmentIndex - 1].m_bridgeMask >> 30;
+                mask |= m_segments[segmentIndex - 1].m_bridgeMask >> 31 | m_segments[segmentIndex - 1].m_bridgeMask >> 30;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
-                    num |= 3221225472u;
+                    mask |= 3221225472u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex + 1].m_bridgeMask << 31 | m_segments[segmentIndex + 1].m_bridgeMask << 30;
+                mask |= m_segments[segmentIndex + 1].m_bridgeMask << 31 | m_segments[segmentIndex + 1].m_bridgeMask << 30;
             }
         }
         else if (m_segments[segmentIndex].m_length < 131072)
         {
-            num |= num >> 1 | num << 1;
+            mask |= mask >> 1 | mask << 1;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num |= 1u;
+                    mask |= 1u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
+                mask |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
-                    num |= 2147483648u;
+                    mask |= 2147483648u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
+                mask |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
             }
         }
         else
         {
             if (segmentIndex == 0 && HasBridge(m_startJunction))
             {
-                num |= 1u;
+                mask |= 1u;
             }
             if (segmentIndex == m_segments.Length - 1 && HasBridge(m_endJunction))
             {
-                num |= 2147483648u;
+                mask |= 2147483648u;
             }
         }
-        return num;
+        return mask;
     }
 
     /// <summary>
@@ -3235,111 +3235,111 @@ public class RoadData : RoadBaseData
     /// </summary>
     public uint GetBridgeMask2(int segmentIndex)
     {
-        uint num = m_segments[segmentIndex].m_bridgeMask;
+        uint mask = m_segments[segmentIndex].m_bridgeMask;
         if (m_segments[segmentIndex].m_length < 65536)
         {
-            uint num2 = num << 1;
-            uint num3 = num << 2;
-            uint num4 = num << 3;
-            uint num5 = num >> 1;
-            uint num6 = num >> 2;
-            uint num7 = num >> 3;
+            uint before1 = mask << 1;
+            uint before2 = mask << 2;
+            uint before3 = mask << 3;
+            uint after1 = mask >> 1;
+            uint after2 = mask >> 2;
+            uint after3 = mask >> 3;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num2 |= 1u;
-                    num3 |= 3u;
-                    num4 |= 7u;
+                    before1 |= 1u;
+                    before2 |= 3u;
+                    before3 |= 7u;
                 }
             }
             else
             {
-                num2 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
-                num3 |= m_segments[segmentIndex - 1].m_bridgeMask >> 30;
-                num4 |= m_segments[segmentIndex - 1].m_bridgeMask >> 29;
+                before1 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
+                before2 |= m_segments[segmentIndex - 1].m_bridgeMask >> 30;
+                before3 |= m_segments[segmentIndex - 1].m_bridgeMask >> 29;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
-                    num5 |= 2147483648u;
-                    num6 |= 3221225472u;
-                    num7 |= 3758096384u;
+                    after1 |= 2147483648u;
+                    after2 |= 3221225472u;
+                    after3 |= 3758096384u;
                 }
             }
             else
             {
-                num5 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
-                num6 |= m_segments[segmentIndex + 1].m_bridgeMask << 30;
-                num7 |= m_segments[segmentIndex + 1].m_bridgeMask << 29;
+                after1 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
+                after2 |= m_segments[segmentIndex + 1].m_bridgeMask << 30;
+                after3 |= m_segments[segmentIndex + 1].m_bridgeMask << 29;
             }
             // Example: a run of bits 5 to 20 on a short segment keeps bits 8 to 17.
-            num &= (num2 & num3 & num4 & num5 & num6 & num7);
+            mask &= (before1 & before2 & before3 & after1 & after2 & after3);
         }
         else if (m_segments[segmentIndex].m_length < 131072)
         {
-            uint num8 = num << 1;
-            uint num9 = num << 2;
-            uint num10 = num >> 1;
-            uint num11 = num >> 2;
+            uint before1 = mask << 1;
+            uint before2 = mask << 2;
+            uint after1 = mask >> 1;
+            uint after2 = mask >> 2;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num8 |= 1u;
-                    num9 |= 3u;
+                    before1 |= 1u;
+                    before2 |= 3u;
                 }
             }
             else
             {
-                num8 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
-                num9 |= m_segments[segmentIndex - 1].m_bridgeMask >> 30;
+                before1 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
+                before2 |= m_segments[segmentIndex - 1].m_bridgeMask >> 30;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
-                    num10 |= 2147483648u;
-                    num11 |= 3221225472u;
+                    after1 |= 2147483648u;
+                    after2 |= 3221225472u;
                 }
             }
             else
             {
-                num10 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
-                num11 |= m_segments[segmentIndex + 1].m_bridgeMask << 30;
+                after1 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
+                after2 |= m_segments[segmentIndex + 1].m_bridgeMask << 30;
             }
-            num &= (num8 & num9 & num10 & num11);
+            mask &= (before1 & before2 & after1 & after2);
         }
         else
         {
-            uint num12 = num << 1;
-            uint num13 = num >> 1;
+            uint before1 = mask << 1;
+            uint after1 = mask >> 1;
             if (segmentIndex == 0)
             {
                 if (HasBridge(m_startJunction))
                 {
-                    num12 |= 1u;
+                    before1 |= 1u;
                 }
             }
             else
             {
-                num12 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
+                before1 |= m_segments[segmentIndex - 1].m_bridgeMask >> 31;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasBridge(m_endJunction))
                 {
-                    num13 |= 2147483648u;
+                    after1 |= 2147483648u;
                 }
             }
             else
             {
-                num13 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
+                after1 |= m_segments[segmentIndex + 1].m_bridgeMask << 31;
             }
-            num &= (num12 & num13);
+            mask &= (before1 & after1);
         }
-        return num;
+        return mask;
     }
 
     /// <summary>
@@ -3347,97 +3347,97 @@ public class RoadData : RoadBaseData
     /// </summary>
     public uint GetTunnelMask(int segmentIndex)
     {
-        uint num = m_segments[segmentIndex].m_tunnelMask;
+        uint mask = m_segments[segmentIndex].m_tunnelMask;
         if (m_segments[segmentIndex].m_length < 32768)
         {
-            num |= (num >> 1 | num << 1 | num >> 2 | num << 2 | num >> 3 | num << 3);
+            mask |= (mask >> 1 | mask << 1 | mask >> 2 | mask << 2 | mask >> 3 | mask << 3);
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num |= 7u;
+                    mask |= 7u;
                 }
             }
             else
             {
-                num |= (m_segments[segmentIndex - 1].m_tunnelMask >> 31 | m_segments[segmentIndex - 1].m_tunnelMask >> 30 | m_segments[segmentIndex - 1].m_tunnelMask >> 29);
+                mask |= (m_segments[segmentIndex - 1].m_tunnelMask >> 31 | m_segments[segmentIndex - 1].m_tunnelMask >> 30 | m_segments[segmentIndex - 1].m_tunnelMask >> 29);
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num |= 0xE0000000;
+                    mask |= 0xE0000000;
                 }
             }
             else
             {
-                num |= (m_segments[segmentIndex + 1].m_tunnelMask << 31 | m_segments[segmentIndex + 1].m_tunnelMask << 30 | m_segments[segmentIndex + 1].m_tunnelMask << 29);
+                mask |= (m_segments[segmentIndex + 1].m_tunnelMask << 31 | m_segments[segmentIndex + 1].m_tunnelMask << 30 | m_segments[segmentIndex + 1].m_tunnelMask << 29);
             }
         }
         else if (m_segments[segmentIndex].m_length < 65536)
         {
-            num |= (num >> 1 | num << 1 | num >> 2 | num << 2);
+            mask |= (mask >> 1 | mask << 1 | mask >> 2 | mask << 2);
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num |= 3u;
+                    mask |= 3u;
                 }
             }
             else
             {
-                num |= (m_segments[segmentIndex - 1].m_tunnelMask >> 31 | m_segments[segmentIndex - 1].m_tunnelMask >> 30);
+                mask |= (m_segments[segmentIndex - 1].m_tunnelMask >> 31 | m_segments[segmentIndex - 1].m_tunnelMask >> 30);
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num |= 0xC0000000;
+                    mask |= 0xC0000000;
                 }
             }
             else
             {
-                num |= (m_segments[segmentIndex + 1].m_tunnelMask << 31 | m_segments[segmentIndex + 1].m_tunnelMask << 30);
+                mask |= (m_segments[segmentIndex + 1].m_tunnelMask << 31 | m_segments[segmentIndex + 1].m_tunnelMask << 30);
             }
         }
         else if (m_segments[segmentIndex].m_length < 131072)
         {
-            num |= (num >> 1 | num << 1);
+            mask |= (mask >> 1 | mask << 1);
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num |= 1u;
+                    mask |= 1u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
+                mask |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num |= 2147483648u;
+                    mask |= 2147483648u;
                 }
             }
             else
             {
-                num |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
+                mask |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
             }
         }
         else
         {
             if (segmentIndex == 0 && HasTunnel(m_startJunction))
             {
-                num |= 1u;
+                mask |= 1u;
             }
             if (segmentIndex == m_segments.Length - 1 && HasTunnel(m_endJunction))
             {
-                num |= 2147483648u;
+                mask |= 2147483648u;
             }
         }
-        return num;
+        return mask;
     }
 
     /// <summary>
@@ -3446,110 +3446,110 @@ public class RoadData : RoadBaseData
     /// </summary>
     public uint GetTunnelMask2(int segmentIndex)
     {
-        uint num = m_segments[segmentIndex].m_tunnelMask;
+        uint mask = m_segments[segmentIndex].m_tunnelMask;
         if (m_segments[segmentIndex].m_length < 65536)
         {
-            uint num2 = num << 1;
-            uint num3 = num << 2;
-            uint num4 = num << 3;
-            uint num5 = num >> 1;
-            uint num6 = num >> 2;
-            uint num7 = num >> 3;
+            uint before1 = mask << 1;
+            uint before2 = mask << 2;
+            uint before3 = mask << 3;
+            uint after1 = mask >> 1;
+            uint after2 = mask >> 2;
+            uint after3 = mask >> 3;
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num2 |= 1u;
-                    num3 |= 3u;
-                    num4 |= 7u;
+                    before1 |= 1u;
+                    before2 |= 3u;
+                    before3 |= 7u;
                 }
             }
             else
             {
-                num2 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
-                num3 |= m_segments[segmentIndex - 1].m_tunnelMask >> 30;
-                num4 |= m_segments[segmentIndex - 1].m_tunnelMask >> 29;
+                before1 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
+                before2 |= m_segments[segmentIndex - 1].m_tunnelMask >> 30;
+                before3 |= m_segments[segmentIndex - 1].m_tunnelMask >> 29;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num5 |= 2147483648u;
-                    num6 |= 3221225472u;
-                    num7 |= 0xE0000000;
+                    after1 |= 2147483648u;
+                    after2 |= 3221225472u;
+                    after3 |= 0xE0000000;
                 }
             }
             else
             {
-                num5 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
-                num6 |= m_segments[segmentIndex + 1].m_tunnelMask << 30;
-                num7 |= m_segments[segmentIndex + 1].m_tunnelMask << 29;
+                after1 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
+                after2 |= m_segments[segmentIndex + 1].m_tunnelMask << 30;
+                after3 |= m_segments[segmentIndex + 1].m_tunnelMask << 29;
             }
-            num &= (num2 & num3 & num4 & num5 & num6 & num7);
+            mask &= (before1 & before2 & before3 & after1 & after2 & after3);
         }
         else if (m_segments[segmentIndex].m_length < 131072)
         {
-            uint num8 = num << 1;
-            uint num9 = num << 2;
-            uint num10 = num >> 1;
-            uint num11 = num >> 2;
+            uint before1 = mask << 1;
+            uint before2 = mask << 2;
+            uint after1 = mask >> 1;
+            uint after2 = mask >> 2;
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num8 |= 1u;
-                    num9 |= 3u;
+                    before1 |= 1u;
+                    before2 |= 3u;
                 }
             }
             else
             {
-                num8 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
-                num9 |= m_segments[segmentIndex - 1].m_tunnelMask >> 30;
+                before1 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
+                before2 |= m_segments[segmentIndex - 1].m_tunnelMask >> 30;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num10 |= 2147483648u;
-                    num11 |= 3221225472u;
+                    after1 |= 2147483648u;
+                    after2 |= 3221225472u;
                 }
             }
             else
             {
-                num10 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
-                num11 |= m_segments[segmentIndex + 1].m_tunnelMask << 30;
+                after1 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
+                after2 |= m_segments[segmentIndex + 1].m_tunnelMask << 30;
             }
-            num &= (num8 & num9 & num10 & num11);
+            mask &= (before1 & before2 & after1 & after2);
         }
         else
         {
-            uint num12 = num << 1;
-            uint num13 = num >> 1;
+            uint before1 = mask << 1;
+            uint after1 = mask >> 1;
             if (segmentIndex == 0)
             {
                 if (HasTunnel(m_startJunction))
                 {
-                    num12 |= 1u;
+                    before1 |= 1u;
                 }
             }
             else
             {
-                num12 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
+                before1 |= m_segments[segmentIndex - 1].m_tunnelMask >> 31;
             }
             if (segmentIndex == m_segments.Length - 1)
             {
                 if (HasTunnel(m_endJunction))
                 {
-                    num13 |= 2147483648u;
+                    after1 |= 2147483648u;
                 }
             }
             else
             {
-                num13 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
+                after1 |= m_segments[segmentIndex + 1].m_tunnelMask << 31;
             }
-            num &= (num12 & num13);
+            mask &= (before1 & after1);
         }
-        return num;
+        return mask;
     }
 
     public override void UpdateTerrain(bool removing)
