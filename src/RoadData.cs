@@ -4923,23 +4923,23 @@ public class RoadData : RoadBaseData
 
     private void AddDestination(RoadData road, JunctionData junction, int srcLane, int destLane, int flags)
     {
-        int num = -1;
-        int num2 = -1;
+        int parkingLane = -1;
+        int farParkingLane = -1;
         // Converts the target road's lane index from "nth exit lane" into its lane array index. If
         // the target has a parking lane on that side, the first exit also links to the parking
-        // lane (num). On a one-way road of three or more lanes, the far parking lane is linked too
-        // (num2).
+        // lane (parkingLane). On a one-way road of three or more lanes, the far parking lane is linked too
+        // (farParkingLane).
         if (road.m_startJunction == junction || (road.m_startJunction != null && road.m_startJunction == junction.m_originalJunction))
         {
             if (road.m_type.m_parkingLane && road.m_type.m_laneCountA >= 2)
             {
                 if (destLane == 0)
                 {
-                    num = 0;
+                    parkingLane = 0;
                 }
                 if (road.m_type.m_laneCountA >= 3 && road.m_type.m_laneCountB == 0 && destLane == road.m_type.m_laneCountA - 3)
                 {
-                    num2 = road.m_type.m_laneCountA - 1;
+                    farParkingLane = road.m_type.m_laneCountA - 1;
                 }
                 destLane++;
             }
@@ -4948,11 +4948,11 @@ public class RoadData : RoadBaseData
         {
             if (destLane == 0)
             {
-                num = road.m_type.m_laneCountA + road.m_type.m_laneCountB - 1;
+                parkingLane = road.m_type.m_laneCountA + road.m_type.m_laneCountB - 1;
             }
             if (road.m_type.m_laneCountB >= 3 && road.m_type.m_laneCountA == 0 && destLane == road.m_type.m_laneCountB - 3)
             {
-                num2 = 0;
+                farParkingLane = 0;
             }
             // Entering a B side means counting from its right edge. The -2 skips the parking lane
             // at the end of the block.
@@ -4970,21 +4970,21 @@ public class RoadData : RoadBaseData
         roadLaneDestination.CalculateData(this, srcLane);
         roadLaneDestination.m_next = m_lanes[srcLane].m_destinations;
         m_lanes[srcLane].m_destinations = roadLaneDestination;
-        if (num != -1)
+        if (parkingLane != -1)
         {
             roadLaneDestination = new RoadLaneDestination();
             roadLaneDestination.m_road = road;
-            roadLaneDestination.m_lane = num;
+            roadLaneDestination.m_lane = parkingLane;
             roadLaneDestination.m_types = flags;
             roadLaneDestination.CalculateData(this, srcLane);
             roadLaneDestination.m_next = m_lanes[srcLane].m_destinations;
             m_lanes[srcLane].m_destinations = roadLaneDestination;
         }
-        if (num2 != -1)
+        if (farParkingLane != -1)
         {
             roadLaneDestination = new RoadLaneDestination();
             roadLaneDestination.m_road = road;
-            roadLaneDestination.m_lane = num2;
+            roadLaneDestination.m_lane = farParkingLane;
             roadLaneDestination.m_types = flags;
             roadLaneDestination.CalculateData(this, srcLane);
             roadLaneDestination.m_next = m_lanes[srcLane].m_destinations;
@@ -5000,14 +5000,14 @@ public class RoadData : RoadBaseData
     public override bool OverlapQuad(FixedVector2D a, FixedVector2D b, FixedVector2D c, FixedVector2D d, int minY, int maxY, ref FixedBounds3D area, int ignoreMin, int ignoreMax, bool checkAll)
     {
         bool result = false;
-        FixedBounds3D fixedBounds3D;
-        fixedBounds3D.minX = Mathf.Min(Mathf.Min(a.x, b.x), Mathf.Min(c.x, d.x));
-        fixedBounds3D.minY = minY;
-        fixedBounds3D.minZ = Mathf.Min(Mathf.Min(a.z, b.z), Mathf.Min(c.z, d.z));
-        fixedBounds3D.maxX = Mathf.Max(Mathf.Max(a.x, b.x), Mathf.Max(c.x, d.x));
-        fixedBounds3D.maxY = maxY;
-        fixedBounds3D.maxZ = Mathf.Max(Mathf.Max(a.z, b.z), Mathf.Max(c.z, d.z));
-        if (!m_bounds.Overlap(fixedBounds3D))
+        FixedBounds3D quadBounds;
+        quadBounds.minX = Mathf.Min(Mathf.Min(a.x, b.x), Mathf.Min(c.x, d.x));
+        quadBounds.minY = minY;
+        quadBounds.minZ = Mathf.Min(Mathf.Min(a.z, b.z), Mathf.Min(c.z, d.z));
+        quadBounds.maxX = Mathf.Max(Mathf.Max(a.x, b.x), Mathf.Max(c.x, d.x));
+        quadBounds.maxY = maxY;
+        quadBounds.maxZ = Mathf.Max(Mathf.Max(a.z, b.z), Mathf.Max(c.z, d.z));
+        if (!m_bounds.Overlap(quadBounds))
         {
             return result;
         }
@@ -5015,38 +5015,38 @@ public class RoadData : RoadBaseData
         {
             for (int i = 0; i < m_segments.Length; i++)
             {
-                RoadSegmentData roadSegmentData = m_segments[i];
-                if ((i < ignoreMin || i > ignoreMax) && roadSegmentData.m_bounds.Overlap(fixedBounds3D))
+                RoadSegmentData segment = m_segments[i];
+                if ((i < ignoreMin || i > ignoreMax) && segment.m_bounds.Overlap(quadBounds))
                 {
-                    FixedVector3D fixedVector3D = roadSegmentData.m_v1;
+                    FixedVector3D prevPosition = segment.m_v1;
                     for (int j = 1; j <= 32; j++)
                     {
-                        FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                        FixedBounds3D fixedBounds3D2;
-                        fixedBounds3D2.minX = Mathf.Min(fixedVector3D.x, fixedVector3D2.x) - m_radius;
-                        fixedBounds3D2.minY = Mathf.Min(fixedVector3D.y, fixedVector3D2.y) - 2048;
-                        fixedBounds3D2.minZ = Mathf.Min(fixedVector3D.z, fixedVector3D2.z) - m_radius;
-                        fixedBounds3D2.maxX = Mathf.Max(fixedVector3D.x, fixedVector3D2.x) + m_radius;
-                        fixedBounds3D2.maxY = Mathf.Max(fixedVector3D.y, fixedVector3D2.y) + 5120;
-                        fixedBounds3D2.maxZ = Mathf.Max(fixedVector3D.z, fixedVector3D2.z) + m_radius;
-                        if (fixedBounds3D2.Overlap(fixedBounds3D))
+                        FixedVector3D position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                        FixedBounds3D stepBounds;
+                        stepBounds.minX = Mathf.Min(prevPosition.x, position.x) - m_radius;
+                        stepBounds.minY = Mathf.Min(prevPosition.y, position.y) - 2048;
+                        stepBounds.minZ = Mathf.Min(prevPosition.z, position.z) - m_radius;
+                        stepBounds.maxX = Mathf.Max(prevPosition.x, position.x) + m_radius;
+                        stepBounds.maxY = Mathf.Max(prevPosition.y, position.y) + 5120;
+                        stepBounds.maxZ = Mathf.Max(prevPosition.z, position.z) + m_radius;
+                        if (stepBounds.Overlap(quadBounds))
                         {
-                            FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j - 1 << 10);
-                            FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                            FixedMath.Normalize2D(ref fixedVector2D, m_radius);
-                            fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                            FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                            FixedMath.Normalize2D(ref fixedVector2D2, m_radius);
-                            FixedVector2D v3 = new FixedVector2D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.z + fixedVector2D.x);
-                            FixedVector2D v4 = new FixedVector2D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.z + fixedVector2D2.x);
-                            FixedVector2D v5 = new FixedVector2D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.z - fixedVector2D2.x);
-                            FixedVector2D v6 = new FixedVector2D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.z - fixedVector2D.x);
-                            if (FixedMath.QuadOverlap2D(v3, v4, v5, v6, a, b, c, d))
+                            FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j - 1 << 10);
+                            FixedVector2D startDirection = new FixedVector2D(tangent.x, tangent.z);
+                            FixedMath.Normalize2D(ref startDirection, m_radius);
+                            tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                            FixedVector2D endDirection = new FixedVector2D(tangent.x, tangent.z);
+                            FixedMath.Normalize2D(ref endDirection, m_radius);
+                            FixedVector2D corner1 = new FixedVector2D(prevPosition.x - startDirection.z, prevPosition.z + startDirection.x);
+                            FixedVector2D corner2 = new FixedVector2D(position.x - endDirection.z, position.z + endDirection.x);
+                            FixedVector2D corner3 = new FixedVector2D(position.x + endDirection.z, position.z - endDirection.x);
+                            FixedVector2D corner4 = new FixedVector2D(prevPosition.x + startDirection.z, prevPosition.z - startDirection.x);
+                            if (FixedMath.QuadOverlap2D(corner1, corner2, corner3, corner4, a, b, c, d))
                             {
-                                area.AddPoint(a.x, fixedVector3D.y + fixedVector3D2.y >> 1, a.z);
-                                area.AddPoint(b.x, fixedVector3D.y + fixedVector3D2.y >> 1, b.z);
-                                area.AddPoint(c.x, fixedVector3D.y + fixedVector3D2.y >> 1, c.z);
-                                area.AddPoint(d.x, fixedVector3D.y + fixedVector3D2.y >> 1, d.z);
+                                area.AddPoint(a.x, prevPosition.y + position.y >> 1, a.z);
+                                area.AddPoint(b.x, prevPosition.y + position.y >> 1, b.z);
+                                area.AddPoint(c.x, prevPosition.y + position.y >> 1, c.z);
+                                area.AddPoint(d.x, prevPosition.y + position.y >> 1, d.z);
                                 if (!checkAll)
                                 {
                                     return true;
@@ -5054,7 +5054,7 @@ public class RoadData : RoadBaseData
                                 result = true;
                             }
                         }
-                        fixedVector3D = fixedVector3D2;
+                        prevPosition = position;
                     }
                 }
             }
@@ -5092,35 +5092,35 @@ public class RoadData : RoadBaseData
                 }
                 // When testing a road against itself, its own neighbouring segments are excluded.
                 // Otherwise 0 and -1 make the ignore range empty.
-                int num = (o == this) ? (i - 1) : 0;
-                int num2 = (o == this) ? (i + 1) : -1;
-                RoadSegmentData roadSegmentData = m_segments[i];
-                if (roadSegmentData.m_bounds.Overlap(o.m_bounds))
+                int ignoreMin = (o == this) ? (i - 1) : 0;
+                int ignoreMax = (o == this) ? (i + 1) : -1;
+                RoadSegmentData segment = m_segments[i];
+                if (segment.m_bounds.Overlap(o.m_bounds))
                 {
-                    FixedVector3D fixedVector3D = roadSegmentData.m_v1;
+                    FixedVector3D prevPosition = segment.m_v1;
                     for (int j = 1; j <= 32; j++)
                     {
-                        FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                        FixedBounds3D fixedBounds3D;
-                        fixedBounds3D.minX = Mathf.Min(fixedVector3D.x, fixedVector3D2.x) - m_radius;
-                        fixedBounds3D.minY = Mathf.Min(fixedVector3D.y, fixedVector3D2.y) - 2048;
-                        fixedBounds3D.minZ = Mathf.Min(fixedVector3D.z, fixedVector3D2.z) - m_radius;
-                        fixedBounds3D.maxX = Mathf.Max(fixedVector3D.x, fixedVector3D2.x) + m_radius;
-                        fixedBounds3D.maxY = Mathf.Max(fixedVector3D.y, fixedVector3D2.y) + 5120;
-                        fixedBounds3D.maxZ = Mathf.Max(fixedVector3D.z, fixedVector3D2.z) + m_radius;
-                        if (fixedBounds3D.Overlap(o.m_bounds))
+                        FixedVector3D position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                        FixedBounds3D stepBounds;
+                        stepBounds.minX = Mathf.Min(prevPosition.x, position.x) - m_radius;
+                        stepBounds.minY = Mathf.Min(prevPosition.y, position.y) - 2048;
+                        stepBounds.minZ = Mathf.Min(prevPosition.z, position.z) - m_radius;
+                        stepBounds.maxX = Mathf.Max(prevPosition.x, position.x) + m_radius;
+                        stepBounds.maxY = Mathf.Max(prevPosition.y, position.y) + 5120;
+                        stepBounds.maxZ = Mathf.Max(prevPosition.z, position.z) + m_radius;
+                        if (stepBounds.Overlap(o.m_bounds))
                         {
-                            FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j - 1 << 10);
-                            FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                            FixedMath.Normalize2D(ref fixedVector2D, m_radius);
-                            fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                            FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                            FixedMath.Normalize2D(ref fixedVector2D2, m_radius);
-                            FixedVector2D v = new FixedVector2D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.z + fixedVector2D.x);
-                            FixedVector2D v2 = new FixedVector2D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.z + fixedVector2D2.x);
-                            FixedVector2D v3 = new FixedVector2D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.z - fixedVector2D2.x);
-                            FixedVector2D v4 = new FixedVector2D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.z - fixedVector2D.x);
-                            if (o.OverlapQuad(v, v2, v3, v4, fixedBounds3D.minY, fixedBounds3D.maxY, ref area, num, num2, checkAll))
+                            FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j - 1 << 10);
+                            FixedVector2D startDirection = new FixedVector2D(tangent.x, tangent.z);
+                            FixedMath.Normalize2D(ref startDirection, m_radius);
+                            tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                            FixedVector2D endDirection = new FixedVector2D(tangent.x, tangent.z);
+                            FixedMath.Normalize2D(ref endDirection, m_radius);
+                            FixedVector2D corner1 = new FixedVector2D(prevPosition.x - startDirection.z, prevPosition.z + startDirection.x);
+                            FixedVector2D corner2 = new FixedVector2D(position.x - endDirection.z, position.z + endDirection.x);
+                            FixedVector2D corner3 = new FixedVector2D(position.x + endDirection.z, position.z - endDirection.x);
+                            FixedVector2D corner4 = new FixedVector2D(prevPosition.x + startDirection.z, prevPosition.z - startDirection.x);
+                            if (o.OverlapQuad(corner1, corner2, corner3, corner4, stepBounds.minY, stepBounds.maxY, ref area, ignoreMin, ignoreMax, checkAll))
                             {
                                 if (!checkAll)
                                 {
@@ -5129,7 +5129,7 @@ public class RoadData : RoadBaseData
                                 result = true;
                             }
                         }
-                        fixedVector3D = fixedVector3D2;
+                        prevPosition = position;
                     }
                 }
             }
@@ -5144,64 +5144,64 @@ public class RoadData : RoadBaseData
         {
             for (int i = 0; i < m_segments.Length; i++)
             {
-                RoadSegmentData roadSegmentData = m_segments[i];
-                bool flag = false;
+                RoadSegmentData segment = m_segments[i];
+                bool boundsHit = false;
                 // A cheap test of the segment bound box faces comes first; the 32-step quad test
                 // runs only on a hit.
-                Vector3 vector = new FixedVector3D(roadSegmentData.m_bounds.minX, roadSegmentData.m_bounds.minY, roadSegmentData.m_bounds.minZ);
-                Vector3 vector2 = new FixedVector3D(roadSegmentData.m_bounds.maxX, roadSegmentData.m_bounds.minY, roadSegmentData.m_bounds.maxZ);
-                Vector3 vector3 = new Vector3(FixedMath.FixedToFloat(roadSegmentData.m_bounds.maxX - roadSegmentData.m_bounds.minX), 0, 0);
-                Vector3 vector4 = new Vector3(0, FixedMath.FixedToFloat(roadSegmentData.m_bounds.maxY - roadSegmentData.m_bounds.minY), 0);
-                Vector3 vector5 = new Vector3(0, 0, FixedMath.FixedToFloat(roadSegmentData.m_bounds.maxZ - roadSegmentData.m_bounds.minZ));
-                if (COMath.LineRectIntersect3D(vector3, vector4, origin - vector, direction) >= 0)
+                Vector3 nearCorner = new FixedVector3D(segment.m_bounds.minX, segment.m_bounds.minY, segment.m_bounds.minZ);
+                Vector3 farCorner = new FixedVector3D(segment.m_bounds.maxX, segment.m_bounds.minY, segment.m_bounds.maxZ);
+                Vector3 sizeX = new Vector3(FixedMath.FixedToFloat(segment.m_bounds.maxX - segment.m_bounds.minX), 0, 0);
+                Vector3 sizeY = new Vector3(0, FixedMath.FixedToFloat(segment.m_bounds.maxY - segment.m_bounds.minY), 0);
+                Vector3 sizeZ = new Vector3(0, 0, FixedMath.FixedToFloat(segment.m_bounds.maxZ - segment.m_bounds.minZ));
+                if (COMath.LineRectIntersect3D(sizeX, sizeY, origin - nearCorner, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                else if (COMath.LineRectIntersect3D(vector5, vector4, origin - vector, direction) >= 0)
+                else if (COMath.LineRectIntersect3D(sizeZ, sizeY, origin - nearCorner, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                else if (COMath.LineRectIntersect3D(-vector3, vector4, origin - vector2, direction) >= 0)
+                else if (COMath.LineRectIntersect3D(-sizeX, sizeY, origin - farCorner, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                else if (COMath.LineRectIntersect3D(-vector5, vector4, origin - vector2, direction) >= 0)
+                else if (COMath.LineRectIntersect3D(-sizeZ, sizeY, origin - farCorner, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                else if (COMath.LineRectIntersect3D(vector3, vector5, origin - vector, direction) >= 0)
+                else if (COMath.LineRectIntersect3D(sizeX, sizeZ, origin - nearCorner, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                else if (COMath.LineRectIntersect3D(vector3, vector5, origin - vector - vector4, direction) >= 0)
+                else if (COMath.LineRectIntersect3D(sizeX, sizeZ, origin - nearCorner - sizeY, direction) >= 0)
                 {
-                    flag = true;
+                    boundsHit = true;
                 }
-                if (flag)
+                if (boundsHit)
                 {
-                    FixedVector3D fixedVector3D = roadSegmentData.m_v1;
+                    FixedVector3D prevPosition = segment.m_v1;
                     for (int j = 1; j <= 32; j++)
                     {
-                        FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                        FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j - 1 << 10);
-                        FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                        FixedMath.Normalize2D(ref fixedVector2D, m_radius);
-                        fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                        FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                        FixedMath.Normalize2D(ref fixedVector2D2, m_radius);
-                        Vector3 a = new FixedVector3D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.y, fixedVector3D.z + fixedVector2D.x);
-                        Vector3 a2 = new FixedVector3D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.y, fixedVector3D2.z + fixedVector2D2.x);
-                        Vector3 a3 = new FixedVector3D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.y, fixedVector3D2.z - fixedVector2D2.x);
-                        Vector3 a4 = new FixedVector3D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.y, fixedVector3D.z - fixedVector2D.x);
-                        float num = COMath.LineQuadIntersect3D(a2 - a, a4 - a, a3 - a, origin - a, direction);
+                        FixedVector3D position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                        FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j - 1 << 10);
+                        FixedVector2D startDirection = new FixedVector2D(tangent.x, tangent.z);
+                        FixedMath.Normalize2D(ref startDirection, m_radius);
+                        tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                        FixedVector2D endDirection = new FixedVector2D(tangent.x, tangent.z);
+                        FixedMath.Normalize2D(ref endDirection, m_radius);
+                        Vector3 corner1 = new FixedVector3D(prevPosition.x - startDirection.z, prevPosition.y, prevPosition.z + startDirection.x);
+                        Vector3 corner2 = new FixedVector3D(position.x - endDirection.z, position.y, position.z + endDirection.x);
+                        Vector3 corner3 = new FixedVector3D(position.x + endDirection.z, position.y, position.z - endDirection.x);
+                        Vector3 corner4 = new FixedVector3D(prevPosition.x + startDirection.z, prevPosition.y, prevPosition.z - startDirection.x);
+                        float distance = COMath.LineQuadIntersect3D(corner2 - corner1, corner4 - corner1, corner3 - corner1, origin - corner1, direction);
                         // Keeps the nearest hit across all segments; closest comes in as the
                         // current best.
-                        if (num >= 0 && num < closest)
+                        if (distance >= 0 && distance < closest)
                         {
-                            closest = num;
+                            closest = distance;
                             result = true;
                         }
-                        fixedVector3D = fixedVector3D2;
+                        prevPosition = position;
                     }
                 }
             }
@@ -5225,23 +5225,23 @@ public class RoadData : RoadBaseData
         {
             for (int i = 0; i < m_segments.Length; i++)
             {
-                RoadSegmentData roadSegmentData = m_segments[i];
-                FixedVector3D fixedVector3D = roadSegmentData.m_v1;
+                RoadSegmentData segment = m_segments[i];
+                FixedVector3D prevPosition = segment.m_v1;
                 for (int j = 1; j <= 32; j++)
                 {
-                    FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                    FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j - 1 << 10);
-                    FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                    FixedMath.Normalize2D(ref fixedVector2D, m_radius);
-                    fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, j << 10);
-                    FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                    FixedMath.Normalize2D(ref fixedVector2D2, m_radius);
-                    FixedVector2D a = new FixedVector2D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.z + fixedVector2D.x);
-                    FixedVector2D b = new FixedVector2D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.z + fixedVector2D2.x);
-                    FixedVector2D c = new FixedVector2D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.z - fixedVector2D2.x);
-                    FixedVector2D d = new FixedVector2D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.z - fixedVector2D.x);
+                    FixedVector3D position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                    FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j - 1 << 10);
+                    FixedVector2D startDirection = new FixedVector2D(tangent.x, tangent.z);
+                    FixedMath.Normalize2D(ref startDirection, m_radius);
+                    tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, j << 10);
+                    FixedVector2D endDirection = new FixedVector2D(tangent.x, tangent.z);
+                    FixedMath.Normalize2D(ref endDirection, m_radius);
+                    FixedVector2D a = new FixedVector2D(prevPosition.x - startDirection.z, prevPosition.z + startDirection.x);
+                    FixedVector2D b = new FixedVector2D(position.x - endDirection.z, position.z + endDirection.x);
+                    FixedVector2D c = new FixedVector2D(position.x + endDirection.z, position.z - endDirection.x);
+                    FixedVector2D d = new FixedVector2D(prevPosition.x + startDirection.z, prevPosition.z - startDirection.x);
                     minimap.UpdateQuad(0, col, a, b, c, d);
-                    fixedVector3D = fixedVector3D2;
+                    prevPosition = position;
                 }
             }
         }
@@ -5255,16 +5255,16 @@ public class RoadData : RoadBaseData
             case DataManager.DataviewState.TrafficDensity:
                 if (group2 == RoadType.Type.AnyRoadType || m_typeInfo.m_type.m_type == group2)
                 {
-                    int num;
-                    int num2;
-                    m_trafficDensity.GetData(out num, out num2, time);
-                    if (num2 != 0)
+                    int density;
+                    int densityDivider;
+                    m_trafficDensity.GetData(out density, out densityDivider, time);
+                    if (densityDivider != 0)
                     {
                         // Traffic ratio scaled to 512: red rises and green falls. Example: a ratio
                         // of a quarter gives 128, so red 128 and green 255.
-                        num = (int)(((long)num << 9) / num2);
+                        density = (int)(((long)density << 9) / densityDivider);
                     }
-                    color = new Color32((byte)Mathf.Clamp(num, 0, 255), (byte)Mathf.Clamp(512 - num, 0, 255), 0, 32);
+                    color = new Color32((byte)Mathf.Clamp(density, 0, 255), (byte)Mathf.Clamp(512 - density, 0, 255), 0, 32);
                 }
                 break;
         }
@@ -5300,17 +5300,17 @@ public class RoadData : RoadBaseData
             {
                 // Parameters below 255 pick a track lane to highlight; above 255 they pick a
                 // trolley lane after subtracting 256. -1 disables lane highlighting.
-                float num = parameter < 255f ? parameter : -1f;
-                float num2 = parameter > 255f ? (parameter - 256f) : -1f;
+                float trackLane = parameter < 255f ? parameter : -1f;
+                float trolleyLane = parameter > 255f ? (parameter - 256f) : -1f;
                 if (road.m_trackObject != null)
                 {
                     road.m_trackObject.m_trackMaterial.SetColor("_EmissiveColor", color);
-                    road.m_trackObject.m_trackMaterial.SetFloat("_LaneIndex", num);
+                    road.m_trackObject.m_trackMaterial.SetFloat("_LaneIndex", trackLane);
                 }
                 if (road.m_trolleyObject != null)
                 {
                     road.m_trolleyObject.m_trolleyMaterial.SetColor("_EmissiveColor", color);
-                    road.m_trolleyObject.m_trolleyMaterial.SetFloat("_LaneIndex", num2);
+                    road.m_trolleyObject.m_trolleyMaterial.SetFloat("_LaneIndex", trolleyLane);
                 }
             }
             else
@@ -5344,7 +5344,7 @@ public class RoadData : RoadBaseData
         // Particles run along both road edges, inset 2048 but never closer than 2048 to the
         // centre. The count per step grows with length and density, and stops at the array
         // capacity.
-        int dividend = Mathf.Max(m_radius - 2048, 2048);
+        int edgeOffset = Mathf.Max(m_radius - 2048, 2048);
         int num = 20;
         if (m_length > 921600)
         {
@@ -5360,48 +5360,48 @@ public class RoadData : RoadBaseData
         }
         if (m_segments != null)
         {
-            for (int num2 = m_segments.Length - 1; num2 >= 0; num2--)
+            for (int segmentIndex = m_segments.Length - 1; segmentIndex >= 0; segmentIndex--)
             {
-                RoadSegmentData roadSegmentData = m_segments[num2];
-                FixedVector3D fixedVector3D = roadSegmentData.m_v1;
+                RoadSegmentData segment = m_segments[segmentIndex];
+                FixedVector3D prevPosition = segment.m_v1;
                 for (int i = 1; i <= 32; i++)
                 {
-                    FixedVector3D fixedVector3D2 = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, i << 10);
-                    FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, i - 1 << 10);
-                    FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                    FixedMath.Normalize2D(ref fixedVector2D, dividend);
-                    fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, i << 10);
-                    FixedVector2D fixedVector2D2 = new FixedVector2D(fixedVector3D3.x, fixedVector3D3.z);
-                    FixedMath.Normalize2D(ref fixedVector2D2, dividend);
-                    FixedVector3D fixedVector3D4 = new FixedVector3D(fixedVector3D.x - fixedVector2D.z, fixedVector3D.y, fixedVector3D.z + fixedVector2D.x);
-                    FixedVector3D fixedVector3D5 = new FixedVector3D(fixedVector3D2.x - fixedVector2D2.z, fixedVector3D2.y, fixedVector3D2.z + fixedVector2D2.x);
-                    int num3 = FixedMath.VectorLength3D(fixedVector3D5 - fixedVector3D4);
-                    int num4 = Mathf.Min((num3 * density >> 20) + 1, positions.Length - count);
-                    if (num4 != 0)
+                    FixedVector3D position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, i << 10);
+                    FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, i - 1 << 10);
+                    FixedVector2D startDirection = new FixedVector2D(tangent.x, tangent.z);
+                    FixedMath.Normalize2D(ref startDirection, edgeOffset);
+                    tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, i << 10);
+                    FixedVector2D endDirection = new FixedVector2D(tangent.x, tangent.z);
+                    FixedMath.Normalize2D(ref endDirection, edgeOffset);
+                    FixedVector3D edgeStart = new FixedVector3D(prevPosition.x - startDirection.z, prevPosition.y, prevPosition.z + startDirection.x);
+                    FixedVector3D edgeEnd = new FixedVector3D(position.x - endDirection.z, position.y, position.z + endDirection.x);
+                    int edgeLength = FixedMath.VectorLength3D(edgeEnd - edgeStart);
+                    int particleCount = Mathf.Min((edgeLength * density >> 20) + 1, positions.Length - count);
+                    if (particleCount != 0)
                     {
-                        Vector3 vector = fixedVector3D4;
-                        Vector3 v = new Vector3(FixedMath.FixedToFloat(fixedVector3D5.x - fixedVector3D4.x) / num4, FixedMath.FixedToFloat(fixedVector3D5.y - fixedVector3D4.y) / num4, FixedMath.FixedToFloat(fixedVector3D5.z - fixedVector3D4.z) / num4);
-                        for (int j = 0; j < num4; j++)
+                        Vector3 particlePosition = edgeStart;
+                        Vector3 particleStep = new Vector3(FixedMath.FixedToFloat(edgeEnd.x - edgeStart.x) / particleCount, FixedMath.FixedToFloat(edgeEnd.y - edgeStart.y) / particleCount, FixedMath.FixedToFloat(edgeEnd.z - edgeStart.z) / particleCount);
+                        for (int j = 0; j < particleCount; j++)
                         {
-                            positions[count++] = vector;
-                            vector += v;
+                            positions[count++] = particlePosition;
+                            particlePosition += particleStep;
                         }
                     }
-                    fixedVector3D4 = new FixedVector3D(fixedVector3D.x + fixedVector2D.z, fixedVector3D.y, fixedVector3D.z - fixedVector2D.x);
-                    fixedVector3D5 = new FixedVector3D(fixedVector3D2.x + fixedVector2D2.z, fixedVector3D2.y, fixedVector3D2.z - fixedVector2D2.x);
-                    num3 = FixedMath.VectorLength3D(fixedVector3D5 - fixedVector3D4);
-                    num4 = Mathf.Min((num3 * density >> 20) + 1, positions.Length - count);
-                    if (num4 != 0)
+                    edgeStart = new FixedVector3D(prevPosition.x + startDirection.z, prevPosition.y, prevPosition.z - startDirection.x);
+                    edgeEnd = new FixedVector3D(position.x + endDirection.z, position.y, position.z - endDirection.x);
+                    edgeLength = FixedMath.VectorLength3D(edgeEnd - edgeStart);
+                    particleCount = Mathf.Min((edgeLength * density >> 20) + 1, positions.Length - count);
+                    if (particleCount != 0)
                     {
-                        Vector3 vector2 = fixedVector3D4;
-                        Vector3 v2 = new Vector3(FixedMath.FixedToFloat(fixedVector3D5.x - fixedVector3D4.x) / num4, FixedMath.FixedToFloat(fixedVector3D5.y - fixedVector3D4.y) / num4, FixedMath.FixedToFloat(fixedVector3D5.z - fixedVector3D4.z) / num4);
-                        for (int k = 0; k < num4; k++)
+                        Vector3 particlePosition = edgeStart;
+                        Vector3 particleStep = new Vector3(FixedMath.FixedToFloat(edgeEnd.x - edgeStart.x) / particleCount, FixedMath.FixedToFloat(edgeEnd.y - edgeStart.y) / particleCount, FixedMath.FixedToFloat(edgeEnd.z - edgeStart.z) / particleCount);
+                        for (int k = 0; k < particleCount; k++)
                         {
-                            positions[count++] = vector2;
-                            vector2 += v2;
+                            positions[count++] = particlePosition;
+                            particlePosition += particleStep;
                         }
                     }
-                    fixedVector3D = fixedVector3D2;
+                    prevPosition = position;
                 }
             }
         }
