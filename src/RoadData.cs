@@ -1589,94 +1589,94 @@ public class RoadData : RoadBaseData
                 // Evenly spaced lights. Example: length 20480 and light distance 8192 give 3
                 // lights. The spacing is (20480 - 3072) / 2 = 8704, and the first light sits at
                 // (20480 - 17408) / 2 = 1536, so the run is centred.
-                int num = 1 + m_length / m_typeInfo.m_lightDistance;
-                int num2 = (m_length - 3072) / Mathf.Max(1, num - 1);
-                int num3 = m_length - (num - 1) * num2 >> 1;
-                int k = 0;
-                int num4 = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 1024) : (roadWidth / 2 + 1024);
-                int num5 = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 1024) : (roadWidth / 2 - 204);
+                int lightCount = 1 + m_length / m_typeInfo.m_lightDistance;
+                int spacing = (m_length - 3072) / Mathf.Max(1, lightCount - 1);
+                int distance = m_length - (lightCount - 1) * spacing >> 1;
+                int segmentIndex = 0;
+                int sideDistance = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 1024) : (roadWidth / 2 + 1024);
+                int bridgeSideDistance = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 1024) : (roadWidth / 2 - 204);
                 // Two light rows, one per side, unless there is a central divider or the road is
                 // narrower than the light distance. With trolleys, the wire poles fill the other
                 // side or both sides of a divider.
-                int num6 = (lightDivider || roadWidth < m_typeInfo.m_lightDistance) ? 1 : 2;
-                int num7 = num6;
+                int lightRows = (lightDivider || roadWidth < m_typeInfo.m_lightDistance) ? 1 : 2;
+                int propRows = lightRows;
                 if (trolleys)
                 {
-                    num7 = (lightDivider ? 3 : 2);
+                    propRows = (lightDivider ? 3 : 2);
                 }
                 child = m_children;
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < lightCount; i++)
                 {
-                    RoadSegmentData roadSegmentData = m_segments[k];
-                    if (roadSegmentData.m_length == 0)
+                    RoadSegmentData segment = m_segments[segmentIndex];
+                    if (segment.m_length == 0)
                     {
                         break;
                     }
                     // Converts the running distance into a segment index and an offset inside it.
                     // If the last segment is overshot, the distance is clamped to its end, so the
                     // remaining props stack there.
-                    while (num3 > roadSegmentData.m_length)
+                    while (distance > segment.m_length)
                     {
-                        if (k < m_segments.Length - 1)
+                        if (segmentIndex < m_segments.Length - 1)
                         {
-                            num3 -= roadSegmentData.m_length;
-                            k++;
-                            roadSegmentData = m_segments[k];
-                            if (roadSegmentData.m_length == 0)
+                            distance -= segment.m_length;
+                            segmentIndex++;
+                            segment = m_segments[segmentIndex];
+                            if (segment.m_length == 0)
                             {
                                 break;
                             }
                         }
                         else
                         {
-                            num3 = roadSegmentData.m_length;
+                            distance = segment.m_length;
                         }
                     }
-                    if (num3 > roadSegmentData.m_length)
+                    if (distance > segment.m_length)
                     {
                         break;
                     }
                     // Bezier parameter 0..32768 for the distance within the segment. >> 10 gives
                     // the 0..31 bit of the bridge and tunnel masks. Example: halfway along gives
                     // 16384 and bit 16.
-                    long num8 = (long)num3 * 32768L / roadSegmentData.m_length;
-                    bool flag = ((int)GetBridgeMask(k) & (1 << (int)(num8 >> 10))) != 0;
-                    bool flag2 = ((int)GetTunnelMask2(k) & (1 << (int)(num8 >> 10))) != 0;
-                    bool flag3 = ((int)GetTunnelMask(k) & (1 << (int)(num8 >> 10))) != 0;
-                    FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num8);
+                    long bezierPos = (long)distance * 32768L / segment.m_length;
+                    bool onBridge = ((int)GetBridgeMask(segmentIndex) & (1 << (int)(bezierPos >> 10))) != 0;
+                    bool insideTunnel = ((int)GetTunnelMask2(segmentIndex) & (1 << (int)(bezierPos >> 10))) != 0;
+                    bool nearTunnel = ((int)GetTunnelMask(segmentIndex) & (1 << (int)(bezierPos >> 10))) != 0;
+                    FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
                     // Left normal of the tangent, scaled to the side offset. On bridges the
-                    // narrower num5 is used so props stay on the deck.
-                    FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D.z, -fixedVector3D.x);
-                    FixedMath.Normalize2D(ref fixedVector2D, flag ? num5 : num4);
+                    // narrower bridgeSideDistance is used so props stay on the deck.
+                    FixedVector2D sideOffset = new FixedVector2D(tangent.z, -tangent.x);
+                    FixedMath.Normalize2D(ref sideOffset, onBridge ? bridgeSideDistance : sideDistance);
                     // Prop heading in the 16-bit angle space used by m_angle. Props on the
                     // opposite side add 32768, half of 65536, to face the other way.
-                    int num9 = 16384 + FixedMath.Atan2(fixedVector2D);
-                    if ((flag2 && tunnelLight != null) || (!flag3 && streetLight != null) || (!flag2 && trolleys && wirePole != null))
+                    int angle = 16384 + FixedMath.Atan2(sideOffset);
+                    if ((insideTunnel && tunnelLight != null) || (!nearTunnel && streetLight != null) || (!insideTunnel && trolleys && wirePole != null))
                     {
-                        for (int j = 0; j < num7; j++)
+                        for (int j = 0; j < propRows; j++)
                         {
                             PropObject propObject;
-                            if (lightDivider && j == num7 / 2)
+                            if (lightDivider && j == propRows / 2)
                             {
-                                PropObject propObject2 = flag2 ? tunnelLight : streetLight;
-                                if (propObject2 == null && trolleys)
+                                PropObject baseProp = insideTunnel ? tunnelLight : streetLight;
+                                if (baseProp == null && trolleys)
                                 {
-                                    propObject2 = wirePole;
+                                    baseProp = wirePole;
                                 }
-                                propObject = (PropObject)propObject2.GetVariation(ref seed);
+                                propObject = (PropObject)baseProp.GetVariation(ref seed);
                             }
-                            else if (!lightDivider && j < num6)
+                            else if (!lightDivider && j < lightRows)
                             {
-                                PropObject propObject2 = flag2 ? tunnelLight : streetLight;
-                                if (propObject2 == null && trolleys)
+                                PropObject baseProp = insideTunnel ? tunnelLight : streetLight;
+                                if (baseProp == null && trolleys)
                                 {
-                                    propObject2 = wirePole;
+                                    baseProp = wirePole;
                                 }
-                                propObject = (PropObject)propObject2.GetVariation(ref seed);
+                                propObject = (PropObject)baseProp.GetVariation(ref seed);
                             }
                             else
                             {
-                                if (flag2)
+                                if (insideTunnel)
                                 {
                                     continue;
                                 }
@@ -1709,46 +1709,46 @@ public class RoadData : RoadBaseData
                             }
                             // Stores segment index << 5 | mask bit. OverlapObject reads >> 5 from
                             // this to skip collisions with the owning segment's neighbours.
-                            propData.m_generated = (k << 5 | (int)(num8 >> 10));
+                            propData.m_generated = (segmentIndex << 5 | (int)(bezierPos >> 10));
                             propData.m_disabled = false;
                             propData.m_visible = true;
-                            propData.m_position = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num8);
-                            if (flag2 && num6 == 2)
+                            propData.m_position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                            if (insideTunnel && lightRows == 2)
                             {
                                 if (j == 0)
                                 {
-                                    propData.m_position.x += fixedVector2D.x >> 1;
-                                    propData.m_position.z += fixedVector2D.z >> 1;
+                                    propData.m_position.x += sideOffset.x >> 1;
+                                    propData.m_position.z += sideOffset.z >> 1;
                                 }
                                 else
                                 {
-                                    propData.m_position.x -= fixedVector2D.x >> 1;
-                                    propData.m_position.z -= fixedVector2D.z >> 1;
+                                    propData.m_position.x -= sideOffset.x >> 1;
+                                    propData.m_position.z -= sideOffset.z >> 1;
                                 }
-                                propData.m_angle = (num9 & 0xffff);
+                                propData.m_angle = (angle & 0xffff);
                             }
-                            else if (flag2 || (lightDivider && j == num7 / 2))
+                            else if (insideTunnel || (lightDivider && j == propRows / 2))
                             {
-                                propData.m_angle = (num9 & 0xffff);
+                                propData.m_angle = (angle & 0xffff);
                             }
                             else if (j == 0)
                             {
-                                propData.m_position.x += fixedVector2D.x;
-                                propData.m_position.z += fixedVector2D.z;
-                                propData.m_angle = (num9 & 0xffff);
+                                propData.m_position.x += sideOffset.x;
+                                propData.m_position.z += sideOffset.z;
+                                propData.m_angle = (angle & 0xffff);
                             }
                             else
                             {
-                                propData.m_position.x -= fixedVector2D.x;
-                                propData.m_position.z -= fixedVector2D.z;
-                                propData.m_angle = (num9 + 32768 & 0xffff);
+                                propData.m_position.x -= sideOffset.x;
+                                propData.m_position.z -= sideOffset.z;
+                                propData.m_angle = (angle + 32768 & 0xffff);
                             }
-                            if (flag2)
+                            if (insideTunnel)
                             {
                                 // Tunnel lights are raised by 4403 to hang from the tunnel roof.
                                 propData.m_position.y += 4403;
                             }
-                            else if (!lightDivider || j != num7 / 2)
+                            else if (!lightDivider || j != propRows / 2)
                             {
                                 if (!m_type.m_shoulder)
                                 {
@@ -1757,8 +1757,8 @@ public class RoadData : RoadBaseData
                             }
                             // Shoulder-road lights off a bridge are the only ones not locked to
                             // the parent, letting them follow the terrain.
-                            propData.m_lockedToParent = (flag2 || (lightDivider && j == num7 / 2) || (m_type.m_shoulder == false) || flag);
-                            propData.m_activeState = (flag2 ? 2 : 1);
+                            propData.m_lockedToParent = (insideTunnel || (lightDivider && j == propRows / 2) || (m_type.m_shoulder == false) || onBridge);
+                            propData.m_activeState = (insideTunnel ? 2 : 1);
                             propData.UpdatePosition();
                             propData.UpdateBounds();
                             if (m_objectID != 0)
@@ -1767,7 +1767,7 @@ public class RoadData : RoadBaseData
                             }
                         }
                     }
-                    num3 += num2;
+                    distance += spacing;
                 }
             }
 
@@ -1777,48 +1777,48 @@ public class RoadData : RoadBaseData
                 // One meter if the road is longer than the light distance, plus one per 65536 of
                 // length. Sides alternate by index, and the second side is used only when it has
                 // parking: one-way with 3 or more lanes, or 2 or more B lanes.
-                int num = (m_length > m_typeInfo.m_lightDistance ? 1 : 0) + (m_length >> 16);
-                int num2 = (m_length - 3072) / Mathf.Max(1, num);
-                int num3 = m_length - (num - 1) * num2 >> 1;
-                int k = 0;
-                int num4 = (roadWidth >> 1) - 1024;
-                int num5 = (((m_type.m_laneCountB == 0) && (m_type.m_laneCountA >= 3)) || (m_type.m_laneCountB >= 2)) ? 2 : 1;
+                int meterCount = (m_length > m_typeInfo.m_lightDistance ? 1 : 0) + (m_length >> 16);
+                int spacing = (m_length - 3072) / Mathf.Max(1, meterCount);
+                int distance = m_length - (meterCount - 1) * spacing >> 1;
+                int segmentIndex = 0;
+                int sideDistance = (roadWidth >> 1) - 1024;
+                int sideCount = (((m_type.m_laneCountB == 0) && (m_type.m_laneCountA >= 3)) || (m_type.m_laneCountB >= 2)) ? 2 : 1;
                 child = m_children;
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < meterCount; i++)
                 {
-                    RoadSegmentData roadSegmentData = m_segments[k];
-                    if (roadSegmentData.m_length == 0)
+                    RoadSegmentData segment = m_segments[segmentIndex];
+                    if (segment.m_length == 0)
                     {
                         break;
                     }
-                    while (num3 > roadSegmentData.m_length)
+                    while (distance > segment.m_length)
                     {
-                        if (k < m_segments.Length - 1)
+                        if (segmentIndex < m_segments.Length - 1)
                         {
-                            num3 -= roadSegmentData.m_length;
-                            k++;
-                            roadSegmentData = m_segments[k];
-                            if (roadSegmentData.m_length == 0)
+                            distance -= segment.m_length;
+                            segmentIndex++;
+                            segment = m_segments[segmentIndex];
+                            if (segment.m_length == 0)
                             {
                                 break;
                             }
                         }
                         else
                         {
-                            num3 = roadSegmentData.m_length;
+                            distance = segment.m_length;
                         }
                     }
-                    if (num3 > roadSegmentData.m_length)
+                    if (distance > segment.m_length)
                     {
                         break;
                     }
-                    long num6 = (long)num3 * 32768L / roadSegmentData.m_length;
-                    FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
-                    FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D.z, -fixedVector3D.x);
-                    FixedMath.Normalize2D(ref fixedVector2D, num4);
-                    int num7 = 16384 + FixedMath.Atan2(fixedVector2D);
-                    int num8 = i & 1;
-                    if (num8 < num5)
+                    long bezierPos = (long)distance * 32768L / segment.m_length;
+                    FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                    FixedVector2D sideOffset = new FixedVector2D(tangent.z, -tangent.x);
+                    FixedMath.Normalize2D(ref sideOffset, sideDistance);
+                    int angle = 16384 + FixedMath.Atan2(sideOffset);
+                    int sideIndex = i & 1;
+                    if (sideIndex < sideCount)
                     {
                         PropObject propObject = (PropObject)parkingMeter.GetVariation(ref seed);
                         PropData propData = null;
@@ -1843,21 +1843,21 @@ public class RoadData : RoadBaseData
                             propData.m_nextChild = m_children;
                             m_children = propData;
                         }
-                        propData.m_generated = (k << 5 | (int)(num6 >> 10));
+                        propData.m_generated = (segmentIndex << 5 | (int)(bezierPos >> 10));
                         propData.m_disabled = false;
                         propData.m_visible = true;
-                        propData.m_position = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
-                        if (num8 == 0)
+                        propData.m_position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                        if (sideIndex == 0)
                         {
-                            propData.m_position.x += fixedVector2D.x;
-                            propData.m_position.z += fixedVector2D.z;
-                            propData.m_angle = (num7 + 16384 & 65535);
+                            propData.m_position.x += sideOffset.x;
+                            propData.m_position.z += sideOffset.z;
+                            propData.m_angle = (angle + 16384 & 65535);
                         }
                         else
                         {
-                            propData.m_position.x -= fixedVector2D.x;
-                            propData.m_position.z -= fixedVector2D.z;
-                            propData.m_angle = (num7 - 16384 & 65535);
+                            propData.m_position.x -= sideOffset.x;
+                            propData.m_position.z -= sideOffset.z;
+                            propData.m_angle = (angle - 16384 & 65535);
                         }
                         propData.m_position.y += 280;
                         propData.m_lockedToParent = true;
@@ -1868,7 +1868,7 @@ public class RoadData : RoadBaseData
                             m_gameState.m_objectManager.AddObject(propData);
                         }
                     }
-                    num3 += num2;
+                    distance += spacing;
                 }
             }
             PropObject randomProp = m_typeInfo.m_randomProp;
@@ -1877,35 +1877,35 @@ public class RoadData : RoadBaseData
                 // Random prop count from 0 to twice the base count, with random gaps of at least
                 // 4096. The seed comes from the road position, so the same road always gets the
                 // same props.
-                int num = (m_length > m_typeInfo.m_lightDistance ? 1 : 0) + (m_length >> 16);
-                if (num != 0)
+                int propCount = (m_length > m_typeInfo.m_lightDistance ? 1 : 0) + (m_length >> 16);
+                if (propCount != 0)
                 {
-                    num = FixedMath.Random(ref seed, (uint)(num << 1));
+                    propCount = FixedMath.Random(ref seed, (uint)(propCount << 1));
                 }
-                int num2 = (m_length - 3072) / Mathf.Max(1, num);
-                int num3 = m_length - (num - 1) * FixedMath.Random(ref seed, (uint)(num2 << 1)) >> 1;
-                if (num3 < 1024)
+                int spacing = (m_length - 3072) / Mathf.Max(1, propCount);
+                int distance = m_length - (propCount - 1) * FixedMath.Random(ref seed, (uint)(spacing << 1)) >> 1;
+                if (distance < 1024)
                 {
-                    num3 = 1024 + FixedMath.Random(ref seed, (uint)(num2 << 1));
+                    distance = 1024 + FixedMath.Random(ref seed, (uint)(spacing << 1));
                 }
-                int k = 0;
-                int num4 = (roadWidth >> 1) - 1024;
+                int segmentIndex = 0;
+                int sideDistance = (roadWidth >> 1) - 1024;
                 child = m_children;
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < propCount; i++)
                 {
-                    RoadSegmentData roadSegmentData = m_segments[k];
-                    if (roadSegmentData.m_length == 0)
+                    RoadSegmentData segment = m_segments[segmentIndex];
+                    if (segment.m_length == 0)
                     {
                         break;
                     }
-                    while (num3 > roadSegmentData.m_length)
+                    while (distance > segment.m_length)
                     {
-                        if (k < m_segments.Length - 1)
+                        if (segmentIndex < m_segments.Length - 1)
                         {
-                            num3 -= roadSegmentData.m_length;
-                            k++;
-                            roadSegmentData = m_segments[k];
-                            if (roadSegmentData.m_length == 0)
+                            distance -= segment.m_length;
+                            segmentIndex++;
+                            segment = m_segments[segmentIndex];
+                            if (segment.m_length == 0)
                             {
                                 break;
                             }
@@ -1915,18 +1915,18 @@ public class RoadData : RoadBaseData
                             break;
                         }
                     }
-                    if (num3 > roadSegmentData.m_length)
+                    if (distance > segment.m_length)
                     {
                         break;
                     }
                     // About two in three candidate spots actually get a prop.
                     if (FixedMath.Random(ref seed, 3) != 0)
                     {
-                        long num6 = (long)num3 * 32768L / roadSegmentData.m_length;
-                        FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
-                        FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D.z, -fixedVector3D.x);
-                        FixedMath.Normalize2D(ref fixedVector2D, num4);
-                        int num7 = 16384 + FixedMath.Atan2(fixedVector2D);
+                        long bezierPos = (long)distance * 32768L / segment.m_length;
+                        FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                        FixedVector2D sideOffset = new FixedVector2D(tangent.z, -tangent.x);
+                        FixedMath.Normalize2D(ref sideOffset, sideDistance);
+                        int angle = 16384 + FixedMath.Atan2(sideOffset);
                         PropObject propObject = (PropObject)randomProp.GetVariation(ref seed);
                         PropData propData = null;
                         child = m_children;
@@ -1950,21 +1950,21 @@ public class RoadData : RoadBaseData
                             propData.m_nextChild = m_children;
                             m_children = propData;
                         }
-                        propData.m_generated = (k << 5 | (int)(num6 >> 10));
+                        propData.m_generated = (segmentIndex << 5 | (int)(bezierPos >> 10));
                         propData.m_disabled = false;
                         propData.m_visible = true;
-                        propData.m_position = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
+                        propData.m_position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
                         if ((i & 1) == 0)
                         {
-                            propData.m_position.x += fixedVector2D.x;
-                            propData.m_position.z += fixedVector2D.z;
-                            propData.m_angle = (num7 + 16384 & 0xffff);
+                            propData.m_position.x += sideOffset.x;
+                            propData.m_position.z += sideOffset.z;
+                            propData.m_angle = (angle + 16384 & 0xffff);
                         }
                         else
                         {
-                            propData.m_position.x -= fixedVector2D.x;
-                            propData.m_position.z -= fixedVector2D.z;
-                            propData.m_angle = (num7 - 16384 & 0xffff);
+                            propData.m_position.x -= sideOffset.x;
+                            propData.m_position.z -= sideOffset.z;
+                            propData.m_angle = (angle - 16384 & 0xffff);
                         }
                         propData.m_position.y += 280;
                         propData.m_lockedToParent = true;
@@ -1975,7 +1975,7 @@ public class RoadData : RoadBaseData
                             m_gameState.m_objectManager.AddObject(propData);
                         }
                     }
-                    num3 += Mathf.Max(4096, FixedMath.Random(ref seed, (uint)(num2 << 1)));
+                    distance += Mathf.Max(4096, FixedMath.Random(ref seed, (uint)(spacing << 1)));
                 }
             }
             TrafficSignSet trafficSigns = m_typeInfo.m_trafficSigns;
@@ -1984,34 +1984,34 @@ public class RoadData : RoadBaseData
             {
                 // Sign slots: one at each road end plus one per light distance. The first slot is
                 // for the start junction and the last for the end junction.
-                int num = 2 + m_length / m_typeInfo.m_lightDistance;
-                int num2 = (m_length - FixedMath.Random(ref seed, 4096, 5120)) / Mathf.Max(1, num - 1);
-                int num3 = m_length - (num - 1) * num2 >> 1;
-                int k = 0;
-                int num4 = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 512) : (roadWidth / 2 + 512);
-                int num5 = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 512) : (roadWidth / 2 - 204);
-                int num10 = 0;
-                int num11 = 0;
-                int num12 = 0;
-                int num13 = 0;
-                int num14 = 0;
-                int num15 = 0;
-                int num16 = 0;
-                int num17 = 0;
-                int num18 = 0;
-                int num19 = 0;
-                int num20 = 0;
-                int num21 = 0;
-                int num22 = 0;
-                int num23 = 0;
-                int num24 = 0;
-                int num25 = 0;
-                int num26 = 0;
-                int num27 = 0;
-                int num28 = 0;
-                int num29 = 0;
-                int num30 = 0;
-                int num31 = 0;
+                int slotCount = 2 + m_length / m_typeInfo.m_lightDistance;
+                int spacing = (m_length - FixedMath.Random(ref seed, 4096, 5120)) / Mathf.Max(1, slotCount - 1);
+                int distance = m_length - (slotCount - 1) * spacing >> 1;
+                int segmentIndex = 0;
+                int sideDistance = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 512) : (roadWidth / 2 + 512);
+                int bridgeSideDistance = (!m_type.m_shoulder) ? (roadWidth / 2 - m_type.m_sidewalkWidthR + 512) : (roadWidth / 2 - 204);
+                int startEntryRoads = 0;
+                int startTracks = 0;
+                int startLeftExits = 0;
+                int endEntryRoads = 0;
+                int endAheadExits = 0;
+                int endMuchWiderRoads = 0;
+                int endLeftExits = 0;
+                int startRightExits = 0;
+                int startAheadExits = 0;
+                int startMuchWiderRoads = 0;
+                int endWiderRoads = 0;
+                int startWiderRoads = 0;
+                int endRightExits = 0;
+                int startRightNoEntry = 0;
+                int endAheadNoEntry = 0;
+                int endLeftNoEntry = 0;
+                int startAheadNoEntry = 0;
+                int endTracks = 0;
+                int endRightNoEntry = 0;
+                int endAheadNarrower = 0;
+                int startLeftNoEntry = 0;
+                int startAheadNarrower = 0;
                 // Tallies the other roads at the start junction. The road just after this one in
                 // the junction list, within 49152 of it, counts as one side. The road just before
                 // counts as the other side, and the rest as ahead. Each group is split into
@@ -2029,64 +2029,64 @@ public class RoadData : RoadBaseData
                             {
                                 if (m_startJunction.m_roads[j].m_enterLanes != 0 && !roadData.m_type.m_pedestrianStreet)
                                 {
-                                    num10++;
+                                    startEntryRoads++;
                                 }
-                                int num32 = (j + 1) % m_startJunction.m_roads.Length;
-                                int num33 = (j + m_startJunction.m_roads.Length - 1) % m_startJunction.m_roads.Length;
-                                if ((m_startJunction.m_roads[num32].m_road == this || m_startJunction.m_roads[num32].m_road == m_originalRoad || m_startJunction.m_roads[num32].m_road == m_originalRoad2)
-                                    && (m_startJunction.m_roads[num32].m_angle - m_startJunction.m_roads[j].m_angle & 131071) < 49152)
+                                int nextIndex = (j + 1) % m_startJunction.m_roads.Length;
+                                int prevIndex = (j + m_startJunction.m_roads.Length - 1) % m_startJunction.m_roads.Length;
+                                if ((m_startJunction.m_roads[nextIndex].m_road == this || m_startJunction.m_roads[nextIndex].m_road == m_originalRoad || m_startJunction.m_roads[nextIndex].m_road == m_originalRoad2)
+                                    && (m_startJunction.m_roads[nextIndex].m_angle - m_startJunction.m_roads[j].m_angle & 131071) < 49152)
                                 {
                                     if (m_startJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                     {
-                                        num23++;
+                                        startRightNoEntry++;
                                     }
                                     else
                                     {
-                                        num17++;
+                                        startRightExits++;
                                     }
                                 }
-                                else if ((m_startJunction.m_roads[num33].m_road == this || m_startJunction.m_roads[num33].m_road == m_originalRoad || m_startJunction.m_roads[num33].m_road == m_originalRoad2)
-                                    && (m_startJunction.m_roads[j].m_angle - m_startJunction.m_roads[num33].m_angle & 131071) < 49152)
+                                else if ((m_startJunction.m_roads[prevIndex].m_road == this || m_startJunction.m_roads[prevIndex].m_road == m_originalRoad || m_startJunction.m_roads[prevIndex].m_road == m_originalRoad2)
+                                    && (m_startJunction.m_roads[j].m_angle - m_startJunction.m_roads[prevIndex].m_angle & 131071) < 49152)
                                 {
                                     if (m_startJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                     {
-                                        num30++;
+                                        startLeftNoEntry++;
                                     }
                                     else
                                     {
-                                        num12++;
+                                        startLeftExits++;
                                     }
                                 }
                                 else if (m_startJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                 {
-                                    num26++;
+                                    startAheadNoEntry++;
                                 }
                                 else
                                 {
                                     if (m_startJunction.m_roads[j].m_exitLanes < m_type.m_laneCountB)
                                     {
-                                        num31++;
+                                        startAheadNarrower++;
                                     }
-                                    num18++;
+                                    startAheadExits++;
                                 }
                                 if (m_startJunction.m_roads[j].m_enterLanes > m_type.m_laneCountB)
                                 {
-                                    num21++;
+                                    startWiderRoads++;
                                     if (m_startJunction.m_roads[j].m_enterLanes > m_type.m_laneCountB + 1)
                                     {
-                                        num19++;
+                                        startMuchWiderRoads++;
                                     }
                                 }
                             }
                             else if (roadData.m_type.m_type == RoadType.Type.Track)
                             {
-                                num11++;
+                                startTracks++;
                             }
                         }
                     }
                 }
-                // Same tally at the end junction. The neighbour indices are swapped because the
-                // road is entered from the other direction.
+                // Same tally at the end junction, for traffic arriving there on the A lanes. The
+                // neighbour tests are the same as at the start junction.
                 if (m_endJunction != null && m_endJunction.m_roads != null)
                 {
                     for (int j = 0; j < m_endJunction.m_roads.Length; j++)
@@ -2098,78 +2098,78 @@ public class RoadData : RoadBaseData
                             {
                                 if (m_endJunction.m_roads[j].m_enterLanes != 0 && !roadData.m_type.m_pedestrianStreet)
                                 {
-                                    num13++;
+                                    endEntryRoads++;
                                 }
-                                int num33 = (j + 1) % m_endJunction.m_roads.Length;
-                                int num32 = (j + m_endJunction.m_roads.Length - 1) % m_endJunction.m_roads.Length;
-                                if ((m_endJunction.m_roads[num33].m_road == this || m_endJunction.m_roads[num33].m_road == m_originalRoad || m_endJunction.m_roads[num33].m_road == m_originalRoad2)
-                                    && (m_endJunction.m_roads[num33].m_angle - m_endJunction.m_roads[j].m_angle & 131071) < 49152)
+                                int nextIndex = (j + 1) % m_endJunction.m_roads.Length;
+                                int prevIndex = (j + m_endJunction.m_roads.Length - 1) % m_endJunction.m_roads.Length;
+                                if ((m_endJunction.m_roads[nextIndex].m_road == this || m_endJunction.m_roads[nextIndex].m_road == m_originalRoad || m_endJunction.m_roads[nextIndex].m_road == m_originalRoad2)
+                                    && (m_endJunction.m_roads[nextIndex].m_angle - m_endJunction.m_roads[j].m_angle & 131071) < 49152)
                                 {
                                     if (m_endJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                     {
-                                        num28++;
+                                        endRightNoEntry++;
                                     }
                                     else
                                     {
-                                        num22++;
+                                        endRightExits++;
                                     }
                                 }
-                                else if ((m_endJunction.m_roads[num32].m_road == this || m_endJunction.m_roads[num32].m_road == m_originalRoad || m_endJunction.m_roads[num32].m_road == m_originalRoad2)
-                                    && (m_endJunction.m_roads[j].m_angle - m_endJunction.m_roads[num32].m_angle & 131071) < 49152)
+                                else if ((m_endJunction.m_roads[prevIndex].m_road == this || m_endJunction.m_roads[prevIndex].m_road == m_originalRoad || m_endJunction.m_roads[prevIndex].m_road == m_originalRoad2)
+                                    && (m_endJunction.m_roads[j].m_angle - m_endJunction.m_roads[prevIndex].m_angle & 131071) < 49152)
                                 {
                                     if (m_endJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                     {
-                                        num25++;
+                                        endLeftNoEntry++;
                                     }
                                     else
                                     {
-                                        num16++;
+                                        endLeftExits++;
                                     }
                                 }
                                 else if (m_endJunction.m_roads[j].m_exitLanes == 0 || roadData.m_type.m_pedestrianStreet)
                                 {
-                                    num24++;
+                                    endAheadNoEntry++;
                                 }
                                 else
                                 {
                                     if (m_endJunction.m_roads[j].m_exitLanes < m_type.m_laneCountA)
                                     {
-                                        num29++;
+                                        endAheadNarrower++;
                                     }
-                                    num14++;
+                                    endAheadExits++;
                                 }
                                 if (m_endJunction.m_roads[j].m_enterLanes > m_type.m_laneCountA)
                                 {
-                                    num20++;
+                                    endWiderRoads++;
                                     if (m_endJunction.m_roads[j].m_enterLanes > m_type.m_laneCountA + 1)
                                     {
-                                        num15++;
+                                        endMuchWiderRoads++;
                                     }
                                 }
                             }
                             else if (roadData.m_type.m_type == RoadType.Type.Track)
                             {
-                                num27++;
+                                endTracks++;
                             }
                         }
                     }
                 }
                 child = m_children;
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < slotCount; i++)
                 {
-                    RoadSegmentData roadSegmentData = m_segments[k];
-                    if (roadSegmentData.m_length == 0)
+                    RoadSegmentData segment = m_segments[segmentIndex];
+                    if (segment.m_length == 0)
                     {
                         break;
                     }
-                    while (num3 > roadSegmentData.m_length)
+                    while (distance > segment.m_length)
                     {
-                        if (k < m_segments.Length - 1)
+                        if (segmentIndex < m_segments.Length - 1)
                         {
-                            num3 -= roadSegmentData.m_length;
-                            k++;
-                            roadSegmentData = m_segments[k];
-                            if (roadSegmentData.m_length == 0)
+                            distance -= segment.m_length;
+                            segmentIndex++;
+                            segment = m_segments[segmentIndex];
+                            if (segment.m_length == 0)
                             {
                                 break;
                             }
@@ -2179,15 +2179,15 @@ public class RoadData : RoadBaseData
                             break;
                         }
                     }
-                    if (num3 > roadSegmentData.m_length)
+                    if (distance > segment.m_length)
                     {
                         break;
                     }
-                    long num6 = (long)num3 * 32768L / roadSegmentData.m_length;
-                    uint tunnelMask = GetTunnelMask(k);
-                    FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
-                    PropObject propObject = null;
-                    PropObject propObject2 = null;
+                    long bezierPos = (long)distance * 32768L / segment.m_length;
+                    uint tunnelMask = GetTunnelMask(segmentIndex);
+                    FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                    PropObject signA = null;
+                    PropObject signB = null;
                     if (m_type.m_type == RoadType.Type.Road)
                     {
                         if (i == 0)
@@ -2196,281 +2196,281 @@ public class RoadData : RoadBaseData
                             {
                                 if (m_type.m_pedestrianStreet)
                                 {
-                                    if (num10 != 0)
+                                    if (startEntryRoads != 0)
                                     {
-                                        propObject = trafficSigns.m_noMotorVehicles;
+                                        signA = trafficSigns.m_noMotorVehicles;
                                     }
                                 }
                                 else if (m_type.m_parkingLane)
                                 {
-                                    propObject = trafficSigns.m_parking;
+                                    signA = trafficSigns.m_parking;
                                     if (m_type.m_laneCountB == 0 && m_type.m_laneCountA >= 3)
                                     {
-                                        propObject2 = propObject;
+                                        signB = signA;
                                     }
                                 }
                                 else if (!m_type.m_shoulder)
                                 {
-                                    propObject = trafficSigns.m_noParking;
+                                    signA = trafficSigns.m_noParking;
                                     if (m_type.m_laneCountB == 0 && m_type.m_laneCountA >= 3)
                                     {
-                                        propObject2 = propObject;
+                                        signB = signA;
                                     }
                                 }
                             }
-                            else if (!m_type.m_pedestrianStreet && num10 != 0)
+                            else if (!m_type.m_pedestrianStreet && startEntryRoads != 0)
                             {
-                                propObject = trafficSigns.m_forbiddenDirection;
+                                signA = trafficSigns.m_forbiddenDirection;
                             }
                             // Chain of priority for the junction sign on the start side. The first
                             // matching rule wins, from railway crossing down to no U-turn on
                             // divided roads.
                             if (m_type.m_laneCountB != 0 && !m_type.m_pedestrianStreet)
                             {
-                                if (num11 >= 2)
+                                if (startTracks >= 2)
                                 {
-                                    propObject2 = trafficSigns.m_railway;
+                                    signB = trafficSigns.m_railway;
                                 }
-                                else if (num18 == 0 && num26 >= 1 && num17 >= 1 && num12 == 0)
+                                else if (startAheadExits == 0 && startAheadNoEntry >= 1 && startRightExits >= 1 && startLeftExits == 0)
                                 {
-                                    propObject2 = trafficSigns.m_onlyTurnRight;
+                                    signB = trafficSigns.m_onlyTurnRight;
                                 }
-                                else if (num18 == 0 && num26 >= 1 && num12 >= 1 && num17 == 0)
+                                else if (startAheadExits == 0 && startAheadNoEntry >= 1 && startLeftExits >= 1 && startRightExits == 0)
                                 {
-                                    propObject2 = trafficSigns.m_onlyTurnLeft;
+                                    signB = trafficSigns.m_onlyTurnLeft;
                                 }
-                                else if (num30 >= 1 && num17 >= 1)
+                                else if (startLeftNoEntry >= 1 && startRightExits >= 1)
                                 {
-                                    propObject2 = trafficSigns.m_oneWayRight;
+                                    signB = trafficSigns.m_oneWayRight;
                                 }
-                                else if (num23 >= 1 && num12 >= 1)
+                                else if (startRightNoEntry >= 1 && startLeftExits >= 1)
                                 {
-                                    propObject2 = trafficSigns.m_oneWayLeft;
+                                    signB = trafficSigns.m_oneWayLeft;
                                 }
-                                else if (num18 >= 1 && num30 >= 1 && num23 >= 1)
+                                else if (startAheadExits >= 1 && startLeftNoEntry >= 1 && startRightNoEntry >= 1)
                                 {
-                                    propObject2 = trafficSigns.m_noTurning;
+                                    signB = trafficSigns.m_noTurning;
                                 }
-                                else if (num23 >= 1)
+                                else if (startRightNoEntry >= 1)
                                 {
-                                    propObject2 = trafficSigns.m_noTurningRight;
+                                    signB = trafficSigns.m_noTurningRight;
                                 }
-                                else if (num30 >= 1)
+                                else if (startLeftNoEntry >= 1)
                                 {
-                                    propObject2 = trafficSigns.m_noTurningLeft;
+                                    signB = trafficSigns.m_noTurningLeft;
                                 }
-                                else if (num31 == 1 && num18 == 1 && num12 == 0 && num17 == 0)
+                                else if (startAheadNarrower == 1 && startAheadExits == 1 && startLeftExits == 0 && startRightExits == 0)
                                 {
-                                    propObject2 = trafficSigns.m_narrowingRoad;
+                                    signB = trafficSigns.m_narrowingRoad;
                                 }
-                                else if (num19 >= 2 || (num21 >= 2 && num12 >= 1 && num17 >= 1 && num18 == 0))
+                                else if (startMuchWiderRoads >= 2 || (startWiderRoads >= 2 && startLeftExits >= 1 && startRightExits >= 1 && startAheadExits == 0))
                                 {
-                                    propObject2 = trafficSigns.m_stop;
+                                    signB = trafficSigns.m_stop;
                                 }
-                                else if (num21 >= 2 || (num12 >= 1 && num17 >= 1 && num18 == 0))
+                                else if (startWiderRoads >= 2 || (startLeftExits >= 1 && startRightExits >= 1 && startAheadExits == 0))
                                 {
-                                    propObject2 = trafficSigns.m_giveWay;
+                                    signB = trafficSigns.m_giveWay;
                                 }
                                 else if (m_type.m_platformWidth != 0)
                                 {
-                                    propObject2 = trafficSigns.m_noTurningU;
+                                    signB = trafficSigns.m_noTurningU;
                                 }
 
                             }
                         }
-                        else if (propObject2 == null && m_type.m_laneCountB != 0)
+                        else if (signB == null && m_type.m_laneCountB != 0)
                         {
                             // Compares the grade and tunnel state here with the previous slot,
                             // towards the start. Normalized to 65536, a y component of 15000
                             // against at most 14000 marks a new steep stretch.
-                            long num35 = (long)Mathf.Clamp(num3 - num2, 0, roadSegmentData.m_length - 1) * 32768L / roadSegmentData.m_length;
-                            FixedVector3D fixedVector3D2 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num35);
-                            if (((int)tunnelMask & (1 << (int)(num6 >> 10))) == 0 && ((int)tunnelMask & (1 << (int)(num35 >> 10))) != 0)
+                            long prevBezierPos = (long)Mathf.Clamp(distance - spacing, 0, segment.m_length - 1) * 32768L / segment.m_length;
+                            FixedVector3D prevTangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, prevBezierPos);
+                            if (((int)tunnelMask & (1 << (int)(bezierPos >> 10))) == 0 && ((int)tunnelMask & (1 << (int)(prevBezierPos >> 10))) != 0)
                             {
-                                propObject2 = trafficSigns.m_tunnel;
+                                signB = trafficSigns.m_tunnel;
                             }
                             else
                             {
-                                FixedMath.Normalize3D(ref fixedVector3D, 65536);
-                                FixedMath.Normalize3D(ref fixedVector3D2, 65536);
-                                if (fixedVector3D.y <= 14000 && fixedVector3D2.y >= 15000)
+                                FixedMath.Normalize3D(ref tangent, 65536);
+                                FixedMath.Normalize3D(ref prevTangent, 65536);
+                                if (tangent.y <= 14000 && prevTangent.y >= 15000)
                                 {
-                                    propObject2 = trafficSigns.m_steepDecline;
+                                    signB = trafficSigns.m_steepDecline;
                                 }
-                                else if (fixedVector3D.y >= -14000 && fixedVector3D2.y <= -15000)
+                                else if (tangent.y >= -14000 && prevTangent.y <= -15000)
                                 {
-                                    propObject2 = trafficSigns.m_steepClimb;
+                                    signB = trafficSigns.m_steepClimb;
                                 }
                             }
                             // On expressways, the slot next to a signalled junction gets a traffic
                             // light warning and the one before the far end a speed sign. Roads
                             // with two or more lanes on that side repeat the sign on the other
                             // side.
-                            if (propObject2 == null && m_type.m_expressWay)
+                            if (signB == null && m_type.m_expressWay)
                             {
                                 if (i == 1 && m_startJunction != null && m_startJunction.m_trafficLights != 0)
                                 {
-                                    propObject2 = trafficSigns.m_trafficLights;
-                                    if (m_type.m_laneCountB >= 2 && propObject == null)
+                                    signB = trafficSigns.m_trafficLights;
+                                    if (m_type.m_laneCountB >= 2 && signA == null)
                                     {
-                                        propObject = propObject2;
+                                        signA = signB;
                                     }
                                 }
-                                else if (i == num - 2)
+                                else if (i == slotCount - 2)
                                 {
-                                    propObject2 = trafficSigns.m_speedLimit65;
-                                    if (m_type.m_laneCountB >= 2 && propObject == null)
+                                    signB = trafficSigns.m_speedLimit65;
+                                    if (m_type.m_laneCountB >= 2 && signA == null)
                                     {
-                                        propObject = propObject2;
+                                        signA = signB;
                                     }
                                 }
                             }
                         }
-                        if (i == num - 1)
+                        if (i == slotCount - 1)
                         {
                             if (m_type.m_laneCountB != 0)
                             {
                                 if (m_type.m_pedestrianStreet)
                                 {
-                                    if (num13 != 0)
+                                    if (endEntryRoads != 0)
                                     {
-                                        propObject2 = trafficSigns.m_noMotorVehicles;
+                                        signB = trafficSigns.m_noMotorVehicles;
                                     }
                                 }
                                 else if (m_type.m_parkingLane)
                                 {
-                                    propObject2 = trafficSigns.m_parking;
+                                    signB = trafficSigns.m_parking;
                                     if (m_type.m_laneCountA == 0 && m_type.m_laneCountB >= 3)
                                     {
-                                        propObject = propObject2;
+                                        signA = signB;
                                     }
                                 }
                                 else if (!m_type.m_shoulder)
                                 {
-                                    propObject2 = trafficSigns.m_noParking;
+                                    signB = trafficSigns.m_noParking;
                                     if (m_type.m_laneCountA == 0 && m_type.m_laneCountB >= 3)
                                     {
-                                        propObject = propObject2;
+                                        signA = signB;
                                     }
                                 }
                             }
-                            else if (!m_type.m_pedestrianStreet && num13 != 0)
+                            else if (!m_type.m_pedestrianStreet && endEntryRoads != 0)
                             {
-                                propObject2 = trafficSigns.m_forbiddenDirection;
+                                signB = trafficSigns.m_forbiddenDirection;
                             }
                             if (m_type.m_laneCountA != 0 && !m_type.m_pedestrianStreet)
                             {
-                                if (num27 >= 2)
+                                if (endTracks >= 2)
                                 {
-                                    propObject = trafficSigns.m_railway;
+                                    signA = trafficSigns.m_railway;
                                 }
-                                else if (num14 == 0 && num24 >= 1 && num22 >= 1 && num16 == 0)
+                                else if (endAheadExits == 0 && endAheadNoEntry >= 1 && endRightExits >= 1 && endLeftExits == 0)
                                 {
-                                    propObject = trafficSigns.m_onlyTurnRight;
+                                    signA = trafficSigns.m_onlyTurnRight;
                                 }
-                                else if (num14 == 0 && num24 >= 1 && num16 >= 1 && num22 == 0)
+                                else if (endAheadExits == 0 && endAheadNoEntry >= 1 && endLeftExits >= 1 && endRightExits == 0)
                                 {
-                                    propObject = trafficSigns.m_onlyTurnLeft;
+                                    signA = trafficSigns.m_onlyTurnLeft;
                                 }
-                                else if (num25 >= 1 && num22 >= 1)
+                                else if (endLeftNoEntry >= 1 && endRightExits >= 1)
                                 {
-                                    propObject = trafficSigns.m_oneWayRight;
+                                    signA = trafficSigns.m_oneWayRight;
                                 }
-                                else if (num28 >= 1 && num16 >= 1)
+                                else if (endRightNoEntry >= 1 && endLeftExits >= 1)
                                 {
-                                    propObject = trafficSigns.m_oneWayLeft;
+                                    signA = trafficSigns.m_oneWayLeft;
                                 }
-                                else if (num14 >= 1 && num25 >= 1 && num28 >= 1)
+                                else if (endAheadExits >= 1 && endLeftNoEntry >= 1 && endRightNoEntry >= 1)
                                 {
-                                    propObject = trafficSigns.m_noTurning;
+                                    signA = trafficSigns.m_noTurning;
                                 }
-                                else if (num28 >= 1)
+                                else if (endRightNoEntry >= 1)
                                 {
-                                    propObject = trafficSigns.m_noTurningRight;
+                                    signA = trafficSigns.m_noTurningRight;
                                 }
-                                else if (num25 >= 1)
+                                else if (endLeftNoEntry >= 1)
                                 {
-                                    propObject = trafficSigns.m_noTurningLeft;
+                                    signA = trafficSigns.m_noTurningLeft;
                                 }
-                                else if (num29 == 1 && num14 == 1 && num16 == 0 && num22 == 0)
+                                else if (endAheadNarrower == 1 && endAheadExits == 1 && endLeftExits == 0 && endRightExits == 0)
                                 {
-                                    propObject = trafficSigns.m_narrowingRoad;
+                                    signA = trafficSigns.m_narrowingRoad;
                                 }
-                                else if (num15 >= 2 || (num20 >= 2 && num16 >= 1 && num22 >= 1 && num14 == 0))
+                                else if (endMuchWiderRoads >= 2 || (endWiderRoads >= 2 && endLeftExits >= 1 && endRightExits >= 1 && endAheadExits == 0))
                                 {
-                                    propObject = trafficSigns.m_stop;
+                                    signA = trafficSigns.m_stop;
                                 }
-                                else if (num20 >= 2 || (num16 >= 1 && num22 >= 1 && num14 == 0))
+                                else if (endWiderRoads >= 2 || (endLeftExits >= 1 && endRightExits >= 1 && endAheadExits == 0))
                                 {
-                                    propObject = trafficSigns.m_giveWay;
+                                    signA = trafficSigns.m_giveWay;
                                 }
                                 else if (m_type.m_platformWidth != 0)
                                 {
-                                    propObject = trafficSigns.m_noTurningU;
+                                    signA = trafficSigns.m_noTurningU;
                                 }
                             }
                         }
-                        else if (propObject == null && m_type.m_laneCountA != 0)
+                        else if (signA == null && m_type.m_laneCountA != 0)
                         {
-                            long num36 = (long)Mathf.Clamp(num3 + num2, 0, roadSegmentData.m_length - 1) * 32768L / roadSegmentData.m_length;
-                            FixedVector3D fixedVector3D3 = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num36);
-                            if (((int)tunnelMask & (1 << (int)(num6 >> 10))) == 0 && ((int)tunnelMask & (1 << (int)(num36 >> 10))) != 0)
+                            long nextBezierPos = (long)Mathf.Clamp(distance + spacing, 0, segment.m_length - 1) * 32768L / segment.m_length;
+                            FixedVector3D nextTangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, nextBezierPos);
+                            if (((int)tunnelMask & (1 << (int)(bezierPos >> 10))) == 0 && ((int)tunnelMask & (1 << (int)(nextBezierPos >> 10))) != 0)
                             {
-                                propObject = trafficSigns.m_tunnel;
+                                signA = trafficSigns.m_tunnel;
                             }
                             else
                             {
-                                FixedMath.Normalize3D(ref fixedVector3D, 65536);
-                                FixedMath.Normalize3D(ref fixedVector3D3, 65536);
-                                if (fixedVector3D.y <= 14000 && fixedVector3D3.y >= 15000)
+                                FixedMath.Normalize3D(ref tangent, 65536);
+                                FixedMath.Normalize3D(ref nextTangent, 65536);
+                                if (tangent.y <= 14000 && nextTangent.y >= 15000)
                                 {
-                                    propObject = trafficSigns.m_steepClimb;
+                                    signA = trafficSigns.m_steepClimb;
                                 }
-                                else if (fixedVector3D.y >= -14000 && fixedVector3D3.y <= -15000)
+                                else if (tangent.y >= -14000 && nextTangent.y <= -15000)
                                 {
-                                    propObject = trafficSigns.m_steepDecline;
+                                    signA = trafficSigns.m_steepDecline;
                                 }
                             }
-                            if (propObject == null && m_type.m_expressWay)
+                            if (signA == null && m_type.m_expressWay)
                             {
-                                if (i == num - 2 && m_endJunction != null && m_endJunction.m_trafficLights != 0)
+                                if (i == slotCount - 2 && m_endJunction != null && m_endJunction.m_trafficLights != 0)
                                 {
-                                    propObject = trafficSigns.m_trafficLights;
-                                    if (m_type.m_laneCountA >= 2 && propObject2 == null)
+                                    signA = trafficSigns.m_trafficLights;
+                                    if (m_type.m_laneCountA >= 2 && signB == null)
                                     {
-                                        propObject2 = propObject;
+                                        signB = signA;
                                     }
                                 }
                                 else if (i == 1)
                                 {
-                                    propObject = trafficSigns.m_speedLimit65;
-                                    if (m_type.m_laneCountA >= 2 && propObject2 == null)
+                                    signA = trafficSigns.m_speedLimit65;
+                                    if (m_type.m_laneCountA >= 2 && signB == null)
                                     {
-                                        propObject2 = propObject;
+                                        signB = signA;
                                     }
                                 }
                             }
                         }
                     }
-                    if (propObject != null || propObject2 != null)
+                    if (signA != null || signB != null)
                     {
                         for (int j = 0; j < 2; j++)
                         {
-                            PropObject propObject3 = (j == 0) ? propObject : propObject2;
-                            if (propObject3 == null)
+                            PropObject sign = (j == 0) ? signA : signB;
+                            if (sign == null)
                             {
                                 continue;
                             }
-                            bool flag = ((int)GetBridgeMask(k) & (1 << (int)(num6 >> 10))) != 0;
-                            FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D.z, -fixedVector3D.x);
-                            FixedMath.Normalize2D(ref fixedVector2D, flag ? num5 : num4);
-                            int num7 = 16384 + FixedMath.Atan2(fixedVector2D);
-                            PropObject propObject4 = (PropObject)propObject3.GetVariation(ref seed);
+                            bool onBridge = ((int)GetBridgeMask(segmentIndex) & (1 << (int)(bezierPos >> 10))) != 0;
+                            FixedVector2D sideOffset = new FixedVector2D(tangent.z, -tangent.x);
+                            FixedMath.Normalize2D(ref sideOffset, onBridge ? bridgeSideDistance : sideDistance);
+                            int angle = 16384 + FixedMath.Atan2(sideOffset);
+                            PropObject propObject = (PropObject)sign.GetVariation(ref seed);
                             PropData propData = null;
                             child = m_children;
                             while (child != null)
                             {
-                                if (child.m_generated != -1 && !child.m_visible && !child.m_disabled && child is PropData && ((PropData)child).m_prefabObject == propObject4)
+                                if (child.m_generated != -1 && !child.m_visible && !child.m_disabled && child is PropData && ((PropData)child).m_prefabObject == propObject)
                                 {
                                     propData = (PropData)child;
                                     child = child.m_nextChild;
@@ -2480,7 +2480,7 @@ public class RoadData : RoadBaseData
                             }
                             if (propData == null)
                             {
-                                propData = (PropData)propObject4.CreatePlacementData();
+                                propData = (PropData)propObject.CreatePlacementData();
                                 propData.m_gameState = m_gameState;
                                 propData.m_owner = m_owner;
                                 propData.m_parent = this;
@@ -2488,29 +2488,29 @@ public class RoadData : RoadBaseData
                                 propData.m_nextChild = m_children;
                                 m_children = propData;
                             }
-                            propData.m_generated = (k << 5 | (int)(num6 >> 10));
+                            propData.m_generated = (segmentIndex << 5 | (int)(bezierPos >> 10));
                             propData.m_disabled = false;
                             propData.m_visible = true;
-                            propData.m_position = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num6);
+                            propData.m_position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
                             if (j == 0)
                             {
-                                propData.m_position.x += fixedVector2D.x;
-                                propData.m_position.z += fixedVector2D.z;
+                                propData.m_position.x += sideOffset.x;
+                                propData.m_position.z += sideOffset.z;
                             }
                             else
                             {
-                                propData.m_position.x -= fixedVector2D.x;
-                                propData.m_position.z -= fixedVector2D.z;
+                                propData.m_position.x -= sideOffset.x;
+                                propData.m_position.z -= sideOffset.z;
                             }
                             // Signs face the traffic of the side they belong to. On a one-way road
                             // both face the single direction.
                             if ((j == 0 && m_type.m_laneCountA != 0) || (j == 1 && m_type.m_laneCountB == 0))
                             {
-                                propData.m_angle = (num7 & 0xffff);
+                                propData.m_angle = (angle & 0xffff);
                             }
                             else
                             {
-                                propData.m_angle = (num7 + 32768 & 0xffff);
+                                propData.m_angle = (angle + 32768 & 0xffff);
                             }
                             if (!m_type.m_shoulder)
                             {
@@ -2525,7 +2525,7 @@ public class RoadData : RoadBaseData
                             }
                         }
                     }
-                    num3 += num2;
+                    distance += spacing;
                 }
             }
             
@@ -2534,71 +2534,71 @@ public class RoadData : RoadBaseData
             {
                 // Roads 11264 or wider get a pair of pillars, offset a quarter of the width to
                 // each side.
-                int num = (roadWidth >= 11264) ? 2 : 1;
-                int num37 = 0;
+                int pillarsPerRow = (roadWidth >= 11264) ? 2 : 1;
+                int bitIndex = 0;
                 // Scans all 32 bits of every segment for runs of eroded bridge mask that are not
                 // tunnel. Each run becomes one evenly spaced pillar row, kept 6144 clear of the
                 // run's ends.
-                while (num37 < m_segments.Length << 5)
+                while (bitIndex < m_segments.Length << 5)
                 {
-                    RoadSegmentData roadSegmentData = m_segments[num37 >> 5];
-                    if ((GetBridgeMask2(num37 >> 5) & (1u << (num37 & 31))) == 0 || (GetTunnelMask(num37 >> 5) & (1u << (num37 & 31))) != 0)
+                    RoadSegmentData segment = m_segments[bitIndex >> 5];
+                    if ((GetBridgeMask2(bitIndex >> 5) & (1u << (bitIndex & 31))) == 0 || (GetTunnelMask(bitIndex >> 5) & (1u << (bitIndex & 31))) != 0)
                     {
-                        num37++;
+                        bitIndex++;
                     }
                     else
                     {
-                        int num38 = num37 >> 5;
-                        // num39 sums the run length in 1/32-segment units, and num40 is the run's
-                        // start distance within segment num38.
-                        int num39 = roadSegmentData.m_length >> 5;
-                        int num40 = (num37 & 31) * num39;
-                        while ((num37 = num37 + 1) < m_segments.Length << 5)
+                        int segmentIndex = bitIndex >> 5;
+                        // runLength sums the run length in 1/32-segment units, and distance is the run's
+                        // start distance within segment segmentIndex.
+                        int runLength = segment.m_length >> 5;
+                        int distance = (bitIndex & 31) * runLength;
+                        while ((bitIndex = bitIndex + 1) < m_segments.Length << 5)
                         {
-                            roadSegmentData = m_segments[num37 >> 5];
-                            if ((roadSegmentData.m_bridgeMask & (1u << (num37 & 31))) == 0)
+                            segment = m_segments[bitIndex >> 5];
+                            if ((segment.m_bridgeMask & (1u << (bitIndex & 31))) == 0)
                             {
                                 break;
                             }
-                            num39 += roadSegmentData.m_length >> 5;
+                            runLength += segment.m_length >> 5;
                         }
-                        int num41 = 1 + num39 / m_typeInfo.m_pillarDistance;
-                        int num42 = (num39 - 6144) / Mathf.Max(1, num41 - 1);
-                        num40 += num39 - (num41 - 1) * num42 >> 1;
-                        for (int i = 0; i < num41; i++)
+                        int pillarCount = 1 + runLength / m_typeInfo.m_pillarDistance;
+                        int spacing = (runLength - 6144) / Mathf.Max(1, pillarCount - 1);
+                        distance += runLength - (pillarCount - 1) * spacing >> 1;
+                        for (int i = 0; i < pillarCount; i++)
                         {
-                            roadSegmentData = m_segments[num38];
-                            if (roadSegmentData.m_length == 0)
+                            segment = m_segments[segmentIndex];
+                            if (segment.m_length == 0)
                             {
                                 break;
                             }
-                            while (num40 > roadSegmentData.m_length)
+                            while (distance > segment.m_length)
                             {
-                                if (num38 < m_segments.Length - 1)
+                                if (segmentIndex < m_segments.Length - 1)
                                 {
-                                    num40 -= roadSegmentData.m_length;
-                                    num38++;
-                                    roadSegmentData = m_segments[num38];
-                                    if (roadSegmentData.m_length == 0)
+                                    distance -= segment.m_length;
+                                    segmentIndex++;
+                                    segment = m_segments[segmentIndex];
+                                    if (segment.m_length == 0)
                                     {
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    num40 = roadSegmentData.m_length;
+                                    distance = segment.m_length;
                                 }
                             }
-                            if (num40 > roadSegmentData.m_length)
+                            if (distance > segment.m_length)
                             {
                                 break;
                             }
-                            long num43 = (long)num40 * 32768L / roadSegmentData.m_length;
-                            FixedVector3D fixedVector3D = FixedMath.BezierTangent3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num43);
-                            FixedVector2D fixedVector2D = new FixedVector2D(fixedVector3D.z, -fixedVector3D.x);
-                            FixedMath.Normalize2D(ref fixedVector2D, roadWidth >> 2);
-                            int num44 = 16384 + FixedMath.Atan2(fixedVector2D);
-                            for (int j = 0; j < num; j++)
+                            long bezierPos = (long)distance * 32768L / segment.m_length;
+                            FixedVector3D tangent = FixedMath.BezierTangent3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                            FixedVector2D sideOffset = new FixedVector2D(tangent.z, -tangent.x);
+                            FixedMath.Normalize2D(ref sideOffset, roadWidth >> 2);
+                            int angle = 16384 + FixedMath.Atan2(sideOffset);
+                            for (int j = 0; j < pillarsPerRow; j++)
                             {
                                 PillarObject pillarObject = (PillarObject)bridgePillar.GetVariation(ref seed);
                                 PropData propData = null;
@@ -2623,26 +2623,26 @@ public class RoadData : RoadBaseData
                                     propData.m_nextChild = m_children;
                                     m_children = propData;
                                 }
-                                propData.m_generated = (num38 << 5 | (int)(num43 >> 10));
+                                propData.m_generated = (segmentIndex << 5 | (int)(bezierPos >> 10));
                                 propData.m_disabled = false;
                                 propData.m_visible = true;
-                                propData.m_position = FixedMath.BezierPosition3D(roadSegmentData.m_v1, roadSegmentData.m_v2, roadSegmentData.m_v3, roadSegmentData.m_v4, num43);
-                                if (num >= 2)
+                                propData.m_position = FixedMath.BezierPosition3D(segment.m_v1, segment.m_v2, segment.m_v3, segment.m_v4, bezierPos);
+                                if (pillarsPerRow >= 2)
                                 {
                                     if (j == 0)
                                     {
-                                        propData.m_position.x += fixedVector2D.x;
-                                        propData.m_position.z += fixedVector2D.z;
+                                        propData.m_position.x += sideOffset.x;
+                                        propData.m_position.z += sideOffset.z;
                                     }
                                     else
                                     {
-                                        propData.m_position.x -= fixedVector2D.x;
-                                        propData.m_position.z -= fixedVector2D.z;
+                                        propData.m_position.x -= sideOffset.x;
+                                        propData.m_position.z -= sideOffset.z;
                                     }
                                 }
                                 // Pillar origin sits 1536 below the road surface.
                                 propData.m_position.y -= 1536;
-                                propData.m_angle = (num44 & 0xffff);
+                                propData.m_angle = (angle & 0xffff);
                                 propData.m_lockedToParent = true;
                                 propData.UpdatePosition();
                                 propData.UpdateBounds();
@@ -2651,7 +2651,7 @@ public class RoadData : RoadBaseData
                                     m_gameState.m_objectManager.AddObject(propData);
                                 }
                             }
-                            num40 += num42;
+                            distance += spacing;
                         }
                     }
                 }
@@ -2663,7 +2663,7 @@ public class RoadData : RoadBaseData
             ObjectData prev = null;
             while (child != null)
             {
-                ObjectData nextChild2 = child.m_nextChild;
+                ObjectData nextChild = child.m_nextChild;
                 if (child.m_generated != -1 && !child.m_visible && !child.m_disabled)
                 {
                     m_gameState.AddUpdatedObject(child, false);
@@ -2671,18 +2671,18 @@ public class RoadData : RoadBaseData
                     child.m_parent = null;
                     if (prev != null)
                     {
-                        prev.m_nextChild = nextChild2;
+                        prev.m_nextChild = nextChild;
                     }
                     else
                     {
-                        m_children = nextChild2;
+                        m_children = nextChild;
                     }
                 }
                 else
                 {
                     prev = child;
                 }
-                child = nextChild2;
+                child = nextChild;
             }
         }
         finally
