@@ -420,22 +420,6 @@ public class JunctionObject : RoadBaseObject
 								vertexCount += 69;
 								triangleCount += 174;
 						}
-						for (int lane = 0; lane < onlyRoad.m_lanes.Length; lane++) {
-								if ((onlyRoad.m_startJunction == junctionData || onlyRoad.m_startJunction == junctionData.m_originalJunction) == ((onlyRoad.m_lanes[lane].m_typeMask & RoadLane.Backward) != 0)) {
-										RoadLaneDestination destination = onlyRoad.m_lanes[lane].m_destinations;
-										while (destination != null) {
-												if ((destination.m_types & RoadLane.Trams) != 0) {
-														tramVertexCount += 34;
-														tramTriangleCount += 96;
-												}
-												if ((destination.m_types & RoadLane.Trolleys) != 0) {
-														trolleyVertexCount += 10;
-														trolleyTriangleCount += 24;
-												}
-												destination = destination.m_next;
-										}
-								}
-						}
 				} else {
 						RoadData lastRoad = junctionData.m_roads[junctionData.m_roads.Length - 1].m_road;
 						// Centre fan: N roads give N-2 triangles, e.g. 4 roads give 2 triangles,
@@ -478,29 +462,34 @@ public class JunctionObject : RoadBaseObject
 										vertexCount += 21;
 										triangleCount += 51;
 								}
-								for (int lane = 0; lane < countedRoad.m_lanes.Length; lane++) {
-										// Only lanes leaving into the junction carry destinations
-										// here. The Backward flag must match which end of the road
-										// touches this junction.
-										if ((countedRoad.m_startJunction == junctionData || countedRoad.m_startJunction == junctionData.m_originalJunction) == ((countedRoad.m_lanes[lane].m_typeMask & RoadLane.Backward) != 0)) {
-												RoadLaneDestination destination = countedRoad.m_lanes[lane].m_destinations;
-												while (destination != null) {
-														if ((destination.m_types & RoadLane.Trams) != 0) {
-																// Tram curve: 2 + 16 steps × 2 = 34 vertices and 16
-																// × 6 = 96 indices. Trolley curve: 2 + 4 × 2 = 10
-																// and 4 × 6 = 24.
-																tramVertexCount += 34;
-																tramTriangleCount += 96;
-														}
-														if ((destination.m_types & RoadLane.Trolleys) != 0) {
-																trolleyVertexCount += 10;
-																trolleyTriangleCount += 24;
-														}
-														destination = destination.m_next;
+								lastRoad = countedRoad;
+						}
+				}
+				// Tram tracks and trolley wires are counted for every road, the single road of a
+				// dead end included.
+				for (int i = 0; i < junctionData.m_roads.Length; i++) {
+						RoadData countedRoad = junctionData.m_roads[i].m_road;
+						for (int lane = 0; lane < countedRoad.m_lanes.Length; lane++) {
+								// Only lanes leaving into the junction carry destinations
+								// here. The Backward flag must match which end of the road
+								// touches this junction.
+								if ((countedRoad.m_startJunction == junctionData || countedRoad.m_startJunction == junctionData.m_originalJunction) == ((countedRoad.m_lanes[lane].m_typeMask & RoadLane.Backward) != 0)) {
+										RoadLaneDestination destination = countedRoad.m_lanes[lane].m_destinations;
+										while (destination != null) {
+												if ((destination.m_types & RoadLane.Trams) != 0) {
+														// Tram curve: 2 + 16 steps × 2 = 34 vertices and 16
+														// × 6 = 96 indices. Trolley curve: 2 + 4 × 2 = 10
+														// and 4 × 6 = 24.
+														tramVertexCount += 34;
+														tramTriangleCount += 96;
 												}
+												if ((destination.m_types & RoadLane.Trolleys) != 0) {
+														trolleyVertexCount += 10;
+														trolleyTriangleCount += 24;
+												}
+												destination = destination.m_next;
 										}
 								}
-								lastRoad = countedRoad;
 						}
 				}
 				if (isBridge || isTunnel) {
