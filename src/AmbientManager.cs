@@ -89,82 +89,23 @@ public class AmbientManager : MonoBehaviour
     /// </summary>
     void OnDestroy()
     {
-        if(m_suburbanClose != null)
+        DestroyClip(m_suburbanClose);
+        DestroyClip(m_suburbanDistant);
+        DestroyClip(m_industrial);
+        DestroyClip(m_countryside);
+        DestroyClip(m_water);
+        DestroyClip(m_underground);
+        DestroyClip(m_clouds);
+        DestroyClip(m_musicSource1);
+        DestroyClip(m_musicSource2);
+    }
+
+    void DestroyClip(AudioSource source)
+    {
+        if(source != null)
         {
-            AudioClip clip = m_suburbanClose.clip;
-            m_suburbanClose.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_suburbanDistant != null)
-        {
-            AudioClip clip = m_suburbanDistant.clip;
-            m_suburbanDistant.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_industrial != null)
-        {
-            AudioClip clip = m_industrial.clip;
-            m_industrial.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_countryside != null)
-        {
-            AudioClip clip = m_countryside.clip;
-            m_countryside.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_water != null)
-        {
-            AudioClip clip = m_water.clip;
-            m_water.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_underground != null)
-        {
-            AudioClip clip = m_underground.clip;
-            m_underground.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_clouds != null)
-        {
-            AudioClip clip = m_clouds.clip;
-            m_clouds.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_musicSource1 != null)
-        {
-            AudioClip clip = m_musicSource1.clip;
-            m_musicSource1.clip = null;
-            if(clip != null)
-            {
-                Destroy(clip);
-            }
-        }
-        if(m_musicSource2 != null)
-        {
-            AudioClip clip = m_musicSource2.clip;
-            m_musicSource2.clip = null;
+            AudioClip clip = source.clip;
+            source.clip = null;
             if(clip != null)
             {
                 Destroy(clip);
