@@ -116,7 +116,8 @@ class COIniFormatter : IFormatter
 						continue;
 
 					// Text after "//" is dropped; a line with no "=" makes set[1] throw, which the
-					// outer catch logs and ends the parse. The value is all after the first "=".
+					// outer catch logs and passes on, ending the parse. The value is all after the
+					// first "=".
 					string[] comments = line.Split(commentDelim, StringSplitOptions.None);
 					string[] set = comments[0].Split(delim, 2);
 					dict[set[0].Trim()] = set[1].Trim();
@@ -148,6 +149,7 @@ class COIniFormatter : IFormatter
 		catch(System.Exception e) 
 		{
 			AllaNia.Warn(LogLevel.Core, e.Message);
+			throw;
 		}
 		finally
 		{

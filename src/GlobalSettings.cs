@@ -27,8 +27,8 @@ public class GlobalSettings : Singleton <GlobalSettings>
 	/// </summary>
 	private Dictionary <string, ClassInfo> m_watchList = new Dictionary<string, ClassInfo> ();
 	/// <summary>
-	/// Set of settings file paths already read this session; the int value is unused. Each path
-	/// here also gets its ".tmp" file finalised on quit.
+	/// Set of settings file paths already read this session; the value is 1 where the file could
+	/// not be read. Each path here with 0 also gets its ".tmp" file finalised on quit.
 	/// </summary>
 	private Dictionary<string, int> m_settingsFiles = new Dictionary<string, int>();
 
@@ -200,12 +200,18 @@ public class GlobalSettings : Singleton <GlobalSettings>
 						stream.Close ();
 					}
 				}
+				else if (File.Exists (path))
+				{
+					// ReadFile logs a failed read and answers null, as for a missing file.
+					m_settingsFiles[path] = 1;
+				}
 			}
 			catch (Exception ex)
 			{
-				// A failed read is logged and swallowed; the class then keeps its defaults, and
-				// the path stays marked as loaded.
+				// A failed read is logged; the class then keeps its defaults, and the path is
+				// marked as unreadable, so quitting does not write the defaults over the file.
 				AllaNia.Error(LogLevel.Core, "Error when loading settings file: " + ex.Message + "\n" + ex.StackTrace);
+				m_settingsFiles[path] = 1;
 			}
 		}
 		else
@@ -335,14 +341,21 @@ public class GlobalSettings : Singleton <GlobalSettings>
 				if (data[i] == null)
 					throw new Exception(info[i].Name + " is null - skipping serialization");
 
+				// A collection's earlier keys are dropped first, so items it no longer holds are not
+				// read back.
+				List<string> staleKeys = new List<string> ();
+				foreach (string key in settings.Keys)
+					if (key.StartsWith (info[i].Name + "["))
+						staleKeys.Add (key);
+				foreach (string key in staleKeys)
+					settings.Remove (key);
+
 				if (data[i] is IList)
 				{
 					// support for lists and arrays
 					if (fi.FieldType.IsArray || fi.FieldType.IsGenericType)
 					{
 						IList list = (IList)data[i];
-						// Keys removed from a shorter list are not deleted: a list that shrinks
-						// from 3 to 2 items still keeps "name[2]" from before.
 						for (int j = 0; j < list.Count; ++j)
 						{
 							settings [info [i].Name + "[" + j + "]"] = ValueConverter.Modifier (list [j]);
@@ -455,7 +468,8 @@ public class GlobalSettings : Singleton <GlobalSettings>
 			
 		InternalSaveSettings (obj);
 		
-		if (m_watchList.ContainsKey (obj.GetType ().Name))
+		// A newer instance of the class that registered since stays bound.
+		if (m_watchList.ContainsKey (obj.GetType ().Name) && m_watchList [obj.GetType ().Name].m_object == (object)obj)
 		{
 			ClassInfo info = m_watchList [obj.GetType ().Name];
 			info.m_fields = null;
@@ -541,7 +555,11 @@ public class GlobalSettings : Singleton <GlobalSettings>
 		{
 			foreach (string str in m_settingsFiles.Keys)
 			{
-				CloudManager.instance.FinishTemporaryFile(str);
+				// A file that could not be read is kept as it is.
+				if (m_settingsFiles[str] == 0)
+					CloudManager.instance.FinishTemporaryFile(str);
+				else
+					File.Delete(str + ".tmp");
 			}
 		}
 	}

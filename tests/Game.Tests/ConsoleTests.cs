@@ -135,7 +135,12 @@ public class ConsoleTests
 
 	private static void ExitBody()
 	{
-		ToLanguageDialog();
+		// An earlier session's three commands are kept, and the history since set to hold one.
+		string user = Isolated.NewUserPath();
+		string settings = Path.Combine(user, "DefaultPlayer.ini");
+		File.WriteAllText(settings, "[Console]\nm_enable = True\nm_maxCommandBuffer = 1\nm_commandHistory[0] = \"help\"\nm_commandHistory[1] = \"clear\"\nm_commandHistory[2] = \"close\"\n");
+		Player.Boot(Isolated.DataPath, user);
+		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
 		OpenConsole();
 		Game.Do("type exit", "key Return");
 		Game.Frames(1);
@@ -143,5 +148,9 @@ public class ConsoleTests
 		// ends the process at its next Update, so no frame may run here after it.
 		Assert.True(Engine.QuitCancelled);
 		Assert.True(File.Exists(Path.Combine(Application.persistentDataPath, "stats")));
+		// The settings keep the one command of the history, not the ones it let go.
+		string saved = File.ReadAllText(settings);
+		Assert.Contains("m_commandHistory[0] = \"exit\"", saved);
+		Assert.DoesNotContain("m_commandHistory[1]", saved);
 	}
 }

@@ -91,6 +91,45 @@ public class SettingsTests
 	}
 
 	[Fact]
+	public void ASettingsFileThatCannotBeReadIsKeptAsItWas()
+	{
+		Isolated.Run(typeof(SettingsTests), nameof(LockedFileBody));
+		Isolated.Run(typeof(SettingsTests), nameof(BrokenLineBody));
+	}
+
+	private static void LockedFileBody()
+	{
+		string text = "[Console]\nm_enable = True\n";
+		Assert.Equal(text, File.ReadAllText(StartAndQuit(text, true)));
+	}
+
+	private static void BrokenLineBody()
+	{
+		string text = "[Console]\nm_enable = True\nm_collapse True\n";
+		Assert.Equal(text, File.ReadAllText(StartAndQuit(text, false)));
+	}
+
+	/// <summary>A start on a user folder whose settings file holds text, held open by another
+	/// program while the game starts where locked; the error dialog's OK quits. Returns the
+	/// file.</summary>
+	private static string StartAndQuit(string text, bool locked)
+	{
+		string user = Isolated.NewUserPath();
+		string file = Path.Combine(user, "DefaultPlayer.ini");
+		File.WriteAllText(file, text);
+		using (FileStream other = locked ? new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None) : null)
+		{
+			Player.Boot(Isolated.DataPath, user);
+			Game.Until(delegate { return Game.Screen.Contains("languagesArea/prefab(Clone): English"); }, 600, "the language dialog");
+		}
+		Game.Do("click okButton");
+		Game.Until(delegate { return Game.Screen.Contains("errorDialog(Clone)/textLabel"); }, 60, "the error dialog");
+		Game.Do("click errorDialog(Clone)/OK", "key Escape");
+		Assert.True(Engine.QuitCancelled);
+		return file;
+	}
+
+	[Fact]
 	public void SettingsDialogCancelledPutsTheSettingsBack()
 	{
 		Isolated.Run(typeof(SettingsTests), nameof(CancelBody));
