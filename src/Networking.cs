@@ -268,6 +268,7 @@ public class Networking : Singleton<Networking>
 		{
 			// Already connected, join
 			m_players = new Networking.Player[0];
+			m_peeking = false;
 			
 			m_networkView.RPC("JoinServer", RPCMode.Server, Network.player, SettingsManager.playerName, GetPlayerID(), SettingsManager.playerGender, SettingsManager.headStyles, SettingsManager.clothStyles, (int)SettingsManager.skinColor.ConvertColor(), (int)SettingsManager.hairColor.ConvertColor(), (int)SettingsManager.shirtColor.ConvertColor(), (int)SettingsManager.hatColor.ConvertColor(), SettingsManager.companyName, SettingsManager.companyLogo, (int)SettingsManager.companyColor1.ConvertColor(), (int)SettingsManager.companyColor2.ConvertColor());
 			return true;
@@ -846,7 +847,12 @@ public class Networking : Singleton<Networking>
 		AllaNia.Log(LogLevel.Network, "Player left: " + m_players[playerIndex].m_name);
 		
 		if(m_loadingStarted)
+		{
 			m_players[playerIndex].m_connected = false;
+			// One who left loads no more: the others' session starts without waiting for them.
+			if(!m_players[playerIndex].m_loaded)
+				PlayerLoaded(playerIndex);
+		}
 		else
 		{
 			Networking.Player[] newPlayers = new Networking.Player[m_players.Length - 1];

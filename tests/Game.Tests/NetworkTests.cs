@@ -184,6 +184,32 @@ public class NetworkTests
 	}
 
 	[Fact]
+	public void APlayerWhoLeavesWhileLoadingDoesNotHoldUpTheOthersGame()
+	{
+		Isolated.Run(typeof(NetworkTests), nameof(LeaveBody));
+	}
+
+	private static void LeaveBody()
+	{
+		Thread other = Second(nameof(LeavingBody));
+		Game.ToMainMenu();
+		HostLobby("Anna", Host + ",goaltype=0");
+		ReadyAndStart(Slot(1, "Bert"));
+		Assert.False(Singleton<Networking>.instance.m_players[1].m_connected);
+		End(other);
+	}
+
+	private static void LeavingBody()
+	{
+		JoinLobby("Bert");
+		Game.Until(delegate { return Game.Screen.Contains(Slot(0, "Anna")); }, 900, "the host's slot");
+		Game.Do("click readyCheckbox");
+		Game.Until(delegate { return Singleton<Networking>.instance.m_loadingStarted; }, 300, "the loading");
+		// What the Console's "network disconnect" does.
+		Singleton<Networking>.instance.Disconnect();
+	}
+
+	[Fact]
 	public void JoiningAnAddressWhereNoGameIsHostedShowsTheConnectionError()
 	{
 		Isolated.Run(typeof(NetworkTests), nameof(NoHostBody));
