@@ -79,9 +79,10 @@ public class ObjectPanel : DialogWindow
 				if (other != null) {
 					for ( ; citizen != null ; citizen = citizen.m_nextCitizen) {
 						if (citizen.m_currentTransport == other) {
-							// XOR of the IDs serves as an order-independent change signature. IDs
-							// 3 and 5 give 6.
-							hashCode ^= citizen.m_citizenID;
+							// Each ID is mixed into the signature after the earlier ones are
+							// scaled by a large prime, so lists that differ give different
+							// signatures (a plain XOR gives IDs 1 and 2 the signature of ID 3).
+							hashCode = hashCode * 16777619 ^ citizen.m_citizenID;
 							objects[numObjects++] = citizen;
 							if (numObjects == 1024) break;
 						}
@@ -94,7 +95,7 @@ public class ObjectPanel : DialogWindow
 				for ( ; citizen != null ; citizen = citizen.m_nextCitizen) {
 					LineData.Stop other = citizen.m_currentStop;
 					if (other != null && other.m_stop == stop) {
-						hashCode ^= citizen.m_citizenID;
+						hashCode = hashCode * 16777619 ^ citizen.m_citizenID;
 						objects[numObjects++] = citizen;
 						if (numObjects == 1024) break;
 					}
@@ -129,7 +130,7 @@ public class ObjectPanel : DialogWindow
 			
 			for ( ; citizen != null ; citizen = citizen.m_nextCitizen) {
 				if (citizen.m_home == building) {
-					hashCode ^= citizen.m_citizenID;
+					hashCode = hashCode * 16777619 ^ citizen.m_citizenID;
 					objects[numObjects++] = citizen;
 					if (numObjects == 1024) break;
 				}
@@ -158,7 +159,7 @@ public class ObjectPanel : DialogWindow
 			
 			for ( ; citizen != null ; citizen = citizen.m_nextCitizen) {
 				if (citizen.m_workPlace == building) {
-					hashCode ^= citizen.m_citizenID;
+					hashCode = hashCode * 16777619 ^ citizen.m_citizenID;
 					objects[numObjects++] = citizen;
 					if (numObjects == 1024) break;
 				}
@@ -188,7 +189,7 @@ public class ObjectPanel : DialogWindow
 				if (vehicles != null) {
 					foreach (DepotData.Vehicle vehicle in vehicles) {
 						// Vehicles have no ID here, so their hash codes feed the signature.
-						hashCode ^= vehicle.GetHashCode();
+						hashCode = hashCode * 16777619 ^ vehicle.GetHashCode();
 						objects[numObjects++] = vehicle;
 						if (numObjects == 1024) break;
 					}
@@ -202,7 +203,7 @@ public class ObjectPanel : DialogWindow
 					foreach (LineData.Vehicle v1 in vehicles) {
 						DepotData.Vehicle v2 = v1.m_depotVehicle;
 						if (v2 != null) {
-							hashCode ^= v2.GetHashCode();
+							hashCode = hashCode * 16777619 ^ v2.GetHashCode();
 							objects[numObjects++] = v2;
 						}
 						if (numObjects == 1024) break;
