@@ -202,7 +202,7 @@ public class NetworkTests
 	private static void LeavingBody()
 	{
 		JoinLobby("Bert");
-		Game.Until(delegate { return Game.Screen.Contains(Slot(0, "Anna")); }, 900, "the host's slot");
+		AwaitLobby(Slot(0, "Anna"));
 		Game.Do("click readyCheckbox");
 		Game.Until(delegate { return Singleton<Networking>.instance.m_loadingStarted; }, 300, "the loading");
 		// What the Console's "network disconnect" does.
@@ -287,10 +287,17 @@ public class NetworkTests
 		return "LobbyDialog(Clone)/companyArea/companySlot1(Clone)[" + company + "]/playerSlot0/nameLabel: " + name;
 	}
 
+	/// <summary>The other's slot shows, and the host has said which player is this one: a ready
+	/// counts from then on.</summary>
+	private static void AwaitLobby(string otherSlot)
+	{
+		Game.Until(delegate { return Game.Screen.Contains(otherSlot) && Array.Exists(Singleton<Networking>.instance.m_players, delegate(Networking.Player player) { return player.m_local; }); }, 900, "the other Player's slot");
+	}
+
 	/// <summary>Once the other's slot shows in the lobby, ready; both go into the game.</summary>
 	private static void ReadyAndStart(string otherSlot, int players = 2)
 	{
-		Game.Until(delegate { return Game.Screen.Contains(otherSlot); }, 900, "the other Player's slot");
+		AwaitLobby(otherSlot);
 		Game.Do("click readyCheckbox");
 		Game.Until(delegate { return Game.State != null && Game.State.m_gameStarted; }, 900, "the game to start");
 		Assert.Equal(players, Game.State.m_players.Length);
