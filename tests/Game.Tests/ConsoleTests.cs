@@ -8,11 +8,13 @@ using Xunit;
 
 public class ConsoleTests
 {
-	/// <summary>A first run up to the language dialog: the main menu before the error dialog.</summary>
-	private static void ToLanguageDialog()
+	/// <summary>A first run up to the language dialog: the main menu before the error dialog.
+	/// Returns the user folder.</summary>
+	private static string ToLanguageDialog(string consoleSettings = "")
 	{
-		Game.Boot(true);
+		string user = Game.Boot(true, consoleSettings);
 		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
+		return user;
 	}
 
 	private static void OpenConsole()
@@ -136,11 +138,7 @@ public class ConsoleTests
 	private static void ExitBody()
 	{
 		// An earlier session's three commands are kept, and the history since set to hold one.
-		string user = Isolated.NewUserPath();
-		string settings = Path.Combine(user, "DefaultPlayer.ini");
-		File.WriteAllText(settings, "[Console]\nm_enable = True\nm_maxCommandBuffer = 1\nm_commandHistory[0] = \"help\"\nm_commandHistory[1] = \"clear\"\nm_commandHistory[2] = \"close\"\n");
-		Player.Boot(Isolated.DataPath, user);
-		Game.Until(delegate { return Game.Screen.Contains("languageDialog"); }, 600, "the language dialog");
+		string settings = Path.Combine(ToLanguageDialog("m_maxCommandBuffer = 1\nm_commandHistory[0] = \"help\"\nm_commandHistory[1] = \"clear\"\nm_commandHistory[2] = \"close\"\n"), "DefaultPlayer.ini");
 		OpenConsole();
 		Game.Do("type exit", "key Return");
 		Game.Frames(1);

@@ -8,12 +8,13 @@ using Xunit;
 public static class Game
 {
 	/// <summary>Starts the Player on a new user folder (a first run); with console, its settings
-	/// file enables the Console's key, as a user does to use the Console.</summary>
-	public static string Boot(bool console = false)
+	/// file enables the Console's key, as a user does to use the Console, and holds the Console's
+	/// further settings lines.</summary>
+	public static string Boot(bool console = false, string consoleSettings = "")
 	{
 		string user = Isolated.NewUserPath();
 		if (console)
-			File.WriteAllText(Path.Combine(user, "DefaultPlayer.ini"), "[Console]\nm_enable = True\n");
+			File.WriteAllText(Path.Combine(user, "DefaultPlayer.ini"), "[Console]\nm_enable = True\n" + consoleSettings);
 		Player.Boot(Isolated.DataPath, user);
 		return user;
 	}
